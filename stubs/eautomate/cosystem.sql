@@ -1,0 +1,2 @@
+-- Stand-in for e-automate's CoSystem catalog (schema cosystem): the tables and procedures the portal reads there.
+-- Loaded by db.sh with the search path set to the schema; tables keep their rows between loads.
