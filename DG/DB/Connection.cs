@@ -24,6 +24,15 @@ namespace DG.DB
 		{
 			CloseConnection();
 
+			NpgsqlConnection conn = new NpgsqlConnection(ConnectionString(sServer, sDatabase, sUserID, sPassword, sAppName));
+			conn.Open();
+			_conn = conn;
+			_transNames = new List<string>();
+		}
+
+		/// <summary>The Npgsql connection string for a catalog of the server (its schema first on the search path).</summary>
+		internal static string ConnectionString(string sServer, string sDatabase, string sUserID, string sPassword, string sAppName)
+		{
 			string[] parts = (sServer ?? "").Split(',', ':');
 			NpgsqlConnectionStringBuilder csb = new NpgsqlConnectionStringBuilder();
 			csb.Host = parts[0].Trim();
@@ -34,11 +43,7 @@ namespace DG.DB
 			csb.Password = sPassword;
 			csb.ApplicationName = sAppName;
 			csb.SearchPath = SchemaOf(sDatabase);
-
-			NpgsqlConnection conn = new NpgsqlConnection(csb.ConnectionString);
-			conn.Open();
-			_conn = conn;
-			_transNames = new List<string>();
+			return csb.ConnectionString;
 		}
 
 		public static void CloseConnection()
