@@ -6,7 +6,6 @@ using System.Runtime.InteropServices;
 using shCCP_core;
 using shCCP_core.ElementAPI;
 using DG.DB;
-using DG.DBW;
 
 
 namespace DG.CCP.W

@@ -1,5 +1,4 @@
 using System;
-using DG.Data;
 
 namespace DG.CCP.W
 {

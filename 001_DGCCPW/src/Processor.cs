@@ -1,5 +1,4 @@
 using System;
-using DG.Data;
 namespace DG.CCP.W
 {
 	public class Processor
@@ -166,51 +165,51 @@ namespace DG.CCP.W
 					if((!string.IsNullOrEmpty(oCC.TransactionNumber)) && (oCC.DelayedAuthorization))
 					{
 						bReturn = oVS.ProcessCardByTransactionID();
-						oCC.ChargeType = oCC.IsACHType ? enmChargeType.eDelayedCompletionACHToken : enmChargeType.eDelayedCompletionOfPriorAuthorization;
+						oCC.ChargeType = oCC.IsACHType ? enmChargeType.eProcessACHByTransactionID : enmChargeType.eProcessCardByTransactionID;
 					}
 					else if(!string.IsNullOrEmpty(oCC.PaymentAccountID))
 					{
 						bReturn = oVS.ProcessCardByPaymentAccountID();
-						oCC.ChargeType = oCC.IsACHType ? enmChargeType.eSale_ACH : enmChargeType.eTokenized;
+						oCC.ChargeType = oCC.IsACHType ? enmChargeType.eProcessACHByPaymentAccountID : enmChargeType.eProcessCardByPaymentAccountID;
 					}
 					else
 					{
 						bReturn = oVS.ProcessCardNoAccount();
-						oCC.ChargeType = oCC.IsACHType ? enmChargeType.eSaleNoTokenACH : enmChargeType.eSaleNoToken;
+						oCC.ChargeType = oCC.IsACHType ? enmChargeType.eProcessACHNoAccount : enmChargeType.eProcessCardNoAccount;
 					}
 					break;
 				case enmTransType.CreditCardCredit:
 					if(!string.IsNullOrEmpty(oCC.TransactionNumber))
 					{
 						bReturn = oVS.CreditCardByTransactionID();
-						oCC.ChargeType = oCC.IsACHType ? enmChargeType.eCreditACHToken : enmChargeType.eCreditOfPriorCharge;
+						oCC.ChargeType = oCC.IsACHType ? enmChargeType.eCreditACHByTransactionID : enmChargeType.eCreditCardByTransactionID;
 					}
 					else if(!string.IsNullOrEmpty(oCC.PaymentAccountID))
 					{
 						bReturn = oVS.CreditCardByPaymentAccountID();
-						oCC.ChargeType = oCC.IsACHType ? enmChargeType.eCreditNoTransactionIDACH : enmChargeType.eCredit;
+						oCC.ChargeType = oCC.IsACHType ? enmChargeType.eCreditACHByPaymentAccountID : enmChargeType.eCreditCardByPaymentAccountID;
 					}
 					else
 					{
 						bReturn = oVS.CreditCardNoAccount();
-						oCC.ChargeType = oCC.IsACHType ? enmChargeType.eCreditNoTransactionIDACHNoToken : enmChargeType.eCreditNoToken;
+						oCC.ChargeType = oCC.IsACHType ? enmChargeType.eCreditACHNoAccount : enmChargeType.eCreditCardNoAccount;
 					}
 					break;
 				case enmTransType.CreditCardAuthorization:
 					if(!string.IsNullOrEmpty(oCC.PaymentAccountID))
 					{
 						bReturn = oVS.AuthorizeCardByPaymentAccountID();
-						oCC.ChargeType = oCC.IsACHType ? enmChargeType.eAuthorizationByTokenACH : enmChargeType.eAuthorizationByToken;
+						oCC.ChargeType = oCC.IsACHType ? enmChargeType.eAuthorizeACHByPaymentAccountID : enmChargeType.eAuthorizeCardByPaymentAccountID;
 					}
 					else
 					{
 						bReturn = oVS.AuthorizeCardNoAccount();
-						oCC.ChargeType = oCC.IsACHType ? enmChargeType.eAuthorizationNoTokenACH : enmChargeType.eAuthorizationNoToken;
+						oCC.ChargeType = oCC.IsACHType ? enmChargeType.eAuthorizeACHNoAccount : enmChargeType.eAuthorizeCardNoAccount;
 					}
 					break;
 				case enmTransType.CreditCardReversal:
 					bReturn = oVS.ReverseCharge();
-					oCC.ChargeType = oCC.IsACHType ? enmChargeType.eVoidACH : enmChargeType.eVoidCreditCard;
+					oCC.ChargeType = oCC.IsACHType ? enmChargeType.eReverseACHCharge : enmChargeType.eReverseCardCharge;
 					break;
 				default:
 					oCC.ChargeType = enmChargeType.eUnspecified;

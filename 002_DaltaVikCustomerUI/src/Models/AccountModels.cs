@@ -686,7 +686,7 @@ namespace DaltaVik.CustomerUI.Models
 
 		public static bool AccountIsBankType(int AccountTypeID)
 		{
-			return (AccountTypeID == (int)enmChargeAccountType.CheckingAccount || AccountTypeID == (int)enmChargeAccountType.SavingsAccount);
+			return (AccountTypeID == (int)enmChargeAccountType.CHECKING || AccountTypeID == (int)enmChargeAccountType.SAVINGS);
 		}
 
 		public bool Delete(int id)
@@ -748,7 +748,7 @@ namespace DaltaVik.CustomerUI.Models
 			account.Zip = DGUtils.StripNonNumeric(this.Zip);
 			account.Phone = DGUtils.StripNonNumeric(this.Phone);
 			//
-			if (account.ChargeAccountTypeID != (int)enmChargeAccountType.CheckingAccount && account.ChargeAccountTypeID != (int)enmChargeAccountType.SavingsAccount) {
+			if (account.ChargeAccountTypeID != (int)enmChargeAccountType.CHECKING && account.ChargeAccountTypeID != (int)enmChargeAccountType.SAVINGS) {
 				account.ExpDate = this.ExpiresOn;
 			}
 			//
@@ -756,7 +756,7 @@ namespace DaltaVik.CustomerUI.Models
 			//
 			int VaultProviderID = Globals.Configuration.Settings.CCVaultProviderID;
 			Processor accountProcessor = new Processor(account, (Processor.enmVaultSystems)VaultProviderID, Globals.Environment.Company);
-			if (account.ChargeAccountTypeID == (int)enmChargeAccountType.CheckingAccount || account.ChargeAccountTypeID == (int)enmChargeAccountType.SavingsAccount) {
+			if (account.ChargeAccountTypeID == (int)enmChargeAccountType.CHECKING || account.ChargeAccountTypeID == (int)enmChargeAccountType.SAVINGS) {
 				accountProcessor.UpdateBankingAccount();
 				einfo.Customer.UpdateBankingAccount(this.AccountID, account.NameOnAccount, account.Address, account.City, account.State, account.Zip, account.Phone, account.Nickname);
 			} else {
@@ -796,7 +796,7 @@ namespace DaltaVik.CustomerUI.Models
 			//
 			// send
 			//
-			if (this.AccountTypeID == (int)enmChargeAccountType.CheckingAccount || this.AccountTypeID == (int)enmChargeAccountType.SavingsAccount) {
+			if (this.AccountTypeID == (int)enmChargeAccountType.CHECKING || this.AccountTypeID == (int)enmChargeAccountType.SAVINGS) {
 				//
 				// banking processing
 				//
@@ -804,8 +804,8 @@ namespace DaltaVik.CustomerUI.Models
 				//
 				int VaultProviderID = Globals.Configuration.Settings.CCVaultProviderID;
 				Processor accountProcessor = new Processor(account, (Processor.enmVaultSystems)VaultProviderID, Globals.Environment.Company);
-				accountProcessor.AddBankingAccount(this.AccountNumber, (this.AccountTypeID == (int)enmChargeAccountType.CheckingAccount));
-				this.AccountID = einfo.Customer.AddBankingAccount(this.AccountNumber, account.RoutingNumber, this.AccountType == enmChargeAccountType.CheckingAccount.ToString(), account.ChargeAccountTypeID, account.NameOnAccount, account.Address, account.City, account.State, account.Zip, account.Phone, account.MaskedCardNumber, account.Nickname, account.PaymentAccountID, VaultProviderID);
+				accountProcessor.AddBankingAccount(this.AccountNumber, (this.AccountTypeID == (int)enmChargeAccountType.CHECKING));
+				this.AccountID = einfo.Customer.AddBankingAccount(this.AccountNumber, account.RoutingNumber, this.AccountType == enmChargeAccountType.CHECKING.ToString(), account.ChargeAccountTypeID, account.NameOnAccount, account.Address, account.City, account.State, account.Zip, account.Phone, account.MaskedCardNumber, account.Nickname, account.PaymentAccountID, VaultProviderID);
 			}
 			//
 			return true;
