@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using DG.Utils;
 using DG.Utils.CoEzSecurity;
 using DG.DB;
-using Environment;
+using static Globals.Environment;
 using System.Web;
 using System.Web.Security.AntiXss;
 
@@ -128,7 +128,7 @@ namespace Globals
                 get
                 {
                     DG.DB.SQLString sSQL = new DG.DB.SQLString();
-                    sSQL.Append("SELECT CONVERT(BIT, CASE WHEN EXISTS( SELECT 1 FROM VWTasks WHERE TaskClass = 'AutoTask.clsSendeInfoRequestedInvoices' AND Enabled = 1 ) THEN 1 ELSE 0 END) As ShowEmailButton");
+                    sSQL.Append("SELECT CASE WHEN EXISTS( SELECT 1 FROM VWTasks WHERE TaskClass = 'AutoTask.clsSendeInfoRequestedInvoices' AND Enabled = 1 ) THEN 1 ELSE 0 END As ShowEmailButton");
                     return Connection.GetSingleDBValueNZBool(sSQL.getSQLString());
                 }
             }

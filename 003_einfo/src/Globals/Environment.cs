@@ -18,7 +18,6 @@ using System.Web.UI.HtmlControls;
 
 using ApplicationCompliance;
 using DG.DB.Utils;
-using DG.Utils.Net.DGServer;
 using DG.Exceptions;
 using DG.Utils;
 using DG.LM;

@@ -5,7 +5,7 @@ namespace einfo
 {
     public class DBSession
     {
-        private const string EINFOSESSIONCOOKIENAME = "EINFOSESSIONID";
+        internal const string EINFOSESSIONCOOKIENAME = "EINFOSESSIONID";
 
         public static void Establish(string sUserHostAddress, string sCustomerID)
         {

@@ -3,7 +3,6 @@ namespace einfo.DB {
 	using System.IO;
 	using DG.DB;
 	using System.Reflection;
-	using Exceptions = Globals.Exceptions;
 
 	/// <summary>
 	/// Summary description for Tools.
