@@ -175,6 +175,8 @@ namespace einfo
         private static string NormalizeAddress (string Address)
         {
             Address = Address.ToUpper ();
+            Address = Address.Replace ("EAST", "E");
+            Address = Address.Replace ("WEST", "W");
 
             Address = Address.Replace ("SUITE", "");
             Address = Address.Replace ("STE", "");
@@ -196,6 +198,7 @@ namespace einfo
             Address = Address.Replace ("DR", "");
 
             Address = Address.Replace ("CIRCLE", "");
+            Address = Address.Replace ("CRT", "");
             Address = Address.Replace ("CR", "");
             Address = Address.Replace ("CIR", "");
 
@@ -209,15 +212,12 @@ namespace einfo
             Address = Address.Replace ("BLDG", "");
 
             Address = Address.Replace ("COURT", "");
-            Address = Address.Replace ("CRT", "");
             Address = Address.Replace ("CT", "");
 
             Address = Address.Replace ("NORTH", "N");
             Address = Address.Replace ("NO", "N");
             Address = Address.Replace ("SOUTH", "S");
             Address = Address.Replace ("SO", "S");
-            Address = Address.Replace ("EAST", "E");
-            Address = Address.Replace ("WEST", "W");
 
             Address = Address.Replace (".", "");
             Address = Address.Replace (",", "");

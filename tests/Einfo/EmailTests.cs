@@ -1,0 +1,49 @@
+using System.Net.Mail;
+using System.Net.Sockets;
+using Globals;
+using einfo;
+using Xunit;
+
+namespace Tests.Einfo
+{
+	public class EmailTests
+	{
+		private static void MailSettings(int iPort, string sReturnAddress)
+		{
+			Configuration.SetOption("EMailServerName", "127.0.0.1", false);
+			Configuration.SetOption("EMailServerPort", iPort.ToString(), false);
+			Configuration.SetOption("ReturnAddressEmail", sReturnAddress, false);
+		}
+
+		[Fact]
+		public void An_einfo_email_goes_to_the_settings_server_from_the_settings_sender()
+		{
+			Portal.Begin();
+			using (SmtpSink sink = new SmtpSink())
+			{
+				MailSettings(sink.Port, "portal@dealer.example");
+				WebUtils.SendEInfoEmail("Service call 42", "Your call was received.", "customer@example.com");
+
+				string sReceived = sink.Received;
+				Assert.Contains("MAIL FROM:<portal@dealer.example>", sReceived);
+				Assert.Contains("RCPT TO:<customer@example.com>", sReceived);
+				Assert.Contains("Subject: Service call 42", sReceived);
+				Assert.Contains("Your call was received.", sReceived);
+			}
+		}
+
+		[Fact]
+		public void A_failed_send_is_swallowed_unless_it_is_a_test_mail()
+		{
+			Portal.Begin();
+			TcpListener closed = new TcpListener(System.Net.IPAddress.Loopback, 0);
+			closed.Start();
+			int iPort = ((System.Net.IPEndPoint)closed.LocalEndpoint).Port;
+			closed.Stop();
+			MailSettings(iPort, "");
+
+			WebUtils.SendEInfoEmail("Lost", "Nobody listens.", "customer@example.com");
+			Assert.Throws<SmtpException>(() => WebUtils.SendEInfoEmail("Test", "Nobody listens.", "customer@example.com", true));
+		}
+	}
+}
