@@ -420,6 +420,7 @@ namespace DG.CCP.W
 
             express.Url = _urls.ServiceURL;
 
+            payAcct.PaymentAccountID = _oCC.PaymentAccountID;
             payAcct.PaymentAccountType = ((_oCC.ChargeAccountTypeID == 6) ? shCCP_core.ElementServicesAPI.PaymentAccountType.Checking : shCCP_core.ElementServicesAPI.PaymentAccountType.Savings); ;
             payAcct.PaymentAccountReferenceNumber = (_oCC.CustomerName + "-" + _oCC.NameOnAccount).Substring(0, Math.Min(50, (_oCC.CustomerName + "-" + _oCC.NameOnAccount).Length));
 

@@ -121,11 +121,17 @@ namespace DG.CCP.W
 					}
 				}.GetResponse(_urls.HostedPaymentsURL);
 
-				if(o1.VaultStatusQueryResponse.Response.ResponseIndicator == "A")
+				if(o1.VaultResponse.Response.ResponseIndicator == "A")
 					iResultCode = 0;
 				else
-					iResultCode = SageUtils.GetIntFromString(o1.VaultStatusQueryResponse.Response.ResponseCode);
-				sResultMessage = SageUtils.StringNZ(o1.VaultStatusQueryResponse.Response.ResponseMessage);
+					iResultCode = SageUtils.GetIntFromString(o1.VaultResponse.Response.ResponseCode);
+				sResultMessage = SageUtils.StringNZ(o1.VaultResponse.Response.ResponseMessage);
+				if (iResultCode == 0)
+				{
+					_oCC.ExpDate = new DateTime(2000 + Convert.ToInt32(o1.VaultResponse.ExpirationDate.Substring(2, 2)), Convert.ToInt32(o1.VaultResponse.ExpirationDate.Substring(0, 2)), 1);
+					_oCC.MaskedCardNumber = o1.VaultResponse.Last4;
+					_oCC.ChargeAccountTypeID = (int)(SageUtils.GetChargeMethodTypeID(o1.VaultResponse.PaymentTypeID));
+				}
 			}
 			catch (System.Exception e)
 			{
@@ -468,7 +474,7 @@ namespace DG.CCP.W
 				};
 				o1.TransactionStatusQueries[0] = new TransactionStatusQueryType {
 					Merchant = new MerchantType(_sMerchantID, _sMerchantKey),
-					TransactionID = _sGuid
+					TransactionID = GetTIDFromTrans(_oCC.TransactionNumber)
 				};
 				Response_v1 r = o1.GetResponse(_urls.HostedPaymentsURL);
 

@@ -4,19 +4,9 @@ using payments;
 
 namespace shCCP_core.ElementReportingAPI
 {
-	public class Credentials
-	{
-		public string AccountID { get; set; }
-		public string AccountToken { get; set; }
-		public string AcceptorID { get; set; }
-	}
+	public class Credentials : ElementAPI.Credentials { }
 
-	public class Application
-	{
-		public string ApplicationID { get; set; }
-		public string ApplicationName { get; set; }
-		public string ApplicationVersion { get; set; }
-	}
+	public class Application : ElementAPI.Application { }
 
 	public class Parameters
 	{

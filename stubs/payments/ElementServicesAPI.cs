@@ -6,29 +6,11 @@ namespace shCCP_core.ElementServicesAPI
 {
 	public enum PaymentAccountType { CreditDebitCard, Checking, Savings }
 
-	public class Credentials
-	{
-		public string AccountID { get; set; }
-		public string AccountToken { get; set; }
-		public string AcceptorID { get; set; }
-	}
+	public class Credentials : ElementAPI.Credentials { }
 
-	public class Application
-	{
-		public string ApplicationID { get; set; }
-		public string ApplicationName { get; set; }
-		public string ApplicationVersion { get; set; }
-	}
+	public class Application : ElementAPI.Application { }
 
-	public class Address
-	{
-		public string BillingName { get; set; }
-		public string BillingAddress1 { get; set; }
-		public string BillingAddress2 { get; set; }
-		public string BillingCity { get; set; }
-		public string BillingState { get; set; }
-		public string BillingZipcode { get; set; }
-	}
+	public class Address : ElementAPI.Address { }
 
 	public class PaymentAccount
 	{
