@@ -6,7 +6,7 @@ using Xunit;
 
 namespace Tests.Einfo
 {
-	public class EmailTests
+	public class EmailTests : PortalTest
 	{
 		private static void MailSettings(int iPort, string sReturnAddress)
 		{

@@ -5,7 +5,7 @@ using Xunit;
 
 namespace Tests.Einfo
 {
-	public class LicenceTests
+	public class LicenceTests : PortalTest
 	{
 		[Fact]
 		public void The_licence_check_refuses_and_leaves_the_company_connection_open()

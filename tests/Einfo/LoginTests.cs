@@ -5,7 +5,7 @@ using Session = Globals.Environment.Session;
 
 namespace Tests.Einfo
 {
-	public class LoginTests
+	public class LoginTests : PortalTest
 	{
 		private const int Rights = 16 | 2;
 

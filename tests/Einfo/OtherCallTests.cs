@@ -7,7 +7,7 @@ using Xunit;
 namespace Tests.Einfo
 {
 	/// <summary>003's calls that no portal page makes yet.</summary>
-	public class OtherCallTests
+	public class OtherCallTests : PortalTest
 	{
 		[Fact]
 		public void The_US_states_are_listed_by_id()

@@ -8,7 +8,7 @@ using Xunit;
 
 namespace Tests.Einfo
 {
-	public class PaymentTests
+	public class PaymentTests : PortalTest
 	{
 		private const int AccountHistory = 16;
 		private static readonly DateTime Expiry = new DateTime(2030, 12, 1);

@@ -13,6 +13,16 @@ using Xunit;
 
 namespace Tests.Einfo
 {
+	/// <summary>Each test ends as a request does: no request current, the page connection closed.</summary>
+	public abstract class PortalTest : IDisposable
+	{
+		public void Dispose()
+		{
+			HttpContext.Current = null;
+			Connection.CloseConnection();
+		}
+	}
+
 	/// <summary>
 	/// Puts 003 into the state the site leaves it in before a job: a request with an ASP.NET session holding the
 	/// database settings (as DGBaseController.InitConnection leaves them), the page connection open on the company

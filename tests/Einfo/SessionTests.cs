@@ -4,7 +4,7 @@ using Xunit;
 
 namespace Tests.Einfo
 {
-	public class SessionTests
+	public class SessionTests : PortalTest
 	{
 		[Fact]
 		public void A_web_session_is_established_read_written_and_terminated()

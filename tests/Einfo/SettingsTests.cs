@@ -8,7 +8,7 @@ using SubKey = Globals.Environment.CoreDBUtils.REG_SUBKEY_ENUM;
 
 namespace Tests.Einfo
 {
-	public class SettingsTests
+	public class SettingsTests : PortalTest
 	{
 		private static string Stored(string sKey, string sName)
 		{

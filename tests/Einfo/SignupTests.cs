@@ -5,7 +5,7 @@ using Xunit;
 
 namespace Tests.Einfo
 {
-	public class SignupTests
+	public class SignupTests : PortalTest
 	{
 		private static int Validate(string sNumber, string sName, string sAddress, string sCity, string sZip)
 		{
