@@ -1,5 +1,6 @@
 using System.Net.Mail;
 using System.Net.Sockets;
+using System.Text.RegularExpressions;
 using Globals;
 using einfo;
 using Xunit;
@@ -44,6 +45,23 @@ namespace Tests.Einfo
 
 			WebUtils.SendEInfoEmail("Lost", "Nobody listens.", "customer@example.com");
 			Assert.Throws<SmtpException>(() => WebUtils.SendEInfoEmail("Test", "Nobody listens.", "customer@example.com", true));
+		}
+
+		[Fact]
+		public void A_temporary_password_is_mailed_and_must_be_changed_at_the_next_login()
+		{
+			Portal.Begin();
+			string sEmail = Portal.Unique("tmp") + "@example.com";
+			Portal.ContactWithLogin(Portal.Customer("Temp Co"), 16, sEmail, "forgotten");
+			using (SmtpSink sink = new SmtpSink())
+			{
+				MailSettings(sink.Port, "portal@dealer.example");
+				Assert.True(Contact.GenerateTemporaryPasswordAndSendEmail(sEmail, "Here is a temporary password.", "Change it after you log in.", "Password:", "Reset"));
+				string sPassword = Regex.Match(sink.Received, "Password: (\\S+)").Groups[1].Value;
+				Assert.Equal(Contact.LoginResult.UserForceToChangePassword, Contact.ValidateLoginCredential(sEmail, sPassword, false));
+				Assert.Equal(Contact.LoginResult.Failed, Contact.ValidateLoginCredential(sEmail, "forgotten", false));
+			}
+			Assert.False(Contact.GenerateTemporaryPasswordAndSendEmail("nobody@example.com", "", "", "", "Reset"));
 		}
 	}
 }

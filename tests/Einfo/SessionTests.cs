@@ -45,5 +45,22 @@ namespace Tests.Einfo
 			Assert.Null(Portal.Sql("SELECT SessionID FROM WebSessions WHERE SessionID = '" + sExpired + "'"));
 			Assert.Equal("2", DBSession.Get("CustomerID"));
 		}
+
+		[Fact]
+		public void Changing_location_takes_the_contacts_rights_there()
+		{
+			Portal.Begin();
+			int iFirst = Portal.Customer("Head Office");
+			int iContactID = Portal.ContactWithLogin(iFirst, 16, Portal.Unique("loc") + "@example.com", "pw");
+			int iBranch = Portal.Customer("Branch");
+			Portal.Sql("INSERT INTO ARCustomerContact (CustomerID, ContactID, WebFeatures) VALUES (" + iBranch + ", " + iContactID + ", 6)");
+			Portal.LoggedIn(iContactID, iFirst);
+
+			Customer.ChangeLocation(iBranch, true);
+			Assert.Equal(iBranch, Globals.Environment.Session.CustomerID);
+			Assert.Equal(iBranch, Globals.Environment.Session.MasterCustomerID);
+			Assert.Equal(6, Globals.Environment.Session.FeatureMask);
+			Assert.Equal("Branch", Customer.CustomerName);
+		}
 	}
 }
