@@ -74,7 +74,7 @@ class Store:
         raise Refused("Transaction %s not found" % value)
 
     def add_account(self, merchant, kind, **fields):
-        a = dict(fields, id=str(uuid.uuid4()).upper(), merchant=merchant, kind=kind)
+        a = dict(fields, id=uuid.uuid4().hex.upper(), merchant=merchant, kind=kind)
         self.data["accounts"][a["id"]] = a
         return a
 
