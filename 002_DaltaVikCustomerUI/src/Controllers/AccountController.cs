@@ -1153,7 +1153,7 @@ namespace DaltaVik.CustomerUI.Controllers
                     return false.ToString();
                 }
 
-                if (!einfo.Customer.SimpleAccessCheck(Globals.Environment.Constants.enmRightsFeatures.VIEWTRANSACTION, ref iCustomerID, ref iContactID, ref iRightsLevel))
+                if (!einfo.Customer.SimpleAccessCheck(Globals.Environment.Constants.enmRightsFeatures.VIEWTRANSACTION, out iCustomerID, out iContactID, out iRightsLevel))
                 {
                     return false.ToString();
                 }

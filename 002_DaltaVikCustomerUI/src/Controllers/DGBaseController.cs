@@ -5,7 +5,6 @@ using System.Web;
 using System.Web.Mvc;
 
 using DG.DB;
-using DG.Common;
 using DG.Common.Utils.Encryption;
 
 using System.Security.Principal;
@@ -144,7 +143,7 @@ namespace DaltaVik.CustomerUI.Controllers
 					}
 					else {
 						// Determine the language based on what the client sent in the request. Default to Invariant Culture
-						string[] userLanguages = HttpContext.Current.Request.UserLanguages;
+						string[] userLanguages = System.Web.HttpContext.Current.Request.UserLanguages;
 						CultureInfo cultureInfo = CultureInfo.InvariantCulture;
 						if (userLanguages.Count() > 0)
 						{

@@ -10,12 +10,7 @@ using System.Security.Permissions;
 using DaltaVik.CustomerUI.Models;
 
 using einfo;
-using einfo.eInfoDB;
-using einfo.Classes;
-using einfo.eInfoDBI;
-using einfo.eDataModel;
 
-using DaltaVik.CustomerUI.ViewModels;
 
 #endregion
 

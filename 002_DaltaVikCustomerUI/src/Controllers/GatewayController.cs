@@ -7,6 +7,7 @@ using DaltaVik.CustomerUI.Domain;
 using DaltaVik.CustomerUI.Resources;
 using DG;
 using DG.DB;
+using DB = DG.DB;
 using DG.Exceptions;
 
 namespace DaltaVik.CustomerUI.Controllers

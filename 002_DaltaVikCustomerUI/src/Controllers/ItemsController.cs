@@ -4,7 +4,7 @@ using System.Web.Mvc;
 using DaltaVik.CustomerUI.Domain;
 using DG.EA.BL;
 using DaltaVik.CustomerUI.Models;
-using DaltaVik.Globals.Environment;
+using static Globals.Environment;
 
 namespace DaltaVik.CustomerUI.Controllers
 {

@@ -22,7 +22,7 @@ namespace DaltaVik.CustomerUI.Controllers
             int customerID = 0;
             if (!CheckEncryption(key, out customerID))
             {
-                return RedirectToAction("Error", "Mobile", new { errorCode = ErroIDs.DG_ERR_SERVER_ERROR, severityCode = ErrorSeverityIDs.ERR_HIGH });
+                return RedirectToAction("Error", "Mobile", new { errorCode = ErrorCodes.UnknownException, severityCode = SeverityCodes.Critical });
             }
 
             EquipmentList equipmentList = new EquipmentList();
@@ -55,7 +55,7 @@ namespace DaltaVik.CustomerUI.Controllers
 
             if (!CheckEncryption(key, out customerID))
             {
-                return RedirectToAction("Error", "Mobile", new { errorCode = ErroIDs.DG_ERR_SERVER_ERROR, severityCode = ErrorSeverityIDs.ERR_HIGH });
+                return RedirectToAction("Error", "Mobile", new { errorCode = ErrorCodes.UnknownException, severityCode = SeverityCodes.Critical });
             }
 
             if (customerID == 0 && !User.Identity.IsAuthenticated)
@@ -85,7 +85,7 @@ namespace DaltaVik.CustomerUI.Controllers
                 {
                     if (!equipment.ContactEquipmentMatch(equipment.EquipmentID, contactID, out customerID))
                     {
-                        return RedirectToAction("Error", "Mobile", new { errorCode = ErroIDs.DG_ERR_EQUIPMENT_INVALID_ACCESS, severityCode = ErrorSeverityIDs.ERR_HIGH });
+                        return RedirectToAction("Error", "Mobile", new { errorCode = ErrorCodes.EquipNotMatchedWithCustomer, severityCode = SeverityCodes.Critical });
                     }
                        
                     if (customerID != Globals.Environment.Session.CustomerID)
@@ -111,7 +111,7 @@ namespace DaltaVik.CustomerUI.Controllers
                 equipment.Load(equipment.EquipmentID, (int)einfo.DBCache.DBCacheLvlType.DBCTBasic);
                 if (equipment.EquipmentNumber == "")
                 {
-                    return RedirectToAction("Error", "Mobile", new { errorCode = ErroIDs.DG_ERR_EQUIPMENT_DOES_NOT_EXIST, severityCode = ErrorSeverityIDs.ERR_LOW });
+                    return RedirectToAction("Error", "Mobile", new { errorCode = ErrorCodes.EquipmentRequestNotFound, severityCode = SeverityCodes.Warning });
                 }
 
                 equipment.AllowMobileMeters = Globals.Configuration.GetOptionBool("EnableMobileMeterReads");
@@ -158,7 +158,7 @@ namespace DaltaVik.CustomerUI.Controllers
             }
             if (equipmentID == 0)
             {
-                return RedirectToAction("Error", "Mobile", new { errorCode = 9, severityCode = ErrorSeverityIDs.ERR_HIGH });
+                return RedirectToAction("Error", "Mobile", new { errorCode = 9, severityCode = SeverityCodes.Critical });
             }
 
             return RedirectToAction("Equipment", "Mobile", new { key = encryptedKey, id = equipmentID });
@@ -173,7 +173,7 @@ namespace DaltaVik.CustomerUI.Controllers
 
             if (!CheckEncryption(key, out customerID))
             {
-                return RedirectToAction("Error", "Mobile", new { errorCode = ErroIDs.DG_ERR_SERVER_ERROR, severityCode = ErrorSeverityIDs.ERR_HIGH });
+                return RedirectToAction("Error", "Mobile", new { errorCode = ErrorCodes.UnknownException, severityCode = SeverityCodes.Critical });
             }
 
             InitConnection();
@@ -199,7 +199,7 @@ namespace DaltaVik.CustomerUI.Controllers
                 int iId2;
                 if (User.Identity.IsAuthenticated && !DGUtils.SimpleAccessCheck(Globals.Environment.Constants.enmRightsFeatures.featMeters, out iFeature, out iId1, out iId2))
                 {
-                    return RedirectToAction("Error", "Mobile", new { errorCode = ErroIDs.DG_ERR_INVALID_ACCESS, severityCode = ErrorSeverityIDs.ERR_HIGH });
+                    return RedirectToAction("Error", "Mobile", new { errorCode = ErrorCodes.UnauthorizedAccess, severityCode = SeverityCodes.Critical });
                 }
 
                 int bitValue = Globals.Environment.Session.FeatureMask | (int)Globals.Environment.Constants.enmRightsFeatures.featMeters;
@@ -211,7 +211,7 @@ namespace DaltaVik.CustomerUI.Controllers
                 {
                     ViewBag.MobileAccessToken = key;
                     ViewBag.EquipmentID = id;
-                    return RedirectToAction("Error", "Mobile", new { errorCode = 7, severityCode = ErrorSeverityIDs.ERR_PAGE_LOAD });
+                    return RedirectToAction("Error", "Mobile", new { errorCode = 7, severityCode = SeverityCodes.Warning });
                 }
                 else
                 {
@@ -241,7 +241,7 @@ namespace DaltaVik.CustomerUI.Controllers
 
             if (!CheckEncryption(key, out customerID))
             {
-                return RedirectToAction("Error", "Mobile", new { errorCode = ErroIDs.DG_ERR_SERVER_ERROR, severityCode = ErrorSeverityIDs.ERR_HIGH });
+                return RedirectToAction("Error", "Mobile", new { errorCode = ErrorCodes.UnknownException, severityCode = SeverityCodes.Critical });
             }
 
             InitConnection();
@@ -278,7 +278,7 @@ namespace DaltaVik.CustomerUI.Controllers
                 int iId2;
                 if (User.Identity.IsAuthenticated && !DGUtils.SimpleAccessCheck(Globals.Environment.Constants.enmRightsFeatures.featServices, out iFeature, out iId1, out iId2))
                 {
-                    return RedirectToAction("Error", "Mobile", new { errorCode = ErroIDs.DG_ERR_INVALID_ACCESS, severityCode = ErrorSeverityIDs.ERR_HIGH });
+                    return RedirectToAction("Error", "Mobile", new { errorCode = ErrorCodes.UnauthorizedAccess, severityCode = SeverityCodes.Critical });
                 }
 
                 int bitValue = Globals.Environment.Session.FeatureMask | (int)Globals.Environment.Constants.enmRightsFeatures.featServices;
@@ -342,7 +342,7 @@ namespace DaltaVik.CustomerUI.Controllers
                 ClearLegacyEInfoState();
             }
 
-            return RedirectToAction("Error", "Mobile", new { errorCode = ErroIDs.DG_INFO_SERVICE_CALL_SUCCESS, severityCode = ErrorSeverityIDs.ERR_NONE, equipmentID = serviceCall.EquipmentID, key = key });
+            return RedirectToAction("Error", "Mobile", new { errorCode = ErrorCodes.ServiceCallEntrySuccessful, severityCode = SeverityCodes.OK, equipmentID = serviceCall.EquipmentID, key = key });
         }
 
         [AllowAnonymous]
@@ -354,7 +354,7 @@ namespace DaltaVik.CustomerUI.Controllers
 
             if (!CheckEncryption(key, out customerID))
             {
-                return RedirectToAction("Error", "Mobile", new { errorCode = ErroIDs.DG_ERR_SERVER_ERROR, severityCode = ErrorSeverityIDs.ERR_HIGH });
+                return RedirectToAction("Error", "Mobile", new { errorCode = ErrorCodes.UnknownException, severityCode = SeverityCodes.Critical });
             }
 
             if(!User.Identity.IsAuthenticated)
@@ -381,12 +381,12 @@ namespace DaltaVik.CustomerUI.Controllers
                 int iId2;
                 if (User.Identity.IsAuthenticated && !DGUtils.SimpleAccessCheck(Globals.Environment.Constants.enmRightsFeatures.featService, out iFeature, out iId1, out iId2))
                 {
-                    return RedirectToAction("Error", "Mobile", new { errorCode = ErroIDs.DG_ERR_INVALID_ACCESS, severityCode = ErrorSeverityIDs.ERR_HIGH });
+                    return RedirectToAction("Error", "Mobile", new { errorCode = ErrorCodes.UnauthorizedAccess, severityCode = SeverityCodes.Critical });
                 }
 
                 if (id > 0 && !salesOrder.CanAccessSalesOrder(id))
                 {
-                    return RedirectToAction("Error", "Mobile", new { errorCode = ErroIDs.DG_ERR_SERVER_ERROR, severityCode = ErrorSeverityIDs.ERR_HIGH });
+                    return RedirectToAction("Error", "Mobile", new { errorCode = ErrorCodes.UnknownException, severityCode = SeverityCodes.Critical });
                 }
 
                 salesOrder.Load(id, true);
@@ -436,7 +436,7 @@ namespace DaltaVik.CustomerUI.Controllers
 
             if (!CheckEncryption(key, out customerID))
             {
-                return RedirectToAction("Error", "Mobile", new { errorCode = ErroIDs.DG_ERR_SERVER_ERROR, severityCode = ErrorSeverityIDs.ERR_HIGH });
+                return RedirectToAction("Error", "Mobile", new { errorCode = ErrorCodes.UnknownException, severityCode = SeverityCodes.Critical });
             }
 
             try

@@ -62,7 +62,7 @@ namespace DaltaVik.CustomerUI.Controllers
         {
             try
             {
-                var decryptor = new RijndaelHelper("ENCRYPTION_KEY_PLACEHOLDER");
+                var decryptor = new RijndaelHelper("enmParameterType.passwordenc");
                 var dbUser = ConfigurationManager.AppSettings["DatabaseUser"];
                 var dbPassword = decryptor.Decrypt(ConfigurationManager.AppSettings["DatabasePassword"]);
                 var dbServer = ConfigurationManager.AppSettings["DatabaseServer"];

@@ -9,7 +9,7 @@ using System.Web.UI.DataVisualization.Charting;
 using DG.CCP.W;
 using einfo;
 using DG.DB;
-using Globals.Environment.Constants;
+using static Globals.Environment.Constants;
 using DaltaVik.CustomerUI.Domain;
 using DaltaVik.CustomerUI.Resources;
 //

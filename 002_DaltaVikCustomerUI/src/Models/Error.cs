@@ -36,20 +36,20 @@ namespace DaltaVik.CustomerUI.Models
         public Error()
         {
             ErrorID = 0; 
-            SeverityID = SystemSeverity.Informational;
+            SeverityID = SeverityCodes.Info;
         }
         private string GetSeverityTitle(int severityID)
         {
             switch (severityID)
             {
-                case SystemSeverity.Informational :
+                case SeverityCodes.Info :
                     
                     return ResStrings.INFO;
-                case SystemSeverity.Success :
+                case SeverityCodes.OK :
                     return ResStrings.SUCCESS;
-                case SystemSeverity.Failure :
+                case SeverityCodes.Warning :
                     return ResStrings.WARNING;
-                case SystemSeverity.Critical :
+                case SeverityCodes.Critical :
                     return ResStrings.CRITICAL;
                 default :
                     return ResStrings.INFO;
@@ -59,30 +59,30 @@ namespace DaltaVik.CustomerUI.Models
         {
             switch (errID)
             {
-                case SystemErrors.UnAuthorizedAccess :
+                case ErrorCodes.UnauthorizedAccess :
                     return ResErrors.UNAUTHORIZED_ACCESS; 
-                case SystemErrors.UnKnownException :
+                case ErrorCodes.UnknownException :
                     return ResErrors.UNKNOWN_EXCEPTION_ERROR_MSG;
-                case SystemErrors.InsufficientRight :
+                case ErrorCodes.InsufficientRights :
                     return ResErrors.INSUFFICIENT_RIGHTS_ERROR_MSG;
-                case SystemErrors.SuccessfulServiceCallEntry :
+                case ErrorCodes.ServiceCallEntrySuccessful :
                     return ResErrors.SERVICE_CALL_ENTRY_SUCCESS_MSG;
-                case SystemErrors.SuccessfulMeterReadEntry :
+                case ErrorCodes.MeterReadEntrySuccessful :
                     return ResErrors.METER_READ_ENTRY_SUCCESS_MSG;
-                case SystemErrors.SuccessSalesOrder :
+                case ErrorCodes.SalesOrderEntrySuccessful :
                 case 12 :
                     return ResErrors.SALES_ORDER_ENTRY_SUCCESS_MSG ;
-                case SystemErrors.NotSetUpForMeterRead :
+                case ErrorCodes.NotSetUpForMeterReads :
                     return ResErrors.NOT_SET_UP_FOR_METER_READS_MSG;
-                case SystemErrors.EquipMentNotMatchedWithCustomer :
+                case ErrorCodes.EquipNotMatchedWithCustomer :
                     return ResErrors.EQUIP_NOT_MATCHED_WITH_CUSTOMER;
-                case SystemErrors.EquipementRequestNotFound :
+                case ErrorCodes.EquipmentRequestNotFound :
                     return ResErrors.EQUIPMENT_REQUEST_NOT_FOUND;
-                case SystemErrors.FileNotFound :
+                case ErrorCodes.FileWasNotFound :
                     return ResErrors.FILE_WAS_NOT_FOUND;
-                case SystemErrors.ConttactParentNotFound :
+                case ErrorCodes.UserNotConnectedToCompany :
                     return ResErrors.USER_NOT_CONNTECTED_TO_COMPANY;
-                case SystemErrors.QRCodeMixUpError:
+                case ErrorCodes.TheInformationReferencedInTheScannedDodeDoesNotMatch:
                     return ResErrors.THE_INFORMATION_REFERENCED_IN_THE_SCANNED_CODE_DOES_NOT_MATCH;
                 default :
                     return ResErrors.UNKNOWN_ERROR_MSG;

@@ -4,7 +4,6 @@ using System.Web.Mvc;
 using DG.DB;
 using System.ComponentModel.DataAnnotations;
 using DaltaVik.CustomerUI.Resources;
-using Globals.Environment;
 using DaltaVik.CustomerUI.Domain;
 using static Globals.Environment.Constants;
 namespace DaltaVik.CustomerUI.Models

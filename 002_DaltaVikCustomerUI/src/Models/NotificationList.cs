@@ -1,7 +1,7 @@
 using DaltaVik.CustomerUI.Controllers;
 using DaltaVik.CustomerUI.Domain;
 using DG.DB;
-using Globals.Environment;
+using static Globals.Environment;
 using System;
 using System.Collections.Generic;
 using System.IO;

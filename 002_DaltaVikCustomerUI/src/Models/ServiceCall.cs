@@ -6,7 +6,8 @@ using System.Linq;
 using System.Web;
 using DaltaVik.CustomerUI.Resources;
 using DG.DB;
-using Globals.Environment;
+using DB = DG.DB;
+using static Globals.Environment;
 using DaltaVik.CustomerUI.Common;
 using DaltaVik.CustomerUI.Domain;
 

@@ -206,8 +206,24 @@ namespace Globals
                 FEATURE_ACCOUNT_HISTORY = 16,
                 FEATURE_SERVICE_HISTORY = 32,
                 FEATURE_ORDER_BY_CATEGORY = 64,
-                FEATURE_MANAGE_USERS = 128
+                FEATURE_MANAGE_USERS = 128,
+
+                // The names the portal's pages use, each the feature it stands for.
+                equipment = FEATURE_ASSET_MANAGEMENT, Equipment = FEATURE_ASSET_MANAGEMENT, EquipmentView = FEATURE_ASSET_MANAGEMENT, featEquipments = FEATURE_ASSET_MANAGEMENT, ItemsHistory = FEATURE_ASSET_MANAGEMENT,
+                salestran = FEATURE_SALES, SalesAndQuotes = FEATURE_SALES, SalesOnline = FEATURE_SALES, featureSalesOrder = FEATURE_SALES, recARSalesOrders = FEATURE_SALES, ERP_SalesOrders_SalesOrders = FEATURE_SALES, ERP_SalesOrders_SalesOrders_ShipmentItems = FEATURE_SALES, Parts = FEATURE_SALES, Catalogs = FEATURE_SALES,
+                service = FEATURE_SERVICE, Service = FEATURE_SERVICE, ServiceCalls = FEATURE_SERVICE, SC = FEATURE_SERVICE, featService = FEATURE_SERVICE, featServices = FEATURE_SERVICE, eCALL_CREATE = FEATURE_SERVICE, Inbox = FEATURE_SERVICE, VendorServices = FEATURE_SERVICE,
+                meters = FEATURE_METERS, Meters = FEATURE_METERS, MeterReadings = FEATURE_METERS, MeterReads = FEATURE_METERS, featMeters = FEATURE_METERS,
+                acctmgmt = FEATURE_ACCOUNT_HISTORY, PayOnline = FEATURE_ACCOUNT_HISTORY, PENDINGORDERSTATUS = FEATURE_ACCOUNT_HISTORY, VIEWTRANSACTION = FEATURE_ACCOUNT_HISTORY, recARInvoices = FEATURE_ACCOUNT_HISTORY,
+                servicehist = FEATURE_SERVICE_HISTORY, SeeAllCustomer = FEATURE_SERVICE_HISTORY,
+                ERP_SalesOrders_SalesOrders_ItemCategory = FEATURE_ORDER_BY_CATEGORY,
+                ManageUsers = FEATURE_MANAGE_USERS, refUserMgmnt = FEATURE_MANAGE_USERS
             }
+
+            public enum DataFilterByEnum { fbyAll = 0 }
+
+            public enum DataSortEnum { desSerialNumAscending = 0 }
+
+            public enum enmIsWithinSanityCheck { IsNegative = 2 }
         }
 
         [ThreadStatic]
@@ -999,6 +1015,9 @@ namespace Globals
                     case REG_SUBKEY_ENUM.cfgeAgent:
                         txt = @"Config\e-agent";
                         break;
+                    case REG_SUBKEY_ENUM.ENUM_REG_REPCALL_SETTINGS:
+                        txt = @"Config\S/C";
+                        break;
                 }
 
                 return txt;
@@ -1085,7 +1104,8 @@ namespace Globals
                 cfgSO = 12,
                 cfg = 13,
                 cfgeInfo = 14,
-                cfgeAgent = 15
+                cfgeAgent = 15,
+                ENUM_REG_REPCALL_SETTINGS = 16
             }
 
         }

@@ -1,0 +1,1 @@
+<%@ Application Codebehind="Global.asax.cs" Inherits="DaltaVik.CustomerUI.MvcApplication" Language="C#" %>

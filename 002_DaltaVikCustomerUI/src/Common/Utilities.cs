@@ -1,0 +1,10 @@
+namespace DaltaVik.CustomerUI.Common
+{
+    public static class Utilities
+    {
+        public enum EmailAlertEventType
+        {
+            ServiceCallNew = 1
+        }
+    }
+}
