@@ -469,3 +469,15 @@ BEGIN
 	RETURN NEXT docs;
 END
 $$;
+
+------------------------------------------------------------------------------------------------------------------
+-- Currency
+------------------------------------------------------------------------------------------------------------------
+-- Whether the company uses several currencies, and its home currency (one row, empty when it has none).
+CREATE FUNCTION einfo_Profile_CurrencyDefaults()
+RETURNS TABLE (MultiCurrencyEnabled int, DefaultCurrency varchar, DefaultMinorUnits int, DefaultCurrencyID int,
+	DefaultExchangeRate float, DefaultCurrencySymbol varchar) LANGUAGE sql AS $$
+	SELECT CASE WHEN (SELECT count(*) FROM CoCurrencies) > 1 THEN 1 ELSE 0 END, c.Currency, c.MinorUnits, c.CurrencyID,
+		c.ExchangeRate, c.Symbol
+	FROM (SELECT 1) one LEFT JOIN CoCurrencies c ON c.CurrencyID = 1;
+$$;

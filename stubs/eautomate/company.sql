@@ -206,3 +206,13 @@ CREATE TABLE IF NOT EXISTS ARChargeAccountTransactionDetails (
 CREATE FUNCTION SplitToInt(vs_List varchar, vs_Delimiter varchar) RETURNS TABLE (Value int) LANGUAGE sql AS $$
 	SELECT trim(s)::int FROM unnest(string_to_array(COALESCE(vs_List, ''), vs_Delimiter)) s WHERE trim(s) <> '';
 $$;
+
+-- The company's currencies; CurrencyID 1 is the home currency. More than one currency means multi-currency is on.
+CREATE TABLE IF NOT EXISTS CoCurrencies (
+	CurrencyID int PRIMARY KEY,
+	Currency varchar(3) NOT NULL,
+	Symbol varchar(5) NOT NULL,
+	ExchangeRate float NOT NULL DEFAULT 1,
+	MinorUnits int NOT NULL DEFAULT 2
+);
+INSERT INTO CoCurrencies (CurrencyID, Currency, Symbol) VALUES (1, 'USD', '$') ON CONFLICT DO NOTHING;

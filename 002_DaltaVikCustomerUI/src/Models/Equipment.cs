@@ -580,7 +580,7 @@ namespace DaltaVik.CustomerUI.Models
             bool bValidation = true;
             bool bIsAllMetersValid = true;
             bool bHasNegativeSanityMeter = false;
-            int meterSourceID = (int)Globals.Environment.Constants.enmMeterSource.CustomerUI;
+            int meterSourceID = (int)einfo.Constants.enmMeterSource.CustomerUI;
             int nMeterReadingGroupID = 0;
             DateTime ReadingDateGroup = DateTime.Today;
             
@@ -598,7 +598,7 @@ namespace DaltaVik.CustomerUI.Models
 
                 if (meterReading.ValidationStatus > 0)
                 {
-                    meterSourceID = (int)Globals.Environment.Constants.enmMeterSource.CustomerUIWithMissingValidation;
+                    meterSourceID = (int)einfo.Constants.enmMeterSource.CustomerUIWithMissingValidation;
                     if (meterReading.SeverityType > 0)
                     {
                         bIsAllMetersValid = false;

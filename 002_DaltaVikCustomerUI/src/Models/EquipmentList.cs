@@ -46,7 +46,7 @@ namespace DaltaVik.CustomerUI.Models
 		/// <param name="listMode">
 		/// Values are: 0 = Equipment on record, 1 = Equipment on contract, 2 = Equipment off contract, 4 = Equipment mix by model
 		/// </param>
-		public void Load(int listMode = 0, string searchText = "", bool includeItems = true, Constants.enmRightsFeatures securityRight = Constants.enmRightsFeatures.EquipmentView)
+		public void Load(int listMode = 0, string searchText = "", bool includeItems = true, Globals.Environment.Constants.enmRightsFeatures securityRight = Globals.Environment.Constants.enmRightsFeatures.EquipmentView)
 		{
 		    EnableQRCodes = Globals.Configuration.GetOptionBool("AllowQRCodePrinting");
 			// Read and set settings.
@@ -277,7 +277,7 @@ namespace DaltaVik.CustomerUI.Models
 			}
 
 			// Security check.
-			if (!Domain.DGUtils.SimpleAccessCheck(Constants.enmRightsFeatures.Meters))
+			if (!Domain.DGUtils.SimpleAccessCheck(Globals.Environment.Constants.enmRightsFeatures.Meters))
 				return;
 
             // More set up.
@@ -559,7 +559,7 @@ namespace DaltaVik.CustomerUI.Models
                 {
                     // Create login with other data.
                     einfo.Contact.CreateLoginSession(iRequestID, iCustID);
-                    einfo.DBSession.Set("Features", (Globals.Environment.Session.FeatureMask | (int)Constants.enmRightsFeatures.Meters).ToString()); // Add the meter maintenance right.
+                    einfo.DBSession.Set("Features", (Globals.Environment.Session.FeatureMask | (int)Globals.Environment.Constants.enmRightsFeatures.Meters).ToString()); // Add the meter maintenance right.
 
                     // Perform normal meter request query.
                     sqlQuery.Append("EXEC agnt_MTMeterRequestList [@RequestMethodID], [@MeterReadingRequestContactID], [@TaskID]");
