@@ -8,9 +8,26 @@ using System.Threading;
 using System.Web;
 using System.Web.Hosting;
 using Tests.Einfo;
+using Xunit;
+using Xunit.Abstractions;
+
+[assembly: TestCollectionOrderer("Tests.Site.SiteLast", "Tests")]
 
 namespace Tests.Site
 {
+	/// <summary>
+	/// Runs the site's tests after all others. On Mono, once the site's app domain has served requests, the data
+	/// layer of the tests' own domain was seen to lose its open connection; the site's tests therefore keep their
+	/// database work inside the site's domain (SiteData), and come last.
+	/// </summary>
+	public class SiteLast : ITestCollectionOrderer
+	{
+		public IEnumerable<ITestCollection> OrderTestCollections(IEnumerable<ITestCollection> collections)
+		{
+			return collections.OrderBy(c => c.DisplayName.Contains(typeof(SiteLast).Namespace + ".") ? 1 : 0);
+		}
+	}
+
 	/// <summary>An HTTP response of the site: status, headers ("Name: value") and body.</summary>
 	[Serializable]
 	public class Response
@@ -34,12 +51,23 @@ namespace Tests.Site
 	{
 		private static SiteHost _site;
 
-		public static SiteHost Site
+		private static SiteHost Site
 		{
-			get { return _site ?? (_site = Create()); }
+			get { return _site ?? (_site = (SiteHost)Create()); }
 		}
 
-		private static SiteHost Create()
+		/// <summary>Runs a public static method of this assembly inside the site's domain.</summary>
+		public static object Call(Type type, string sMethod, params object[] args)
+		{
+			return Site.Invoke(type.FullName, sMethod, args);
+		}
+
+		public static Response Request(string sMethod, string sUrl, string[] headers, string sBody, string sRemoteAddress)
+		{
+			return Site.Process(sMethod, sUrl, headers, sBody, sRemoteAddress);
+		}
+
+		private static object Create()
 		{
 			string sSite = Path.Combine(Portal.Root, "002_DaltaVikCustomerUI") + Path.DirectorySeparatorChar;
 			string sTemp = Path.Combine(Path.GetTempPath(), "einfo-site-" + Guid.NewGuid().ToString("N"));
@@ -55,14 +83,18 @@ namespace Tests.Site
 				{ "DataDirectory", sSite + "App_Data" }, { ".:!MonoAspNetHostedApp!:.", "yes" } })
 				domain.SetData(data.Key, data.Value);
 			AppDomain.CurrentDomain.DomainUnload += (s, e) => Directory.Delete(sTemp, true);
-			return (SiteHost)domain.CreateInstanceFromAndUnwrap(typeof(SiteHost).Assembly.Location, typeof(SiteHost).FullName);
+			return domain.CreateInstanceFromAndUnwrap(typeof(SiteHost).Assembly.Location, typeof(SiteHost).FullName);
 		}
 
 		/// <summary>Runs in the site's domain: this assembly, loaded there by path, answers for its name.</summary>
 		public SiteHost()
 		{
 			Assembly tests = typeof(SiteHost).Assembly;
-			AppDomain.CurrentDomain.AssemblyResolve += (s, e) => new AssemblyName(e.Name).Name == tests.GetName().Name ? tests : null;
+			AppDomain.CurrentDomain.AssemblyResolve += (s, e) =>
+			{
+				string sName = new AssemblyName(e.Name).Name, sFile = Path.Combine(Path.GetDirectoryName(tests.Location), sName + ".dll");
+				return sName == tests.GetName().Name ? tests : File.Exists(sFile) ? Assembly.LoadFrom(sFile) : null;
+			};
 			typeof(HostingEnvironment).GetProperty("IsHosted").SetValue(null, true);
 			Directory.CreateDirectory(AppDomain.CurrentDomain.DynamicDirectory);
 		}
@@ -72,10 +104,20 @@ namespace Tests.Site
 			return null;
 		}
 
-		/// <summary>Runs a public static method of this assembly inside the site's domain.</summary>
-		public object Call(Type type, string sMethod, params object[] args)
+		public object Invoke(string sType, string sMethod, object[] args)
 		{
-			return type.GetMethod(sMethod).Invoke(null, args);
+			return typeof(SiteHost).Assembly.GetType(sType).GetMethod(sMethod).Invoke(null, args);
+		}
+
+		/// <summary>A text of one of the site's resource classes (ResStrings, ResErrors), read inside the site's domain.</summary>
+		public static string Text(string sClass, string sName)
+		{
+			return (string)Call(typeof(SiteHost), "ReadText", sClass, sName);
+		}
+
+		public static string ReadText(string sClass, string sName)
+		{
+			return (string)Type.GetType("DaltaVik.CustomerUI.Resources." + sClass + ", DaltaVik.CustomerUI").GetProperty(sName).GetValue(null);
 		}
 
 		public Response Process(string sMethod, string sUrl, string[] headers, string sBody, string sRemoteAddress)
@@ -148,7 +190,7 @@ namespace Tests.Site
 				headers.Add("Cookie: " + string.Join("; ", Cookies.Select(c => c.Key + "=" + c.Value)));
 			if (sBody != null)
 				headers.AddRange(new[] { "Content-Type: application/x-www-form-urlencoded", "Content-Length: " + Encoding.UTF8.GetByteCount(sBody) });
-			Response r = SiteHost.Site.Process(sMethod, sUrl, headers.ToArray(), sBody, RemoteAddress);
+			Response r = SiteHost.Request(sMethod, sUrl, headers.ToArray(), sBody, RemoteAddress);
 			foreach (string sCookie in r.Headers.Where(h => h.StartsWith("Set-Cookie:", StringComparison.OrdinalIgnoreCase)).Select(h => h.Substring(11).Trim()))
 			{
 				string sPair = sCookie.Split(';')[0];

@@ -79,6 +79,7 @@ namespace DaltaVik.CustomerUI.Controllers
         private ContentResult GetStatusCodeContent(HttpStatusCode statusCode)
         {
             Response.StatusCode = (int)statusCode;
+            Response.SuppressFormsAuthenticationRedirect = true;
             return Content(string.Format("{0} - {1}", (int)statusCode, statusCode.ToString()));
         }
     }
