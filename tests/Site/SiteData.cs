@@ -9,8 +9,8 @@ using Tests.Einfo;
 namespace Tests.Site
 {
 	/// <summary>
-	/// Rows for the site's tests, written and read inside the site's domain (SiteHost.Call): on Mono the tests' own
-	/// domain does not share the data layer with the site's. Each call is a request of its own, past the licence check.
+	/// Rows for the site's tests, written and read inside the site's domain (SiteHost.Call; see SiteLast for why not
+	/// in the tests' own domain). Each call is a request of its own, past the licence check (Portal.Begin).
 	/// </summary>
 	public static class SiteData
 	{
