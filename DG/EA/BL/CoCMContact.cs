@@ -1,6 +1,8 @@
+using DG.DB;
+
 namespace DG.EA.BL
 {
-	/// <summary>An e-automate contact (address and phone).</summary>
+	/// <summary>An e-automate contact (CMContacts): address and phone.</summary>
 	public class CoCMContact
 	{
 		public string Address { get; private set; } = string.Empty;
@@ -11,6 +13,18 @@ namespace DG.EA.BL
 
 		public void Load(int iContactID)
 		{
+			SQLString sql = new SQLString();
+			sql.Append("SELECT Address, City, State, Zip, Phone1 FROM CMContacts WHERE ContactID = [@ContactID]");
+			sql.addInt("@ContactID", iContactID);
+			Results rs;
+			if (Connection.ExecuteSQLStringWithRs(sql, out rs))
+			{
+				Address = rs.NZFieldValueString("Address");
+				City = rs.NZFieldValueString("City");
+				State = rs.NZFieldValueString("State");
+				Zip = rs.NZFieldValueString("Zip");
+				Phone1 = rs.NZFieldValueString("Phone1");
+			}
 		}
 	}
 }
