@@ -27,15 +27,8 @@ namespace Tests.Payments
 
 		static ProcessorTests()
 		{
-			// System.Web outside a host: the tests' folder is the application's, its Web.config the tests' App.config.
-			if (AppDomain.CurrentDomain.GetData(".appPath") == null)
-			{
-				AppDomain.CurrentDomain.SetData(".appVPath", "/");
-				AppDomain.CurrentDomain.SetData(".appPath", AppDomain.CurrentDomain.BaseDirectory);
-				FieldInfo mono = typeof(ApplicationHost).GetField("MonoHostedDataKey", BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic);
-				if (mono != null)
-					AppDomain.CurrentDomain.SetData((string)mono.GetValue(null), "yes");
-			}
+			// System.Web outside a host, as the einfo tests set it up.
+			System.Runtime.CompilerServices.RuntimeHelpers.RunClassConstructor(typeof(Tests.Einfo.Portal).TypeHandle);
 		}
 
 		public void Dispose()
@@ -49,9 +42,7 @@ namespace Tests.Payments
 		{
 			if (!Connection.IsOpen())
 			{
-				string root = typeof(ProcessorTests).Assembly.GetCustomAttributes<AssemblyMetadataAttribute>().First(a => a.Key == "RepoRoot").Value;
-				var db = File.ReadAllLines(Path.Combine(root, "stubs/eautomate/db.conf")).Where(l => l.Contains("=") && !l.StartsWith("#"))
-					.ToDictionary(l => l.Split('=')[0], l => l.Substring(l.IndexOf('=') + 1));
+				var db = Tests.Einfo.Portal.Db;
 				Connection.OpenConnection(db["DB_HOST"] + "," + db["DB_PORT"], db["DB_COMPANY"], db["DB_USER"], db["DB_PASSWORD"], "Tests");
 				Connection.ExecuteSQLString(new SQLString("INSERT INTO CoSystem..CoCompanyRegValues (Name, Value) VALUES " +
 					"('PAYTEST_ElementPSAccountID', '1047321'), ('PAYTEST_ElementPSAccountToken', 'A7C2E9D41B'), " +
