@@ -72,5 +72,5 @@ for _ in $(seq 60); do
 	*) break ;;
 	esac
 done
-echo "the portal: http://127.0.0.1:$port/ (Ctrl-C stops it and nginx; ./run.sh stop stops the database)"
+echo "the portal: http://127.0.0.1:$port/ (Ctrl-C stops it and nginx; ./run.sh stop stops the database and the payment stand-in)"
 wait "$fcgi"
