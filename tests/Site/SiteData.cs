@@ -5,6 +5,7 @@ using System.Web;
 using System.Web.Configuration;
 using DG.DB;
 using Tests.Einfo;
+using Xunit;
 
 namespace Tests.Site
 {
@@ -17,6 +18,16 @@ namespace Tests.Site
 		public static int ContactWithLogin(string sLogin, string sPassword)
 		{
 			return Run(() => Portal.ContactWithLogin(Portal.Customer("Acme Copiers"), 255, sLogin, sPassword));
+		}
+
+		/// <summary>A new customer, and a contact with the web rights (Features) on it and a login; gives {CustomerID, ContactID}.</summary>
+		public static int[] CustomerWithContact(string sLogin, string sPassword, int iFeatures)
+		{
+			return Run(() =>
+			{
+				int iCustomerID = Portal.Customer("Acme Copiers");
+				return new[] { iCustomerID, Portal.ContactWithLogin(iCustomerID, iFeatures, sLogin, sPassword) };
+			});
 		}
 
 		public static string Sql(string sSQL)
@@ -46,6 +57,25 @@ namespace Tests.Site
 				HttpContext.Current = null;
 				Connection.CloseConnection();
 			}
+		}
+	}
+
+	/// <summary>A browser signed in through the login page, past the licence check, as a new contact of a new customer.</summary>
+	public class SignedIn
+	{
+		public readonly Browser Browser = new Browser();
+		public readonly string Login = Portal.Unique("pat") + "@example.com";
+		public readonly int CustomerID, ContactID;
+
+		public SignedIn(int iFeatures = 255)
+		{
+			int[] ids = (int[])SiteHost.Call(typeof(SiteData), "CustomerWithContact", Login, "secret1", iFeatures);
+			CustomerID = ids[0];
+			ContactID = ids[1];
+			SiteHost.Call(typeof(Portal), "LicenceCheckPassed", true);
+			Browser.Get("/Gateway/Login");
+			Response login = Browser.Post("/Gateway/Login", "UserName", Login, "Password", "secret1", "returnUrl", "");
+			Assert.Equal(302, login.Status);
 		}
 	}
 }
