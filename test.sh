@@ -24,7 +24,7 @@ stubs/eautomate/db.sh start "$work/pg" || result 0 1 1
 python3 stubs/payments/payments.py start "$work/payments" || result 0 1 1
 
 runner=$(ls "${NUGET_PACKAGES:-$HOME/.nuget/packages}"/xunit.runner.console/2.9.3/tools/net472/xunit.console.exe)
-mono "$runner" tests/bin/Debug/net48/Tests.dll -xml "$work/xunit.xml" -noshadow -nologo
+mono "$runner" tests/bin/Debug/net48/Tests.dll -xml "$work/xunit.xml" -noshadow -nologo "$@"
 rc=$?
 [ -s "$work/xunit.xml" ] || result 0 1 1
 read -r passed failed <<<"$(python3 - "$work/xunit.xml" <<'PY'
