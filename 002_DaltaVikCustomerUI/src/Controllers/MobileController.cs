@@ -211,7 +211,7 @@ namespace DaltaVik.CustomerUI.Controllers
                 {
                     ViewBag.MobileAccessToken = key;
                     ViewBag.EquipmentID = id;
-                    return RedirectToAction("Error", "Mobile", new { errorCode = 7, severityCode = SeverityCodes.Warning });
+                    return RedirectToAction("Error", "Mobile", new { errorCode = 7, severityCode = SeverityCodes.Warning, key = key, id = id });
                 }
                 else
                 {
@@ -342,7 +342,7 @@ namespace DaltaVik.CustomerUI.Controllers
                 ClearLegacyEInfoState();
             }
 
-            return RedirectToAction("Error", "Mobile", new { errorCode = ErrorCodes.ServiceCallEntrySuccessful, severityCode = SeverityCodes.OK, equipmentID = serviceCall.EquipmentID, key = key });
+            return RedirectToAction("Error", "Mobile", new { errorCode = ErrorCodes.ServiceCallEntrySuccessful, severityCode = SeverityCodes.OK, id = serviceCall.EquipmentID, key = key });
         }
 
         [AllowAnonymous]
@@ -482,7 +482,7 @@ namespace DaltaVik.CustomerUI.Controllers
                     if (!string.IsNullOrEmpty(returnUrl))
                         return Redirect(returnUrl);
 
-                    return RedirectToAction("Equipments", "Mobile", new { key = System.Configuration.ConfigurationManager.AppSettings["MobileAccessToken"] });
+                    return RedirectToAction("Equipments", "Mobile", new { key = HttpUtility.UrlEncode(new DGUtils().Encrypt(ConfigurationManager.AppSettings["MobileAccessToken"] + ":0", "QRCodeAccess")) });
 
                 }
                 else
@@ -591,7 +591,7 @@ namespace DaltaVik.CustomerUI.Controllers
 
                 if (equipmentID > 0)
                 {
-                    items.Load((int)einfo.DBCache.DBCacheLvlType.DBCTAll, equipmentID, (int)Globals.Environment.Constants.DataFilterByEnum.fbyAll);
+                    items.Load(ItemList.Mode.Equipment, equipmentID, (int)Globals.Environment.Constants.DataFilterByEnum.fbyAll);
                 }
 
             }

@@ -1,0 +1,128 @@
+using System.Configuration;
+using System.Web;
+using DaltaVik.CustomerUI.Domain;
+using DG.DB;
+using Tests.Einfo;
+using Xunit;
+
+namespace Tests.Site
+{
+	public class MobileTests
+	{
+		/// <summary>The key a printed QR label carries for a location (ServiceController.BuidToken), as its URL holds it; runs in the site's domain.</summary>
+		public static string LabelKey(int iLocationID)
+		{
+			return HttpUtility.UrlEncode(new DGUtils().Encrypt(ConfigurationManager.AppSettings["MobileAccessToken"] + ":" + iLocationID, "QRCodeAccess"));
+		}
+
+		/// <summary>Sets an e-info option as the dealer settings do; runs in the site's domain.</summary>
+		public static void SetOption(string sName, string sValue)
+		{
+			Portal.Begin();
+			try
+			{
+				Globals.Configuration.SetOption(sName, sValue, false);
+			}
+			finally
+			{
+				HttpContext.Current = null;
+				Connection.CloseConnection();
+			}
+		}
+
+		private static void Option(string sName, string sValue)
+		{
+			SiteHost.Call(typeof(MobileTests), "SetOption", sName, sValue);
+		}
+
+		private static string Key(int iLocationID)
+		{
+			return (string)SiteHost.Call(typeof(MobileTests), "LabelKey", iLocationID);
+		}
+
+		private static string Html(string sText)
+		{
+			return HttpUtility.HtmlEncode(sText);
+		}
+
+		[Fact]
+		public void The_error_page_shows_the_message_and_links_back_to_the_equipment()
+		{
+			string sKey = Key(0);
+			Response r = new Browser().Get("/Mobile/Error?errorCode=4&severityCode=1&id=17&key=" + sKey);
+			Assert.Equal(200, r.Status);
+			Assert.Contains("<h1>" + SiteHost.Text("ResStrings", "SUCCESS") + "</h1>", r.Body);
+			Assert.Contains("<p>" + Html(SiteHost.Text("ResErrors", "SERVICE_CALL_ENTRY_SUCCESS_MSG")) + "</p>", r.Body);
+			Assert.Contains("href=\"/Mobile/Equipment/17?key=" + System.Uri.EscapeDataString(HttpUtility.UrlDecode(sKey)) + "\"", r.Body);
+		}
+
+		[Fact]
+		public void A_tampered_key_is_sent_to_the_error_page()
+		{
+			string sKey = HttpUtility.UrlDecode(Key(5));
+			string sTampered = HttpUtility.UrlEncode((sKey[0] == 'A' ? "B" : "A") + sKey.Substring(1));
+			foreach (string sPage in new[] { "Equipment/3?key=", "Equipments?key=", "Meters/3?key=", "ServiceCall/3?key=", "SupplyOrder?id=0&eqID=3&key=", "Login?returnURL=%2f&key=" })
+			{
+				Response r = new Browser().Get("/Mobile/" + sPage + sTampered);
+				Assert.Equal(302, r.Status);
+				Assert.Equal("/Mobile/Error?errorCode=2&severityCode=3", r.Header("Location"));
+			}
+			Assert.Contains(Html(SiteHost.Text("ResErrors", "UNKNOWN_EXCEPTION_ERROR_MSG")), new Browser().Get("/Mobile/Error?errorCode=2&severityCode=3").Body);
+		}
+
+		[Fact]
+		public void The_licence_stand_in_refuses_the_mobile_login_at_the_door()
+		{
+			SiteHost.Call(typeof(Portal), "LicenceCheckPassed", false);
+			Browser browser = new Browser();
+			Assert.Contains("action=\"/Mobile/Login\"", browser.Get("/Mobile/Login?returnURL=%2f&key=" + Key(0)).Body);
+			Response r = browser.Post("/Mobile/Login", "UserName", "pat@example.com", "Password", "secret1", "returnUrl", "");
+			Assert.Equal(200, r.Status);
+			Assert.Contains("Unable to load license key for current product version.", r.Body);
+			Assert.False(browser.Cookies.ContainsKey(".ASPXAUTH"));
+		}
+
+		[Fact]
+		public void A_mobile_login_without_a_return_address_opens_the_equipment_list_and_log_out_ends_it()
+		{
+			string sLogin = Portal.Unique("pat") + "@example.com";
+			SiteHost.Call(typeof(SiteData), "ContactWithLogin", sLogin, "secret1");
+			SiteHost.Call(typeof(Portal), "LicenceCheckPassed", true);
+			Option("LimitPreviousDaysForMeterReadings", "30");
+			Browser browser = new Browser();
+			browser.Get("/Mobile/Login?returnURL=&key=" + Key(0));
+			Response login = browser.Post("/Mobile/Login", "UserName", sLogin, "Password", "secret1", "returnUrl", "");
+			Assert.Equal(302, login.Status);
+			Assert.StartsWith("/Mobile/Equipments?key=", login.Header("Location"));
+
+			Response list = browser.Get(login.Header("Location"));
+			Assert.True(200 == list.Status, list.Body);
+			Assert.Contains("<h1>" + SiteHost.Text("ResStrings", "EQUIPMENT_LIST") + "</h1>", list.Body);
+
+			Response logOut = browser.Get("/Mobile/LogOut");
+			Assert.Contains(SiteHost.Text("ResStrings", "YOU_ARE_LOGGED_OUT_PLEASE_SCAN"), logOut.Body);
+			Assert.False(browser.Cookies.ContainsKey(".ASPXAUTH"));
+		}
+
+		[Fact]
+		public void A_mobile_login_goes_back_to_the_page_that_asked_for_it()
+		{
+			string sLogin = Portal.Unique("pat") + "@example.com";
+			SiteHost.Call(typeof(SiteData), "ContactWithLogin", sLogin, "secret1");
+			SiteHost.Call(typeof(Portal), "LicenceCheckPassed", true);
+			Browser browser = new Browser();
+			Response wrong = browser.Post("/Mobile/Login", "UserName", sLogin, "Password", "secret2", "returnUrl", "/Mobile/Meters/3");
+			Assert.Equal(200, wrong.Status);
+			Assert.Contains(SiteHost.Text("ResErrors", "USERNAME_PASSWORD_INCORRECT_MSG"), wrong.Body);
+			Response good = browser.Post("/Mobile/Login", "UserName", sLogin, "Password", "secret1", "returnUrl", "/Mobile/Meters/3");
+			Assert.Equal("/Mobile/Meters/3", good.Header("Location"));
+		}
+
+		[Fact]
+		public void Restore_password_answers_whether_a_temporary_password_was_sent()
+		{
+			Response r = new Browser().Get("/Mobile/RestorePassword?EmailAddress=" + Portal.Unique("nobody") + "%40example.com");
+			Assert.Equal("[\"True\",\"" + SiteHost.Text("ResStrings", "RESTORE_PASSWORD_FAILURE_MSG") + "\"]", r.Body);
+		}
+	}
+}
