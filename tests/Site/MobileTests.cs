@@ -119,6 +119,36 @@ namespace Tests.Site
 		}
 
 		[Fact]
+		public void Pages_that_need_a_login_send_a_visitor_to_the_mobile_login_with_the_way_back()
+		{
+			string sScanKey = Key(0), sLabelKey = Key(5);
+			SiteHost.Call(typeof(Portal), "LicenceCheckPassed", true);
+			Option("RequireAuthenticationForMobileMeterReads", "1");
+			Option("RequireAuthenticationForMobileServiceCalls", "1");
+			try
+			{
+				// A scanned code names no location; a supply order always needs a login; meters and service calls when the settings say so.
+				foreach (string sPage in new[] { "Equipment/3?key=" + sScanKey, "SupplyOrder?id=0&eqID=3&key=" + sLabelKey, "Meters/3?key=" + sLabelKey, "ServiceCall/3?key=" + sLabelKey })
+				{
+					Browser browser = new Browser();
+					Response r = browser.Get("/Mobile/" + sPage);
+					Assert.Equal(302, r.Status);
+					string sLogin = r.Header("Location");
+					Assert.StartsWith("/Mobile/Login?returnURL=", sLogin);
+					Assert.Contains("/Mobile/" + sPage.Substring(0, sPage.IndexOf('?')), HttpUtility.UrlDecode(sLogin));
+					Response login = browser.Get(sLogin);
+					Assert.Contains("action=\"/Mobile/Login\"", login.Body);
+					Assert.Contains("name=\"returnUrl\" type=\"hidden\" value=\"", login.Body);
+				}
+			}
+			finally
+			{
+				Option("RequireAuthenticationForMobileMeterReads", "0");
+				Option("RequireAuthenticationForMobileServiceCalls", "0");
+			}
+		}
+
+		[Fact]
 		public void Restore_password_answers_whether_a_temporary_password_was_sent()
 		{
 			Response r = new Browser().Get("/Mobile/RestorePassword?EmailAddress=" + Portal.Unique("nobody") + "%40example.com");
