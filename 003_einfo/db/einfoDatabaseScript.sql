@@ -497,6 +497,236 @@ $$;
 ------------------------------------------------------------------------------------------------------------------
 -- Equipment, meters, move orders, QR labels (ServiceController equipment side; issue 11)
 ------------------------------------------------------------------------------------------------------------------
+-- The equipment a customer sees: placed at it or owned by it, and in master mode the equipment at its locations.
+CREATE FUNCTION einfo_AssetMngmt_CustomerEquipment(p_CustomerID int, p_IsMasterMode int) RETURNS SETOF SCEquipments
+LANGUAGE sql AS $$
+	SELECT e.* FROM SCEquipments e JOIN ARCustomers l ON l.CustomerID = COALESCE(e.LocationID, e.CustomerID)
+	WHERE e.Active = 1 AND (p_CustomerID IN (e.CustomerID, l.CustomerID) OR (p_IsMasterMode = 1 AND l.LocationID = p_CustomerID));
+$$;
+
+-- Whether a contract line covers the equipment today.
+CREATE FUNCTION einfo_AssetMngmt_IsOnContract(p_EquipmentID int) RETURNS boolean LANGUAGE sql AS $$
+	SELECT EXISTS (SELECT 1 FROM SCContractDetails d WHERE d.EquipmentID = p_EquipmentID
+		AND SC_ContractInForce(d.ContractID, d.StartDate, d.EndDate));
+$$;
+
+-- The customer's equipment: all ('NONE' or ''), on contract ('ON') or off contract ('OFF'), matching the search text
+-- ('' or '%text%') in number, serial number, item, description or location remarks; one piece when an id is given.
+CREATE FUNCTION Web_CustomerEquipmentDetail(p_CustomerID int, p_IsMasterMode int, p_StatusFilterMode varchar,
+	p_SearchText varchar, p_EquipmentID int)
+RETURNS TABLE (EquipmentID int, EquipmentNumber varchar, SerialNumber varchar, CalcLocationID int, LocationRemarks varchar,
+	CustAddress varchar, CustCity varchar, CustState varchar, CustZip varchar, Address varchar, City varchar, State varchar,
+	Zip varchar, Contact text, ContactPhone varchar, ContactFax varchar, DecisionMaker text, DecisionMakerPhone varchar,
+	DecisionMakerFax varchar, Email varchar, ContactEmail varchar, DecisionEmail varchar, WarrantyDate timestamp,
+	InstallDate timestamp, CustomerNumber varchar, CustomerName varchar, Item varchar, Description varchar, IsMetered int,
+	Note text) LANGUAGE sql AS $$
+	SELECT e.EquipmentID, e.EquipmentNumber, e.SerialNumber, l.CustomerID, e.LocationRemarks, c.Address, c.City, c.State, c.Zip,
+		l.Address, l.City, l.State, l.Zip, trim(COALESCE(ct.FirstName, '') || ' ' || COALESCE(ct.LastName, '')), ct.Phone1, NULL,
+		trim(COALESCE(dm.FirstName, '') || ' ' || COALESCE(dm.LastName, '')), dm.Phone1, NULL, ct.Email, ct.Email, dm.Email,
+		e.WarrantyExpDate, e.InstallDate, l.CustomerNumber, l.CustomerName, i.Item, i.Description,
+		CASE WHEN EXISTS (SELECT 1 FROM MTMeters m WHERE m.EquipmentID = e.EquipmentID AND m.Active = 1) THEN 1 ELSE 0 END, n.Note
+	FROM einfo_AssetMngmt_CustomerEquipment(p_CustomerID, p_IsMasterMode) e
+		JOIN ARCustomers c ON c.CustomerID = e.CustomerID JOIN ARCustomers l ON l.CustomerID = COALESCE(e.LocationID, e.CustomerID)
+		LEFT JOIN ICItems i ON i.ItemID = e.ItemID LEFT JOIN SCEquipmentNotes n ON n.EquipmentID = e.EquipmentID
+		LEFT JOIN CMContacts ct ON ct.ContactID = e.ContactID LEFT JOIN CMContacts dm ON dm.ContactID = e.DecisionMakerID
+	WHERE (p_EquipmentID IS NULL OR e.EquipmentID = p_EquipmentID)
+		AND (COALESCE(p_StatusFilterMode, '') NOT IN ('ON', 'OFF') OR einfo_AssetMngmt_IsOnContract(e.EquipmentID) = (p_StatusFilterMode = 'ON'))
+		AND (COALESCE(p_SearchText, '') = '' OR e.EquipmentNumber ILIKE p_SearchText OR e.SerialNumber ILIKE p_SearchText
+			OR i.Item ILIKE p_SearchText OR i.Description ILIKE p_SearchText OR e.LocationRemarks ILIKE p_SearchText)
+	ORDER BY e.EquipmentNumber, e.EquipmentID;
+$$;
+
+-- The customer's serviceable items: the items (not equipment) on its contracts, at its locations; with 'ON' only
+-- those covered today. One item (ItemID <> 0), one location (LocationID given) or matching the search text.
+CREATE FUNCTION Web_CustomerServiceableItemDetail(p_CustomerID int, p_IsMasterMode int, p_StatusFilterMode varchar,
+	p_SearchText varchar, p_ItemID int, p_LocationID int DEFAULT NULL)
+RETURNS TABLE (ItemID int, SerialNumber varchar, Address varchar, City varchar, State varchar, Zip varchar, Item varchar,
+	Description varchar, CustomerNumber varchar, CustomerName varchar, Serialized int) LANGUAGE sql AS $$
+	SELECT i.ItemID, d.SerialNumber, l.Address, l.City, l.State, l.Zip, i.Item, i.Description, l.CustomerNumber, l.CustomerName,
+		i.Serialized
+	FROM SCContractDetails d JOIN SCContracts k ON k.ContractID = d.ContractID JOIN ICItems i ON i.ItemID = d.ItemID
+		JOIN ARCustomers l ON l.CustomerID = COALESCE(d.LocationID, k.CustomerID)
+	WHERE d.EquipmentID IS NULL
+		AND (p_CustomerID IN (k.CustomerID, l.CustomerID) OR (p_IsMasterMode = 1 AND l.LocationID = p_CustomerID))
+		AND (p_StatusFilterMode <> 'ON' OR SC_ContractInForce(d.ContractID, d.StartDate, d.EndDate))
+		AND (COALESCE(p_ItemID, 0) = 0 OR i.ItemID = p_ItemID) AND (COALESCE(p_LocationID, 0) = 0 OR l.CustomerID = p_LocationID)
+		AND (COALESCE(p_SearchText, '') = '' OR i.Item ILIKE p_SearchText OR i.Description ILIKE p_SearchText
+			OR d.SerialNumber ILIKE p_SearchText)
+	ORDER BY i.Item, d.ContractDetailID;
+$$;
+
+-- The contract of a contract line (always one row, empty when there is none).
+CREATE FUNCTION einfo_AssetMngmt_ContractHeader(p_ContractDetailID int)
+RETURNS TABLE (ContractID int, ContractNumber varchar, StartDate timestamp, ExpDate timestamp, Contact varchar, Phone varchar,
+	Fax varchar, BillCode varchar, BillCodeDescription varchar, ContractStatus varchar) LANGUAGE sql AS $$
+	SELECT k.ContractID, k.ContractNumber, k.StartDate, k.ExpDate, k.Contact, k.Phone, k.Fax, b.BillCode, b.Description,
+		SC_ContractStatus(k.ContractID)
+	FROM (SELECT 1) one LEFT JOIN SCContractDetails d ON d.ContractDetailID = p_ContractDetailID
+		LEFT JOIN SCContracts k ON k.ContractID = d.ContractID
+		LEFT JOIN SCBillCodes b ON b.BillCodeID = COALESCE(d.BillCodeID, k.BillCodeID);
+$$;
+
+-- The contract that covers the equipment: the call's contract for a call, else the line in force today (else the latest).
+CREATE FUNCTION einfo_Service_GetServiceContract(p_CallID int, p_EquipmentID int, p_CustomerID int, p_IsMasterMode int)
+RETURNS TABLE (ContractID int, ContractNumber varchar, StartDate timestamp, ExpDate timestamp, Contact varchar, Phone varchar,
+	Fax varchar, BillCode varchar, BillCodeDescription varchar, ContractStatus varchar) LANGUAGE sql AS $$
+	SELECT * FROM einfo_AssetMngmt_ContractHeader((SELECT d.ContractDetailID FROM SCContractDetails d
+		WHERE d.EquipmentID = p_EquipmentID AND (p_CallID = -100 OR d.ContractID = (SELECT c.ContractID FROM SCCalls c WHERE c.CallID = p_CallID))
+		ORDER BY SC_ContractInForce(d.ContractID, d.StartDate, d.EndDate) DESC, d.ContractDetailID DESC LIMIT 1));
+$$;
+
+CREATE FUNCTION einfo_AssetMngmt_GetItemContractHeader(p_CustomerID int, p_IsMasterMode int, p_ItemID int, p_CallID int)
+RETURNS TABLE (ContractID int, ContractNumber varchar, StartDate timestamp, ExpDate timestamp, Contact varchar, Phone varchar,
+	Fax varchar, BillCode varchar, BillCodeDescription varchar, ContractStatus varchar) LANGUAGE sql AS $$
+	SELECT * FROM einfo_AssetMngmt_ContractHeader((SELECT d.ContractDetailID FROM SCContractDetails d
+		JOIN SCContracts k ON k.ContractID = d.ContractID JOIN ARCustomers l ON l.CustomerID = COALESCE(d.LocationID, k.CustomerID)
+		WHERE d.ItemID = p_ItemID AND d.EquipmentID IS NULL
+			AND (p_CustomerID IN (k.CustomerID, l.CustomerID) OR (p_IsMasterMode = 1 AND l.LocationID = p_CustomerID))
+		ORDER BY SC_ContractInForce(d.ContractID, d.StartDate, d.EndDate) DESC, d.ContractDetailID DESC LIMIT 1));
+$$;
+
+-- The equipment's meter readings, newest first; ListSize 0 = all. MasterCustomerID <> 0 means master mode.
+CREATE FUNCTION einfo_AssetMngmt_GetMeterHistory(p_CustomerID int, p_EquipmentID int, p_MasterCustomerID int, p_ListSize int)
+RETURNS TABLE (MeterReadingID int, MeterType varchar, Description varchar, Date timestamp, Actual numeric, Display numeric,
+	IsEstimate int) LANGUAGE sql AS $$
+	SELECT r.MeterReadingID, m.MeterType, m.Description, g.ReadingDate, r.Actual, r.Display, r.IsEstimate
+	FROM MTMeterReadings r JOIN MTMeters m ON m.MeterID = r.MeterID
+		JOIN MTMeterReadingGroups g ON g.MeterReadingGroupID = r.MeterReadingGroupID
+	WHERE m.EquipmentID = p_EquipmentID AND m.EquipmentID IN (SELECT e.EquipmentID
+		FROM einfo_AssetMngmt_CustomerEquipment(p_CustomerID, CASE WHEN p_MasterCustomerID <> 0 THEN 1 ELSE 0 END) e)
+	ORDER BY g.ReadingDate DESC, r.MeterReadingID DESC
+	LIMIT NULLIF(p_ListSize, 0);
+$$;
+
+CREATE FUNCTION einfo_AssetMngmt_GetMeterHistory_Count(p_CustomerID int, p_EquipmentID int, p_MasterCustomerID int)
+RETURNS TABLE (Rows int) LANGUAGE sql AS $$
+	SELECT count(*)::int FROM einfo_AssetMngmt_GetMeterHistory(p_CustomerID, p_EquipmentID, p_MasterCustomerID, 0);
+$$;
+
+-- Service calls on the customer's equipment (or serviceable item at its locations), newest first; ListSize 0 = all.
+CREATE FUNCTION einfo_Service_GetServiceHistory(p_CustomerID int, p_IsMasterMode int, p_EquipmentID int, p_ListSize int)
+RETURNS TABLE (Date timestamp, CallDescription varchar, CallType varchar, CallNumber varchar, CallID int) LANGUAGE sql AS $$
+	SELECT c.Date, c.Description, c.CallType, c.CallNumber, c.CallID FROM SCCalls c
+	WHERE c.EquipmentID = p_EquipmentID
+		AND c.EquipmentID IN (SELECT e.EquipmentID FROM einfo_AssetMngmt_CustomerEquipment(p_CustomerID, p_IsMasterMode) e)
+	ORDER BY c.Date DESC, c.CallID DESC
+	LIMIT NULLIF(p_ListSize, 0);
+$$;
+
+CREATE FUNCTION einfo_AssetMngmt_GetItemServiceHistory(p_CustomerID int, p_IsMasterMode int, p_ItemID int, p_ListSize int)
+RETURNS TABLE (Date timestamp, CallDescription varchar, CallType varchar, CallNumber varchar, CallID int) LANGUAGE sql AS $$
+	SELECT c.Date, c.Description, c.CallType, c.CallNumber, c.CallID FROM SCCalls c JOIN ARCustomers l ON l.CustomerID = c.LocationID
+	WHERE c.ItemID = p_ItemID AND c.EquipmentID IS NULL
+		AND (l.CustomerID = p_CustomerID OR (p_IsMasterMode = 1 AND l.LocationID = p_CustomerID))
+	ORDER BY c.Date DESC, c.CallID DESC
+	LIMIT NULLIF(p_ListSize, 0);
+$$;
+
+-- Creates or replaces the primary note of the equipment with this number.
+CREATE FUNCTION einfo_AssetMngmt_SetPrimaryNote(p_equipmentNumber varchar, p_primaryNote varchar, p_creatorId varchar,
+	p_updatorId varchar) RETURNS void LANGUAGE sql AS $$
+	INSERT INTO SCEquipmentNotes AS n (EquipmentID, Note, CreatorID, UpdatorID)
+	SELECT e.EquipmentID, p_primaryNote, p_creatorId, p_updatorId FROM SCEquipments e WHERE e.EquipmentNumber = p_equipmentNumber
+	ON CONFLICT (EquipmentID) DO UPDATE SET Note = EXCLUDED.Note, UpdatorID = EXCLUDED.UpdatorID, LastUpdate = now();
+$$;
+
+-- The customer's equipment counted per item (model), and its serviceable contract items counted per item.
+CREATE FUNCTION einfo_AssetMngmt_GetEquipmentMix(p_CustomerID int, p_IsMasterMode int)
+RETURNS TABLE (ItemID int, Item varchar, Description varchar, Count int) LANGUAGE sql AS $$
+	SELECT i.ItemID, i.Item, i.Description, count(*)::int
+	FROM einfo_AssetMngmt_CustomerEquipment(p_CustomerID, p_IsMasterMode) e JOIN ICItems i ON i.ItemID = e.ItemID
+	GROUP BY i.ItemID, i.Item, i.Description ORDER BY count(*) DESC, i.Item;
+$$;
+
+CREATE FUNCTION einfo_AssetMngmt_GetServiceableItemMix(p_CustomerID int, p_IsMasterMode int)
+RETURNS TABLE (ItemID int, Item varchar, Description varchar, Count int) LANGUAGE sql AS $$
+	SELECT s.ItemID, s.Item, s.Description, count(*)::int
+	FROM Web_CustomerServiceableItemDetail(p_CustomerID, p_IsMasterMode, 'NONE', '', 0) s
+	GROUP BY s.ItemID, s.Item, s.Description ORDER BY count(*) DESC, s.Item;
+$$;
+
+-- The customer's equipment of one item (model): the drill-down of the mix.
+CREATE FUNCTION einfo_AssetMngmt_GetEquipmentMixItems(p_CustomerID int, p_IsMasterMode int, p_Item varchar)
+RETURNS TABLE (EquipmentID int, EquipmentNumber varchar, SerialNumber varchar, Address varchar, City varchar, State varchar,
+	Zip varchar, LocationRemarks varchar, Contact text, ContactPhone varchar, Item varchar, Description varchar,
+	CustomerNumber varchar, CustomerName varchar) LANGUAGE sql AS $$
+	SELECT d.EquipmentID, d.EquipmentNumber, d.SerialNumber, d.Address, d.City, d.State, d.Zip, d.LocationRemarks, d.Contact,
+		d.ContactPhone, d.Item, d.Description, d.CustomerNumber, d.CustomerName
+	FROM Web_CustomerEquipmentDetail(p_CustomerID, p_IsMasterMode, 'NONE', '', NULL) d WHERE d.Item = p_Item;
+$$;
+
+-- Where the customer may move equipment: itself, its master customer and the master's other locations.
+CREATE FUNCTION einfo_AssetMngmt_GetEquipmentMoveLocs(p_CustomerID int)
+RETURNS TABLE (LocationID int, Location text, CustomerID int) LANGUAGE sql AS $$
+	SELECT c.CustomerID, c.CustomerName || COALESCE(', ' || c.Address, '') || COALESCE(', ' || c.City, ''), c.CustomerID
+	FROM ARCustomers c, (SELECT COALESCE(x.LocationID, x.CustomerID) AS m FROM ARCustomers x WHERE x.CustomerID = p_CustomerID) o
+	WHERE c.CustomerID IN (p_CustomerID, o.m) OR c.LocationID = o.m
+	ORDER BY c.CustomerName, c.CustomerID;
+$$;
+
+-- A move order of the customer's equipment to a location, under the id it was given (its number is the id).
+CREATE FUNCTION Web_InsertMoveOrder(ChangeOrderID int, CustomerID int, EquipmentID int, TargetLocationID int,
+	TargetRemarks varchar, MovedBy varchar, MoveDate varchar, MoveNotes varchar) RETURNS void LANGUAGE sql AS $$
+	INSERT INTO SHChangeOrders (ChangeOrderID, ChangeOrderNumber, CustomerID, EquipmentID, TargetLocationID, TargetRemarks,
+		MovedBy, MoveDate, MoveNotes)
+	SELECT $1, $1::varchar, $2, e.EquipmentID, $4, $5, $6, $7::timestamp, $8
+	FROM einfo_AssetMngmt_CustomerEquipment($2, 0) e WHERE e.EquipmentID = $3;
+$$;
+
+-- The customer's move orders, newest first: the open ones, or all; RowCount 0 = every one.
+CREATE FUNCTION einfo_AssetMngmt_GetEquipmentMove(p_RowCount int, p_CustomerID int, p_ShowAllOrders int)
+RETURNS TABLE (ChangeOrderNumber varchar, EquipmentNumber varchar, MovedBy varchar, MoveDate timestamp, TargetLocation varchar,
+	Status varchar) LANGUAGE sql AS $$
+	SELECT o.ChangeOrderNumber, e.EquipmentNumber, o.MovedBy, o.MoveDate, l.CustomerName, o.Status
+	FROM SHChangeOrders o JOIN SCEquipments e ON e.EquipmentID = o.EquipmentID LEFT JOIN ARCustomers l ON l.CustomerID = o.TargetLocationID
+	WHERE o.CustomerID = p_CustomerID AND (p_ShowAllOrders = 1 OR o.Status = 'Open')
+	ORDER BY o.ChangeOrderID DESC
+	LIMIT NULLIF(p_RowCount, 0);
+$$;
+
+-- Two call shapes. MeterSearchType 1 (the dashboard; the 2nd argument is the master customer id, 0 if none): the
+-- counts of meters due and of all meters. 2 (due) or 3 (all), the 2nd argument is master mode: the meters of the
+-- customer's equipment matching the search text, each with its last reading and whether it is due.
+CREATE FUNCTION Web_GetMeterInfo(p_CustomerID int, p_IsMasterMode int, p_MeterSearchType int, p_SearchText varchar)
+RETURNS SETOF refcursor LANGUAGE plpgsql AS $$
+DECLARE
+	c refcursor;
+	master int := CASE WHEN p_IsMasterMode <> 0 THEN 1 ELSE 0 END;
+BEGIN
+	IF p_MeterSearchType = 1 THEN
+		OPEN c FOR SELECT count(*) FILTER (WHERE v.MeterIsDue = 1)::int AS MetersDue, count(*)::int AS MetersAll
+			FROM MTMeterInfo v WHERE v.EquipmentID IN (SELECT e.EquipmentID FROM einfo_AssetMngmt_CustomerEquipment(
+				CASE WHEN p_IsMasterMode <> 0 THEN p_IsMasterMode ELSE p_CustomerID END, master) e);
+	ELSE
+		OPEN c FOR SELECT v.* FROM MTMeterInfo v
+			WHERE v.EquipmentID IN (SELECT e.EquipmentID FROM einfo_AssetMngmt_CustomerEquipment(p_CustomerID, master) e)
+				AND (p_MeterSearchType <> 2 OR v.MeterIsDue = 1)
+				AND (COALESCE(p_SearchText, '') = '' OR v.EquipmentNumber ILIKE p_SearchText OR v.SerialNumber ILIKE p_SearchText
+					OR v.Item ILIKE p_SearchText OR v.Description ILIKE p_SearchText OR v.LocationNotes ILIKE p_SearchText)
+			ORDER BY v.EquipmentNumber, v.EquipmentID, v.MeterID;
+	END IF;
+	RETURN NEXT c;
+END
+$$;
+
+-- An e-mailed meter-reading access code (always one row): its customer and request contact, whether it is valid
+-- (known and not expired) and whether it has expired.
+CREATE FUNCTION WEB_MTMeterRequest_ReadAccessCode(p_AccessCode varchar)
+RETURNS TABLE (CustomerID int, MeterReadingRequestContactID int, IsValid int, Expired int) LANGUAGE sql AS $$
+	SELECT r.CustomerID, r.MeterReadingRequestContactID, CASE WHEN r.ExpireDate > now() THEN 1 ELSE 0 END,
+		CASE WHEN r.ExpireDate <= now() THEN 1 ELSE 0 END
+	FROM (SELECT 1) one LEFT JOIN MTMeterReadingRequestContacts r ON r.AccessCode = p_AccessCode;
+$$;
+
+-- The customers (locations) the contact is linked to, with the contact's rights on each.
+-- shared: issue 8 (locations) owns it; the equipment page reads it to know a company customer's staff
+CREATE FUNCTION einfo_Contact_Location_List(p_ContactID int)
+RETURNS TABLE (CustomerID int, CustomerName varchar, Display text, CustomerNumber varchar, WebFeatures int) LANGUAGE sql AS $$
+	SELECT c.CustomerID, c.CustomerName, c.CustomerNumber || ' - ' || c.CustomerName, c.CustomerNumber, cc.WebFeatures
+	FROM ARCustomerContact cc JOIN ARCustomers c ON c.CustomerID = cc.CustomerID
+	WHERE cc.ContactID = p_ContactID
+	ORDER BY c.CustomerName;
+$$;
 
 ------------------------------------------------------------------------------------------------------------------
 -- Service calls and the notifications inbox (ServiceController calls side, NotificationController; issue 12)

@@ -232,6 +232,358 @@ INSERT INTO CoCurrencies (CurrencyID, Currency, Symbol) VALUES (1, 'USD', '$') O
 ------------------------------------------------------------------------------------------------------------------
 -- Equipment, meters, move orders, QR labels (ServiceController equipment side; issue 11)
 ------------------------------------------------------------------------------------------------------------------
+-- The master (bill-to) customer a location belongs to (ServiceController.Equipments POST reads it in master mode).
+-- shared: owned by issue 8
+ALTER TABLE ARCustomers ADD COLUMN IF NOT EXISTS LocationID int;
+
+-- Items (an equipment's model item; serviceable items on contracts).
+-- shared: owned by issue 13
+CREATE TABLE IF NOT EXISTS ICItems (
+	ItemID serial PRIMARY KEY,
+	Item varchar(32) NOT NULL,
+	Description varchar(255),
+	Serialized int NOT NULL DEFAULT 0
+);
+
+-- Makes and models, with the model's meter-reading instructions.
+CREATE TABLE IF NOT EXISTS ICModels (
+	ModelID serial PRIMARY KEY,
+	Make varchar(50),
+	Model varchar(50) NOT NULL,
+	MeterInstructions varchar(1000)
+);
+
+-- Equipment: owned by a customer, placed at a location (another customer row; NULL = the customer itself).
+CREATE TABLE IF NOT EXISTS SCEquipments (
+	EquipmentID serial PRIMARY KEY,
+	EquipmentNumber varchar(32) NOT NULL,
+	SerialNumber varchar(50),
+	ItemID int REFERENCES ICItems (ItemID),
+	ModelID int REFERENCES ICModels (ModelID),
+	CustomerID int NOT NULL REFERENCES ARCustomers (CustomerID),
+	LocationID int REFERENCES ARCustomers (CustomerID),
+	BillToID int,
+	BillCodeID int,
+	LocationRemarks varchar(255),
+	ContactID int REFERENCES CMContacts (ContactID),
+	DecisionMakerID int REFERENCES CMContacts (ContactID),
+	InstallDate timestamp,
+	WarrantyExpDate timestamp,
+	Active int NOT NULL DEFAULT 1
+);
+
+-- The equipment's primary note.
+CREATE TABLE IF NOT EXISTS SCEquipmentNotes (
+	EquipmentID int PRIMARY KEY REFERENCES SCEquipments (EquipmentID),
+	Note text,
+	CreatorID varchar(8),
+	UpdatorID varchar(8),
+	CreateDate timestamp NOT NULL DEFAULT now(),
+	LastUpdate timestamp NOT NULL DEFAULT now()
+);
+
+-- Service contracts and what they cover: equipment, or a serviceable item (with its serial number and location).
+CREATE TABLE IF NOT EXISTS SCBillCodes (
+	BillCodeID serial PRIMARY KEY,
+	BillCode varchar(32) NOT NULL,
+	Description varchar(255)
+);
+
+CREATE TABLE IF NOT EXISTS SCContracts (
+	ContractID serial PRIMARY KEY,
+	ContractNumber varchar(32) NOT NULL,
+	CustomerID int NOT NULL REFERENCES ARCustomers (CustomerID),
+	BillCodeID int REFERENCES SCBillCodes (BillCodeID),
+	StartDate timestamp NOT NULL,
+	ExpDate timestamp NOT NULL,
+	Contact varchar(100),
+	Phone varchar(32),
+	Fax varchar(32),
+	PONumber varchar(32),
+	Activated int NOT NULL DEFAULT 1,
+	Terminated int NOT NULL DEFAULT 0,
+	Active int NOT NULL DEFAULT 1
+);
+
+CREATE TABLE IF NOT EXISTS SCContractDetails (
+	ContractDetailID serial PRIMARY KEY,
+	ContractID int NOT NULL REFERENCES SCContracts (ContractID),
+	EquipmentID int REFERENCES SCEquipments (EquipmentID),
+	ItemID int REFERENCES ICItems (ItemID),
+	LocationID int REFERENCES ARCustomers (CustomerID),
+	SerialNumber varchar(50),
+	BillCodeID int REFERENCES SCBillCodes (BillCodeID),
+	StartDate timestamp,
+	EndDate timestamp
+);
+
+-- The contract in force today on a contract line (activated, not terminated, within its dates); its status text.
+CREATE FUNCTION SC_ContractInForce(vi_ContractID int, vd_StartDate timestamp, vd_EndDate timestamp) RETURNS boolean
+LANGUAGE sql AS $$
+	SELECT EXISTS (SELECT 1 FROM SCContracts c WHERE c.ContractID = vi_ContractID AND c.Active = 1 AND c.Activated = 1
+		AND c.Terminated = 0 AND current_date BETWEEN COALESCE(vd_StartDate, c.StartDate)::date AND COALESCE(vd_EndDate, c.ExpDate)::date);
+$$;
+
+CREATE FUNCTION SC_ContractStatus(vi_ContractID int) RETURNS varchar LANGUAGE sql AS $$
+	SELECT CASE WHEN c.Terminated = 1 THEN 'Terminated' WHEN c.Active = 0 THEN 'Inactive' WHEN c.Activated = 0 THEN 'Pending'
+		WHEN c.ExpDate::date < current_date THEN 'Expired' ELSE 'Active' END::varchar
+	FROM SCContracts c WHERE c.ContractID = vi_ContractID;
+$$;
+
+-- Service calls on equipment and items (what the equipment's service history reads).
+-- shared: owned by issue 12
+CREATE TABLE IF NOT EXISTS SCCalls (
+	CallID serial PRIMARY KEY,
+	CallNumber varchar(32) NOT NULL,
+	Date timestamp NOT NULL DEFAULT now(),
+	Description varchar(2000),
+	CallType varchar(50),
+	Status varchar(3) NOT NULL DEFAULT 'P',
+	EquipmentID int,
+	ItemID int,
+	LocationID int,
+	ContractID int
+);
+
+-- Meters of the equipment: the last reading posted to each, when the next is due, and the rules its readings are
+-- checked against (Digits: the display's width, so it rolls over at 10^Digits; MaxDailyVolume: the sanity limit).
+-- A virtual meter is not read: it is the sum of the equipment's other meters.
+CREATE TABLE IF NOT EXISTS MTMeters (
+	MeterID serial PRIMARY KEY,
+	EquipmentID int NOT NULL REFERENCES SCEquipments (EquipmentID),
+	MeterType varchar(32) NOT NULL,
+	Description varchar(100),
+	IsRequired int NOT NULL DEFAULT 1,
+	IsVirtual int NOT NULL DEFAULT 0,
+	Digits int,
+	MaxDailyVolume int,
+	ReadIntervalDays int NOT NULL DEFAULT 30,
+	NextReadingDate timestamp,
+	LastReadingDate timestamp,
+	LastDisplay numeric(18,6),
+	LastActual numeric(18,6),
+	LastIsEstimate int NOT NULL DEFAULT 0,
+	Active int NOT NULL DEFAULT 1
+);
+
+-- Readings come in groups: all the meters of one equipment read on one date.
+CREATE TABLE IF NOT EXISTS MTMeterReadingGroups (
+	MeterReadingGroupID serial PRIMARY KEY,
+	EquipmentID int NOT NULL REFERENCES SCEquipments (EquipmentID),
+	MeterSourceID int,
+	ReadingDate timestamp NOT NULL,
+	OverrideBillingDate timestamp,
+	ReferenceID int,
+	Reference varchar(50),
+	SubReference varchar(50),
+	TransactionTypeID int,
+	IsValid int NOT NULL DEFAULT 1,
+	UsedByWarranty int NOT NULL DEFAULT 0,
+	UpdatorID varchar(8),
+	CreateDate timestamp NOT NULL DEFAULT now()
+);
+
+CREATE TABLE IF NOT EXISTS MTMeterReadings (
+	MeterReadingID serial PRIMARY KEY,
+	MeterReadingGroupID int NOT NULL REFERENCES MTMeterReadingGroups (MeterReadingGroupID),
+	MeterID int NOT NULL REFERENCES MTMeters (MeterID),
+	Display numeric(18,6),
+	Actual numeric(18,6),
+	Credits int,
+	Remarks varchar(255),
+	IsValidForBilling int NOT NULL DEFAULT 1,
+	IsEstimate int NOT NULL DEFAULT 0,
+	IsOverEstimate int NOT NULL DEFAULT 0,
+	OverriddenID int,
+	WasReset int NOT NULL DEFAULT 0,
+	ResetValue int NOT NULL DEFAULT 0,
+	IsRollOver int NOT NULL DEFAULT 0,
+	IsValid int NOT NULL DEFAULT 1,
+	UpdatorID varchar(8)
+);
+
+-- The equipment's history: here the reading groups posted to it.
+CREATE TABLE IF NOT EXISTS SCEquipmentHistory (
+	EquipmentHistoryID serial PRIMARY KEY,
+	EquipmentID int NOT NULL REFERENCES SCEquipments (EquipmentID),
+	Date timestamp NOT NULL,
+	MeterReadingGroupID int REFERENCES MTMeterReadingGroups (MeterReadingGroupID),
+	Mode int,
+	UserID varchar(8)
+);
+
+-- Meter-reading requests e-mailed by the meter agent: to whom (a customer), with which access code, until when,
+-- and for which equipment.
+CREATE TABLE IF NOT EXISTS MTMeterReadingRequestContacts (
+	MeterReadingRequestContactID serial PRIMARY KEY,
+	CustomerID int NOT NULL REFERENCES ARCustomers (CustomerID),
+	ContactID int REFERENCES CMContacts (ContactID),
+	AccessCode varchar(50) NOT NULL UNIQUE,
+	ExpireDate timestamp NOT NULL
+);
+
+CREATE TABLE IF NOT EXISTS MTMeterReadingRequestEquipments (
+	MeterReadingRequestContactID int NOT NULL REFERENCES MTMeterReadingRequestContacts (MeterReadingRequestContactID),
+	EquipmentID int NOT NULL REFERENCES SCEquipments (EquipmentID),
+	PRIMARY KEY (MeterReadingRequestContactID, EquipmentID)
+);
+
+-- Equipment move (change) orders; the id comes from Co_GetCounter('SHChangeOrders', 'ChangeOrderID').
+CREATE TABLE IF NOT EXISTS SHChangeOrders (
+	ChangeOrderID int PRIMARY KEY,
+	ChangeOrderNumber varchar(32) NOT NULL,
+	CustomerID int NOT NULL REFERENCES ARCustomers (CustomerID),
+	EquipmentID int NOT NULL REFERENCES SCEquipments (EquipmentID),
+	TargetLocationID int REFERENCES ARCustomers (CustomerID),
+	TargetRemarks varchar(255),
+	MovedBy varchar(100),
+	MoveDate timestamp,
+	MoveNotes varchar(2000),
+	Status varchar(20) NOT NULL DEFAULT 'Open',
+	CreateDate timestamp NOT NULL DEFAULT now()
+);
+
+-- The oldest meter reading date the portal accepts, in days back (EquipmentList reads it as a number).
+DO $$ BEGIN
+	IF (SELECT r.rs_Value FROM Co_GetRegValue(0, 'Config\e-info', 'LimitPreviousDaysForMeterReadings', NULL, NULL) r) IS NULL THEN
+		PERFORM Co_SetRegValue('admin', 0, 'Config\e-info', 'LimitPreviousDaysForMeterReadings', 'I4', '30');
+	END IF;
+END $$;
+
+-- The company's own customer rows (the dealer itself): their contacts are the dealer's staff.
+-- shared: owned by issue 8
+ALTER TABLE ARCustomers ADD COLUMN IF NOT EXISTS CompanyCustomer int NOT NULL DEFAULT 0;
+
+-- One row per meter that is read (not virtual), with its equipment, location, model and last posted reading; due
+-- when its next reading date has come, overdue when it has passed. What the meter pages and the agent list show.
+CREATE OR REPLACE VIEW MTMeterInfo AS
+SELECT e.EquipmentID, e.EquipmentNumber, e.SerialNumber, l.Address, l.City, l.State, l.Zip,
+	trim(COALESCE(ct.FirstName, '') || ' ' || COALESCE(ct.LastName, '')) AS Contact, ct.Phone1 AS ContactPhone,
+	i.Item, i.Description, l.CustomerNumber, l.CustomerName, md.Make, md.Model, e.LocationRemarks AS LocationNotes,
+	md.MeterInstructions AS ModelMeterInstructions, m.MeterID, m.Description AS MeterDescription, m.MeterType,
+	m.LastReadingDate AS LastMeterDate, m.LastActual AS LastMeterActual, m.LastDisplay AS LastMeterDisplay,
+	m.LastIsEstimate AS IsEstimate, m.IsRequired,
+	CASE WHEN m.NextReadingDate::date <= current_date THEN 1 ELSE 0 END AS MeterIsDue,
+	CASE WHEN m.NextReadingDate::date < current_date THEN 1 ELSE 0 END AS MeterIsOverDue
+FROM MTMeters m JOIN SCEquipments e ON e.EquipmentID = m.EquipmentID
+	JOIN ARCustomers l ON l.CustomerID = COALESCE(e.LocationID, e.CustomerID)
+	LEFT JOIN ICItems i ON i.ItemID = e.ItemID LEFT JOIN ICModels md ON md.ModelID = e.ModelID
+	LEFT JOIN CMContacts ct ON ct.ContactID = e.ContactID
+WHERE m.Active = 1 AND m.IsVirtual = 0 AND e.Active = 1;
+
+-- The meters whose readings were requested from the request contact (the agent page), one equipment's rows together.
+CREATE FUNCTION agnt_MTMeterRequestList(RequestMethodID int, MeterReadingRequestContactID int, TaskID int)
+RETURNS SETOF MTMeterInfo LANGUAGE sql AS $$
+	SELECT v.* FROM MTMeterInfo v
+	WHERE v.EquipmentID IN (SELECT r.EquipmentID FROM MTMeterReadingRequestEquipments r
+		WHERE r.MeterReadingRequestContactID = $2)
+	ORDER BY v.EquipmentNumber, v.EquipmentID, v.MeterID;
+$$;
+
+-- Checks a display reading of a meter for a date against the meter's last posted reading. Severity types: 2 lower
+-- than the last reading (no rollover), 5 a date in the future, 6 more digits than the display has, 7 no such meter.
+-- A lower reading is a rollover when reading on through the top of the display (10^Digits) is less than half its
+-- range. Past the sanity check (more than MaxDailyVolume a day since the last reading) it is valid but flagged.
+CREATE FUNCTION MT_MeterReadings_Validate_Ex(vi_MeterID int, vi_MeterReadingID int, vd_Display numeric, vb_CalcRollover int,
+	INOUT rd_Actual numeric, vd_Date date, vb_IsEstimate int, INOUT rb_IsValid int, INOUT ri_Severity int,
+	INOUT rb_WithinSanityCheck int, INOUT ri_SeverityType int, INOUT rb_IsRollOver int)
+LANGUAGE plpgsql AS $$
+DECLARE
+	m MTMeters;
+	top numeric;
+BEGIN
+	rd_Actual := vd_Display;
+	ri_Severity := 0;
+	ri_SeverityType := 0;
+	rb_WithinSanityCheck := 1;
+	rb_IsRollOver := 0;
+	SELECT * INTO m FROM MTMeters x WHERE x.MeterID = vi_MeterID;
+	top := power(10::numeric, m.Digits);
+	IF NOT FOUND THEN
+		ri_SeverityType := 7;
+	ELSIF vd_Date > current_date THEN
+		ri_SeverityType := 5;
+	ELSIF vd_Display >= top THEN
+		ri_SeverityType := 6;
+	ELSIF vd_Display < m.LastDisplay THEN
+		IF vb_CalcRollover = 1 AND top - m.LastDisplay + vd_Display < top / 2 THEN
+			rb_IsRollOver := 1;
+			rd_Actual := m.LastActual + top - m.LastDisplay + vd_Display;
+		ELSE
+			ri_SeverityType := 2;
+		END IF;
+	ELSIF m.LastDisplay IS NOT NULL THEN
+		rd_Actual := m.LastActual + vd_Display - m.LastDisplay;
+	END IF;
+	IF ri_SeverityType = 0 AND rd_Actual - m.LastActual > m.MaxDailyVolume * greatest(vd_Date - m.LastReadingDate::date, 1) THEN
+		rb_WithinSanityCheck := 0;
+		ri_Severity := 1;
+	END IF;
+	IF ri_SeverityType > 0 THEN
+		ri_Severity := ri_SeverityType;
+	END IF;
+	rb_IsValid := CASE WHEN ri_SeverityType = 0 THEN 1 ELSE 0 END;
+END
+$$;
+
+-- A reading group (the header of one equipment's readings on one date); gives its id.
+CREATE FUNCTION MT_MeterReadingGroups_Insert(INOUT vi_MeterReadingGroupID int, vi_EquipmentID int, vi_MeterSourceID int,
+	vd_ReadingDate date, vd_OverrideBillingDate timestamp, vi_ReferenceID int, vs_Reference varchar, vs_SubReference varchar,
+	vi_TransactionTypeID int, vb_IsValid int, vb_UsedByWarranty int, vs_UpdatorID varchar)
+LANGUAGE sql AS $$
+	INSERT INTO MTMeterReadingGroups (EquipmentID, MeterSourceID, ReadingDate, OverrideBillingDate, ReferenceID, Reference,
+		SubReference, TransactionTypeID, IsValid, UsedByWarranty, UpdatorID)
+	VALUES (vi_EquipmentID, vi_MeterSourceID, vd_ReadingDate, vd_OverrideBillingDate, vi_ReferenceID, vs_Reference,
+		vs_SubReference, vi_TransactionTypeID, vb_IsValid, vb_UsedByWarranty, vs_UpdatorID)
+	RETURNING MeterReadingGroupID;
+$$;
+
+-- One reading of the group; a reading valid for billing is posted to its meter as the last one (unless a later one
+-- is there), which moves the meter's next reading date on. Contract-detail meters are not kept here.
+CREATE FUNCTION MT_MeterReadings_Insert(INOUT vi_MeterReadingID int, vi_MeterReadingGroupID int, vi_MeterID int,
+	vd_Display numeric, vd_Actual numeric, vd_Credits int, vs_Remarks varchar, vb_IsValidForBilling int, vb_IsEstimate int,
+	vb_IsOverEstimate int, vi_OverriddenID int, vb_WasReset int, vb_ResetValue int, vb_IsRollOver int, vb_IsValid int,
+	vs_UpdatorID varchar, vb_PostGeneral int, vb_PostToMTMeters int, vb_PostToSCContractDetailMeters int)
+LANGUAGE plpgsql AS $$
+BEGIN
+	INSERT INTO MTMeterReadings (MeterReadingGroupID, MeterID, Display, Actual, Credits, Remarks, IsValidForBilling, IsEstimate,
+		IsOverEstimate, OverriddenID, WasReset, ResetValue, IsRollOver, IsValid, UpdatorID)
+	VALUES (vi_MeterReadingGroupID, vi_MeterID, vd_Display, vd_Actual, vd_Credits, vs_Remarks, vb_IsValidForBilling, vb_IsEstimate,
+		vb_IsOverEstimate, vi_OverriddenID, vb_WasReset, vb_ResetValue, vb_IsRollOver, vb_IsValid, vs_UpdatorID)
+	RETURNING MeterReadingID INTO vi_MeterReadingID;
+	IF vb_PostToMTMeters = 1 AND vb_IsValidForBilling = 1 AND vd_Actual IS NOT NULL THEN
+		UPDATE MTMeters m SET LastReadingDate = g.ReadingDate, LastDisplay = vd_Display, LastActual = vd_Actual,
+			LastIsEstimate = vb_IsEstimate, NextReadingDate = g.ReadingDate + m.ReadIntervalDays * interval '1 day'
+		FROM MTMeterReadingGroups g
+		WHERE g.MeterReadingGroupID = vi_MeterReadingGroupID AND m.MeterID = vi_MeterID
+			AND (m.LastReadingDate IS NULL OR m.LastReadingDate <= g.ReadingDate);
+	END IF;
+END
+$$;
+
+CREATE FUNCTION MT_MeterReadingGroup_PostToEquipmentHistory(vi_EquipmentID int, vi_MeterReadingGroupID int, vd_Date date,
+	vs_UserID varchar, vi_Mode int) RETURNS void LANGUAGE sql AS $$
+	INSERT INTO SCEquipmentHistory (EquipmentID, Date, MeterReadingGroupID, Mode, UserID)
+	VALUES (vi_EquipmentID, vd_Date, vi_MeterReadingGroupID, vi_Mode, vs_UserID);
+$$;
+
+-- The equipment's virtual meters read, in the group, the sum of its read meters' valid readings.
+CREATE FUNCTION MT_CalculateVirtuals(vi_MeterReadingGroupID int, ri_VirtualSeverity varchar, rb_VirtualIsValid varchar,
+	rb_VirtualWithinSanityCheck varchar, ri_VirtualSeverityType varchar) RETURNS void LANGUAGE plpgsql AS $$
+DECLARE
+	g MTMeterReadingGroups;
+	total numeric;
+	v int;
+BEGIN
+	SELECT * INTO g FROM MTMeterReadingGroups x WHERE x.MeterReadingGroupID = vi_MeterReadingGroupID;
+	SELECT sum(r.Actual) INTO total FROM MTMeterReadings r JOIN MTMeters m ON m.MeterID = r.MeterID
+	WHERE r.MeterReadingGroupID = vi_MeterReadingGroupID AND m.IsVirtual = 0 AND r.IsValidForBilling = 1;
+	FOR v IN SELECT m.MeterID FROM MTMeters m WHERE m.EquipmentID = g.EquipmentID AND m.IsVirtual = 1 AND m.Active = 1 AND total IS NOT NULL LOOP
+		PERFORM MT_MeterReadings_Insert(NULL, vi_MeterReadingGroupID, v, total, total, NULL, '', 1, 0, 0, NULL, 0, 0, 0, 1,
+			g.UpdatorID, 1, 1, 0);
+	END LOOP;
+END
+$$;
 
 ------------------------------------------------------------------------------------------------------------------
 -- Service calls and the notifications inbox (ServiceController calls side, NotificationController; issue 12)

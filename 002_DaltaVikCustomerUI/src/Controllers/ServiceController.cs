@@ -522,12 +522,14 @@ namespace DaltaVik.CustomerUI.Controllers
         public ActionResult Meters(Models.EquipmentList list)
         {
             bool bAllPosted = true;
+            InitLegacyEInfoState();
 
             foreach (var eq in list.Equipments)
             {
                 if (eq.PostMeters() == false)
                     bAllPosted = false;
             }
+            ClearLegacyEInfoState();
 
             if (!bAllPosted)
                 return View(list);
@@ -630,6 +632,10 @@ namespace DaltaVik.CustomerUI.Controllers
             catch (System.ApplicationException ex)
             {
                 _ = ex.Message;
+            }
+            finally
+            {
+                ClearLegacyEInfoState();
             }
 
             return Json(responses, JsonRequestBehavior.AllowGet);
@@ -863,10 +869,6 @@ namespace DaltaVik.CustomerUI.Controllers
             {
                 returner.IsSuccess = false;
                 return returner;
-            }
-            finally
-            {
-                ClearLegacyEInfoState();
             }
 
             return returner;

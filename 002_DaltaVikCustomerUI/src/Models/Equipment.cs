@@ -61,7 +61,7 @@ namespace DaltaVik.CustomerUI.Models
         public int SelectionID { get; set; }
         public bool ItemIsSerialized { get; set; }
         public string PrimaryNote { get; set; }
-        public System.Collections.Generic.List<MeterReading> MeterReadings = new System.Collections.Generic.List<MeterReading>();
+        public System.Collections.Generic.List<MeterReading> MeterReadings { get; set; } = new System.Collections.Generic.List<MeterReading>();
         public System.Collections.Generic.List<ServiceCall> ServiceHistory = new System.Collections.Generic.List<ServiceCall>();
 
         public Equipment()

@@ -356,7 +356,7 @@ namespace DaltaVik.CustomerUI.Models
 
 					// Meter field.
 					MeterReading meter = new MeterReading();
-					meter.MeterReadingID = results.NZFieldValueID("MeterID");
+					meter.MeterID = results.NZFieldValueID("MeterID");
 					meter.EquipmentID = eqp.EquipmentID;
 					meter.MeterDescription = results.NZFieldValueString("MeterDescription");
 					meter.MeterType = results.NZFieldValueString("MeterType");
@@ -487,7 +487,7 @@ namespace DaltaVik.CustomerUI.Models
 
 						// Meter info.
 						MeterReading meter = new MeterReading();
-						meter.MeterReadingID = results.NZFieldValueID("MeterID");
+						meter.MeterID = results.NZFieldValueID("MeterID");
 						meter.EquipmentID = eqp.EquipmentID;
 						meter.MeterDescription = results.NZFieldValueString("MeterDescription");
 						meter.MeterType = results.NZFieldValueString("MeterType");

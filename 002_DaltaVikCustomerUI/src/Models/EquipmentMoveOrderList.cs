@@ -27,7 +27,7 @@ namespace DaltaVik.CustomerUI.Models
             strSQL.Append("EXEC einfo_AssetMngmt_GetEquipmentMove [@RowCount], [@CustomerID], [@ShowAllOrders]");
             strSQL.addInt("@RowCount", 0);
             strSQL.addInt("@CustomerID", intCustomerID);
-            strSQL.addBool("@ShowAllOrders", listMode == 2);
+            strSQL.addBool("@ShowAllOrders", listMode == EquipmentMoveOrderListMode.All);
 
             Results rs;
             if (Connection.ExecuteSQLStringWithRs(strSQL, out rs))
