@@ -190,5 +190,35 @@ namespace Tests.Site
 			sKey = System.Net.WebUtility.HtmlDecode(sKey.Substring(0, sKey.IndexOf('"')));
 			Assert.Equal("einfo-mobile:" + user.CustomerID, SiteHost.Call(typeof(EquipmentTests), "DecryptKey", sKey));
 		}
+	
+		[Fact]
+		public void A_move_order_is_saved_for_a_location_of_the_customer_and_listed_while_open_then_only_among_all()
+		{
+			SignedIn user = new SignedIn();
+			Item(out int iItemID);
+			string sNumber = Portal.Unique("EQM");
+			int iEquipmentID = Equipment(user.CustomerID, sNumber, iItemID);
+			string sBranch = Portal.Unique("Branch");
+			int iBranchID = Id("INSERT INTO ARCustomers (CustomerNumber, CustomerName, City, LocationID) VALUES ('" + Portal.Unique("C") + "', '" + sBranch + "', 'Shelbyville', " + user.CustomerID + ") RETURNING CustomerID");
+
+			string sForm = user.Browser.Get("/Service/EquipmentMoveOrder").Body;
+			Assert.Contains("<option value=\"" + iEquipmentID + "\">" + sNumber, sForm);
+			Assert.Contains("<option value=\"" + iBranchID + "\">" + sBranch + ", Shelbyville</option>", sForm);
+			Assert.Contains("name=\"RequestorName\" value=\"Pat Lee\" readonly", sForm);
+
+			Response saved = user.Browser.Post("/Service/EquipmentMoveOrder", "EquipmentID", iEquipmentID.ToString(), "LocationID", iBranchID.ToString(),
+				"LocationRemarks", "Room 4", "RequestorName", "Pat Lee", "RequestDate.Date", DateTime.Today.ToString("M/d/yyyy"), "RequestNote", "Before Friday");
+			Assert.Equal("/Service/EquipmentMoveHistory?Mode=1", saved.Header("Location"));
+			Assert.Equal("Room 4|Before Friday|" + DateTime.Today.ToString("yyyy-MM-dd"),
+				Sql("SELECT TargetRemarks || '|' || MoveNotes || '|' || to_char(MoveDate, 'YYYY-MM-DD') FROM SHChangeOrders WHERE EquipmentID = " + iEquipmentID));
+
+			string sOpen = user.Browser.Get("/Service/EquipmentMoveHistory?Mode=1").Body;
+			Assert.Contains("<td>" + sNumber + "</td><td>Pat Lee</td>", sOpen);
+			Assert.Contains("<td>" + sBranch + "</td><td>Open</td>", sOpen);
+
+			Sql("UPDATE SHChangeOrders SET Status = 'Completed' WHERE EquipmentID = " + iEquipmentID);
+			Assert.DoesNotContain(sNumber, user.Browser.Get("/Service/EquipmentMoveHistory?Mode=1").Body);
+			Assert.Contains("<td>" + sBranch + "</td><td>Completed</td>", user.Browser.Get("/Service/EquipmentMoveHistory?Mode=0").Body);
+		}
 	}
 }
