@@ -504,10 +504,23 @@ LANGUAGE sql AS $$
 	WHERE e.Active = 1 AND (p_CustomerID IN (e.CustomerID, l.CustomerID) OR (p_IsMasterMode = 1 AND l.LocationID = p_CustomerID));
 $$;
 
+-- The contract in force today on a contract line (activated, not terminated, within its dates); its status text.
+CREATE FUNCTION einfo_AssetMngmt_ContractInForce(p_ContractID int, p_StartDate timestamp, p_EndDate timestamp) RETURNS boolean
+LANGUAGE sql AS $$
+	SELECT EXISTS (SELECT 1 FROM SCContracts c WHERE c.ContractID = p_ContractID AND c.Active = 1 AND c.Activated = 1
+		AND c.Terminated = 0 AND current_date BETWEEN COALESCE(p_StartDate, c.StartDate)::date AND COALESCE(p_EndDate, c.ExpDate)::date);
+$$;
+
+CREATE FUNCTION einfo_AssetMngmt_ContractStatus(p_ContractID int) RETURNS varchar LANGUAGE sql AS $$
+	SELECT CASE WHEN c.Terminated = 1 THEN 'Terminated' WHEN c.Active = 0 THEN 'Inactive' WHEN c.Activated = 0 THEN 'Pending'
+		WHEN c.ExpDate::date < current_date THEN 'Expired' ELSE 'Active' END::varchar
+	FROM SCContracts c WHERE c.ContractID = p_ContractID;
+$$;
+
 -- Whether a contract line covers the equipment today.
 CREATE FUNCTION einfo_AssetMngmt_IsOnContract(p_EquipmentID int) RETURNS boolean LANGUAGE sql AS $$
 	SELECT EXISTS (SELECT 1 FROM SCContractDetails d WHERE d.EquipmentID = p_EquipmentID
-		AND SC_ContractInForce(d.ContractID, d.StartDate, d.EndDate));
+		AND einfo_AssetMngmt_ContractInForce(d.ContractID, d.StartDate, d.EndDate));
 $$;
 
 -- The customer's equipment: all ('NONE' or ''), on contract ('ON') or off contract ('OFF'), matching the search text
@@ -548,7 +561,7 @@ RETURNS TABLE (ItemID int, SerialNumber varchar, Address varchar, City varchar, 
 		JOIN ARCustomers l ON l.CustomerID = COALESCE(d.LocationID, k.CustomerID)
 	WHERE d.EquipmentID IS NULL
 		AND (p_CustomerID IN (k.CustomerID, l.CustomerID) OR (p_IsMasterMode = 1 AND l.LocationID = p_CustomerID))
-		AND (p_StatusFilterMode <> 'ON' OR SC_ContractInForce(d.ContractID, d.StartDate, d.EndDate))
+		AND (p_StatusFilterMode <> 'ON' OR einfo_AssetMngmt_ContractInForce(d.ContractID, d.StartDate, d.EndDate))
 		AND (COALESCE(p_ItemID, 0) = 0 OR i.ItemID = p_ItemID) AND (COALESCE(p_LocationID, 0) = 0 OR l.CustomerID = p_LocationID)
 		AND (COALESCE(p_SearchText, '') = '' OR i.Item ILIKE p_SearchText OR i.Description ILIKE p_SearchText
 			OR d.SerialNumber ILIKE p_SearchText)
@@ -560,7 +573,7 @@ CREATE FUNCTION einfo_AssetMngmt_ContractHeader(p_ContractDetailID int)
 RETURNS TABLE (ContractID int, ContractNumber varchar, StartDate timestamp, ExpDate timestamp, Contact varchar, Phone varchar,
 	Fax varchar, BillCode varchar, BillCodeDescription varchar, ContractStatus varchar) LANGUAGE sql AS $$
 	SELECT k.ContractID, k.ContractNumber, k.StartDate, k.ExpDate, k.Contact, k.Phone, k.Fax, b.BillCode, b.Description,
-		SC_ContractStatus(k.ContractID)
+		einfo_AssetMngmt_ContractStatus(k.ContractID)
 	FROM (SELECT 1) one LEFT JOIN SCContractDetails d ON d.ContractDetailID = p_ContractDetailID
 		LEFT JOIN SCContracts k ON k.ContractID = d.ContractID
 		LEFT JOIN SCBillCodes b ON b.BillCodeID = COALESCE(d.BillCodeID, k.BillCodeID);
@@ -572,7 +585,7 @@ RETURNS TABLE (ContractID int, ContractNumber varchar, StartDate timestamp, ExpD
 	Fax varchar, BillCode varchar, BillCodeDescription varchar, ContractStatus varchar) LANGUAGE sql AS $$
 	SELECT * FROM einfo_AssetMngmt_ContractHeader((SELECT d.ContractDetailID FROM SCContractDetails d
 		WHERE d.EquipmentID = p_EquipmentID AND (p_CallID = -100 OR d.ContractID = (SELECT c.ContractID FROM SCCalls c WHERE c.CallID = p_CallID))
-		ORDER BY SC_ContractInForce(d.ContractID, d.StartDate, d.EndDate) DESC, d.ContractDetailID DESC LIMIT 1));
+		ORDER BY einfo_AssetMngmt_ContractInForce(d.ContractID, d.StartDate, d.EndDate) DESC, d.ContractDetailID DESC LIMIT 1));
 $$;
 
 CREATE FUNCTION einfo_AssetMngmt_GetItemContractHeader(p_CustomerID int, p_IsMasterMode int, p_ItemID int, p_CallID int)
@@ -582,7 +595,7 @@ RETURNS TABLE (ContractID int, ContractNumber varchar, StartDate timestamp, ExpD
 		JOIN SCContracts k ON k.ContractID = d.ContractID JOIN ARCustomers l ON l.CustomerID = COALESCE(d.LocationID, k.CustomerID)
 		WHERE d.ItemID = p_ItemID AND d.EquipmentID IS NULL
 			AND (p_CustomerID IN (k.CustomerID, l.CustomerID) OR (p_IsMasterMode = 1 AND l.LocationID = p_CustomerID))
-		ORDER BY SC_ContractInForce(d.ContractID, d.StartDate, d.EndDate) DESC, d.ContractDetailID DESC LIMIT 1));
+		ORDER BY einfo_AssetMngmt_ContractInForce(d.ContractID, d.StartDate, d.EndDate) DESC, d.ContractDetailID DESC LIMIT 1));
 $$;
 
 -- The equipment's meter readings, newest first; ListSize 0 = all. MasterCustomerID <> 0 means master mode.

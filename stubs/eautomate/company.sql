@@ -317,19 +317,6 @@ CREATE TABLE IF NOT EXISTS SCContractDetails (
 	EndDate timestamp
 );
 
--- The contract in force today on a contract line (activated, not terminated, within its dates); its status text.
-CREATE FUNCTION SC_ContractInForce(vi_ContractID int, vd_StartDate timestamp, vd_EndDate timestamp) RETURNS boolean
-LANGUAGE sql AS $$
-	SELECT EXISTS (SELECT 1 FROM SCContracts c WHERE c.ContractID = vi_ContractID AND c.Active = 1 AND c.Activated = 1
-		AND c.Terminated = 0 AND current_date BETWEEN COALESCE(vd_StartDate, c.StartDate)::date AND COALESCE(vd_EndDate, c.ExpDate)::date);
-$$;
-
-CREATE FUNCTION SC_ContractStatus(vi_ContractID int) RETURNS varchar LANGUAGE sql AS $$
-	SELECT CASE WHEN c.Terminated = 1 THEN 'Terminated' WHEN c.Active = 0 THEN 'Inactive' WHEN c.Activated = 0 THEN 'Pending'
-		WHEN c.ExpDate::date < current_date THEN 'Expired' ELSE 'Active' END::varchar
-	FROM SCContracts c WHERE c.ContractID = vi_ContractID;
-$$;
-
 -- Service calls on equipment and items (what the equipment's service history reads).
 -- shared: owned by issue 12
 CREATE TABLE IF NOT EXISTS SCCalls (

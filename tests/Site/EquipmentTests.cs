@@ -72,6 +72,9 @@ namespace Tests.Site
 			Assert.DoesNotContain(sServiceable, sOff);
 
 			Assert.Contains(sServiceable, user.Browser.Get("/Service/EquipmentSearch?Text=Copier&IncludeItems=true").Body);
+			string sItemPage = user.Browser.Get("/Service/EquipmentViewByItemID/" + iServiceableID).Body;
+			Assert.Contains("ISN-1", sItemPage);
+			Assert.Contains("Full service", sItemPage);
 			string sNoItems = user.Browser.Get("/Service/EquipmentList?Mode=0&IncludeItems=false").Body;
 			Assert.Contains("/Service/EquipmentView/" + iOn + "\"", sNoItems);
 			Assert.DoesNotContain(sServiceable, sNoItems);
