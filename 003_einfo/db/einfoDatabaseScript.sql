@@ -489,6 +489,38 @@ $$;
 ------------------------------------------------------------------------------------------------------------------
 -- Users, my profile, legacy login upgrade, password change (UserManagementController; issue 9)
 ------------------------------------------------------------------------------------------------------------------
+-- The other contacts of the customers on which the parent contact manages users (FEATURE_MANAGE_USERS, 128), with
+-- those customers' numbers and names; inactive contacts only when asked for.
+CREATE FUNCTION einfo_Users_List(p_ParentContactID int, p_IncludeInactive int)
+RETURNS TABLE (ContactID int, FirstName varchar, LastName varchar, Email varchar, Phone1 varchar, Active int,
+	CustomerNumber text, CustomerName text) LANGUAGE sql AS $$
+	SELECT c.ContactID, c.FirstName, c.LastName, c.Email, c.Phone1, c.Active,
+		string_agg(DISTINCT cu.CustomerNumber, ', '), string_agg(DISTINCT cu.CustomerName, ', ')
+	FROM ARCustomerContact m JOIN ARCustomerContact l ON l.CustomerID = m.CustomerID AND l.ContactID <> m.ContactID
+		JOIN CMContacts c ON c.ContactID = l.ContactID JOIN ARCustomers cu ON cu.CustomerID = l.CustomerID
+	WHERE m.ContactID = p_ParentContactID AND m.WebFeatures & 128 <> 0 AND (p_IncludeInactive <> 0 OR c.Active <> 0)
+	GROUP BY c.ContactID
+	ORDER BY c.LastName, c.FirstName, c.ContactID;
+$$;
+
+-- The active contacts of the customer, and the contact given in any case (the contact pickers of orders and calls).
+CREATE FUNCTION einfo_Users_ContactsForCustomer(p_CustomerID int, p_ContactID int)
+RETURNS TABLE (ContactID int, FirstName varchar, LastName varchar, Email varchar, Phone1 varchar, Active int,
+	CustomerNumber varchar, CustomerName varchar) LANGUAGE sql AS $$
+	SELECT c.ContactID, c.FirstName, c.LastName, c.Email, c.Phone1, c.Active, cu.CustomerNumber, cu.CustomerName
+	FROM CMContacts c LEFT JOIN ARCustomers cu ON cu.CustomerID = p_CustomerID
+	WHERE c.ContactID = p_ContactID
+		OR (c.Active <> 0 AND c.ContactID IN (SELECT cc.ContactID FROM ARCustomerContact cc WHERE cc.CustomerID = p_CustomerID))
+	ORDER BY c.LastName, c.FirstName, c.ContactID;
+$$;
+
+-- The customer (location) a contact works for: number, name and address.
+CREATE FUNCTION einfo_Users_GetLocation(p_CustomerID int)
+RETURNS TABLE (CustomerNumber varchar, CustomerName varchar, Address varchar, City varchar, State varchar, Zip varchar)
+LANGUAGE sql AS $$
+	SELECT c.CustomerNumber, c.CustomerName, c.Address, c.City, c.State, c.Zip FROM ARCustomers c WHERE c.CustomerID = p_CustomerID;
+$$;
+
 
 ------------------------------------------------------------------------------------------------------------------
 -- Invoices, account history and aging, payments, payment methods (AccountController; issue 10)

@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using DG.DB;
 
 namespace DaltaVik.CustomerUI.Models
 {
@@ -51,22 +52,67 @@ namespace DaltaVik.CustomerUI.Models
         public string LocationState { get; set; }
         public string LocationZip { get; set; }
         public bool showMsg { get; set; }
+        /// <summary>The customers the signed-in contact may link this user to, with the user's rights on each (WebFeatures).</summary>
+        public List<Location> Customers = new List<Location>();
 
         public void Load(int iContactID)
         {
             UserID = iContactID;
+            einfo.Contact.Data data = einfo.Contact.GetContactData(iContactID);
+            FirstName = data.FirstName;
+            LastName = data.LastName;
+            Email = data.Email;
+            Phone = data.Phone1;
+            Address = data.Address;
+            City = data.City;
+            State = data.State;
+            Zip = data.Zip;
+            Active = data.Active;
+            LoadContactLinkedCustomers(true);
         }
 
+        /// <summary>
+        /// The customers the signed-in contact manages (its own on its own profile); with bFlag, those on which this
+        /// user has web rights are listed in LinkedCustomers, else (a new user) none is.
+        /// </summary>
         public void LoadContactLinkedCustomers(bool bFlag)
         {
+            Customers.Clear();
+            LinkedCustomers = "";
+            Results rs = einfo.Contact.GetManagedContactLinkedCustomers(Globals.Environment.Session.ContactID, bFlag ? UserID : 0, einfo.Contact.enmCustomerContactQueryType.ManagedContactData);
+            while (rs.HasMoreRecords())
+            {
+                Location customer = new Location();
+                customer.CustomerID = rs.FieldValueInt("CustomerID");
+                customer.CustomerNumber = rs.NZFieldValueString("CustomerNumber");
+                customer.Customer = rs.NZFieldValueString("CustomerName");
+                customer.WebFeatures = rs.NZFieldValueInt("WebFeatures");
+                Customers.Add(customer);
+                if (rs.FieldValueBool("Linked") && customer.WebFeatures != 0)
+                    LinkedCustomers += (LinkedCustomers.Length > 0 ? "," : "") + customer.CustomerID;
+                rs.MoveNext();
+            }
         }
 
         public void LoadPageValues(bool bDeskTechIsLicensed)
         {
         }
 
+        /// <summary>The customer (location) of the web session: its number, name and address.</summary>
         public void LoadUserLocation()
         {
+            SQLString sql = new SQLString();
+            sql.Append("EXEC einfo_Users_GetLocation [@CustomerID]");
+            sql.addInt("@CustomerID", Globals.Environment.Session.CustomerID);
+            if (Connection.ExecuteSQLStringWithRs(sql, out Results rs))
+            {
+                CustomerNumber = rs.NZFieldValueString("CustomerNumber");
+                Customer = rs.NZFieldValueString("CustomerName");
+                LocationAddress = rs.NZFieldValueString("Address");
+                LocationCity = rs.NZFieldValueString("City");
+                LocationState = rs.NZFieldValueString("State");
+                LocationZip = rs.NZFieldValueString("Zip");
+            }
         }
     }
 
@@ -74,12 +120,44 @@ namespace DaltaVik.CustomerUI.Models
     {
         public List<User> Users = new List<User>();
 
+        /// <summary>The users the signed-in contact manages (other contacts of its customers where it manages users).</summary>
         public void Load(bool bIncludeInactive)
         {
+            SQLString sql = new SQLString();
+            sql.Append("EXEC einfo_Users_List [@ParentContactID], [@IncludeInactive]");
+            sql.addInt("@ParentContactID", Globals.Environment.Session.ContactID);
+            sql.addBool("@IncludeInactive", bIncludeInactive);
+            Read(sql);
         }
 
+        /// <summary>The active contacts of the customer, and the contact given (e.g. the caller already chosen) in any case.</summary>
         public void LoadContactsForCustomer(int iCustomerID, int iContactID)
         {
+            SQLString sql = new SQLString();
+            sql.Append("EXEC einfo_Users_ContactsForCustomer [@CustomerID], [@ContactID]");
+            sql.addInt("@CustomerID", iCustomerID);
+            sql.addInt("@ContactID", iContactID);
+            Read(sql);
+        }
+
+        private void Read(SQLString sql)
+        {
+            Users.Clear();
+            Connection.ExecuteSQLStringWithRs(sql, out Results rs);
+            while (rs.HasMoreRecords())
+            {
+                User user = new User();
+                user.UserID = rs.FieldValueInt("ContactID");
+                user.FirstName = rs.NZFieldValueString("FirstName");
+                user.LastName = rs.NZFieldValueString("LastName");
+                user.Email = rs.NZFieldValueString("Email");
+                user.Phone = rs.NZFieldValueString("Phone1");
+                user.Active = rs.FieldValueBool("Active");
+                user.CustomerNumber = rs.NZFieldValueString("CustomerNumber");
+                user.Customer = rs.NZFieldValueString("CustomerName");
+                Users.Add(user);
+                rs.MoveNext();
+            }
         }
     }
 }
