@@ -160,10 +160,10 @@ namespace DaltaVik.CustomerUI.Controllers
 
                         return RedirectToAction("UserProfile", "UserManagement", new
                         {
-                            userContactId = int.Parse(einfo.DBSession.Get("ContactID")),
+                            id = int.Parse(einfo.DBSession.Get("ContactID")),
                             forcePasswordChange = loginResult == einfo.Contact.LoginResult.UserForceToChangePassword,
-                            encodedOldPassword = model.Password,
-                            folderCachedSessionCode = folderCachedSessionCode
+                            password = model.Password,
+                            InboxComp = folderCachedSessionCode
                         });
                     case einfo.Contact.LoginResult.Failed:
                         {

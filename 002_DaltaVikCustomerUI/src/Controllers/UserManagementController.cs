@@ -38,7 +38,7 @@ namespace DaltaVik.CustomerUI.Controllers
 			catch (ApplicationException ex)
 			{
 				SuppressError(ex);
-                return RedirectToAction("Error", "Gateway", new { errorNumber = ErrorCodes.UnknownException, severity = SeverityCodes.Warning });
+                return RedirectToAction("Error", "Gateway", new { errorCode = ErrorCodes.UnknownException, severityCode = SeverityCodes.Warning });
 			}
 			finally
 			{
@@ -103,7 +103,7 @@ namespace DaltaVik.CustomerUI.Controllers
 			catch (ApplicationException ex)
 			{
 				SuppressError(ex);
-                return RedirectToAction("Error", "Gateway", new { errorNumber = ErrorCodes.UnknownException, severity = SeverityCodes.Warning });
+                return RedirectToAction("Error", "Gateway", new { errorCode = ErrorCodes.UnknownException, severityCode = SeverityCodes.Warning });
 			}
 			finally
 			{
@@ -218,7 +218,7 @@ namespace DaltaVik.CustomerUI.Controllers
 			catch (ApplicationException ex)
 			{
 				SuppressError(ex);
-                return RedirectToAction("Error", "Gateway", new { errorNumber = ErrorCodes.UnknownException, severity = SeverityCodes.Warning });
+                return RedirectToAction("Error", "Gateway", new { errorCode = ErrorCodes.UnknownException, severityCode = SeverityCodes.Warning });
 			}
 			finally
 			{
@@ -273,7 +273,7 @@ namespace DaltaVik.CustomerUI.Controllers
 			catch (ApplicationException ex)
 			{
 				SuppressError(ex);
-                return RedirectToAction("Error", "Gateway", new { errorNumber = ErrorCodes.UnknownException, severity = SeverityCodes.Warning });
+                return RedirectToAction("Error", "Gateway", new { errorCode = ErrorCodes.UnknownException, severityCode = SeverityCodes.Warning });
 			}
             finally
             {
@@ -395,7 +395,7 @@ namespace DaltaVik.CustomerUI.Controllers
 				catch (Exception ex)
 				{
 					SuppressError(ex);
-					return RedirectToAction("Error", "Gateway", new { errorNumber = ErrorCodes.UnknownException, severity = SeverityCodes.Warning });
+					return RedirectToAction("Error", "Gateway", new { errorCode = ErrorCodes.UnknownException, severityCode = SeverityCodes.Warning });
 				}
 				finally
 				{
@@ -410,7 +410,7 @@ namespace DaltaVik.CustomerUI.Controllers
 			catch (ApplicationException ex)
 			{
 				SuppressError(ex);
-                return RedirectToAction("Error", "Gateway", new { errorNumber = ErrorCodes.UnknownException, severity = SeverityCodes.Warning });
+                return RedirectToAction("Error", "Gateway", new { errorCode = ErrorCodes.UnknownException, severityCode = SeverityCodes.Warning });
 			}
 			finally
 			{
