@@ -784,6 +784,13 @@ $$;
 ------------------------------------------------------------------------------------------------------------------
 -- Mobile pages (MobileController; issue 14)
 ------------------------------------------------------------------------------------------------------------------
+-- The location where the equipment is placed (its own customer when it names none), only if the contact is linked to it.
+CREATE FUNCTION einfo_AssetMngmt_LocationIDForEquipmentIDByContactID(p_EquipmentID int, p_ContactID int)
+RETURNS TABLE (LocationID int) LANGUAGE sql AS $$
+	SELECT cc.CustomerID FROM SCEquipments e
+		JOIN ARCustomerContact cc ON cc.CustomerID = COALESCE(e.LocationID, e.CustomerID) AND cc.ContactID = p_ContactID
+	WHERE e.EquipmentID = p_EquipmentID;
+$$;
 
 ------------------------------------------------------------------------------------------------------------------
 -- Dealer settings (DealerSettingsController; issue 15)

@@ -56,6 +56,124 @@ namespace Tests.Site
 			Assert.Contains("href=\"/Mobile/Equipment/17?key=" + System.Uri.EscapeDataString(HttpUtility.UrlDecode(sKey)) + "\"", r.Body);
 		}
 
+		private static string PathOf(string sUrl)
+		{
+			return new System.Uri(new System.Uri("http://localhost"), sUrl).PathAndQuery;
+		}
+
+		/// <summary>A new customer with a contact (all web rights) and a login; gives {CustomerID, ContactID}.</summary>
+		private static int[] Customer(string sLogin)
+		{
+			return (int[])SiteHost.Call(typeof(SiteData), "CustomerWithContact", sLogin, "secret1", 255);
+		}
+
+		private static int Equipment(int iCustomerID, string sNumber)
+		{
+			EquipmentTests.Item(out int iItemID);
+			return EquipmentTests.Equipment(iCustomerID, sNumber, iItemID);
+		}
+
+		private static void MobileJobs(string sOn)
+		{
+			foreach (string sJob in new[] { "EnableMobileMeterReads", "EnableMobileServiceCalls", "EnableMobileSalesOrders" })
+				Option(sJob, sOn);
+		}
+
+		[Fact]
+		public void A_scanned_code_asks_for_a_login_then_opens_the_contacts_equipment_and_no_other()
+		{
+			string sLogin = Portal.Unique("pat") + "@example.com", sNumber = Portal.Unique("EQ"), sOther = Portal.Unique("EQ");
+			int iEquipmentID = Equipment(Customer(sLogin)[0], sNumber);
+			Equipment(Customer(Portal.Unique("kim") + "@example.com")[0], sOther);
+			MobileJobs("1");
+			SiteHost.Call(typeof(Portal), "LicenceCheckPassed", true);
+
+			Browser browser = new Browser();
+			Response scan = browser.Get("/Mobile/QRScan/" + sNumber);
+			Assert.StartsWith("/Mobile/Equipment/" + iEquipmentID + "?key=", scan.Header("Location"));
+			Response ask = browser.Get(scan.Header("Location"));
+			Assert.StartsWith("/Mobile/Login?returnURL=", ask.Header("Location"));
+			browser.Get(ask.Header("Location"));
+			string sReturn = HttpUtility.ParseQueryString(PathOf(ask.Header("Location")).Split('?')[1])["returnURL"];
+			Response login = browser.Post("/Mobile/Login", "UserName", sLogin, "Password", "secret1", "returnUrl", sReturn);
+			Assert.Equal(sReturn, login.Header("Location"));
+
+			Response page = browser.Get(PathOf(sReturn));
+			Assert.True(page.Status == 200, page.Body);
+			Assert.Contains("<dd>" + sNumber + "</dd>", page.Body);
+			Assert.Contains("<dd>SN-" + sNumber + "</dd>", page.Body);
+			Assert.Contains("Acme Copiers", page.Body);
+
+			Assert.Equal("/Mobile/Error?errorCode=8&severityCode=3", browser.Get(browser.Get("/Mobile/QRScan/" + sOther).Header("Location")).Header("Location"));
+			Assert.Equal("/Mobile/Error?errorCode=9&severityCode=3", browser.Get("/Mobile/QRScan/" + Portal.Unique("NONE")).Header("Location"));
+		}
+
+		[Fact]
+		public void A_printed_label_opens_the_equipment_without_a_login_offering_the_jobs_the_settings_switch_on()
+		{
+			int iCustomerID = Customer(Portal.Unique("pat") + "@example.com")[0];
+			string sNumber = Portal.Unique("EQ");
+			int iEquipmentID = Equipment(iCustomerID, sNumber);
+			string sLabel = "/Mobile/Equipment/" + iEquipmentID + "?key=" + Key(iCustomerID);
+			SiteHost.Call(typeof(Portal), "LicenceCheckPassed", true);
+			try
+			{
+				MobileJobs("1");
+				string sOn = new Browser().Get(sLabel).Body;
+				Assert.Contains("<dd>" + sNumber + "</dd>", sOn);
+				Assert.Contains("href=\"/Mobile/Meters/" + iEquipmentID + "?key=", sOn);
+				Assert.Contains("href=\"/Mobile/ServiceCall/" + iEquipmentID + "?key=", sOn);
+				Assert.Contains("href=\"/Mobile/SupplyOrder/0?key=", sOn);
+
+				MobileJobs("0");
+				string sOff = new Browser().Get(sLabel).Body;
+				Assert.Contains("<dd>" + sNumber + "</dd>", sOff);
+				Assert.DoesNotContain("/Mobile/Meters/", sOff);
+				Assert.DoesNotContain("/Mobile/ServiceCall/", sOff);
+				Assert.DoesNotContain("/Mobile/SupplyOrder/", sOff);
+			}
+			finally
+			{
+				MobileJobs("1");
+			}
+		}
+
+		[Fact]
+		public void Meters_read_from_a_label_are_validated_and_saved_and_equipment_without_meters_says_so()
+		{
+			int iCustomerID = Customer(Portal.Unique("pat") + "@example.com")[0];
+			string sNumber = Portal.Unique("EQ"), sKey = Key(iCustomerID), sToday = System.DateTime.Today.ToString("yyyy-MM-dd");
+			int iEquipmentID = Equipment(iCustomerID, sNumber), iBare = Equipment(iCustomerID, Portal.Unique("EQ"));
+			int iMeterID = EquipmentTests.Id("INSERT INTO MTMeters (EquipmentID, MeterType, Description, LastReadingDate, LastDisplay, LastActual, NextReadingDate) VALUES ("
+				+ iEquipmentID + ", 'BW', 'Black pages', current_date - 10, 1500, 1500, current_date + 20) RETURNING MeterID");
+			MobileJobs("1");
+			SiteHost.Call(typeof(Portal), "LicenceCheckPassed", true);
+
+			Browser browser = new Browser();
+			string sEquipment = browser.Get("/Mobile/Equipment/" + iEquipmentID + "?key=" + sKey).Body;
+			string sMetersLink = HttpUtility.HtmlDecode(System.Text.RegularExpressions.Regex.Match(sEquipment, "href=\"(/Mobile/Meters/[^\"]*)\"").Groups[1].Value);
+			Response meters = browser.Get(sMetersLink);
+			Assert.True(meters.Status == 200, meters.Body);
+			Assert.Contains("Black pages", meters.Body);
+			Assert.Contains("data-meter=\"" + iMeterID + "\"", meters.Body);
+
+			string sValid = browser.Get("/Mobile/ValidateMeter?MeterID=" + iMeterID + "&DisplayReading=1650&ReadingDate=" + sToday + "&IsMissing=false").Body;
+			Assert.Contains("\"ValidationStatus\":0,", sValid);
+			Assert.Contains("\"ActualReading\":1650,", sValid);
+			Assert.Contains("\"ValidationStatus\":2,", browser.Get("/Mobile/ValidateMeter?MeterID=" + iMeterID + "&DisplayReading=1650&ReadingDate=2999-01-01&IsMissing=false").Body);
+
+			Response save = browser.Post("/Service/SaveAllMeters", "allMeters[0].EquipmentID", iEquipmentID.ToString(), "allMeters[0].ReadingDate", sToday,
+				"allMeters[0].MeterReads[0].MeterID", iMeterID.ToString(), "allMeters[0].MeterReads[0].DisplayReading", "1650", "allMeters[0].MeterReads[0].IsMissing", "false");
+			Assert.Contains("\"IsSuccess\":true", save.Body);
+			Assert.Equal("1650", EquipmentTests.Sql("SELECT to_char(LastDisplay, 'FM999999999') FROM MTMeters WHERE MeterID = " + iMeterID));
+
+			Response none = browser.Get("/Mobile/Meters/" + iBare + "?key=" + sKey + "&eq=" + Portal.Unique("NONE"));
+			Assert.StartsWith("/Mobile/Error/" + iBare + "?errorCode=7&severityCode=2&key=", none.Header("Location"));
+			string sNone = browser.Get(none.Header("Location")).Body;
+			Assert.Contains(Html(SiteHost.Text("ResErrors", "NOT_SET_UP_FOR_METER_READS_MSG")), sNone);
+			Assert.Contains("href=\"/Mobile/Equipment/" + iBare + "?key=", sNone);
+		}
+
 		[Fact]
 		public void A_tampered_key_is_sent_to_the_error_page()
 		{
