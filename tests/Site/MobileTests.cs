@@ -203,10 +203,9 @@ namespace Tests.Site
 		[Fact]
 		public void A_mobile_login_without_a_return_address_opens_the_equipment_list_and_log_out_ends_it()
 		{
-			string sLogin = Portal.Unique("pat") + "@example.com";
-			SiteHost.Call(typeof(SiteData), "ContactWithLogin", sLogin, "secret1");
+			string sLogin = Portal.Unique("pat") + "@example.com", sNumber = Portal.Unique("EQ");
+			int iEquipmentID = Equipment(Customer(sLogin)[0], sNumber);
 			SiteHost.Call(typeof(Portal), "LicenceCheckPassed", true);
-			Option("LimitPreviousDaysForMeterReadings", "30");
 			Browser browser = new Browser();
 			browser.Get("/Mobile/Login?returnURL=&key=" + Key(0));
 			Response login = browser.Post("/Mobile/Login", "UserName", sLogin, "Password", "secret1", "returnUrl", "");
@@ -216,6 +215,8 @@ namespace Tests.Site
 			Response list = browser.Get(login.Header("Location"));
 			Assert.True(200 == list.Status, list.Body);
 			Assert.Contains("<h1>" + SiteHost.Text("ResStrings", "EQUIPMENT_LIST") + "</h1>", list.Body);
+			string sLink = HttpUtility.HtmlDecode(System.Text.RegularExpressions.Regex.Match(list.Body, "href=\"(/Mobile/Equipment/" + iEquipmentID + "\\?key=[^\"]*)\">" + sNumber + "<").Groups[1].Value);
+			Assert.Contains("<dd>" + sNumber + "</dd>", browser.Get(sLink).Body);
 
 			Response logOut = browser.Get("/Mobile/LogOut");
 			Assert.Contains(SiteHost.Text("ResStrings", "YOU_ARE_LOGGED_OUT_PLEASE_SCAN"), logOut.Body);
