@@ -505,6 +505,380 @@ $$;
 ------------------------------------------------------------------------------------------------------------------
 -- Sales orders, quotes, items, shipments (SalesController, ItemsController; issue 13)
 ------------------------------------------------------------------------------------------------------------------
+-- The currency of a customer's bill-to account (the customer's own when it bills itself); 1 = home currency.
+CREATE FUNCTION einfo_Sales_CustomerCurrencyID(p_CustomerID int) RETURNS int LANGUAGE sql AS $$
+	SELECT COALESCE((SELECT COALESCE(b.CurrencyID, c.CurrencyID) FROM ARCustomers c
+		LEFT JOIN ARCustomers b ON b.CustomerID = c.BillToID WHERE c.CustomerID = p_CustomerID), 1);
+$$;
+
+-- shared: owned by issue 10
+CREATE FUNCTION einfo_Profile_GetCurrencyData(p_CurrencyID int)
+RETURNS TABLE (CurrencyID int, Currency varchar, Symbol varchar, ExchangeRate float, MinorUnits int) LANGUAGE sql AS $$
+	SELECT c.CurrencyID, c.Currency, c.Symbol, c.ExchangeRate, c.MinorUnits FROM CoCurrencies c WHERE c.CurrencyID = p_CurrencyID;
+$$;
+
+CREATE FUNCTION einfo_Profile_GetBillToCurrencyData(p_CustomerID int)
+RETURNS TABLE (CurrencyID int, Currency varchar, Symbol varchar, ExchangeRate float, MinorUnits int) LANGUAGE sql AS $$
+	SELECT * FROM einfo_Profile_GetCurrencyData(einfo_Sales_CustomerCurrencyID(p_CustomerID));
+$$;
+
+-- The customer's unit price of an item at a quantity, in the customer's currency: the price break of the customer
+-- (or of its bill-to) with the largest minimum quantity reached, else one for all customers, else the list price.
+CREATE FUNCTION einfo_Sales_RecalcPrice(ItemID int, Quantity int, CustomerID int, INOUT CalculatedPrice numeric)
+LANGUAGE sql AS $$
+	SELECT COALESCE((SELECT p.Price FROM ICPrices p JOIN ARCustomers c ON c.CustomerID = $3
+			WHERE p.ItemID = $1 AND p.CurrencyID = einfo_Sales_CustomerCurrencyID($3) AND p.MinQuantity <= $2
+				AND (p.CustomerID IS NULL OR p.CustomerID IN (c.CustomerID, c.BillToID))
+			ORDER BY p.CustomerID IS NULL, p.MinQuantity DESC LIMIT 1),
+		(SELECT round(i.Price * COALESCE(cu.ExchangeRate, 1)::numeric, 4) FROM ICItems i
+			LEFT JOIN CoCurrencies cu ON cu.CurrencyID = einfo_Sales_CustomerCurrencyID($3) WHERE i.ItemID = $1));
+$$;
+
+-- Items that may be ordered (with the customer's price for one), then the customer's currency.
+CREATE FUNCTION Web_ItemsForCustomer(p_CustomerID int, p_CategoryID int, p_Filter varchar)
+RETURNS TABLE (ItemID int, Item varchar, UOM varchar, ItemDescription varchar, Price numeric, TaxFlag int, TaxFlagID int)
+LANGUAGE sql AS $$
+	SELECT i.ItemID, i.Item, i.UOM, i.Description, (SELECT r.CalculatedPrice FROM einfo_Sales_RecalcPrice(i.ItemID, 1, p_CustomerID, 0) r),
+		i.TaxFlag, i.TaxFlagID
+	FROM ICItems i
+	WHERE i.Sellable = 1 AND (COALESCE(p_CategoryID, 0) = 0 OR i.CategoryID = p_CategoryID)
+		AND (p_Filter IS NULL OR i.Item ILIKE '%' || p_Filter || '%' OR i.Description ILIKE '%' || p_Filter || '%')
+	ORDER BY i.Item;
+$$;
+
+CREATE FUNCTION Web_GetItemsByCategory(Filter int, CustomerID int) RETURNS SETOF refcursor LANGUAGE plpgsql AS $$
+DECLARE
+	items refcursor;
+	currency refcursor;
+BEGIN
+	OPEN items FOR SELECT * FROM Web_ItemsForCustomer($2, $1, NULL);
+	RETURN NEXT items;
+	OPEN currency FOR SELECT einfo_Sales_CustomerCurrencyID($2) AS CurrencyID;
+	RETURN NEXT currency;
+END
+$$;
+
+CREATE FUNCTION Web_FindItems(CustomerID int, Filter varchar) RETURNS SETOF refcursor LANGUAGE plpgsql AS $$
+DECLARE
+	items refcursor;
+	currency refcursor;
+BEGIN
+	OPEN items FOR SELECT * FROM Web_ItemsForCustomer($1, 0, COALESCE($2, ''));
+	RETURN NEXT items;
+	OPEN currency FOR SELECT einfo_Sales_CustomerCurrencyID($1) AS CurrencyID;
+	RETURN NEXT currency;
+END
+$$;
+
+-- The supplies of the equipment's model, with the contract covering the equipment and the equipment's bill-to.
+CREATE FUNCTION Web_SORelatedItemsForItem(EquipmentID int, CustomerID int) RETURNS SETOF refcursor LANGUAGE plpgsql AS $$
+DECLARE
+	items refcursor;
+	currency refcursor;
+BEGIN
+	OPEN items FOR
+		SELECT i.*, e.EquipmentID, (SELECT min(cd.ContractID) FROM SCContractDetails cd JOIN SCContracts k ON k.ContractID = cd.ContractID
+				WHERE cd.EquipmentID = e.EquipmentID AND k.Active = 1) AS ContractID,
+			e.EquipmentNumber, b.CustomerID AS BillToID, b.CustomerNumber AS BillToNumber, b.CustomerName AS BillToName
+		FROM SCEquipments e
+			JOIN ARCustomers c ON c.CustomerID = e.CustomerID
+			JOIN ARCustomers b ON b.CustomerID = COALESCE(e.BillToID, c.BillToID, c.CustomerID)
+			CROSS JOIN LATERAL Web_ItemsForCustomer($2, 0, NULL) i
+		WHERE e.EquipmentID = $1 AND i.ItemID IN (SELECT r.RelatedItemID FROM ICRelatedItems r WHERE r.ItemID = e.ItemID);
+	RETURN NEXT items;
+	OPEN currency FOR SELECT einfo_Sales_CustomerCurrencyID($2) AS CurrencyID;
+	RETURN NEXT currency;
+END
+$$;
+
+-- The lines of one of the customer's quotes (to order again), at today's price.
+CREATE FUNCTION Web_QuoteDetailItems(QuoteID int, CustomerID int) RETURNS SETOF refcursor LANGUAGE plpgsql AS $$
+DECLARE
+	items refcursor;
+	currency refcursor;
+BEGIN
+	OPEN items FOR
+		SELECT i.ItemID, i.Item, d.Quantity, i.Description AS ItemDescription,
+			(SELECT r.CalculatedPrice FROM einfo_Sales_RecalcPrice(i.ItemID, d.Quantity, $2, 0) r) AS Price, d.TaxFlag, d.TaxFlagID
+		FROM SOQuoteDetails d JOIN ICItems i ON i.ItemID = d.ItemID JOIN SOQuotes q ON q.QuoteID = d.QuoteID
+		WHERE d.QuoteID = $1 AND $2 IN (q.CustomerID, q.BillToID, q.ShipToID)
+		ORDER BY d.DetailID;
+	RETURN NEXT items;
+	OPEN currency FOR SELECT einfo_Sales_CustomerCurrencyID($2) AS CurrencyID;
+	RETURN NEXT currency;
+END
+$$;
+
+CREATE FUNCTION einfo_Item_GetShipToForEquipment(EquipmentID int)
+RETURNS TABLE (CustomerID int, CustomerName varchar, CustomerNumber varchar, Address varchar, City varchar, State varchar, Zip varchar)
+LANGUAGE sql AS $$
+	SELECT c.CustomerID, c.CustomerName, c.CustomerNumber, c.Address, c.City, c.State, c.Zip
+	FROM SCEquipments e JOIN ARCustomers c ON c.CustomerID = e.CustomerID WHERE e.EquipmentID = $1;
+$$;
+
+CREATE FUNCTION einfo_Sales_GetItemCategories() RETURNS TABLE (CategoryID int, Description varchar) LANGUAGE sql AS $$
+	SELECT c.CategoryID, c.Description FROM ICItemCategories c ORDER BY c.Description;
+$$;
+
+CREATE FUNCTION einfo_Sales_GetOrderTypes() RETURNS TABLE (OrderTypeID int, Name varchar) LANGUAGE sql AS $$
+	SELECT t.OrderTypeID, t.Name FROM SOOrderTypes t ORDER BY t.OrderTypeID;
+$$;
+
+-- The bill-to (mail-to) address of a customer: its bill-to account, or itself when it bills itself.
+CREATE FUNCTION einfo_Sales_GetCustomerBillingInfo(p_CustomerID int)
+RETURNS TABLE (BillCustomerNumber varchar, BillTo varchar, BillAddress varchar, BillCity varchar, BillState varchar, BillZip varchar)
+LANGUAGE sql AS $$
+	SELECT b.CustomerNumber, b.CustomerName, b.Address, b.City, b.State, b.Zip
+	FROM ARCustomers c JOIN ARCustomers b ON b.CustomerID = COALESCE(c.BillToID, c.CustomerID) WHERE c.CustomerID = p_CustomerID;
+$$;
+
+-- Where a new order may be shipped: the customer and the locations that bill to it.
+CREATE FUNCTION einfo_Sales_GetShipToPickList(p_CustomerID int)
+RETURNS TABLE (ShipToID int, ShipTo varchar, Description varchar, Attn varchar, Address varchar, City varchar, State varchar,
+	Zip varchar, Phone1 varchar, CustomerNumber varchar, CustomerName varchar) LANGUAGE sql AS $$
+	SELECT c.CustomerID, c.CustomerNumber, c.CustomerName, NULL::varchar, c.Address, c.City, c.State, c.Zip, c.Phone1,
+		c.CustomerNumber, c.CustomerName
+	FROM ARCustomers c WHERE c.CustomerID IN (SELECT r.CustomerID FROM ARCustomersRelated(p_CustomerID, 1) r)
+	ORDER BY c.CustomerID <> p_CustomerID, c.CustomerName;
+$$;
+
+-- Quotes and orders as the lists show them (an order's id and number in the QuoteID/QuoteNumber columns), each
+-- with the customer it belongs to; a bill-to's own orders are hidden from its locations when it says so.
+CREATE OR REPLACE VIEW einfo_SalesQuoteRows AS
+	SELECT q.QuoteID, q.QuoteNumber, q.QDate, q.PONumber,
+		COALESCE((SELECT sum(d.Quantity * d.Price) FROM SOQuoteDetails d WHERE d.QuoteID = q.QuoteID), 0) + q.Freight + q.Tax AS QTotal,
+		q.CurrencyID, s.CustomerNumber, s.CustomerName AS ShipToName, s.Address AS ShipToAddress, s.City AS ShipToCity,
+		s.State AS ShipToState, s.Zip AS ShipToZip, q.CustomerID, q.OriginationID, q.TurnedIntoOrder, q.Description
+	FROM SOQuotes q JOIN ARCustomers s ON s.CustomerID = q.ShipToID JOIN ARCustomers b ON b.CustomerID = q.BillToID
+	WHERE b.HideBillToOrdersEinfo = 0 OR q.CustomerID = q.BillToID;
+
+CREATE OR REPLACE VIEW einfo_SalesOrderRows AS
+	SELECT o.SOID AS QuoteID, o.SONumber AS QuoteNumber, o.SODate AS QDate, o.PONumber,
+		COALESCE((SELECT sum(d.Quantity * d.Price) FROM SOOrderDetails d WHERE d.SOID = o.SOID), 0) + o.Freight + o.Tax AS QTotal,
+		o.CurrencyID, s.CustomerNumber, s.CustomerName AS ShipToName, s.Address AS ShipToAddress, s.City AS ShipToCity,
+		s.State AS ShipToState, s.Zip AS ShipToZip, o.CustomerID, o.OrderTypeID
+	FROM SOOrders o JOIN ARCustomers s ON s.CustomerID = o.ShipToID JOIN ARCustomers b ON b.CustomerID = o.BillToID
+	WHERE b.HideBillToOrdersEinfo = 0 OR o.CustomerID = o.BillToID;
+
+-- The customer's (in master mode: with its locations') orders of the allowed types (NULL: all types), newest first;
+-- the last 30 days unless all are asked for, or those whose number, PO or ship-to matches a LIKE text.
+CREATE FUNCTION einfo_Sales_GetOrderList(p_CustomerID int, p_AllOrders int, p_OrderTypes varchar, p_IsMasterMode int)
+RETURNS SETOF einfo_SalesOrderRows LANGUAGE sql AS $$
+	SELECT * FROM einfo_SalesOrderRows o
+	WHERE o.CustomerID IN (SELECT r.CustomerID FROM ARCustomersRelated(p_CustomerID, p_IsMasterMode) r)
+		AND (p_OrderTypes IS NULL OR o.OrderTypeID IN (SELECT t.Value FROM SplitToInt(p_OrderTypes, ',') t))
+		AND (p_AllOrders = 1 OR o.QDate >= now() - interval '30 days')
+	ORDER BY o.QDate DESC, o.QuoteID DESC;
+$$;
+
+CREATE FUNCTION einfo_Sales_GetOrderList_Find(p_OrderTypes varchar, p_CustomerID int, p_SearchText varchar, p_IsMasterMode int)
+RETURNS SETOF einfo_SalesOrderRows LANGUAGE sql AS $$
+	SELECT * FROM einfo_Sales_GetOrderList(p_CustomerID, 1, p_OrderTypes, p_IsMasterMode) o
+	WHERE o.QuoteNumber ILIKE p_SearchText OR o.PONumber ILIKE p_SearchText OR o.ShipToName ILIKE p_SearchText;
+$$;
+
+-- The customer's quotes: all, of the last 30 days, matching a text, or the newly submitted web quotes not yet orders.
+CREATE FUNCTION einfo_Sales_GetQuoteList_All(p_CustomerID int, p_IsMasterMode int)
+RETURNS SETOF einfo_SalesQuoteRows LANGUAGE sql AS $$
+	SELECT * FROM einfo_SalesQuoteRows q
+	WHERE q.CustomerID IN (SELECT r.CustomerID FROM ARCustomersRelated(p_CustomerID, p_IsMasterMode) r)
+	ORDER BY q.QDate DESC, q.QuoteID DESC;
+$$;
+
+CREATE FUNCTION einfo_Sales_GetQuoteList_Last30(p_CustomerID int, p_IsMasterMode int)
+RETURNS SETOF einfo_SalesQuoteRows LANGUAGE sql AS $$
+	SELECT * FROM einfo_Sales_GetQuoteList_All(p_CustomerID, p_IsMasterMode) q WHERE q.QDate >= now() - interval '30 days';
+$$;
+
+CREATE FUNCTION einfo_Sales_GetQuoteList_Find(p_CustomerID int, p_SearchText varchar, p_IsMasterMode int)
+RETURNS SETOF einfo_SalesQuoteRows LANGUAGE sql AS $$
+	SELECT * FROM einfo_Sales_GetQuoteList_All(p_CustomerID, p_IsMasterMode) q
+	WHERE q.QuoteNumber ILIKE p_SearchText OR q.PONumber ILIKE p_SearchText OR q.Description ILIKE p_SearchText;
+$$;
+
+CREATE FUNCTION einfo_Sales_GetQuoteList_New(p_CustomerID int, p_IsMasterMode int)
+RETURNS SETOF einfo_SalesQuoteRows LANGUAGE sql AS $$
+	SELECT * FROM einfo_Sales_GetQuoteList_All(p_CustomerID, p_IsMasterMode) q WHERE q.OriginationID = 1 AND q.TurnedIntoOrder = 0;
+$$;
+
+-- One order or quote of the customer (master mode: of its locations): header, lines, totals.
+CREATE FUNCTION einfo_Sales_GetOrderDetailHeader(p_CustomerID int, p_OrderID int, p_IsMasterMode int)
+RETURNS TABLE (SONumber varchar, SODate timestamp, PrefFullName varchar, ShipToCustomerNumber varchar, ShipToName varchar,
+	ShipToAddress varchar, ShipToCity varchar, ShipToState varchar, ShipToZip varchar, CustomerNumber varchar, MailToName varchar,
+	MailToAddress varchar, MailToCity varchar, MailToState varchar, MailToZip varchar, PONumber varchar, Terms varchar,
+	SODueDate timestamp, ShipMethod varchar, ShipToAttn varchar) LANGUAGE sql AS $$
+	SELECT o.SONumber, o.SODate, o.SalesRep, s.CustomerNumber, s.CustomerName, s.Address, s.City, s.State, s.Zip,
+		b.CustomerNumber, b.CustomerName, b.Address, b.City, b.State, b.Zip, o.PONumber, o.Terms, o.SODueDate, o.ShipMethod, o.ShipToAttn
+	FROM SOOrders o JOIN ARCustomers s ON s.CustomerID = o.ShipToID JOIN ARCustomers b ON b.CustomerID = o.BillToID
+	WHERE o.SOID = p_OrderID AND o.CustomerID IN (SELECT r.CustomerID FROM ARCustomersRelated(p_CustomerID, p_IsMasterMode) r);
+$$;
+
+CREATE FUNCTION einfo_Sales_GetQuoteDetailHeader(p_CustomerID int, p_QuoteID int, p_IsMasterMode int)
+RETURNS TABLE (SONumber varchar, SODate timestamp, PrefFullName varchar, ShipToCustomerNumber varchar, ShipToName varchar,
+	ShipToAddress varchar, ShipToCity varchar, ShipToState varchar, ShipToZip varchar, CustomerNumber varchar, MailToName varchar,
+	MailToAddress varchar, MailToCity varchar, MailToState varchar, MailToZip varchar, PONumber varchar, Terms varchar,
+	SODueDate timestamp, ShipMethod varchar, ShipToAttn varchar) LANGUAGE sql AS $$
+	SELECT q.QuoteNumber, q.QDate, trim(COALESCE(k.FirstName, '') || ' ' || COALESCE(k.LastName, ''))::varchar,
+		s.CustomerNumber, s.CustomerName, s.Address, s.City, s.State, s.Zip,
+		b.CustomerNumber, b.CustomerName, b.Address, b.City, b.State, b.Zip, q.PONumber, NULL::varchar, NULL::timestamp, NULL::varchar, q.ShipToAttn
+	FROM SOQuotes q JOIN ARCustomers s ON s.CustomerID = q.ShipToID JOIN ARCustomers b ON b.CustomerID = COALESCE(q.MailToID, q.BillToID)
+		LEFT JOIN CMContacts k ON k.ContactID = q.ContactID
+	WHERE q.QuoteID = p_QuoteID AND q.CustomerID IN (SELECT r.CustomerID FROM ARCustomersRelated(p_CustomerID, p_IsMasterMode) r);
+$$;
+
+CREATE FUNCTION einfo_Sales_GetOrderDetailItems(p_CustomerID int, p_OrderID int, p_IsMasterMode int)
+RETURNS TABLE (ItemID int, LineNumber varchar, ItemNumber varchar, ItemDescription varchar, EquipmentNumber varchar, Quantity numeric,
+	DisplayPrice numeric, DisplayTotal numeric, CurrencyID int, BackOrdered numeric, Picketed numeric, Shipped numeric, Canceled numeric)
+LANGUAGE sql AS $$
+	SELECT d.ItemID, d.LineNumber, i.Item, i.Description, e.EquipmentNumber, d.Quantity, d.Price, d.Quantity * d.Price, o.CurrencyID,
+		d.BackOrdered, d.Picked, d.Shipped, d.Canceled
+	FROM SOOrderDetails d JOIN SOOrders o ON o.SOID = d.SOID JOIN ICItems i ON i.ItemID = d.ItemID
+		LEFT JOIN SCEquipments e ON e.EquipmentID = d.EquipmentID
+	WHERE d.SOID = p_OrderID AND o.CustomerID IN (SELECT r.CustomerID FROM ARCustomersRelated(p_CustomerID, p_IsMasterMode) r)
+	ORDER BY d.DetailID;
+$$;
+
+CREATE FUNCTION einfo_Sales_GetQuoteDetailItems(p_CustomerID int, p_QuoteID int, p_IsMasterMode int)
+RETURNS TABLE (ItemID int, LineNumber varchar, ItemNumber varchar, ItemDescription varchar, EquipmentNumber varchar, Quantity numeric,
+	DisplayPrice numeric, DisplayTotal numeric, CurrencyID int) LANGUAGE sql AS $$
+	SELECT d.ItemID, d.LineNumber, i.Item, i.Description, e.EquipmentNumber, d.Quantity::numeric, d.Price, d.Quantity * d.Price, q.CurrencyID
+	FROM SOQuoteDetails d JOIN SOQuotes q ON q.QuoteID = d.QuoteID JOIN ICItems i ON i.ItemID = d.ItemID
+		LEFT JOIN SCEquipments e ON e.EquipmentID = d.EquipmentID
+	WHERE d.QuoteID = p_QuoteID AND q.CustomerID IN (SELECT r.CustomerID FROM ARCustomersRelated(p_CustomerID, p_IsMasterMode) r)
+	ORDER BY d.DetailID;
+$$;
+
+CREATE FUNCTION einfo_Sales_GetOrderDetailFooter(p_CustomerID int, p_OrderID int, p_IsMasterMode int)
+RETURNS TABLE (Remarks varchar, OrderFreight numeric, OrderTax numeric, OrderTotal numeric, SubTotal numeric, CurrencyID int)
+LANGUAGE sql AS $$
+	SELECT o.Remarks, o.Freight, o.Tax, t.Sub + o.Freight + o.Tax, t.Sub, o.CurrencyID
+	FROM SOOrders o CROSS JOIN LATERAL (SELECT COALESCE(sum(d.Quantity * d.Price), 0) AS Sub FROM SOOrderDetails d WHERE d.SOID = o.SOID) t
+	WHERE o.SOID = p_OrderID AND o.CustomerID IN (SELECT r.CustomerID FROM ARCustomersRelated(p_CustomerID, p_IsMasterMode) r);
+$$;
+
+CREATE FUNCTION einfo_Sales_GetQuoteDetailFooter(p_CustomerID int, p_QuoteID int, p_IsMasterMode int)
+RETURNS TABLE (Remarks varchar, OrderFreight numeric, OrderTax numeric, OrderTotal numeric, SubTotal numeric, CurrencyID int)
+LANGUAGE sql AS $$
+	SELECT q.Description, q.Freight, q.Tax, t.Sub + q.Freight + q.Tax, t.Sub, q.CurrencyID
+	FROM SOQuotes q CROSS JOIN LATERAL (SELECT COALESCE(sum(d.Quantity * d.Price), 0) AS Sub FROM SOQuoteDetails d WHERE d.QuoteID = q.QuoteID) t
+	WHERE q.QuoteID = p_QuoteID AND q.CustomerID IN (SELECT r.CustomerID FROM ARCustomersRelated(p_CustomerID, p_IsMasterMode) r);
+$$;
+
+-- Order lines of the customer's orders of the allowed types, by status: new (nothing picked, shipped or canceled yet),
+-- picked, shipped in the last 30 days, back-ordered, canceled in the last 30 days.
+CREATE FUNCTION einfo_Sales_OrderLines(p_CustomerID int, p_OrderTypes varchar, p_IsMasterMode int)
+RETURNS TABLE (SOID int, SONumber varchar, SODate timestamp, ItemDescription varchar, Quantity numeric, CurrencyID int,
+	DisplayPrice numeric, DisplayAmount numeric, Picked numeric, Shipped numeric, Backordered numeric, Canceled numeric,
+	LastShipDate timestamp, CanceledDate timestamp) LANGUAGE sql AS $$
+	SELECT o.SOID, o.SONumber, o.SODate, COALESCE(i.Description, i.Item), d.Quantity, o.CurrencyID, d.Price, d.Quantity * d.Price,
+		d.Picked, d.Shipped, d.BackOrdered, d.Canceled, d.LastShipDate, d.CanceledDate
+	FROM SOOrderDetails d JOIN SOOrders o ON o.SOID = d.SOID JOIN ICItems i ON i.ItemID = d.ItemID
+	WHERE o.SOID IN (SELECT l.QuoteID FROM einfo_Sales_GetOrderList(p_CustomerID, 1, p_OrderTypes, p_IsMasterMode) l)
+	ORDER BY o.SODate DESC, o.SOID DESC, d.DetailID;
+$$;
+
+CREATE FUNCTION einfo_Sales_GetOrderDetailList_All(p_CustomerID int, p_OrderTypes varchar, p_IsMasterMode int)
+RETURNS TABLE (SOID int, SONumber varchar, SODate timestamp, ItemDescription varchar, Quantity numeric, CurrencyID int,
+	DisplayPrice numeric, DisplayAmount numeric) LANGUAGE sql AS $$
+	SELECT l.SOID, l.SONumber, l.SODate, l.ItemDescription, l.Quantity, l.CurrencyID, l.DisplayPrice, l.DisplayAmount
+	FROM einfo_Sales_OrderLines(p_CustomerID, p_OrderTypes, p_IsMasterMode) l WHERE l.Picked = 0 AND l.Shipped = 0 AND l.Canceled = 0;
+$$;
+
+CREATE FUNCTION einfo_Sales_GetOrderDetailList_Picked(p_CustomerID int, p_OrderTypes varchar, p_IsMasterMode int)
+RETURNS TABLE (SOID int, SONumber varchar, SODate timestamp, ItemDescription varchar, Quantity numeric, CurrencyID int, Picketed numeric)
+LANGUAGE sql AS $$
+	SELECT l.SOID, l.SONumber, l.SODate, l.ItemDescription, l.Quantity, l.CurrencyID, l.Picked
+	FROM einfo_Sales_OrderLines(p_CustomerID, p_OrderTypes, p_IsMasterMode) l WHERE l.Picked > 0;
+$$;
+
+CREATE FUNCTION einfo_Sales_GetOrderDetailList_Shipped30(p_CustomerID int, p_OrderTypes varchar, p_IsMasterMode int)
+RETURNS TABLE (SOID int, SONumber varchar, SODate timestamp, ItemDescription varchar, Quantity numeric, CurrencyID int, Shipped numeric)
+LANGUAGE sql AS $$
+	SELECT l.SOID, l.SONumber, l.SODate, l.ItemDescription, l.Quantity, l.CurrencyID, l.Shipped
+	FROM einfo_Sales_OrderLines(p_CustomerID, p_OrderTypes, p_IsMasterMode) l WHERE l.Shipped > 0 AND l.LastShipDate >= now() - interval '30 days';
+$$;
+
+CREATE FUNCTION einfo_Sales_GetOrderDetailList_BackOrdered(p_CustomerID int, p_OrderTypes varchar, p_IsMasterMode int)
+RETURNS TABLE (SOID int, SONumber varchar, SODate timestamp, ItemDescription varchar, Quantity numeric, CurrencyID int, Backordered numeric)
+LANGUAGE sql AS $$
+	SELECT l.SOID, l.SONumber, l.SODate, l.ItemDescription, l.Quantity, l.CurrencyID, l.Backordered
+	FROM einfo_Sales_OrderLines(p_CustomerID, p_OrderTypes, p_IsMasterMode) l WHERE l.Backordered > 0;
+$$;
+
+CREATE FUNCTION einfo_Sales_GetOrderDetailList_Canceled30(p_CustomerID int, p_OrderTypes varchar, p_IsMasterMode int)
+RETURNS TABLE (SOID int, SONumber varchar, SODate timestamp, ItemDescription varchar, Quantity numeric, CurrencyID int, Canceled numeric)
+LANGUAGE sql AS $$
+	SELECT l.SOID, l.SONumber, l.SODate, l.ItemDescription, l.Quantity, l.CurrencyID, l.Canceled
+	FROM einfo_Sales_OrderLines(p_CustomerID, p_OrderTypes, p_IsMasterMode) l WHERE l.Canceled > 0 AND l.CanceledDate >= now() - interval '30 days';
+$$;
+
+-- An order's shipments and invoices; one shipment with its lines and packages.
+CREATE FUNCTION einfo_Sales_GetShipmentList(p_OrderID int)
+RETURNS TABLE (ShipmentID int, ShipmentNumber varchar, ShipDate timestamp, DeliveryDate timestamp, TrackingNumbers varchar, Total numeric,
+	CurrencyID int) LANGUAGE sql AS $$
+	SELECT s.ShipmentID, s.ShipmentNumber, s.ShipDate, s.DeliveryDate,
+		(SELECT string_agg(p.TrackingNumber, ', ' ORDER BY p.ShipmentPackageID) FROM SOShipmentPackages p WHERE p.ShipmentID = s.ShipmentID)::varchar,
+		COALESCE((SELECT sum(d.ShippedCount * d.Price) FROM SOShipmentDetails d WHERE d.ShipmentID = s.ShipmentID), 0) + s.Freight,
+		o.CurrencyID
+	FROM SOShipments s JOIN SOOrders o ON o.SOID = s.SOID WHERE s.SOID = p_OrderID ORDER BY s.ShipDate, s.ShipmentID;
+$$;
+
+CREATE FUNCTION einfo_Sales_GetInvoiceList(p_OrderID int)
+RETURNS TABLE (InvoiceID int, InvoiceNumber varchar, InvoiceDate date, DueDate date, PONumber varchar, InvoiceTotal numeric, CurrencyID int)
+LANGUAGE sql AS $$
+	SELECT i.InvoiceID, i.InvoiceNumber, i.InvoiceDate, i.DueDate, i.PONumber, i.InvoiceTotal, COALESCE(i.CurrencyID, 1)
+	FROM ARInvoices i WHERE i.SOID = p_OrderID ORDER BY i.InvoiceDate, i.InvoiceID;
+$$;
+
+CREATE FUNCTION einfo_Sales_GetShipmentDetails(p_ShipmentID int)
+RETURNS TABLE (SONumber varchar, CustomerName varchar, ShipmentNumber varchar, Description varchar, ShipDate timestamp,
+	EstDeliveryDate timestamp, DeliveryDate timestamp, ShipToName varchar, ShipMethod varchar, Freight numeric, FreightCost numeric,
+	Weight numeric, CurrencyID int) LANGUAGE sql AS $$
+	SELECT o.SONumber, c.CustomerName, s.ShipmentNumber, s.Description, s.ShipDate, s.EstDeliveryDate, s.DeliveryDate, t.CustomerName,
+		COALESCE(s.ShipMethod, o.ShipMethod), s.Freight, s.FreightCost, s.Weight, o.CurrencyID
+	FROM SOShipments s JOIN SOOrders o ON o.SOID = s.SOID JOIN ARCustomers c ON c.CustomerID = o.CustomerID
+		JOIN ARCustomers t ON t.CustomerID = o.ShipToID
+	WHERE s.ShipmentID = p_ShipmentID;
+$$;
+
+CREATE FUNCTION einfo_Sales_GetShipmentItems(p_ShipmentID int)
+RETURNS TABLE (ItemName varchar, ShipmentDescription varchar, IsStocked varchar, SerialNumber varchar, ShippedCount numeric,
+	FulfilledCount numeric, ReversedCount numeric) LANGUAGE sql AS $$
+	SELECT i.Item, COALESCE(d.Description, i.Description), CASE WHEN i.NextSerialNumber IS NULL THEN 'Y' ELSE 'N' END::varchar,
+		d.SerialNumber, d.ShippedCount, d.FulfilledCount, d.ReversedCount
+	FROM SOShipmentDetails d JOIN ICItems i ON i.ItemID = d.ItemID WHERE d.ShipmentID = p_ShipmentID ORDER BY i.Item;
+$$;
+
+CREATE FUNCTION einfo_Sales_GetShipmentPackageList(p_ShipmentID int)
+RETURNS TABLE (ShipmentPackageID int, ShipmentURL varchar, PackageNumber varchar, TrackingNumber varchar, PackageDate timestamp,
+	DeliveryDate timestamp, Weight numeric) LANGUAGE sql AS $$
+	SELECT p.ShipmentPackageID, p.ShipmentURL, p.PackageNumber, p.TrackingNumber, p.PackageDate, p.DeliveryDate, p.Weight
+	FROM SOShipmentPackages p WHERE p.ShipmentID = p_ShipmentID ORDER BY p.ShipmentPackageID;
+$$;
+
+-- A new web quote (the order a customer submits) for the customer, billed and mailed to it, shipped to the ship-to,
+-- in the customer's currency; gives its id and number, and the customer's name and address.
+CREATE FUNCTION Web_CreateQuote(CustomerID int, BillToID int, Description varchar, PONumber varchar, MailToID int, ShipToID int,
+	ShipToATTN varchar, EMail varchar, INOUT QuoteID int, INOUT CustomerName varchar, INOUT CustomerAddress varchar,
+	INOUT CustomerCity varchar, INOUT CustomerState varchar, INOUT CustomerZip varchar, INOUT QuoteNumber varchar, ContactID int)
+LANGUAGE plpgsql AS $$
+BEGIN
+	INSERT INTO SOQuotes AS q (QuoteNumber, CustomerID, BillToID, MailToID, ShipToID, ContactID, Description, PONumber, ShipToAttn, EMail,
+		OriginationID, CurrencyID)
+	VALUES ('WQ' || lpad((SELECT c.ri_Counter FROM Co_GetCounter('SOQuotes', 'QuoteNumber', 0) c)::text, 6, '0'), $1, $2, $5, $6, $16,
+		$3, $4, $7, $8, 1, einfo_Sales_CustomerCurrencyID($1))
+	RETURNING q.QuoteID, q.QuoteNumber INTO QuoteID, QuoteNumber;
+	SELECT c.CustomerName, c.Address, c.City, c.State, c.Zip INTO CustomerName, CustomerAddress, CustomerCity, CustomerState, CustomerZip
+	FROM ARCustomers c WHERE c.CustomerID = $1;
+END
+$$;
+
+CREATE FUNCTION WebQuote_AddDetailLine(QuoteID int, CustomerID int, DetailID int, ItemID int, Quantity int, Price float,
+	EquipmentID int, ContractID int, LineNumber varchar, TaxFlag int, TaxFlagID int) RETURNS void LANGUAGE sql AS $$
+	INSERT INTO SOQuoteDetails (QuoteID, DetailID, LineNumber, ItemID, Quantity, Price, EquipmentID, ContractID, TaxFlag, TaxFlagID)
+	VALUES ($1, $3, $9, $4, $5, $6, NULLIF($7, 0), NULLIF($8, 0), $10, $11);
+$$;
+
 
 ------------------------------------------------------------------------------------------------------------------
 -- Mobile pages (MobileController; issue 14)

@@ -240,6 +240,197 @@ INSERT INTO CoCurrencies (CurrencyID, Currency, Symbol) VALUES (1, 'USD', '$') O
 ------------------------------------------------------------------------------------------------------------------
 -- Sales orders, quotes, items, shipments (SalesController, ItemsController; issue 13)
 ------------------------------------------------------------------------------------------------------------------
+-- shared: owned by issue 10 (a customer's bill-to account and currency; bill-to orders hidden from its ship-tos)
+ALTER TABLE ARCustomers ADD COLUMN IF NOT EXISTS BillToID int, ADD COLUMN IF NOT EXISTS CurrencyID int,
+	ADD COLUMN IF NOT EXISTS HideBillToOrdersEinfo int NOT NULL DEFAULT 0, ADD COLUMN IF NOT EXISTS Phone1 varchar(32);
+-- shared: owned by issue 10 (the order an invoice bills)
+ALTER TABLE ARInvoices ADD COLUMN IF NOT EXISTS SOID int, ADD COLUMN IF NOT EXISTS CurrencyID int;
+
+-- The customer and, in master mode, the locations that bill to it (one column, CustomerID).
+CREATE FUNCTION ARCustomersRelated(vi_CustomerID int, vb_IsMasterMode int) RETURNS TABLE (CustomerID int) LANGUAGE sql AS $$
+	SELECT c.CustomerID FROM ARCustomers c
+	WHERE c.CustomerID = vi_CustomerID OR (vb_IsMasterMode = 1 AND c.BillToID = vi_CustomerID);
+$$;
+
+-- Items, their categories, the supplies that go with a model, and price breaks (customer-specific or for all,
+-- in a currency; the first that fits wins over the item's list price).
+CREATE TABLE IF NOT EXISTS ICItemCategories (
+	CategoryID serial PRIMARY KEY,
+	Description varchar(50) NOT NULL
+);
+
+CREATE TABLE IF NOT EXISTS ICItems (
+	ItemID serial PRIMARY KEY,
+	Item varchar(50) NOT NULL,
+	Description varchar(255),
+	UOM varchar(10) NOT NULL DEFAULT 'EA',
+	CategoryID int REFERENCES ICItemCategories (CategoryID),
+	Price numeric(19,4) NOT NULL DEFAULT 0,
+	TaxFlag int NOT NULL DEFAULT 1,
+	TaxFlagID int NOT NULL DEFAULT 1,
+	YieldDays int,
+	Sellable int NOT NULL DEFAULT 1,
+	NextSerialNumber varchar(50)
+);
+
+CREATE TABLE IF NOT EXISTS ICRelatedItems (
+	ItemID int NOT NULL REFERENCES ICItems (ItemID),
+	RelatedItemID int NOT NULL REFERENCES ICItems (ItemID),
+	PRIMARY KEY (ItemID, RelatedItemID)
+);
+
+CREATE TABLE IF NOT EXISTS ICPrices (
+	PriceID serial PRIMARY KEY,
+	ItemID int NOT NULL REFERENCES ICItems (ItemID),
+	CustomerID int REFERENCES ARCustomers (CustomerID),
+	CurrencyID int NOT NULL DEFAULT 1,
+	MinQuantity int NOT NULL DEFAULT 1,
+	Price numeric(19,4) NOT NULL
+);
+
+-- shared: owned by issue 11 (equipment and the contracts that cover it)
+CREATE TABLE IF NOT EXISTS SCEquipments (
+	EquipmentID serial PRIMARY KEY,
+	EquipmentNumber varchar(32) NOT NULL,
+	ItemID int,
+	SerialNumber varchar(50),
+	CustomerID int REFERENCES ARCustomers (CustomerID),
+	BillToID int
+);
+-- shared: owned by issue 11
+CREATE TABLE IF NOT EXISTS SCContracts (
+	ContractID serial PRIMARY KEY,
+	Active int NOT NULL DEFAULT 1
+);
+-- shared: owned by issue 11
+CREATE TABLE IF NOT EXISTS SCContractDetails (
+	ContractDetailID serial PRIMARY KEY,
+	ContractID int NOT NULL REFERENCES SCContracts (ContractID),
+	EquipmentID int
+);
+
+-- Sales-order types, quotes (web quotes: OriginationID 1) with their lines, orders with their lines and the
+-- quantities picked, shipped, back-ordered and canceled, shipments with their lines and packages.
+CREATE TABLE IF NOT EXISTS SOOrderTypes (
+	OrderTypeID int PRIMARY KEY,
+	Name varchar(50) NOT NULL
+);
+INSERT INTO SOOrderTypes VALUES (1, 'Sales Order'), (2, 'Supply Order') ON CONFLICT DO NOTHING;
+
+CREATE TABLE IF NOT EXISTS SOQuotes (
+	QuoteID serial PRIMARY KEY,
+	QuoteNumber varchar(32) NOT NULL,
+	CustomerID int NOT NULL REFERENCES ARCustomers (CustomerID),
+	BillToID int NOT NULL REFERENCES ARCustomers (CustomerID),
+	MailToID int,
+	ShipToID int NOT NULL REFERENCES ARCustomers (CustomerID),
+	ContactID int,
+	QDate timestamp NOT NULL DEFAULT now(),
+	Description varchar(255),
+	PONumber varchar(32),
+	ShipToAttn varchar(100),
+	EMail varchar(128),
+	OriginationID int NOT NULL DEFAULT 1,
+	TurnedIntoOrder int NOT NULL DEFAULT 0,
+	Posted int NOT NULL DEFAULT 0,
+	CurrencyID int NOT NULL DEFAULT 1,
+	Freight numeric(19,4) NOT NULL DEFAULT 0,
+	Tax numeric(19,4) NOT NULL DEFAULT 0
+);
+
+CREATE TABLE IF NOT EXISTS SOQuoteDetails (
+	QuoteID int NOT NULL REFERENCES SOQuotes (QuoteID),
+	DetailID int NOT NULL,
+	LineNumber varchar(10),
+	ItemID int NOT NULL REFERENCES ICItems (ItemID),
+	Quantity int NOT NULL,
+	Price numeric(19,4) NOT NULL,
+	EquipmentID int,
+	ContractID int,
+	TaxFlag int NOT NULL DEFAULT 0,
+	TaxFlagID int NOT NULL DEFAULT 0,
+	PRIMARY KEY (QuoteID, DetailID)
+);
+
+CREATE TABLE IF NOT EXISTS SOOrders (
+	SOID serial PRIMARY KEY,
+	SONumber varchar(32) NOT NULL,
+	CustomerID int NOT NULL REFERENCES ARCustomers (CustomerID),
+	BillToID int NOT NULL REFERENCES ARCustomers (CustomerID),
+	ShipToID int NOT NULL REFERENCES ARCustomers (CustomerID),
+	OrderTypeID int NOT NULL DEFAULT 1 REFERENCES SOOrderTypes (OrderTypeID),
+	QuoteID int,
+	SODate timestamp NOT NULL DEFAULT now(),
+	SODueDate timestamp,
+	SalesRep varchar(100),
+	PONumber varchar(32),
+	Terms varchar(50),
+	ShipMethod varchar(50),
+	ShipToAttn varchar(100),
+	Remarks varchar(1000),
+	Freight numeric(19,4) NOT NULL DEFAULT 0,
+	Tax numeric(19,4) NOT NULL DEFAULT 0,
+	CurrencyID int NOT NULL DEFAULT 1
+);
+
+CREATE TABLE IF NOT EXISTS SOOrderDetails (
+	SOID int NOT NULL REFERENCES SOOrders (SOID),
+	DetailID int NOT NULL,
+	LineNumber varchar(10),
+	ItemID int NOT NULL REFERENCES ICItems (ItemID),
+	EquipmentID int,
+	Quantity numeric(19,4) NOT NULL,
+	Price numeric(19,4) NOT NULL,
+	Picked numeric(19,4) NOT NULL DEFAULT 0,
+	Shipped numeric(19,4) NOT NULL DEFAULT 0,
+	BackOrdered numeric(19,4) NOT NULL DEFAULT 0,
+	Canceled numeric(19,4) NOT NULL DEFAULT 0,
+	LastShipDate timestamp,
+	CanceledDate timestamp,
+	PRIMARY KEY (SOID, DetailID)
+);
+
+CREATE TABLE IF NOT EXISTS SOShipments (
+	ShipmentID serial PRIMARY KEY,
+	ShipmentNumber varchar(32) NOT NULL,
+	SOID int NOT NULL REFERENCES SOOrders (SOID),
+	Description varchar(255),
+	ShipDate timestamp NOT NULL DEFAULT now(),
+	EstDeliveryDate timestamp,
+	DeliveryDate timestamp,
+	ShipMethod varchar(50),
+	Freight numeric(19,4) NOT NULL DEFAULT 0,
+	FreightCost numeric(19,4) NOT NULL DEFAULT 0,
+	Weight numeric(19,4) NOT NULL DEFAULT 0
+);
+
+CREATE TABLE IF NOT EXISTS SOShipmentDetails (
+	ShipmentID int NOT NULL REFERENCES SOShipments (ShipmentID),
+	ItemID int NOT NULL REFERENCES ICItems (ItemID),
+	Description varchar(255),
+	SerialNumber varchar(50),
+	Price numeric(19,4) NOT NULL DEFAULT 0,
+	ShippedCount numeric(19,4) NOT NULL DEFAULT 0,
+	FulfilledCount numeric(19,4) NOT NULL DEFAULT 0,
+	ReversedCount numeric(19,4) NOT NULL DEFAULT 0
+);
+
+CREATE TABLE IF NOT EXISTS SOShipmentPackages (
+	ShipmentPackageID serial PRIMARY KEY,
+	ShipmentID int NOT NULL REFERENCES SOShipments (ShipmentID),
+	PackageNumber varchar(32),
+	TrackingNumber varchar(64),
+	ShipmentURL varchar(255),
+	PackageDate timestamp,
+	DeliveryDate timestamp,
+	Weight numeric(19,4) NOT NULL DEFAULT 0
+);
+
+-- Posts a web quote for processing: marks it posted (it stays a newly submitted quote until it becomes an order).
+CREATE FUNCTION SO_PostQuote(vi_QuoteID int) RETURNS void LANGUAGE sql AS $$
+	UPDATE SOQuotes SET Posted = 1 WHERE QuoteID = vi_QuoteID;
+$$;
+
 
 ------------------------------------------------------------------------------------------------------------------
 -- Mobile pages (MobileController; issue 14)

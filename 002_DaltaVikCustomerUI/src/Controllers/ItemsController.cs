@@ -44,7 +44,9 @@ namespace DaltaVik.CustomerUI.Controllers
                 this.ClearLegacyEInfoState();
             }
 
+            this.InitLegacyEInfoState();
             DGCurrencyData cur = DGUtils.GetCurrencyData(m.CurrencyID);
+            this.ClearLegacyEInfoState();
             m.Symbol = cur.Symbol;
             m.MinorUnits = cur.MinorUnits;
 

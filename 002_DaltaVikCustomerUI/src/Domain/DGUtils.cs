@@ -179,7 +179,7 @@ namespace DaltaVik.CustomerUI.Domain
                 {
                     int HomeCurrencyID = (int)HttpContext.Current.Session["HomeCurrencyID"];
 
-                    if (CurrencyID != HomeCurrencyID)
+                    if (DG.DB.Connection.GetSingleDBValueNZInt("CurrencyID", "ARCustomers", "CustomerID = " + CurrencyID) != HomeCurrencyID)
                     {
                         DG.DB.SQLString sql = new DG.DB.SQLString();
                         sql.Append("EXEC einfo_Profile_GetBillToCurrencyData [@CustomerID]");

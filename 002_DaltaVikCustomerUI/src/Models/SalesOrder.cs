@@ -142,10 +142,6 @@ namespace DaltaVik.CustomerUI.Models
 
                 sql.Append(
                     @"
-CREATE TABLE #Tmp (CustomerID INT PRIMARY KEY)
-INSERT INTO #Tmp
-	SELECT DISTINCT * FROM dbo.ARCustomersRelated(CONVERT(NVARCHAR, [@CustomerID]),CONVERT(NVARCHAR, [@IsMasterMode]))
-
 SELECT 
     SOO.SOID QuoteID 
 FROM SOOrders SOO 
@@ -153,11 +149,9 @@ FROM SOOrders SOO
         ON btc.CustomerID = SOO.BillToID 
 WHERE 
         (btc.HideBillToOrdersEinfo = 0 OR SOO.CustomerID = SOO.BillToID) 
-        AND SOO.CustomerID IN (SELECT CustomerID FROM #Tmp)
+        AND SOO.CustomerID IN (SELECT CustomerID FROM dbo.ARCustomersRelated([@CustomerID], [@IsMasterMode]))
         AND ([@OrderTypes] IS NULL OR SOO.OrderTypeID IN (SELECT Value FROM SplitToInt([@OrderTypes], ',')))
 		AND (SOO.SOID = [@OrderID])
-
-	DROP TABLE #Tmp
 
 ");
                 sql.addInt("@CustomerID", iCustomerID);
@@ -186,21 +180,15 @@ WHERE
                 {
                     sql.Append(
                     @"
-CREATE TABLE #Tmp (CustomerID INT PRIMARY KEY)
-INSERT INTO #Tmp
-	SELECT DISTINCT * FROM dbo.ARCustomersRelated(CONVERT(NVARCHAR, [@CustomerID]),CONVERT(NVARCHAR, [@IsMasterMode]))
-
 SELECT 
     SOQ.QuoteID 
 FROM SOQuotes SOQ
     INNER JOIN ARCustomers btc ON btc.CustomerID = SOQ.BillToID
 WHERE 
     (btc.HideBillToOrdersEinfo = 0 OR SOQ.CustomerID = SOQ.BillToID)
-    AND SOQ.CustomerID IN (SELECT CustomerID FROM #Tmp)
+    AND SOQ.CustomerID IN (SELECT CustomerID FROM dbo.ARCustomersRelated([@CustomerID], [@IsMasterMode]))
     AND SOQ.OriginationID = 1 
 	AND SOQ.QuoteID = [@QuoteID]
-
-	DROP TABLE #Tmp
 
 ");
                 }
@@ -208,21 +196,15 @@ WHERE
                 {
                     sql.Append(
                     @"
-CREATE TABLE #Tmp (CustomerID INT PRIMARY KEY)
-INSERT INTO #Tmp
-	SELECT DISTINCT * FROM dbo.ARCustomersRelated(CONVERT(NVARCHAR, [@CustomerID]),CONVERT(NVARCHAR, [@IsMasterMode]))
-
 SELECT 
     SOQ.QuoteID 
 FROM SOQuotes SOQ
     INNER JOIN ARCustomers btc ON btc.CustomerID = SOQ.BillToID
 WHERE 
     (btc.HideBillToOrdersEinfo = 0 OR SOQ.CustomerID = SOQ.BillToID)
-    AND SOQ.CustomerID IN (SELECT CustomerID FROM #Tmp)
+    AND SOQ.CustomerID IN (SELECT CustomerID FROM dbo.ARCustomersRelated([@CustomerID], [@IsMasterMode]))
     AND (OriginationID != 1 OR (OriginationID = 1 AND TurnedIntoOrder = 0)) 
 	AND SOQ.QuoteID = [@QuoteID]
-
-	DROP TABLE #Tmp
 
 ");
                 }

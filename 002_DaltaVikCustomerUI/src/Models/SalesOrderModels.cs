@@ -328,7 +328,6 @@ namespace DaltaVik.CustomerUI.Models
 
         public bool Load(int id)
         {
-            if (Controllers.SalesController.SessionBillToID == id) return true;
             Controllers.SalesController.SessionBillToID = id;
 
             bool isValid = false;

@@ -1,0 +1,188 @@
+using System;
+using System.Web;
+using DG.DB;
+using Tests.Einfo;
+using Xunit;
+
+namespace Tests.Site
+{
+	/// <summary>Sales orders, quotes, order lines, shipments and new orders (SalesController, ItemsController).</summary>
+	public class SalesTests
+	{
+		private static string Sql(string sSQL)
+		{
+			return (string)SiteHost.Call(typeof(SiteData), "Sql", sSQL);
+		}
+
+		private static int Id(string sSQL)
+		{
+			return int.Parse(Sql(sSQL));
+		}
+
+		private static void Option(string sName, string sValue)
+		{
+			SiteHost.Call(typeof(SalesSite), "Option", sName, sValue);
+		}
+
+		/// <summary>An item (in a new category, with a list price) that the customer may order; gives its id.</summary>
+		private static int Item(string sItem, decimal dPrice, int iTaxFlag = 1)
+		{
+			int iCategoryID = Id("INSERT INTO ICItemCategories (Description) VALUES ('Cat " + sItem + "') RETURNING CategoryID");
+			return Id("INSERT INTO ICItems (Item, Description, CategoryID, Price, TaxFlag, TaxFlagID, YieldDays) VALUES ('" + sItem + "', '" + sItem
+				+ " toner', " + iCategoryID + ", " + dPrice + ", " + iTaxFlag + ", " + (iTaxFlag * 7) + ", 60) RETURNING ItemID");
+		}
+
+		/// <summary>An order of the customer: one line per item id, each line's state given as (picked, shipped, back-ordered, canceled).</summary>
+		private static int Order(int iCustomerID, string sNumber, int iOrderTypeID, params int[] itemIDs)
+		{
+			int iOrderID = Id("INSERT INTO SOOrders (SONumber, CustomerID, BillToID, ShipToID, OrderTypeID, PONumber, Terms, Freight, Tax, SalesRep) VALUES ('"
+				+ sNumber + "', " + iCustomerID + ", " + iCustomerID + ", " + iCustomerID + ", " + iOrderTypeID + ", 'PO-" + sNumber + "', 'Net 30', 5, 2, 'Sam Rep') RETURNING SOID");
+			for (int i = 0; i < itemIDs.Length; i++)
+				Sql("INSERT INTO SOOrderDetails (SOID, DetailID, LineNumber, ItemID, Quantity, Price) VALUES (" + iOrderID + ", " + (i + 1) + ", '" + (i + 1) + "', " + itemIDs[i] + ", 4, 12.5)");
+			return iOrderID;
+		}
+
+		private static string Allowed(SignedIn s)
+		{
+			Option("SaleOrdersAllowedShow", "1,2");
+			return s.Browser.Cookies["EINFOSESSIONID"];
+		}
+
+		[Fact]
+		public void Orders_quotes_order_lines_and_shipments_show_the_customers_rows()
+		{
+			SignedIn s = new SignedIn(2 | 16);
+			Allowed(s);
+			string sNumber = Portal.Unique("SO");
+			int iPaper = Item(Portal.Unique("PAPER"), 3), iToner = Item(Portal.Unique("TONER"), 80), iDrum = Item(Portal.Unique("DRUM"), 150);
+			int iOrderID = Order(s.CustomerID, sNumber, 1, iPaper, iToner, iDrum);
+			Sql("UPDATE SOOrderDetails SET Picked = 4 WHERE SOID = " + iOrderID + " AND DetailID = 1");
+			Sql("UPDATE SOOrderDetails SET Shipped = 3, BackOrdered = 1, LastShipDate = now() WHERE SOID = " + iOrderID + " AND DetailID = 2");
+			Sql("UPDATE SOOrderDetails SET Canceled = 4, CanceledDate = now() WHERE SOID = " + iOrderID + " AND DetailID = 3");
+			int iShipmentID = Id("INSERT INTO SOShipments (ShipmentNumber, SOID, Description, ShipMethod, Freight, Weight) VALUES ('SH-" + sNumber + "', " + iOrderID + ", 'First box', 'Ground', 5, 7) RETURNING ShipmentID");
+			Sql("INSERT INTO SOShipmentDetails (ShipmentID, ItemID, SerialNumber, Price, ShippedCount, FulfilledCount) VALUES (" + iShipmentID + ", " + iToner + ", 'SN-991', 12.5, 3, 3)");
+			Sql("INSERT INTO SOShipmentPackages (ShipmentID, PackageNumber, TrackingNumber, ShipmentURL, PackageDate, Weight) VALUES (" + iShipmentID + ", 'PK1', '1Z999', 'https://track.example/1Z999', now(), 7)");
+			Sql("INSERT INTO ARInvoices (CustomerID, InvoiceNumber, InvoiceDate, DueDate, PONumber, InvoiceTotal, Balance, SOID) VALUES (" + s.CustomerID + ", 'IN-" + sNumber + "', current_date, current_date + 30, 'PO-" + sNumber + "', 44.5, 44.5, " + iOrderID + ")");
+			int iQuoteID = Id("INSERT INTO SOQuotes (QuoteNumber, CustomerID, BillToID, ShipToID, PONumber) VALUES ('Q-" + sNumber + "', " + s.CustomerID + ", " + s.CustomerID + ", " + s.CustomerID + ", 'PO-Q') RETURNING QuoteID");
+			Sql("INSERT INTO SOQuoteDetails (QuoteID, DetailID, LineNumber, ItemID, Quantity, Price) VALUES (" + iQuoteID + ", 1, '1', " + iPaper + ", 10, 3)");
+
+			string sAll = s.Browser.Get("/Sales/SalesOrders?Mode=3").Body;
+			Assert.Contains("/Sales/SalesOrder/" + iOrderID + "\">" + sNumber + "</a>", sAll);
+			Assert.Contains("<td>157</td>", sAll);
+			Assert.Contains("/Sales/SalesOrder/" + iOrderID + "\"", s.Browser.Get("/Sales/SalesOrders?Mode=2").Body);
+			Assert.Contains(sNumber, s.Browser.Get("/Sales/SalesOrderSearch?Text=PO-" + sNumber).Body);
+			Assert.DoesNotContain(sNumber + "<", s.Browser.Get("/Sales/SalesOrderSearch?Text=nothing-like-it").Body);
+			Assert.Contains("/Sales/SalesQuote/" + iQuoteID + "?mode=1\">Q-" + sNumber, s.Browser.Get("/Sales/SalesOrders?Mode=1").Body);
+
+			string sOrder = s.Browser.Get("/Sales/SalesOrder/" + iOrderID).Body;
+			Assert.Contains("Sam Rep", sOrder);
+			Assert.Contains("TONER", sOrder);
+			Assert.Contains("/Sales/Shipment/" + iShipmentID + "\">SH-" + sNumber, sOrder);
+			Assert.Contains("1Z999", sOrder);
+			Assert.Contains("/Account/Invoice/", sOrder);
+			Assert.Contains("IN-" + sNumber, sOrder);
+			Assert.Contains("157</strong>", sOrder);
+
+			string sQuote = s.Browser.Get("/Sales/SalesQuote/" + iQuoteID + "?mode=1").Body;
+			Assert.Contains("Q-" + sNumber, sQuote);
+			Assert.Contains("PAPER", sQuote);
+			Assert.Contains("30</strong>", sQuote);
+
+			Assert.Contains("PAPER", s.Browser.Get("/Sales/SalesOrderItems?Mode=2").Body);
+			Assert.Contains("TONER", s.Browser.Get("/Sales/SalesOrderItems?Mode=3").Body);
+			Assert.Contains("TONER", s.Browser.Get("/Sales/SalesOrderItems?Mode=4").Body);
+			Assert.Contains("DRUM", s.Browser.Get("/Sales/SalesOrderItems?Mode=5").Body);
+			Assert.DoesNotContain("TONER", s.Browser.Get("/Sales/SalesOrderItems?Mode=1").Body);
+
+			string sShipment = s.Browser.Get("/Sales/Shipment/" + iShipmentID).Body;
+			Assert.Contains("First box", sShipment);
+			Assert.Contains("SN-991", sShipment);
+			Assert.Contains("<a href=\"https://track.example/1Z999\"", sShipment);
+		}
+
+		[Fact]
+		public void Another_customers_order_or_a_type_not_shown_sends_back_to_the_list()
+		{
+			SignedIn s = new SignedIn(2), other = new SignedIn(2);
+			Allowed(s);
+			int iItem = Item(Portal.Unique("PAPER"), 3);
+			int iOthers = Order(other.CustomerID, Portal.Unique("SO"), 1, iItem);
+			string sService = Portal.Unique("SO");
+			int iServiceType = Order(s.CustomerID, sService, 2, iItem);
+			Assert.Equal(200, s.Browser.Get("/Sales/SalesOrder/" + iServiceType).Status);
+
+			s.Browser.Get("/Sales/SalesOrders?Mode=3");
+			Assert.Equal("/Sales/SalesOrders?Mode=3", s.Browser.Get("/Sales/SalesOrder/" + iOthers).Header("Location"));
+			Option("SaleOrdersAllowedShow", "1");
+			Assert.Equal("/Sales/SalesOrders?Mode=3", s.Browser.Get("/Sales/SalesOrder/" + iServiceType).Header("Location"));
+			Assert.DoesNotContain(sService, s.Browser.Get("/Sales/SalesOrders?Mode=3").Body);
+		}
+
+		[Fact]
+		public void A_new_order_picks_items_and_is_saved_as_a_quote_mailed_to_the_dealer_then_confirmed()
+		{
+			SignedIn s = new SignedIn(2 | 64);
+			Allowed(s);
+			string sToner = Portal.Unique("TONER");
+			int iToner = Item(sToner, 80);
+			int iCategoryID = Id("SELECT CategoryID FROM ICItems WHERE ItemID = " + iToner);
+
+			string sPage = s.Browser.Get("/Sales/SalesOrder/0").Body;
+			Assert.Contains("Acme Copiers", sPage);
+			Assert.Contains("value=\"PO-77\"", sPage);
+			Assert.Contains("data-po-required=\"1\"", sPage);
+			Assert.Contains("id=\"category\"", sPage);
+
+			Assert.Contains("\"Description\":\"Cat " + sToner + "\"", s.Browser.Get("/Sales/SalesOrderCategories").Body);
+			Assert.Contains("\"ItemNumber\":\"" + sToner + "\"", s.Browser.Get("/Items/SalesOrderItems?categoryID=" + iCategoryID).Body);
+			string sFound = s.Browser.Get("/Items/SalesOrderItems?text=" + sToner).Body;
+			Assert.Contains("\"ItemID\":" + iToner + ",\"ItemNumber\":\"" + sToner + "\"", sFound);
+			Assert.Contains("\"Price\":80", sFound);
+
+			using (SmtpSink sink = new SmtpSink())
+			{
+				Option("EMailServerName", "127.0.0.1");
+				Option("EMailServerPort", sink.Port.ToString());
+				Option("ReturnAddressEmail", "portal@dealer.example");
+				Option("SalesOrderNotifyEmail", "orders@dealer.example");
+				string sSaved = s.Browser.Post("/Sales/SalesOrderSaveMultiple", "allOrders[0].ShipToID", s.CustomerID.ToString(), "allOrders[0].ShipToName", "Acme Copiers",
+					"allOrders[0].ShipToCustomerNumber", "C1", "allOrders[0].PONumber", "PO-77", "allOrders[0].Description", "Leave at the door",
+					"allOrders[0].ShipToAttn", "Pat Lee", "allOrders[0].OrderedByEmail", s.Login, "allOrders[0].Items[0].ItemID", iToner.ToString(),
+					"allOrders[0].Items[0].Quantity", "2", "allOrders[0].Items[0].TaxFlag", "1", "allOrders[0].Items[0].TaxFlagID", "7",
+					"allOrders[0].Items[0].ItemNumber", sToner, "allOrders[0].Items[0].ItemDescription", "toner").Body;
+				string sQuoteNumber = Sql("SELECT QuoteNumber FROM SOQuotes WHERE CustomerID = " + s.CustomerID);
+				Assert.Contains("\"OrderNumber\":\"" + sQuoteNumber + "\",\"ShipToName\":\"Acme Copiers\",\"ShipToNumber\":\"C1\",\"IsSuccess\":true", sSaved);
+				Assert.Equal("2|80.0000|1|7|1", Sql("SELECT d.Quantity || '|' || d.Price || '|' || d.TaxFlag || '|' || d.TaxFlagID || '|' || q.Posted FROM SOQuoteDetails d JOIN SOQuotes q ON q.QuoteID = d.QuoteID WHERE q.CustomerID = " + s.CustomerID));
+
+				string sMail = sink.Received;
+				Assert.Contains("RCPT TO:<orders@dealer.example>", sMail);
+				Assert.Contains(sQuoteNumber, sMail);
+				Assert.Contains("Leave at the door", sMail);
+
+				string sList = s.Browser.Get("/Sales/SalesOrders?Mode=1&ShowMsg=true&msgs=" + HttpUtility.UrlEncode(sQuoteNumber + "|||Acme Copiers|||C1")).Body;
+				Assert.Contains(SiteHost.Text("ResStrings", "THANK_YOU_YOUR_ORDER_HAS_BEEN_SUBMITTED_AND_WILL_BE_PROCESSED") + "<br /><b>" + sQuoteNumber + "</b><br />Acme Copiers (C1)", sList);
+				Assert.Contains("?mode=1\">" + sQuoteNumber + "</a>", sList);
+			}
+			Option("SalesOrderNotifyEmail", "");
+		}
+	}
+
+	/// <summary>What the sales tests do inside the site's domain.</summary>
+	public static class SalesSite
+	{
+		public static string Option(string sName, string sValue)
+		{
+			Portal.Begin();
+			try
+			{
+				Globals.Configuration.SetOption(sName, sValue, false);
+				return sValue;
+			}
+			finally
+			{
+				HttpContext.Current = null;
+				Connection.CloseConnection();
+			}
+		}
+	}
+}
