@@ -856,7 +856,7 @@ CREATE FUNCTION einfo_Item_GetShipToForEquipment(EquipmentID int)
 RETURNS TABLE (CustomerID int, CustomerName varchar, CustomerNumber varchar, Address varchar, City varchar, State varchar, Zip varchar)
 LANGUAGE sql AS $$
 	SELECT c.CustomerID, c.CustomerName, c.CustomerNumber, c.Address, c.City, c.State, c.Zip
-	FROM SCEquipments e JOIN ARCustomers c ON c.CustomerID = e.CustomerID WHERE e.EquipmentID = $1;
+	FROM SCEquipments e JOIN ARCustomers c ON c.CustomerID = COALESCE(e.LocationID, e.CustomerID) WHERE e.EquipmentID = $1;
 $$;
 
 CREATE FUNCTION einfo_Sales_GetItemCategories() RETURNS TABLE (CategoryID int, Description varchar) LANGUAGE sql AS $$
@@ -1087,7 +1087,7 @@ $$;
 CREATE FUNCTION einfo_Sales_GetShipmentItems(p_ShipmentID int)
 RETURNS TABLE (ItemName varchar, ShipmentDescription varchar, IsStocked varchar, SerialNumber varchar, ShippedCount numeric,
 	FulfilledCount numeric, ReversedCount numeric) LANGUAGE sql AS $$
-	SELECT i.Item, COALESCE(d.Description, i.Description), CASE WHEN i.NextSerialNumber IS NULL THEN 'Y' ELSE 'N' END::varchar,
+	SELECT i.Item, COALESCE(d.Description, i.Description), CASE WHEN i.Serialized = 0 THEN 'Y' ELSE 'N' END::varchar,
 		d.SerialNumber, d.ShippedCount, d.FulfilledCount, d.ReversedCount
 	FROM SOShipmentDetails d JOIN ICItems i ON i.ItemID = d.ItemID WHERE d.ShipmentID = p_ShipmentID ORDER BY i.Item;
 $$;

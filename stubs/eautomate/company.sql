@@ -600,17 +600,14 @@ CREATE TABLE IF NOT EXISTS ICItemCategories (
 
 CREATE TABLE IF NOT EXISTS ICItems (
 	ItemID serial PRIMARY KEY,
-	Item varchar(50) NOT NULL,
-	Description varchar(255),
-	UOM varchar(10) NOT NULL DEFAULT 'EA',
-	CategoryID int REFERENCES ICItemCategories (CategoryID),
-	Price numeric(19,4) NOT NULL DEFAULT 0,
-	TaxFlag int NOT NULL DEFAULT 1,
-	TaxFlagID int NOT NULL DEFAULT 1,
-	YieldDays int,
-	Sellable int NOT NULL DEFAULT 1,
-	NextSerialNumber varchar(50)
+	Item varchar(32) NOT NULL,
+	Description varchar(255)
 );
+ALTER TABLE ICItems ADD COLUMN IF NOT EXISTS UOM varchar(10) NOT NULL DEFAULT 'EA',
+	ADD COLUMN IF NOT EXISTS CategoryID int REFERENCES ICItemCategories (CategoryID),
+	ADD COLUMN IF NOT EXISTS Price numeric(19,4) NOT NULL DEFAULT 0, ADD COLUMN IF NOT EXISTS TaxFlag int NOT NULL DEFAULT 1,
+	ADD COLUMN IF NOT EXISTS TaxFlagID int NOT NULL DEFAULT 1, ADD COLUMN IF NOT EXISTS YieldDays int,
+	ADD COLUMN IF NOT EXISTS Sellable int NOT NULL DEFAULT 1, ADD COLUMN IF NOT EXISTS Serialized int NOT NULL DEFAULT 0;
 
 CREATE TABLE IF NOT EXISTS ICRelatedItems (
 	ItemID int NOT NULL REFERENCES ICItems (ItemID),
@@ -625,27 +622,6 @@ CREATE TABLE IF NOT EXISTS ICPrices (
 	CurrencyID int NOT NULL DEFAULT 1,
 	MinQuantity int NOT NULL DEFAULT 1,
 	Price numeric(19,4) NOT NULL
-);
-
--- shared: owned by issue 11 (equipment and the contracts that cover it)
-CREATE TABLE IF NOT EXISTS SCEquipments (
-	EquipmentID serial PRIMARY KEY,
-	EquipmentNumber varchar(32) NOT NULL,
-	ItemID int,
-	SerialNumber varchar(50),
-	CustomerID int REFERENCES ARCustomers (CustomerID),
-	BillToID int
-);
--- shared: owned by issue 11
-CREATE TABLE IF NOT EXISTS SCContracts (
-	ContractID serial PRIMARY KEY,
-	Active int NOT NULL DEFAULT 1
-);
--- shared: owned by issue 11
-CREATE TABLE IF NOT EXISTS SCContractDetails (
-	ContractDetailID serial PRIMARY KEY,
-	ContractID int NOT NULL REFERENCES SCContracts (ContractID),
-	EquipmentID int
 );
 
 -- Sales-order types, quotes (web quotes: OriginationID 1) with their lines, orders with their lines and the
