@@ -42,10 +42,10 @@ namespace Tests.Site
 			return iOrderID;
 		}
 
-		private static string Allowed(SignedIn s)
+		/// <summary>The dealer lets customers see both order types.</summary>
+		private static void Allowed(SignedIn s)
 		{
 			Option("SaleOrdersAllowedShow", "1,2");
-			return s.Browser.Cookies["EINFOSESSIONID"];
 		}
 
 		[Fact]
@@ -107,15 +107,15 @@ namespace Tests.Site
 			Allowed(s);
 			int iItem = Item(Portal.Unique("PAPER"), 3);
 			int iOthers = Order(other.CustomerID, Portal.Unique("SO"), 1, iItem);
-			string sService = Portal.Unique("SO");
-			int iServiceType = Order(s.CustomerID, sService, 2, iItem);
-			Assert.Equal(200, s.Browser.Get("/Sales/SalesOrder/" + iServiceType).Status);
+			string sSupplyOrder = Portal.Unique("SO");
+			int iSupplyOrder = Order(s.CustomerID, sSupplyOrder, 2, iItem);
+			Assert.Equal(200, s.Browser.Get("/Sales/SalesOrder/" + iSupplyOrder).Status);
 
 			s.Browser.Get("/Sales/SalesOrders?Mode=3");
 			Assert.Equal("/Sales/SalesOrders?Mode=3", s.Browser.Get("/Sales/SalesOrder/" + iOthers).Header("Location"));
 			Option("SaleOrdersAllowedShow", "1");
-			Assert.Equal("/Sales/SalesOrders?Mode=3", s.Browser.Get("/Sales/SalesOrder/" + iServiceType).Header("Location"));
-			Assert.DoesNotContain(sService, s.Browser.Get("/Sales/SalesOrders?Mode=3").Body);
+			Assert.Equal("/Sales/SalesOrders?Mode=3", s.Browser.Get("/Sales/SalesOrder/" + iSupplyOrder).Header("Location"));
+			Assert.DoesNotContain(sSupplyOrder, s.Browser.Get("/Sales/SalesOrders?Mode=3").Body);
 		}
 
 		[Fact]
@@ -164,6 +164,142 @@ namespace Tests.Site
 				Assert.Contains("?mode=1\">" + sQuoteNumber + "</a>", sList);
 			}
 			Option("SalesOrderNotifyEmail", "");
+		}
+
+		[Fact]
+		public void The_pickers_find_items_by_equipment_and_by_previous_quote_and_show_the_bill_to_each_time()
+		{
+			SignedIn s = new SignedIn(2 | 1);
+			int iBillToID = Id("INSERT INTO ARCustomers (CustomerNumber, CustomerName, Address, City, State, Zip) VALUES ('B-1', 'Acme Billing', '9 Bank Road', 'Capital', 'IL', '60000') RETURNING CustomerID");
+			string sToner = Portal.Unique("TONER"), sEquipment = Portal.Unique("EQ");
+			int iModel = Item(Portal.Unique("MODEL"), 2000), iToner = Item(sToner, 80);
+			Sql("INSERT INTO ICRelatedItems (ItemID, RelatedItemID) VALUES (" + iModel + ", " + iToner + ")");
+			int iEquipmentID = Id("INSERT INTO SCEquipments (EquipmentNumber, ItemID, CustomerID, BillToID) VALUES ('" + sEquipment + "', " + iModel + ", " + s.CustomerID + ", " + iBillToID + ") RETURNING EquipmentID");
+
+			Assert.Contains("\"EquipmentNumber\":\"" + sEquipment + "\"", s.Browser.Get("/Sales/SalesOrderEquipment?text=" + sEquipment).Body);
+			string sItems = s.Browser.Get("/Items/SalesOrderItems?equipmentID=" + iEquipmentID).Body;
+			Assert.Contains("\"ItemNumber\":\"" + sToner + "\"", sItems);
+			Assert.Contains("\"EquipmentID\":" + iEquipmentID, sItems);
+			Assert.Contains("\"BillToID\":" + iBillToID + ",\"MatchCurrentBillToID\":true,\"BillToName\":\"Acme Billing\"", sItems);
+			Assert.Contains("\"ShipToID\":" + s.CustomerID + ",\"ShipToName\":\"Acme Copiers\"", sItems);
+			Assert.DoesNotContain("MODEL", sItems);
+			for (int i = 0; i < 2; i++)
+				Assert.Contains("\"BillCustomerNumber\":\"B-1\",\"Name\":\"Acme Billing\"", s.Browser.Get("/Sales/SalesBillTo?BillToID=" + iBillToID).Body);
+
+			string sQuote = Portal.Unique("Q");
+			int iQuoteID = Id("INSERT INTO SOQuotes (QuoteNumber, CustomerID, BillToID, ShipToID, PONumber) VALUES ('" + sQuote + "', " + s.CustomerID + ", " + s.CustomerID + ", " + s.CustomerID + ", 'PO-Q') RETURNING QuoteID");
+			Sql("INSERT INTO SOQuoteDetails (QuoteID, DetailID, LineNumber, ItemID, Quantity, Price) VALUES (" + iQuoteID + ", 1, '1', " + iToner + ", 10, 70)");
+			Assert.Contains("\"SalesOrderID\":" + iQuoteID + ",\"SalesOrderNumber\":\"" + sQuote + "\"", s.Browser.Get("/Sales/SalesOrderPreviousOrders?text=" + sQuote).Body);
+			Assert.Contains(sQuote, s.Browser.Get("/Sales/SalesOrderPreviousOrdersLast30").Body);
+			Assert.Contains("\"Price\":80,\"ContractID\":0,\"EquipmentID\":0,\"EquipmentNumber\":\"\",\"Quantity\":10", s.Browser.Get("/Items/SalesOrderItems?salesOrderID=" + iQuoteID).Body);
+		}
+
+		[Fact]
+		public void A_yield_warning_shows_when_warnings_are_on_and_the_item_was_invoiced_within_its_yield()
+		{
+			SignedIn s = new SignedIn(2);
+			Allowed(s);
+			int iToner = Item(Portal.Unique("TONER"), 80);
+			int iEquipmentID = Id("INSERT INTO SCEquipments (EquipmentNumber, CustomerID) VALUES ('" + Portal.Unique("EQ") + "', " + s.CustomerID + ") RETURNING EquipmentID");
+			int iOrderID = Order(s.CustomerID, Portal.Unique("SO"), 1, iToner);
+			Sql("UPDATE SOOrderDetails SET EquipmentID = " + iEquipmentID + " WHERE SOID = " + iOrderID);
+			int iInvoiceID = Id("INSERT INTO ARInvoices (CustomerID, InvoiceNumber, InvoiceDate, DueDate, InvoiceTotal, Balance, SOID) VALUES (" + s.CustomerID + ", 'IN-Y', current_date - 10, current_date, 50, 0, " + iOrderID + ") RETURNING InvoiceID");
+			Func<string> yield = () => s.Browser.Post("/Items/GetYieldDetails", "customerID", s.CustomerID.ToString(), "itemID", iToner.ToString(), "equipmentID", iEquipmentID.ToString(), "shipToID", s.CustomerID.ToString()).Body;
+
+			Option("SaleOrdersAllowWarnings", "1");
+			Assert.Equal("{\"Show\":true}", yield());
+			Sql("UPDATE ARInvoices SET InvoiceDate = current_date - 90 WHERE InvoiceID = " + iInvoiceID);
+			Assert.Equal("{\"Show\":false}", yield());
+			Sql("UPDATE ARInvoices SET InvoiceDate = current_date - 10 WHERE InvoiceID = " + iInvoiceID);
+			Option("SaleOrdersAllowWarnings", "0");
+			Assert.Equal("{\"Show\":false}", yield());
+		}
+
+		[Fact]
+		public void A_price_break_or_the_customers_own_price_reprices_a_line()
+		{
+			SignedIn s = new SignedIn(2);
+			int iPaper = Item(Portal.Unique("PAPER"), 10);
+			Sql("INSERT INTO ICPrices (ItemID, MinQuantity, Price) VALUES (" + iPaper + ", 10, 8)");
+			Func<int, string> recalc = q => s.Browser.Get("/Sales/RecalcPrice?ItemID=" + iPaper + "&Quantity=" + q + "&Idx=3&PriceID=p3&ExtPriceID=e3").Body;
+
+			Assert.Contains("\"DisplayPrice\":10,", recalc(1));
+			string sBreak = recalc(12);
+			Assert.Contains("\"DisplayPrice\":8,", sBreak);
+			Assert.Contains("\"Quantity\":12,", sBreak);
+			Assert.Contains("\"Index\":3,\"PriceID\":\"p3\",\"ExtPriceID\":\"e3\"", sBreak);
+			Sql("INSERT INTO ICPrices (ItemID, CustomerID, MinQuantity, Price) VALUES (" + iPaper + ", " + s.CustomerID + ", 1, 9)");
+			Assert.Contains("\"DisplayPrice\":9,", recalc(12));
+		}
+
+		[Fact]
+		public void Two_ship_tos_give_two_quotes_and_one_without_items_does_no_harm()
+		{
+			SignedIn s = new SignedIn(2);
+			Option("SalesOrderNotifyEmail", "");
+			int iLocationID = Id("INSERT INTO ARCustomers (CustomerNumber, CustomerName, BillToID) VALUES ('L-2', 'Acme Warehouse', " + s.CustomerID + ") RETURNING CustomerID");
+			int iPaper = Item(Portal.Unique("PAPER"), 10);
+			string sSaved = s.Browser.Post("/Sales/SalesOrderSaveMultiple", "allOrders[0].ShipToID", s.CustomerID.ToString(), "allOrders[0].ShipToName", "Acme Copiers",
+				"allOrders[0].Items[0].ItemID", iPaper.ToString(), "allOrders[0].Items[0].Quantity", "3", "allOrders[0].Items[0].DisplayPrice", "0.01",
+				"allOrders[1].ShipToID", iLocationID.ToString(), "allOrders[1].ShipToName", "Acme Warehouse", "allOrders[1].ShipToCustomerNumber", "L-2").Body;
+			Assert.Contains("\"Index\":1,", sSaved);
+			Assert.Contains("\"ShipToName\":\"Acme Warehouse\",\"ShipToNumber\":\"L-2\",\"IsSuccess\":true", sSaved);
+			Assert.Equal(s.CustomerID + ":1:30.0000," + iLocationID + ":0:0", Sql("SELECT string_agg(q.ShipToID || ':' || (SELECT count(*) FROM SOQuoteDetails d WHERE d.QuoteID = q.QuoteID) || ':' || "
+				+ "(SELECT COALESCE(sum(d.Quantity * d.Price), 0) FROM SOQuoteDetails d WHERE d.QuoteID = q.QuoteID), ',' ORDER BY q.QuoteID) FROM SOQuotes q WHERE q.CustomerID = " + s.CustomerID));
+			Assert.Contains("Acme Warehouse", s.Browser.Get("/Sales/SalesOrders?Mode=1").Body);
+		}
+
+		[Fact]
+		public void In_master_mode_the_locations_orders_show_unless_hidden_and_a_new_order_needs_the_dealers_setting()
+		{
+			SignedIn s = new SignedIn(2);
+			Allowed(s);
+			int iLocationID = Id("INSERT INTO ARCustomers (CustomerNumber, CustomerName, BillToID) VALUES ('L-3', 'Acme Annex', " + s.CustomerID + ") RETURNING CustomerID");
+			string sAnnexOrder = Portal.Unique("SO");
+			Sql("UPDATE SOOrders SET BillToID = " + s.CustomerID + " WHERE SOID = " + Order(iLocationID, sAnnexOrder, 1, Item(Portal.Unique("PAPER"), 3)));
+			Assert.DoesNotContain(sAnnexOrder, s.Browser.Get("/Sales/SalesOrders?Mode=3").Body);
+			Sql("INSERT INTO WebSessionData (SessionID, Name, Value) VALUES ('" + s.Browser.Cookies["EINFOSESSIONID"] + "', 'MasterMode', '1') ON CONFLICT (SessionID, Name) DO UPDATE SET Value = '1'");
+			try
+			{
+				Option("AllowMasterModeSalesOrderCreation", "0");
+				Assert.Equal("/", s.Browser.Get("/Sales/SalesOrder/0").Header("Location"));
+				Option("AllowMasterModeSalesOrderCreation", "1");
+				string sPage = s.Browser.Get("/Sales/SalesOrder/0").Body;
+				Assert.Contains("data-ship-to-on-item=\"1\"", sPage);
+				Assert.Contains("Acme Annex (L-3)", sPage);
+				Assert.Contains(sAnnexOrder, s.Browser.Get("/Sales/SalesOrders?Mode=3").Body);
+				Sql("UPDATE ARCustomers SET HideBillToOrdersEinfo = 1 WHERE CustomerID = " + s.CustomerID);
+				Assert.DoesNotContain(sAnnexOrder, s.Browser.Get("/Sales/SalesOrders?Mode=3").Body);
+			}
+			finally
+			{
+				Option("AllowMasterModeSalesOrderCreation", "");
+			}
+		}
+
+		[Fact]
+		public void A_customer_billed_in_another_currency_orders_in_it()
+		{
+			Sql("INSERT INTO CoCurrencies (CurrencyID, Currency, Symbol, ExchangeRate) VALUES (2, 'EUR', 'EU', 0.5) ON CONFLICT DO NOTHING");
+			try
+			{
+				SignedIn s = new SignedIn(2);
+				Sql("UPDATE ARCustomers SET CurrencyID = 2 WHERE CustomerID = " + s.CustomerID);
+				string sPaper = Portal.Unique("PAPER");
+				int iPaper = Item(sPaper, 10);
+
+				string sPage = s.Browser.Get("/Sales/SalesOrder/0").Body;
+				Assert.Contains("data-currency-id=\"2\" data-symbol=\"EU\"", sPage);
+				Assert.Contains(SiteHost.Text("ResStrings", "EXCHANGE_RATE_DISCLAIM"), sPage);
+				Assert.Contains("\"Price\":5,", s.Browser.Get("/Items/SalesOrderItems?text=" + sPaper).Body);
+				Assert.Contains("\"CurrencyID\":2,\"Symbol\":\"EU\"", s.Browser.Get("/Items/SalesOrderItems?text=" + sPaper).Body);
+				s.Browser.Post("/Sales/SalesOrderSaveMultiple", "allOrders[0].ShipToID", s.CustomerID.ToString(), "allOrders[0].Items[0].ItemID", iPaper.ToString(), "allOrders[0].Items[0].Quantity", "2");
+				Assert.Equal("2", Sql("SELECT CurrencyID FROM SOQuotes WHERE CustomerID = " + s.CustomerID));
+			}
+			finally
+			{
+				Sql("DELETE FROM CoCurrencies WHERE CurrencyID = 2");
+			}
 		}
 	}
 
