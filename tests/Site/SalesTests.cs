@@ -132,6 +132,8 @@ namespace Tests.Site
 			Assert.Contains("value=\"PO-77\"", sPage);
 			Assert.Contains("data-po-required=\"1\"", sPage);
 			Assert.Contains("id=\"category\"", sPage);
+			Assert.Contains("id=\"ShipToAttn\" value=\"Pat Lee\"", sPage);
+			Assert.Contains("\"Email\":\"" + s.Login + "\"", s.Browser.Get("/Sales/BuildContactsList?CustomerID=" + s.CustomerID).Body);
 
 			Assert.Contains("\"Description\":\"Cat " + sToner + "\"", s.Browser.Get("/Sales/SalesOrderCategories").Body);
 			Assert.Contains("\"ItemNumber\":\"" + sToner + "\"", s.Browser.Get("/Items/SalesOrderItems?categoryID=" + iCategoryID).Body);
