@@ -513,3 +513,41 @@ $$;
 ------------------------------------------------------------------------------------------------------------------
 -- Dealer settings (DealerSettingsController; issue 15)
 ------------------------------------------------------------------------------------------------------------------
+-- All sales-order types and all on-hold codes, for the settings' "types users may view" and "on hold shown" lists.
+CREATE FUNCTION einfo_Sales_GetOrderTypes()
+RETURNS TABLE (OrderTypeID int, Name varchar) LANGUAGE sql AS $$
+	SELECT t.OrderTypeID, t.OrderType FROM SOOrderTypes t ORDER BY t.OrderType;
+$$;
+
+CREATE FUNCTION einfo_Service_GetOnHoldCodes()
+RETURNS TABLE (OnHoldCodeID int, Name varchar) LANGUAGE sql AS $$
+	SELECT c.OnHoldCodeID, c.OnHoldCode FROM SCOnHoldCodes c ORDER BY c.OnHoldCode;
+$$;
+
+-- e-info's option set (Config\e-info) that the settings page shows and saves (it saves only the options that
+-- exist, apart from the QR, mobile, meter and branding ones it adds): created with its defaults, a value already
+-- set is kept. Flags are I4 1/0.
+DO $$
+DECLARE
+	o text[];
+BEGIN
+	FOREACH o SLICE 1 IN ARRAY ARRAY[
+		['EMailServerName', 'S', ''], ['EMailServerPort', 'S', '25'], ['EMailServerSMTPAuthUser', 'S', ''],
+		['EMailServerSMTPAuthPassword', 'S', ''], ['EMailServerUsesSMTPAuth', 'I4', '0'], ['EMailServerUsesSPA', 'I4', '0'],
+		['EMailServerUsesSSL', 'I4', '0'], ['SignupEnabled', 'I4', '0'], ['DisableImmediateSignup', 'I4', '0'],
+		['NotifyAllSignups', 'I4', '0'], ['SignupNotifyEmail', 'S', ''], ['AR_InvoiceDetailsShow', 'I4', '0'],
+		['DisableClientValidation', 'I4', '0'], ['DisableCreditCardFunctions', 'I4', '0'],
+		['DoNotEnforceContactIdentity', 'I4', '0'], ['FormatPhoneNumbers', 'I4', '0'], ['EQ_HideLocationRemarks', 'I4', '0'],
+		['EQ_ShowEquipmentMove', 'I4', '0'], ['SC_CallsClearedShow', 'I4', '0'], ['SC_CallsInvoicedShow', 'I4', '0'],
+		['SC_CallsLaborShow', 'I4', '0'], ['SC_CallsRemarksOnLaborShow', 'I4', '0'], ['SC_CallsMaterialsShow', 'I4', '0'],
+		['SC_CallsOnHoldShow', 'I4', '0'], ['SC_CallsProblemShow', 'I4', '0'], ['SC_CallsRepairShow', 'I4', '0'],
+		['SC_CallsResponseHoursShow', 'I4', '0'], ['EnableLanguageSwitching', 'I4', '0'], ['DefaultLanguage', 'S', 'English (en-US)'],
+		['OnHoldCodeShown', 'S', ''], ['SaleOrdersAllowedShow', 'S', ''], ['SaleOrdersAllowWarnings', 'I4', '0'],
+		['ReturnAddressEmail', 'S', ''], ['SalesOrderNotifyEmail', 'S', ''], ['ServiceCallNotifyEmail', 'S', ''],
+		['SiteAdminEmail', 'S', ''], ['AllowMasterModeSalesOrderCreation', 'I4', '0']] LOOP
+		IF (SELECT g.rs_Type FROM Co_GetRegValue(0, 'Config\e-info', o[1], NULL, NULL) g) IS NULL THEN
+			PERFORM Co_SetRegValue('einfo', 0, 'Config\e-info', o[1], o[2], o[3]);
+		END IF;
+	END LOOP;
+END
+$$;

@@ -248,3 +248,16 @@ INSERT INTO CoCurrencies (CurrencyID, Currency, Symbol) VALUES (1, 'USD', '$') O
 ------------------------------------------------------------------------------------------------------------------
 -- Dealer settings (DealerSettingsController; issue 15)
 ------------------------------------------------------------------------------------------------------------------
+-- shared: owned by issue 13
+-- Sales-order types (SOOrders.OrderTypeID).
+CREATE TABLE IF NOT EXISTS SOOrderTypes (
+	OrderTypeID serial PRIMARY KEY,
+	OrderType varchar(32) NOT NULL
+);
+
+-- shared: owned by issue 12
+-- The codes a service call is put on hold with.
+CREATE TABLE IF NOT EXISTS SCOnHoldCodes (
+	OnHoldCodeID serial PRIMARY KEY,
+	OnHoldCode varchar(32) NOT NULL
+);

@@ -124,6 +124,7 @@ namespace DaltaVik.CustomerUI.Controllers {
 
 				// load settings from request
 				DealerSettings ds = new DealerSettings();
+				ds.Load();
 				ds.Email = Email;
 				ds.ServerName = ServerName;
 				ds.ServerPort = ServerPort;
