@@ -754,3 +754,16 @@ $$;
 ------------------------------------------------------------------------------------------------------------------
 -- Dealer settings (DealerSettingsController; issue 15)
 ------------------------------------------------------------------------------------------------------------------
+-- shared: owned by issue 13
+-- Sales-order types (SOOrders.OrderTypeID).
+CREATE TABLE IF NOT EXISTS SOOrderTypes (
+	OrderTypeID serial PRIMARY KEY,
+	OrderType varchar(32) NOT NULL
+);
+
+-- shared: owned by issue 12
+-- The codes a service call is put on hold with.
+CREATE TABLE IF NOT EXISTS SCOnHoldCodes (
+	OnHoldCodeID serial PRIMARY KEY,
+	OnHoldCode varchar(32) NOT NULL
+);
