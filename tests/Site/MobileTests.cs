@@ -1,43 +1,32 @@
 using System.Configuration;
 using System.Web;
 using DaltaVik.CustomerUI.Domain;
-using DG.DB;
 using Tests.Einfo;
 using Xunit;
 
 namespace Tests.Site
 {
-	public class MobileTests
+	/// <summary>What the mobile tests do inside the site's domain.</summary>
+	public static class MobileSite
 	{
 		/// <summary>The key a printed QR label carries for a location (ServiceController.BuidToken), as its URL holds it; runs in the site's domain.</summary>
 		public static string LabelKey(int iLocationID)
 		{
 			return HttpUtility.UrlEncode(new DGUtils().Encrypt(ConfigurationManager.AppSettings["MobileAccessToken"] + ":" + iLocationID, "QRCodeAccess"));
 		}
+	}
 
-		/// <summary>Sets an e-info option as the dealer settings do; runs in the site's domain.</summary>
-		public static void SetOption(string sName, string sValue)
-		{
-			Portal.Begin();
-			try
-			{
-				Globals.Configuration.SetOption(sName, sValue, false);
-			}
-			finally
-			{
-				HttpContext.Current = null;
-				Connection.CloseConnection();
-			}
-		}
-
+	/// <summary>The mobile pages (MobileController): QR scan and labels, login, meters, service call, supply order.</summary>
+	public class MobileTests
+	{
 		private static void Option(string sName, string sValue)
 		{
-			SiteHost.Call(typeof(MobileTests), "SetOption", sName, sValue);
+			SiteHost.Call(typeof(SalesSite), "Option", sName, sValue);
 		}
 
 		private static string Key(int iLocationID)
 		{
-			return (string)SiteHost.Call(typeof(MobileTests), "LabelKey", iLocationID);
+			return (string)SiteHost.Call(typeof(MobileSite), "LabelKey", iLocationID);
 		}
 
 		private static string Html(string sText)
@@ -111,11 +100,14 @@ namespace Tests.Site
 		[Fact]
 		public void A_printed_label_opens_the_equipment_without_a_login_offering_the_jobs_the_settings_switch_on()
 		{
-			int iCustomerID = Customer(Portal.Unique("pat") + "@example.com")[0];
+			SignedIn dealer = new SignedIn();
 			string sNumber = Portal.Unique("EQ");
-			int iEquipmentID = Equipment(iCustomerID, sNumber);
-			string sLabel = "/Mobile/Equipment/" + iEquipmentID + "?key=" + Key(iCustomerID);
-			SiteHost.Call(typeof(Portal), "LicenceCheckPassed", true);
+			int iEquipmentID = Equipment(dealer.CustomerID, sNumber);
+			EquipmentTests.Sql("SELECT Co_SetRegValue('admin', 0, 'Config\\e-info', 'AllowQRCodePrinting', 'S', '1')");
+			string sPrinted = dealer.Browser.Post("/Service/Equipments", "Equipments[0].EquipmentID", iEquipmentID.ToString(), "Equipments[0].PrintQRCode", "true",
+				"Equipments[0].CalcLocationID", dealer.CustomerID.ToString(), "Equipments[0].EquipmentNumber", sNumber).Body;
+			string sLabel = PathOf(HttpUtility.HtmlDecode(System.Text.RegularExpressions.Regex.Match(sPrinted, "http://[^\"]*/Mobile/Equipment/[^\"]*").Value));
+			Assert.StartsWith("/Mobile/Equipment/" + iEquipmentID + "?key=", sLabel);
 			try
 			{
 				MobileJobs("1");
@@ -172,6 +164,48 @@ namespace Tests.Site
 			string sNone = browser.Get(none.Header("Location")).Body;
 			Assert.Contains(Html(SiteHost.Text("ResErrors", "NOT_SET_UP_FOR_METER_READS_MSG")), sNone);
 			Assert.Contains("href=\"/Mobile/Equipment/" + iBare + "?key=", sNone);
+		}
+
+		[Fact]
+		public void A_supply_order_offers_the_equipments_supplies_and_saves_the_order()
+		{
+			SignedIn s = new SignedIn();
+			string sToner = Portal.Unique("TONER");
+			int iModel = EquipmentTests.Id("INSERT INTO ICItems (Item, Description) VALUES ('" + Portal.Unique("MODEL") + "', 'Copier') RETURNING ItemID");
+			int iToner = EquipmentTests.Id("INSERT INTO ICItems (Item, Description, Price, TaxFlag, TaxFlagID) VALUES ('" + sToner + "', 'Black toner', 80, 1, 7) RETURNING ItemID");
+			EquipmentTests.Sql("INSERT INTO ICRelatedItems (ItemID, RelatedItemID) VALUES (" + iModel + ", " + iToner + ")");
+			int iEquipmentID = EquipmentTests.Equipment(s.CustomerID, Portal.Unique("EQ"), iModel);
+
+			Response page = s.Browser.Get("/Mobile/SupplyOrder?id=0&eqID=" + iEquipmentID + "&key=" + Key(s.CustomerID));
+			Assert.True(page.Status == 200, page.Body);
+			Assert.Contains("name=\"ShipToID\" value=\"" + s.CustomerID + "\"", page.Body);
+			Assert.Contains("/Mobile/SalesOrderItems?equipmentID=" + iEquipmentID, page.Body);
+
+			string sItems = s.Browser.Get("/Mobile/SalesOrderItems?equipmentID=" + iEquipmentID).Body;
+			Assert.Contains("\"ItemNumber\":\"" + sToner + "\"", sItems);
+			Assert.DoesNotContain("MODEL", sItems);
+
+			Response saved = s.Browser.Post("/Mobile/SalesOrderSave", "CustomerID", "", "ShipToID", s.CustomerID.ToString(), "PONumber", "PO-14", "Description", "Leave at the door",
+				"ShipToAttn", "Pat Lee", "OrderedByEmail", s.Login, "Items[0].ItemID", iToner.ToString(), "Items[0].Quantity", "2", "Items[0].EquipmentID", iEquipmentID.ToString(),
+				"Items[0].ContractID", "0", "Items[0].TaxFlag", "1", "Items[0].TaxFlagID", "7", "Items[0].ItemNumber", sToner, "Items[0].ItemDescription", "Black toner");
+			Assert.Equal("true", saved.Body);
+			Assert.Equal("PO-14|2|" + iEquipmentID, EquipmentTests.Sql("SELECT q.PONumber || '|' || d.Quantity || '|' || d.EquipmentID FROM SOQuoteDetails d JOIN SOQuotes q ON q.QuoteID = d.QuoteID WHERE q.CustomerID = " + s.CustomerID));
+
+			// The toner was invoiced for this equipment within its yield: with warnings on, the order is saved for review.
+			EquipmentTests.Sql("UPDATE ICItems SET YieldDays = 60 WHERE ItemID = " + iToner);
+			int iOrderID = EquipmentTests.Id("INSERT INTO SOOrders (SONumber, CustomerID, BillToID, ShipToID) VALUES ('" + Portal.Unique("SO") + "', " + s.CustomerID + ", " + s.CustomerID + ", " + s.CustomerID + ") RETURNING SOID");
+			EquipmentTests.Sql("INSERT INTO SOOrderDetails (SOID, DetailID, LineNumber, ItemID, Quantity, Price, EquipmentID) VALUES (" + iOrderID + ", 1, '1', " + iToner + ", 1, 80, " + iEquipmentID + ")");
+			EquipmentTests.Sql("INSERT INTO ARInvoices (CustomerID, InvoiceNumber, InvoiceDate, DueDate, InvoiceTotal, Balance, SOID) VALUES (" + s.CustomerID + ", 'IN-14', current_date - 10, current_date, 80, 0, " + iOrderID + ")");
+			Option("SaleOrdersAllowWarnings", "1");
+			try
+			{
+				Assert.Equal("review_required", s.Browser.Post("/Mobile/SalesOrderSave", "ShipToID", s.CustomerID.ToString(), "Items[0].ItemID", iToner.ToString(), "Items[0].Quantity", "1",
+					"Items[0].EquipmentID", iEquipmentID.ToString()).Body);
+			}
+			finally
+			{
+				Option("SaleOrdersAllowWarnings", "0");
+			}
 		}
 
 		[Fact]
