@@ -1162,12 +1162,7 @@ $$;
 ------------------------------------------------------------------------------------------------------------------
 -- Dealer settings (DealerSettingsController; issue 15)
 ------------------------------------------------------------------------------------------------------------------
--- All sales-order types and all on-hold codes, for the settings' "types users may view" and "on hold shown" lists.
-CREATE FUNCTION einfo_Sales_GetOrderTypes()
-RETURNS TABLE (OrderTypeID int, Name varchar) LANGUAGE sql AS $$
-	SELECT t.OrderTypeID, t.OrderType FROM SOOrderTypes t ORDER BY t.OrderType;
-$$;
-
+-- All on-hold codes, for the settings' "on hold shown" list (the order types: einfo_Sales_GetOrderTypes).
 CREATE FUNCTION einfo_Service_GetOnHoldCodes()
 RETURNS TABLE (OnHoldCodeID int, Name varchar) LANGUAGE sql AS $$
 	SELECT c.OnHoldCodeID, c.OnHoldCode FROM SCOnHoldCodes c ORDER BY c.OnHoldCode;

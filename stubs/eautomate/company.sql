@@ -627,10 +627,11 @@ CREATE TABLE IF NOT EXISTS ICPrices (
 -- Sales-order types, quotes (web quotes: OriginationID 1) with their lines, orders with their lines and the
 -- quantities picked, shipped, back-ordered and canceled, shipments with their lines and packages.
 CREATE TABLE IF NOT EXISTS SOOrderTypes (
-	OrderTypeID int PRIMARY KEY,
+	OrderTypeID serial PRIMARY KEY,
 	Name varchar(50) NOT NULL
 );
 INSERT INTO SOOrderTypes VALUES (1, 'Sales Order'), (2, 'Supply Order') ON CONFLICT DO NOTHING;
+SELECT setval(pg_get_serial_sequence('SOOrderTypes', 'ordertypeid'), (SELECT max(OrderTypeID) FROM SOOrderTypes));
 
 CREATE TABLE IF NOT EXISTS SOQuotes (
 	QuoteID serial PRIMARY KEY,
@@ -754,13 +755,6 @@ $$;
 ------------------------------------------------------------------------------------------------------------------
 -- Dealer settings (DealerSettingsController; issue 15)
 ------------------------------------------------------------------------------------------------------------------
--- shared: owned by issue 13
--- Sales-order types (SOOrders.OrderTypeID).
-CREATE TABLE IF NOT EXISTS SOOrderTypes (
-	OrderTypeID serial PRIMARY KEY,
-	OrderType varchar(32) NOT NULL
-);
-
 -- shared: owned by issue 12
 -- The codes a service call is put on hold with.
 CREATE TABLE IF NOT EXISTS SCOnHoldCodes (

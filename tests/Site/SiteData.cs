@@ -30,6 +30,17 @@ namespace Tests.Site
 			});
 		}
 
+		/// <summary>Forgets the settings and registry values the site keeps in memory (a test changed the registry under it).</summary>
+		public static string ClearSettingCache()
+		{
+			return Run(() =>
+			{
+				Globals.Configuration.SettingCacheClear();
+				HttpContext.Current.Application.Remove("_m_regValuesCache");
+				return "";
+			});
+		}
+
 		public static string Sql(string sSQL)
 		{
 			return Run(() => Convert.ToString(Portal.Sql(sSQL)));
