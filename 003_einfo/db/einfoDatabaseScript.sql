@@ -744,6 +744,216 @@ $$;
 ------------------------------------------------------------------------------------------------------------------
 -- Service calls and the notifications inbox (ServiceController calls side, NotificationController; issue 12)
 ------------------------------------------------------------------------------------------------------------------
+-- The calls a customer sees (those at it, and in master mode those at its locations) whose status is in the quoted
+-- list ('P','S','D'); a call on hold only when the e-info option OnHoldCodeShown (ids, comma-separated) is unset or
+-- names its hold code. The 4th argument is not used here.
+CREATE FUNCTION Web_SCCallFilterBase(p_CustomerID int, p_IsMasterMode int, p_StatusFilter varchar, p_Unused varchar)
+RETURNS TABLE (CallID int, Status varchar) LANGUAGE sql AS $$
+	SELECT c.CallID, c.Status FROM SCCalls c JOIN ARCustomers l ON l.CustomerID = c.LocationID,
+		(SELECT r.rs_Value AS Shown FROM Co_GetRegValue(0, 'Config\e-info', 'OnHoldCodeShown', NULL, NULL) r) o
+	WHERE (l.CustomerID = p_CustomerID OR (p_IsMasterMode = 1 AND l.LocationID = p_CustomerID))
+		AND trim(c.Status) IN (SELECT trim(x) FROM unnest(string_to_array(replace(p_StatusFilter, '''', ''), ',')) x)
+		AND (trim(c.Status) <> 'H' OR o.Shown IS NULL OR c.OnHoldCodeID IS NULL
+			OR c.OnHoldCodeID::text IN (SELECT trim(x) FROM unnest(string_to_array(o.Shown, ',')) x));
+$$;
+
+-- A call with what it is on: equipment (number, model, serial), serviceable item, or equipment not on file.
+DROP VIEW IF EXISTS WebServiceCalls CASCADE;
+CREATE VIEW WebServiceCalls AS
+SELECT c.*, e.EquipmentNumber, COALESCE(e.SerialNumber, c.EquipSerialNumber) AS SerialNumber, md.Model,
+	i.Item, COALESCE(ei.Description, i.Description, c.EquipDescription) AS EntityDescription,
+	COALESCE(e.EquipmentNumber, i.Item, c.EquipDescription) AS EntityNumber,
+	l.Address, l.City, l.State, l.Zip, l.CustomerNumber, l.CustomerName,
+	u.UserField1Label, u.UserField1Value, u.UserField2Label, u.UserField2Value,
+	to_char(c.Date, 'YYYY-MM-DD HH24:MI:SS') AS CallOpenDate, to_char(c.CloseDate, 'YYYY-MM-DD HH24:MI:SS') AS CallCloseDate,
+	to_char(c.EstStartDate, 'YYYY-MM-DD HH24:MI:SS') AS CallEstDate, CASE WHEN c.EstStartDate IS NULL THEN 0 ELSE 1 END AS ShowEstDate
+FROM SCCalls c LEFT JOIN SCEquipments e ON e.EquipmentID = c.EquipmentID LEFT JOIN ICModels md ON md.ModelID = e.ModelID
+	LEFT JOIN ICItems ei ON ei.ItemID = e.ItemID LEFT JOIN ICItems i ON i.ItemID = c.ItemID
+	LEFT JOIN ARCustomers l ON l.CustomerID = c.LocationID LEFT JOIN SCCallUserFields u ON u.CallID = c.CallID;
+
+-- The customer's calls in the status list that match the search text ('' or the quoted '%text%'), newest first.
+CREATE FUNCTION Web_CustomerServiceDetail(p_CustomerID int, p_IsMasterMode int, p_StatusFilter varchar, p_SearchText varchar)
+RETURNS TABLE (ItemID int, Item varchar, EquipmentNumber varchar, CallID int, CallNumber varchar, Caller varchar,
+	CallOpenDate text, CallCloseDate text, CallType varchar, Description varchar, Status varchar, ShowEstDate int,
+	CallEstDate text, Address varchar, City varchar, State varchar, Zip varchar, CustomerNumber varchar, CustomerName varchar,
+	PONumber varchar, UserField1Label varchar, UserField1Value varchar, UserField2Label varchar, UserField2Value varchar,
+	Model varchar, SerialNumber varchar) LANGUAGE sql AS $$
+	SELECT w.ItemID, w.Item, w.EntityNumber, w.CallID, w.CallNumber, w.Caller, w.CallOpenDate, w.CallCloseDate, w.CallType,
+		w.Description, w.Status, w.ShowEstDate, w.CallEstDate, w.Address, w.City, w.State, w.Zip, w.CustomerNumber, w.CustomerName,
+		w.PONumber, w.UserField1Label, w.UserField1Value, w.UserField2Label, w.UserField2Value, w.Model, w.SerialNumber
+	FROM WebServiceCalls w JOIN Web_SCCallFilterBase(p_CustomerID, p_IsMasterMode, p_StatusFilter, '') f ON f.CallID = w.CallID,
+		(SELECT trim(both '''' FROM COALESCE(p_SearchText, '')) AS Pattern) s
+	WHERE s.Pattern = '' OR w.CallNumber ILIKE s.Pattern OR w.Description ILIKE s.Pattern OR w.Caller ILIKE s.Pattern
+		OR w.EntityNumber ILIKE s.Pattern OR w.SerialNumber ILIKE s.Pattern OR w.PONumber ILIKE s.Pattern
+	ORDER BY w.Date DESC, w.CallID DESC;
+$$;
+
+-- One call in full: hours (response: opened to the first arrival; repair: time on site; down: opened to closed or now).
+CREATE FUNCTION einfo_Service_GetServiceDetail(p_CallID int)
+RETURNS TABLE (ResponseHours float, RepairHours float, DownHours float, CancelDescription varchar, PONumber varchar,
+	Technician varchar, CallID int, CallNumber varchar, Caller varchar, CallOpenDate text, CallCloseDate text, CallType varchar,
+	Description varchar, Status varchar, ShowEstDate int, CallEstDate text, Address varchar, City varchar, State varchar,
+	Zip varchar, CustomerNumber varchar, CustomerName varchar, LocationID int, ItemID int, EquipmentID int,
+	EquipmentNumber varchar, EquipDescription varchar, EquipModel varchar, EquipSerialNumber varchar, ShowCallRemarks int,
+	CallRemarks varchar, ShowCallDescription int, CallerContactID int, UserField1Label varchar, UserField1Value varchar,
+	UserField2Label varchar, UserField2Value varchar) LANGUAGE sql AS $$
+	SELECT extract(epoch FROM (SELECT min(b.ArrivalDate) FROM SCWorkOrderLabor b WHERE b.CallID = w.CallID) - w.Date)::float / 3600,
+		COALESCE((SELECT extract(epoch FROM sum(b.DepartureDate - b.ArrivalDate)) FROM SCWorkOrderLabor b WHERE b.CallID = w.CallID)::float / 3600, 0),
+		extract(epoch FROM COALESCE(w.CloseDate, now()) - w.Date)::float / 3600, w.CancelDescription, w.PONumber, t.PrefFullName,
+		w.CallID, w.CallNumber, w.Caller, w.CallOpenDate, w.CallCloseDate, w.CallType, w.Description, w.Status, w.ShowEstDate,
+		w.CallEstDate, w.Address, w.City, w.State, w.Zip, w.CustomerNumber, w.CustomerName, w.LocationID, w.ItemID, w.EquipmentID,
+		w.EquipmentNumber, w.EntityDescription, w.Model, w.SerialNumber, 1, w.Remarks, 1, w.CallerContactID, w.UserField1Label,
+		w.UserField1Value, w.UserField2Label, w.UserField2Value
+	FROM WebServiceCalls w LEFT JOIN SCTechnicians t ON t.TechnicianID = w.TechnicianID
+	WHERE w.CallID = p_CallID;
+$$;
+
+-- The labour, parts, problems and repairs on a call, at most ListSize of each (0 = all).
+CREATE FUNCTION einfo_Service_GetLaborDetail(p_CallID int, p_ListSize int)
+RETURNS TABLE (PrefFullName varchar, Activity varchar, ArrivalDate timestamp, Remarks varchar) LANGUAGE sql AS $$
+	SELECT t.PrefFullName, b.Activity, b.ArrivalDate, b.Remarks
+	FROM SCWorkOrderLabor b LEFT JOIN SCTechnicians t ON t.TechnicianID = b.TechnicianID
+	WHERE b.CallID = p_CallID ORDER BY b.ArrivalDate DESC, b.LaborID DESC LIMIT NULLIF(p_ListSize, 0);
+$$;
+
+CREATE FUNCTION einfo_Service_GetMaterialDetail(p_CallID int, p_ListSize int)
+RETURNS TABLE (Item varchar, Description varchar, Quantity float) LANGUAGE sql AS $$
+	SELECT i.Item, i.Description, m.Quantity::float FROM SCWorkOrderItems m JOIN ICItems i ON i.ItemID = m.ItemID
+	WHERE m.CallID = p_CallID ORDER BY m.WorkOrderItemID LIMIT NULLIF(p_ListSize, 0);
+$$;
+
+CREATE FUNCTION einfo_Service_GetProblemDetail(p_CallID int, p_ListSize int) RETURNS TABLE (Problem varchar) LANGUAGE sql AS $$
+	SELECT COALESCE(pc.Description, pc.Code) FROM SCCallProblems p JOIN SCProblemCodes pc ON pc.ProblemCodeID = p.ProblemCodeID
+	WHERE p.CallID = p_CallID ORDER BY pc.Code LIMIT NULLIF(p_ListSize, 0);
+$$;
+
+CREATE FUNCTION einfo_Service_GetRepairDetail(p_CallID int, p_ListSize int) RETURNS TABLE (Repair varchar) LANGUAGE sql AS $$
+	SELECT COALESCE(rc.Description, rc.Code) FROM SCCallRepairs r JOIN SCRepairCodes rc ON rc.RepairCodeID = r.RepairCodeID
+	WHERE r.CallID = p_CallID ORDER BY rc.Code LIMIT NULLIF(p_ListSize, 0);
+$$;
+
+-- The hold reasons a call may have (the dealer settings list them).
+CREATE FUNCTION einfo_Service_GetOnHoldCodes() RETURNS TABLE (OnHoldCodeID int, Name varchar) LANGUAGE sql AS $$
+	SELECT h.OnHoldCodeID, h.Name FROM SCOnHoldCodes h ORDER BY h.Name;
+$$;
+
+-- A new pending call at the location, with its work order: on equipment (its location, description, serial and the
+-- contract line in force), on a serviceable item (ItemID; description and serial given), or on equipment not on file
+-- ("description (model)" and serial). The call number comes from Co_GetCounter('SCCalls', 'CallNumber').
+CREATE FUNCTION Web_SCInsertServiceCall(Caller varchar, CallerContactID int, Description varchar, INOUT CallID int,
+	CustomerPO varchar, LocationID int, EQCustID int DEFAULT NULL, EquipDesc varchar DEFAULT NULL, EquipModel varchar DEFAULT NULL,
+	EquipSN varchar DEFAULT NULL, EquipCreate varchar DEFAULT NULL, EquipmentID int DEFAULT NULL, ItemID int DEFAULT NULL)
+LANGUAGE plpgsql AS $$
+DECLARE
+	e SCEquipments;
+	d SCContractDetails;
+	n int;
+BEGIN
+	SELECT * INTO e FROM SCEquipments x WHERE x.EquipmentID = Web_SCInsertServiceCall.EquipmentID;
+	SELECT * INTO d FROM SCContractDetails x
+	WHERE (x.EquipmentID = e.EquipmentID OR (e.EquipmentID IS NULL AND x.EquipmentID IS NULL AND x.ItemID = Web_SCInsertServiceCall.ItemID))
+		AND einfo_AssetMngmt_ContractInForce(x.ContractID, x.StartDate, x.EndDate)
+	ORDER BY x.ContractDetailID DESC LIMIT 1;
+	SELECT r.ri_Counter INTO n FROM Co_GetCounter('SCCalls', 'CallNumber', NULL) r;
+	INSERT INTO SCCalls (CallNumber, Caller, CallerContactID, Description, PONumber, LocationID, EquipmentID, ItemID, EquipDescription,
+		EquipSerialNumber, ContractID, ContractDetailID, BillToID, Status)
+	SELECT 'SC' || lpad(n::text, 6, '0'), Web_SCInsertServiceCall.Caller, Web_SCInsertServiceCall.CallerContactID,
+		Web_SCInsertServiceCall.Description, CustomerPO, COALESCE(e.LocationID, e.CustomerID, Web_SCInsertServiceCall.LocationID),
+		e.EquipmentID, CASE WHEN e.EquipmentID IS NULL THEN Web_SCInsertServiceCall.ItemID END,
+		COALESCE(i.Description, EquipDesc || CASE WHEN COALESCE(EquipModel, '') <> '' THEN ' (' || EquipModel || ')' ELSE '' END),
+		COALESCE(e.SerialNumber, EquipSN), d.ContractID, d.ContractDetailID, COALESCE(e.BillToID, l.BillToID), 'P'
+	FROM (SELECT 1) one LEFT JOIN ICItems i ON i.ItemID = e.ItemID
+		LEFT JOIN ARCustomers l ON l.CustomerID = Web_SCInsertServiceCall.LocationID
+	RETURNING SCCalls.CallID INTO Web_SCInsertServiceCall.CallID;
+	INSERT INTO SCWorkOrders (CallID) VALUES (Web_SCInsertServiceCall.CallID) RETURNING WorkOrderID INTO n;
+	UPDATE SCCalls c SET WorkOrderID = n WHERE c.CallID = Web_SCInsertServiceCall.CallID;
+END
+$$;
+
+-- The messages about a call for an event: one to each technician in AgentIds (comma-separated) that has an e-mail
+-- address, and one to each of the EmailAddresses (separated by , or ;). The 3rd argument is not used here.
+CREATE FUNCTION WebApp_GetTextMessageEmails(p_CallID int, p_AgentIds varchar, p_Unused varchar, p_EmailAddresses varchar,
+	p_EventTypeID int, p_IgnoreConfig int DEFAULT 0)
+RETURNS TABLE (Subject varchar, Body varchar, ToAddress varchar) LANGUAGE sql AS $$
+	SELECT ('New service call ' || w.CallNumber)::varchar,
+		('Service call ' || w.CallNumber || ' was entered via e-info for ' || COALESCE(w.CustomerName, '') || E'.\n'
+			|| 'Caller: ' || COALESCE(w.Caller, '') || E'\n' || 'Equipment: ' || COALESCE(w.EntityNumber, '') || E'\n'
+			|| 'Description: ' || COALESCE(w.Description, ''))::varchar, a.Address::varchar
+	FROM WebServiceCalls w, (SELECT t.Email AS Address FROM SCTechnicians t
+		WHERE t.TechnicianID::text IN (SELECT trim(x) FROM unnest(string_to_array(p_AgentIds, ',')) x) AND COALESCE(t.Email, '') <> ''
+		UNION ALL
+		SELECT trim(x) FROM unnest(regexp_split_to_array(COALESCE(p_EmailAddresses, ''), '[,;]')) x WHERE trim(x) <> '') a
+	WHERE w.CallID = p_CallID;
+$$;
+
+-- Notes of calls, one row per note line: the call, what it is on, the sender (the contact, else the dealer's user).
+CREATE VIEW WebCallNotes AS
+SELECT w.CallID, w.CallNumber, w.Description AS CallDescription, w.EntityNumber, w.EntityDescription, d.Note, d.NoteID,
+	d.NoteDetailID, COALESCE(NULLIF(trim(COALESCE(ct.FirstName, '') || ' ' || COALESCE(ct.LastName, '')), ''), d.CreatorID) AS Sender,
+	DHD_IsTicket(w.CallID) AS IsTicket, d.CreateDate, d.NoteRead, d.ContactID
+FROM WebServiceCalls w JOIN SCWorkOrders o ON o.CallID = w.CallID JOIN SCWorkOrderNoteDetails d ON d.NoteID = o.NoteID
+	LEFT JOIN CMContacts ct ON ct.ContactID = d.ContactID;
+
+-- The files of note lines, with the call they belong to.
+CREATE VIEW WebCallNoteFiles AS
+SELECT n.CallID, n.CallNumber, f.NoteID, f.NoteDetailID, f.DBFileID, b.FileName AS Filename
+FROM SCWorkOrderNoteFiles f JOIN DBFiles b ON b.DBFileID = f.DBFileID JOIN WebCallNotes n ON n.NoteDetailID = f.NoteDetailID;
+
+-- Unread note lines for the contact (not those it wrote), on the customer's calls whose status is in the list.
+CREATE FUNCTION einfo_Notification_GetUnreadNotesForUser(p_UserID int, p_CustomerID int, p_IsMasterMode int, p_CallStatusIncludes varchar)
+RETURNS TABLE (CallID int, CallNumber varchar, CallDescription varchar, EntityNumber varchar, EntityDescription varchar, Note text,
+	NoteID int, NoteDetailID int, Sender varchar, IsTicket int, CreateDate timestamp) LANGUAGE sql AS $$
+	SELECT n.CallID, n.CallNumber, n.CallDescription, n.EntityNumber, n.EntityDescription, n.Note, n.NoteID, n.NoteDetailID, n.Sender,
+		n.IsTicket, n.CreateDate
+	FROM WebCallNotes n JOIN Web_SCCallFilterBase(p_CustomerID, p_IsMasterMode, p_CallStatusIncludes, '') f ON f.CallID = n.CallID
+	WHERE n.NoteRead = 0 AND n.ContactID IS DISTINCT FROM p_UserID
+	ORDER BY n.CreateDate DESC, n.NoteDetailID DESC;
+$$;
+
+CREATE FUNCTION einfo_Notification_GetUnreadMsgCount(p_CustomerID int, p_UserID int, p_IsMasterMode int, p_CallStatusIncludes varchar)
+RETURNS TABLE (UnreadMessages int) LANGUAGE sql AS $$
+	SELECT count(*)::int FROM einfo_Notification_GetUnreadNotesForUser(p_UserID, p_CustomerID, p_IsMasterMode, p_CallStatusIncludes);
+$$;
+
+CREATE FUNCTION einfo_Notification_GetNoteDetailFilesForCallNumber(p_CallNumber varchar)
+RETURNS TABLE (NoteID int, NoteDetailID int, DBFileID int, Filename varchar) LANGUAGE sql AS $$
+	SELECT f.NoteID, f.NoteDetailID, f.DBFileID, f.Filename FROM WebCallNoteFiles f WHERE f.CallNumber = p_CallNumber
+	ORDER BY f.DBFileID;
+$$;
+
+-- Two result sets: the call's note lines (all when UserID is -1, else those the contact has neither read nor written),
+-- then their files.
+CREATE FUNCTION einfo_Notification_GetUnreadNotesForCall(p_CallID int, p_UserID int) RETURNS SETOF refcursor LANGUAGE plpgsql AS $$
+DECLARE
+	notes refcursor;
+	files refcursor;
+BEGIN
+	OPEN notes FOR
+		SELECT n.CallID, n.CallNumber, n.CallDescription, n.EntityNumber, n.EntityDescription, n.Note, n.NoteID, n.NoteDetailID,
+			n.Sender, n.IsTicket, n.CreateDate
+		FROM WebCallNotes n WHERE n.CallID = p_CallID AND (p_UserID = -1 OR (n.NoteRead = 0 AND n.ContactID IS DISTINCT FROM p_UserID))
+		ORDER BY n.CreateDate DESC, n.NoteDetailID DESC;
+	RETURN NEXT notes;
+	OPEN files FOR
+		SELECT f.NoteID, f.NoteDetailID, f.DBFileID, f.Filename FROM WebCallNoteFiles f JOIN WebCallNotes n ON n.NoteDetailID = f.NoteDetailID
+		WHERE n.CallID = p_CallID AND (p_UserID = -1 OR (n.NoteRead = 0 AND n.ContactID IS DISTINCT FROM p_UserID))
+		ORDER BY f.DBFileID;
+	RETURN NEXT files;
+END
+$$;
+
+CREATE FUNCTION einfo_Notification_GetAllNotesForCall(p_CallID int) RETURNS SETOF refcursor LANGUAGE sql AS $$
+	SELECT einfo_Notification_GetUnreadNotesForCall(p_CallID, -1);
+$$;
+
+-- Registers a file attached to a note line; gives its DBFileID.
+CREATE FUNCTION einfo_Notification_ConnectFileToNote(p_CreatorID varchar, p_NoteID int, p_NoteDetailID int, p_Filename varchar,
+	p_FileSize int, p_ContentType varchar, p_NetworkFilePath varchar) RETURNS TABLE (DBFileID int) LANGUAGE sql AS $$
+	WITH f AS (INSERT INTO DBFiles (FileName, FileSize, ContentType, NetworkFilePath, CreatorID)
+		VALUES (p_Filename, p_FileSize, p_ContentType, p_NetworkFilePath, p_CreatorID) RETURNING DBFiles.DBFileID)
+	INSERT INTO SCWorkOrderNoteFiles (NoteID, NoteDetailID, DBFileID) SELECT p_NoteID, p_NoteDetailID, f.DBFileID FROM f
+	RETURNING SCWorkOrderNoteFiles.DBFileID;
+$$;
 
 ------------------------------------------------------------------------------------------------------------------
 -- Sales orders, quotes, items, shipments (SalesController, ItemsController; issue 13)

@@ -575,6 +575,158 @@ $$;
 ------------------------------------------------------------------------------------------------------------------
 -- Service calls and the notifications inbox (ServiceController calls side, NotificationController; issue 12)
 ------------------------------------------------------------------------------------------------------------------
+-- The customer's branch (the SLA look-up) and bill-to customer (a call's billing).
+-- shared: owned by issue 8
+ALTER TABLE ARCustomers ADD COLUMN IF NOT EXISTS BranchID int, ADD COLUMN IF NOT EXISTS BillToID int;
+
+-- The contact's short name (a note's CreatorID).
+-- shared: owned by issue 9
+ALTER TABLE CMContacts ADD COLUMN IF NOT EXISTS PrefName varchar(50);
+
+-- Technicians, and the dealer's codes for problems, repairs and why a call is on hold.
+CREATE TABLE IF NOT EXISTS SCTechnicians (
+	TechnicianID serial PRIMARY KEY,
+	PrefFullName varchar(100) NOT NULL,
+	Email varchar(128)
+);
+
+CREATE TABLE IF NOT EXISTS SCProblemCodes (
+	ProblemCodeID serial PRIMARY KEY,
+	Code varchar(32) NOT NULL,
+	Description varchar(255)
+);
+
+CREATE TABLE IF NOT EXISTS SCRepairCodes (
+	RepairCodeID serial PRIMARY KEY,
+	Code varchar(32) NOT NULL,
+	Description varchar(255)
+);
+
+CREATE TABLE IF NOT EXISTS SCOnHoldCodes (
+	OnHoldCodeID serial PRIMARY KEY,
+	Name varchar(50) NOT NULL
+);
+
+-- The rest of a service call: caller ("name -- phone -- email"), what it is on (equipment, item, or equipment not on
+-- file: its description "desc (model)" and serial number), billing, SLA and dates, the technician, the hold reason.
+-- Status: P pending, S scheduled, D dispatched, H on hold, C/CMP/OKB cleared, I invoiced, X cancelled.
+ALTER TABLE SCCalls ADD COLUMN IF NOT EXISTS Caller varchar(255), ADD COLUMN IF NOT EXISTS CallerContactID int,
+	ADD COLUMN IF NOT EXISTS PONumber varchar(32), ADD COLUMN IF NOT EXISTS EquipDescription varchar(255),
+	ADD COLUMN IF NOT EXISTS EquipSerialNumber varchar(50), ADD COLUMN IF NOT EXISTS EquipModelID varchar(50),
+	ADD COLUMN IF NOT EXISTS ContractDetailID int, ADD COLUMN IF NOT EXISTS BillToID int, ADD COLUMN IF NOT EXISTS BillCodeID int,
+	ADD COLUMN IF NOT EXISTS SLACodeID int, ADD COLUMN IF NOT EXISTS ServiceHourCodeID int,
+	ADD COLUMN IF NOT EXISTS DesiredResponseTime int, ADD COLUMN IF NOT EXISTS ReqDate timestamp,
+	ADD COLUMN IF NOT EXISTS EstStartDate timestamp, ADD COLUMN IF NOT EXISTS CloseDate timestamp,
+	ADD COLUMN IF NOT EXISTS Remarks varchar(2000), ADD COLUMN IF NOT EXISTS CancelDescription varchar(255),
+	ADD COLUMN IF NOT EXISTS TechnicianID int REFERENCES SCTechnicians (TechnicianID),
+	ADD COLUMN IF NOT EXISTS OnHoldCodeID int REFERENCES SCOnHoldCodes (OnHoldCodeID), ADD COLUMN IF NOT EXISTS WorkOrderID int;
+
+-- The call's two user-defined fields.
+CREATE TABLE IF NOT EXISTS SCCallUserFields (
+	CallID int PRIMARY KEY REFERENCES SCCalls (CallID),
+	UserField1Label varchar(50),
+	UserField1Value varchar(255),
+	UserField2Label varchar(50),
+	UserField2Value varchar(255)
+);
+
+-- The work order of a call (its note thread hangs on it), the labour, parts, problems and repairs on the call.
+CREATE TABLE IF NOT EXISTS SCWorkOrders (
+	WorkOrderID serial PRIMARY KEY,
+	CallID int NOT NULL REFERENCES SCCalls (CallID),
+	NoteID int
+);
+
+CREATE TABLE IF NOT EXISTS SCWorkOrderLabor (
+	LaborID serial PRIMARY KEY,
+	CallID int NOT NULL REFERENCES SCCalls (CallID),
+	TechnicianID int REFERENCES SCTechnicians (TechnicianID),
+	Activity varchar(50),
+	ArrivalDate timestamp NOT NULL,
+	DepartureDate timestamp,
+	Remarks varchar(2000)
+);
+
+CREATE TABLE IF NOT EXISTS SCWorkOrderItems (
+	WorkOrderItemID serial PRIMARY KEY,
+	CallID int NOT NULL REFERENCES SCCalls (CallID),
+	ItemID int NOT NULL REFERENCES ICItems (ItemID),
+	Quantity numeric(18,4) NOT NULL
+);
+
+CREATE TABLE IF NOT EXISTS SCCallProblems (
+	CallID int NOT NULL REFERENCES SCCalls (CallID),
+	ProblemCodeID int NOT NULL REFERENCES SCProblemCodes (ProblemCodeID)
+);
+
+CREATE TABLE IF NOT EXISTS SCCallRepairs (
+	CallID int NOT NULL REFERENCES SCCalls (CallID),
+	RepairCodeID int NOT NULL REFERENCES SCRepairCodes (RepairCodeID)
+);
+
+-- Calls opened as DeskTech help-desk tickets.
+CREATE TABLE IF NOT EXISTS DHDTickets (
+	CallID int PRIMARY KEY REFERENCES SCCalls (CallID)
+);
+
+-- Notes on a work order: a header and its lines (TypeID 3 = from the customer portal), each line read or not, from a
+-- contact (portal) or a user of the dealer (CreatorID); files (DBFiles, kept as {name}_{DBFileID}_0{ext} in the
+-- folder NetworkFilePath) attached to a note line.
+CREATE TABLE IF NOT EXISTS SCWorkOrderNotes (
+	NoteID serial PRIMARY KEY,
+	Note text,
+	CreatorID varchar(8),
+	UpdatorID varchar(8),
+	CreateDate timestamp NOT NULL DEFAULT now()
+);
+
+CREATE TABLE IF NOT EXISTS SCWorkOrderNoteDetails (
+	NoteDetailID serial PRIMARY KEY,
+	NoteID int NOT NULL REFERENCES SCWorkOrderNotes (NoteID),
+	Note text,
+	TypeID int,
+	CreatorID varchar(8),
+	UpdatorID varchar(8),
+	NoteRead int NOT NULL DEFAULT 0,
+	ContactID int,
+	CreateDate timestamp NOT NULL DEFAULT now(),
+	LastUpdate timestamp NOT NULL DEFAULT now()
+);
+
+CREATE TABLE IF NOT EXISTS DBFiles (
+	DBFileID serial PRIMARY KEY,
+	FileName varchar(255) NOT NULL,
+	FileSize int,
+	ContentType varchar(100),
+	NetworkFilePath varchar(500),
+	CreatorID varchar(8),
+	CreateDate timestamp NOT NULL DEFAULT now()
+);
+
+CREATE TABLE IF NOT EXISTS SCWorkOrderNoteFiles (
+	NoteID int NOT NULL REFERENCES SCWorkOrderNotes (NoteID),
+	NoteDetailID int NOT NULL REFERENCES SCWorkOrderNoteDetails (NoteDetailID),
+	DBFileID int NOT NULL REFERENCES DBFiles (DBFileID)
+);
+
+-- Whether the call is a DeskTech ticket (1/0).
+CREATE FUNCTION DHD_IsTicket(p_CallID int) RETURNS int LANGUAGE sql AS $$
+	SELECT CASE WHEN EXISTS (SELECT 1 FROM DHDTickets t WHERE t.CallID = p_CallID) THEN 1 ELSE 0 END;
+$$;
+
+-- The SLA of a call: here one response time for every call, the registry's S/C value SCDefaultResponseTime (hours, 4
+-- when unset); no SLA codes or service-hour calendars are kept.
+CREATE FUNCTION SC_GetSLACode(vi_ContractDetailID int, vi_ContractID int, vi_EquipmentID int, vi_LocationID int, vi_CustomerID int,
+	vi_BranchID int, INOUT SLACodeID int, INOUT ResponseTime int, INOUT ServiceHourCodeID int) LANGUAGE sql AS $$
+	SELECT NULL::int, COALESCE((SELECT r.rs_Value FROM Co_GetRegValue(0, 'Config\S/C', 'SCDefaultResponseTime', NULL, NULL) r)::int, 4),
+		NULL::int;
+$$;
+
+-- The time that lies the given working hours after the start: with no service-hour calendar every hour counts.
+CREATE FUNCTION Sh_AddWorkHours(vi_ServiceHourCodeID int, vd_StartTime timestamp, vd_Labor float, INOUT vd_EndTime timestamp)
+LANGUAGE sql AS $$
+	SELECT vd_StartTime + vd_Labor * interval '1 hour';
+$$;
 
 ------------------------------------------------------------------------------------------------------------------
 -- Sales orders, quotes, items, shipments (SalesController, ItemsController; issue 13)

@@ -137,10 +137,7 @@ namespace DaltaVik.CustomerUI.Models
                 //see if the order id is in the right filter
                 SQLString sql = new SQLString();
                 sql.Append(
-                    "\nCREATE TABLE #CallFilter(CallID INT NOT NULL, Status VARCHAR(3) NOT NULL)\n" +
-                    "EXEC Web_SCCallFilterBase [@CustomerID], [@IsMasterMode], [@StatusFilter], ''\n" +
-                    "select CallID from #CallFilter where CallID = [@OrderID]\n" +
-                    "DROP TABLE #CallFilter\n");
+                    "\nselect CallID from Web_SCCallFilterBase([@CustomerID], [@IsMasterMode], [@StatusFilter], '') where CallID = [@OrderID]\n");
                 sql.addInt("@CustomerID", iCompanyID);
                 sql.addBool("@IsMasterMode", Session.IsMasterMode);
                 sql.addString("@StatusFilter", sStatusFilter);
@@ -256,7 +253,7 @@ namespace DaltaVik.CustomerUI.Models
                 {
                     sql.Reset();
                     sql.ResetParams();
-                    sql.Append("SELECT dbo.DHD_IsTicket([@CallID])");
+                    sql.Append("SELECT 1 WHERE dbo.DHD_IsTicket([@CallID]) = 1");
                     sql.addInt("@CallID", CallID);
                     IsTicket = DB.Connection.ExecuteSQLStringWithRs(sql, out rs);
                 }
@@ -437,8 +434,8 @@ namespace DaltaVik.CustomerUI.Models
                             "\n\t\t\t\tAND c.Activated IS NOT NULL " +
                             "\n\t\t\t\tAND c.Terminated IS NULL " +
                             "\n\t\t\t\tAND c.Active = 1" +
-                            "\n\t\t\t\tAND COALESCE(cd.StartDate, c.StartDate) <= GetDate()" +
-                            "\n\t\t\t\tAND COALESCE(cd.EndDate, c.expDate, DateAdd(d, 1, GetDate())) >= GetDate()" +
+                            "\n\t\t\t\tAND COALESCE(cd.StartDate, c.StartDate) <= now()" +
+                            "\n\t\t\t\tAND COALESCE(cd.EndDate, c.expDate, now() + interval '1 day') >= now()" +
                             "\n            ORDER BY cd.ContractDetailID DESC\n");
                         sqlLocationParams.addInt("@EquipmentID", EquipmentID);
 
@@ -494,14 +491,14 @@ namespace DaltaVik.CustomerUI.Models
                                 "\n\t\t\t\tINNER JOIN ICItems ici ON ici.ItemID = cd.ItemID" +
                                 "\n\t\t\t\tINNER JOIN SCContracts c ON c.ContractID = cd.ContractID " +
                                 "\n\t\t\t\tINNER JOIN ARCustomers loc ON loc.LocationID = [@LocationID]" +
-                                "\n\t            INNER JOIN ARCustomers cu ON ISNULL(loc.LocationID, loc.CustomerID) = cu.CustomerID" +
-                                "\n                LEFT JOIN ARCustomers bill ON ISNULL(loc.BillToID, cu.BillToID) = bill.CustomerID" +
+                                "\n\t            INNER JOIN ARCustomers cu ON COALESCE(loc.LocationID, loc.CustomerID) = cu.CustomerID" +
+                                "\n                LEFT JOIN ARCustomers bill ON COALESCE(loc.BillToID, cu.BillToID) = bill.CustomerID" +
                                 "\n\t\t\tWHERE cd.ItemID = [@ItemID]" +
                                 "\n\t\t\t\tAND c.Activated IS NOT NULL " +
                                 "\n\t\t\t\tAND c.Terminated IS NULL " +
                                 "\n\t\t\t\tAND c.Active = 1" +
-                                "\n\t\t\t\tAND COALESCE(cd.StartDate, c.StartDate) <= GetDate()" +
-                                "\n\t\t\t\tAND COALESCE(cd.EndDate, c.expDate, DateAdd(d, 1, GetDate())) >= GetDate()");
+                                "\n\t\t\t\tAND COALESCE(cd.StartDate, c.StartDate) <= now()" +
+                                "\n\t\t\t\tAND COALESCE(cd.EndDate, c.expDate, now() + interval '1 day') >= now()");
                             sqlLocationParams.addInt("@ItemID", iItemID);
                             sqlLocationParams.addInt("@LocationID", iCompanyID);
 
