@@ -13,8 +13,8 @@ namespace DaltaVik.CustomerUI.Controllers
 {
     public class NotificationController : DGBaseController
     {
-        private static string TempFileTemplate = @"~\App_Data\UploadedAttachments\Inbox\User{0}\Call{1}";
-        private static string TempDirectoryTemplate = @"~\App_Data\UploadedAttachments\Inbox\User{0}";
+        private static string TempFileTemplate = @"~/App_Data/UploadedAttachments/Inbox/User{0}/Call{1}";
+        private static string TempDirectoryTemplate = @"~/App_Data/UploadedAttachments/Inbox/User{0}";
 
         public ActionResult Inbox(bool showAll, string retVal, int? CallID = 0)
         {
@@ -27,7 +27,7 @@ namespace DaltaVik.CustomerUI.Controllers
             ViewBag.CallID = CallID;
             ViewBag.ShowAll = showAll;
             ViewBag.ReturnValue = retVal;
-            vm.ReturnURL = Request.UrlReferrer.ToString();
+            vm.ReturnURL = Convert.ToString(Request.UrlReferrer);
 
             try
             {
@@ -46,7 +46,7 @@ namespace DaltaVik.CustomerUI.Controllers
             catch (ApplicationException ex)
             {
                 Globals.Environment.SuppressError(ex);
-                return RedirectToAction("Error", "Gateway", new { ib = 2, ic = 2 });
+                return RedirectToAction("Error", "Gateway", new { errorCode = 2, severityCode = 2 });
             }
             finally
             {
@@ -90,7 +90,7 @@ namespace DaltaVik.CustomerUI.Controllers
             catch (ApplicationException ex)
             {
                 Globals.Environment.SuppressError(ex);
-                return RedirectToAction("Error", "Gateway", new { ib = 2, ic = 2 });
+                return RedirectToAction("Error", "Gateway", new { errorCode = 2, severityCode = 2 });
             }
             finally
             {
@@ -138,13 +138,13 @@ namespace DaltaVik.CustomerUI.Controllers
                 }
                 else
                 {
-                    return RedirectToAction("Error", "Gateway", new { ib = 10, ic = 2 });
+                    return RedirectToAction("Error", "Gateway", new { errorCode = 10, severityCode = 2 });
                 }
             }
             catch (ApplicationException ex)
             {
                 Globals.Environment.DisplayError(ex);
-                return RedirectToAction("Error", "Gateway", new { ib = 10, ic = 2 });
+                return RedirectToAction("Error", "Gateway", new { errorCode = 10, severityCode = 2 });
             }
         }
 
@@ -162,7 +162,7 @@ namespace DaltaVik.CustomerUI.Controllers
                 if (!Directory.Exists(path))
                     Directory.CreateDirectory(path);
 
-                path += "\\";
+                path += "/";
                 int size = path.Length;
 
                 for (int i = 0; i < Request.Files.Count; i++)
@@ -186,7 +186,7 @@ namespace DaltaVik.CustomerUI.Controllers
                                 count++;
                             attachFileName = string.Format("{0}({1}){2}", attachFileName, count, ext);
                         }
-                        fileName = string.Format("{0}\\{1}", path, attachFileName);
+                        fileName = string.Format("{0}/{1}", path, attachFileName);
                         file.SaveAs(fileName);
                         FileList.Add(i, new string[] { file.FileName, attachFileName });
 

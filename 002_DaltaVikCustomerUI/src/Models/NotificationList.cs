@@ -225,7 +225,7 @@ namespace DaltaVik.CustomerUI.Models
 
             SQLString sql = new SQLString();
             sql.Append(@"
-SELECT Path = NetworkFilePath,
+SELECT NetworkFilePath AS Path,
 	FileName,
 	DBFileID
 FROM DBFiles
@@ -242,9 +242,9 @@ WHERE DBFileID = [@DBFileID]
                     string filename = found.NZFieldValueString("FileName");
                     string DBFileIDString = found.NZFieldValueInt("DBFileID").ToString();
 
-                    if(!Path.EndsWith("\\"))
+                    if(!Path.EndsWith("/"))
                     {
-                        Path += "\\";
+                        Path += "/";
                     }
                     string full = string.Format("{0}/{1}_{2}_0{3}", Path, System.IO.Path.GetFileNameWithoutExtension(filename), DBFileIDString, System.IO.Path.GetExtension(filename));
 
@@ -322,9 +322,9 @@ WHERE Name = 'DBFilesMaxSize'
             object o = Session.ContactID;
 
             string UserName = Connection.GetSingleDBValueNZString(name, table, criteria + o.ToString());
-            if(!AttachDirectory.EndsWith("\\"))
+            if(!AttachDirectory.EndsWith("/"))
             {
-                AttachDirectory += "\\";
+                AttachDirectory += "/";
             }
             int WorkOrderID = Connection.GetSingleDBValueNZInt("WorkOrderID", "SCCalls", "CallID = " + CallID.ToString());
 
@@ -362,7 +362,7 @@ WHERE Name = 'DBFilesMaxSize'
                     {
                         DBFileID = ConnectFileToNote(noteID, detailID, UserName, da, Path);
 
-                        File.Move(AttachDirectory + da.FileName, Path + "\\" + string.Format("{0}_{1}_0{2}", System.IO.Path.GetFileNameWithoutExtension(da.FileName), DBFileID.ToString(), System.IO.Path.GetExtension(da.FileName)));
+                        File.Move(AttachDirectory + da.FileName, Path + "/" + string.Format("{0}_{1}_0{2}", System.IO.Path.GetFileNameWithoutExtension(da.FileName), DBFileID.ToString(), System.IO.Path.GetExtension(da.FileName)));
                     }
                     else
                     {
@@ -379,13 +379,9 @@ WHERE Name = 'DBFilesMaxSize'
             int NoteID = 0;
             SQLString sql = new SQLString();
             sql.Append(@"
-DECLARE @NoteID INT
-
 INSERT INTO SCWorkOrderNotes(Note, CreatorID, UpdatorID)
 VALUES ('', [@UserID], [@UserID])
-
-SET @NoteID = @@IDENTITY
-SELECT @NoteID as NoteID
+RETURNING NoteID
 ");
             sql.addString("@UserID", UserName);
 
@@ -406,14 +402,9 @@ SELECT @NoteID as NoteID
             int NoteDetailID = 0;
             SQLString sql = new SQLString();
             sql.Append(@"
-DECLARE @NoteDetailID int
-
 INSERT INTO SCWorkOrderNoteDetails(NoteID, Note, TypeID, CreatorID, UpdatorID, NoteRead, ContactID, CreateDate, LastUpdate)
                         VALUES ([@NoteID], [@Note], 3, [@UserID], [@UserID], 0, [@ContactID], [@CreateDate], [@CreateDate])
-
-SET @NoteDetailID = @@IDENTITY
-
-SELECT @NoteDetailID as NoteDetailID
+RETURNING NoteDetailID
 ");
             sql.addString("@UserID", UserName);
             sql.addInt("@NoteID", NoteID);
