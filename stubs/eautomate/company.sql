@@ -583,6 +583,10 @@ ALTER TABLE ARCustomers ADD COLUMN IF NOT EXISTS BranchID int, ADD COLUMN IF NOT
 -- shared: owned by issue 9
 ALTER TABLE CMContacts ADD COLUMN IF NOT EXISTS PrefName varchar(50);
 
+-- The serial number an item's next unit gets (a call on a serviceable item not yet installed takes it).
+-- shared: owned by issue 13
+ALTER TABLE ICItems ADD COLUMN IF NOT EXISTS NextSerialNumber varchar(50);
+
 -- Technicians, and the dealer's codes for problems, repairs and why a call is on hold.
 CREATE TABLE IF NOT EXISTS SCTechnicians (
 	TechnicianID serial PRIMARY KEY,

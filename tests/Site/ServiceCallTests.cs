@@ -176,7 +176,7 @@ namespace Tests.Site
 		}
 
 		[Fact]
-		public void A_call_on_equipment_not_on_file_keeps_its_model_and_one_without_a_description_is_saved_too()
+		public void Calls_on_equipment_not_on_file_keep_its_model_calls_on_a_serviceable_item_its_next_serial_number_and_one_without_a_description_is_saved_too()
 		{
 			SignedIn user = new SignedIn();
 			Response saved = user.Browser.Post("/Service/ServiceCallAdd", "CallID", "0", "Caller", "Pat Lee", "Description", "", "PONumber", "",
@@ -185,6 +185,12 @@ namespace Tests.Site
 			string sList = user.Browser.Get("/Service/ServiceCalls?Mode=1").Body;
 			Assert.Contains("Fax machine FX-1 F123", sList);
 			Assert.Equal("Fax machine (FX-1)", Sql("SELECT EquipDescription FROM SCCalls WHERE LocationID = " + user.CustomerID));
+
+			string sItem = EquipmentTests.Item(out int iItemID);
+			Sql("UPDATE ICItems SET NextSerialNumber = 'NS-1' WHERE ItemID = " + iItemID);
+			user.Browser.Post("/Service/ServiceCallAdd", "CallID", "0", "Caller", "Pat Lee", "Description", "Install check", "EquipmentID", (-iItemID).ToString(), "EquipModeType", "1");
+			Assert.Equal(iItemID + "|NS-1|Copier " + sItem, Sql("SELECT ItemID || '|' || EquipSerialNumber || '|' || EquipDescription FROM SCCalls WHERE Description = 'Install check' AND LocationID = " + user.CustomerID));
+			Assert.Contains(sItem + " ", user.Browser.Get("/Service/ServiceCalls?Mode=1").Body);
 		}
 
 		[Fact]
