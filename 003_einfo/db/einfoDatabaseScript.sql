@@ -539,12 +539,12 @@ $$;
 -- The contract in force today on a contract line (activated, not terminated, within its dates); its status text.
 CREATE FUNCTION einfo_AssetMngmt_ContractInForce(p_ContractID int, p_StartDate timestamp, p_EndDate timestamp) RETURNS boolean
 LANGUAGE sql AS $$
-	SELECT EXISTS (SELECT 1 FROM SCContracts c WHERE c.ContractID = p_ContractID AND c.Active = 1 AND c.Activated = 1
-		AND c.Terminated = 0 AND current_date BETWEEN COALESCE(p_StartDate, c.StartDate)::date AND COALESCE(p_EndDate, c.ExpDate)::date);
+	SELECT EXISTS (SELECT 1 FROM SCContracts c WHERE c.ContractID = p_ContractID AND c.Active = 1 AND c.Activated IS NOT NULL
+		AND c.Terminated IS NULL AND current_date BETWEEN COALESCE(p_StartDate, c.StartDate)::date AND COALESCE(p_EndDate, c.ExpDate)::date);
 $$;
 
 CREATE FUNCTION einfo_AssetMngmt_ContractStatus(p_ContractID int) RETURNS varchar LANGUAGE sql AS $$
-	SELECT CASE WHEN c.Terminated = 1 THEN 'Terminated' WHEN c.Active = 0 THEN 'Inactive' WHEN c.Activated = 0 THEN 'Pending'
+	SELECT CASE WHEN c.Terminated IS NOT NULL THEN 'Terminated' WHEN c.Active = 0 THEN 'Inactive' WHEN c.Activated IS NULL THEN 'Pending'
 		WHEN c.ExpDate::date < current_date THEN 'Expired' ELSE 'Active' END::varchar
 	FROM SCContracts c WHERE c.ContractID = p_ContractID;
 $$;
@@ -1372,12 +1372,6 @@ $$;
 ------------------------------------------------------------------------------------------------------------------
 -- Dealer settings (DealerSettingsController; issue 15)
 ------------------------------------------------------------------------------------------------------------------
--- All on-hold codes, for the settings' "on hold shown" list (the order types: einfo_Sales_GetOrderTypes).
-CREATE FUNCTION einfo_Service_GetOnHoldCodes()
-RETURNS TABLE (OnHoldCodeID int, Name varchar) LANGUAGE sql AS $$
-	SELECT c.OnHoldCodeID, c.OnHoldCode FROM SCOnHoldCodes c ORDER BY c.OnHoldCode;
-$$;
-
 -- e-info's option set (Config\e-info) that the settings page shows and saves (it saves only the options that
 -- exist, apart from the QR, mobile, meter and branding ones it adds): created with its defaults, a value already
 -- set is kept. Flags are I4 1/0.

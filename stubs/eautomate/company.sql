@@ -300,8 +300,8 @@ CREATE TABLE IF NOT EXISTS SCContracts (
 	Phone varchar(32),
 	Fax varchar(32),
 	PONumber varchar(32),
-	Activated int NOT NULL DEFAULT 1,
-	Terminated int NOT NULL DEFAULT 0,
+	Activated timestamp DEFAULT now(),
+	Terminated timestamp,
 	Active int NOT NULL DEFAULT 1
 );
 
@@ -911,9 +911,3 @@ $$;
 ------------------------------------------------------------------------------------------------------------------
 -- Dealer settings (DealerSettingsController; issue 15)
 ------------------------------------------------------------------------------------------------------------------
--- shared: owned by issue 12
--- The codes a service call is put on hold with.
-CREATE TABLE IF NOT EXISTS SCOnHoldCodes (
-	OnHoldCodeID serial PRIMARY KEY,
-	OnHoldCode varchar(32) NOT NULL
-);

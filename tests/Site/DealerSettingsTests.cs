@@ -112,7 +112,7 @@ namespace Tests.Site
 		public void A_local_administrator_sees_and_saves_the_settings_and_the_portal_follows_them_a_remote_request_is_refused()
 		{
 			int iRush = int.Parse(Sql("INSERT INTO SOOrderTypes (Name) VALUES ('" + Portal.Unique("Rush") + "') RETURNING OrderTypeID"));
-			int iParts = int.Parse(Sql("INSERT INTO SCOnHoldCodes (OnHoldCode) VALUES ('" + Portal.Unique("Parts") + "') RETURNING OnHoldCodeID"));
+			int iParts = int.Parse(Sql("INSERT INTO SCOnHoldCodes (Name) VALUES ('" + Portal.Unique("Parts") + "') RETURNING OnHoldCodeID"));
 			Browser admin = Admin();
 			Response page = admin.Get(Page);
 			Assert.Equal(200, page.Status);
@@ -147,8 +147,8 @@ namespace Tests.Site
 		[Fact]
 		public void Every_kind_of_setting_comes_back_as_it_was_saved()
 		{
-			int iFirst = int.Parse(Sql("INSERT INTO SCOnHoldCodes (OnHoldCode) VALUES ('A" + Portal.Unique("") + "') RETURNING OnHoldCodeID"));
-			int iSecond = int.Parse(Sql("INSERT INTO SCOnHoldCodes (OnHoldCode) VALUES ('B" + Portal.Unique("") + "') RETURNING OnHoldCodeID"));
+			int iFirst = int.Parse(Sql("INSERT INTO SCOnHoldCodes (Name) VALUES ('A" + Portal.Unique("") + "') RETURNING OnHoldCodeID"));
+			int iSecond = int.Parse(Sql("INSERT INTO SCOnHoldCodes (Name) VALUES ('B" + Portal.Unique("") + "') RETURNING OnHoldCodeID"));
 			Browser admin = Admin();
 			string sHtml = admin.Get(Page).Body;
 			string sFirst = Entry(sHtml, "OnHoldCodesToDisplay", "OnHoldCodeID", iFirst), sSecond = Entry(sHtml, "OnHoldCodesToDisplay", "OnHoldCodeID", iSecond);
