@@ -29,6 +29,7 @@ namespace Tests.Site
 			Sql("DELETE FROM CoRegValues");
 			Sql("INSERT INTO CoRegValues SELECT * FROM DealerSettingsTestsSaved");
 			Sql("DROP TABLE DealerSettingsTestsSaved");
+			SiteHost.Call(typeof(SiteData), "ClearSettingCache");
 		}
 
 		private static string Sql(string sSQL)
@@ -110,8 +111,8 @@ namespace Tests.Site
 		[Fact]
 		public void A_local_administrator_sees_and_saves_the_settings_and_the_portal_follows_them_a_remote_request_is_refused()
 		{
-			int iRush = int.Parse(Sql("INSERT INTO SOOrderTypes (OrderType) VALUES ('" + Portal.Unique("Rush") + "') RETURNING OrderTypeID"));
-			int iParts = int.Parse(Sql("INSERT INTO SCOnHoldCodes (OnHoldCode) VALUES ('" + Portal.Unique("Parts") + "') RETURNING OnHoldCodeID"));
+			int iRush = int.Parse(Sql("INSERT INTO SOOrderTypes (Name) VALUES ('" + Portal.Unique("Rush") + "') RETURNING OrderTypeID"));
+			int iParts = int.Parse(Sql("INSERT INTO SCOnHoldCodes (Name) VALUES ('" + Portal.Unique("Parts") + "') RETURNING OnHoldCodeID"));
 			Browser admin = Admin();
 			Response page = admin.Get(Page);
 			Assert.Equal(200, page.Status);
@@ -146,8 +147,8 @@ namespace Tests.Site
 		[Fact]
 		public void Every_kind_of_setting_comes_back_as_it_was_saved()
 		{
-			int iFirst = int.Parse(Sql("INSERT INTO SCOnHoldCodes (OnHoldCode) VALUES ('A" + Portal.Unique("") + "') RETURNING OnHoldCodeID"));
-			int iSecond = int.Parse(Sql("INSERT INTO SCOnHoldCodes (OnHoldCode) VALUES ('B" + Portal.Unique("") + "') RETURNING OnHoldCodeID"));
+			int iFirst = int.Parse(Sql("INSERT INTO SCOnHoldCodes (Name) VALUES ('A" + Portal.Unique("") + "') RETURNING OnHoldCodeID"));
+			int iSecond = int.Parse(Sql("INSERT INTO SCOnHoldCodes (Name) VALUES ('B" + Portal.Unique("") + "') RETURNING OnHoldCodeID"));
 			Browser admin = Admin();
 			string sHtml = admin.Get(Page).Body;
 			string sFirst = Entry(sHtml, "OnHoldCodesToDisplay", "OnHoldCodeID", iFirst), sSecond = Entry(sHtml, "OnHoldCodesToDisplay", "OnHoldCodeID", iSecond);
@@ -180,7 +181,7 @@ namespace Tests.Site
 		[Fact]
 		public void A_test_email_goes_through_the_posted_server_and_the_other_settings_are_kept()
 		{
-			int iType = int.Parse(Sql("INSERT INTO SOOrderTypes (OrderType) VALUES ('" + Portal.Unique("Supplies") + "') RETURNING OrderTypeID"));
+			int iType = int.Parse(Sql("INSERT INTO SOOrderTypes (Name) VALUES ('" + Portal.Unique("Supplies") + "') RETURNING OrderTypeID"));
 			Browser admin = Admin();
 			string sHtml = admin.Get(Page).Body;
 			var form = Form(sHtml);
