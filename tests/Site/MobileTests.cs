@@ -167,6 +167,29 @@ namespace Tests.Site
 		}
 
 		[Fact]
+		public void A_service_call_entered_from_a_label_is_saved_for_the_equipment()
+		{
+			int iCustomerID = Customer(Portal.Unique("pat") + "@example.com")[0];
+			string sNumber = Portal.Unique("EQ"), sKey = Key(iCustomerID);
+			int iEquipmentID = Equipment(iCustomerID, sNumber);
+			MobileJobs("1");
+			SiteHost.Call(typeof(Portal), "LicenceCheckPassed", true);
+
+			Browser browser = new Browser();
+			browser.Get("/Mobile/Equipment/" + iEquipmentID + "?key=" + sKey);
+			Response form = browser.Get("/Mobile/ServiceCall/" + iEquipmentID + "?key=" + sKey);
+			Assert.True(form.Status == 200, form.Body);
+			Assert.Contains("<dd>" + sNumber + "</dd>", form.Body);
+			Assert.Contains("name=\"EquipmentID\" type=\"hidden\" value=\"" + iEquipmentID + "\"", form.Body);
+
+			Response saved = browser.Post("/Mobile/ServiceCall", "key", HttpUtility.UrlDecode(sKey), "CallID", "0", "EquipmentID", iEquipmentID.ToString(), "EquipModeType", "1",
+				"CallerContactID", "0", "Caller", "Dana Front Desk", "Phone", "555-0114", "Email", "dana@example.com", "PONumber", "PO-14", "Description", "Paper jam in tray 2");
+			Assert.StartsWith("/Mobile/Error/" + iEquipmentID + "?errorCode=4&severityCode=1&key=", saved.Header("Location"));
+			Assert.Equal("Paper jam in tray 2", EquipmentTests.Sql("SELECT Description FROM SCCalls WHERE EquipmentID = " + iEquipmentID));
+			Assert.Contains(Html(SiteHost.Text("ResErrors", "SERVICE_CALL_ENTRY_SUCCESS_MSG")), browser.Get(saved.Header("Location")).Body);
+		}
+
+		[Fact]
 		public void A_supply_order_offers_the_equipments_supplies_and_saves_the_order()
 		{
 			SignedIn s = new SignedIn();
