@@ -325,10 +325,21 @@ namespace Tests.Site
 		}
 
 		[Fact]
-		public void Restore_password_answers_whether_a_temporary_password_was_sent()
+		public void Restore_password_mails_a_temporary_password_to_a_known_address_only()
 		{
-			Response r = new Browser().Get("/Mobile/RestorePassword?EmailAddress=" + Portal.Unique("nobody") + "%40example.com");
-			Assert.Equal("[\"True\",\"" + SiteHost.Text("ResStrings", "RESTORE_PASSWORD_FAILURE_MSG") + "\"]", r.Body);
+			string sLogin = Portal.Unique("pat") + "@example.com";
+			SiteHost.Call(typeof(SiteData), "ContactWithLogin", sLogin, "secret1");
+			Assert.Equal("[\"True\",\"" + SiteHost.Text("ResStrings", "RESTORE_PASSWORD_FAILURE_MSG") + "\"]",
+				new Browser().Get("/Mobile/RestorePassword?EmailAddress=" + Portal.Unique("nobody") + "%40example.com").Body);
+			using (SmtpSink sink = new SmtpSink())
+			{
+				Option("EMailServerName", "127.0.0.1");
+				Option("EMailServerPort", sink.Port.ToString());
+				Option("ReturnAddressEmail", "portal@dealer.example");
+				Assert.Equal("[\"False\",\"" + SiteHost.Text("ResStrings", "RESTORE_PASSWORD_SUCCESS_MSG") + "\"]",
+					new Browser().Get("/Mobile/RestorePassword?EmailAddress=" + HttpUtility.UrlEncode(sLogin)).Body);
+				Assert.Contains("RCPT TO:<" + sLogin + ">", sink.Received);
+			}
 		}
 	}
 }
