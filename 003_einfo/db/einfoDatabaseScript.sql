@@ -485,6 +485,137 @@ $$;
 ------------------------------------------------------------------------------------------------------------------
 -- Dashboard, locations, sign-up, forgot password (GatewayController; issue 8)
 ------------------------------------------------------------------------------------------------------------------
+-- Dashboard tile: the account's balance, credit limit (-1 = none), hold flag, invoices of the last 30 days and all.
+CREATE FUNCTION Web_CustomerAcctSummary(p_CustomerID int)
+RETURNS TABLE (CurrencyID int, CurrentBalance numeric, CreditLimit numeric, AccountStat int, Invoices30 int, InvoiceHistory int)
+LANGUAGE sql AS $$
+	SELECT COALESCE(c.CurrencyID, 1), (SELECT COALESCE(sum(i.Balance), 0) FROM ARInvoices i WHERE i.CustomerID = p_CustomerID),
+		COALESCE(c.CreditLimit, -1), COALESCE(c.CreditHold, 0),
+		(SELECT count(*)::int FROM ARInvoices i WHERE i.CustomerID = p_CustomerID AND i.Type = 'I' AND i.InvoiceDate > current_date - 30),
+		(SELECT count(*)::int FROM ARInvoices i WHERE i.CustomerID = p_CustomerID AND i.Type = 'I')
+	FROM (SELECT 1) one LEFT JOIN ARCustomers c ON c.CustomerID = p_CustomerID;
+$$;
+
+-- Whether an open invoice of the customer has no pending scheduled payment.
+CREATE FUNCTION Web_ARUnscheduledInvoiceExists(CustomerID int, INOUT "exists" int) LANGUAGE sql AS $$
+	SELECT CASE WHEN EXISTS (SELECT 1 FROM ARInvoices i WHERE i.CustomerID = $1 AND i.Type = 'I' AND i.Balance > 0
+		AND NOT EXISTS (SELECT 1 FROM ARChargeAccountTransactionDetails d JOIN ARChargeAccountTransactions t
+			ON t.ChargeAccountTransactionID = d.ChargeAccountTransactionID WHERE d.InvoiceID = i.InvoiceID AND t.Status = 'P'))
+		THEN 1 ELSE 0 END;
+$$;
+
+-- The active equipment at the customer (owned by it or placed there), or at any location of the master (MasterID).
+CREATE FUNCTION einfo_Dashboard_Equipment(p_CustomerID int, p_MasterID int) RETURNS SETOF SCEquipments LANGUAGE sql AS $$
+	SELECT e.* FROM SCEquipments e
+	WHERE e.Active = 1 AND (e.CustomerID = p_CustomerID OR COALESCE(e.LocationID, e.CustomerID) IN (SELECT r.CustomerID
+		FROM ARCustomersRelated(CASE WHEN p_MasterID <> 0 THEN p_MasterID ELSE p_CustomerID END, p_MasterID) r));
+$$;
+
+-- Dashboard shape (3rd argument 1; the 2nd is the master customer id, 0 if none): meters due and all meters read.
+-- shared: owned by issue 11 (which adds the meter list shapes, 2 and 3)
+CREATE FUNCTION Web_GetMeterInfo(p_CustomerID int, p_MasterID int, p_MeterSearchType int, p_SearchText varchar)
+RETURNS TABLE (MetersDue int, MetersAll int) LANGUAGE sql AS $$
+	SELECT count(*) FILTER (WHERE m.NextReadingDate::date <= current_date)::int, count(*)::int
+	FROM MTMeters m WHERE m.Active = 1 AND m.IsVirtual = 0
+		AND m.EquipmentID IN (SELECT e.EquipmentID FROM einfo_Dashboard_Equipment(p_CustomerID, p_MasterID) e);
+$$;
+
+-- Equipment on record, on a contract in force today, and off contract.
+CREATE FUNCTION Web_CustomerEquipmentSummary(p_CustomerID int, p_MasterID int)
+RETURNS TABLE (Total int, OnContract int, OffContract int) LANGUAGE sql AS $$
+	SELECT count(*)::int, count(*) FILTER (WHERE x.OnContract)::int, count(*) FILTER (WHERE NOT x.OnContract)::int
+	FROM (SELECT EXISTS (SELECT 1 FROM SCContractDetails d JOIN SCContracts k ON k.ContractID = d.ContractID
+		WHERE d.EquipmentID = e.EquipmentID AND k.Active = 1 AND k.Activated = 1 AND k.Terminated = 0
+			AND current_date BETWEEN COALESCE(d.StartDate, k.StartDate)::date AND COALESCE(d.EndDate, k.ExpDate)::date) AS OnContract
+		FROM einfo_Dashboard_Equipment(p_CustomerID, p_MasterID) e) x;
+$$;
+
+-- Sales tile: order lines by status (shipped: in the last 30 days), new web orders (quotes not yet orders), orders
+-- of the last 30 days and all; only of the order types listed (empty = all).
+CREATE FUNCTION Web_CustomerOrderSummary(p_CustomerID int, p_OrderTypes varchar, p_IsMasterMode int)
+RETURNS TABLE ("New" int, Picked int, Shipped int, Backordered int, Canceled int, NewOrders int, OrdersLast30 int, OrdersHistory int)
+LANGUAGE sql AS $$
+	WITH o AS (SELECT s.* FROM SOOrders s WHERE s.CustomerID IN (SELECT r.CustomerID FROM ARCustomersRelated(p_CustomerID, p_IsMasterMode) r)
+		AND (COALESCE(p_OrderTypes, '') = '' OR s.OrderTypeID IN (SELECT t.Value FROM SplitToInt(p_OrderTypes, ',') t))),
+	d AS (SELECT l.* FROM SOOrderDetails l WHERE l.SOID IN (SELECT o.SOID FROM o))
+	SELECT (SELECT count(*) FROM d WHERE d.Status = 'New')::int, (SELECT count(*) FROM d WHERE d.Status = 'Picked')::int,
+		(SELECT count(*) FROM d WHERE d.Status = 'Shipped' AND d.ShipDate > current_date - 30)::int,
+		(SELECT count(*) FROM d WHERE d.Status = 'Backordered')::int, (SELECT count(*) FROM d WHERE d.Status = 'Canceled')::int,
+		(SELECT count(*) FROM SOQuotes q WHERE q.TurnedIntoOrder = 0
+			AND q.CustomerID IN (SELECT r.CustomerID FROM ARCustomersRelated(p_CustomerID, p_IsMasterMode) r)
+			AND (COALESCE(p_OrderTypes, '') = '' OR q.OrderTypeID IN (SELECT t.Value FROM SplitToInt(p_OrderTypes, ',') t)))::int,
+		(SELECT count(*) FROM o WHERE o.OrderDate > current_date - 30)::int, (SELECT count(*) FROM o)::int;
+$$;
+
+-- Service tile: calls at the customer (or the master's locations) by status; the optional groups count only when shown.
+CREATE FUNCTION Web_CustomerServiceSummary(p_CustomerID int, p_IsMasterMode int, p_ShowOnHold int, p_ShowCleared int,
+	p_ShowInvoiced int, p_EnableServiceHistory int)
+RETURNS TABLE (Pending int, Scheduled int, Dispatched int, OnHold int, Cleared int, Invoiced int, TotalCalls int) LANGUAGE sql AS $$
+	SELECT count(*) FILTER (WHERE c.Status = 'P')::int, count(*) FILTER (WHERE c.Status = 'S')::int,
+		count(*) FILTER (WHERE c.Status = 'D')::int, count(*) FILTER (WHERE c.Status = 'H' AND p_ShowOnHold <> 0)::int,
+		count(*) FILTER (WHERE c.Status IN ('C', 'CMP', 'OKB') AND p_ShowCleared <> 0)::int,
+		count(*) FILTER (WHERE c.Status = 'I' AND p_ShowInvoiced <> 0)::int,
+		count(*) FILTER (WHERE p_EnableServiceHistory <> 0)::int
+	FROM SCCalls c WHERE c.LocationID IN (SELECT r.CustomerID FROM ARCustomersRelated(p_CustomerID, p_IsMasterMode) r);
+$$;
+
+-- Equipment move orders of the customer: the open ones, or all.
+CREATE FUNCTION einfo_AssetMngmt_GetEquipmentMove_Count(p_CustomerID int, p_ShowAllOrders int)
+RETURNS TABLE ("Rows" int) LANGUAGE sql AS $$
+	SELECT count(*)::int FROM SHChangeOrders o WHERE o.CustomerID = p_CustomerID AND (p_ShowAllOrders <> 0 OR o.Status = 'Open');
+$$;
+
+-- Notes the contact has not read (written by others) on the customer's calls whose status is in the quoted list.
+CREATE FUNCTION einfo_Notification_GetUnreadMsgCount(p_CustomerID int, p_UserID int, p_IsMasterMode int, p_CallStatusIncludes varchar)
+RETURNS TABLE (UnreadMessages int) LANGUAGE sql AS $$
+	SELECT count(*)::int FROM SCCalls c JOIN SCWorkOrders w ON w.WorkOrderID = c.WorkOrderID
+		JOIN SCWorkOrderNoteDetails n ON n.NoteID = w.NoteID
+	WHERE c.LocationID IN (SELECT r.CustomerID FROM ARCustomersRelated(p_CustomerID, p_IsMasterMode) r)
+		AND c.Status = ANY (string_to_array(replace(replace(p_CallStatusIncludes, '''', ''), ' ', ''), ','))
+		AND n.NoteRead = 0 AND n.ContactID IS DISTINCT FROM p_UserID;
+$$;
+
+-- The contact's customers (locations) with its rights on each and, for each that is the master of other locations,
+-- a master row (CustomerID negative: all its locations).
+CREATE FUNCTION einfo_Contact_Location_List(p_ContactID int)
+RETURNS TABLE (CustomerID int, CustomerName varchar, Display text, CustomerNumber varchar, WebFeatures int) LANGUAGE sql AS $$
+	SELECT x.* FROM (
+		SELECT c.CustomerID, c.CustomerName, concat_ws(', ', c.CustomerName, c.Address, c.City), c.CustomerNumber, cc.WebFeatures
+		FROM ARCustomerContact cc JOIN ARCustomers c ON c.CustomerID = cc.CustomerID WHERE cc.ContactID = p_ContactID
+		UNION ALL
+		SELECT -c.CustomerID, c.CustomerName, c.CustomerName || ' (*)', c.CustomerNumber, cc.WebFeatures
+		FROM ARCustomerContact cc JOIN ARCustomers c ON c.CustomerID = cc.CustomerID
+		WHERE cc.ContactID = p_ContactID AND EXISTS (SELECT 1 FROM ARCustomers l WHERE l.LocationID = c.CustomerID)) x
+	ORDER BY x.CustomerNumber, x.CustomerID;
+$$;
+
+-- The equipment at each customer of each contact, with the contact's rights there: what a location search finds.
+CREATE OR REPLACE VIEW einfo_ContactEquipmentLocations AS
+SELECT cc.ContactID, cc.WebFeatures, c.CustomerID, c.CustomerName, concat_ws(', ', c.CustomerName, c.Address, c.City) AS Display,
+	c.CustomerNumber, e.EquipmentID, COALESCE(e.LocationID, e.CustomerID) AS EquipLocation, e.EquipmentNumber, e.SerialNumber,
+	CASE WHEN EXISTS (SELECT 1 FROM MTMeters m WHERE m.EquipmentID = e.EquipmentID AND m.Active = 1) THEN 1 ELSE 0 END AS IsMetered,
+	concat_ws(' ', c.CustomerNumber, c.CustomerName, c.Address, c.City, c.State, c.Zip) AS LocationText
+FROM ARCustomerContact cc JOIN ARCustomers c ON c.CustomerID = cc.CustomerID
+	JOIN SCEquipments e ON COALESCE(e.LocationID, e.CustomerID) = c.CustomerID AND e.Active = 1;
+
+CREATE FUNCTION einfo_Service_FindLocationByLocationElements(p_ContactID int, p_Location varchar)
+RETURNS SETOF einfo_ContactEquipmentLocations LANGUAGE sql AS $$
+	SELECT * FROM einfo_ContactEquipmentLocations v WHERE v.ContactID = p_ContactID AND v.LocationText ILIKE '%' || p_Location || '%'
+	ORDER BY v.CustomerName, v.EquipmentNumber;
+$$;
+
+CREATE FUNCTION einfo_Service_FindLocationBySerialNumber(p_ContactID int, p_SerialNumber varchar)
+RETURNS SETOF einfo_ContactEquipmentLocations LANGUAGE sql AS $$
+	SELECT * FROM einfo_ContactEquipmentLocations v WHERE v.ContactID = p_ContactID AND v.SerialNumber ILIKE '%' || p_SerialNumber || '%'
+	ORDER BY v.CustomerName, v.EquipmentNumber;
+$$;
+
+CREATE FUNCTION einfo_Service_FindLocationByEquipmentNumber(p_ContactID int, p_EquipNumber varchar)
+RETURNS SETOF einfo_ContactEquipmentLocations LANGUAGE sql AS $$
+	SELECT * FROM einfo_ContactEquipmentLocations v WHERE v.ContactID = p_ContactID AND v.EquipmentNumber ILIKE '%' || p_EquipNumber || '%'
+	ORDER BY v.CustomerName, v.EquipmentNumber;
+$$;
+
 
 ------------------------------------------------------------------------------------------------------------------
 -- Users, my profile, legacy login upgrade, password change (UserManagementController; issue 9)

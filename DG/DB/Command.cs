@@ -6,7 +6,7 @@ namespace DG.DB
 {
 	/// <summary>
 	/// A stored procedure call with named parameters. It is sent as
-	/// SELECT * FROM proc(name => value, ...); output parameters are INOUT arguments of the
+	/// SELECT * FROM proc("name" => value, ...) (the name quoted, as it may be a keyword such as Exists); output parameters are INOUT arguments of the
 	/// function and are read back from the row it returns.
 	/// </summary>
 	public class Command
@@ -86,7 +86,7 @@ namespace DG.DB
 			{
 				if (i > 0)
 					o.Append(", ");
-				o.Append(_parameters[i].Name).Append(" => ").Append(_parameters[i].Literal);
+				o.Append('"').Append(_parameters[i].Name.ToLowerInvariant()).Append("\" => ").Append(_parameters[i].Literal);
 			}
 			return o.Append(')').ToString();
 		}

@@ -654,8 +654,8 @@ namespace DaltaVik.CustomerUI.Controllers
                 // Setup session state (for legacy code)
                 InitLegacyEInfoState();
 
-                if (!(DGUtils.SimpleAccessCheck(Globals.Environment.Constants.enmRightsFeatures.ManageUsers) && Globals.Configuration.Settings.CCVaultProviderIsSet) &&
-                    !DGUtils.SimpleAccessCheck(Globals.Environment.Constants.enmRightsFeatures.acctmgmt))
+                if (!(DGUtils.SimpleAccessCheck(Globals.Environment.Constants.enmRightsFeatures.acctmgmt) && Globals.Configuration.Settings.CCVaultProviderIsSet) &&
+                    !DGUtils.SimpleAccessCheck(Globals.Environment.Constants.enmRightsFeatures.ManageUsers))
                     return null;
                 template = GetPaymentMethodUsersCount();
             }
@@ -996,8 +996,8 @@ namespace DaltaVik.CustomerUI.Controllers
                             l.EquipmentNumber = r.NZFieldValueString("EquipmentNumber");
                             l.EquipRight = true;
                             l.MeterRight = ((locRightsWebFeatures & 8) == 8) && r.NZFieldValueBool("IsMetered");
-                            l.ServiceRight = (locRightsWebFeatures & 2) == 2;
-                            l.SalesRight = (locRightsWebFeatures & 4) == 4;
+                            l.ServiceRight = (locRightsWebFeatures & 4) == 4;
+                            l.SalesRight = (locRightsWebFeatures & 2) == 2;
 
                             locationsList.Locations.Add(l);
                         }
@@ -1032,13 +1032,13 @@ namespace DaltaVik.CustomerUI.Controllers
                 switch (TypeAction) 
                 {
                     case "equip":
-                        return  RedirectToAction("EquipmentView", "Service",  new { EquipmentID} );
+                        return  RedirectToAction("EquipmentView", "Service",  new { id = EquipmentID} );
                     case "meter":
-                        return  RedirectToAction("Meters", "Service",  new {EquipmentNumber = EquipmentNumber, EquipmentID = 0});
+                        return  RedirectToAction("Meters", "Service",  new {Text = EquipmentNumber, Mode = EquipmentMeterListMode.Search});
                     case "sales":
                         return RedirectToAction("SalesOrder", "Sales", new { EquipmentID });
                     case "service":
-                        return RedirectToAction("ServiceCallAdd", "Service", new { EquipmentID });
+                        return RedirectToAction("ServiceCallAdd", "Service", new { eqID = EquipmentID });
                 }
             }
             catch (System.Exception e)
@@ -1126,7 +1126,7 @@ namespace DaltaVik.CustomerUI.Controllers
                 thankYouMsg = ResStrings.METER_READINGS_SAVED;
             }
 
-            return View("ThankYou", thankYouMsg);
+            return View("ThankYou", (object)thankYouMsg);
         }
 
 

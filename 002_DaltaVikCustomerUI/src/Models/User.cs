@@ -61,8 +61,28 @@ namespace DaltaVik.CustomerUI.Models
         {
         }
 
+        /// <summary>Without a DeskTech licence, whether DeskTech is set up (its version is in the registry): the menu shows the inbox by it.</summary>
+        public bool DeskTechIsConfigured { get; set; }
+
+        /// <summary>What the dashboard's header and menu (_RightTopMenu) show: the web session's location (its number and name) and the DeskTech state.</summary>
         public void LoadPageValues(bool bDeskTechIsLicensed)
         {
+            DG.DB.SQLString sql = new DG.DB.SQLString();
+            sql.Append("SELECT CustomerNumber, CustomerName FROM ARCustomers WHERE CustomerID = [@CustomerID]");
+            sql.addInt("@CustomerID", Globals.Environment.Session.CustomerID);
+            if (DG.DB.Connection.ExecuteSQLStringWithRs(sql, out DG.DB.Results rs))
+            {
+                CustomerNumber = rs.NZFieldValueString("CustomerNumber");
+                Customer = rs.NZFieldValueString("CustomerName");
+            }
+
+            DeskTechIsConfigured = bDeskTechIsLicensed;
+            if (!bDeskTechIsLicensed)
+            {
+                sql = new DG.DB.SQLString();
+                sql.Append("EXEC einfo_Settings_GetDeskTechVersion");
+                DeskTechIsConfigured = DG.DB.Connection.ExecuteSQLStringWithRs(sql, out rs) && rs.NZFieldValueString("Value").Length > 0;
+            }
         }
 
         public void LoadUserLocation()
