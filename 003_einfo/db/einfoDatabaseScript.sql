@@ -504,47 +504,35 @@ CREATE FUNCTION Web_ARUnscheduledInvoiceExists(CustomerID int, INOUT "exists" in
 		THEN 1 ELSE 0 END;
 $$;
 
--- The active equipment at the customer (owned by it or placed there), or at any location of the master (MasterID).
-CREATE FUNCTION einfo_Dashboard_Equipment(p_CustomerID int, p_MasterID int) RETURNS SETOF SCEquipments LANGUAGE sql AS $$
-	SELECT e.* FROM SCEquipments e
-	WHERE e.Active = 1 AND (e.CustomerID = p_CustomerID OR COALESCE(e.LocationID, e.CustomerID) IN (SELECT r.CustomerID
-		FROM ARCustomersRelated(CASE WHEN p_MasterID <> 0 THEN p_MasterID ELSE p_CustomerID END, p_MasterID) r));
-$$;
-
--- Dashboard shape (3rd argument 1; the 2nd is the master customer id, 0 if none): meters due and all meters read.
--- shared: owned by issue 11 (which adds the meter list shapes, 2 and 3)
-CREATE FUNCTION Web_GetMeterInfo(p_CustomerID int, p_MasterID int, p_MeterSearchType int, p_SearchText varchar)
-RETURNS TABLE (MetersDue int, MetersAll int) LANGUAGE sql AS $$
-	SELECT count(*) FILTER (WHERE m.NextReadingDate::date <= current_date)::int, count(*)::int
-	FROM MTMeters m WHERE m.Active = 1 AND m.IsVirtual = 0
-		AND m.EquipmentID IN (SELECT e.EquipmentID FROM einfo_Dashboard_Equipment(p_CustomerID, p_MasterID) e);
-$$;
-
--- Equipment on record, on a contract in force today, and off contract.
+-- Equipment on record (as the equipment pages count it; MasterID: the master's, 0 if none), on a contract in force
+-- today, and off contract. (plpgsql: it reads the equipment section's functions, created after this one.)
 CREATE FUNCTION Web_CustomerEquipmentSummary(p_CustomerID int, p_MasterID int)
-RETURNS TABLE (Total int, OnContract int, OffContract int) LANGUAGE sql AS $$
-	SELECT count(*)::int, count(*) FILTER (WHERE x.OnContract)::int, count(*) FILTER (WHERE NOT x.OnContract)::int
-	FROM (SELECT EXISTS (SELECT 1 FROM SCContractDetails d JOIN SCContracts k ON k.ContractID = d.ContractID
-		WHERE d.EquipmentID = e.EquipmentID AND k.Active = 1 AND k.Activated = 1 AND k.Terminated = 0
-			AND current_date BETWEEN COALESCE(d.StartDate, k.StartDate)::date AND COALESCE(d.EndDate, k.ExpDate)::date) AS OnContract
-		FROM einfo_Dashboard_Equipment(p_CustomerID, p_MasterID) e) x;
+RETURNS TABLE (Total int, OnContract int, OffContract int) LANGUAGE plpgsql AS $$
+BEGIN
+	RETURN QUERY SELECT count(*)::int, count(*) FILTER (WHERE x.c)::int, count(*) FILTER (WHERE NOT x.c)::int
+	FROM (SELECT einfo_AssetMngmt_IsOnContract(e.EquipmentID) AS c FROM einfo_AssetMngmt_CustomerEquipment(
+		CASE WHEN p_MasterID <> 0 THEN p_MasterID ELSE p_CustomerID END, CASE WHEN p_MasterID <> 0 THEN 1 ELSE 0 END) e) x;
+END
 $$;
 
--- Sales tile: order lines by status (shipped: in the last 30 days), new web orders (quotes not yet orders), orders
--- of the last 30 days and all; only of the order types listed (empty = all).
+-- Sales tile, counted as the sales pages list them (order types: '' = all): order lines new, picked, shipped and
+-- canceled in the last 30 days, back-ordered; newly submitted web orders; orders of the last 30 days and all.
+-- (plpgsql: it reads the sales section's functions, created after this one.)
 CREATE FUNCTION Web_CustomerOrderSummary(p_CustomerID int, p_OrderTypes varchar, p_IsMasterMode int)
 RETURNS TABLE ("New" int, Picked int, Shipped int, Backordered int, Canceled int, NewOrders int, OrdersLast30 int, OrdersHistory int)
-LANGUAGE sql AS $$
-	WITH o AS (SELECT s.* FROM SOOrders s WHERE s.CustomerID IN (SELECT r.CustomerID FROM ARCustomersRelated(p_CustomerID, p_IsMasterMode) r)
-		AND (COALESCE(p_OrderTypes, '') = '' OR s.OrderTypeID IN (SELECT t.Value FROM SplitToInt(p_OrderTypes, ',') t))),
-	d AS (SELECT l.* FROM SOOrderDetails l WHERE l.SOID IN (SELECT o.SOID FROM o))
-	SELECT (SELECT count(*) FROM d WHERE d.Status = 'New')::int, (SELECT count(*) FROM d WHERE d.Status = 'Picked')::int,
-		(SELECT count(*) FROM d WHERE d.Status = 'Shipped' AND d.ShipDate > current_date - 30)::int,
-		(SELECT count(*) FROM d WHERE d.Status = 'Backordered')::int, (SELECT count(*) FROM d WHERE d.Status = 'Canceled')::int,
-		(SELECT count(*) FROM SOQuotes q WHERE q.TurnedIntoOrder = 0
-			AND q.CustomerID IN (SELECT r.CustomerID FROM ARCustomersRelated(p_CustomerID, p_IsMasterMode) r)
-			AND (COALESCE(p_OrderTypes, '') = '' OR q.OrderTypeID IN (SELECT t.Value FROM SplitToInt(p_OrderTypes, ',') t)))::int,
-		(SELECT count(*) FROM o WHERE o.OrderDate > current_date - 30)::int, (SELECT count(*) FROM o)::int;
+LANGUAGE plpgsql AS $$
+DECLARE
+	t varchar := NULLIF(p_OrderTypes, '');
+BEGIN
+	RETURN QUERY SELECT (SELECT count(*) FROM einfo_Sales_GetOrderDetailList_All(p_CustomerID, t, p_IsMasterMode))::int,
+		(SELECT count(*) FROM einfo_Sales_GetOrderDetailList_Picked(p_CustomerID, t, p_IsMasterMode))::int,
+		(SELECT count(*) FROM einfo_Sales_GetOrderDetailList_Shipped30(p_CustomerID, t, p_IsMasterMode))::int,
+		(SELECT count(*) FROM einfo_Sales_GetOrderDetailList_BackOrdered(p_CustomerID, t, p_IsMasterMode))::int,
+		(SELECT count(*) FROM einfo_Sales_GetOrderDetailList_Canceled30(p_CustomerID, t, p_IsMasterMode))::int,
+		(SELECT count(*) FROM einfo_Sales_GetQuoteList_New(p_CustomerID, p_IsMasterMode))::int,
+		(SELECT count(*) FROM einfo_Sales_GetOrderList(p_CustomerID, 0, t, p_IsMasterMode))::int,
+		(SELECT count(*) FROM einfo_Sales_GetOrderList(p_CustomerID, 1, t, p_IsMasterMode))::int;
+END
 $$;
 
 -- Service tile: calls at the customer (or the master's locations) by status; the optional groups count only when shown.
@@ -585,7 +573,8 @@ RETURNS TABLE (CustomerID int, CustomerName varchar, Display text, CustomerNumbe
 		UNION ALL
 		SELECT -c.CustomerID, c.CustomerName, c.CustomerName || ' (*)', c.CustomerNumber, cc.WebFeatures
 		FROM ARCustomerContact cc JOIN ARCustomers c ON c.CustomerID = cc.CustomerID
-		WHERE cc.ContactID = p_ContactID AND EXISTS (SELECT 1 FROM ARCustomers l WHERE l.LocationID = c.CustomerID)) x
+		WHERE cc.ContactID = p_ContactID AND EXISTS (SELECT 1 FROM ARCustomers l WHERE l.CustomerID <> c.CustomerID
+			AND c.CustomerID IN (l.LocationID, l.BillToID))) x
 	ORDER BY x.CustomerNumber, x.CustomerID;
 $$;
 
@@ -892,16 +881,6 @@ RETURNS TABLE (CustomerID int, MeterReadingRequestContactID int, IsValid int, Ex
 	SELECT r.CustomerID, r.MeterReadingRequestContactID, CASE WHEN r.ExpireDate > now() THEN 1 ELSE 0 END,
 		CASE WHEN r.ExpireDate <= now() THEN 1 ELSE 0 END
 	FROM (SELECT 1) one LEFT JOIN MTMeterReadingRequestContacts r ON r.AccessCode = p_AccessCode;
-$$;
-
--- The customers (locations) the contact is linked to, with the contact's rights on each.
--- shared: issue 8 (locations) owns it; the equipment page reads it to know a company customer's staff
-CREATE FUNCTION einfo_Contact_Location_List(p_ContactID int)
-RETURNS TABLE (CustomerID int, CustomerName varchar, Display text, CustomerNumber varchar, WebFeatures int) LANGUAGE sql AS $$
-	SELECT c.CustomerID, c.CustomerName, c.CustomerNumber || ' - ' || c.CustomerName, c.CustomerNumber, cc.WebFeatures
-	FROM ARCustomerContact cc JOIN ARCustomers c ON c.CustomerID = cc.CustomerID
-	WHERE cc.ContactID = p_ContactID
-	ORDER BY c.CustomerName;
 $$;
 
 ------------------------------------------------------------------------------------------------------------------
@@ -1293,12 +1272,7 @@ $$;
 ------------------------------------------------------------------------------------------------------------------
 -- Dealer settings (DealerSettingsController; issue 15)
 ------------------------------------------------------------------------------------------------------------------
--- All sales-order types and all on-hold codes, for the settings' "types users may view" and "on hold shown" lists.
-CREATE FUNCTION einfo_Sales_GetOrderTypes()
-RETURNS TABLE (OrderTypeID int, Name varchar) LANGUAGE sql AS $$
-	SELECT t.OrderTypeID, t.OrderType FROM SOOrderTypes t ORDER BY t.OrderType;
-$$;
-
+-- All on-hold codes, for the settings' "on hold shown" list (the order types: einfo_Sales_GetOrderTypes).
 CREATE FUNCTION einfo_Service_GetOnHoldCodes()
 RETURNS TABLE (OnHoldCodeID int, Name varchar) LANGUAGE sql AS $$
 	SELECT c.OnHoldCodeID, c.OnHoldCode FROM SCOnHoldCodes c ORDER BY c.OnHoldCode;

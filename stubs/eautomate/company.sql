@@ -220,126 +220,15 @@ INSERT INTO CoCurrencies (CurrencyID, Currency, Symbol) VALUES (1, 'USD', '$') O
 ------------------------------------------------------------------------------------------------------------------
 -- Dashboard, locations, sign-up, forgot password (GatewayController; issue 8)
 ------------------------------------------------------------------------------------------------------------------
--- A location's master (bill-to) customer: in master mode a contact of the master sees all its locations.
+-- A location's master customer: in master mode a contact of the master sees all its locations (the sales pages take
+-- BillToID for it, through ARCustomersRelated).
 ALTER TABLE ARCustomers ADD COLUMN IF NOT EXISTS LocationID int;
-
--- The customer plus, in master mode, the locations whose master it is (one column: CustomerID).
--- shared: owned by issue 13 (the sales-order access check calls it too)
-CREATE FUNCTION ARCustomersRelated(CustomerID int, IsMasterMode int) RETURNS TABLE (CustomerID int) LANGUAGE sql AS $$
-	SELECT c.CustomerID FROM ARCustomers c WHERE c.CustomerID = $1 OR ($2 <> 0 AND c.LocationID = $1);
-$$;
 
 -- The account's currency, credit limit (NULL = no limit) and credit hold.
 -- shared: owned by issue 10
-ALTER TABLE ARCustomers ADD COLUMN IF NOT EXISTS CurrencyID int NOT NULL DEFAULT 1;
+ALTER TABLE ARCustomers ADD COLUMN IF NOT EXISTS CurrencyID int;
 ALTER TABLE ARCustomers ADD COLUMN IF NOT EXISTS CreditLimit numeric(19,4);
 ALTER TABLE ARCustomers ADD COLUMN IF NOT EXISTS CreditHold int NOT NULL DEFAULT 0;
-
--- shared: owned by issue 13
-CREATE TABLE IF NOT EXISTS ICItems (
-	ItemID serial PRIMARY KEY,
-	Item varchar(32) NOT NULL,
-	Description varchar(255),
-	Serialized int NOT NULL DEFAULT 0
-);
-
--- shared: owned by issue 11
-CREATE TABLE IF NOT EXISTS ICModels (
-	ModelID serial PRIMARY KEY,
-	Make varchar(50),
-	Model varchar(50) NOT NULL,
-	MeterInstructions varchar(1000)
-);
-
--- shared: owned by issue 11
-CREATE TABLE IF NOT EXISTS SCEquipments (
-	EquipmentID serial PRIMARY KEY,
-	EquipmentNumber varchar(32) NOT NULL,
-	SerialNumber varchar(50),
-	ItemID int REFERENCES ICItems (ItemID),
-	ModelID int REFERENCES ICModels (ModelID),
-	CustomerID int NOT NULL REFERENCES ARCustomers (CustomerID),
-	LocationID int REFERENCES ARCustomers (CustomerID),
-	BillToID int,
-	BillCodeID int,
-	LocationRemarks varchar(255),
-	ContactID int REFERENCES CMContacts (ContactID),
-	DecisionMakerID int REFERENCES CMContacts (ContactID),
-	InstallDate timestamp,
-	WarrantyExpDate timestamp,
-	Active int NOT NULL DEFAULT 1
-);
-
--- shared: owned by issue 11
-CREATE TABLE IF NOT EXISTS SCBillCodes (
-	BillCodeID serial PRIMARY KEY,
-	BillCode varchar(32) NOT NULL,
-	Description varchar(255)
-);
-
--- shared: owned by issue 11
-CREATE TABLE IF NOT EXISTS SCContracts (
-	ContractID serial PRIMARY KEY,
-	ContractNumber varchar(32) NOT NULL,
-	CustomerID int NOT NULL REFERENCES ARCustomers (CustomerID),
-	BillCodeID int REFERENCES SCBillCodes (BillCodeID),
-	StartDate timestamp NOT NULL,
-	ExpDate timestamp NOT NULL,
-	Contact varchar(100),
-	Phone varchar(32),
-	Fax varchar(32),
-	PONumber varchar(32),
-	Activated int NOT NULL DEFAULT 1,
-	Terminated int NOT NULL DEFAULT 0,
-	Active int NOT NULL DEFAULT 1
-);
-
--- shared: owned by issue 11
-CREATE TABLE IF NOT EXISTS SCContractDetails (
-	ContractDetailID serial PRIMARY KEY,
-	ContractID int NOT NULL REFERENCES SCContracts (ContractID),
-	EquipmentID int REFERENCES SCEquipments (EquipmentID),
-	ItemID int REFERENCES ICItems (ItemID),
-	LocationID int REFERENCES ARCustomers (CustomerID),
-	SerialNumber varchar(50),
-	BillCodeID int REFERENCES SCBillCodes (BillCodeID),
-	StartDate timestamp,
-	EndDate timestamp
-);
-
--- shared: owned by issue 11
-CREATE TABLE IF NOT EXISTS MTMeters (
-	MeterID serial PRIMARY KEY,
-	EquipmentID int NOT NULL REFERENCES SCEquipments (EquipmentID),
-	MeterType varchar(32) NOT NULL,
-	Description varchar(100),
-	IsRequired int NOT NULL DEFAULT 1,
-	IsVirtual int NOT NULL DEFAULT 0,
-	Digits int,
-	MaxDailyVolume int,
-	ReadIntervalDays int NOT NULL DEFAULT 30,
-	NextReadingDate timestamp,
-	LastReadingDate timestamp,
-	LastDisplay numeric(18,6),
-	LastActual numeric(18,6),
-	LastIsEstimate int NOT NULL DEFAULT 0,
-	Active int NOT NULL DEFAULT 1
-);
-
--- shared: owned by issue 11
-CREATE TABLE IF NOT EXISTS SHChangeOrders (
-	ChangeOrderID int PRIMARY KEY,
-	ChangeOrderNumber varchar(32) NOT NULL,
-	CustomerID int NOT NULL REFERENCES ARCustomers (CustomerID),
-	EquipmentID int NOT NULL REFERENCES SCEquipments (EquipmentID),
-	TargetLocationID int REFERENCES ARCustomers (CustomerID),
-	TargetRemarks varchar(255),
-	MovedBy varchar(100),
-	MoveDate timestamp,
-	MoveNotes varchar(2000),
-	Status varchar(20) NOT NULL DEFAULT 'Open',
-	CreateDate timestamp NOT NULL DEFAULT now()
-);
 
 -- Service calls (Status P pending, S scheduled, D dispatched, H on hold, C/CMP/OKB cleared, I invoiced, X canceled),
 -- their work orders and the notes on them (a note detail is one message; NoteRead once its reader saw it).
@@ -386,40 +275,6 @@ CREATE TABLE IF NOT EXISTS SCWorkOrderNoteDetails (
 	CreateDate timestamp NOT NULL DEFAULT now(),
 	LastUpdate timestamp NOT NULL DEFAULT now()
 );
-
--- Sales orders with their lines (Status New, Picked, Shipped, Backordered, Canceled), and the quotes (web orders)
--- not yet turned into an order.
--- shared: owned by issue 13
-CREATE TABLE IF NOT EXISTS SOOrders (
-	SOID serial PRIMARY KEY,
-	OrderNumber varchar(32) NOT NULL,
-	CustomerID int NOT NULL REFERENCES ARCustomers (CustomerID),
-	BillToID int,
-	OrderTypeID int,
-	OrderDate timestamp NOT NULL DEFAULT now()
-);
-
--- shared: owned by issue 13
-CREATE TABLE IF NOT EXISTS SOOrderDetails (
-	SODetailID serial PRIMARY KEY,
-	SOID int NOT NULL REFERENCES SOOrders (SOID),
-	ItemID int,
-	Status varchar(20) NOT NULL DEFAULT 'New',
-	ShipDate timestamp
-);
-
--- shared: owned by issue 13
-CREATE TABLE IF NOT EXISTS SOQuotes (
-	QuoteID serial PRIMARY KEY,
-	QuoteNumber varchar(32),
-	CustomerID int NOT NULL REFERENCES ARCustomers (CustomerID),
-	BillToID int,
-	OrderTypeID int,
-	OriginationID int,
-	TurnedIntoOrder int NOT NULL DEFAULT 0,
-	QuoteDate timestamp NOT NULL DEFAULT now()
-);
-
 
 ------------------------------------------------------------------------------------------------------------------
 -- Users, my profile, legacy login upgrade, password change (UserManagementController; issue 9)
@@ -827,10 +682,11 @@ CREATE TABLE IF NOT EXISTS ICPrices (
 -- Sales-order types, quotes (web quotes: OriginationID 1) with their lines, orders with their lines and the
 -- quantities picked, shipped, back-ordered and canceled, shipments with their lines and packages.
 CREATE TABLE IF NOT EXISTS SOOrderTypes (
-	OrderTypeID int PRIMARY KEY,
+	OrderTypeID serial PRIMARY KEY,
 	Name varchar(50) NOT NULL
 );
 INSERT INTO SOOrderTypes VALUES (1, 'Sales Order'), (2, 'Supply Order') ON CONFLICT DO NOTHING;
+SELECT setval(pg_get_serial_sequence('SOOrderTypes', 'ordertypeid'), (SELECT max(OrderTypeID) FROM SOOrderTypes));
 
 CREATE TABLE IF NOT EXISTS SOQuotes (
 	QuoteID serial PRIMARY KEY,
@@ -954,13 +810,6 @@ $$;
 ------------------------------------------------------------------------------------------------------------------
 -- Dealer settings (DealerSettingsController; issue 15)
 ------------------------------------------------------------------------------------------------------------------
--- shared: owned by issue 13
--- Sales-order types (SOOrders.OrderTypeID).
-CREATE TABLE IF NOT EXISTS SOOrderTypes (
-	OrderTypeID serial PRIMARY KEY,
-	OrderType varchar(32) NOT NULL
-);
-
 -- shared: owned by issue 12
 -- The codes a service call is put on hold with.
 CREATE TABLE IF NOT EXISTS SCOnHoldCodes (

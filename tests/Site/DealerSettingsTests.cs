@@ -110,7 +110,7 @@ namespace Tests.Site
 		[Fact]
 		public void A_local_administrator_sees_and_saves_the_settings_and_the_portal_follows_them_a_remote_request_is_refused()
 		{
-			int iRush = int.Parse(Sql("INSERT INTO SOOrderTypes (OrderType) VALUES ('" + Portal.Unique("Rush") + "') RETURNING OrderTypeID"));
+			int iRush = int.Parse(Sql("INSERT INTO SOOrderTypes (Name) VALUES ('" + Portal.Unique("Rush") + "') RETURNING OrderTypeID"));
 			int iParts = int.Parse(Sql("INSERT INTO SCOnHoldCodes (OnHoldCode) VALUES ('" + Portal.Unique("Parts") + "') RETURNING OnHoldCodeID"));
 			Browser admin = Admin();
 			Response page = admin.Get(Page);
@@ -180,7 +180,7 @@ namespace Tests.Site
 		[Fact]
 		public void A_test_email_goes_through_the_posted_server_and_the_other_settings_are_kept()
 		{
-			int iType = int.Parse(Sql("INSERT INTO SOOrderTypes (OrderType) VALUES ('" + Portal.Unique("Supplies") + "') RETURNING OrderTypeID"));
+			int iType = int.Parse(Sql("INSERT INTO SOOrderTypes (Name) VALUES ('" + Portal.Unique("Supplies") + "') RETURNING OrderTypeID"));
 			Browser admin = Admin();
 			string sHtml = admin.Get(Page).Body;
 			var form = Form(sHtml);

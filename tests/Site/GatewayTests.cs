@@ -70,9 +70,10 @@ namespace Tests.Site
 			Sql("INSERT INTO MTMeters (EquipmentID, MeterType, NextReadingDate) VALUES (" + e1 + ", 'BW', now() - interval '1 day'), (" + e2 + ", 'BW', now() + interval '9 days')");
 			Sql("INSERT INTO SHChangeOrders (ChangeOrderID, ChangeOrderNumber, CustomerID, EquipmentID) SELECT COALESCE(max(ChangeOrderID), 0) + 1, 'M1', " + c + ", " + e2 + " FROM SHChangeOrders");
 			Sql("INSERT INTO SCCalls (CallNumber, Status, LocationID) VALUES ('SC1', 'P', " + c + "), ('SC2', 'S', " + c + "), ('SC3', 'P', " + c + ")");
-			string so = Sql("INSERT INTO SOOrders (OrderNumber, CustomerID) VALUES ('SO1', " + c + ") RETURNING SOID");
-			Sql("INSERT INTO SOOrderDetails (SOID, Status) VALUES (" + so + ", 'New'), (" + so + ", 'Backordered')");
-			Sql("INSERT INTO SOQuotes (CustomerID) VALUES (" + c + ")");
+			string item = Sql("INSERT INTO ICItems (Item, Description) VALUES ('TN-1', 'Toner') RETURNING ItemID");
+			string so = Sql("INSERT INTO SOOrders (SONumber, CustomerID, BillToID, ShipToID) VALUES ('SO1', " + c + ", " + c + ", " + c + ") RETURNING SOID");
+			Sql("INSERT INTO SOOrderDetails (SOID, DetailID, ItemID, Quantity, Price, BackOrdered) VALUES (" + so + ", 1, " + item + ", 2, 10, 0), (" + so + ", 2, " + item + ", 1, 10, 1)");
+			Sql("INSERT INTO SOQuotes (QuoteNumber, CustomerID, BillToID, ShipToID) VALUES ('Q1', " + c + ", " + c + ", " + c + ")");
 
 			Response index = user.Browser.Get("/Gateway/Index");
 			Assert.Equal(200, index.Status);
@@ -88,7 +89,7 @@ namespace Tests.Site
 			Assert.Equal("{\"MetersDue\":\"1\",\"MetersAll\":\"2\"}", user.Browser.Get("/Gateway/LoadMeterSummary").Body);
 			Assert.Contains("{\"OnRecord\":\"2\",\"OnContract\":\"1\",\"OffContract\":\"1\"", user.Browser.Get("/Gateway/LoadEquipmentSummary").Body);
 			Assert.Equal("{\"OpenMoves\":\"1\"}", user.Browser.Get("/Gateway/LoadEquipmentMoveOrdersSummary").Body);
-			Assert.Contains("{\"NewItems\":\"1\",\"PickedItems\":\"0\",\"ShippedItems\":\"0\",\"BackOrderedItems\":\"1\",\"CanceledItems\":\"0\",\"NewlySubmittedOrders\":\"1\",\"RecentOrders\":\"1\",\"AllOrders\":\"1\"}",
+			Assert.Contains("{\"NewItems\":\"2\",\"PickedItems\":\"0\",\"ShippedItems\":\"0\",\"BackOrderedItems\":\"1\",\"CanceledItems\":\"0\",\"NewlySubmittedOrders\":\"1\",\"RecentOrders\":\"1\",\"AllOrders\":\"1\"}",
 				user.Browser.Get("/Gateway/LoadSalesOrdersSummary").Body);
 			Assert.Contains("{\"PendingCalls\":\"2\",\"ScheduledCalls\":\"1\",\"DispatchedCalls\":\"0\"", user.Browser.Get("/Gateway/LoadServiceCallsSummary").Body);
 			Assert.Equal("{\"PaymentMethods\":\"\",\"Users\":\"0\"}", user.Browser.Get("/Gateway/LoadPaymentMethodAndUsersSummary").Body);
@@ -241,7 +242,7 @@ namespace Tests.Site
 				Assert.Equal(200, browser.Post("/Gateway/Login", "UserName", email, "Password", "forgotten1", "returnUrl", "").Status);
 				Response login = browser.Post("/Gateway/Login", "UserName", email, "Password", sPassword, "returnUrl", "");
 				Assert.Equal(302, login.Status);
-				Assert.StartsWith("/UserManagement/UserProfile?", login.Header("Location"));
+				Assert.StartsWith("/UserManagement/UserProfile/", login.Header("Location"));
 			}
 			finally
 			{
