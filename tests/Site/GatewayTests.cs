@@ -104,11 +104,23 @@ namespace Tests.Site
 			SignedIn sales = new SignedIn(2);
 			string index = sales.Browser.Get("/Gateway/Index").Body;
 			Assert.Contains("id=\"sales\"", index);
+			Assert.DoesNotContain("/Notification/Inbox", index);
 			foreach (string sTile in new[] { "account", "meters", "equipment", "moves", "service", "methodsAndUsers" })
 				Assert.DoesNotContain("id=\"" + sTile + "\"", index);
 			foreach (string sTile in new[] { "LoadAccountSummaryAndInvoices", "LoadMeterSummary", "LoadEquipmentSummary", "LoadServiceCallsSummary",
 				"LoadEquipmentMoveOrdersSummary", "LoadPaymentMethodAndUsersSummary" })
 				Assert.Equal("", sales.Browser.Get("/Gateway/" + sTile).Body);
+
+			// without a DeskTech licence the menu offers the inbox where DeskTech is set up (its version in the registry)
+			Sql("SELECT Co_SetRegValue('test', 0, 'System', 'DeskTechVersion', 'S', '3.0')");
+			try
+			{
+				Assert.Contains("href=\"/Notification/Inbox?showAll=True&amp;retVal=HO\"", sales.Browser.Get("/Gateway/Index").Body);
+			}
+			finally
+			{
+				Sql("DELETE FROM CoRegValues WHERE Name = 'DeskTechVersion'");
+			}
 
 			// managing users alone (no vault, no account right) still gives the users' count
 			SignedIn manager = new SignedIn(128);
