@@ -102,6 +102,8 @@ namespace Tests.Site
 		public void A_tile_shows_only_with_its_right_and_its_endpoint_answers_nothing_without_it()
 		{
 			SignedIn sales = new SignedIn(2);
+			string deskTech = Sql("SELECT Value FROM CoRegValues WHERE Name = 'DeskTechVersion'");
+			Sql("DELETE FROM CoRegValues WHERE Name = 'DeskTechVersion'");
 			string index = sales.Browser.Get("/Gateway/Index").Body;
 			Assert.Contains("id=\"sales\"", index);
 			Assert.DoesNotContain("/Notification/Inbox", index);
@@ -119,7 +121,7 @@ namespace Tests.Site
 			}
 			finally
 			{
-				Sql("DELETE FROM CoRegValues WHERE Name = 'DeskTechVersion'");
+				Sql("SELECT Co_SetRegValue('test', 0, 'System', 'DeskTechVersion', 'S', " + (deskTech == "" ? "NULL" : "'" + deskTech + "'") + ")");
 			}
 
 			// managing users alone (no vault, no account right) still gives the users' count
