@@ -224,9 +224,8 @@ INSERT INTO CoCurrencies (CurrencyID, Currency, Symbol) VALUES (1, 'USD', '$') O
 -- BillToID for it, through ARCustomersRelated).
 ALTER TABLE ARCustomers ADD COLUMN IF NOT EXISTS LocationID int;
 
--- The account's currency, credit limit (NULL = no limit) and credit hold.
+-- The account's credit limit (NULL = no limit) and credit hold (its currency: CurrencyID, issue 10's and 13's).
 -- shared: owned by issue 10
-ALTER TABLE ARCustomers ADD COLUMN IF NOT EXISTS CurrencyID int;
 ALTER TABLE ARCustomers ADD COLUMN IF NOT EXISTS CreditLimit numeric(19,4);
 ALTER TABLE ARCustomers ADD COLUMN IF NOT EXISTS CreditHold int NOT NULL DEFAULT 0;
 
