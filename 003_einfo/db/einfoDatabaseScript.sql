@@ -458,10 +458,10 @@ BEGIN
 	OPEN docs FOR
 		SELECT i.InvoiceID, 0 AS DocQInvoiceType, i.InvoiceNumber AS DocNo, i.Type, i.InvoiceDate AS DocDate,
 			i.DueDate AS DocDueDate, i.PONumber AS ExtRef, current_date - i.DueDate AS Age, i.Balance AS DocBalance,
-			p.ChargeAccountTransactionID AS PaymentID, CASE WHEN p.ChargeAccountTransactionID IS NULL THEN 0 ELSE 1 END AS Scheduled,
+			p.ChargeAccountTransactionID AS PaymentID, CASE WHEN p.ChargeAccountID IS NULL THEN 0 ELSE 1 END AS Scheduled,
 			p.ScheduledDate AS PaymentDate
 		FROM ARInvoices i LEFT JOIN LATERAL (
-			SELECT t.ChargeAccountTransactionID, t.ScheduledDate FROM ARChargeAccountTransactions t
+			SELECT t.ChargeAccountTransactionID, t.ChargeAccountID, t.ScheduledDate FROM ARChargeAccountTransactions t
 				JOIN ARChargeAccountTransactionDetails d ON d.ChargeAccountTransactionID = t.ChargeAccountTransactionID
 			WHERE d.InvoiceID = i.InvoiceID AND t.Status = 'P' ORDER BY t.ScheduledDate LIMIT 1) p ON true
 		WHERE i.CustomerID = cust AND i.Balance <> 0
@@ -493,6 +493,127 @@ $$;
 ------------------------------------------------------------------------------------------------------------------
 -- Invoices, account history and aging, payments, payment methods (AccountController; issue 10)
 ------------------------------------------------------------------------------------------------------------------
+-- Invoice copies that customers asked to be e-mailed; e-automate's agent task clsSendeInfoRequestedInvoices
+-- sends them and sets SentDate.
+CREATE TABLE IF NOT EXISTS WebInvoiceEmailRequests (
+	RequestID serial PRIMARY KEY,
+	DocQInvoiceTypeID int NOT NULL,
+	InvoiceID int NOT NULL REFERENCES ARInvoices (InvoiceID),
+	CustomerID int NOT NULL,
+	InvoiceNumber varchar(255),
+	EmailAddress varchar(255) NOT NULL,
+	RequestDate timestamp NOT NULL DEFAULT now(),
+	SentDate timestamp
+);
+
+-- The customers' invoices (the invoice-list row) with what is still due and the pending payment that covers each:
+-- Scheduled 1 for a payment scheduled with a saved method (the customer may change it), 0 for a card payment
+-- already authorized at the vault.
+CREATE OR REPLACE VIEW WebInvoiceList AS
+	SELECT i.CustomerID, i.InvoiceID, i.InvoiceNumber, i.Type AS TransactionType, 0 AS DocQInvoiceType, i.PONumber, i.InvoiceDate,
+		i.DueDate, i.InvoiceTotal::float8 AS InvoiceTotal, i.Balance::float8 AS Due,
+		CASE WHEN p.ChargeAccountID IS NULL THEN 0 ELSE 1 END AS Scheduled, p.ScheduledDate AS PaymentDate,
+		p.ChargeAccountTransactionID AS PaymentID
+	FROM ARInvoices i LEFT JOIN LATERAL (
+		SELECT t.ChargeAccountTransactionID, t.ChargeAccountID, t.ScheduledDate FROM ARChargeAccountTransactions t
+			JOIN ARChargeAccountTransactionDetails d ON d.ChargeAccountTransactionID = t.ChargeAccountTransactionID
+		WHERE d.InvoiceID = i.InvoiceID AND t.Status = 'P' ORDER BY t.ScheduledDate LIMIT 1) p ON true;
+
+-- All of them, or those dated in the last 30 days.
+CREATE FUNCTION einfo_Account_GetInvoiceList(p_CustomerID int, p_AllInvoices int) RETURNS SETOF WebInvoiceList LANGUAGE sql AS $$
+	SELECT * FROM WebInvoiceList r WHERE r.CustomerID = p_CustomerID AND (p_AllInvoices <> 0 OR r.InvoiceDate >= current_date - 30)
+	ORDER BY r.InvoiceDate DESC, r.InvoiceID DESC;
+$$;
+
+-- Those whose number or PO number is like the pattern.
+CREATE FUNCTION einfo_Account_GetInvoiceList_Find(p_CustomerID int, p_SearchText varchar) RETURNS SETOF WebInvoiceList LANGUAGE sql AS $$
+	SELECT * FROM WebInvoiceList r WHERE r.CustomerID = p_CustomerID AND (r.InvoiceNumber ILIKE p_SearchText OR r.PONumber ILIKE p_SearchText)
+	ORDER BY r.InvoiceDate DESC, r.InvoiceID DESC;
+$$;
+
+-- Those dated in [Year-Month-01, NextYear-NextMonth-01).
+CREATE FUNCTION einfo_Account_GetAccountHistoryListPurchase(p_CustomerID int, p_Year int, p_Month int, p_NextYear int, p_NextMonth int)
+RETURNS SETOF WebInvoiceList LANGUAGE sql AS $$
+	SELECT * FROM WebInvoiceList r WHERE r.CustomerID = p_CustomerID
+		AND r.InvoiceDate >= make_date(p_Year, p_Month, 1) AND r.InvoiceDate < make_date(p_NextYear, p_NextMonth, 1)
+	ORDER BY r.InvoiceDate, r.InvoiceID;
+$$;
+
+-- The customer's receipts dated in [Year-Month-01, NextYear-NextMonth-01).
+CREATE FUNCTION einfo_Account_GetAccountHistoryListPay(p_CustomerID int, p_Year int, p_Month int, p_NextYear int, p_NextMonth int)
+RETURNS TABLE (ReceiptID int, ReceiptNumber varchar, ReceiptDate date, Method varchar, ReceiptAmount float8) LANGUAGE sql AS $$
+	SELECT r.ReceiptID, r.ReceiptNumber, r.ReceiptDate, r.Method, r.Amount FROM ARReceipts r
+	WHERE r.CustomerID = p_CustomerID AND r.ReceiptDate >= make_date(p_Year, p_Month, 1) AND r.ReceiptDate < make_date(p_NextYear, p_NextMonth, 1)
+	ORDER BY r.ReceiptDate, r.ReceiptID;
+$$;
+
+-- Invoiced and received per calendar month, newest first.
+CREATE FUNCTION Web_AccountHistory(CustomerID int)
+RETURNS TABLE (Year int, Month int, Purchases float8, Payments float8) LANGUAGE sql AS $$
+	SELECT extract(year FROM m.d)::int, extract(month FROM m.d)::int, sum(m.Purchases), sum(m.Payments)
+	FROM (SELECT date_trunc('month', i.InvoiceDate) d, i.InvoiceTotal::float8 Purchases, 0::float8 Payments FROM ARInvoices i WHERE i.CustomerID = $1
+		UNION ALL SELECT date_trunc('month', r.ReceiptDate), 0, r.Amount FROM ARReceipts r WHERE r.CustomerID = $1) m
+	GROUP BY m.d ORDER BY m.d DESC;
+$$;
+
+-- One receipt of the customer: how it was paid, and by whom.
+CREATE FUNCTION einfo_Account_GetReceiptDetailHeader(p_CustomerID int, p_ReceiptID int)
+RETURNS TABLE (ReceiptNumber varchar, ReceiptDate date, Method varchar, CheckNumber varchar, CheckDate date, CardNumber varchar,
+	CardExpDate date, EFTReference varchar, CustomerName varchar, Address varchar, City varchar, State varchar, Zip varchar) LANGUAGE sql AS $$
+	SELECT r.ReceiptNumber, r.ReceiptDate, r.Method, r.CheckNumber, r.CheckDate, r.CardNumber, r.CardExpDate, r.EFTReference,
+		c.CustomerName, c.Address, c.City, c.State, c.Zip
+	FROM ARReceipts r JOIN ARCustomers c ON c.CustomerID = r.CustomerID
+	WHERE r.CustomerID = p_CustomerID AND r.ReceiptID = p_ReceiptID;
+$$;
+
+-- The invoices a receipt of the customer was applied to, with the amount applied and the invoice's currency
+-- (the third argument, 2, asks for a receipt's applications: the only kind the portal reads).
+CREATE FUNCTION Web_Invoice_Applications(p_CustomerID int, p_ReceiptID int, p_Kind int)
+RETURNS TABLE (TransactionID int, TransactionNumber varchar, PONumber varchar, Total float8, CurID_Trans int) LANGUAGE sql AS $$
+	SELECT i.InvoiceID, i.InvoiceNumber, i.PONumber, a.Amount, i.CurrencyID
+	FROM ARReceiptApplications a JOIN ARReceipts r ON r.ReceiptID = a.ReceiptID JOIN ARInvoices i ON i.InvoiceID = a.InvoiceID
+	WHERE r.CustomerID = p_CustomerID AND r.ReceiptID = p_ReceiptID
+	ORDER BY i.InvoiceNumber;
+$$;
+
+CREATE FUNCTION einfo_Account_GetReceiptDetailFooter(p_CustomerID int, p_ReceiptID int)
+RETURNS TABLE (ReceiptAmount float8, CurrencyID int) LANGUAGE sql AS $$
+	SELECT r.Amount, r.CurrencyID FROM ARReceipts r WHERE r.CustomerID = p_CustomerID AND r.ReceiptID = p_ReceiptID;
+$$;
+
+-- One invoice of the customer: dates, salesperson, PO, terms, bill-to (the customer) and ship-to.
+CREATE FUNCTION einfo_Account_GetInvoiceDetailHeader(p_CustomerID int, p_InvoiceID int)
+RETURNS TABLE (InvoiceNumber varchar, InvoiceDate date, PrefFullName varchar, PONumber varchar, Terms varchar,
+	TermDiscountRate float8, InvoiceDueDate date, TermDiscountDate date, CustomerNumber varchar, CustomerName varchar,
+	MailToAddress varchar, MailToCity varchar, MailToState varchar, MailToZip varchar, ShipToCustomerNumber varchar,
+	ShipToName varchar, ShipToAddress varchar, ShipToCity varchar, ShipToState varchar, ShipToZip varchar) LANGUAGE sql AS $$
+	SELECT i.InvoiceNumber, i.InvoiceDate, i.Salesperson, i.PONumber, i.Terms, i.TermDiscountRate, i.DueDate, i.TermDiscountDate,
+		c.CustomerNumber, c.CustomerName, c.Address, c.City, c.State, c.Zip,
+		s.CustomerNumber, s.CustomerName, s.Address, s.City, s.State, s.Zip
+	FROM ARInvoices i JOIN ARCustomers c ON c.CustomerID = i.CustomerID JOIN ARCustomers s ON s.CustomerID = COALESCE(i.ShipToID, i.CustomerID)
+	WHERE i.CustomerID = p_CustomerID AND i.InvoiceID = p_InvoiceID;
+$$;
+
+CREATE FUNCTION einfo_Account_GetInvoiceDetailFooter(p_CustomerID int, p_InvoiceID int)
+RETURNS TABLE (InvoiceDiscount float8, SubTotal float8, InvoiceTax float8, InvoiceFreight float8, InvoiceTotal float8, InvoiceDue float8) LANGUAGE sql AS $$
+	SELECT i.Discount, i.InvoiceTotal + i.Discount - i.Tax - i.Freight, i.Tax, i.Freight, i.InvoiceTotal, i.Balance
+	FROM ARInvoices i WHERE i.CustomerID = p_CustomerID AND i.InvoiceID = p_InvoiceID;
+$$;
+
+-- Queues a copy of one of the customer's invoices to be e-mailed to the address.
+CREATE FUNCTION einfo_Account_InvoiceSendEmail(p_DocQInvoiceTypeID int, p_InvoiceID int, p_CustomerID int, p_InvoiceNumber varchar,
+	p_EmailAddress varchar) RETURNS void LANGUAGE sql AS $$
+	INSERT INTO WebInvoiceEmailRequests (DocQInvoiceTypeID, InvoiceID, CustomerID, InvoiceNumber, EmailAddress)
+	SELECT p_DocQInvoiceTypeID, i.InvoiceID, i.CustomerID, p_InvoiceNumber, p_EmailAddress FROM ARInvoices i
+	WHERE i.InvoiceID = p_InvoiceID AND i.CustomerID = p_CustomerID AND trim(COALESCE(p_EmailAddress, '')) <> '';
+$$;
+
+-- One currency of the company (none when the id is not one of them).
+CREATE FUNCTION einfo_Profile_GetCurrencyData(p_CurrencyID int)
+RETURNS TABLE (CurrencyID int, Currency varchar, Symbol varchar, ExchangeRate float, MinorUnits int) LANGUAGE sql AS $$
+	SELECT c.CurrencyID, c.Currency, c.Symbol, c.ExchangeRate, c.MinorUnits FROM CoCurrencies c WHERE c.CurrencyID = p_CurrencyID;
+$$;
+
 
 ------------------------------------------------------------------------------------------------------------------
 -- Equipment, meters, move orders, QR labels (ServiceController equipment side; issue 11)

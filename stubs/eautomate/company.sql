@@ -228,6 +228,45 @@ INSERT INTO CoCurrencies (CurrencyID, Currency, Symbol) VALUES (1, 'USD', '$') O
 ------------------------------------------------------------------------------------------------------------------
 -- Invoices, account history and aging, payments, payment methods (AccountController; issue 10)
 ------------------------------------------------------------------------------------------------------------------
+-- shared: owned by issue 8 (the customer's currency, CoCurrencies; read by every Account page when multi-currency is on)
+ALTER TABLE ARCustomers ADD COLUMN IF NOT EXISTS CurrencyID int NOT NULL DEFAULT 1;
+
+-- An invoice's currency, ship-to location, salesperson, terms, and the parts of its total
+-- (InvoiceTotal = sub-total - Discount + Tax + Freight).
+ALTER TABLE ARInvoices ADD COLUMN IF NOT EXISTS CurrencyID int NOT NULL DEFAULT 1,
+	ADD COLUMN IF NOT EXISTS ShipToID int REFERENCES ARCustomers (CustomerID),
+	ADD COLUMN IF NOT EXISTS Salesperson varchar(100),
+	ADD COLUMN IF NOT EXISTS Terms varchar(50),
+	ADD COLUMN IF NOT EXISTS TermDiscountRate float NOT NULL DEFAULT 0,
+	ADD COLUMN IF NOT EXISTS TermDiscountDate date,
+	ADD COLUMN IF NOT EXISTS Discount numeric(19,4) NOT NULL DEFAULT 0,
+	ADD COLUMN IF NOT EXISTS Tax numeric(19,4) NOT NULL DEFAULT 0,
+	ADD COLUMN IF NOT EXISTS Freight numeric(19,4) NOT NULL DEFAULT 0;
+
+-- Payments received from customers (receipts) and the invoices each was applied to.
+-- Method: CH check, CC credit card, EFT, CA cash, anything else other.
+CREATE TABLE IF NOT EXISTS ARReceipts (
+	ReceiptID serial PRIMARY KEY,
+	CustomerID int NOT NULL REFERENCES ARCustomers (CustomerID),
+	ReceiptNumber varchar(32) NOT NULL,
+	ReceiptDate date NOT NULL,
+	Method varchar(8) NOT NULL,
+	CheckNumber varchar(32),
+	CheckDate date,
+	CardNumber varchar(32),
+	CardExpDate date,
+	EFTReference varchar(64),
+	Amount numeric(19,4) NOT NULL,
+	CurrencyID int NOT NULL DEFAULT 1
+);
+
+CREATE TABLE IF NOT EXISTS ARReceiptApplications (
+	ReceiptID int NOT NULL REFERENCES ARReceipts (ReceiptID),
+	InvoiceID int NOT NULL REFERENCES ARInvoices (InvoiceID),
+	Amount numeric(19,4) NOT NULL,
+	PRIMARY KEY (ReceiptID, InvoiceID)
+);
+
 
 ------------------------------------------------------------------------------------------------------------------
 -- Equipment, meters, move orders, QR labels (ServiceController equipment side; issue 11)

@@ -478,7 +478,7 @@ namespace DaltaVik.CustomerUI.Controllers
                 ClearLegacyEInfoState();
             }
 
-            return Payment(ids, 0);
+            return Payment(ids, accID);
         }
         
         #endregion
