@@ -1,7 +1,7 @@
 #!/usr/bin/env bash
 # Builds, starts the e-automate database replacement (data kept in .run/pg between runs) with the portal's
 # script loaded, and serves the portal on 127.0.0.1 until stopped.  "./run.sh stop" stops the database
-# and the payment stand-in.
+# and the payment and e-agent stand-ins.
 set -euo pipefail
 root=$(cd "$(dirname "$0")" && pwd)
 cd "$root"
@@ -13,6 +13,7 @@ chmod 755 "$run"
 if [ "${1:-}" = stop ]; then
 	stubs/eautomate/db.sh stop "$run/pg"
 	python3 stubs/payments/payments.py stop "$run/payments"
+	python3 stubs/eautomate/agent.py stop "$run/agent"
 	exit 0
 fi
 
@@ -22,6 +23,7 @@ stubs/eautomate/db.sh start "$run/pg"
 . stubs/eautomate/db.conf
 echo "database: $DB_NAME on $DB_HOST:$DB_PORT (user $DB_USER), schemas $DB_SYSTEM and $DB_COMPANY"
 python3 stubs/payments/payments.py start "$run/payments"
+python3 stubs/eautomate/agent.py start "$run/agent"
 
 if [ ! -f 002_DaltaVikCustomerUI/bin/DaltaVik.CustomerUI.dll ]; then
 	echo "the site is not built yet: only the database is running (./run.sh stop stops it)"

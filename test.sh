@@ -8,7 +8,7 @@ cd "$root"
 
 work=$(mktemp -d)
 chmod 755 "$work"
-cleanup() { python3 stubs/payments/payments.py stop "$work/payments"; stubs/eautomate/db.sh stop "$work/pg" || true; rm -rf "$work"; }
+cleanup() { python3 stubs/payments/payments.py stop "$work/payments"; python3 stubs/eautomate/agent.py stop "$work/agent"; stubs/eautomate/db.sh stop "$work/pg" || true; rm -rf "$work"; }
 trap cleanup EXIT
 result() { echo "$1 passed, $2 failed"; exit "$3"; }
 
@@ -22,6 +22,7 @@ fi
 dotnet build einfo.slnx -nologo -v q || result 0 1 1
 stubs/eautomate/db.sh start "$work/pg" || result 0 1 1
 python3 stubs/payments/payments.py start "$work/payments" || result 0 1 1
+python3 stubs/eautomate/agent.py start "$work/agent" || result 0 1 1
 
 runner=$(ls "${NUGET_PACKAGES:-$HOME/.nuget/packages}"/xunit.runner.console/2.9.3/tools/net472/xunit.console.exe)
 mono "$runner" tests/bin/Debug/net48/Tests.dll -xml "$work/xunit.xml" -noshadow -nologo "$@"

@@ -130,8 +130,25 @@ namespace Tests.Site
 			Assert.Contains("$10.00", invoice);
 			Assert.Contains("$5.50", invoice);
 			Assert.Contains("$120.50", invoice);
-			Assert.Equal("True", pat.Browser.Post("/Account/SendInvoice", "invoiceID", iOld.ToString(), "invoiceNumber", sOld, "docType", "0", "emailAddress", "ap@example.com").Body);
-			Assert.Equal("ap@example.com", Sql("SELECT EmailAddress FROM WebInvoiceEmailRequests WHERE InvoiceID = " + iOld));
+
+			// e-automate's agent (stubs/eautomate/agent.py) mails the copy once its task is on.
+			using (SmtpSink sink = new SmtpSink())
+			{
+				Sql("SELECT Co_SetRegValue('test', 0, 'Config\\e-info', 'EMailServerName', 'S', '127.0.0.1'), Co_SetRegValue('test', 0, 'Config\\e-info', 'EMailServerPort', 'S', '" + sink.Port + "')");
+				Sql("INSERT INTO CoTasks (TaskClass, Enabled) VALUES ('AutoTask.clsSendeInfoRequestedInvoices', 1)");
+				try
+				{
+					Assert.Equal("True", pat.Browser.Post("/Account/SendInvoice", "invoiceID", iOld.ToString(), "invoiceNumber", sOld, "docType", "0", "emailAddress", "ap@example.com").Body);
+					string sMail = sink.Received;
+					Assert.Contains("TO:<ap@example.com>", sMail);
+					Assert.Contains("Subject: Invoice " + sOld, sMail);
+					Assert.Contains("Due now 120.50", sMail);
+				}
+				finally
+				{
+					Sql("DELETE FROM CoTasks WHERE TaskClass = 'AutoTask.clsSendeInfoRequestedInvoices'");
+				}
+			}
 		}
 		[Fact]
 		public void Account_history_shows_each_month_with_its_purchases_payments_and_receipts()
