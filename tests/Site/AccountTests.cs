@@ -56,12 +56,14 @@ namespace Tests.Site
 			}
 		}
 
-		/// <summary>The card vault: the provider (Config\A/R CCVaultID; 0 = none), the gateway's settings for the company.</summary>
+		/// <summary>The card vault: the provider (Config\A/R CCVaultID: 1 Element, 6 Sage, 0 none), the gateways' settings for the company.</summary>
 		private static void Vault(int iProvider)
 		{
 			SiteHost.Call(typeof(AccountTests), "SetRegValue", "Config\\A/R", "CCVaultID", "I4", iProvider.ToString());
 			Sql("INSERT INTO CoSystem..CoCompanyRegValues (Name, Value) VALUES ('DEMO_ElementPSAccountID', '1047321'), "
-				+ "('DEMO_ElementPSAccountToken', 'A7C2E9D41B'), ('DEMO_ElementPSAcceptorID', '3928907'), ('DEMO_ElementPSTerminalID', '01') ON CONFLICT (Name) DO NOTHING");
+				+ "('DEMO_ElementPSAccountToken', 'A7C2E9D41B'), ('DEMO_ElementPSAcceptorID', '3928907'), ('DEMO_ElementPSTerminalID', '01'), "
+				+ "('DEMO_SageMerchantID', '417227771521'), ('DEMO_SageMerchantKey', 'I5T2R2K6V1Q3'), ('DEMO_SageOriginatorID', '1234567890'), "
+				+ "('DEMO_SageEIN', '12-3456789') ON CONFLICT (Name) DO NOTHING");
 		}
 
 		private static void DisabledVaultProviders(string sList)
@@ -69,9 +71,26 @@ namespace Tests.Site
 			SiteHost.Call(typeof(AccountTests), "SetRegValue", "Config\\e-info", "DisabledVaultProviders", "S", sList);
 		}
 
+		/// <summary>What the browser does with a page's form: posts its hidden fields and the given ones; gives the redirect or the page.</summary>
+		private static string Submit(string sPage, string sPageUrl, params string[] extra)
+		{
+			var fields = Regex.Matches(sPage, "<input type=['\"]hidden['\"] name=['\"]([^'\"]*)['\"][^>]*?value=['\"]([^'\"]*)['\"]").Cast<Match>()
+				.Select(m => m.Groups[1].Value + "=" + HttpUtility.UrlEncode(HttpUtility.HtmlDecode(m.Groups[2].Value)))
+				.Concat(Enumerable.Range(0, extra.Length / 2).Select(i => extra[2 * i] + "=" + HttpUtility.UrlEncode(extra[2 * i + 1])));
+			var post = (HttpWebRequest)WebRequest.Create(new Uri(new Uri(sPageUrl), HttpUtility.HtmlDecode(Regex.Match(sPage, "<form[^>]*action=['\"]([^'\"]*)['\"]").Groups[1].Value)));
+			post.Method = "POST";
+			post.AllowAutoRedirect = false;
+			post.ContentType = "application/x-www-form-urlencoded";
+			using (var w = new System.IO.StreamWriter(post.GetRequestStream()))
+				w.Write(string.Join("&", fields));
+			using (var reply = (HttpWebResponse)post.GetResponse())
+				return reply.Headers["Location"] ?? new System.IO.StreamReader(reply.GetResponseStream()).ReadToEnd();
+		}
+
 		/// <summary>
 		/// A card typed on the vault's hosted page: the full-page post of MethodCCAdd from the referring page, the
-		/// stand-in's page filled and sent, and the browser back at MethodCCAddComplete; gives where that sends it.
+		/// stand-in's page (Element: a redirect to it; Sage: a page that posts to it) filled and sent, and the browser
+		/// back at MethodCCAddComplete; gives where that sends it.
 		/// </summary>
 		private static string CardThroughVault(SignedIn pat, string sReferer, params string[] form)
 		{
@@ -79,21 +98,10 @@ namespace Tests.Site
 			Response post = SiteHost.Request("POST", "/Account/MethodCCAdd", new[] { "Host: localhost", "Referer: http://localhost" + sReferer,
 				"Cookie: " + string.Join("; ", pat.Browser.Cookies.Select(c => c.Key + "=" + c.Value)),
 				"Content-Type: application/x-www-form-urlencoded", "Content-Length: " + sBody.Length }, sBody, "127.0.0.1");
-			Assert.True(post.Status == 302, post.Status + post.Body);
-			string sHosted = post.Header("Location");
-			string sPage = new WebClient().DownloadString(sHosted);
-			var fields = Regex.Matches(sPage, "<input type=['\"]hidden['\"] name=['\"]([^'\"]*)['\"][^>]*?value=['\"]([^'\"]*)['\"]").Cast<Match>()
-				.Select(m => m.Groups[1].Value + "=" + HttpUtility.UrlEncode(HttpUtility.HtmlDecode(m.Groups[2].Value)))
-				.Concat(new[] { "CardholderName=Pat+Lee", "CardNumber=4111111111111111", "ExpirationMonth=12", "ExpirationYear=" + (DateTime.Today.Year + 2), "CVV=123" });
-			var submit = (HttpWebRequest)WebRequest.Create(new Uri(new Uri(sHosted), HttpUtility.HtmlDecode(Regex.Match(sPage, "<form[^>]*action=['\"]([^'\"]*)['\"]").Groups[1].Value)));
-			submit.Method = "POST";
-			submit.AllowAutoRedirect = false;
-			submit.ContentType = "application/x-www-form-urlencoded";
-			using (var w = new System.IO.StreamWriter(submit.GetRequestStream()))
-				w.Write(string.Join("&", fields));
-			string sBack;
-			using (var reply = (HttpWebResponse)submit.GetResponse())
-				sBack = reply.Headers["Location"];
+			string sPageUrl = post.Status == 302 ? post.Header("Location") : Regex.Match(post.Body, "action='([^']*)'").Groups[1].Value;
+			string sPage = post.Status == 302 ? new WebClient().DownloadString(sPageUrl) : Submit(post.Body, sPageUrl);
+			string sBack = Submit(sPage, sPageUrl, "CardholderName", "Pat Lee", "CardNumber", "4111111111111111", "ExpirationMonth", "12",
+				"ExpirationYear", (DateTime.Today.Year + 2).ToString(), "CVV", "123");
 			Response complete = pat.Browser.Get(new Uri(sBack).PathAndQuery);
 			Assert.True(complete.Status == 302, complete.Status + complete.Body);
 			return complete.Header("Location");
@@ -238,11 +246,13 @@ namespace Tests.Site
 			Assert.DoesNotContain("/Account/PaymentEditRecentInvoices/" + sOneTime, Page(pat, "/Account/Invoices?Mode=2"));
 		}
 
-		[Fact]
-		public void Payment_methods_are_added_through_the_vault_listed_changed_and_deleted()
+		[Theory]
+		[InlineData(1)]
+		[InlineData(6)]
+		public void Payment_methods_are_added_through_the_vault_listed_changed_and_deleted(int iProvider)
 		{
 			SignedIn pat = new SignedIn();
-			Vault(1);
+			Vault(iProvider);
 			int iBank = int.Parse(pat.Browser.Post("/Account/MethodAdd", "AccountTypeID", "6", "AccountType", "CHECKING", "AccountNumber", "000123456789",
 				"RoutingNumber", "021000021", "Nickname", "Payroll", "NameOnAccount", "Pat Lee", "Address", "1 Main Street", "City", "Springfield",
 				"State", "IL", "Zip", "12345", "Phone", "555-1234").Body);
