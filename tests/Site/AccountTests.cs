@@ -318,7 +318,9 @@ namespace Tests.Site
 			try
 			{
 				Vault(0);
-				Assert.DoesNotContain("id=\"card\"", Page(pat, "/Account/MethodsManage"));
+				string manage = Page(pat, "/Account/MethodsManage");
+				Assert.DoesNotContain("id=\"card\"", manage);
+				Assert.DoesNotContain("id=\"bank\"", manage);
 				Assert.DoesNotContain("id=\"oneTime\"", Page(pat, "/Account/AllInvoicesPayment?ids=" + iInvoice));
 				Vault(1);
 				DisabledVaultProviders("6, 1");
