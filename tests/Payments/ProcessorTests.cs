@@ -67,7 +67,7 @@ namespace Tests.Payments
 		}
 
 		/// <summary>What the browser does on a page's form: posts its hidden fields and the given ones; returns the redirect or the page.</summary>
-		private static string Submit(string page, string pageUrl, params string[] fields)
+		internal static string Submit(string page, string pageUrl, params string[] fields)
 		{
 			var values = new NameValueCollection();
 			foreach (Match m in Regex.Matches(page, "<input type=['\"]hidden['\"] name=['\"]([^'\"]*)['\"][^>]*?value=['\"]([^'\"]*)['\"]"))

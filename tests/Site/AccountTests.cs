@@ -71,22 +71,6 @@ namespace Tests.Site
 			SiteHost.Call(typeof(AccountTests), "SetRegValue", "Config\\e-info", "DisabledVaultProviders", "S", sList);
 		}
 
-		/// <summary>What the browser does with a page's form: posts its hidden fields and the given ones; gives the redirect or the page.</summary>
-		private static string Submit(string sPage, string sPageUrl, params string[] extra)
-		{
-			var fields = Regex.Matches(sPage, "<input type=['\"]hidden['\"] name=['\"]([^'\"]*)['\"][^>]*?value=['\"]([^'\"]*)['\"]").Cast<Match>()
-				.Select(m => m.Groups[1].Value + "=" + HttpUtility.UrlEncode(HttpUtility.HtmlDecode(m.Groups[2].Value)))
-				.Concat(Enumerable.Range(0, extra.Length / 2).Select(i => extra[2 * i] + "=" + HttpUtility.UrlEncode(extra[2 * i + 1])));
-			var post = (HttpWebRequest)WebRequest.Create(new Uri(new Uri(sPageUrl), HttpUtility.HtmlDecode(Regex.Match(sPage, "<form[^>]*action=['\"]([^'\"]*)['\"]").Groups[1].Value)));
-			post.Method = "POST";
-			post.AllowAutoRedirect = false;
-			post.ContentType = "application/x-www-form-urlencoded";
-			using (var w = new System.IO.StreamWriter(post.GetRequestStream()))
-				w.Write(string.Join("&", fields));
-			using (var reply = (HttpWebResponse)post.GetResponse())
-				return reply.Headers["Location"] ?? new System.IO.StreamReader(reply.GetResponseStream()).ReadToEnd();
-		}
-
 		/// <summary>
 		/// A card typed on the vault's hosted page: the full-page post of MethodCCAdd from the referring page, the
 		/// stand-in's page (Element: a redirect to it; Sage: a page that posts to it) filled and sent, and the browser
@@ -99,8 +83,8 @@ namespace Tests.Site
 				"Cookie: " + string.Join("; ", pat.Browser.Cookies.Select(c => c.Key + "=" + c.Value)),
 				"Content-Type: application/x-www-form-urlencoded", "Content-Length: " + sBody.Length }, sBody, "127.0.0.1");
 			string sPageUrl = post.Status == 302 ? post.Header("Location") : Regex.Match(post.Body, "action='([^']*)'").Groups[1].Value;
-			string sPage = post.Status == 302 ? new WebClient().DownloadString(sPageUrl) : Submit(post.Body, sPageUrl);
-			string sBack = Submit(sPage, sPageUrl, "CardholderName", "Pat Lee", "CardNumber", "4111111111111111", "ExpirationMonth", "12",
+			string sPage = post.Status == 302 ? new WebClient().DownloadString(sPageUrl) : Tests.Payments.ProcessorTests.Submit(post.Body, sPageUrl);
+			string sBack = Tests.Payments.ProcessorTests.Submit(sPage, sPageUrl, "CardholderName", "Pat Lee", "CardNumber", "4111111111111111", "ExpirationMonth", "12",
 				"ExpirationYear", (DateTime.Today.Year + 2).ToString(), "CVV", "123");
 			Response complete = pat.Browser.Get(new Uri(sBack).PathAndQuery);
 			Assert.True(complete.Status == 302, complete.Status + complete.Body);
