@@ -184,6 +184,13 @@ namespace Tests.Site
 			Assert.Contains("value=\"" + iCurrent + "\"", aging);
 			Assert.DoesNotContain("value=\"" + iCredit + "\"", aging);
 			Assert.Contains("/Account/AgingPayment", aging);
+
+			int iPayment = int.Parse(pat.Browser.Post("/Account/PaymentSchedule", "PaymentID", "0", "PaymentMethodID", Visa(pat).ToString(),
+				"InvoiceIDs", iCurrent.ToString(), "PaymentDate", DateTime.Today.ToString("yyyy-MM-dd")).Body);
+			aging = Page(pat, "/Account/AccountAging");
+			Assert.Contains("/Account/PaymentEditAging/" + iPayment, aging);
+			Assert.DoesNotContain("value=\"" + iCurrent + "\"", aging);
+			Assert.Contains("href=\"/Account/AccountAging\"", Page(pat, "/Account/PaymentEditAging/" + iPayment));
 		}
 
 		[Fact]
