@@ -489,6 +489,38 @@ $$;
 ------------------------------------------------------------------------------------------------------------------
 -- Users, my profile, legacy login upgrade, password change (UserManagementController; issue 9)
 ------------------------------------------------------------------------------------------------------------------
+-- The other contacts of the customers on which the parent contact manages users (FEATURE_MANAGE_USERS, 128), with
+-- those customers' numbers and names; inactive contacts only when asked for.
+CREATE FUNCTION einfo_Users_List(p_ParentContactID int, p_IncludeInactive int)
+RETURNS TABLE (ContactID int, FirstName varchar, LastName varchar, Email varchar, Phone1 varchar, Active int,
+	CustomerNumber text, CustomerName text) LANGUAGE sql AS $$
+	SELECT c.ContactID, c.FirstName, c.LastName, c.Email, c.Phone1, c.Active,
+		string_agg(DISTINCT cu.CustomerNumber, ', '), string_agg(DISTINCT cu.CustomerName, ', ')
+	FROM ARCustomerContact m JOIN ARCustomerContact l ON l.CustomerID = m.CustomerID AND l.ContactID <> m.ContactID
+		JOIN CMContacts c ON c.ContactID = l.ContactID JOIN ARCustomers cu ON cu.CustomerID = l.CustomerID
+	WHERE m.ContactID = p_ParentContactID AND m.WebFeatures & 128 <> 0 AND (p_IncludeInactive <> 0 OR c.Active <> 0)
+	GROUP BY c.ContactID
+	ORDER BY c.LastName, c.FirstName, c.ContactID;
+$$;
+
+-- The active contacts of the customer, and the contact given in any case (the contact pickers of orders and calls).
+CREATE FUNCTION einfo_Users_ContactsForCustomer(p_CustomerID int, p_ContactID int)
+RETURNS TABLE (ContactID int, FirstName varchar, LastName varchar, Email varchar, Phone1 varchar, Active int,
+	CustomerNumber varchar, CustomerName varchar) LANGUAGE sql AS $$
+	SELECT c.ContactID, c.FirstName, c.LastName, c.Email, c.Phone1, c.Active, cu.CustomerNumber, cu.CustomerName
+	FROM CMContacts c LEFT JOIN ARCustomers cu ON cu.CustomerID = p_CustomerID
+	WHERE c.ContactID = p_ContactID
+		OR (c.Active <> 0 AND c.ContactID IN (SELECT cc.ContactID FROM ARCustomerContact cc WHERE cc.CustomerID = p_CustomerID))
+	ORDER BY c.LastName, c.FirstName, c.ContactID;
+$$;
+
+-- The customer (location) a contact works for: number, name and address.
+CREATE FUNCTION einfo_Users_GetLocation(p_CustomerID int)
+RETURNS TABLE (CustomerNumber varchar, CustomerName varchar, Address varchar, City varchar, State varchar, Zip varchar)
+LANGUAGE sql AS $$
+	SELECT c.CustomerNumber, c.CustomerName, c.Address, c.City, c.State, c.Zip FROM ARCustomers c WHERE c.CustomerID = p_CustomerID;
+$$;
+
 
 ------------------------------------------------------------------------------------------------------------------
 -- Invoices, account history and aging, payments, payment methods (AccountController; issue 10)
@@ -618,14 +650,835 @@ $$;
 ------------------------------------------------------------------------------------------------------------------
 -- Equipment, meters, move orders, QR labels (ServiceController equipment side; issue 11)
 ------------------------------------------------------------------------------------------------------------------
+-- The equipment a customer sees: placed at it or owned by it, and in master mode the equipment at its locations.
+CREATE FUNCTION einfo_AssetMngmt_CustomerEquipment(p_CustomerID int, p_IsMasterMode int) RETURNS SETOF SCEquipments
+LANGUAGE sql AS $$
+	SELECT e.* FROM SCEquipments e JOIN ARCustomers l ON l.CustomerID = COALESCE(e.LocationID, e.CustomerID)
+	WHERE e.Active = 1 AND (p_CustomerID IN (e.CustomerID, l.CustomerID) OR (p_IsMasterMode = 1 AND l.LocationID = p_CustomerID));
+$$;
+
+-- The contract in force today on a contract line (activated, not terminated, within its dates); its status text.
+CREATE FUNCTION einfo_AssetMngmt_ContractInForce(p_ContractID int, p_StartDate timestamp, p_EndDate timestamp) RETURNS boolean
+LANGUAGE sql AS $$
+	SELECT EXISTS (SELECT 1 FROM SCContracts c WHERE c.ContractID = p_ContractID AND c.Active = 1 AND c.Activated IS NOT NULL
+		AND c.Terminated IS NULL AND current_date BETWEEN COALESCE(p_StartDate, c.StartDate)::date AND COALESCE(p_EndDate, c.ExpDate)::date);
+$$;
+
+CREATE FUNCTION einfo_AssetMngmt_ContractStatus(p_ContractID int) RETURNS varchar LANGUAGE sql AS $$
+	SELECT CASE WHEN c.Terminated IS NOT NULL THEN 'Terminated' WHEN c.Active = 0 THEN 'Inactive' WHEN c.Activated IS NULL THEN 'Pending'
+		WHEN c.ExpDate::date < current_date THEN 'Expired' ELSE 'Active' END::varchar
+	FROM SCContracts c WHERE c.ContractID = p_ContractID;
+$$;
+
+-- Whether a contract line covers the equipment today.
+CREATE FUNCTION einfo_AssetMngmt_IsOnContract(p_EquipmentID int) RETURNS boolean LANGUAGE sql AS $$
+	SELECT EXISTS (SELECT 1 FROM SCContractDetails d WHERE d.EquipmentID = p_EquipmentID
+		AND einfo_AssetMngmt_ContractInForce(d.ContractID, d.StartDate, d.EndDate));
+$$;
+
+-- The customer's equipment: all ('NONE' or ''), on contract ('ON') or off contract ('OFF'), matching the search text
+-- ('' or '%text%') in number, serial number, item, description or location remarks; one piece when an id is given.
+CREATE FUNCTION Web_CustomerEquipmentDetail(p_CustomerID int, p_IsMasterMode int, p_StatusFilterMode varchar,
+	p_SearchText varchar, p_EquipmentID int)
+RETURNS TABLE (EquipmentID int, EquipmentNumber varchar, SerialNumber varchar, CalcLocationID int, LocationRemarks varchar,
+	CustAddress varchar, CustCity varchar, CustState varchar, CustZip varchar, Address varchar, City varchar, State varchar,
+	Zip varchar, Contact text, ContactPhone varchar, ContactFax varchar, DecisionMaker text, DecisionMakerPhone varchar,
+	DecisionMakerFax varchar, Email varchar, ContactEmail varchar, DecisionEmail varchar, WarrantyDate timestamp,
+	InstallDate timestamp, CustomerNumber varchar, CustomerName varchar, Item varchar, Description varchar, IsMetered int,
+	Note text) LANGUAGE sql AS $$
+	SELECT e.EquipmentID, e.EquipmentNumber, e.SerialNumber, l.CustomerID, e.LocationRemarks, c.Address, c.City, c.State, c.Zip,
+		l.Address, l.City, l.State, l.Zip, trim(COALESCE(ct.FirstName, '') || ' ' || COALESCE(ct.LastName, '')), ct.Phone1, NULL,
+		trim(COALESCE(dm.FirstName, '') || ' ' || COALESCE(dm.LastName, '')), dm.Phone1, NULL, ct.Email, ct.Email, dm.Email,
+		e.WarrantyExpDate, e.InstallDate, l.CustomerNumber, l.CustomerName, i.Item, i.Description,
+		CASE WHEN EXISTS (SELECT 1 FROM MTMeters m WHERE m.EquipmentID = e.EquipmentID AND m.Active = 1) THEN 1 ELSE 0 END, n.Note
+	FROM einfo_AssetMngmt_CustomerEquipment(p_CustomerID, p_IsMasterMode) e
+		JOIN ARCustomers c ON c.CustomerID = e.CustomerID JOIN ARCustomers l ON l.CustomerID = COALESCE(e.LocationID, e.CustomerID)
+		LEFT JOIN ICItems i ON i.ItemID = e.ItemID LEFT JOIN SCEquipmentNotes n ON n.EquipmentID = e.EquipmentID
+		LEFT JOIN CMContacts ct ON ct.ContactID = e.ContactID LEFT JOIN CMContacts dm ON dm.ContactID = e.DecisionMakerID
+	WHERE (p_EquipmentID IS NULL OR e.EquipmentID = p_EquipmentID)
+		AND (COALESCE(p_StatusFilterMode, '') NOT IN ('ON', 'OFF') OR einfo_AssetMngmt_IsOnContract(e.EquipmentID) = (p_StatusFilterMode = 'ON'))
+		AND (COALESCE(p_SearchText, '') = '' OR e.EquipmentNumber ILIKE p_SearchText OR e.SerialNumber ILIKE p_SearchText
+			OR i.Item ILIKE p_SearchText OR i.Description ILIKE p_SearchText OR e.LocationRemarks ILIKE p_SearchText)
+	ORDER BY e.EquipmentNumber, e.EquipmentID;
+$$;
+
+-- The customer's serviceable items: the items (not equipment) on its contracts, at its locations; with 'ON' only
+-- those covered today. One item (ItemID <> 0), one location (LocationID given) or matching the search text.
+CREATE FUNCTION Web_CustomerServiceableItemDetail(p_CustomerID int, p_IsMasterMode int, p_StatusFilterMode varchar,
+	p_SearchText varchar, p_ItemID int, p_LocationID int DEFAULT NULL)
+RETURNS TABLE (ItemID int, SerialNumber varchar, Address varchar, City varchar, State varchar, Zip varchar, Item varchar,
+	Description varchar, CustomerNumber varchar, CustomerName varchar, Serialized int) LANGUAGE sql AS $$
+	SELECT i.ItemID, d.SerialNumber, l.Address, l.City, l.State, l.Zip, i.Item, i.Description, l.CustomerNumber, l.CustomerName,
+		i.Serialized
+	FROM SCContractDetails d JOIN SCContracts k ON k.ContractID = d.ContractID JOIN ICItems i ON i.ItemID = d.ItemID
+		JOIN ARCustomers l ON l.CustomerID = COALESCE(d.LocationID, k.CustomerID)
+	WHERE d.EquipmentID IS NULL
+		AND (p_CustomerID IN (k.CustomerID, l.CustomerID) OR (p_IsMasterMode = 1 AND l.LocationID = p_CustomerID))
+		AND (p_StatusFilterMode <> 'ON' OR einfo_AssetMngmt_ContractInForce(d.ContractID, d.StartDate, d.EndDate))
+		AND (COALESCE(p_ItemID, 0) = 0 OR i.ItemID = p_ItemID) AND (COALESCE(p_LocationID, 0) = 0 OR l.CustomerID = p_LocationID)
+		AND (COALESCE(p_SearchText, '') = '' OR i.Item ILIKE p_SearchText OR i.Description ILIKE p_SearchText
+			OR d.SerialNumber ILIKE p_SearchText)
+	ORDER BY i.Item, d.ContractDetailID;
+$$;
+
+-- The contract of a contract line (always one row, empty when there is none).
+CREATE FUNCTION einfo_AssetMngmt_ContractHeader(p_ContractDetailID int)
+RETURNS TABLE (ContractID int, ContractNumber varchar, StartDate timestamp, ExpDate timestamp, Contact varchar, Phone varchar,
+	Fax varchar, BillCode varchar, BillCodeDescription varchar, ContractStatus varchar) LANGUAGE sql AS $$
+	SELECT k.ContractID, k.ContractNumber, k.StartDate, k.ExpDate, k.Contact, k.Phone, k.Fax, b.BillCode, b.Description,
+		einfo_AssetMngmt_ContractStatus(k.ContractID)
+	FROM (SELECT 1) one LEFT JOIN SCContractDetails d ON d.ContractDetailID = p_ContractDetailID
+		LEFT JOIN SCContracts k ON k.ContractID = d.ContractID
+		LEFT JOIN SCBillCodes b ON b.BillCodeID = COALESCE(d.BillCodeID, k.BillCodeID);
+$$;
+
+-- The contract that covers the equipment: the call's contract for a call, else the line in force today (else the latest).
+CREATE FUNCTION einfo_Service_GetServiceContract(p_CallID int, p_EquipmentID int, p_CustomerID int, p_IsMasterMode int)
+RETURNS TABLE (ContractID int, ContractNumber varchar, StartDate timestamp, ExpDate timestamp, Contact varchar, Phone varchar,
+	Fax varchar, BillCode varchar, BillCodeDescription varchar, ContractStatus varchar) LANGUAGE sql AS $$
+	SELECT * FROM einfo_AssetMngmt_ContractHeader((SELECT d.ContractDetailID FROM SCContractDetails d
+		WHERE d.EquipmentID = p_EquipmentID AND (p_CallID = -100 OR d.ContractID = (SELECT c.ContractID FROM SCCalls c WHERE c.CallID = p_CallID))
+		ORDER BY einfo_AssetMngmt_ContractInForce(d.ContractID, d.StartDate, d.EndDate) DESC, d.ContractDetailID DESC LIMIT 1));
+$$;
+
+CREATE FUNCTION einfo_AssetMngmt_GetItemContractHeader(p_CustomerID int, p_IsMasterMode int, p_ItemID int, p_CallID int)
+RETURNS TABLE (ContractID int, ContractNumber varchar, StartDate timestamp, ExpDate timestamp, Contact varchar, Phone varchar,
+	Fax varchar, BillCode varchar, BillCodeDescription varchar, ContractStatus varchar) LANGUAGE sql AS $$
+	SELECT * FROM einfo_AssetMngmt_ContractHeader((SELECT d.ContractDetailID FROM SCContractDetails d
+		JOIN SCContracts k ON k.ContractID = d.ContractID JOIN ARCustomers l ON l.CustomerID = COALESCE(d.LocationID, k.CustomerID)
+		WHERE d.ItemID = p_ItemID AND d.EquipmentID IS NULL
+			AND (p_CustomerID IN (k.CustomerID, l.CustomerID) OR (p_IsMasterMode = 1 AND l.LocationID = p_CustomerID))
+		ORDER BY einfo_AssetMngmt_ContractInForce(d.ContractID, d.StartDate, d.EndDate) DESC, d.ContractDetailID DESC LIMIT 1));
+$$;
+
+-- The equipment's meter readings, newest first; ListSize 0 = all. MasterCustomerID <> 0 means master mode.
+CREATE FUNCTION einfo_AssetMngmt_GetMeterHistory(p_CustomerID int, p_EquipmentID int, p_MasterCustomerID int, p_ListSize int)
+RETURNS TABLE (MeterReadingID int, MeterType varchar, Description varchar, Date timestamp, Actual numeric, Display numeric,
+	IsEstimate int) LANGUAGE sql AS $$
+	SELECT r.MeterReadingID, m.MeterType, m.Description, g.ReadingDate, r.Actual, r.Display, r.IsEstimate
+	FROM MTMeterReadings r JOIN MTMeters m ON m.MeterID = r.MeterID
+		JOIN MTMeterReadingGroups g ON g.MeterReadingGroupID = r.MeterReadingGroupID
+	WHERE m.EquipmentID = p_EquipmentID AND m.EquipmentID IN (SELECT e.EquipmentID
+		FROM einfo_AssetMngmt_CustomerEquipment(p_CustomerID, CASE WHEN p_MasterCustomerID <> 0 THEN 1 ELSE 0 END) e)
+	ORDER BY g.ReadingDate DESC, r.MeterReadingID DESC
+	LIMIT NULLIF(p_ListSize, 0);
+$$;
+
+CREATE FUNCTION einfo_AssetMngmt_GetMeterHistory_Count(p_CustomerID int, p_EquipmentID int, p_MasterCustomerID int)
+RETURNS TABLE (Rows int) LANGUAGE sql AS $$
+	SELECT count(*)::int FROM einfo_AssetMngmt_GetMeterHistory(p_CustomerID, p_EquipmentID, p_MasterCustomerID, 0);
+$$;
+
+-- Service calls on the customer's equipment (or serviceable item at its locations), newest first; ListSize 0 = all.
+CREATE FUNCTION einfo_Service_GetServiceHistory(p_CustomerID int, p_IsMasterMode int, p_EquipmentID int, p_ListSize int)
+RETURNS TABLE (Date timestamp, CallDescription varchar, CallType varchar, CallNumber varchar, CallID int) LANGUAGE sql AS $$
+	SELECT c.Date, c.Description, c.CallType, c.CallNumber, c.CallID FROM SCCalls c
+	WHERE c.EquipmentID = p_EquipmentID
+		AND c.EquipmentID IN (SELECT e.EquipmentID FROM einfo_AssetMngmt_CustomerEquipment(p_CustomerID, p_IsMasterMode) e)
+	ORDER BY c.Date DESC, c.CallID DESC
+	LIMIT NULLIF(p_ListSize, 0);
+$$;
+
+CREATE FUNCTION einfo_AssetMngmt_GetItemServiceHistory(p_CustomerID int, p_IsMasterMode int, p_ItemID int, p_ListSize int)
+RETURNS TABLE (Date timestamp, CallDescription varchar, CallType varchar, CallNumber varchar, CallID int) LANGUAGE sql AS $$
+	SELECT c.Date, c.Description, c.CallType, c.CallNumber, c.CallID FROM SCCalls c JOIN ARCustomers l ON l.CustomerID = c.LocationID
+	WHERE c.ItemID = p_ItemID AND c.EquipmentID IS NULL
+		AND (l.CustomerID = p_CustomerID OR (p_IsMasterMode = 1 AND l.LocationID = p_CustomerID))
+	ORDER BY c.Date DESC, c.CallID DESC
+	LIMIT NULLIF(p_ListSize, 0);
+$$;
+
+-- Creates or replaces the primary note of the equipment with this number.
+CREATE FUNCTION einfo_AssetMngmt_SetPrimaryNote(p_equipmentNumber varchar, p_primaryNote varchar, p_creatorId varchar,
+	p_updatorId varchar) RETURNS void LANGUAGE sql AS $$
+	INSERT INTO SCEquipmentNotes AS n (EquipmentID, Note, CreatorID, UpdatorID)
+	SELECT e.EquipmentID, p_primaryNote, p_creatorId, p_updatorId FROM SCEquipments e WHERE e.EquipmentNumber = p_equipmentNumber
+	ON CONFLICT (EquipmentID) DO UPDATE SET Note = EXCLUDED.Note, UpdatorID = EXCLUDED.UpdatorID, LastUpdate = now();
+$$;
+
+-- The customer's equipment counted per item (model), and its serviceable contract items counted per item.
+CREATE FUNCTION einfo_AssetMngmt_GetEquipmentMix(p_CustomerID int, p_IsMasterMode int)
+RETURNS TABLE (ItemID int, Item varchar, Description varchar, Count int) LANGUAGE sql AS $$
+	SELECT i.ItemID, i.Item, i.Description, count(*)::int
+	FROM einfo_AssetMngmt_CustomerEquipment(p_CustomerID, p_IsMasterMode) e JOIN ICItems i ON i.ItemID = e.ItemID
+	GROUP BY i.ItemID, i.Item, i.Description ORDER BY count(*) DESC, i.Item;
+$$;
+
+CREATE FUNCTION einfo_AssetMngmt_GetServiceableItemMix(p_CustomerID int, p_IsMasterMode int)
+RETURNS TABLE (ItemID int, Item varchar, Description varchar, Count int) LANGUAGE sql AS $$
+	SELECT s.ItemID, s.Item, s.Description, count(*)::int
+	FROM Web_CustomerServiceableItemDetail(p_CustomerID, p_IsMasterMode, 'NONE', '', 0) s
+	GROUP BY s.ItemID, s.Item, s.Description ORDER BY count(*) DESC, s.Item;
+$$;
+
+-- The customer's equipment of one item (model): the drill-down of the mix.
+CREATE FUNCTION einfo_AssetMngmt_GetEquipmentMixItems(p_CustomerID int, p_IsMasterMode int, p_Item varchar)
+RETURNS TABLE (EquipmentID int, EquipmentNumber varchar, SerialNumber varchar, Address varchar, City varchar, State varchar,
+	Zip varchar, LocationRemarks varchar, Contact text, ContactPhone varchar, Item varchar, Description varchar,
+	CustomerNumber varchar, CustomerName varchar) LANGUAGE sql AS $$
+	SELECT d.EquipmentID, d.EquipmentNumber, d.SerialNumber, d.Address, d.City, d.State, d.Zip, d.LocationRemarks, d.Contact,
+		d.ContactPhone, d.Item, d.Description, d.CustomerNumber, d.CustomerName
+	FROM Web_CustomerEquipmentDetail(p_CustomerID, p_IsMasterMode, 'NONE', '', NULL) d WHERE d.Item = p_Item;
+$$;
+
+-- Where the customer may move equipment: itself, its master customer and the master's other locations.
+CREATE FUNCTION einfo_AssetMngmt_GetEquipmentMoveLocs(p_CustomerID int)
+RETURNS TABLE (LocationID int, Location text, CustomerID int) LANGUAGE sql AS $$
+	SELECT c.CustomerID, c.CustomerName || COALESCE(', ' || c.Address, '') || COALESCE(', ' || c.City, ''), c.CustomerID
+	FROM ARCustomers c, (SELECT COALESCE(x.LocationID, x.CustomerID) AS m FROM ARCustomers x WHERE x.CustomerID = p_CustomerID) o
+	WHERE c.CustomerID IN (p_CustomerID, o.m) OR c.LocationID = o.m
+	ORDER BY c.CustomerName, c.CustomerID;
+$$;
+
+-- A move order of the customer's equipment to a location, under the id it was given (its number is the id).
+CREATE FUNCTION Web_InsertMoveOrder(ChangeOrderID int, CustomerID int, EquipmentID int, TargetLocationID int,
+	TargetRemarks varchar, MovedBy varchar, MoveDate varchar, MoveNotes varchar) RETURNS void LANGUAGE sql AS $$
+	INSERT INTO SHChangeOrders (ChangeOrderID, ChangeOrderNumber, CustomerID, EquipmentID, TargetLocationID, TargetRemarks,
+		MovedBy, MoveDate, MoveNotes)
+	SELECT $1, $1::varchar, $2, e.EquipmentID, $4, $5, $6, $7::timestamp, $8
+	FROM einfo_AssetMngmt_CustomerEquipment($2, 0) e WHERE e.EquipmentID = $3;
+$$;
+
+-- The customer's move orders, newest first: the open ones, or all; RowCount 0 = every one.
+CREATE FUNCTION einfo_AssetMngmt_GetEquipmentMove(p_RowCount int, p_CustomerID int, p_ShowAllOrders int)
+RETURNS TABLE (ChangeOrderNumber varchar, EquipmentNumber varchar, MovedBy varchar, MoveDate timestamp, TargetLocation varchar,
+	Status varchar) LANGUAGE sql AS $$
+	SELECT o.ChangeOrderNumber, e.EquipmentNumber, o.MovedBy, o.MoveDate, l.CustomerName, o.Status
+	FROM SHChangeOrders o JOIN SCEquipments e ON e.EquipmentID = o.EquipmentID LEFT JOIN ARCustomers l ON l.CustomerID = o.TargetLocationID
+	WHERE o.CustomerID = p_CustomerID AND (p_ShowAllOrders = 1 OR o.Status = 'Open')
+	ORDER BY o.ChangeOrderID DESC
+	LIMIT NULLIF(p_RowCount, 0);
+$$;
+
+-- Two call shapes. MeterSearchType 1 (the dashboard; the 2nd argument is the master customer id, 0 if none): the
+-- counts of meters due and of all meters. 2 (due) or 3 (all), the 2nd argument is master mode: the meters of the
+-- customer's equipment matching the search text, each with its last reading and whether it is due.
+CREATE FUNCTION Web_GetMeterInfo(p_CustomerID int, p_IsMasterMode int, p_MeterSearchType int, p_SearchText varchar)
+RETURNS SETOF refcursor LANGUAGE plpgsql AS $$
+DECLARE
+	c refcursor;
+	master int := CASE WHEN p_IsMasterMode <> 0 THEN 1 ELSE 0 END;
+BEGIN
+	IF p_MeterSearchType = 1 THEN
+		OPEN c FOR SELECT count(*) FILTER (WHERE v.MeterIsDue = 1)::int AS MetersDue, count(*)::int AS MetersAll
+			FROM MTMeterInfo v WHERE v.EquipmentID IN (SELECT e.EquipmentID FROM einfo_AssetMngmt_CustomerEquipment(
+				CASE WHEN p_IsMasterMode <> 0 THEN p_IsMasterMode ELSE p_CustomerID END, master) e);
+	ELSE
+		OPEN c FOR SELECT v.* FROM MTMeterInfo v
+			WHERE v.EquipmentID IN (SELECT e.EquipmentID FROM einfo_AssetMngmt_CustomerEquipment(p_CustomerID, master) e)
+				AND (p_MeterSearchType <> 2 OR v.MeterIsDue = 1)
+				AND (COALESCE(p_SearchText, '') = '' OR v.EquipmentNumber ILIKE p_SearchText OR v.SerialNumber ILIKE p_SearchText
+					OR v.Item ILIKE p_SearchText OR v.Description ILIKE p_SearchText OR v.LocationNotes ILIKE p_SearchText)
+			ORDER BY v.EquipmentNumber, v.EquipmentID, v.MeterID;
+	END IF;
+	RETURN NEXT c;
+END
+$$;
+
+-- An e-mailed meter-reading access code (always one row): its customer and request contact, whether it is valid
+-- (known and not expired) and whether it has expired.
+CREATE FUNCTION WEB_MTMeterRequest_ReadAccessCode(p_AccessCode varchar)
+RETURNS TABLE (CustomerID int, MeterReadingRequestContactID int, IsValid int, Expired int) LANGUAGE sql AS $$
+	SELECT r.CustomerID, r.MeterReadingRequestContactID, CASE WHEN r.ExpireDate > now() THEN 1 ELSE 0 END,
+		CASE WHEN r.ExpireDate <= now() THEN 1 ELSE 0 END
+	FROM (SELECT 1) one LEFT JOIN MTMeterReadingRequestContacts r ON r.AccessCode = p_AccessCode;
+$$;
+
+-- The customers (locations) the contact is linked to, with the contact's rights on each.
+-- shared: issue 8 (locations) owns it; the equipment page reads it to know a company customer's staff
+CREATE FUNCTION einfo_Contact_Location_List(p_ContactID int)
+RETURNS TABLE (CustomerID int, CustomerName varchar, Display text, CustomerNumber varchar, WebFeatures int) LANGUAGE sql AS $$
+	SELECT c.CustomerID, c.CustomerName, c.CustomerNumber || ' - ' || c.CustomerName, c.CustomerNumber, cc.WebFeatures
+	FROM ARCustomerContact cc JOIN ARCustomers c ON c.CustomerID = cc.CustomerID
+	WHERE cc.ContactID = p_ContactID
+	ORDER BY c.CustomerName;
+$$;
 
 ------------------------------------------------------------------------------------------------------------------
 -- Service calls and the notifications inbox (ServiceController calls side, NotificationController; issue 12)
 ------------------------------------------------------------------------------------------------------------------
+-- The calls a customer sees (those at it, and in master mode those at its locations) whose status is in the quoted
+-- list ('P','S','D'); a call on hold only when the e-info option OnHoldCodeShown (ids, comma-separated) is unset or
+-- names its hold code. The 4th argument is not used here.
+CREATE FUNCTION Web_SCCallFilterBase(p_CustomerID int, p_IsMasterMode int, p_StatusFilter varchar, p_Unused varchar)
+RETURNS TABLE (CallID int, Status varchar) LANGUAGE sql AS $$
+	SELECT c.CallID, c.Status FROM SCCalls c JOIN ARCustomers l ON l.CustomerID = c.LocationID,
+		(SELECT r.rs_Value AS Shown FROM Co_GetRegValue(0, 'Config\e-info', 'OnHoldCodeShown', NULL, NULL) r) o
+	WHERE (l.CustomerID = p_CustomerID OR (p_IsMasterMode = 1 AND l.LocationID = p_CustomerID))
+		AND trim(c.Status) IN (SELECT trim(x) FROM unnest(string_to_array(replace(p_StatusFilter, '''', ''), ',')) x)
+		AND (trim(c.Status) <> 'H' OR o.Shown IS NULL OR c.OnHoldCodeID IS NULL
+			OR c.OnHoldCodeID::text IN (SELECT trim(x) FROM unnest(string_to_array(o.Shown, ',')) x));
+$$;
+
+-- A call with what it is on: equipment (number, model, serial), serviceable item, or equipment not on file.
+DROP VIEW IF EXISTS WebServiceCalls CASCADE;
+CREATE VIEW WebServiceCalls AS
+SELECT c.*, e.EquipmentNumber, COALESCE(e.SerialNumber, c.EquipSerialNumber) AS SerialNumber, md.Model,
+	i.Item, COALESCE(ei.Description, i.Description, c.EquipDescription) AS EntityDescription,
+	COALESCE(e.EquipmentNumber, i.Item, c.EquipDescription) AS EntityNumber,
+	l.Address, l.City, l.State, l.Zip, l.CustomerNumber, l.CustomerName,
+	u.UserField1Label, u.UserField1Value, u.UserField2Label, u.UserField2Value,
+	to_char(c.Date, 'YYYY-MM-DD HH24:MI:SS') AS CallOpenDate, to_char(c.CloseDate, 'YYYY-MM-DD HH24:MI:SS') AS CallCloseDate,
+	to_char(c.EstStartDate, 'YYYY-MM-DD HH24:MI:SS') AS CallEstDate, CASE WHEN c.EstStartDate IS NULL THEN 0 ELSE 1 END AS ShowEstDate
+FROM SCCalls c LEFT JOIN SCEquipments e ON e.EquipmentID = c.EquipmentID LEFT JOIN ICModels md ON md.ModelID = e.ModelID
+	LEFT JOIN ICItems ei ON ei.ItemID = e.ItemID LEFT JOIN ICItems i ON i.ItemID = c.ItemID
+	LEFT JOIN ARCustomers l ON l.CustomerID = c.LocationID LEFT JOIN SCCallUserFields u ON u.CallID = c.CallID;
+
+-- The customer's calls in the status list that match the search text ('' or the quoted '%text%'), newest first.
+CREATE FUNCTION Web_CustomerServiceDetail(p_CustomerID int, p_IsMasterMode int, p_StatusFilter varchar, p_SearchText varchar)
+RETURNS TABLE (ItemID int, Item varchar, EquipmentNumber varchar, CallID int, CallNumber varchar, Caller varchar,
+	CallOpenDate text, CallCloseDate text, CallType varchar, Description varchar, Status varchar, ShowEstDate int,
+	CallEstDate text, Address varchar, City varchar, State varchar, Zip varchar, CustomerNumber varchar, CustomerName varchar,
+	PONumber varchar, UserField1Label varchar, UserField1Value varchar, UserField2Label varchar, UserField2Value varchar,
+	Model varchar, SerialNumber varchar) LANGUAGE sql AS $$
+	SELECT w.ItemID, w.Item, w.EntityNumber, w.CallID, w.CallNumber, w.Caller, w.CallOpenDate, w.CallCloseDate, w.CallType,
+		w.Description, w.Status, w.ShowEstDate, w.CallEstDate, w.Address, w.City, w.State, w.Zip, w.CustomerNumber, w.CustomerName,
+		w.PONumber, w.UserField1Label, w.UserField1Value, w.UserField2Label, w.UserField2Value, w.Model, w.SerialNumber
+	FROM WebServiceCalls w JOIN Web_SCCallFilterBase(p_CustomerID, p_IsMasterMode, p_StatusFilter, '') f ON f.CallID = w.CallID,
+		(SELECT trim(both '''' FROM COALESCE(p_SearchText, '')) AS Pattern) s
+	WHERE s.Pattern = '' OR w.CallNumber ILIKE s.Pattern OR w.Description ILIKE s.Pattern OR w.Caller ILIKE s.Pattern
+		OR w.EntityNumber ILIKE s.Pattern OR w.SerialNumber ILIKE s.Pattern OR w.PONumber ILIKE s.Pattern
+	ORDER BY w.Date DESC, w.CallID DESC;
+$$;
+
+-- One call in full: hours (response: opened to the first arrival; repair: time on site; down: opened to closed or now).
+CREATE FUNCTION einfo_Service_GetServiceDetail(p_CallID int)
+RETURNS TABLE (ResponseHours float, RepairHours float, DownHours float, CancelDescription varchar, PONumber varchar,
+	Technician varchar, CallID int, CallNumber varchar, Caller varchar, CallOpenDate text, CallCloseDate text, CallType varchar,
+	Description varchar, Status varchar, ShowEstDate int, CallEstDate text, Address varchar, City varchar, State varchar,
+	Zip varchar, CustomerNumber varchar, CustomerName varchar, LocationID int, ItemID int, EquipmentID int,
+	EquipmentNumber varchar, EquipDescription varchar, EquipModel varchar, EquipSerialNumber varchar, ShowCallRemarks int,
+	CallRemarks varchar, ShowCallDescription int, CallerContactID int, UserField1Label varchar, UserField1Value varchar,
+	UserField2Label varchar, UserField2Value varchar) LANGUAGE sql AS $$
+	SELECT extract(epoch FROM (SELECT min(b.ArrivalDate) FROM SCWorkOrderLabor b WHERE b.CallID = w.CallID) - w.Date)::float / 3600,
+		COALESCE((SELECT extract(epoch FROM sum(b.DepartureDate - b.ArrivalDate)) FROM SCWorkOrderLabor b WHERE b.CallID = w.CallID)::float / 3600, 0),
+		extract(epoch FROM COALESCE(w.CloseDate, now()) - w.Date)::float / 3600, w.CancelDescription, w.PONumber, t.PrefFullName,
+		w.CallID, w.CallNumber, w.Caller, w.CallOpenDate, w.CallCloseDate, w.CallType, w.Description, w.Status, w.ShowEstDate,
+		w.CallEstDate, w.Address, w.City, w.State, w.Zip, w.CustomerNumber, w.CustomerName, w.LocationID, w.ItemID, w.EquipmentID,
+		w.EquipmentNumber, w.EntityDescription, w.Model, w.SerialNumber, 1, w.Remarks, 1, w.CallerContactID, w.UserField1Label,
+		w.UserField1Value, w.UserField2Label, w.UserField2Value
+	FROM WebServiceCalls w LEFT JOIN SCTechnicians t ON t.TechnicianID = w.TechnicianID
+	WHERE w.CallID = p_CallID;
+$$;
+
+-- The labour, parts, problems and repairs on a call, at most ListSize of each (0 = all).
+CREATE FUNCTION einfo_Service_GetLaborDetail(p_CallID int, p_ListSize int)
+RETURNS TABLE (PrefFullName varchar, Activity varchar, ArrivalDate timestamp, Remarks varchar) LANGUAGE sql AS $$
+	SELECT t.PrefFullName, b.Activity, b.ArrivalDate, b.Remarks
+	FROM SCWorkOrderLabor b LEFT JOIN SCTechnicians t ON t.TechnicianID = b.TechnicianID
+	WHERE b.CallID = p_CallID ORDER BY b.ArrivalDate DESC, b.LaborID DESC LIMIT NULLIF(p_ListSize, 0);
+$$;
+
+CREATE FUNCTION einfo_Service_GetMaterialDetail(p_CallID int, p_ListSize int)
+RETURNS TABLE (Item varchar, Description varchar, Quantity float) LANGUAGE sql AS $$
+	SELECT i.Item, i.Description, m.Quantity::float FROM SCWorkOrderItems m JOIN ICItems i ON i.ItemID = m.ItemID
+	WHERE m.CallID = p_CallID ORDER BY m.WorkOrderItemID LIMIT NULLIF(p_ListSize, 0);
+$$;
+
+CREATE FUNCTION einfo_Service_GetProblemDetail(p_CallID int, p_ListSize int) RETURNS TABLE (Problem varchar) LANGUAGE sql AS $$
+	SELECT COALESCE(pc.Description, pc.Code) FROM SCCallProblems p JOIN SCProblemCodes pc ON pc.ProblemCodeID = p.ProblemCodeID
+	WHERE p.CallID = p_CallID ORDER BY pc.Code LIMIT NULLIF(p_ListSize, 0);
+$$;
+
+CREATE FUNCTION einfo_Service_GetRepairDetail(p_CallID int, p_ListSize int) RETURNS TABLE (Repair varchar) LANGUAGE sql AS $$
+	SELECT COALESCE(rc.Description, rc.Code) FROM SCCallRepairs r JOIN SCRepairCodes rc ON rc.RepairCodeID = r.RepairCodeID
+	WHERE r.CallID = p_CallID ORDER BY rc.Code LIMIT NULLIF(p_ListSize, 0);
+$$;
+
+-- The hold reasons a call may have (the dealer settings list them).
+CREATE FUNCTION einfo_Service_GetOnHoldCodes() RETURNS TABLE (OnHoldCodeID int, Name varchar) LANGUAGE sql AS $$
+	SELECT h.OnHoldCodeID, h.Name FROM SCOnHoldCodes h ORDER BY h.Name;
+$$;
+
+-- A new pending call at the location, with its work order: on equipment (its location, description, serial and the
+-- contract line in force), on a serviceable item (ItemID; description and serial given), or on equipment not on file
+-- ("description (model)" and serial). The call number comes from Co_GetCounter('SCCalls', 'CallNumber').
+CREATE FUNCTION Web_SCInsertServiceCall(Caller varchar, CallerContactID int, Description varchar, INOUT CallID int,
+	CustomerPO varchar, LocationID int, EQCustID int DEFAULT NULL, EquipDesc varchar DEFAULT NULL, EquipModel varchar DEFAULT NULL,
+	EquipSN varchar DEFAULT NULL, EquipCreate varchar DEFAULT NULL, EquipmentID int DEFAULT NULL, ItemID int DEFAULT NULL)
+LANGUAGE plpgsql AS $$
+DECLARE
+	e SCEquipments;
+	d SCContractDetails;
+	n int;
+BEGIN
+	SELECT * INTO e FROM SCEquipments x WHERE x.EquipmentID = Web_SCInsertServiceCall.EquipmentID;
+	SELECT * INTO d FROM SCContractDetails x
+	WHERE (x.EquipmentID = e.EquipmentID OR (e.EquipmentID IS NULL AND x.EquipmentID IS NULL AND x.ItemID = Web_SCInsertServiceCall.ItemID))
+		AND einfo_AssetMngmt_ContractInForce(x.ContractID, x.StartDate, x.EndDate)
+	ORDER BY x.ContractDetailID DESC LIMIT 1;
+	SELECT r.ri_Counter INTO n FROM Co_GetCounter('SCCalls', 'CallNumber', NULL) r;
+	INSERT INTO SCCalls (CallNumber, Caller, CallerContactID, Description, PONumber, LocationID, EquipmentID, ItemID, EquipDescription,
+		EquipSerialNumber, ContractID, ContractDetailID, BillToID, Status)
+	SELECT 'SC' || lpad(n::text, 6, '0'), Web_SCInsertServiceCall.Caller, Web_SCInsertServiceCall.CallerContactID,
+		Web_SCInsertServiceCall.Description, CustomerPO, COALESCE(e.LocationID, e.CustomerID, Web_SCInsertServiceCall.LocationID),
+		e.EquipmentID, CASE WHEN e.EquipmentID IS NULL THEN Web_SCInsertServiceCall.ItemID END,
+		COALESCE(i.Description, EquipDesc || CASE WHEN COALESCE(EquipModel, '') <> '' THEN ' (' || EquipModel || ')' ELSE '' END),
+		COALESCE(e.SerialNumber, EquipSN), d.ContractID, d.ContractDetailID, COALESCE(e.BillToID, l.BillToID), 'P'
+	FROM (SELECT 1) one LEFT JOIN ICItems i ON i.ItemID = e.ItemID
+		LEFT JOIN ARCustomers l ON l.CustomerID = Web_SCInsertServiceCall.LocationID
+	RETURNING SCCalls.CallID INTO Web_SCInsertServiceCall.CallID;
+	INSERT INTO SCWorkOrders (CallID) VALUES (Web_SCInsertServiceCall.CallID) RETURNING WorkOrderID INTO n;
+	UPDATE SCCalls c SET WorkOrderID = n WHERE c.CallID = Web_SCInsertServiceCall.CallID;
+END
+$$;
+
+-- The messages about a call for an event: one to each technician in AgentIds (comma-separated) that has an e-mail
+-- address, and one to each of the EmailAddresses (separated by , or ;). The 3rd argument is not used here.
+CREATE FUNCTION WebApp_GetTextMessageEmails(p_CallID int, p_AgentIds varchar, p_Unused varchar, p_EmailAddresses varchar,
+	p_EventTypeID int, p_IgnoreConfig int DEFAULT 0)
+RETURNS TABLE (Subject varchar, Body varchar, ToAddress varchar) LANGUAGE sql AS $$
+	SELECT ('New service call ' || w.CallNumber)::varchar,
+		('Service call ' || w.CallNumber || ' was entered via e-info for ' || COALESCE(w.CustomerName, '') || E'.\n'
+			|| 'Caller: ' || COALESCE(w.Caller, '') || E'\n' || 'Equipment: ' || COALESCE(w.EntityNumber, '') || E'\n'
+			|| 'Description: ' || COALESCE(w.Description, ''))::varchar, a.Address::varchar
+	FROM WebServiceCalls w, (SELECT t.Email AS Address FROM SCTechnicians t
+		WHERE t.TechnicianID::text IN (SELECT trim(x) FROM unnest(string_to_array(p_AgentIds, ',')) x) AND COALESCE(t.Email, '') <> ''
+		UNION ALL
+		SELECT trim(x) FROM unnest(regexp_split_to_array(COALESCE(p_EmailAddresses, ''), '[,;]')) x WHERE trim(x) <> '') a
+	WHERE w.CallID = p_CallID;
+$$;
+
+-- Notes of calls, one row per note line: the call, what it is on, the sender (the contact, else the dealer's user).
+CREATE VIEW WebCallNotes AS
+SELECT w.CallID, w.CallNumber, w.Description AS CallDescription, w.EntityNumber, w.EntityDescription, d.Note, d.NoteID,
+	d.NoteDetailID, COALESCE(NULLIF(trim(COALESCE(ct.FirstName, '') || ' ' || COALESCE(ct.LastName, '')), ''), d.CreatorID) AS Sender,
+	DHD_IsTicket(w.CallID) AS IsTicket, d.CreateDate, d.NoteRead, d.ContactID
+FROM WebServiceCalls w JOIN SCWorkOrders o ON o.CallID = w.CallID JOIN SCWorkOrderNoteDetails d ON d.NoteID = o.NoteID
+	LEFT JOIN CMContacts ct ON ct.ContactID = d.ContactID;
+
+-- The files of note lines, with the call they belong to.
+CREATE VIEW WebCallNoteFiles AS
+SELECT n.CallID, n.CallNumber, f.NoteID, f.NoteDetailID, f.DBFileID, b.FileName AS Filename
+FROM SCWorkOrderNoteFiles f JOIN DBFiles b ON b.DBFileID = f.DBFileID JOIN WebCallNotes n ON n.NoteDetailID = f.NoteDetailID;
+
+-- Unread note lines for the contact (not those it wrote), on the customer's calls whose status is in the list.
+CREATE FUNCTION einfo_Notification_GetUnreadNotesForUser(p_UserID int, p_CustomerID int, p_IsMasterMode int, p_CallStatusIncludes varchar)
+RETURNS TABLE (CallID int, CallNumber varchar, CallDescription varchar, EntityNumber varchar, EntityDescription varchar, Note text,
+	NoteID int, NoteDetailID int, Sender varchar, IsTicket int, CreateDate timestamp) LANGUAGE sql AS $$
+	SELECT n.CallID, n.CallNumber, n.CallDescription, n.EntityNumber, n.EntityDescription, n.Note, n.NoteID, n.NoteDetailID, n.Sender,
+		n.IsTicket, n.CreateDate
+	FROM WebCallNotes n JOIN Web_SCCallFilterBase(p_CustomerID, p_IsMasterMode, p_CallStatusIncludes, '') f ON f.CallID = n.CallID
+	WHERE n.NoteRead = 0 AND n.ContactID IS DISTINCT FROM p_UserID
+	ORDER BY n.CreateDate DESC, n.NoteDetailID DESC;
+$$;
+
+CREATE FUNCTION einfo_Notification_GetUnreadMsgCount(p_CustomerID int, p_UserID int, p_IsMasterMode int, p_CallStatusIncludes varchar)
+RETURNS TABLE (UnreadMessages int) LANGUAGE sql AS $$
+	SELECT count(*)::int FROM einfo_Notification_GetUnreadNotesForUser(p_UserID, p_CustomerID, p_IsMasterMode, p_CallStatusIncludes);
+$$;
+
+CREATE FUNCTION einfo_Notification_GetNoteDetailFilesForCallNumber(p_CallNumber varchar)
+RETURNS TABLE (NoteID int, NoteDetailID int, DBFileID int, Filename varchar) LANGUAGE sql AS $$
+	SELECT f.NoteID, f.NoteDetailID, f.DBFileID, f.Filename FROM WebCallNoteFiles f WHERE f.CallNumber = p_CallNumber
+	ORDER BY f.DBFileID;
+$$;
+
+-- Two result sets: the call's note lines (all when UserID is -1, else those the contact has neither read nor written),
+-- then their files.
+CREATE FUNCTION einfo_Notification_GetUnreadNotesForCall(p_CallID int, p_UserID int) RETURNS SETOF refcursor LANGUAGE plpgsql AS $$
+DECLARE
+	notes refcursor;
+	files refcursor;
+BEGIN
+	OPEN notes FOR
+		SELECT n.CallID, n.CallNumber, n.CallDescription, n.EntityNumber, n.EntityDescription, n.Note, n.NoteID, n.NoteDetailID,
+			n.Sender, n.IsTicket, n.CreateDate
+		FROM WebCallNotes n WHERE n.CallID = p_CallID AND (p_UserID = -1 OR (n.NoteRead = 0 AND n.ContactID IS DISTINCT FROM p_UserID))
+		ORDER BY n.CreateDate DESC, n.NoteDetailID DESC;
+	RETURN NEXT notes;
+	OPEN files FOR
+		SELECT f.NoteID, f.NoteDetailID, f.DBFileID, f.Filename FROM WebCallNoteFiles f JOIN WebCallNotes n ON n.NoteDetailID = f.NoteDetailID
+		WHERE n.CallID = p_CallID AND (p_UserID = -1 OR (n.NoteRead = 0 AND n.ContactID IS DISTINCT FROM p_UserID))
+		ORDER BY f.DBFileID;
+	RETURN NEXT files;
+END
+$$;
+
+CREATE FUNCTION einfo_Notification_GetAllNotesForCall(p_CallID int) RETURNS SETOF refcursor LANGUAGE sql AS $$
+	SELECT einfo_Notification_GetUnreadNotesForCall(p_CallID, -1);
+$$;
+
+-- Registers a file attached to a note line; gives its DBFileID.
+CREATE FUNCTION einfo_Notification_ConnectFileToNote(p_CreatorID varchar, p_NoteID int, p_NoteDetailID int, p_Filename varchar,
+	p_FileSize int, p_ContentType varchar, p_NetworkFilePath varchar) RETURNS TABLE (DBFileID int) LANGUAGE sql AS $$
+	WITH f AS (INSERT INTO DBFiles (FileName, FileSize, ContentType, NetworkFilePath, CreatorID)
+		VALUES (p_Filename, p_FileSize, p_ContentType, p_NetworkFilePath, p_CreatorID) RETURNING DBFiles.DBFileID)
+	INSERT INTO SCWorkOrderNoteFiles (NoteID, NoteDetailID, DBFileID) SELECT p_NoteID, p_NoteDetailID, f.DBFileID FROM f
+	RETURNING SCWorkOrderNoteFiles.DBFileID;
+$$;
 
 ------------------------------------------------------------------------------------------------------------------
 -- Sales orders, quotes, items, shipments (SalesController, ItemsController; issue 13)
 ------------------------------------------------------------------------------------------------------------------
+-- The currency of a customer's bill-to account (the customer's own when it bills itself); 1 = home currency.
+CREATE FUNCTION einfo_Sales_CustomerCurrencyID(p_CustomerID int) RETURNS int LANGUAGE sql AS $$
+	SELECT COALESCE((SELECT COALESCE(b.CurrencyID, c.CurrencyID) FROM ARCustomers c
+		LEFT JOIN ARCustomers b ON b.CustomerID = c.BillToID WHERE c.CustomerID = p_CustomerID), 1);
+$$;
+
+CREATE FUNCTION einfo_Profile_GetBillToCurrencyData(p_CustomerID int)
+RETURNS TABLE (CurrencyID int, Currency varchar, Symbol varchar, ExchangeRate float, MinorUnits int) LANGUAGE sql AS $$
+	SELECT * FROM einfo_Profile_GetCurrencyData(einfo_Sales_CustomerCurrencyID(p_CustomerID));
+$$;
+
+-- The customer's unit price of an item at a quantity, in the customer's currency: the price break of the customer
+-- (or of its bill-to) with the largest minimum quantity reached, else one for all customers, else the list price.
+CREATE FUNCTION einfo_Sales_RecalcPrice(ItemID int, Quantity int, CustomerID int, INOUT CalculatedPrice numeric)
+LANGUAGE sql AS $$
+	SELECT COALESCE((SELECT p.Price FROM ICPrices p JOIN ARCustomers c ON c.CustomerID = $3
+			WHERE p.ItemID = $1 AND p.CurrencyID = einfo_Sales_CustomerCurrencyID($3) AND p.MinQuantity <= $2
+				AND (p.CustomerID IS NULL OR p.CustomerID IN (c.CustomerID, c.BillToID))
+			ORDER BY p.CustomerID IS NULL, p.MinQuantity DESC LIMIT 1),
+		(SELECT round(i.Price * COALESCE(cu.ExchangeRate, 1)::numeric, 4) FROM ICItems i
+			LEFT JOIN CoCurrencies cu ON cu.CurrencyID = einfo_Sales_CustomerCurrencyID($3) WHERE i.ItemID = $1));
+$$;
+
+-- Items that may be ordered (with the customer's price for one), then the customer's currency.
+CREATE FUNCTION Web_ItemsForCustomer(p_CustomerID int, p_CategoryID int, p_Filter varchar)
+RETURNS TABLE (ItemID int, Item varchar, UOM varchar, ItemDescription varchar, Price numeric, TaxFlag int, TaxFlagID int)
+LANGUAGE sql AS $$
+	SELECT i.ItemID, i.Item, i.UOM, i.Description, (SELECT r.CalculatedPrice FROM einfo_Sales_RecalcPrice(i.ItemID, 1, p_CustomerID, 0) r),
+		i.TaxFlag, i.TaxFlagID
+	FROM ICItems i
+	WHERE i.Sellable = 1 AND (COALESCE(p_CategoryID, 0) = 0 OR i.CategoryID = p_CategoryID)
+		AND (p_Filter IS NULL OR i.Item ILIKE '%' || p_Filter || '%' OR i.Description ILIKE '%' || p_Filter || '%')
+	ORDER BY i.Item;
+$$;
+
+CREATE FUNCTION Web_GetItemsByCategory(Filter int, CustomerID int) RETURNS SETOF refcursor LANGUAGE plpgsql AS $$
+DECLARE
+	items refcursor;
+	currency refcursor;
+BEGIN
+	OPEN items FOR SELECT * FROM Web_ItemsForCustomer($2, $1, NULL);
+	RETURN NEXT items;
+	OPEN currency FOR SELECT einfo_Sales_CustomerCurrencyID($2) AS CurrencyID;
+	RETURN NEXT currency;
+END
+$$;
+
+CREATE FUNCTION Web_FindItems(CustomerID int, Filter varchar) RETURNS SETOF refcursor LANGUAGE plpgsql AS $$
+DECLARE
+	items refcursor;
+	currency refcursor;
+BEGIN
+	OPEN items FOR SELECT * FROM Web_ItemsForCustomer($1, 0, COALESCE($2, ''));
+	RETURN NEXT items;
+	OPEN currency FOR SELECT einfo_Sales_CustomerCurrencyID($1) AS CurrencyID;
+	RETURN NEXT currency;
+END
+$$;
+
+-- The supplies of the equipment's model, with the contract covering the equipment and the equipment's bill-to.
+CREATE FUNCTION Web_SORelatedItemsForItem(EquipmentID int, CustomerID int) RETURNS SETOF refcursor LANGUAGE plpgsql AS $$
+DECLARE
+	items refcursor;
+	currency refcursor;
+BEGIN
+	OPEN items FOR
+		SELECT i.*, e.EquipmentID, (SELECT min(cd.ContractID) FROM SCContractDetails cd JOIN SCContracts k ON k.ContractID = cd.ContractID
+				WHERE cd.EquipmentID = e.EquipmentID AND k.Active = 1) AS ContractID,
+			e.EquipmentNumber, b.CustomerID AS BillToID, b.CustomerNumber AS BillToNumber, b.CustomerName AS BillToName
+		FROM SCEquipments e
+			JOIN ARCustomers c ON c.CustomerID = e.CustomerID
+			JOIN ARCustomers b ON b.CustomerID = COALESCE(e.BillToID, c.BillToID, c.CustomerID)
+			CROSS JOIN LATERAL Web_ItemsForCustomer($2, 0, NULL) i
+		WHERE e.EquipmentID = $1 AND i.ItemID IN (SELECT r.RelatedItemID FROM ICRelatedItems r WHERE r.ItemID = e.ItemID);
+	RETURN NEXT items;
+	OPEN currency FOR SELECT einfo_Sales_CustomerCurrencyID($2) AS CurrencyID;
+	RETURN NEXT currency;
+END
+$$;
+
+-- The lines of one of the customer's quotes (to order again), at today's price.
+CREATE FUNCTION Web_QuoteDetailItems(QuoteID int, CustomerID int) RETURNS SETOF refcursor LANGUAGE plpgsql AS $$
+DECLARE
+	items refcursor;
+	currency refcursor;
+BEGIN
+	OPEN items FOR
+		SELECT i.ItemID, i.Item, d.Quantity, i.Description AS ItemDescription,
+			(SELECT r.CalculatedPrice FROM einfo_Sales_RecalcPrice(i.ItemID, d.Quantity, $2, 0) r) AS Price, d.TaxFlag, d.TaxFlagID
+		FROM SOQuoteDetails d JOIN ICItems i ON i.ItemID = d.ItemID JOIN SOQuotes q ON q.QuoteID = d.QuoteID
+		WHERE d.QuoteID = $1 AND $2 IN (q.CustomerID, q.BillToID, q.ShipToID)
+		ORDER BY d.DetailID;
+	RETURN NEXT items;
+	OPEN currency FOR SELECT einfo_Sales_CustomerCurrencyID($2) AS CurrencyID;
+	RETURN NEXT currency;
+END
+$$;
+
+CREATE FUNCTION einfo_Item_GetShipToForEquipment(EquipmentID int)
+RETURNS TABLE (CustomerID int, CustomerName varchar, CustomerNumber varchar, Address varchar, City varchar, State varchar, Zip varchar)
+LANGUAGE sql AS $$
+	SELECT c.CustomerID, c.CustomerName, c.CustomerNumber, c.Address, c.City, c.State, c.Zip
+	FROM SCEquipments e JOIN ARCustomers c ON c.CustomerID = COALESCE(e.LocationID, e.CustomerID) WHERE e.EquipmentID = $1;
+$$;
+
+CREATE FUNCTION einfo_Sales_GetItemCategories() RETURNS TABLE (CategoryID int, Description varchar) LANGUAGE sql AS $$
+	SELECT c.CategoryID, c.Description FROM ICItemCategories c ORDER BY c.Description;
+$$;
+
+CREATE FUNCTION einfo_Sales_GetOrderTypes() RETURNS TABLE (OrderTypeID int, Name varchar) LANGUAGE sql AS $$
+	SELECT t.OrderTypeID, t.Name FROM SOOrderTypes t ORDER BY t.OrderTypeID;
+$$;
+
+-- The bill-to (mail-to) address of a customer: its bill-to account, or itself when it bills itself.
+CREATE FUNCTION einfo_Sales_GetCustomerBillingInfo(p_CustomerID int)
+RETURNS TABLE (BillCustomerNumber varchar, BillTo varchar, BillAddress varchar, BillCity varchar, BillState varchar, BillZip varchar)
+LANGUAGE sql AS $$
+	SELECT b.CustomerNumber, b.CustomerName, b.Address, b.City, b.State, b.Zip
+	FROM ARCustomers c JOIN ARCustomers b ON b.CustomerID = COALESCE(c.BillToID, c.CustomerID) WHERE c.CustomerID = p_CustomerID;
+$$;
+
+-- Where a new order may be shipped: the customer and the locations that bill to it.
+CREATE FUNCTION einfo_Sales_GetShipToPickList(p_CustomerID int)
+RETURNS TABLE (ShipToID int, ShipTo varchar, Description varchar, Attn varchar, Address varchar, City varchar, State varchar,
+	Zip varchar, Phone1 varchar, CustomerNumber varchar, CustomerName varchar) LANGUAGE sql AS $$
+	SELECT c.CustomerID, c.CustomerNumber, c.CustomerName, NULL::varchar, c.Address, c.City, c.State, c.Zip, c.Phone1,
+		c.CustomerNumber, c.CustomerName
+	FROM ARCustomers c WHERE c.CustomerID IN (SELECT r.CustomerID FROM ARCustomersRelated(p_CustomerID, 1) r)
+	ORDER BY c.CustomerID <> p_CustomerID, c.CustomerName;
+$$;
+
+-- Quotes and orders as the lists show them (an order's id and number in the QuoteID/QuoteNumber columns), each
+-- with the customer it belongs to; a bill-to's own orders are hidden from its locations when it says so.
+CREATE OR REPLACE VIEW einfo_SalesQuoteRows AS
+	SELECT q.QuoteID, q.QuoteNumber, q.QDate, q.PONumber,
+		COALESCE((SELECT sum(d.Quantity * d.Price) FROM SOQuoteDetails d WHERE d.QuoteID = q.QuoteID), 0) + q.Freight + q.Tax AS QTotal,
+		q.CurrencyID, s.CustomerNumber, s.CustomerName AS ShipToName, s.Address AS ShipToAddress, s.City AS ShipToCity,
+		s.State AS ShipToState, s.Zip AS ShipToZip, q.CustomerID, q.OriginationID, q.TurnedIntoOrder, q.Description
+	FROM SOQuotes q JOIN ARCustomers s ON s.CustomerID = q.ShipToID JOIN ARCustomers b ON b.CustomerID = q.BillToID
+	WHERE b.HideBillToOrdersEinfo = 0 OR q.CustomerID = q.BillToID;
+
+CREATE OR REPLACE VIEW einfo_SalesOrderRows AS
+	SELECT o.SOID AS QuoteID, o.SONumber AS QuoteNumber, o.SODate AS QDate, o.PONumber,
+		COALESCE((SELECT sum(d.Quantity * d.Price) FROM SOOrderDetails d WHERE d.SOID = o.SOID), 0) + o.Freight + o.Tax AS QTotal,
+		o.CurrencyID, s.CustomerNumber, s.CustomerName AS ShipToName, s.Address AS ShipToAddress, s.City AS ShipToCity,
+		s.State AS ShipToState, s.Zip AS ShipToZip, o.CustomerID, o.OrderTypeID
+	FROM SOOrders o JOIN ARCustomers s ON s.CustomerID = o.ShipToID JOIN ARCustomers b ON b.CustomerID = o.BillToID
+	WHERE b.HideBillToOrdersEinfo = 0 OR o.CustomerID = o.BillToID;
+
+-- The customer's (in master mode: with its locations') orders of the allowed types (NULL: all types), newest first;
+-- the last 30 days unless all are asked for, or those whose number, PO or ship-to matches a LIKE text.
+CREATE FUNCTION einfo_Sales_GetOrderList(p_CustomerID int, p_AllOrders int, p_OrderTypes varchar, p_IsMasterMode int)
+RETURNS SETOF einfo_SalesOrderRows LANGUAGE sql AS $$
+	SELECT * FROM einfo_SalesOrderRows o
+	WHERE o.CustomerID IN (SELECT r.CustomerID FROM ARCustomersRelated(p_CustomerID, p_IsMasterMode) r)
+		AND (p_OrderTypes IS NULL OR o.OrderTypeID IN (SELECT t.Value FROM SplitToInt(p_OrderTypes, ',') t))
+		AND (p_AllOrders = 1 OR o.QDate >= now() - interval '30 days')
+	ORDER BY o.QDate DESC, o.QuoteID DESC;
+$$;
+
+CREATE FUNCTION einfo_Sales_GetOrderList_Find(p_OrderTypes varchar, p_CustomerID int, p_SearchText varchar, p_IsMasterMode int)
+RETURNS SETOF einfo_SalesOrderRows LANGUAGE sql AS $$
+	SELECT * FROM einfo_Sales_GetOrderList(p_CustomerID, 1, p_OrderTypes, p_IsMasterMode) o
+	WHERE o.QuoteNumber ILIKE p_SearchText OR o.PONumber ILIKE p_SearchText OR o.ShipToName ILIKE p_SearchText;
+$$;
+
+-- The customer's quotes: all, of the last 30 days, matching a text, or the newly submitted web quotes not yet orders.
+CREATE FUNCTION einfo_Sales_GetQuoteList_All(p_CustomerID int, p_IsMasterMode int)
+RETURNS SETOF einfo_SalesQuoteRows LANGUAGE sql AS $$
+	SELECT * FROM einfo_SalesQuoteRows q
+	WHERE q.CustomerID IN (SELECT r.CustomerID FROM ARCustomersRelated(p_CustomerID, p_IsMasterMode) r)
+	ORDER BY q.QDate DESC, q.QuoteID DESC;
+$$;
+
+CREATE FUNCTION einfo_Sales_GetQuoteList_Last30(p_CustomerID int, p_IsMasterMode int)
+RETURNS SETOF einfo_SalesQuoteRows LANGUAGE sql AS $$
+	SELECT * FROM einfo_Sales_GetQuoteList_All(p_CustomerID, p_IsMasterMode) q WHERE q.QDate >= now() - interval '30 days';
+$$;
+
+CREATE FUNCTION einfo_Sales_GetQuoteList_Find(p_CustomerID int, p_SearchText varchar, p_IsMasterMode int)
+RETURNS SETOF einfo_SalesQuoteRows LANGUAGE sql AS $$
+	SELECT * FROM einfo_Sales_GetQuoteList_All(p_CustomerID, p_IsMasterMode) q
+	WHERE q.QuoteNumber ILIKE p_SearchText OR q.PONumber ILIKE p_SearchText OR q.Description ILIKE p_SearchText;
+$$;
+
+CREATE FUNCTION einfo_Sales_GetQuoteList_New(p_CustomerID int, p_IsMasterMode int)
+RETURNS SETOF einfo_SalesQuoteRows LANGUAGE sql AS $$
+	SELECT * FROM einfo_Sales_GetQuoteList_All(p_CustomerID, p_IsMasterMode) q WHERE q.OriginationID = 1 AND q.TurnedIntoOrder = 0;
+$$;
+
+-- One order or quote of the customer (master mode: of its locations): header, lines, totals.
+CREATE FUNCTION einfo_Sales_GetOrderDetailHeader(p_CustomerID int, p_OrderID int, p_IsMasterMode int)
+RETURNS TABLE (SONumber varchar, SODate timestamp, PrefFullName varchar, ShipToCustomerNumber varchar, ShipToName varchar,
+	ShipToAddress varchar, ShipToCity varchar, ShipToState varchar, ShipToZip varchar, CustomerNumber varchar, MailToName varchar,
+	MailToAddress varchar, MailToCity varchar, MailToState varchar, MailToZip varchar, PONumber varchar, Terms varchar,
+	SODueDate timestamp, ShipMethod varchar, ShipToAttn varchar) LANGUAGE sql AS $$
+	SELECT o.SONumber, o.SODate, o.SalesRep, s.CustomerNumber, s.CustomerName, s.Address, s.City, s.State, s.Zip,
+		b.CustomerNumber, b.CustomerName, b.Address, b.City, b.State, b.Zip, o.PONumber, o.Terms, o.SODueDate, o.ShipMethod, o.ShipToAttn
+	FROM SOOrders o JOIN ARCustomers s ON s.CustomerID = o.ShipToID JOIN ARCustomers b ON b.CustomerID = o.BillToID
+	WHERE o.SOID = p_OrderID AND o.CustomerID IN (SELECT r.CustomerID FROM ARCustomersRelated(p_CustomerID, p_IsMasterMode) r);
+$$;
+
+CREATE FUNCTION einfo_Sales_GetQuoteDetailHeader(p_CustomerID int, p_QuoteID int, p_IsMasterMode int)
+RETURNS TABLE (SONumber varchar, SODate timestamp, PrefFullName varchar, ShipToCustomerNumber varchar, ShipToName varchar,
+	ShipToAddress varchar, ShipToCity varchar, ShipToState varchar, ShipToZip varchar, CustomerNumber varchar, MailToName varchar,
+	MailToAddress varchar, MailToCity varchar, MailToState varchar, MailToZip varchar, PONumber varchar, Terms varchar,
+	SODueDate timestamp, ShipMethod varchar, ShipToAttn varchar) LANGUAGE sql AS $$
+	SELECT q.QuoteNumber, q.QDate, trim(COALESCE(k.FirstName, '') || ' ' || COALESCE(k.LastName, ''))::varchar,
+		s.CustomerNumber, s.CustomerName, s.Address, s.City, s.State, s.Zip,
+		b.CustomerNumber, b.CustomerName, b.Address, b.City, b.State, b.Zip, q.PONumber, NULL::varchar, NULL::timestamp, NULL::varchar, q.ShipToAttn
+	FROM SOQuotes q JOIN ARCustomers s ON s.CustomerID = q.ShipToID JOIN ARCustomers b ON b.CustomerID = COALESCE(q.MailToID, q.BillToID)
+		LEFT JOIN CMContacts k ON k.ContactID = q.ContactID
+	WHERE q.QuoteID = p_QuoteID AND q.CustomerID IN (SELECT r.CustomerID FROM ARCustomersRelated(p_CustomerID, p_IsMasterMode) r);
+$$;
+
+CREATE FUNCTION einfo_Sales_GetOrderDetailItems(p_CustomerID int, p_OrderID int, p_IsMasterMode int)
+RETURNS TABLE (ItemID int, LineNumber varchar, ItemNumber varchar, ItemDescription varchar, EquipmentNumber varchar, Quantity numeric,
+	DisplayPrice numeric, DisplayTotal numeric, CurrencyID int, BackOrdered numeric, Picketed numeric, Shipped numeric, Canceled numeric)
+LANGUAGE sql AS $$
+	SELECT d.ItemID, d.LineNumber, i.Item, i.Description, e.EquipmentNumber, d.Quantity, d.Price, d.Quantity * d.Price, o.CurrencyID,
+		d.BackOrdered, d.Picked, d.Shipped, d.Canceled
+	FROM SOOrderDetails d JOIN SOOrders o ON o.SOID = d.SOID JOIN ICItems i ON i.ItemID = d.ItemID
+		LEFT JOIN SCEquipments e ON e.EquipmentID = d.EquipmentID
+	WHERE d.SOID = p_OrderID AND o.CustomerID IN (SELECT r.CustomerID FROM ARCustomersRelated(p_CustomerID, p_IsMasterMode) r)
+	ORDER BY d.DetailID;
+$$;
+
+CREATE FUNCTION einfo_Sales_GetQuoteDetailItems(p_CustomerID int, p_QuoteID int, p_IsMasterMode int)
+RETURNS TABLE (ItemID int, LineNumber varchar, ItemNumber varchar, ItemDescription varchar, EquipmentNumber varchar, Quantity numeric,
+	DisplayPrice numeric, DisplayTotal numeric, CurrencyID int) LANGUAGE sql AS $$
+	SELECT d.ItemID, d.LineNumber, i.Item, i.Description, e.EquipmentNumber, d.Quantity::numeric, d.Price, d.Quantity * d.Price, q.CurrencyID
+	FROM SOQuoteDetails d JOIN SOQuotes q ON q.QuoteID = d.QuoteID JOIN ICItems i ON i.ItemID = d.ItemID
+		LEFT JOIN SCEquipments e ON e.EquipmentID = d.EquipmentID
+	WHERE d.QuoteID = p_QuoteID AND q.CustomerID IN (SELECT r.CustomerID FROM ARCustomersRelated(p_CustomerID, p_IsMasterMode) r)
+	ORDER BY d.DetailID;
+$$;
+
+CREATE FUNCTION einfo_Sales_GetOrderDetailFooter(p_CustomerID int, p_OrderID int, p_IsMasterMode int)
+RETURNS TABLE (Remarks varchar, OrderFreight numeric, OrderTax numeric, OrderTotal numeric, SubTotal numeric, CurrencyID int)
+LANGUAGE sql AS $$
+	SELECT o.Remarks, o.Freight, o.Tax, t.Sub + o.Freight + o.Tax, t.Sub, o.CurrencyID
+	FROM SOOrders o CROSS JOIN LATERAL (SELECT COALESCE(sum(d.Quantity * d.Price), 0) AS Sub FROM SOOrderDetails d WHERE d.SOID = o.SOID) t
+	WHERE o.SOID = p_OrderID AND o.CustomerID IN (SELECT r.CustomerID FROM ARCustomersRelated(p_CustomerID, p_IsMasterMode) r);
+$$;
+
+CREATE FUNCTION einfo_Sales_GetQuoteDetailFooter(p_CustomerID int, p_QuoteID int, p_IsMasterMode int)
+RETURNS TABLE (Remarks varchar, OrderFreight numeric, OrderTax numeric, OrderTotal numeric, SubTotal numeric, CurrencyID int)
+LANGUAGE sql AS $$
+	SELECT q.Description, q.Freight, q.Tax, t.Sub + q.Freight + q.Tax, t.Sub, q.CurrencyID
+	FROM SOQuotes q CROSS JOIN LATERAL (SELECT COALESCE(sum(d.Quantity * d.Price), 0) AS Sub FROM SOQuoteDetails d WHERE d.QuoteID = q.QuoteID) t
+	WHERE q.QuoteID = p_QuoteID AND q.CustomerID IN (SELECT r.CustomerID FROM ARCustomersRelated(p_CustomerID, p_IsMasterMode) r);
+$$;
+
+-- Order lines of the customer's orders of the allowed types, by status: new (nothing picked, shipped or canceled yet),
+-- picked, shipped in the last 30 days, back-ordered, canceled in the last 30 days.
+CREATE FUNCTION einfo_Sales_OrderLines(p_CustomerID int, p_OrderTypes varchar, p_IsMasterMode int)
+RETURNS TABLE (SOID int, SONumber varchar, SODate timestamp, ItemDescription varchar, Quantity numeric, CurrencyID int,
+	DisplayPrice numeric, DisplayAmount numeric, Picked numeric, Shipped numeric, Backordered numeric, Canceled numeric,
+	LastShipDate timestamp, CanceledDate timestamp) LANGUAGE sql AS $$
+	SELECT o.SOID, o.SONumber, o.SODate, COALESCE(i.Description, i.Item), d.Quantity, o.CurrencyID, d.Price, d.Quantity * d.Price,
+		d.Picked, d.Shipped, d.BackOrdered, d.Canceled, d.LastShipDate, d.CanceledDate
+	FROM SOOrderDetails d JOIN SOOrders o ON o.SOID = d.SOID JOIN ICItems i ON i.ItemID = d.ItemID
+	WHERE o.SOID IN (SELECT l.QuoteID FROM einfo_Sales_GetOrderList(p_CustomerID, 1, p_OrderTypes, p_IsMasterMode) l)
+	ORDER BY o.SODate DESC, o.SOID DESC, d.DetailID;
+$$;
+
+CREATE FUNCTION einfo_Sales_GetOrderDetailList_All(p_CustomerID int, p_OrderTypes varchar, p_IsMasterMode int)
+RETURNS TABLE (SOID int, SONumber varchar, SODate timestamp, ItemDescription varchar, Quantity numeric, CurrencyID int,
+	DisplayPrice numeric, DisplayAmount numeric) LANGUAGE sql AS $$
+	SELECT l.SOID, l.SONumber, l.SODate, l.ItemDescription, l.Quantity, l.CurrencyID, l.DisplayPrice, l.DisplayAmount
+	FROM einfo_Sales_OrderLines(p_CustomerID, p_OrderTypes, p_IsMasterMode) l WHERE l.Picked = 0 AND l.Shipped = 0 AND l.Canceled = 0;
+$$;
+
+CREATE FUNCTION einfo_Sales_GetOrderDetailList_Picked(p_CustomerID int, p_OrderTypes varchar, p_IsMasterMode int)
+RETURNS TABLE (SOID int, SONumber varchar, SODate timestamp, ItemDescription varchar, Quantity numeric, CurrencyID int, Picketed numeric)
+LANGUAGE sql AS $$
+	SELECT l.SOID, l.SONumber, l.SODate, l.ItemDescription, l.Quantity, l.CurrencyID, l.Picked
+	FROM einfo_Sales_OrderLines(p_CustomerID, p_OrderTypes, p_IsMasterMode) l WHERE l.Picked > 0;
+$$;
+
+CREATE FUNCTION einfo_Sales_GetOrderDetailList_Shipped30(p_CustomerID int, p_OrderTypes varchar, p_IsMasterMode int)
+RETURNS TABLE (SOID int, SONumber varchar, SODate timestamp, ItemDescription varchar, Quantity numeric, CurrencyID int, Shipped numeric)
+LANGUAGE sql AS $$
+	SELECT l.SOID, l.SONumber, l.SODate, l.ItemDescription, l.Quantity, l.CurrencyID, l.Shipped
+	FROM einfo_Sales_OrderLines(p_CustomerID, p_OrderTypes, p_IsMasterMode) l WHERE l.Shipped > 0 AND l.LastShipDate >= now() - interval '30 days';
+$$;
+
+CREATE FUNCTION einfo_Sales_GetOrderDetailList_BackOrdered(p_CustomerID int, p_OrderTypes varchar, p_IsMasterMode int)
+RETURNS TABLE (SOID int, SONumber varchar, SODate timestamp, ItemDescription varchar, Quantity numeric, CurrencyID int, Backordered numeric)
+LANGUAGE sql AS $$
+	SELECT l.SOID, l.SONumber, l.SODate, l.ItemDescription, l.Quantity, l.CurrencyID, l.Backordered
+	FROM einfo_Sales_OrderLines(p_CustomerID, p_OrderTypes, p_IsMasterMode) l WHERE l.Backordered > 0;
+$$;
+
+CREATE FUNCTION einfo_Sales_GetOrderDetailList_Canceled30(p_CustomerID int, p_OrderTypes varchar, p_IsMasterMode int)
+RETURNS TABLE (SOID int, SONumber varchar, SODate timestamp, ItemDescription varchar, Quantity numeric, CurrencyID int, Canceled numeric)
+LANGUAGE sql AS $$
+	SELECT l.SOID, l.SONumber, l.SODate, l.ItemDescription, l.Quantity, l.CurrencyID, l.Canceled
+	FROM einfo_Sales_OrderLines(p_CustomerID, p_OrderTypes, p_IsMasterMode) l WHERE l.Canceled > 0 AND l.CanceledDate >= now() - interval '30 days';
+$$;
+
+-- An order's shipments and invoices; one shipment with its lines and packages.
+CREATE FUNCTION einfo_Sales_GetShipmentList(p_OrderID int)
+RETURNS TABLE (ShipmentID int, ShipmentNumber varchar, ShipDate timestamp, DeliveryDate timestamp, TrackingNumbers varchar, Total numeric,
+	CurrencyID int) LANGUAGE sql AS $$
+	SELECT s.ShipmentID, s.ShipmentNumber, s.ShipDate, s.DeliveryDate,
+		(SELECT string_agg(p.TrackingNumber, ', ' ORDER BY p.ShipmentPackageID) FROM SOShipmentPackages p WHERE p.ShipmentID = s.ShipmentID)::varchar,
+		COALESCE((SELECT sum(d.ShippedCount * d.Price) FROM SOShipmentDetails d WHERE d.ShipmentID = s.ShipmentID), 0) + s.Freight,
+		o.CurrencyID
+	FROM SOShipments s JOIN SOOrders o ON o.SOID = s.SOID WHERE s.SOID = p_OrderID ORDER BY s.ShipDate, s.ShipmentID;
+$$;
+
+CREATE FUNCTION einfo_Sales_GetInvoiceList(p_OrderID int)
+RETURNS TABLE (InvoiceID int, InvoiceNumber varchar, InvoiceDate date, DueDate date, PONumber varchar, InvoiceTotal numeric, CurrencyID int)
+LANGUAGE sql AS $$
+	SELECT i.InvoiceID, i.InvoiceNumber, i.InvoiceDate, i.DueDate, i.PONumber, i.InvoiceTotal, COALESCE(i.CurrencyID, 1)
+	FROM ARInvoices i WHERE i.SOID = p_OrderID ORDER BY i.InvoiceDate, i.InvoiceID;
+$$;
+
+CREATE FUNCTION einfo_Sales_GetShipmentDetails(p_ShipmentID int)
+RETURNS TABLE (SONumber varchar, CustomerName varchar, ShipmentNumber varchar, Description varchar, ShipDate timestamp,
+	EstDeliveryDate timestamp, DeliveryDate timestamp, ShipToName varchar, ShipMethod varchar, Freight numeric, FreightCost numeric,
+	Weight numeric, CurrencyID int) LANGUAGE sql AS $$
+	SELECT o.SONumber, c.CustomerName, s.ShipmentNumber, s.Description, s.ShipDate, s.EstDeliveryDate, s.DeliveryDate, t.CustomerName,
+		COALESCE(s.ShipMethod, o.ShipMethod), s.Freight, s.FreightCost, s.Weight, o.CurrencyID
+	FROM SOShipments s JOIN SOOrders o ON o.SOID = s.SOID JOIN ARCustomers c ON c.CustomerID = o.CustomerID
+		JOIN ARCustomers t ON t.CustomerID = o.ShipToID
+	WHERE s.ShipmentID = p_ShipmentID;
+$$;
+
+CREATE FUNCTION einfo_Sales_GetShipmentItems(p_ShipmentID int)
+RETURNS TABLE (ItemName varchar, ShipmentDescription varchar, IsStocked varchar, SerialNumber varchar, ShippedCount numeric,
+	FulfilledCount numeric, ReversedCount numeric) LANGUAGE sql AS $$
+	SELECT i.Item, COALESCE(d.Description, i.Description), CASE WHEN i.Serialized = 0 THEN 'Y' ELSE 'N' END::varchar,
+		d.SerialNumber, d.ShippedCount, d.FulfilledCount, d.ReversedCount
+	FROM SOShipmentDetails d JOIN ICItems i ON i.ItemID = d.ItemID WHERE d.ShipmentID = p_ShipmentID ORDER BY i.Item;
+$$;
+
+CREATE FUNCTION einfo_Sales_GetShipmentPackageList(p_ShipmentID int)
+RETURNS TABLE (ShipmentPackageID int, ShipmentURL varchar, PackageNumber varchar, TrackingNumber varchar, PackageDate timestamp,
+	DeliveryDate timestamp, Weight numeric) LANGUAGE sql AS $$
+	SELECT p.ShipmentPackageID, p.ShipmentURL, p.PackageNumber, p.TrackingNumber, p.PackageDate, p.DeliveryDate, p.Weight
+	FROM SOShipmentPackages p WHERE p.ShipmentID = p_ShipmentID ORDER BY p.ShipmentPackageID;
+$$;
+
+-- A new web quote (the order a customer submits) for the customer, billed and mailed to it, shipped to the ship-to,
+-- in the customer's currency; gives its id and number, and the customer's name and address.
+CREATE FUNCTION Web_CreateQuote(CustomerID int, BillToID int, Description varchar, PONumber varchar, MailToID int, ShipToID int,
+	ShipToATTN varchar, EMail varchar, INOUT QuoteID int, INOUT CustomerName varchar, INOUT CustomerAddress varchar,
+	INOUT CustomerCity varchar, INOUT CustomerState varchar, INOUT CustomerZip varchar, INOUT QuoteNumber varchar, ContactID int)
+LANGUAGE plpgsql AS $$
+BEGIN
+	INSERT INTO SOQuotes AS q (QuoteNumber, CustomerID, BillToID, MailToID, ShipToID, ContactID, Description, PONumber, ShipToAttn, EMail,
+		OriginationID, CurrencyID)
+	VALUES ('WQ' || lpad((SELECT c.ri_Counter FROM Co_GetCounter('SOQuotes', 'QuoteNumber', 0) c)::text, 6, '0'), $1, $2, $5, $6, $16,
+		$3, $4, $7, $8, 1, einfo_Sales_CustomerCurrencyID($1))
+	RETURNING q.QuoteID, q.QuoteNumber INTO QuoteID, QuoteNumber;
+	SELECT c.CustomerName, c.Address, c.City, c.State, c.Zip INTO CustomerName, CustomerAddress, CustomerCity, CustomerState, CustomerZip
+	FROM ARCustomers c WHERE c.CustomerID = $1;
+END
+$$;
+
+CREATE FUNCTION WebQuote_AddDetailLine(QuoteID int, CustomerID int, DetailID int, ItemID int, Quantity int, Price float,
+	EquipmentID int, ContractID int, LineNumber varchar, TaxFlag int, TaxFlagID int) RETURNS void LANGUAGE sql AS $$
+	INSERT INTO SOQuoteDetails (QuoteID, DetailID, LineNumber, ItemID, Quantity, Price, EquipmentID, ContractID, TaxFlag, TaxFlagID)
+	VALUES ($1, $3, $9, $4, $5, $6, NULLIF($7, 0), NULLIF($8, 0), $10, $11);
+$$;
+
 
 ------------------------------------------------------------------------------------------------------------------
 -- Mobile pages (MobileController; issue 14)
@@ -634,3 +1487,30 @@ $$;
 ------------------------------------------------------------------------------------------------------------------
 -- Dealer settings (DealerSettingsController; issue 15)
 ------------------------------------------------------------------------------------------------------------------
+-- e-info's option set (Config\e-info) that the settings page shows and saves (it saves only the options that
+-- exist, apart from the QR, mobile, meter and branding ones it adds): created with its defaults, a value already
+-- set is kept. Flags are I4 1/0.
+DO $$
+DECLARE
+	o text[];
+BEGIN
+	FOREACH o SLICE 1 IN ARRAY ARRAY[
+		['EMailServerName', 'S', ''], ['EMailServerPort', 'S', '25'], ['EMailServerSMTPAuthUser', 'S', ''],
+		['EMailServerSMTPAuthPassword', 'S', ''], ['EMailServerUsesSMTPAuth', 'I4', '0'], ['EMailServerUsesSPA', 'I4', '0'],
+		['EMailServerUsesSSL', 'I4', '0'], ['SignupEnabled', 'I4', '0'], ['DisableImmediateSignup', 'I4', '0'],
+		['NotifyAllSignups', 'I4', '0'], ['SignupNotifyEmail', 'S', ''], ['AR_InvoiceDetailsShow', 'I4', '0'],
+		['DisableClientValidation', 'I4', '0'], ['DisableCreditCardFunctions', 'I4', '0'],
+		['DoNotEnforceContactIdentity', 'I4', '0'], ['FormatPhoneNumbers', 'I4', '0'], ['EQ_HideLocationRemarks', 'I4', '0'],
+		['EQ_ShowEquipmentMove', 'I4', '0'], ['SC_CallsClearedShow', 'I4', '0'], ['SC_CallsInvoicedShow', 'I4', '0'],
+		['SC_CallsLaborShow', 'I4', '0'], ['SC_CallsRemarksOnLaborShow', 'I4', '0'], ['SC_CallsMaterialsShow', 'I4', '0'],
+		['SC_CallsOnHoldShow', 'I4', '0'], ['SC_CallsProblemShow', 'I4', '0'], ['SC_CallsRepairShow', 'I4', '0'],
+		['SC_CallsResponseHoursShow', 'I4', '0'], ['EnableLanguageSwitching', 'I4', '0'], ['DefaultLanguage', 'S', 'English (en-US)'],
+		['OnHoldCodeShown', 'S', ''], ['SaleOrdersAllowedShow', 'S', ''], ['SaleOrdersAllowWarnings', 'I4', '0'],
+		['ReturnAddressEmail', 'S', ''], ['SalesOrderNotifyEmail', 'S', ''], ['ServiceCallNotifyEmail', 'S', ''],
+		['SiteAdminEmail', 'S', ''], ['AllowMasterModeSalesOrderCreation', 'I4', '0']] LOOP
+		IF (SELECT g.rs_Type FROM Co_GetRegValue(0, 'Config\e-info', o[1], NULL, NULL) g) IS NULL THEN
+			PERFORM Co_SetRegValue('einfo', 0, 'Config\e-info', o[1], o[2], o[3]);
+		END IF;
+	END LOOP;
+END
+$$;
