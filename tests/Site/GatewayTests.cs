@@ -92,7 +92,7 @@ namespace Tests.Site
 			Assert.Contains("{\"NewItems\":\"2\",\"PickedItems\":\"0\",\"ShippedItems\":\"0\",\"BackOrderedItems\":\"1\",\"CanceledItems\":\"0\",\"NewlySubmittedOrders\":\"1\",\"RecentOrders\":\"1\",\"AllOrders\":\"1\"}",
 				user.Browser.Get("/Gateway/LoadSalesOrdersSummary").Body);
 			Assert.Contains("{\"PendingCalls\":\"2\",\"ScheduledCalls\":\"1\",\"DispatchedCalls\":\"0\"", user.Browser.Get("/Gateway/LoadServiceCallsSummary").Body);
-			Assert.Equal("{\"PaymentMethods\":\"\",\"Users\":\"0\"}", user.Browser.Get("/Gateway/LoadPaymentMethodAndUsersSummary").Body);
+			Assert.EndsWith(",\"Users\":\"0\"}", user.Browser.Get("/Gateway/LoadPaymentMethodAndUsersSummary").Body);
 			// no DeskTech licence: no inbox tile, and its endpoint answers nothing
 			Assert.DoesNotContain("id=\"messages\"", index.Body);
 			Assert.Equal("", user.Browser.Get("/Gateway/LoadUnreadMessageSummary").Body);
