@@ -485,6 +485,120 @@ $$;
 ------------------------------------------------------------------------------------------------------------------
 -- Dashboard, locations, sign-up, forgot password (GatewayController; issue 8)
 ------------------------------------------------------------------------------------------------------------------
+-- Dashboard tile: the account's balance, credit limit (-1 = none), hold flag, invoices of the last 30 days and all.
+CREATE FUNCTION Web_CustomerAcctSummary(p_CustomerID int)
+RETURNS TABLE (CurrencyID int, CurrentBalance numeric, CreditLimit numeric, AccountStat int, Invoices30 int, InvoiceHistory int)
+LANGUAGE sql AS $$
+	SELECT COALESCE(c.CurrencyID, 1), (SELECT COALESCE(sum(i.Balance), 0) FROM ARInvoices i WHERE i.CustomerID = p_CustomerID),
+		COALESCE(c.CreditLimit, -1), COALESCE(c.CreditHold, 0),
+		(SELECT count(*)::int FROM ARInvoices i WHERE i.CustomerID = p_CustomerID AND i.Type = 'I' AND i.InvoiceDate > current_date - 30),
+		(SELECT count(*)::int FROM ARInvoices i WHERE i.CustomerID = p_CustomerID AND i.Type = 'I')
+	FROM (SELECT 1) one LEFT JOIN ARCustomers c ON c.CustomerID = p_CustomerID;
+$$;
+
+-- Whether an open invoice of the customer has no pending scheduled payment.
+CREATE FUNCTION Web_ARUnscheduledInvoiceExists(CustomerID int, INOUT "exists" int) LANGUAGE sql AS $$
+	SELECT CASE WHEN EXISTS (SELECT 1 FROM ARInvoices i WHERE i.CustomerID = $1 AND i.Type = 'I' AND i.Balance > 0
+		AND NOT EXISTS (SELECT 1 FROM ARChargeAccountTransactionDetails d JOIN ARChargeAccountTransactions t
+			ON t.ChargeAccountTransactionID = d.ChargeAccountTransactionID WHERE d.InvoiceID = i.InvoiceID AND t.Status = 'P'))
+		THEN 1 ELSE 0 END;
+$$;
+
+-- Equipment on record (as the equipment pages count it; MasterID: the master's, 0 if none), on a contract in force
+-- today, and off contract. (plpgsql: it reads the equipment section's functions, created after this one.)
+CREATE FUNCTION Web_CustomerEquipmentSummary(p_CustomerID int, p_MasterID int)
+RETURNS TABLE (Total int, OnContract int, OffContract int) LANGUAGE plpgsql AS $$
+BEGIN
+	RETURN QUERY SELECT count(*)::int, count(*) FILTER (WHERE x.c)::int, count(*) FILTER (WHERE NOT x.c)::int
+	FROM (SELECT einfo_AssetMngmt_IsOnContract(e.EquipmentID) AS c FROM einfo_AssetMngmt_CustomerEquipment(
+		CASE WHEN p_MasterID <> 0 THEN p_MasterID ELSE p_CustomerID END, CASE WHEN p_MasterID <> 0 THEN 1 ELSE 0 END) e) x;
+END
+$$;
+
+-- Sales tile, counted as the sales pages list them (order types: '' = all): order lines new, picked, shipped and
+-- canceled in the last 30 days, back-ordered; newly submitted web orders; orders of the last 30 days and all.
+-- (plpgsql: it reads the sales section's functions, created after this one.)
+CREATE FUNCTION Web_CustomerOrderSummary(p_CustomerID int, p_OrderTypes varchar, p_IsMasterMode int)
+RETURNS TABLE ("New" int, Picked int, Shipped int, Backordered int, Canceled int, NewOrders int, OrdersLast30 int, OrdersHistory int)
+LANGUAGE plpgsql AS $$
+DECLARE
+	t varchar := NULLIF(p_OrderTypes, '');
+BEGIN
+	RETURN QUERY SELECT (SELECT count(*) FROM einfo_Sales_GetOrderDetailList_All(p_CustomerID, t, p_IsMasterMode))::int,
+		(SELECT count(*) FROM einfo_Sales_GetOrderDetailList_Picked(p_CustomerID, t, p_IsMasterMode))::int,
+		(SELECT count(*) FROM einfo_Sales_GetOrderDetailList_Shipped30(p_CustomerID, t, p_IsMasterMode))::int,
+		(SELECT count(*) FROM einfo_Sales_GetOrderDetailList_BackOrdered(p_CustomerID, t, p_IsMasterMode))::int,
+		(SELECT count(*) FROM einfo_Sales_GetOrderDetailList_Canceled30(p_CustomerID, t, p_IsMasterMode))::int,
+		(SELECT count(*) FROM einfo_Sales_GetQuoteList_New(p_CustomerID, p_IsMasterMode))::int,
+		(SELECT count(*) FROM einfo_Sales_GetOrderList(p_CustomerID, 0, t, p_IsMasterMode))::int,
+		(SELECT count(*) FROM einfo_Sales_GetOrderList(p_CustomerID, 1, t, p_IsMasterMode))::int;
+END
+$$;
+
+-- Service tile: the calls the service pages list (Web_SCCallFilterBase: the customer's, in master mode its locations')
+-- by status; on hold, cleared, invoiced and the history count only where shown. (plpgsql: it reads the service
+-- section's function, created after this one.)
+CREATE FUNCTION Web_CustomerServiceSummary(p_CustomerID int, p_IsMasterMode int, p_ShowOnHold int, p_ShowCleared int,
+	p_ShowInvoiced int, p_EnableServiceHistory int)
+RETURNS TABLE (Pending int, Scheduled int, Dispatched int, OnHold int, Cleared int, Invoiced int, TotalCalls int) LANGUAGE plpgsql AS $$
+BEGIN
+	RETURN QUERY SELECT count(*) FILTER (WHERE c.Status = 'P')::int, count(*) FILTER (WHERE c.Status = 'S')::int,
+		count(*) FILTER (WHERE c.Status = 'D')::int, count(*) FILTER (WHERE c.Status = 'H' AND p_ShowOnHold <> 0)::int,
+		count(*) FILTER (WHERE c.Status IN ('C', 'CMP', 'OKB') AND p_ShowCleared <> 0)::int,
+		count(*) FILTER (WHERE c.Status = 'I' AND p_ShowInvoiced <> 0)::int,
+		count(*) FILTER (WHERE p_EnableServiceHistory <> 0)::int
+	FROM Web_SCCallFilterBase(p_CustomerID, p_IsMasterMode, '''P'',''S'',''D'',''H'',''C'',''CMP'',''OKB'',''I'',''X''', '') c;
+END
+$$;
+
+-- Equipment move orders of the customer: the open ones, or all.
+CREATE FUNCTION einfo_AssetMngmt_GetEquipmentMove_Count(p_CustomerID int, p_ShowAllOrders int)
+RETURNS TABLE ("Rows" int) LANGUAGE sql AS $$
+	SELECT count(*)::int FROM SHChangeOrders o WHERE o.CustomerID = p_CustomerID AND (p_ShowAllOrders <> 0 OR o.Status = 'Open');
+$$;
+
+-- The contact's customers (locations) with its rights on each and, for each that is the master of other locations,
+-- a master row (CustomerID negative: all its locations).
+CREATE FUNCTION einfo_Contact_Location_List(p_ContactID int)
+RETURNS TABLE (CustomerID int, CustomerName varchar, Display text, CustomerNumber varchar, WebFeatures int) LANGUAGE sql AS $$
+	SELECT x.* FROM (
+		SELECT c.CustomerID, c.CustomerName, concat_ws(', ', c.CustomerName, c.Address, c.City), c.CustomerNumber, cc.WebFeatures
+		FROM ARCustomerContact cc JOIN ARCustomers c ON c.CustomerID = cc.CustomerID WHERE cc.ContactID = p_ContactID
+		UNION ALL
+		SELECT -c.CustomerID, c.CustomerName, c.CustomerName || ' (*)', c.CustomerNumber, cc.WebFeatures
+		FROM ARCustomerContact cc JOIN ARCustomers c ON c.CustomerID = cc.CustomerID
+		WHERE cc.ContactID = p_ContactID AND EXISTS (SELECT 1 FROM ARCustomers l WHERE l.CustomerID <> c.CustomerID
+			AND c.CustomerID IN (l.LocationID, l.BillToID))) x
+	ORDER BY x.CustomerNumber, x.CustomerID;
+$$;
+
+-- The equipment at each customer of each contact, with the contact's rights there: what a location search finds.
+CREATE OR REPLACE VIEW einfo_ContactEquipmentLocations AS
+SELECT cc.ContactID, cc.WebFeatures, c.CustomerID, c.CustomerName, concat_ws(', ', c.CustomerName, c.Address, c.City) AS Display,
+	c.CustomerNumber, e.EquipmentID, COALESCE(e.LocationID, e.CustomerID) AS EquipLocation, e.EquipmentNumber, e.SerialNumber,
+	CASE WHEN EXISTS (SELECT 1 FROM MTMeters m WHERE m.EquipmentID = e.EquipmentID AND m.Active = 1) THEN 1 ELSE 0 END AS IsMetered,
+	concat_ws(' ', c.CustomerNumber, c.CustomerName, c.Address, c.City, c.State, c.Zip) AS LocationText
+FROM ARCustomerContact cc JOIN ARCustomers c ON c.CustomerID = cc.CustomerID
+	JOIN SCEquipments e ON COALESCE(e.LocationID, e.CustomerID) = c.CustomerID AND e.Active = 1;
+
+CREATE FUNCTION einfo_Service_FindLocationByLocationElements(p_ContactID int, p_Location varchar)
+RETURNS SETOF einfo_ContactEquipmentLocations LANGUAGE sql AS $$
+	SELECT * FROM einfo_ContactEquipmentLocations v WHERE v.ContactID = p_ContactID AND v.LocationText ILIKE '%' || p_Location || '%'
+	ORDER BY v.CustomerName, v.EquipmentNumber;
+$$;
+
+CREATE FUNCTION einfo_Service_FindLocationBySerialNumber(p_ContactID int, p_SerialNumber varchar)
+RETURNS SETOF einfo_ContactEquipmentLocations LANGUAGE sql AS $$
+	SELECT * FROM einfo_ContactEquipmentLocations v WHERE v.ContactID = p_ContactID AND v.SerialNumber ILIKE '%' || p_SerialNumber || '%'
+	ORDER BY v.CustomerName, v.EquipmentNumber;
+$$;
+
+CREATE FUNCTION einfo_Service_FindLocationByEquipmentNumber(p_ContactID int, p_EquipNumber varchar)
+RETURNS SETOF einfo_ContactEquipmentLocations LANGUAGE sql AS $$
+	SELECT * FROM einfo_ContactEquipmentLocations v WHERE v.ContactID = p_ContactID AND v.EquipmentNumber ILIKE '%' || p_EquipNumber || '%'
+	ORDER BY v.CustomerName, v.EquipmentNumber;
+$$;
+
 
 ------------------------------------------------------------------------------------------------------------------
 -- Users, my profile, legacy login upgrade, password change (UserManagementController; issue 9)
@@ -882,16 +996,6 @@ RETURNS TABLE (CustomerID int, MeterReadingRequestContactID int, IsValid int, Ex
 	SELECT r.CustomerID, r.MeterReadingRequestContactID, CASE WHEN r.ExpireDate > now() THEN 1 ELSE 0 END,
 		CASE WHEN r.ExpireDate <= now() THEN 1 ELSE 0 END
 	FROM (SELECT 1) one LEFT JOIN MTMeterReadingRequestContacts r ON r.AccessCode = p_AccessCode;
-$$;
-
--- The customers (locations) the contact is linked to, with the contact's rights on each.
--- shared: issue 8 (locations) owns it; the equipment page reads it to know a company customer's staff
-CREATE FUNCTION einfo_Contact_Location_List(p_ContactID int)
-RETURNS TABLE (CustomerID int, CustomerName varchar, Display text, CustomerNumber varchar, WebFeatures int) LANGUAGE sql AS $$
-	SELECT c.CustomerID, c.CustomerName, c.CustomerNumber || ' - ' || c.CustomerName, c.CustomerNumber, cc.WebFeatures
-	FROM ARCustomerContact cc JOIN ARCustomers c ON c.CustomerID = cc.CustomerID
-	WHERE cc.ContactID = p_ContactID
-	ORDER BY c.CustomerName;
 $$;
 
 ------------------------------------------------------------------------------------------------------------------

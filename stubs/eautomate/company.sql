@@ -220,6 +220,14 @@ INSERT INTO CoCurrencies (CurrencyID, Currency, Symbol) VALUES (1, 'USD', '$') O
 ------------------------------------------------------------------------------------------------------------------
 -- Dashboard, locations, sign-up, forgot password (GatewayController; issue 8)
 ------------------------------------------------------------------------------------------------------------------
+-- A location's master customer: in master mode a contact of the master sees all its locations (the sales pages take
+-- BillToID for it, through ARCustomersRelated).
+ALTER TABLE ARCustomers ADD COLUMN IF NOT EXISTS LocationID int;
+
+-- The account's credit limit (NULL = no limit) and credit hold (its currency: CurrencyID, issue 10's and 13's).
+-- shared: owned by issue 10
+ALTER TABLE ARCustomers ADD COLUMN IF NOT EXISTS CreditLimit numeric(19,4);
+ALTER TABLE ARCustomers ADD COLUMN IF NOT EXISTS CreditHold int NOT NULL DEFAULT 0;
 
 ------------------------------------------------------------------------------------------------------------------
 -- Users, my profile, legacy login upgrade, password change (UserManagementController; issue 9)
