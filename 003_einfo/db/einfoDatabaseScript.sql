@@ -568,7 +568,7 @@ RETURNS TABLE (CustomerID int, CustomerName varchar, Display text, CustomerNumbe
 		SELECT -c.CustomerID, c.CustomerName, c.CustomerName || ' (*)', c.CustomerNumber, cc.WebFeatures
 		FROM ARCustomerContact cc JOIN ARCustomers c ON c.CustomerID = cc.CustomerID
 		WHERE cc.ContactID = p_ContactID AND EXISTS (SELECT 1 FROM ARCustomers l WHERE l.CustomerID <> c.CustomerID
-			AND c.CustomerID IN (l.LocationID, l.BillToID))) x
+			AND c.CustomerID = l.LocationID)) x
 	ORDER BY x.CustomerNumber, x.CustomerID;
 $$;
 

@@ -220,8 +220,8 @@ INSERT INTO CoCurrencies (CurrencyID, Currency, Symbol) VALUES (1, 'USD', '$') O
 ------------------------------------------------------------------------------------------------------------------
 -- Dashboard, locations, sign-up, forgot password (GatewayController; issue 8)
 ------------------------------------------------------------------------------------------------------------------
--- A location's master customer: in master mode a contact of the master sees all its locations (the sales pages take
--- BillToID for it, through ARCustomersRelated).
+-- A location's master customer: in master mode a contact of the master sees all its locations (the sales pages
+-- through ARCustomersRelated).
 ALTER TABLE ARCustomers ADD COLUMN IF NOT EXISTS LocationID int;
 
 -- The account's credit limit (NULL = no limit) and credit hold (its currency: CurrencyID, issue 10's and 13's).
@@ -788,10 +788,10 @@ ALTER TABLE ARCustomers ADD COLUMN IF NOT EXISTS BillToID int, ADD COLUMN IF NOT
 -- shared: owned by issue 10 (the order an invoice bills)
 ALTER TABLE ARInvoices ADD COLUMN IF NOT EXISTS SOID int, ADD COLUMN IF NOT EXISTS CurrencyID int;
 
--- The customer and, in master mode, the locations that bill to it (one column, CustomerID).
+-- The customer and, in master mode, its locations (ARCustomers.LocationID; one column, CustomerID).
 CREATE FUNCTION ARCustomersRelated(vi_CustomerID int, vb_IsMasterMode int) RETURNS TABLE (CustomerID int) LANGUAGE sql AS $$
 	SELECT c.CustomerID FROM ARCustomers c
-	WHERE c.CustomerID = vi_CustomerID OR (vb_IsMasterMode = 1 AND c.BillToID = vi_CustomerID);
+	WHERE c.CustomerID = vi_CustomerID OR (vb_IsMasterMode = 1 AND c.LocationID = vi_CustomerID);
 $$;
 
 -- Items, their categories, the supplies that go with a model, and price breaks (customer-specific or for all,

@@ -256,7 +256,7 @@ namespace Tests.Site
 		{
 			SignedIn s = new SignedIn(2);
 			Allowed(s);
-			int iLocationID = Id("INSERT INTO ARCustomers (CustomerNumber, CustomerName, BillToID) VALUES ('L-3', 'Acme Annex', " + s.CustomerID + ") RETURNING CustomerID");
+			int iLocationID = Id("INSERT INTO ARCustomers (CustomerNumber, CustomerName, BillToID, LocationID) VALUES ('L-3', 'Acme Annex', " + s.CustomerID + ", " + s.CustomerID + ") RETURNING CustomerID");
 			string sAnnexOrder = Portal.Unique("SO");
 			Sql("UPDATE SOOrders SET BillToID = " + s.CustomerID + " WHERE SOID = " + Order(iLocationID, sAnnexOrder, 1, Item(Portal.Unique("PAPER"), 3)));
 			Assert.DoesNotContain(sAnnexOrder, s.Browser.Get("/Sales/SalesOrders?Mode=3").Body);
