@@ -458,10 +458,10 @@ BEGIN
 	OPEN docs FOR
 		SELECT i.InvoiceID, 0 AS DocQInvoiceType, i.InvoiceNumber AS DocNo, i.Type, i.InvoiceDate AS DocDate,
 			i.DueDate AS DocDueDate, i.PONumber AS ExtRef, current_date - i.DueDate AS Age, i.Balance AS DocBalance,
-			p.ChargeAccountTransactionID AS PaymentID, CASE WHEN p.ChargeAccountTransactionID IS NULL THEN 0 ELSE 1 END AS Scheduled,
+			p.ChargeAccountTransactionID AS PaymentID, CASE WHEN p.ChargeAccountID IS NULL THEN 0 ELSE 1 END AS Scheduled,
 			p.ScheduledDate AS PaymentDate
 		FROM ARInvoices i LEFT JOIN LATERAL (
-			SELECT t.ChargeAccountTransactionID, t.ScheduledDate FROM ARChargeAccountTransactions t
+			SELECT t.ChargeAccountTransactionID, t.ChargeAccountID, t.ScheduledDate FROM ARChargeAccountTransactions t
 				JOIN ARChargeAccountTransactionDetails d ON d.ChargeAccountTransactionID = t.ChargeAccountTransactionID
 			WHERE d.InvoiceID = i.InvoiceID AND t.Status = 'P' ORDER BY t.ScheduledDate LIMIT 1) p ON true
 		WHERE i.CustomerID = cust AND i.Balance <> 0
@@ -485,6 +485,120 @@ $$;
 ------------------------------------------------------------------------------------------------------------------
 -- Dashboard, locations, sign-up, forgot password (GatewayController; issue 8)
 ------------------------------------------------------------------------------------------------------------------
+-- Dashboard tile: the account's balance, credit limit (-1 = none), hold flag, invoices of the last 30 days and all.
+CREATE FUNCTION Web_CustomerAcctSummary(p_CustomerID int)
+RETURNS TABLE (CurrencyID int, CurrentBalance numeric, CreditLimit numeric, AccountStat int, Invoices30 int, InvoiceHistory int)
+LANGUAGE sql AS $$
+	SELECT COALESCE(c.CurrencyID, 1), (SELECT COALESCE(sum(i.Balance), 0) FROM ARInvoices i WHERE i.CustomerID = p_CustomerID),
+		COALESCE(c.CreditLimit, -1), COALESCE(c.CreditHold, 0),
+		(SELECT count(*)::int FROM ARInvoices i WHERE i.CustomerID = p_CustomerID AND i.Type = 'I' AND i.InvoiceDate > current_date - 30),
+		(SELECT count(*)::int FROM ARInvoices i WHERE i.CustomerID = p_CustomerID AND i.Type = 'I')
+	FROM (SELECT 1) one LEFT JOIN ARCustomers c ON c.CustomerID = p_CustomerID;
+$$;
+
+-- Whether an open invoice of the customer has no pending scheduled payment.
+CREATE FUNCTION Web_ARUnscheduledInvoiceExists(CustomerID int, INOUT "exists" int) LANGUAGE sql AS $$
+	SELECT CASE WHEN EXISTS (SELECT 1 FROM ARInvoices i WHERE i.CustomerID = $1 AND i.Type = 'I' AND i.Balance > 0
+		AND NOT EXISTS (SELECT 1 FROM ARChargeAccountTransactionDetails d JOIN ARChargeAccountTransactions t
+			ON t.ChargeAccountTransactionID = d.ChargeAccountTransactionID WHERE d.InvoiceID = i.InvoiceID AND t.Status = 'P'))
+		THEN 1 ELSE 0 END;
+$$;
+
+-- Equipment on record (as the equipment pages count it; MasterID: the master's, 0 if none), on a contract in force
+-- today, and off contract. (plpgsql: it reads the equipment section's functions, created after this one.)
+CREATE FUNCTION Web_CustomerEquipmentSummary(p_CustomerID int, p_MasterID int)
+RETURNS TABLE (Total int, OnContract int, OffContract int) LANGUAGE plpgsql AS $$
+BEGIN
+	RETURN QUERY SELECT count(*)::int, count(*) FILTER (WHERE x.c)::int, count(*) FILTER (WHERE NOT x.c)::int
+	FROM (SELECT einfo_AssetMngmt_IsOnContract(e.EquipmentID) AS c FROM einfo_AssetMngmt_CustomerEquipment(
+		CASE WHEN p_MasterID <> 0 THEN p_MasterID ELSE p_CustomerID END, CASE WHEN p_MasterID <> 0 THEN 1 ELSE 0 END) e) x;
+END
+$$;
+
+-- Sales tile, counted as the sales pages list them (order types: '' = all): order lines new, picked, shipped and
+-- canceled in the last 30 days, back-ordered; newly submitted web orders; orders of the last 30 days and all.
+-- (plpgsql: it reads the sales section's functions, created after this one.)
+CREATE FUNCTION Web_CustomerOrderSummary(p_CustomerID int, p_OrderTypes varchar, p_IsMasterMode int)
+RETURNS TABLE ("New" int, Picked int, Shipped int, Backordered int, Canceled int, NewOrders int, OrdersLast30 int, OrdersHistory int)
+LANGUAGE plpgsql AS $$
+DECLARE
+	t varchar := NULLIF(p_OrderTypes, '');
+BEGIN
+	RETURN QUERY SELECT (SELECT count(*) FROM einfo_Sales_GetOrderDetailList_All(p_CustomerID, t, p_IsMasterMode))::int,
+		(SELECT count(*) FROM einfo_Sales_GetOrderDetailList_Picked(p_CustomerID, t, p_IsMasterMode))::int,
+		(SELECT count(*) FROM einfo_Sales_GetOrderDetailList_Shipped30(p_CustomerID, t, p_IsMasterMode))::int,
+		(SELECT count(*) FROM einfo_Sales_GetOrderDetailList_BackOrdered(p_CustomerID, t, p_IsMasterMode))::int,
+		(SELECT count(*) FROM einfo_Sales_GetOrderDetailList_Canceled30(p_CustomerID, t, p_IsMasterMode))::int,
+		(SELECT count(*) FROM einfo_Sales_GetQuoteList_New(p_CustomerID, p_IsMasterMode))::int,
+		(SELECT count(*) FROM einfo_Sales_GetOrderList(p_CustomerID, 0, t, p_IsMasterMode))::int,
+		(SELECT count(*) FROM einfo_Sales_GetOrderList(p_CustomerID, 1, t, p_IsMasterMode))::int;
+END
+$$;
+
+-- Service tile: the calls the service pages list (Web_SCCallFilterBase: the customer's, in master mode its locations')
+-- by status; on hold, cleared, invoiced and the history count only where shown. (plpgsql: it reads the service
+-- section's function, created after this one.)
+CREATE FUNCTION Web_CustomerServiceSummary(p_CustomerID int, p_IsMasterMode int, p_ShowOnHold int, p_ShowCleared int,
+	p_ShowInvoiced int, p_EnableServiceHistory int)
+RETURNS TABLE (Pending int, Scheduled int, Dispatched int, OnHold int, Cleared int, Invoiced int, TotalCalls int) LANGUAGE plpgsql AS $$
+BEGIN
+	RETURN QUERY SELECT count(*) FILTER (WHERE c.Status = 'P')::int, count(*) FILTER (WHERE c.Status = 'S')::int,
+		count(*) FILTER (WHERE c.Status = 'D')::int, count(*) FILTER (WHERE c.Status = 'H' AND p_ShowOnHold <> 0)::int,
+		count(*) FILTER (WHERE c.Status IN ('C', 'CMP', 'OKB') AND p_ShowCleared <> 0)::int,
+		count(*) FILTER (WHERE c.Status = 'I' AND p_ShowInvoiced <> 0)::int,
+		count(*) FILTER (WHERE p_EnableServiceHistory <> 0)::int
+	FROM Web_SCCallFilterBase(p_CustomerID, p_IsMasterMode, '''P'',''S'',''D'',''H'',''C'',''CMP'',''OKB'',''I'',''X''', '') c;
+END
+$$;
+
+-- Equipment move orders of the customer: the open ones, or all.
+CREATE FUNCTION einfo_AssetMngmt_GetEquipmentMove_Count(p_CustomerID int, p_ShowAllOrders int)
+RETURNS TABLE ("Rows" int) LANGUAGE sql AS $$
+	SELECT count(*)::int FROM SHChangeOrders o WHERE o.CustomerID = p_CustomerID AND (p_ShowAllOrders <> 0 OR o.Status = 'Open');
+$$;
+
+-- The contact's customers (locations) with its rights on each and, for each that is the master of other locations,
+-- a master row (CustomerID negative: all its locations).
+CREATE FUNCTION einfo_Contact_Location_List(p_ContactID int)
+RETURNS TABLE (CustomerID int, CustomerName varchar, Display text, CustomerNumber varchar, WebFeatures int) LANGUAGE sql AS $$
+	SELECT x.* FROM (
+		SELECT c.CustomerID, c.CustomerName, concat_ws(', ', c.CustomerName, c.Address, c.City), c.CustomerNumber, cc.WebFeatures
+		FROM ARCustomerContact cc JOIN ARCustomers c ON c.CustomerID = cc.CustomerID WHERE cc.ContactID = p_ContactID
+		UNION ALL
+		SELECT -c.CustomerID, c.CustomerName, c.CustomerName || ' (*)', c.CustomerNumber, cc.WebFeatures
+		FROM ARCustomerContact cc JOIN ARCustomers c ON c.CustomerID = cc.CustomerID
+		WHERE cc.ContactID = p_ContactID AND EXISTS (SELECT 1 FROM ARCustomers l WHERE l.CustomerID <> c.CustomerID
+			AND c.CustomerID = l.LocationID)) x
+	ORDER BY x.CustomerNumber, x.CustomerID;
+$$;
+
+-- The equipment at each customer of each contact, with the contact's rights there: what a location search finds.
+CREATE OR REPLACE VIEW einfo_ContactEquipmentLocations AS
+SELECT cc.ContactID, cc.WebFeatures, c.CustomerID, c.CustomerName, concat_ws(', ', c.CustomerName, c.Address, c.City) AS Display,
+	c.CustomerNumber, e.EquipmentID, COALESCE(e.LocationID, e.CustomerID) AS EquipLocation, e.EquipmentNumber, e.SerialNumber,
+	CASE WHEN EXISTS (SELECT 1 FROM MTMeters m WHERE m.EquipmentID = e.EquipmentID AND m.Active = 1) THEN 1 ELSE 0 END AS IsMetered,
+	concat_ws(' ', c.CustomerNumber, c.CustomerName, c.Address, c.City, c.State, c.Zip) AS LocationText
+FROM ARCustomerContact cc JOIN ARCustomers c ON c.CustomerID = cc.CustomerID
+	JOIN SCEquipments e ON COALESCE(e.LocationID, e.CustomerID) = c.CustomerID AND e.Active = 1;
+
+CREATE FUNCTION einfo_Service_FindLocationByLocationElements(p_ContactID int, p_Location varchar)
+RETURNS SETOF einfo_ContactEquipmentLocations LANGUAGE sql AS $$
+	SELECT * FROM einfo_ContactEquipmentLocations v WHERE v.ContactID = p_ContactID AND v.LocationText ILIKE '%' || p_Location || '%'
+	ORDER BY v.CustomerName, v.EquipmentNumber;
+$$;
+
+CREATE FUNCTION einfo_Service_FindLocationBySerialNumber(p_ContactID int, p_SerialNumber varchar)
+RETURNS SETOF einfo_ContactEquipmentLocations LANGUAGE sql AS $$
+	SELECT * FROM einfo_ContactEquipmentLocations v WHERE v.ContactID = p_ContactID AND v.SerialNumber ILIKE '%' || p_SerialNumber || '%'
+	ORDER BY v.CustomerName, v.EquipmentNumber;
+$$;
+
+CREATE FUNCTION einfo_Service_FindLocationByEquipmentNumber(p_ContactID int, p_EquipNumber varchar)
+RETURNS SETOF einfo_ContactEquipmentLocations LANGUAGE sql AS $$
+	SELECT * FROM einfo_ContactEquipmentLocations v WHERE v.ContactID = p_ContactID AND v.EquipmentNumber ILIKE '%' || p_EquipNumber || '%'
+	ORDER BY v.CustomerName, v.EquipmentNumber;
+$$;
+
 
 ------------------------------------------------------------------------------------------------------------------
 -- Users, my profile, legacy login upgrade, password change (UserManagementController; issue 9)
@@ -525,6 +639,127 @@ $$;
 ------------------------------------------------------------------------------------------------------------------
 -- Invoices, account history and aging, payments, payment methods (AccountController; issue 10)
 ------------------------------------------------------------------------------------------------------------------
+-- Invoice copies that customers asked to be e-mailed; e-automate's agent task clsSendeInfoRequestedInvoices
+-- sends them and sets SentDate.
+CREATE TABLE IF NOT EXISTS WebInvoiceEmailRequests (
+	RequestID serial PRIMARY KEY,
+	DocQInvoiceTypeID int NOT NULL,
+	InvoiceID int NOT NULL REFERENCES ARInvoices (InvoiceID),
+	CustomerID int NOT NULL,
+	InvoiceNumber varchar(255),
+	EmailAddress varchar(255) NOT NULL,
+	RequestDate timestamp NOT NULL DEFAULT now(),
+	SentDate timestamp
+);
+
+-- The customers' invoices (the invoice-list row) with what is still due and the pending payment that covers each:
+-- Scheduled 1 for a payment scheduled with a saved method (the customer may change it), 0 for a card payment
+-- already authorized at the vault.
+CREATE OR REPLACE VIEW WebInvoiceList AS
+	SELECT i.CustomerID, i.InvoiceID, i.InvoiceNumber, i.Type AS TransactionType, 0 AS DocQInvoiceType, i.PONumber, i.InvoiceDate,
+		i.DueDate, i.InvoiceTotal::float8 AS InvoiceTotal, i.Balance::float8 AS Due,
+		CASE WHEN p.ChargeAccountID IS NULL THEN 0 ELSE 1 END AS Scheduled, p.ScheduledDate AS PaymentDate,
+		p.ChargeAccountTransactionID AS PaymentID
+	FROM ARInvoices i LEFT JOIN LATERAL (
+		SELECT t.ChargeAccountTransactionID, t.ChargeAccountID, t.ScheduledDate FROM ARChargeAccountTransactions t
+			JOIN ARChargeAccountTransactionDetails d ON d.ChargeAccountTransactionID = t.ChargeAccountTransactionID
+		WHERE d.InvoiceID = i.InvoiceID AND t.Status = 'P' ORDER BY t.ScheduledDate LIMIT 1) p ON true;
+
+-- All of them, or those dated in the last 30 days.
+CREATE FUNCTION einfo_Account_GetInvoiceList(p_CustomerID int, p_AllInvoices int) RETURNS SETOF WebInvoiceList LANGUAGE sql AS $$
+	SELECT * FROM WebInvoiceList r WHERE r.CustomerID = p_CustomerID AND (p_AllInvoices <> 0 OR r.InvoiceDate >= current_date - 30)
+	ORDER BY r.InvoiceDate DESC, r.InvoiceID DESC;
+$$;
+
+-- Those whose number or PO number is like the pattern.
+CREATE FUNCTION einfo_Account_GetInvoiceList_Find(p_CustomerID int, p_SearchText varchar) RETURNS SETOF WebInvoiceList LANGUAGE sql AS $$
+	SELECT * FROM WebInvoiceList r WHERE r.CustomerID = p_CustomerID AND (r.InvoiceNumber ILIKE p_SearchText OR r.PONumber ILIKE p_SearchText)
+	ORDER BY r.InvoiceDate DESC, r.InvoiceID DESC;
+$$;
+
+-- Those dated in [Year-Month-01, NextYear-NextMonth-01).
+CREATE FUNCTION einfo_Account_GetAccountHistoryListPurchase(p_CustomerID int, p_Year int, p_Month int, p_NextYear int, p_NextMonth int)
+RETURNS SETOF WebInvoiceList LANGUAGE sql AS $$
+	SELECT * FROM WebInvoiceList r WHERE r.CustomerID = p_CustomerID
+		AND r.InvoiceDate >= make_date(p_Year, p_Month, 1) AND r.InvoiceDate < make_date(p_NextYear, p_NextMonth, 1)
+	ORDER BY r.InvoiceDate, r.InvoiceID;
+$$;
+
+-- The customer's receipts dated in [Year-Month-01, NextYear-NextMonth-01).
+CREATE FUNCTION einfo_Account_GetAccountHistoryListPay(p_CustomerID int, p_Year int, p_Month int, p_NextYear int, p_NextMonth int)
+RETURNS TABLE (ReceiptID int, ReceiptNumber varchar, ReceiptDate date, Method varchar, ReceiptAmount float8) LANGUAGE sql AS $$
+	SELECT r.ReceiptID, r.ReceiptNumber, r.ReceiptDate, r.Method, r.Amount FROM ARReceipts r
+	WHERE r.CustomerID = p_CustomerID AND r.ReceiptDate >= make_date(p_Year, p_Month, 1) AND r.ReceiptDate < make_date(p_NextYear, p_NextMonth, 1)
+	ORDER BY r.ReceiptDate, r.ReceiptID;
+$$;
+
+-- Invoiced and received per calendar month, newest first.
+CREATE FUNCTION Web_AccountHistory(CustomerID int)
+RETURNS TABLE (Year int, Month int, Purchases float8, Payments float8) LANGUAGE sql AS $$
+	SELECT extract(year FROM m.d)::int, extract(month FROM m.d)::int, sum(m.Purchases), sum(m.Payments)
+	FROM (SELECT date_trunc('month', i.InvoiceDate) d, i.InvoiceTotal::float8 Purchases, 0::float8 Payments FROM ARInvoices i WHERE i.CustomerID = $1
+		UNION ALL SELECT date_trunc('month', r.ReceiptDate), 0, r.Amount FROM ARReceipts r WHERE r.CustomerID = $1) m
+	GROUP BY m.d ORDER BY m.d DESC;
+$$;
+
+-- One receipt of the customer: how it was paid, and by whom.
+CREATE FUNCTION einfo_Account_GetReceiptDetailHeader(p_CustomerID int, p_ReceiptID int)
+RETURNS TABLE (ReceiptNumber varchar, ReceiptDate date, Method varchar, CheckNumber varchar, CheckDate date, CardNumber varchar,
+	CardExpDate date, EFTReference varchar, CustomerName varchar, Address varchar, City varchar, State varchar, Zip varchar) LANGUAGE sql AS $$
+	SELECT r.ReceiptNumber, r.ReceiptDate, r.Method, r.CheckNumber, r.CheckDate, r.CardNumber, r.CardExpDate, r.EFTReference,
+		c.CustomerName, c.Address, c.City, c.State, c.Zip
+	FROM ARReceipts r JOIN ARCustomers c ON c.CustomerID = r.CustomerID
+	WHERE r.CustomerID = p_CustomerID AND r.ReceiptID = p_ReceiptID;
+$$;
+
+-- The invoices a receipt of the customer was applied to, with the amount applied and the invoice's currency
+-- (the third argument, 2, asks for a receipt's applications: the only kind the portal reads).
+CREATE FUNCTION Web_Invoice_Applications(p_CustomerID int, p_ReceiptID int, p_Kind int)
+RETURNS TABLE (TransactionID int, TransactionNumber varchar, PONumber varchar, Total float8, CurID_Trans int) LANGUAGE sql AS $$
+	SELECT i.InvoiceID, i.InvoiceNumber, i.PONumber, a.Amount, i.CurrencyID
+	FROM ARReceiptApplications a JOIN ARReceipts r ON r.ReceiptID = a.ReceiptID JOIN ARInvoices i ON i.InvoiceID = a.InvoiceID
+	WHERE r.CustomerID = p_CustomerID AND r.ReceiptID = p_ReceiptID
+	ORDER BY i.InvoiceNumber;
+$$;
+
+CREATE FUNCTION einfo_Account_GetReceiptDetailFooter(p_CustomerID int, p_ReceiptID int)
+RETURNS TABLE (ReceiptAmount float8, CurrencyID int) LANGUAGE sql AS $$
+	SELECT r.Amount, r.CurrencyID FROM ARReceipts r WHERE r.CustomerID = p_CustomerID AND r.ReceiptID = p_ReceiptID;
+$$;
+
+-- One invoice of the customer: dates, salesperson, PO, terms, bill-to (the customer) and ship-to.
+CREATE FUNCTION einfo_Account_GetInvoiceDetailHeader(p_CustomerID int, p_InvoiceID int)
+RETURNS TABLE (InvoiceNumber varchar, InvoiceDate date, PrefFullName varchar, PONumber varchar, Terms varchar,
+	TermDiscountRate float8, InvoiceDueDate date, TermDiscountDate date, CustomerNumber varchar, CustomerName varchar,
+	MailToAddress varchar, MailToCity varchar, MailToState varchar, MailToZip varchar, ShipToCustomerNumber varchar,
+	ShipToName varchar, ShipToAddress varchar, ShipToCity varchar, ShipToState varchar, ShipToZip varchar) LANGUAGE sql AS $$
+	SELECT i.InvoiceNumber, i.InvoiceDate, i.Salesperson, i.PONumber, i.Terms, i.TermDiscountRate, i.DueDate, i.TermDiscountDate,
+		c.CustomerNumber, c.CustomerName, c.Address, c.City, c.State, c.Zip,
+		s.CustomerNumber, s.CustomerName, s.Address, s.City, s.State, s.Zip
+	FROM ARInvoices i JOIN ARCustomers c ON c.CustomerID = i.CustomerID JOIN ARCustomers s ON s.CustomerID = COALESCE(i.ShipToID, i.CustomerID)
+	WHERE i.CustomerID = p_CustomerID AND i.InvoiceID = p_InvoiceID;
+$$;
+
+CREATE FUNCTION einfo_Account_GetInvoiceDetailFooter(p_CustomerID int, p_InvoiceID int)
+RETURNS TABLE (InvoiceDiscount float8, SubTotal float8, InvoiceTax float8, InvoiceFreight float8, InvoiceTotal float8, InvoiceDue float8) LANGUAGE sql AS $$
+	SELECT i.Discount, i.InvoiceTotal + i.Discount - i.Tax - i.Freight, i.Tax, i.Freight, i.InvoiceTotal, i.Balance
+	FROM ARInvoices i WHERE i.CustomerID = p_CustomerID AND i.InvoiceID = p_InvoiceID;
+$$;
+
+-- Queues a copy of one of the customer's invoices to be e-mailed to the address.
+CREATE FUNCTION einfo_Account_InvoiceSendEmail(p_DocQInvoiceTypeID int, p_InvoiceID int, p_CustomerID int, p_InvoiceNumber varchar,
+	p_EmailAddress varchar) RETURNS void LANGUAGE sql AS $$
+	INSERT INTO WebInvoiceEmailRequests (DocQInvoiceTypeID, InvoiceID, CustomerID, InvoiceNumber, EmailAddress)
+	SELECT p_DocQInvoiceTypeID, i.InvoiceID, i.CustomerID, p_InvoiceNumber, p_EmailAddress FROM ARInvoices i
+	WHERE i.InvoiceID = p_InvoiceID AND i.CustomerID = p_CustomerID AND trim(COALESCE(p_EmailAddress, '')) <> '';
+$$;
+
+-- One currency of the company (none when the id is not one of them).
+CREATE FUNCTION einfo_Profile_GetCurrencyData(p_CurrencyID int)
+RETURNS TABLE (CurrencyID int, Currency varchar, Symbol varchar, ExchangeRate float, MinorUnits int) LANGUAGE sql AS $$
+	SELECT c.CurrencyID, c.Currency, c.Symbol, c.ExchangeRate, c.MinorUnits FROM CoCurrencies c WHERE c.CurrencyID = p_CurrencyID;
+$$;
+
 
 ------------------------------------------------------------------------------------------------------------------
 -- Equipment, meters, move orders, QR labels (ServiceController equipment side; issue 11)
@@ -763,16 +998,6 @@ RETURNS TABLE (CustomerID int, MeterReadingRequestContactID int, IsValid int, Ex
 	FROM (SELECT 1) one LEFT JOIN MTMeterReadingRequestContacts r ON r.AccessCode = p_AccessCode;
 $$;
 
--- The customers (locations) the contact is linked to, with the contact's rights on each.
--- shared: issue 8 (locations) owns it; the equipment page reads it to know a company customer's staff
-CREATE FUNCTION einfo_Contact_Location_List(p_ContactID int)
-RETURNS TABLE (CustomerID int, CustomerName varchar, Display text, CustomerNumber varchar, WebFeatures int) LANGUAGE sql AS $$
-	SELECT c.CustomerID, c.CustomerName, c.CustomerNumber || ' - ' || c.CustomerName, c.CustomerNumber, cc.WebFeatures
-	FROM ARCustomerContact cc JOIN ARCustomers c ON c.CustomerID = cc.CustomerID
-	WHERE cc.ContactID = p_ContactID
-	ORDER BY c.CustomerName;
-$$;
-
 ------------------------------------------------------------------------------------------------------------------
 -- Service calls and the notifications inbox (ServiceController calls side, NotificationController; issue 12)
 ------------------------------------------------------------------------------------------------------------------
@@ -994,12 +1219,6 @@ $$;
 CREATE FUNCTION einfo_Sales_CustomerCurrencyID(p_CustomerID int) RETURNS int LANGUAGE sql AS $$
 	SELECT COALESCE((SELECT COALESCE(b.CurrencyID, c.CurrencyID) FROM ARCustomers c
 		LEFT JOIN ARCustomers b ON b.CustomerID = c.BillToID WHERE c.CustomerID = p_CustomerID), 1);
-$$;
-
--- shared: owned by issue 10
-CREATE FUNCTION einfo_Profile_GetCurrencyData(p_CurrencyID int)
-RETURNS TABLE (CurrencyID int, Currency varchar, Symbol varchar, ExchangeRate float, MinorUnits int) LANGUAGE sql AS $$
-	SELECT c.CurrencyID, c.Currency, c.Symbol, c.ExchangeRate, c.MinorUnits FROM CoCurrencies c WHERE c.CurrencyID = p_CurrencyID;
 $$;
 
 CREATE FUNCTION einfo_Profile_GetBillToCurrencyData(p_CustomerID int)
