@@ -7,26 +7,6 @@ using Xunit;
 
 namespace Tests.Site
 {
-	/// <summary>Settings of the running site (the registry behind its option cache), changed inside its domain.</summary>
-	public static class GatewaySettings
-	{
-		public static string Option(string sName, string sValue)
-		{
-			Portal.Begin();
-			try
-			{
-				string sOld = Globals.Configuration.GetOption(sName);
-				Globals.Configuration.SetOption(sName, sValue, false);
-				return sOld;
-			}
-			finally
-			{
-				HttpContext.Current = null;
-				Connection.CloseConnection();
-			}
-		}
-	}
-
 	public class GatewayTests
 	{
 		private static string Sql(string sSQL)
@@ -36,7 +16,7 @@ namespace Tests.Site
 
 		private static string Option(string sName, string sValue)
 		{
-			return (string)SiteHost.Call(typeof(GatewaySettings), "Option", sName, sValue);
+			return (string)SiteHost.Call(typeof(SiteData), "Option", sName, sValue);
 		}
 
 		private static string NewCustomer(string sName, string sLocationOf = "NULL")

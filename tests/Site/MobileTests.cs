@@ -21,7 +21,7 @@ namespace Tests.Site
 	{
 		private static void Option(string sName, string sValue)
 		{
-			SiteHost.Call(typeof(SalesSite), "Option", sName, sValue);
+			SiteHost.Call(typeof(SiteData), "Option", sName, sValue);
 		}
 
 		private static string Key(int iLocationID)

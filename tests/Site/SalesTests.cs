@@ -21,7 +21,7 @@ namespace Tests.Site
 
 		private static void Option(string sName, string sValue)
 		{
-			SiteHost.Call(typeof(SalesSite), "Option", sName, sValue);
+			SiteHost.Call(typeof(SiteData), "Option", sName, sValue);
 		}
 
 		/// <summary>An item (in a new category, with a list price) that the customer may order; gives its id.</summary>
@@ -301,25 +301,6 @@ namespace Tests.Site
 			finally
 			{
 				Sql("DELETE FROM CoCurrencies WHERE CurrencyID = 2");
-			}
-		}
-	}
-
-	/// <summary>What the sales tests do inside the site's domain.</summary>
-	public static class SalesSite
-	{
-		public static string Option(string sName, string sValue)
-		{
-			Portal.Begin();
-			try
-			{
-				Globals.Configuration.SetOption(sName, sValue, false);
-				return sValue;
-			}
-			finally
-			{
-				HttpContext.Current = null;
-				Connection.CloseConnection();
 			}
 		}
 	}

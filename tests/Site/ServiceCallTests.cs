@@ -33,25 +33,10 @@ namespace Tests.Site
 			return iCallID;
 		}
 
-		/// <summary>Sets an e-info option as the running site reads it (its cache and the registry); gives the value.</summary>
-		public static string SetOption(string sName, string sValue)
-		{
-			Portal.Begin();
-			try
-			{
-				Globals.Configuration.SetOption(sName, sValue, false);
-				return sValue;
-			}
-			finally
-			{
-				HttpContext.Current = null;
-				Connection.CloseConnection();
-			}
-		}
 
 		internal static void Option(string sName, string sValue)
 		{
-			SiteHost.Call(typeof(ServiceCallTests), "SetOption", sName, sValue);
+			SiteHost.Call(typeof(SiteData), "Option", sName, sValue);
 		}
 
 		/// <summary>Puts into the browser's ASP.NET session what a passed DeskTech licence check leaves (tests only).</summary>

@@ -41,6 +41,17 @@ namespace Tests.Site
 			});
 		}
 
+		/// <summary>Sets an e-info option as the running site reads it (its cache and the registry); gives the value it had.</summary>
+		public static string Option(string sName, string sValue)
+		{
+			return Run(() =>
+			{
+				string sOld = Globals.Configuration.GetOption(sName);
+				Globals.Configuration.SetOption(sName, sValue, false);
+				return sOld;
+			});
+		}
+
 		public static string Sql(string sSQL)
 		{
 			return Run(() => Convert.ToString(Portal.Sql(sSQL)));
