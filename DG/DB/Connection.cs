@@ -18,13 +18,20 @@ namespace DG.DB
 		[ThreadStatic] private static NpgsqlConnection _conn;
 		[ThreadStatic] private static NpgsqlTransaction _tran;
 		[ThreadStatic] private static List<string> _transNames;
+		[ThreadStatic] private static string _lastConnectionString;
 
 		#region Open and close
 		public static void OpenConnection(string sServer, string sDatabase, string sUserID, string sPassword, string sAppName)
 		{
 			CloseConnection();
 
-			NpgsqlConnection conn = new NpgsqlConnection(ConnectionString(sServer, sDatabase, sUserID, sPassword, sAppName));
+			_lastConnectionString = ConnectionString(sServer, sDatabase, sUserID, sPassword, sAppName);
+			Reopen();
+		}
+
+		private static void Reopen()
+		{
+			NpgsqlConnection conn = new NpgsqlConnection(_lastConnectionString);
 			conn.Open();
 			_conn = conn;
 			_transNames = new List<string>();
@@ -240,8 +247,14 @@ namespace DG.DB
 		#endregion
 
 		#region Server round trips
+		/// <summary>
+		/// A statement after the page connection was closed (the portal reads session values, settings and currencies
+		/// after its ClearLegacyEInfoState) reopens the thread's last connection.
+		/// </summary>
 		private static void RequireOpen()
 		{
+			if (!IsOpen() && _lastConnectionString != null)
+				Reopen();
 			if (!IsOpen())
 				throw new InvalidOperationException("The database connection is not open.");
 		}

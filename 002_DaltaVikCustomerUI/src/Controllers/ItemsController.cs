@@ -44,9 +44,7 @@ namespace DaltaVik.CustomerUI.Controllers
                 this.ClearLegacyEInfoState();
             }
 
-            this.InitLegacyEInfoState();
             DGCurrencyData cur = DGUtils.GetCurrencyData(m.CurrencyID);
-            this.ClearLegacyEInfoState();
             m.Symbol = cur.Symbol;
             m.MinorUnits = cur.MinorUnits;
 

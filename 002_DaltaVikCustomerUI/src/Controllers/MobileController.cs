@@ -625,17 +625,14 @@ namespace DaltaVik.CustomerUI.Controllers
                 ClearLegacyEInfoState();
             }
 
-            InitLegacyEInfoState();
             foreach (var item in order.Items)
             {
                 var saleInfo = new DG.EA.BL.LastSalesServiceInvoiceInformation((order.CustomerID ?? order.ShipToID), order.ShipToID, System.DateTime.Now, item.ItemID, item.EquipmentID);
                 if (Globals.Configuration.GetOption("SaleOrdersAllowWarnings") == "1" && !string.IsNullOrWhiteSpace(saleInfo.WarningMessage))
                 {
-                    ClearLegacyEInfoState();
                     return "review_required";
                 }
             }
-            ClearLegacyEInfoState();
 
             return "true";
         }

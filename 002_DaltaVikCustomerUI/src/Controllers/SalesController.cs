@@ -45,14 +45,12 @@ namespace DaltaVik.CustomerUI.Controllers
                 return View(lSalesOrder);
             }
 
-            InitLegacyEInfoState();
             DGCurrencyData lDG = DGUtils.GetBillToCurrency(Globals.Environment.Session.CustomerID);
             ViewBag.DisplayDisclaimer = (bool)GetKeyFromSession("MultiCurrencyEnabled") && lDG.CurrencyID != 1;
             ViewBag.InitialCurrencyID = lDG.CurrencyID;
             ViewBag.InitialSymbol = lDG.Symbol;
             ViewBag.InitialMinorUnits = lDG.MinorUnits;
             ViewBag.ShowShipToOnItemSelect = Globals.Environment.Session.IsMasterMode && Globals.Configuration.GetOption("AllowMasterModeSalesOrderCreation") == "1";
-            ClearLegacyEInfoState();
             return View("SalesOrderAdd", lSalesOrder);
         }
 
@@ -347,14 +345,12 @@ namespace DaltaVik.CustomerUI.Controllers
                 ClearLegacyEInfoState();
             }
 
-            InitLegacyEInfoState();
             for (int lCounter = 0; lCounter < lSalesOrderList.SalesOrders.Count; ++lCounter)
             {
                 DGCurrencyData lCurrencyData = DGUtils.GetCurrencyData(lSalesOrderList.SalesOrders[lCounter].CurrencyID);
                 lSalesOrderList.SalesOrders[lCounter].Symbol = lCurrencyData.Symbol;
                 lSalesOrderList.SalesOrders[lCounter].MinorUnits = lCurrencyData.MinorUnits;
             }
-            ClearLegacyEInfoState();
 
             return Json(lSalesOrderList.SalesOrders, JsonRequestBehavior.AllowGet);
         }
@@ -377,14 +373,12 @@ namespace DaltaVik.CustomerUI.Controllers
                 ClearLegacyEInfoState();
             }
 
-            InitLegacyEInfoState();
             for (int lCounter = 0; lCounter < lSalesOrderList.SalesOrders.Count; ++lCounter)
             {
                 DGCurrencyData lCurrencyData = DGUtils.GetCurrencyData(lSalesOrderList.SalesOrders[lCounter].CurrencyID);
                 lSalesOrderList.SalesOrders[lCounter].Symbol = lCurrencyData.Symbol;
                 lSalesOrderList.SalesOrders[lCounter].MinorUnits = lCurrencyData.MinorUnits;
             }
-            ClearLegacyEInfoState();
 
             return Json(lSalesOrderList.SalesOrders, JsonRequestBehavior.AllowGet);
         }
