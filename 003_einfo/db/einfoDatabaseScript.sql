@@ -440,7 +440,8 @@ BEGIN
 END
 $$;
 
--- Two result sets: the open balance by age (days past due), then the open documents with any pending payment.
+-- Two result sets: the open balance by age (days past due), then the open documents with any pending payment;
+-- a receipt's unapplied part is a credit row of type R with no InvoiceID, aged from its receipt date.
 CREATE FUNCTION Web_ARAging(CustomerID int) RETURNS SETOF refcursor LANGUAGE plpgsql AS $$
 DECLARE
 	cust int := $1;
@@ -453,7 +454,10 @@ BEGIN
 			COALESCE(sum(i.Balance) FILTER (WHERE current_date - i.DueDate BETWEEN 31 AND 60), 0) AS Age31to60,
 			COALESCE(sum(i.Balance) FILTER (WHERE current_date - i.DueDate BETWEEN 61 AND 90), 0) AS Age61to90,
 			COALESCE(sum(i.Balance) FILTER (WHERE current_date - i.DueDate > 90), 0) AS AgeOver90
-		FROM ARInvoices i WHERE i.CustomerID = cust AND i.Balance <> 0;
+		FROM (SELECT i.DueDate, i.Balance FROM ARInvoices i WHERE i.CustomerID = cust AND i.Balance <> 0
+			UNION ALL SELECT r.ReceiptDate, COALESCE(sum(a.Amount), 0) - r.Amount FROM ARReceipts r
+				LEFT JOIN ARReceiptApplications a ON a.ReceiptID = r.ReceiptID
+			WHERE r.CustomerID = cust GROUP BY r.ReceiptID HAVING r.Amount <> COALESCE(sum(a.Amount), 0)) i;
 	RETURN NEXT buckets;
 	OPEN docs FOR
 		SELECT i.InvoiceID, 0 AS DocQInvoiceType, i.InvoiceNumber AS DocNo, i.Type, i.InvoiceDate AS DocDate,
@@ -465,7 +469,11 @@ BEGIN
 				JOIN ARChargeAccountTransactionDetails d ON d.ChargeAccountTransactionID = t.ChargeAccountTransactionID
 			WHERE d.InvoiceID = i.InvoiceID AND t.Status = 'P' ORDER BY t.ScheduledDate LIMIT 1) p ON true
 		WHERE i.CustomerID = cust AND i.Balance <> 0
-		ORDER BY i.DueDate, i.InvoiceID;
+		UNION ALL SELECT NULL, 0, r.ReceiptNumber, 'R', r.ReceiptDate, r.ReceiptDate, NULL, current_date - r.ReceiptDate,
+			COALESCE(sum(a.Amount), 0) - r.Amount, NULL, 0, NULL
+		FROM ARReceipts r LEFT JOIN ARReceiptApplications a ON a.ReceiptID = r.ReceiptID
+		WHERE r.CustomerID = cust GROUP BY r.ReceiptID HAVING r.Amount <> COALESCE(sum(a.Amount), 0)
+		ORDER BY DocDueDate, InvoiceID;
 	RETURN NEXT docs;
 END
 $$;

@@ -178,9 +178,15 @@ namespace Tests.Site
 			Invoice(pat, Portal.Unique("INV"), 40, -10, 40, 40);
 			Invoice(pat, Portal.Unique("INV"), 150, -120, 7, 7);
 			int iCredit = Invoice(pat, Portal.Unique("CM"), 5, 0, -15, -15, "CM");
+			string sReceipt = Portal.Unique("R");
+			int iReceipt = int.Parse(Sql("INSERT INTO ARReceipts (CustomerID, ReceiptNumber, ReceiptDate, Method, Amount) VALUES ("
+				+ pat.CustomerID + ", '" + sReceipt + "', current_date - 40, 'CHK', 60) RETURNING ReceiptID"));
+			Sql("INSERT INTO ARReceiptApplications (ReceiptID, InvoiceID, Amount) VALUES (" + iReceipt + ", " + iCurrent + ", 35)");
 
 			string aging = Page(pat, "/Account/AccountAging");
-			Assert.Contains("<td>$85.00</td><td>$40.00</td><td>$0.00</td><td>$0.00</td><td>$7.00</td><td>$132.00</td>", aging);
+			Assert.Contains("<td>$85.00</td><td>$40.00</td><td>$-25.00</td><td>$0.00</td><td>$7.00</td><td>$107.00</td>", aging);
+			Assert.Matches(sReceipt + "</a></td>\\s*<td>" + SiteHost.Text("ResStrings", "PAYMENT") + "</td>[^$]*<td>\\$0\\.00</td><td>\\$0\\.00</td><td>\\$-25\\.00</td>"
+				+ "<td>\\$0\\.00</td><td>\\$0\\.00</td>\\s*<td>\\$-25\\.00</td>\\s*<td>" + SiteHost.Text("ResStrings", "UNAPPLIED"), aging);
 			Assert.Contains("value=\"" + iCurrent + "\"", aging);
 			Assert.DoesNotContain("value=\"" + iCredit + "\"", aging);
 			Assert.Contains("/Account/AgingPayment", aging);
@@ -220,11 +226,13 @@ namespace Tests.Site
 			int iChanged = int.Parse(pat.Browser.Post("/Account/PaymentSchedule", "PaymentID", iPayment.ToString(), "PaymentMethodID", iVisa.ToString(), "InvoiceIDs", iA.ToString(), "PaymentDate", sDate).Body);
 			Assert.Equal("C", Sql("SELECT Status FROM ARChargeAccountTransactions WHERE ChargeAccountTransactionID = " + iPayment));
 			Assert.Equal("100.0000", Sql("SELECT Amount FROM ARChargeAccountTransactions WHERE ChargeAccountTransactionID = " + iChanged));
+			Vault(1);
+			string sEdit = "/Account/PaymentEditRecentInvoices/" + iChanged;
+			Assert.Matches("OneTimePaymentDate'\\)\\.value = date\\.value;\\s*fetch\\('/Account/PaymentCancel/" + iChanged + "'", Page(pat, sEdit));
 			Assert.Equal("True", pat.Browser.Post("/Account/PaymentCancel/" + iChanged).Body);
 			Assert.Contains("value=\"" + iA + "\"", Page(pat, "/Account/Invoices?Mode=2"));
 
-			Vault(1);
-			string sDone = CardThroughVault(pat, "/Account/RecentInvoicesPayment?ids=" + iA, "SaveMethod", "0", "OneTimePaymentAmount", "100",
+			string sDone = CardThroughVault(pat, sEdit, "SaveMethod", "0", "OneTimePaymentAmount", "100",
 				"PaymentInvoiceIDs", iA.ToString(), "PaymentDate", sDate, "NameOnAccount", "Pat Lee", "Address", "1 Main Street", "City", "Springfield",
 				"State", "IL", "Zip", "12345", "Phone", "555-1234", "Nickname", "", "AccountTypeID", "0");
 			Assert.StartsWith("/Account/PaymentAddSucess/", sDone);
@@ -232,8 +240,9 @@ namespace Tests.Site
 			Assert.Contains(SiteHost.Text("ResStrings", "SUCCESS"), success);
 			Assert.Contains("$100.00", success);
 			string sOneTime = sDone.Substring(sDone.LastIndexOf('/') + 1);
-			Assert.Equal("100.0000 " + iA, Sql("SELECT t.Amount || ' ' || d.InvoiceID FROM ARChargeAccountTransactions t JOIN ARChargeAccountTransactionDetails d "
-				+ "ON d.ChargeAccountTransactionID = t.ChargeAccountTransactionID WHERE t.ChargeAccountID IS NULL AND t.ChargeAccountTransactionID = " + sOneTime));
+			Assert.Equal(sOneTime + " 100.0000 true", Sql("SELECT string_agg(t.ChargeAccountTransactionID || ' ' || t.Amount || ' ' || (t.ChargeAccountID IS NULL), ',') "
+				+ "FROM ARChargeAccountTransactions t JOIN ARChargeAccountTransactionDetails d ON d.ChargeAccountTransactionID = t.ChargeAccountTransactionID "
+				+ "WHERE t.Status = 'P' AND d.InvoiceID = " + iA));
 			Assert.DoesNotContain("/Account/PaymentEditRecentInvoices/" + sOneTime, Page(pat, "/Account/Invoices?Mode=2"));
 		}
 
