@@ -213,13 +213,14 @@ RETURNS TABLE (CustomerID int, CustomerNumber varchar, CustomerName varchar, Lin
 	ORDER BY c.CustomerName;
 $$;
 
--- How many other contacts share a customer on which the parent contact manages users (only the one given, if any).
+-- How many other contacts share a customer on which the parent contact manages users: the active ones, as the Users
+-- list shows them, or only the one given (active or not), if any.
 CREATE FUNCTION einfo_Users_GetManageableContactsCount(p_ParentContactID int, p_ContactIdToVerify int)
 RETURNS TABLE (Count int) LANGUAGE sql AS $$
 	SELECT count(DISTINCT l.ContactID)::int
-	FROM ARCustomerContact m JOIN ARCustomerContact l ON l.CustomerID = m.CustomerID
+	FROM ARCustomerContact m JOIN ARCustomerContact l ON l.CustomerID = m.CustomerID JOIN CMContacts c ON c.ContactID = l.ContactID
 	WHERE m.ContactID = p_ParentContactID AND m.WebFeatures & 128 <> 0 AND l.ContactID <> p_ParentContactID
-		AND (COALESCE(p_ContactIdToVerify, 0) = 0 OR l.ContactID = p_ContactIdToVerify);
+		AND (COALESCE(p_ContactIdToVerify, 0) = 0 AND c.Active <> 0 OR l.ContactID = p_ContactIdToVerify);
 $$;
 
 -- e-info 1.x: the customer number is the login, the password is compared encoded.
@@ -491,7 +492,7 @@ RETURNS TABLE (CurrencyID int, CurrentBalance numeric, CreditLimit numeric, Acco
 LANGUAGE sql AS $$
 	SELECT COALESCE(c.CurrencyID, 1), (SELECT COALESCE(sum(i.Balance), 0) FROM ARInvoices i WHERE i.CustomerID = p_CustomerID),
 		COALESCE(c.CreditLimit, -1), COALESCE(c.CreditHold, 0),
-		(SELECT count(*)::int FROM ARInvoices i WHERE i.CustomerID = p_CustomerID AND i.Type = 'I' AND i.InvoiceDate > current_date - 30),
+		(SELECT count(*)::int FROM ARInvoices i WHERE i.CustomerID = p_CustomerID AND i.Type = 'I' AND i.InvoiceDate >= current_date - 30),
 		(SELECT count(*)::int FROM ARInvoices i WHERE i.CustomerID = p_CustomerID AND i.Type = 'I')
 	FROM (SELECT 1) one LEFT JOIN ARCustomers c ON c.CustomerID = p_CustomerID;
 $$;
@@ -515,14 +516,14 @@ BEGIN
 END
 $$;
 
--- Sales tile, counted as the sales pages list them (order types: '' = all): order lines new, picked, shipped and
+-- Sales tile, counted as the sales pages list them (order types: '' = none): order lines new, picked, shipped and
 -- canceled in the last 30 days, back-ordered; newly submitted web orders; orders of the last 30 days and all.
 -- (plpgsql: it reads the sales section's functions, created after this one.)
 CREATE FUNCTION Web_CustomerOrderSummary(p_CustomerID int, p_OrderTypes varchar, p_IsMasterMode int)
 RETURNS TABLE ("New" int, Picked int, Shipped int, Backordered int, Canceled int, NewOrders int, OrdersLast30 int, OrdersHistory int)
 LANGUAGE plpgsql AS $$
 DECLARE
-	t varchar := NULLIF(p_OrderTypes, '');
+	t varchar := p_OrderTypes;
 BEGIN
 	RETURN QUERY SELECT (SELECT count(*) FROM einfo_Sales_GetOrderDetailList_All(p_CustomerID, t, p_IsMasterMode))::int,
 		(SELECT count(*) FROM einfo_Sales_GetOrderDetailList_Picked(p_CustomerID, t, p_IsMasterMode))::int,
@@ -536,8 +537,9 @@ END
 $$;
 
 -- Service tile: the calls the service pages list (Web_SCCallFilterBase: the customer's, in master mode its locations')
--- by status; on hold, cleared, invoiced and the history count only where shown. (plpgsql: it reads the service
--- section's function, created after this one.)
+-- by status; on hold, cleared, invoiced and the history count only where shown (the history as its list: no canceled
+-- calls, and on hold, cleared and invoiced only where shown). (plpgsql: it reads the service section's function,
+-- created after this one.)
 CREATE FUNCTION Web_CustomerServiceSummary(p_CustomerID int, p_IsMasterMode int, p_ShowOnHold int, p_ShowCleared int,
 	p_ShowInvoiced int, p_EnableServiceHistory int)
 RETURNS TABLE (Pending int, Scheduled int, Dispatched int, OnHold int, Cleared int, Invoiced int, TotalCalls int) LANGUAGE plpgsql AS $$
@@ -546,7 +548,8 @@ BEGIN
 		count(*) FILTER (WHERE c.Status = 'D')::int, count(*) FILTER (WHERE c.Status = 'H' AND p_ShowOnHold <> 0)::int,
 		count(*) FILTER (WHERE c.Status IN ('C', 'CMP', 'OKB') AND p_ShowCleared <> 0)::int,
 		count(*) FILTER (WHERE c.Status = 'I' AND p_ShowInvoiced <> 0)::int,
-		count(*) FILTER (WHERE p_EnableServiceHistory <> 0)::int
+		count(*) FILTER (WHERE p_EnableServiceHistory <> 0 AND (c.Status IN ('P', 'S', 'D') OR (c.Status = 'H' AND p_ShowOnHold <> 0)
+			OR (c.Status IN ('C', 'CMP', 'OKB') AND p_ShowCleared <> 0) OR (c.Status = 'I' AND p_ShowInvoiced <> 0)))::int
 	FROM Web_SCCallFilterBase(p_CustomerID, p_IsMasterMode, '''P'',''S'',''D'',''H'',''C'',''CMP'',''OKB'',''I'',''X''', '') c;
 END
 $$;

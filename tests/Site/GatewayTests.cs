@@ -54,6 +54,7 @@ namespace Tests.Site
 			string so = Sql("INSERT INTO SOOrders (SONumber, CustomerID, BillToID, ShipToID) VALUES ('SO1', " + c + ", " + c + ", " + c + ") RETURNING SOID");
 			Sql("INSERT INTO SOOrderDetails (SOID, DetailID, ItemID, Quantity, Price, BackOrdered) VALUES (" + so + ", 1, " + item + ", 2, 10, 0), (" + so + ", 2, " + item + ", 1, 10, 1)");
 			Sql("INSERT INTO SOQuotes (QuoteNumber, CustomerID, BillToID, ShipToID) VALUES ('Q1', " + c + ", " + c + ", " + c + ")");
+			string types = Option("SaleOrdersAllowedShow", "1");
 
 			Response index = user.Browser.Get("/Gateway/Index");
 			Assert.Equal(200, index.Status);
@@ -71,11 +72,69 @@ namespace Tests.Site
 			Assert.Equal("{\"OpenMoves\":\"1\"}", user.Browser.Get("/Gateway/LoadEquipmentMoveOrdersSummary").Body);
 			Assert.Contains("{\"NewItems\":\"2\",\"PickedItems\":\"0\",\"ShippedItems\":\"0\",\"BackOrderedItems\":\"1\",\"CanceledItems\":\"0\",\"NewlySubmittedOrders\":\"1\",\"RecentOrders\":\"1\",\"AllOrders\":\"1\"}",
 				user.Browser.Get("/Gateway/LoadSalesOrdersSummary").Body);
+			Option("SaleOrdersAllowedShow", types ?? "");
 			Assert.Contains("{\"PendingCalls\":\"2\",\"ScheduledCalls\":\"1\",\"DispatchedCalls\":\"0\"", user.Browser.Get("/Gateway/LoadServiceCallsSummary").Body);
 			Assert.EndsWith(",\"Users\":\"0\"}", user.Browser.Get("/Gateway/LoadPaymentMethodAndUsersSummary").Body);
 			// no DeskTech licence: no inbox tile, and its endpoint answers nothing
 			Assert.DoesNotContain("id=\"messages\"", index.Body);
 			Assert.Equal("", user.Browser.Get("/Gateway/LoadUnreadMessageSummary").Body);
+		}
+
+		[Fact]
+		public void The_account_tile_opens_account_history_and_aging_and_the_menu_opens_my_own_profile()
+		{
+			SignedIn user = new SignedIn();
+			string index = user.Browser.Get("/Gateway/Index").Body, profile = "/UserManagement/UserProfile/" + user.ContactID;
+			foreach (string[] link in new[] { new[] { "/Account/AccountHistory", "ACCOUNT_HISTORY" }, new[] { "/Account/AccountAging", "ACCOUNT_AGING" }, new[] { profile, "USER_PROFILE" } })
+			{
+				Assert.Contains("href=\"" + link[0] + "\"", index);
+				Assert.Contains("<h1>" + SiteHost.Text("ResStrings", link[1]) + "</h1>", user.Browser.Get(link[0]).Body);
+			}
+			Assert.Contains("name=\"Email\" type=\"email\" value=\"" + user.Login + "\"", user.Browser.Get(profile).Body);
+		}
+
+		/// <summary>The tile's count (a number field of the tile's JSON) and the rows of its list (links to a row's page).</summary>
+		private static int[] TileAndList(Browser browser, string sTile, string sField, string sList, string sRowLink)
+		{
+			string tile = Regex.Match(browser.Get("/Gateway/" + sTile).Body, "\"" + sField + "\":\"(\\d+)\"").Groups[1].Value;
+			return new[] { int.Parse(tile), Regex.Matches(browser.Get(sList).Body, "href=\"" + sRowLink).Count };
+		}
+
+		[Fact]
+		public void Each_tile_counts_the_rows_its_list_shows()
+		{
+			SignedIn user = new SignedIn();
+			int c = user.CustomerID;
+			Sql("INSERT INTO ARInvoices (CustomerID, InvoiceNumber, InvoiceDate, DueDate, InvoiceTotal, Balance) VALUES (" + c
+				+ ", 'I-30', current_date - 30, current_date, 10, 10), (" + c + ", 'I-31', current_date - 31, current_date, 10, 10)");
+			Assert.Equal(new[] { 1, 1 }, TileAndList(user.Browser, "LoadAccountSummaryAndInvoices", "Invoices", "/Account/Invoices?Mode=2", "/Account/Invoice/"));
+
+			// the history shows no canceled call, and on hold, cleared and invoiced calls only where the SC_* options show them
+			Sql("INSERT INTO SCCalls (CallNumber, Status, LocationID) SELECT 'SC-' || s, s, " + c + " FROM unnest(string_to_array('P,S,D,H,C,CMP,OKB,I,X', ',')) s");
+			string[] names = { "SC_CallsOnHoldShow", "SC_CallsClearedShow", "SC_CallsInvoicedShow", "SaleOrdersAllowedShow" };
+			string[] old = names.Select(n => Option(n, "0")).ToArray();
+			try
+			{
+				Assert.Equal(new[] { 3, 3 }, TileAndList(user.Browser, "LoadServiceCallsSummary", "CallHistory", "/Service/ServiceCalls?Mode=7", "/Service/ServiceCall/"));
+				for (int i = 0; i < 3; i++)
+					Option(names[i], "1");
+				Assert.Equal(new[] { 8, 8 }, TileAndList(user.Browser, "LoadServiceCallsSummary", "CallHistory", "/Service/ServiceCalls?Mode=7", "/Service/ServiceCall/"));
+
+				// no order type allowed: the dealer lets users view none
+				Option("SaleOrdersAllowedShow", "");
+				Sql("INSERT INTO SOOrders (SONumber, CustomerID, BillToID, ShipToID) VALUES ('SO-T', " + c + ", " + c + ", " + c + ")");
+				Assert.Equal(new[] { 0, 0 }, TileAndList(user.Browser, "LoadSalesOrdersSummary", "AllOrders", "/Sales/SalesOrders?Mode=3", "/Sales/SalesOrder/[1-9]"));
+			}
+			finally
+			{
+				for (int i = 0; i < names.Length; i++)
+					Option(names[i], old[i] ?? "");
+			}
+
+			// the users list hides inactive contacts
+			Sql("WITH n AS (INSERT INTO CMContacts (FirstName, LastName, Active) VALUES ('Ann', 'Doe', 1), ('Ina', 'Doe', 0) RETURNING ContactID) "
+				+ "INSERT INTO ARCustomerContact (CustomerID, ContactID, WebFeatures) SELECT " + c + ", ContactID, 0 FROM n");
+			Assert.Equal(new[] { 1, 1 }, TileAndList(user.Browser, "LoadPaymentMethodAndUsersSummary", "Users", "/UserManagement/Users", "/UserManagement/UserProfile/\\d+\\?"));
 		}
 
 		[Fact]

@@ -131,6 +131,25 @@ namespace Tests.Site
 		}
 
 		[Fact]
+		public void After_I_change_my_e_mail_my_profile_is_still_mine_and_changes_my_password()
+		{
+			SignedIn pat = new SignedIn(1);
+			string sEmail = Portal.Unique("moved") + "@example.com";
+			Assert.Contains("\"IsSuccess\":true", pat.Browser.Post("/UserManagement/UserProfileSave", "UserID", pat.ContactID.ToString(), "FirstName", "Pat",
+				"Email", sEmail, "Active", "true").Body);
+			string sPage = pat.Browser.Get("/UserManagement/UserProfile/" + pat.ContactID).Body;
+			Assert.Contains("name=\"CurrentPassword\" type=\"password\"", sPage);
+			Assert.DoesNotContain("type=\"checkbox\" name=\"Active\"", sPage);
+
+			Assert.Equal("true", pat.Browser.Get("/UserManagement/ValidateCurrentPassword?sWebLogin=" + sEmail + "&sCurrentPassword=secret1").Body);
+			Assert.Contains("\"IsSuccess\":true", pat.Browser.Post("/UserManagement/UserProfileSave", "UserID", pat.ContactID.ToString(), "FirstName", "Pat",
+				"Email", sEmail, "Active", "true", "ChangePassword", "true", "CurrentPassword", "secret1", "NewPassword", "moved-pw").Body);
+			Browser again = new Browser();
+			again.Get("/Gateway/Login");
+			Assert.Equal("/", again.Post("/Gateway/Login", "UserName", sEmail, "Password", "moved-pw", "returnUrl", "").Header("Location"));
+		}
+
+		[Fact]
 		public void A_forced_or_expired_password_is_changed_on_my_profile_and_the_new_one_lets_me_in()
 		{
 			string sLogin = Portal.Unique("max") + "@example.com";
