@@ -1,4 +1,6 @@
 using System;
+using System.Linq;
+using System.Text.RegularExpressions;
 using Tests.Einfo;
 using Xunit;
 
@@ -124,20 +126,31 @@ namespace Tests.Site
 			Assert.Equal("2", Sql("SELECT count(*) FROM SCEquipmentHistory WHERE EquipmentID IN (" + iFirst + ", " + iSecond + ")"));
 		}
 
+		/// <summary>The fields of a reading that the meters page fills from its check (ValidateMeter's answer).</summary>
+		private static string[] Checked(string sPrefix, string sAnswer)
+		{
+			return new[] { "ValidationStatus", "SeverityType", "IsRollover", "ActualReading" }
+				.SelectMany(f => new[] { sPrefix + f, Regex.Match(sAnswer, "\"" + f + "\":([^,}]*)").Groups[1].Value }).ToArray();
+		}
+
 		[Fact]
-		public void The_meters_form_post_saves_the_readings_it_was_given()
+		public void The_meters_Submit_posts_what_the_checks_returned_an_empty_box_as_missing_and_an_entered_reading_with_its_actual_reading()
 		{
 			SignedIn user = new SignedIn();
 			int iEquipmentID = Equipment(user.CustomerID, Portal.Unique("EQ"));
-			int iMeterID = Meter(iEquipmentID, "BW", 1000);
+			int iEmpty = Meter(iEquipmentID, "BW", 1000), iRolled = Meter(iEquipmentID, "COLOR", 999900, sDigits: "6");
+			Assert.Contains("onsubmit=\"return submitAll(this)\"", user.Browser.Get("/Service/Meters?Mode=0").Body);
 
-			Response posted = user.Browser.Post("/Service/Meters", "Equipments[0].EquipmentID", iEquipmentID.ToString(),
-				"Equipments[0].MeterReadings[0].MeterID", iMeterID.ToString(), "Equipments[0].MeterReadings[0].DisplayReading", "1100",
-				"Equipments[0].MeterReadings[0].ReadingDate", Today, "Equipments[0].MeterReadings[0].ValidationStatus", "0",
-				"Equipments[0].MeterReadings[0].SeverityType", "0", "Equipments[0].MeterReadings[0].IsMissing", "false",
-				"Equipments[0].MeterReadings[0].IsRollover", "false", "Equipments[0].MeterReadings[0].ActualReading", "1100");
+			Response posted = user.Browser.Post("/Service/Meters", new[] { "Equipments[0].EquipmentID", iEquipmentID.ToString(),
+				"Equipments[0].MeterReadings[0].MeterID", iEmpty.ToString(), "Equipments[0].MeterReadings[0].DisplayReading", "",
+				"Equipments[0].MeterReadings[0].ReadingDate", Today, "Equipments[0].MeterReadings[0].IsMissing", "true",
+				"Equipments[0].MeterReadings[1].MeterID", iRolled.ToString(), "Equipments[0].MeterReadings[1].DisplayReading", "150",
+				"Equipments[0].MeterReadings[1].ReadingDate", Today }
+				.Concat(Checked("Equipments[0].MeterReadings[0].", Validate(user, iEmpty, 0, bMissing: true)))
+				.Concat(Checked("Equipments[0].MeterReadings[1].", Validate(user, iRolled, 150))).ToArray());
 			Assert.Equal(302, posted.Status);
-			Assert.Equal("1100/1100/" + Today, Last(iMeterID));
+			Assert.Equal("1000/1000/" + DateTime.Today.AddDays(-10).ToString("yyyy-MM-dd"), Last(iEmpty));
+			Assert.Equal("150/1000150/" + Today, Last(iRolled));
 		}
 
 		[Fact]

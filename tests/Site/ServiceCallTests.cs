@@ -179,6 +179,32 @@ namespace Tests.Site
 		}
 
 		[Fact]
+		public void A_new_call_from_an_items_page_keeps_the_item_and_item_calls_and_calls_on_equipment_not_on_file_are_edited()
+		{
+			SignedIn user = new SignedIn();
+			EquipmentTests.Item(out int iItemID);
+			int iContractID = EquipmentTests.Contract(user.CustomerID, 0, iItemID);
+			Assert.Contains("/Service/ServiceCallAdd?eqID=-" + iItemID + "\"", user.Browser.Get("/Service/EquipmentViewByItemID/" + iItemID).Body);
+			Assert.Contains("name=\"EquipmentID\" type=\"hidden\" value=\"-" + iItemID + "\"", user.Browser.Get("/Service/ServiceCallAdd?eqID=-" + iItemID).Body);
+			user.Browser.Post("/Service/ServiceCallAdd", "CallID", "0", "Caller", "Pat Lee", "Description", "Item from its page", "EquipmentID", (-iItemID).ToString(), "EquipModeType", "1");
+			int iItemCall = Id("SELECT CallID FROM SCCalls WHERE ItemID = " + iItemID + " AND LocationID = " + user.CustomerID);
+
+			Assert.Contains("name=\"EquipmentID\" type=\"hidden\" value=\"-" + iItemID + "\"", user.Browser.Get("/Service/ServiceCallEdit/" + iItemCall).Body);
+			user.Browser.Post("/Service/ServiceCallAdd", "CallID", iItemCall.ToString(), "Caller", "Pat Lee", "Description", "Item call, edited", "EquipmentID", (-iItemID).ToString(), "EquipModeType", "1");
+			Assert.Equal("Item call, edited|" + iItemID + "|" + iContractID, Sql("SELECT Description || '|' || ItemID || '|' || ContractID FROM SCCalls WHERE CallID = " + iItemCall));
+
+			user.Browser.Post("/Service/ServiceCallAdd", "CallID", "0", "Caller", "Pat Lee", "Description", "Fax jams", "EquipmentID", "0", "EquipModeType", "2",
+				"EquipmentDescription", "Fax machine", "EquipmentModel", "FX-1", "EquipmentSerialNumber", "F123");
+			int iFaxCall = Id("SELECT CallID FROM SCCalls WHERE Description = 'Fax jams' AND LocationID = " + user.CustomerID);
+			string sEdit = user.Browser.Get("/Service/ServiceCallEdit/" + iFaxCall).Body;
+			Assert.Contains("value=\"2\" checked=\"checked\"", sEdit);
+			Assert.Contains("name=\"EquipmentModel\" type=\"text\" value=\"FX-1\"", sEdit);
+			user.Browser.Post("/Service/ServiceCallAdd", "CallID", iFaxCall.ToString(), "Caller", "Pat Lee", "Description", "Fax jams, edited", "EquipmentID", "0", "EquipModeType", "2",
+				"EquipmentDescription", "Fax machine", "EquipmentModel", "FX-1", "EquipmentSerialNumber", "F123");
+			Assert.Equal("Fax jams, edited|Fax machine (FX-1)|F123", Sql("SELECT Description || '|' || EquipDescription || '|' || EquipSerialNumber FROM SCCalls WHERE CallID = " + iFaxCall));
+		}
+
+		[Fact]
 		public void On_hold_cleared_and_invoiced_calls_are_listed_only_as_the_settings_say_and_only_the_hold_codes_shown()
 		{
 			SignedIn user = new SignedIn();

@@ -1422,6 +1422,7 @@ namespace DaltaVik.CustomerUI.Controllers
                 sc.Contacts.LoadContactsForCustomer(Globals.Environment.Session.CustomerID, 0);
 
                 // Prepopulate equipment number/description based on ID passed
+                sc.EquipmentID = eqID ?? 0; // a serviceable item comes as -ItemID, as the form's equipment picker hands it over
                 if (eqID > 0)
                 {
                     var eq = new Models.Equipment();

@@ -210,6 +210,7 @@ namespace DaltaVik.CustomerUI.Models
                 this.LocationID = rs.NZFieldValueInt("LocationID");
                 this.ItemID = rs.NZFieldValueInt("ItemID");
                 this.EquipmentID = rs.NZFieldValueID("EquipmentID");
+                this.EquipModeType = (int)(this.EquipmentID == 0 && this.ItemID == 0 ? EquipMode.NonExisting : EquipMode.Existing);
                 this.EquipmentNumber = rs.NZFieldValueString("EquipmentNumber");
                 this.EquipmentDescription = rs.NZFieldValueString("EquipDescription");
                 if (!rs.FieldValueIsNull("EquipModel"))
@@ -490,7 +491,7 @@ namespace DaltaVik.CustomerUI.Models
                                 "\n\t\t\tFROM SCContractDetails cd " +
                                 "\n\t\t\t\tINNER JOIN ICItems ici ON ici.ItemID = cd.ItemID" +
                                 "\n\t\t\t\tINNER JOIN SCContracts c ON c.ContractID = cd.ContractID " +
-                                "\n\t\t\t\tINNER JOIN ARCustomers loc ON loc.LocationID = [@LocationID]" +
+                                "\n\t\t\t\tINNER JOIN ARCustomers loc ON loc.CustomerID = [@LocationID]" +
                                 "\n\t            INNER JOIN ARCustomers cu ON COALESCE(loc.LocationID, loc.CustomerID) = cu.CustomerID" +
                                 "\n                LEFT JOIN ARCustomers bill ON COALESCE(loc.BillToID, cu.BillToID) = bill.CustomerID" +
                                 "\n\t\t\tWHERE cd.ItemID = [@ItemID]" +
