@@ -186,11 +186,11 @@ namespace Tests.Site
 			int iContractID = EquipmentTests.Contract(user.CustomerID, 0, iItemID);
 			Assert.Contains("/Service/ServiceCallAdd?eqID=-" + iItemID + "\"", user.Browser.Get("/Service/EquipmentViewByItemID/" + iItemID).Body);
 			Assert.Contains("name=\"EquipmentID\" type=\"hidden\" value=\"-" + iItemID + "\"", user.Browser.Get("/Service/ServiceCallAdd?eqID=-" + iItemID).Body);
-			user.Browser.Post("/Service/ServiceCallAdd", "CallID", "0", "Caller", "Pat Lee", "Description", "Item from its page", "EquipmentID", (-iItemID).ToString(), "EquipModeType", "1");
+			user.Browser.Post("/Service/ServiceCallAdd", "CallID", "0", "Caller", "Pat Lee", "Description", "Item from its page", "EquipmentID", (-iItemID).ToString(), "EquipModeType", "1", "PONumber", "");
 			int iItemCall = Id("SELECT CallID FROM SCCalls WHERE ItemID = " + iItemID + " AND LocationID = " + user.CustomerID);
 
 			Assert.Contains("name=\"EquipmentID\" type=\"hidden\" value=\"-" + iItemID + "\"", user.Browser.Get("/Service/ServiceCallEdit/" + iItemCall).Body);
-			user.Browser.Post("/Service/ServiceCallAdd", "CallID", iItemCall.ToString(), "Caller", "Pat Lee", "Description", "Item call, edited", "EquipmentID", (-iItemID).ToString(), "EquipModeType", "1");
+			user.Browser.Post("/Service/ServiceCallAdd", "CallID", iItemCall.ToString(), "Caller", "Pat Lee", "Description", "Item call, edited", "EquipmentID", (-iItemID).ToString(), "EquipModeType", "1", "PONumber", "");
 			Assert.Equal("Item call, edited|" + iItemID + "|" + iContractID, Sql("SELECT Description || '|' || ItemID || '|' || ContractID FROM SCCalls WHERE CallID = " + iItemCall));
 
 			user.Browser.Post("/Service/ServiceCallAdd", "CallID", "0", "Caller", "Pat Lee", "Description", "Fax jams", "EquipmentID", "0", "EquipModeType", "2",

@@ -511,7 +511,7 @@ namespace DaltaVik.CustomerUI.Models
                             statement.addInt("BillToID", rs.NZFieldValueInt("BillToID"));
                             statement.addInt("BillCodeID", rs.NZFieldValueInt("BillCodeID"));
                             string sPONumber = rs.NZFieldValueString("PONumber");
-                            statement.addZNString("PONumber", PONumber.Length > 0 ? PONumber : sPONumber);
+                            statement.addZNString("PONumber", !string.IsNullOrEmpty(PONumber) ? PONumber : sPONumber);
                             statement.addInt("ContractDetailID", contractDetailID = rs.NZFieldValueInt("ContractDetailID"));
                         }
                         else
