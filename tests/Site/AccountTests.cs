@@ -185,7 +185,7 @@ namespace Tests.Site
 
 			string aging = Page(pat, "/Account/AccountAging");
 			Assert.Contains("<td>$85.00</td><td>$40.00</td><td>$-25.00</td><td>$0.00</td><td>$7.00</td><td>$107.00</td>", aging);
-			Assert.Matches(sReceipt + "</a></td>\\s*<td>" + SiteHost.Text("ResStrings", "PAYMENT") + "</td>[^$]*<td>\\$0\\.00</td><td>\\$0\\.00</td><td>\\$-25\\.00</td>"
+			Assert.Matches("<td>" + sReceipt + "</td>\\s*<td>" + SiteHost.Text("ResStrings", "PAYMENT") + "</td>[^$]*<td>\\$0\\.00</td><td>\\$0\\.00</td><td>\\$-25\\.00</td>"
 				+ "<td>\\$0\\.00</td><td>\\$0\\.00</td>\\s*<td>\\$-25\\.00</td>\\s*<td>" + SiteHost.Text("ResStrings", "UNAPPLIED"), aging);
 			Assert.Contains("value=\"" + iCurrent + "\"", aging);
 			Assert.DoesNotContain("value=\"" + iCredit + "\"", aging);
