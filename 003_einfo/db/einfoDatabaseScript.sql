@@ -494,14 +494,17 @@ $$;
 ------------------------------------------------------------------------------------------------------------------
 -- Dashboard, locations, sign-up, forgot password (GatewayController; issue 8)
 ------------------------------------------------------------------------------------------------------------------
--- Dashboard tile: the account's balance, credit limit (-1 = none), hold flag, invoices of the last 30 days and all.
+-- Dashboard tile: the account's balance (the aging's total: the documents' balances less the receipts' unapplied
+-- parts), credit limit (-1 = none), hold flag, documents of the last 30 days and all (as the invoice lists show them).
 CREATE FUNCTION Web_CustomerAcctSummary(p_CustomerID int)
 RETURNS TABLE (CurrencyID int, CurrentBalance numeric, CreditLimit numeric, AccountStat int, Invoices30 int, InvoiceHistory int)
 LANGUAGE sql AS $$
-	SELECT COALESCE(c.CurrencyID, 1), (SELECT COALESCE(sum(i.Balance), 0) FROM ARInvoices i WHERE i.CustomerID = p_CustomerID),
+	SELECT COALESCE(c.CurrencyID, 1), (SELECT COALESCE(sum(i.Balance), 0) FROM ARInvoices i WHERE i.CustomerID = p_CustomerID)
+			+ (SELECT COALESCE(sum(a.Amount), 0) FROM ARReceiptApplications a JOIN ARReceipts r ON r.ReceiptID = a.ReceiptID WHERE r.CustomerID = p_CustomerID)
+			- (SELECT COALESCE(sum(r.Amount), 0) FROM ARReceipts r WHERE r.CustomerID = p_CustomerID),
 		COALESCE(c.CreditLimit, -1), COALESCE(c.CreditHold, 0),
-		(SELECT count(*)::int FROM ARInvoices i WHERE i.CustomerID = p_CustomerID AND i.Type = 'I' AND i.InvoiceDate >= current_date - 30),
-		(SELECT count(*)::int FROM ARInvoices i WHERE i.CustomerID = p_CustomerID AND i.Type = 'I')
+		(SELECT count(*)::int FROM ARInvoices i WHERE i.CustomerID = p_CustomerID AND i.InvoiceDate >= current_date - 30),
+		(SELECT count(*)::int FROM ARInvoices i WHERE i.CustomerID = p_CustomerID)
 	FROM (SELECT 1) one LEFT JOIN ARCustomers c ON c.CustomerID = p_CustomerID;
 $$;
 
@@ -1119,7 +1122,9 @@ DECLARE
 BEGIN
 	SELECT * INTO e FROM SCEquipments x WHERE x.EquipmentID = Web_SCInsertServiceCall.EquipmentID;
 	SELECT * INTO d FROM SCContractDetails x
-	WHERE (x.EquipmentID = e.EquipmentID OR (e.EquipmentID IS NULL AND x.EquipmentID IS NULL AND x.ItemID = Web_SCInsertServiceCall.ItemID))
+	WHERE (x.EquipmentID = e.EquipmentID OR (e.EquipmentID IS NULL AND x.EquipmentID IS NULL AND x.ItemID = Web_SCInsertServiceCall.ItemID
+			AND EXISTS (SELECT 1 FROM SCContracts k JOIN ARCustomers loc ON loc.CustomerID = Web_SCInsertServiceCall.LocationID
+				WHERE k.ContractID = x.ContractID AND k.CustomerID IN (loc.CustomerID, COALESCE(loc.LocationID, loc.CustomerID)))))
 		AND einfo_AssetMngmt_ContractInForce(x.ContractID, x.StartDate, x.EndDate)
 	ORDER BY x.ContractDetailID DESC LIMIT 1;
 	SELECT r.ri_Counter INTO n FROM Co_GetCounter('SCCalls', 'CallNumber', NULL) r;

@@ -107,7 +107,14 @@ namespace Tests.Site
 			int c = user.CustomerID;
 			Sql("INSERT INTO ARInvoices (CustomerID, InvoiceNumber, InvoiceDate, DueDate, InvoiceTotal, Balance) VALUES (" + c
 				+ ", 'I-30', current_date - 30, current_date, 10, 10), (" + c + ", 'I-31', current_date - 31, current_date, 10, 10)");
-			Assert.Equal(new[] { 1, 1 }, TileAndList(user.Browser, "LoadAccountSummaryAndInvoices", "Invoices", "/Account/Invoices?Mode=2", "/Account/Invoice/"));
+			// a credit memo is listed and counted; the balance is the aging's total, less a receipt's unapplied 30.00
+			Sql("INSERT INTO ARInvoices (CustomerID, InvoiceNumber, Type, InvoiceDate, DueDate, InvoiceTotal, Balance) VALUES (" + c + ", 'CM-5', 'CM', current_date - 5, current_date, -5, -5)");
+			Sql("WITH r AS (INSERT INTO ARReceipts (CustomerID, ReceiptNumber, ReceiptDate, Method, Amount) VALUES (" + c + ", 'R-1', current_date - 5, 'CHK', 50) RETURNING ReceiptID) "
+				+ "INSERT INTO ARReceiptApplications (ReceiptID, InvoiceID, Amount) SELECT r.ReceiptID, i.InvoiceID, 20 FROM r, ARInvoices i WHERE i.CustomerID = " + c + " AND i.InvoiceNumber = 'I-31'");
+			Assert.Equal(new[] { 2, 2 }, TileAndList(user.Browser, "LoadAccountSummaryAndInvoices", "Invoices", "/Account/Invoices?Mode=2", "/Account/Invoice/"));
+			Assert.Equal(new[] { 3, 3 }, TileAndList(user.Browser, "LoadAccountSummaryAndInvoices", "InvoiceHistory", "/Account/Invoices?Mode=1", "/Account/Invoice/"));
+			Assert.Contains("\"CurrentBalance\":\"-15\"", user.Browser.Get("/Gateway/LoadAccountSummaryAndInvoices").Body);
+			Assert.Contains("<td>$-15.00</td></tr>", user.Browser.Get("/Account/AccountAging").Body);
 
 			// the history shows no canceled call, and on hold, cleared and invoiced calls only where the SC_* options show them
 			Sql("INSERT INTO SCCalls (CallNumber, Status, LocationID) SELECT 'SC-' || s, s, " + c + " FROM unnest(string_to_array('P,S,D,H,C,CMP,OKB,I,X', ',')) s");

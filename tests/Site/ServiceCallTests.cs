@@ -183,11 +183,16 @@ namespace Tests.Site
 		{
 			SignedIn user = new SignedIn();
 			EquipmentTests.Item(out int iItemID);
+			// the item is also on two other customers' contracts, one entered before mine and one after it
+			int iOther = Id("INSERT INTO ARCustomers (CustomerNumber, CustomerName) VALUES ('" + Portal.Unique("C") + "', 'Other') RETURNING CustomerID");
+			EquipmentTests.Contract(iOther, 0, iItemID);
 			int iContractID = EquipmentTests.Contract(user.CustomerID, 0, iItemID);
+			EquipmentTests.Contract(iOther, 0, iItemID);
 			Assert.Contains("/Service/ServiceCallAdd?eqID=-" + iItemID + "\"", user.Browser.Get("/Service/EquipmentViewByItemID/" + iItemID).Body);
 			Assert.Contains("name=\"EquipmentID\" type=\"hidden\" value=\"-" + iItemID + "\"", user.Browser.Get("/Service/ServiceCallAdd?eqID=-" + iItemID).Body);
 			user.Browser.Post("/Service/ServiceCallAdd", "CallID", "0", "Caller", "Pat Lee", "Description", "Item from its page", "EquipmentID", (-iItemID).ToString(), "EquipModeType", "1", "PONumber", "");
 			int iItemCall = Id("SELECT CallID FROM SCCalls WHERE ItemID = " + iItemID + " AND LocationID = " + user.CustomerID);
+			Assert.Equal(iContractID.ToString(), Sql("SELECT ContractID FROM SCCalls WHERE CallID = " + iItemCall));
 
 			Assert.Contains("name=\"EquipmentID\" type=\"hidden\" value=\"-" + iItemID + "\"", user.Browser.Get("/Service/ServiceCallEdit/" + iItemCall).Body);
 			user.Browser.Post("/Service/ServiceCallAdd", "CallID", iItemCall.ToString(), "Caller", "Pat Lee", "Description", "Item call, edited", "EquipmentID", (-iItemID).ToString(), "EquipModeType", "1", "PONumber", "");

@@ -495,6 +495,7 @@ namespace DaltaVik.CustomerUI.Models
                                 "\n\t            INNER JOIN ARCustomers cu ON COALESCE(loc.LocationID, loc.CustomerID) = cu.CustomerID" +
                                 "\n                LEFT JOIN ARCustomers bill ON COALESCE(loc.BillToID, cu.BillToID) = bill.CustomerID" +
                                 "\n\t\t\tWHERE cd.ItemID = [@ItemID]" +
+                                "\n\t\t\t\tAND c.CustomerID IN (loc.CustomerID, cu.CustomerID)" +
                                 "\n\t\t\t\tAND c.Activated IS NOT NULL " +
                                 "\n\t\t\t\tAND c.Terminated IS NULL " +
                                 "\n\t\t\t\tAND c.Active = 1" +
