@@ -126,7 +126,7 @@ namespace DG.CCP.W
                 return false;
             }
 
-            if ((oRequest.QueryString["ExpressResponseCode"] != null) && (oRequest.QueryString["ExpressResponseCode"] != "0"))
+            if (oRequest.QueryString["ExpressResponseCode"] != "0")
             {
                 return false;
             }
@@ -142,7 +142,6 @@ namespace DG.CCP.W
             else
             {
                 _oCC.TransactionNumber = oRequest.QueryString["TransactionID"];
-                _oCC.Amount = double.Parse(oRequest.QueryString["ApprovedAmount"]);
             }
 
             if (bOneTimeUse == false)
@@ -275,11 +274,14 @@ namespace DG.CCP.W
                     _oCC.ExpDate = new DateTime(2000 + Convert.ToInt32(expYear), Convert.ToInt32(expMonth), 1);
                     _oCC.MaskedCardNumber = xmlDoc.SelectSingleNode("Items/Item/CardNumberMasked").InnerText;
                     _oCC.ChargeAccountTypeID = ElementUtils.GetPaymentAccountTypeID(xmlDoc.SelectSingleNode("Items/Item/CardType").InnerText, xmlDoc.SelectSingleNode("Items/Item/CardLogo").InnerText);
+                    _oCC.Amount = double.Parse(xmlDoc.SelectSingleNode("Items/Item/ApprovedAmount").InnerText, System.Globalization.CultureInfo.InvariantCulture);
                     xmlDoc = null;
                 }
                 catch (Exception e)
                 {
                     Utils.WriteToEventLog("Error retrieving transaction data from WorldPay. Error: " + e.Message);
+                    response.ExpressResponseCode = "99";
+                    response.ExpressResponseMessage = e.Message;
                 }
             }
             return (Convert.ToInt32(response.ExpressResponseCode) == 0);
@@ -1050,8 +1052,9 @@ namespace DG.CCP.W
                     response = express.CheckReversal(credentials, application, terminal, transaction, extended);
                     Utils.WriteToEventLog(ElementUtils.GetEventLogMessage(SERVICE_NAME, "CheckReversal", response.ExpressResponseCode, response.Transaction.TransactionID, "N/A"));
                 }
-                catch (Exception)
+                catch (Exception e)
                 {
+                    Utils.WriteToEventLog("Error reversing the WorldPay transaction " + transaction.ReferenceNumber + ".  Error: " + e.Message);
                 }
             }
             else
@@ -1061,8 +1064,9 @@ namespace DG.CCP.W
                     response = express.CreditCardReversal(credentials, application, terminal, card, transaction, extended);
                     Utils.WriteToEventLog(ElementUtils.GetEventLogMessage(SERVICE_NAME, "CreditCardReversal", response.ExpressResponseCode, response.Transaction.TransactionID, "N/A"));
                 }
-                catch (Exception)
+                catch (Exception e)
                 {
+                    Utils.WriteToEventLog("Error reversing the WorldPay transaction " + transaction.ReferenceNumber + ".  Error: " + e.Message);
                 }
             }
         }

@@ -217,14 +217,17 @@ namespace DG.CCP.W
 
             xmls = new XmlSerializer(typeof(Response_v1));
 
-            TextReader reader = new StreamReader(requestStream, System.Text.Encoding.ASCII);
-            Response_v1 MyResponse = (Response_v1)xmls.Deserialize(reader);
-
-
-            requestStream.Close();
-
-
-            wr.Close();
+            TextReader reader = new StreamReader(requestStream, System.Text.Encoding.UTF8);
+            Response_v1 MyResponse;
+            try
+            {
+                MyResponse = (Response_v1)xmls.Deserialize(reader);
+            }
+            finally
+            {
+                requestStream.Close();
+                wr.Close();
+            }
 
 
             return MyResponse;

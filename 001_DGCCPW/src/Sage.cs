@@ -671,7 +671,7 @@ namespace DG.CCP.W
 					vc = new raldaDex_core.SageVaultACHTrans.wsVaultVirtualCheck();
 					vc.Url = _urls.ACHVaultTransURL;
 
-                    dset = vc.VIRTUAL_CHECK_CCD_CREDIT(_sMerchantID, _sMerchantKey, "", "", _oCC.FirstName, _oCC.MiddleInitial, _oCC.LastName, "", _oCC.Address, _oCC.City,
+                    dset = vc.VIRTUAL_CHECK_CCD_CREDIT(_sMerchantID, _sMerchantKey, _sOriginatorID, _sEIN, _oCC.FirstName, _oCC.MiddleInitial, _oCC.LastName, "", _oCC.Address, _oCC.City,
                         _oCC.State, _oCC.Zip, "", "", _oCC.PaymentAccountID, _oCC.Amount.ToString("0.00"), "", "", "", _oCC.Phone, "",
                         "", "", "", "", "", "");
 

@@ -273,7 +273,7 @@ class Element:
         if not found:
             raise Refused("No transactions found")
         rows = [dict(TransactionID=t["id"], TransactionType=t["type"], TransactionStatus=t["status"], ApprovalNumber=t["approval"],
-                     TransactionAmount="%.2f" % t["amount"], TransactionDateTime=t["time"], CardLogo=t["account"]["brand"],
+                     TransactionAmount="%.2f" % t["amount"], ApprovedAmount="%.2f" % t["amount"], TransactionDateTime=t["time"], CardLogo=t["account"]["brand"],
                      CardType={"card": "Credit"}.get(t["account"]["kind"], t["account"]["kind"].title()),
                      CardNumberMasked="x" * 12 + t["account"]["last4"], ExpirationMonth="%02d" % (t["account"]["month"] or 0),
                      ExpirationYear="%02d" % ((t["account"]["year"] or 0) % 100)) for t in found]
@@ -373,11 +373,16 @@ class Sage:
     def VAULT_BANKCARD_CREDIT(self, merchant, f):
         return self.on_account(merchant, f, "BankcardCredit", ["card"], "Approved")
 
+    def on_check(self, merchant, f, kind):
+        if not f.get("originatorId") or not f.get("ein"):
+            raise Refused("The originator ID and the EIN are missing")
+        return self.on_account(merchant, f, kind, ["checking", "savings"], "Approved")
+
     def VIRTUAL_CHECK_CCD_SALE(self, merchant, f):
-        return self.on_account(merchant, f, "CheckSale", ["checking", "savings"], "Approved")
+        return self.on_check(merchant, f, "CheckSale")
 
     def VIRTUAL_CHECK_CCD_CREDIT(self, merchant, f):
-        return self.on_account(merchant, f, "CheckCredit", ["checking", "savings"], "Approved")
+        return self.on_check(merchant, f, "CheckCredit")
 
     # transactions on an earlier one (by its reference)
     def by_reference(self, merchant, f, kind, types, statuses, parent_status=None):

@@ -87,7 +87,7 @@ namespace Tests.Payments
 		}
 
 		/// <summary>Job 1 as the portal runs it: redirect to the vault, the card typed on its hosted page, the vault's response processed.</summary>
-		private static CCObject VaultCard(VS vs, bool keep, double amount = 0)
+		private static CCObject VaultCard(VS vs, bool keep, double amount = 0, Func<string, string> edit = null, bool processed = true)
 		{
 			CCObject cc = Holder();
 			cc.Amount = amount;
@@ -112,8 +112,8 @@ namespace Tests.Payments
 			string back = Submit(page, pageUrl, "CardholderName", "Dana J Smith", "CardNumber", "4111 1111 1111 1111",
 				"ExpirationMonth", CardExpiry.ToString("MM"), "ExpirationYear", CardExpiry.ToString("yyyy"), "CVV", "123");
 			Assert.StartsWith(ReturnUrl + "&save=", back);
-			Request(back);
-			Assert.True(For(cc, vs).ProcessVaultResponse(!keep), cc.ResultMessage);
+			Request(edit == null ? back : edit(back));
+			Assert.True(For(cc, vs).ProcessVaultResponse(!keep) == processed, cc.ResultMessage);
 			HttpContext.Current = null;
 			return cc;
 		}
@@ -156,6 +156,13 @@ namespace Tests.Payments
 			Assert.EndsWith("1111", cc.MaskedCardNumber);
 			Assert.Equal((int)enmChargeAccountType.VISA, cc.ChargeAccountTypeID);
 			Assert.Equal(25.5, cc.Amount);
+		}
+
+		[Fact]
+		public void VaultCard_one_time_on_Element_takes_the_gateways_answer_not_the_return_urls()
+		{
+			Assert.Equal(25.5, VaultCard(VS.Element, false, 25.5, back => back.Replace("ApprovedAmount=25.50", "ApprovedAmount=1.00")).Amount);
+			VaultCard(VS.Element, false, 25.5, back => Regex.Replace(back, "ExpressResponseCode=0&?", ""), false);
 		}
 
 		[Theory]
@@ -288,6 +295,14 @@ namespace Tests.Payments
 			Assert.Equal(enmChargeType.eProcessACHByPaymentAccountID, cc.ChargeType);
 			Assert.True(Process(cc, vs, enmTransType.CreditCardReversal, 300), cc.ResultMessage);
 			Assert.Equal(enmChargeType.eReverseACHCharge, cc.ChargeType);
+		}
+
+		[Fact]
+		public void ProcessCard_credits_a_vaulted_bank_account_on_Sage()
+		{
+			CCObject cc = BankAccount(VS.Sage);
+			Assert.True(Process(cc, VS.Sage, enmTransType.CreditCardCredit, 25), cc.ResultMessage);
+			Assert.Equal(enmChargeType.eCreditACHByPaymentAccountID, cc.ChargeType);
 		}
 
 		[Fact]
