@@ -13,7 +13,7 @@ namespace DG.Utils.Conversion
 
 			double dValue;
 			if (double.TryParse(sValue, NumberStyles.Float, CultureInfo.InvariantCulture, out dValue))
-				return (int)dValue != 0;
+				return dValue != 0;
 
 			string s = sValue.Trim().ToLowerInvariant();
 			return s == "true" || s == "yes";
