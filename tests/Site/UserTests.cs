@@ -95,7 +95,12 @@ namespace Tests.Site
 				pat.Browser.Post("/UserManagement/UserProfileSave", "UserID", iAnn.ToString(), "Email", other.Login, "LinkedCustomers", pat.CustomerID.ToString()).Body);
 			Assert.Contains(SiteHost.Text("ResStrings", "USER_NOT_LINKED_SAVE_NOT_VALID"),
 				pat.Browser.Post("/UserManagement/UserProfileSave", "UserID", iAnn.ToString(), "Email", "ann@example.com").Body);
+			Assert.Equal("/", other.Browser.Post("/UserManagement/UserProfileSave", "UserID", iAnn.ToString(), "FirstName", "Eve", "Email", "ann@example.com",
+				"LinkedCustomers", other.CustomerID.ToString(), "CustomerFeatures", "128:1:" + other.CustomerID).Header("Location"));
+			Assert.Equal("/", new SignedIn(1).Browser.Post("/UserManagement/UserProfileSave", "UserID", "0", "FirstName", "Eve", "Email", Portal.Unique("eve") + "@example.com",
+				"LinkedCustomers", pat.CustomerID.ToString()).Header("Location"));
 			Assert.Equal("Ann", Sql("SELECT FirstName FROM CMContacts WHERE ContactID = " + iAnn));
+			Assert.Equal("0", Sql("SELECT count(*) FROM ARCustomerContact WHERE ContactID = " + iAnn + " AND CustomerID = " + other.CustomerID));
 
 			Assert.StartsWith("[\"False\",\"" + SiteHost.Text("ResErrors", "EMAIL_ADDRESS_IN_USE_WEB_ACCOUNT_NOT_VALID"),
 				pat.Browser.Post("/Gateway/EmailCheck", "EmailAddress", other.Login, "FirstName", "Pat", "LastName", "Lee", "ContactID", "0").Body);
@@ -159,12 +164,12 @@ namespace Tests.Site
 
 			Browser max = new Browser();
 			max.Get("/Gateway/Login");
-			Assert.Equal("/UserManagement/UserProfile/" + iContactID + "?forcePasswordChange=False&password=secret1",
+			Assert.Equal("/UserManagement/UserProfile/" + iContactID + "?forcePasswordChange=False",
 				max.Post("/Gateway/Login", "UserName", sLogin, "Password", "secret1", "returnUrl", "").Header("Location"));
 			Sql("UPDATE WebContacts SET PasswordExpires = NULL, ForcePasswordChange = 1 WHERE ContactID = " + iContactID);
 			max.Get("/Gateway/Login");
 			string sUrl = max.Post("/Gateway/Login", "UserName", sLogin, "Password", "secret1", "returnUrl", "/Notification/InboxDirect?Comp=C42").Header("Location");
-			Assert.Equal("/UserManagement/UserProfile/" + iContactID + "?forcePasswordChange=True&password=secret1&InboxComp=C42", sUrl);
+			Assert.Equal("/UserManagement/UserProfile/" + iContactID + "?forcePasswordChange=True&InboxComp=C42", sUrl);
 
 			string sPage = max.Get(sUrl).Body;
 			Assert.Contains("<h1>" + SiteHost.Text("ResStrings", "USER_PROFILE") + "</h1>", sPage);

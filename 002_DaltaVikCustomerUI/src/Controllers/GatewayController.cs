@@ -158,11 +158,11 @@ namespace DaltaVik.CustomerUI.Controllers
                             }
                         }
 
+                        TempData["Password"] = model.Password;
                         return RedirectToAction("UserProfile", "UserManagement", new
                         {
                             id = int.Parse(einfo.DBSession.Get("ContactID")),
                             forcePasswordChange = loginResult == einfo.Contact.LoginResult.UserForceToChangePassword,
-                            password = model.Password,
                             InboxComp = folderCachedSessionCode
                         });
                     case einfo.Contact.LoginResult.Failed:

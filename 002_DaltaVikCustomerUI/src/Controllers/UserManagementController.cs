@@ -51,9 +51,10 @@ namespace DaltaVik.CustomerUI.Controllers
 				return Json(users.Users);
 		}
 
-		public ActionResult UserProfile(int? id, Boolean mc = false, String password = null, String InboxComp = "")
+		public ActionResult UserProfile(int? id, Boolean mc = false, String InboxComp = "")
 		{
 			Models.User user = new Models.User();
+			String password = TempData["Password"] as String;
             
 			try
 			{
@@ -124,6 +125,9 @@ namespace DaltaVik.CustomerUI.Controllers
 			try
 			{
                 InitLegacyEInfoState();
+
+				if (!(Globals.Environment.Session.ContactID == user.UserID || (user.UserID == 0 ? DGUtils.SimpleAccessCheck(enmRightsFeatures.refUserMgmnt) : CanManageContact(user.UserID))))
+					return RedirectToAction("Index", "Gateway");
 
                 Data contactdata = GetContactData(user.UserID);
 				contactdata.ContactID = user.UserID;
