@@ -78,14 +78,14 @@ namespace Tests.Site
 			SiteHost.Call(typeof(Portal), "LicenceCheckPassed", true);
 
 			Browser browser = new Browser();
-			Response scan = browser.Get("/Mobile/QRScan/" + sNumber);
-			Assert.StartsWith("/Mobile/Equipment/" + iEquipmentID + "?key=", scan.Header("Location"));
-			Response ask = browser.Get(scan.Header("Location"));
+			Assert.Equal("/Gateway/Login?ReturnUrl=%2fMobile%2fQRScan%2f" + sNumber, browser.Get("/Mobile/QRScan/" + sNumber).Header("Location"));
+			Response ask = browser.Get("/Mobile/Equipment/" + iEquipmentID + "?key=" + Key(0));
 			Assert.StartsWith("/Mobile/Login?returnURL=", ask.Header("Location"));
 			browser.Get(ask.Header("Location"));
 			string sReturn = HttpUtility.ParseQueryString(PathOf(ask.Header("Location")).Split('?')[1])["returnURL"];
 			Response login = browser.Post("/Mobile/Login", "UserName", sLogin, "Password", "secret1", "returnUrl", sReturn);
 			Assert.Equal(sReturn, login.Header("Location"));
+			Assert.StartsWith("/Mobile/Equipment/" + iEquipmentID + "?key=", browser.Get("/Mobile/QRScan/" + sNumber).Header("Location"));
 
 			Response page = browser.Get(PathOf(sReturn));
 			Assert.True(page.Status == 200, page.Body);
@@ -148,11 +148,12 @@ namespace Tests.Site
 			Assert.True(meters.Status == 200, meters.Body);
 			Assert.Contains("Black pages", meters.Body);
 			Assert.Contains("data-meter=\"" + iMeterID + "\"", meters.Body);
+			Assert.Contains("fetch('/Service/ValidateMeter?'", meters.Body);
 
-			string sValid = browser.Get("/Mobile/ValidateMeter?MeterID=" + iMeterID + "&DisplayReading=1650&ReadingDate=" + sToday + "&IsMissing=false").Body;
+			string sValid = browser.Get("/Service/ValidateMeter?MeterID=" + iMeterID + "&DisplayReading=1650&ReadingDate=" + sToday + "&IsMissing=false").Body;
 			Assert.Contains("\"ValidationStatus\":0,", sValid);
 			Assert.Contains("\"ActualReading\":1650,", sValid);
-			Assert.Contains("\"ValidationStatus\":2,", browser.Get("/Mobile/ValidateMeter?MeterID=" + iMeterID + "&DisplayReading=1650&ReadingDate=2999-01-01&IsMissing=false").Body);
+			Assert.Contains("\"ValidationStatus\":2,", browser.Get("/Service/ValidateMeter?MeterID=" + iMeterID + "&DisplayReading=1650&ReadingDate=2999-01-01&IsMissing=false").Body);
 
 			Response save = browser.Post("/Service/SaveAllMeters", "allMeters[0].EquipmentID", iEquipmentID.ToString(), "allMeters[0].ReadingDate", sToday,
 				"allMeters[0].MeterReads[0].MeterID", iMeterID.ToString(), "allMeters[0].MeterReads[0].DisplayReading", "1650", "allMeters[0].MeterReads[0].IsMissing", "false");
@@ -236,7 +237,7 @@ namespace Tests.Site
 		{
 			string sKey = HttpUtility.UrlDecode(Key(5));
 			string sTampered = HttpUtility.UrlEncode((sKey[0] == 'A' ? "B" : "A") + sKey.Substring(1));
-			foreach (string sPage in new[] { "Equipment/3?key=", "Equipments?key=", "Meters/3?key=", "ServiceCall/3?key=", "SupplyOrder?id=0&eqID=3&key=", "Login?returnURL=%2f&key=" })
+			foreach (string sPage in new[] { "Equipment/3?key=", "Meters/3?key=", "ServiceCall/3?key=", "SupplyOrder?id=0&eqID=3&key=", "Login?returnURL=%2f&key=" })
 			{
 				Response r = new Browser().Get("/Mobile/" + sPage + sTampered);
 				Assert.Equal(302, r.Status);
@@ -292,6 +293,7 @@ namespace Tests.Site
 			Assert.Contains(SiteHost.Text("ResErrors", "USERNAME_PASSWORD_INCORRECT_MSG"), wrong.Body);
 			Response good = browser.Post("/Mobile/Login", "UserName", sLogin, "Password", "secret1", "returnUrl", "/Mobile/Meters/3");
 			Assert.Equal("/Mobile/Meters/3", good.Header("Location"));
+			Assert.StartsWith("/Mobile/Equipments?key=", browser.Post("/Mobile/Login", "UserName", sLogin, "Password", "secret1", "returnUrl", "http://example.com/Mobile/Meters/3").Header("Location"));
 		}
 
 		[Fact]
@@ -316,6 +318,9 @@ namespace Tests.Site
 					Assert.Contains("action=\"/Mobile/Login\"", login.Body);
 					Assert.Contains("name=\"returnUrl\" type=\"hidden\" value=\"", login.Body);
 				}
+				// The pages behind the portal's login (the list, a scan, a reading's check, an order's save) send a visitor to that login.
+				foreach (string sPage in new[] { "Equipments?key=" + sScanKey, "QRScan/EQ1", "ValidateMeter?MeterID=1", "SalesOrderSave" })
+					Assert.StartsWith("/Gateway/Login?ReturnUrl=%2fMobile%2f", new Browser().Get("/Mobile/" + sPage).Header("Location"));
 			}
 			finally
 			{

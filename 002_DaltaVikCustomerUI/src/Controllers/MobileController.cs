@@ -10,7 +10,6 @@ using DaltaVik.CustomerUI.Resources;
 
 namespace DaltaVik.CustomerUI.Controllers
 {
-    [AllowAnonymous]
     public class MobileController : DGBaseController
     {
         [Authorize]
@@ -60,7 +59,7 @@ namespace DaltaVik.CustomerUI.Controllers
 
             if (customerID == 0 && !User.Identity.IsAuthenticated)
             {
-                return RedirectToAction("Login", "Mobile", new { returnURL = Request.Url.ToString(), key = key });
+                return RedirectToAction("Login", "Mobile", new { returnURL = Request.Url.PathAndQuery, key = key });
             }
 
             Equipment equipment = new Equipment();
@@ -180,7 +179,7 @@ namespace DaltaVik.CustomerUI.Controllers
 
             if (Globals.Configuration.GetOptionBool("RequireAuthenticationForMobileMeterReads") && !User.Identity.IsAuthenticated)
             {
-                return RedirectToAction("Login", "Mobile", new { returnURL = Request.Url.ToString(), key = key });
+                return RedirectToAction("Login", "Mobile", new { returnURL = Request.Url.PathAndQuery, key = key });
             }
 
             if(customerID <= 0)
@@ -359,7 +358,7 @@ namespace DaltaVik.CustomerUI.Controllers
 
             if(!User.Identity.IsAuthenticated)
             {
-                return RedirectToAction("Login", "Mobile", new { returnURL = Request.Url.ToString(), key = key });
+                return RedirectToAction("Login", "Mobile", new { returnURL = Request.Url.PathAndQuery, key = key });
             }
 
             SalesOrder salesOrder = new SalesOrder();
@@ -479,7 +478,7 @@ namespace DaltaVik.CustomerUI.Controllers
 
                     einfo.DBSession.Set("Active", "1");
 
-                    if (!string.IsNullOrEmpty(returnUrl))
+                    if (Url.IsLocalUrl(returnUrl))
                         return Redirect(returnUrl);
 
                     return RedirectToAction("Equipments", "Mobile", new { key = HttpUtility.UrlEncode(new DGUtils().Encrypt(ConfigurationManager.AppSettings["MobileAccessToken"] + ":0", "QRCodeAccess")) });
