@@ -79,7 +79,7 @@ namespace Tests.Site
 		private static string CardThroughVault(SignedIn pat, string sReferer, params string[] form)
 		{
 			string sBody = string.Join("&", Enumerable.Range(0, form.Length / 2).Select(i => form[2 * i] + "=" + HttpUtility.UrlEncode(form[2 * i + 1])));
-			Response post = SiteHost.Request("POST", "/Account/MethodCCAdd", new[] { "Host: localhost", "Referer: http://localhost" + sReferer,
+			Response post = SiteHost.Request("POST", "/Account/MethodCCAdd", new[] { "Host: localhost", "Referer: " + new Uri(new Uri("http://localhost"), sReferer),
 				"Cookie: " + string.Join("; ", pat.Browser.Cookies.Select(c => c.Key + "=" + c.Value)),
 				"Content-Type: application/x-www-form-urlencoded", "Content-Length: " + sBody.Length }, sBody, "127.0.0.1");
 			string sPageUrl = post.Status == 302 ? post.Header("Location") : Regex.Match(post.Body, "action='([^']*)'").Groups[1].Value;
@@ -271,7 +271,9 @@ namespace Tests.Site
 
 			string sBack = CardThroughVault(pat, "/Account/MethodsManage", "SaveMethod", "1", "Nickname", "Travel card", "NameOnAccount", "Pat Lee",
 				"Address", "1 Main Street", "City", "Springfield", "State", "IL", "Zip", "12345", "Phone", "555-1234", "AccountTypeID", "0");
-			Assert.StartsWith("http://localhost/Account/MethodsManage?accID=", sBack);
+			Assert.StartsWith("/Account/MethodsManage?accID=", sBack);
+			Assert.StartsWith("/Account/MethodsManage?accID=", CardThroughVault(pat, "http://example.com/Account/MethodsManage", "SaveMethod", "1", "Nickname", "Spare card",
+				"NameOnAccount", "Pat Lee", "Address", "1 Main Street", "City", "Springfield", "State", "IL", "Zip", "12345", "Phone", "555-1234", "AccountTypeID", "0"));
 			manage = Page(pat, "/Account/MethodsManage");
 			Assert.Contains("Travel card", manage);
 			Assert.Contains("x1111", manage);

@@ -228,6 +228,7 @@ namespace Tests.Site
 				Assert.Equal(200, new Browser().Get("/DealerSettings/CheckURLIsValid?URL=" + HttpUtility.UrlEncode("http://127.0.0.1:" + iPort + "/news.html")).Status);
 			}
 			Assert.Equal(404, new Browser().Get("/DealerSettings/CheckURLIsValid?URL=" + HttpUtility.UrlEncode("http://127.0.0.1:" + iPort + "/news.html")).Status);
+			Assert.Equal("/Gateway/Login", Admin("10.1.2.3").Get("/DealerSettings/CheckURLIsValid?URL=" + HttpUtility.UrlEncode("http://127.0.0.1:" + iPort + "/news.html")).Header("Location"));
 		}
 	}
 }

@@ -266,7 +266,9 @@ namespace Tests.Site
 				using (SmtpSink sink = new SmtpSink())
 				{
 					Option("EMailServerPort", sink.Port.ToString());
-					Assert.Equal("False", SignUp(new Browser(), prospect, "0", "", "New Prospect Inc", "5 New Road")[4]);
+					string[] pro = SignUp(new Browser(), prospect, "0", "", "New Prospect Inc", "5 Mill & Pond Road");
+					Assert.Equal("False", pro[4]);
+					Assert.Contains("5 Mill &amp; Pond Road<br/>", pro[5]);
 					Assert.Contains("Subject: !! e-info signup failed", sink.Received);
 					Assert.Contains("New Prospect Inc", sink.Received);
 				}

@@ -122,7 +122,8 @@ namespace Tests.Site
 				File.Delete(Path.Combine(sTarget, "report_" + iFileID + "_0.txt"));
 				Assert.Equal("/Gateway/Error?errorCode=10&severityCode=2", user.Browser.Get("/Notification/Attachment?DBFileID=" + iFileID).Header("Location"));
 
-				Upload(user, "/Notification/ProcessAttachments?CallID=" + iCallID + "&NoteDetailID=0", "draft.txt", "draft");
+				Assert.Equal("{\"0\":[\"notes/draft.txt\",\"draft.txt\"]}", Upload(user, "/Notification/ProcessAttachments?CallID=" + iCallID + "&NoteDetailID=0", "notes/draft.txt", "draft").Body);
+				Assert.Equal("draft", File.ReadAllText(Path.Combine(sTemp, "Call" + iCallID, "draft.txt")));
 				Assert.True(Directory.Exists(sTemp));
 				Assert.Contains("success", user.Browser.Post("/Notification/ClearDirectory").Body);
 				Assert.False(Directory.Exists(sTemp));

@@ -993,7 +993,7 @@ namespace DaltaVik.CustomerUI.Controllers
                     ccInfo.Amount = Double.Parse(Request.Form["OneTimePaymentAmount"]);
                 }
 
-                Session.Add("UrlReferrer", Request.UrlReferrer.ToString());
+                Session.Add("UrlReferrer", Request.UrlReferrer.PathAndQuery);
                 
                 string InvoiceIds = "";
                 if (Request.Form["PaymentInvoiceIDs"] != null)
@@ -1132,7 +1132,8 @@ namespace DaltaVik.CustomerUI.Controllers
                     redirectUrl = redirectUrl + "&accID=" + iAccountId.ToString();
                 }
 
-                Response.Redirect(redirectUrl, true);
+                if (Url.IsLocalUrl(redirectUrl))
+                    Response.Redirect(redirectUrl, true);
             }
 
             return RedirectToAction("MethodsManage", "Account", new { from = fromURL });

@@ -198,6 +198,10 @@ namespace DaltaVik.CustomerUI.Controllers {
 		//Added to check URL for uploading certificate
 		//If no response from URL then return error otherwise return success
 		public ActionResult CheckURLIsValid(string URL) {
+			// redirect if not logged in isLocal
+			if(!HttpContext.Request.IsLocal) {
+				return RedirectToAction("Login", "Gateway");
+			}
 
 			System.Net.WebClient client = new System.Net.WebClient();
 			try {

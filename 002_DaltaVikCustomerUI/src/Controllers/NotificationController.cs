@@ -168,7 +168,7 @@ namespace DaltaVik.CustomerUI.Controllers
                 for (int i = 0; i < Request.Files.Count; i++)
                 {
                     HttpPostedFileBase file = Request.Files[i]; //Uploaded file
-                    attachFileName = file.FileName;
+                    attachFileName = Path.GetFileName(file.FileName);
                     if (file != null && file.ContentLength > 0)
                     {
                         string ext = Path.GetExtension(attachFileName);

@@ -79,13 +79,13 @@ namespace DaltaVik.CustomerUI.Domain
             // Build email
             StringBuilder sb = new StringBuilder();
             sb.Append("\n[@FirstNameValue] [@LastNameValue]<br/>\n[@EmailValue]<br/>\n<br/>\n[@AddressValue]<br/>\n[@CityValue] \n[@StateValue] \n[@ZipValue]");
-            sb.Replace("[@EmailValue]", newData.Email);
-            sb.Replace("[@FirstNameValue]", newData.FirstName);
-            sb.Replace("[@LastNameValue]", newData.LastName);
-            sb.Replace("[@AddressValue]", newData.Address);
-            sb.Replace("[@CityValue]", newData.City);
-            sb.Replace("[@StateValue]", newData.State);
-            sb.Replace("[@ZipValue]", newData.Zip);
+            sb.Replace("[@EmailValue]", HttpUtility.HtmlEncode(newData.Email));
+            sb.Replace("[@FirstNameValue]", HttpUtility.HtmlEncode(newData.FirstName));
+            sb.Replace("[@LastNameValue]", HttpUtility.HtmlEncode(newData.LastName));
+            sb.Replace("[@AddressValue]", HttpUtility.HtmlEncode(newData.Address));
+            sb.Replace("[@CityValue]", HttpUtility.HtmlEncode(newData.City));
+            sb.Replace("[@StateValue]", HttpUtility.HtmlEncode(newData.State));
+            sb.Replace("[@ZipValue]", HttpUtility.HtmlEncode(newData.Zip));
 
             retStrings[0] = active.ToString();
             retStrings[1] = sb.ToString();

@@ -362,11 +362,11 @@ WHERE Name = 'DBFilesMaxSize'
                     {
                         DBFileID = ConnectFileToNote(noteID, detailID, UserName, da, Path);
 
-                        File.Move(AttachDirectory + da.FileName, Path + "/" + string.Format("{0}_{1}_0{2}", System.IO.Path.GetFileNameWithoutExtension(da.FileName), DBFileID.ToString(), System.IO.Path.GetExtension(da.FileName)));
+                        File.Move(AttachDirectory + System.IO.Path.GetFileName(da.FileName), Path + "/" + string.Format("{0}_{1}_0{2}", System.IO.Path.GetFileNameWithoutExtension(da.FileName), DBFileID.ToString(), System.IO.Path.GetExtension(da.FileName)));
                     }
                     else
                     {
-                        File.Delete(AttachDirectory + da.FileName);
+                        File.Delete(AttachDirectory + System.IO.Path.GetFileName(da.FileName));
                     }
                 }
             }
