@@ -223,6 +223,10 @@ namespace Tests.Site
 			Assert.Contains(iPayment.ToString("00000"), edit);
 			Assert.Contains("x1111 - Office Visa", edit);
 			Assert.Contains("$150.00", edit);
+			SignedIn other = new SignedIn();
+			Assert.DoesNotContain("Office Visa", Page(other, "/Account/PaymentEditRecentInvoices/" + iPayment));
+			other.Browser.Post("/Account/PaymentCancel/" + iPayment);
+			Assert.Equal("P", Sql("SELECT Status FROM ARChargeAccountTransactions WHERE ChargeAccountTransactionID = " + iPayment));
 			int iChanged = int.Parse(pat.Browser.Post("/Account/PaymentSchedule", "PaymentID", iPayment.ToString(), "PaymentMethodID", iVisa.ToString(), "InvoiceIDs", iA.ToString(), "PaymentDate", sDate).Body);
 			Assert.Equal("C", Sql("SELECT Status FROM ARChargeAccountTransactions WHERE ChargeAccountTransactionID = " + iPayment));
 			Assert.Equal("100.0000", Sql("SELECT Amount FROM ARChargeAccountTransactions WHERE ChargeAccountTransactionID = " + iChanged));
@@ -246,6 +250,21 @@ namespace Tests.Site
 			Assert.DoesNotContain("/Account/PaymentEditRecentInvoices/" + sOneTime, Page(pat, "/Account/Invoices?Mode=2"));
 		}
 
+		/// <summary>Inside the site's domain: whether a card given to PaymentMethod.Create (cards go through the vault's page) is called created.</summary>
+		public static bool CardCreated(int iContactID, int iCustomerID)
+		{
+			Portal.LoggedIn(iContactID, iCustomerID);
+			try
+			{
+				return new DaltaVik.CustomerUI.Models.PaymentMethod { AccountTypeID = 2, Nickname = "Travel card", NameOnAccount = "Pat Lee" }.Create();
+			}
+			finally
+			{
+				HttpContext.Current = null;
+				DG.DB.Connection.CloseConnection();
+			}
+		}
+
 		[Theory]
 		[InlineData(1)]
 		[InlineData(6)]
@@ -257,6 +276,7 @@ namespace Tests.Site
 				"RoutingNumber", "021000021", "Nickname", "Payroll", "NameOnAccount", "Pat Lee", "Address", "1 Main Street", "City", "Springfield",
 				"State", "IL", "Zip", "12345", "Phone", "555-1234").Body);
 			Assert.True(iBank > 0);
+			Assert.False((bool)SiteHost.Call(typeof(AccountTests), "CardCreated", pat.ContactID, pat.CustomerID));
 			string manage = Page(pat, "/Account/MethodsManage");
 			Assert.Contains("Payroll", manage);
 			Assert.Contains("x6789", manage);

@@ -333,6 +333,15 @@ namespace DaltaVik.CustomerUI.Models
 			sqlString.Append("EXEC einfo_Customer_PaymentLoad [@ChargeAccountTransactionID]");
 			sqlString.addInt("@ChargeAccountTransactionID", this.PaymentID);
 			Connection.ExecuteSQLStringWithRs(sqlString, out results);
+			//
+			// only a payment of the signed-in customer
+			//
+			if (results.HasMoreRecords() && results.FieldValueID("SourceID") != CustomerID)
+			{
+				this.PaymentID = 0;
+				results.Dispose();
+				return;
+			}
 			if (results.HasMoreRecords())
 			{
 				this.PaymentID = id;
@@ -388,6 +397,10 @@ namespace DaltaVik.CustomerUI.Models
 			{
 				return false;
 			}
+			//
+			// only a payment of the signed-in customer
+			//
+			if (Connection.GetSingleDBValueNZInt("CustomerID", "ARChargeAccountTransactions", "ChargeAccountTransactionID = " + id) != CustomerID) { return false; }
 
 			return einfo.Customer.CancelPayment(id);
 		}
@@ -808,7 +821,9 @@ namespace DaltaVik.CustomerUI.Models
 				this.AccountID = einfo.Customer.AddBankingAccount(this.AccountNumber, account.RoutingNumber, this.AccountType == enmChargeAccountType.CHECKING.ToString(), account.ChargeAccountTypeID, account.NameOnAccount, account.Address, account.City, account.State, account.Zip, account.Phone, account.MaskedCardNumber, account.Nickname, account.PaymentAccountID, VaultProviderID);
 			}
 			//
-			return true;
+			// a card is added through the vault's page (MethodCCAdd): nothing stored here is no success
+			//
+			return this.AccountID > 0;
 		}
 	}
 
