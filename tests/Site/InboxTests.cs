@@ -118,6 +118,9 @@ namespace Tests.Site
 				Response file = user.Browser.Get("/Notification/Attachment?DBFileID=" + iFileID);
 				Assert.Equal("hello", file.Body);
 				Assert.Contains("report.txt", file.Header("Content-Disposition"));
+				SignedIn other = new SignedIn();
+				ServiceCallTests.DeskTechLicensed(other);
+				Assert.Equal("/Gateway/Error?errorCode=10&severityCode=2", other.Browser.Get("/Notification/Attachment?DBFileID=" + iFileID).Header("Location"));
 
 				File.Delete(Path.Combine(sTarget, "report_" + iFileID + "_0.txt"));
 				Assert.Equal("/Gateway/Error?errorCode=10&severityCode=2", user.Browser.Get("/Notification/Attachment?DBFileID=" + iFileID).Header("Location"));

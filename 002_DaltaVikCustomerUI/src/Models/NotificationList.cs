@@ -230,8 +230,13 @@ SELECT NetworkFilePath AS Path,
 	DBFileID
 FROM DBFiles
 WHERE DBFileID = [@DBFileID]
+	AND DBFileID IN (SELECT f.DBFileID FROM SCWorkOrderNoteFiles f JOIN SCWorkOrders o ON o.NoteID = f.NoteID
+		JOIN SCCalls c ON c.CallID = o.CallID JOIN ARCustomers l ON l.CustomerID = c.LocationID
+		WHERE l.CustomerID = [@CustomerID] OR (l.LocationID = [@CustomerID] AND [@IsMasterMode] = 1))
 ");
             sql.addInt("@DBFileID", DBFileID);
+            sql.addInt("@CustomerID", Session.CustomerID);
+            sql.addBool("@IsMasterMode", Session.IsMasterMode);
 
             Results found;
             if (Connection.ExecuteSQLStringWithRs(sql, out found))
