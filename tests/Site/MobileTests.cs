@@ -1,4 +1,5 @@
 using System.Configuration;
+using System.Linq;
 using System.Web;
 using DaltaVik.CustomerUI.Domain;
 using Tests.Einfo;
@@ -182,10 +183,12 @@ namespace Tests.Site
 			Assert.Contains("<dd>" + sNumber + "</dd>", form.Body);
 			Assert.Contains("name=\"EquipmentID\" type=\"hidden\" value=\"" + iEquipmentID + "\"", form.Body);
 
-			Response saved = browser.Post("/Mobile/ServiceCall", "key", HttpUtility.UrlDecode(sKey), "CallID", "0", "EquipmentID", iEquipmentID.ToString(), "EquipModeType", "1",
-				"CallerContactID", "0", "Caller", "Dana Front Desk", "Phone", "555-0114", "Email", "dana@example.com", "PONumber", "PO-14", "Description", "Paper jam in tray 2");
+			string[] call = { "CallID", "0", "EquipmentID", iEquipmentID.ToString(), "EquipModeType", "1", "CallerContactID", "0", "Caller", "Dana Front Desk",
+				"Phone", "555-0114", "Email", "dana@example.com", "PONumber", "PO-14", "Description", "Paper jam in tray 2" };
+			Assert.Equal("/Mobile/Error?errorCode=2&severityCode=3", browser.Post("/Mobile/ServiceCall", call).Header("Location"));
+			Response saved = browser.Post("/Mobile/ServiceCall", new[] { "key", HttpUtility.UrlDecode(sKey) }.Concat(call).ToArray());
 			Assert.StartsWith("/Mobile/Error/" + iEquipmentID + "?errorCode=4&severityCode=1&key=", saved.Header("Location"));
-			Assert.Equal("Paper jam in tray 2", EquipmentTests.Sql("SELECT Description FROM SCCalls WHERE EquipmentID = " + iEquipmentID));
+			Assert.Equal("Paper jam in tray 2", EquipmentTests.Sql("SELECT string_agg(Description, ',') FROM SCCalls WHERE EquipmentID = " + iEquipmentID));
 			Assert.Contains(Html(SiteHost.Text("ResErrors", "SERVICE_CALL_ENTRY_SUCCESS_MSG")), browser.Get(saved.Header("Location")).Body);
 		}
 

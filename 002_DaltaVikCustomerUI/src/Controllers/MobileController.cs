@@ -326,10 +326,21 @@ namespace DaltaVik.CustomerUI.Controllers
         [HttpPost]
         public ActionResult ServiceCall(string key, ServiceCall serviceCall)
         {
+            int customerID = 0;
+            if (!CheckEncryption(key, out customerID))
+            {
+                return RedirectToAction("Error", "Mobile", new { errorCode = ErrorCodes.UnknownException, severityCode = SeverityCodes.Critical });
+            }
+
             try
             {
                 InitConnection();
                 InitLegacyEInfoState();
+
+                if (Globals.Configuration.GetOptionBool("RequireAuthenticationForMobileServiceCalls") && !User.Identity.IsAuthenticated)
+                {
+                    return RedirectToAction("Login", "Mobile", new { returnURL = Url.Action("ServiceCall", "Mobile", new { id = serviceCall.EquipmentID, key = key }), key = key });
+                }
 
                 serviceCall.Save((bool)GetKeyFromSession("DeskTechIsLicensed"));
             }
