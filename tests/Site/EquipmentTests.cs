@@ -53,9 +53,12 @@ namespace Tests.Site
 			Contract(user.CustomerID, iOn);
 			string sServiceable = Item(out int iServiceableID);
 			Contract(user.CustomerID, 0, iServiceableID);
+			string sLapsed = Item(out int iLapsedID);
+			Sql("UPDATE SCContracts SET ExpDate = now() - interval '1 day' WHERE ContractID = " + Contract(user.CustomerID, 0, iLapsedID));
 			int iOther = Equipment(Id("INSERT INTO ARCustomers (CustomerNumber, CustomerName) VALUES ('" + Portal.Unique("C") + "', 'Other') RETURNING CustomerID"), Portal.Unique("EQX"), iItemID);
 
 			string sAll = user.Browser.Get("/Service/Equipments?Mode=0").Body;
+			Assert.Contains("/Service/EquipmentViewByItemID/" + iLapsedID + "\"", sAll);
 			Assert.Contains("/Service/EquipmentView/" + iOn + "\"", sAll);
 			Assert.Contains("/Service/EquipmentView/" + iOff + "\"", sAll);
 			Assert.Contains("/Service/EquipmentViewByItemID/" + iServiceableID + "\"", sAll);
@@ -65,6 +68,7 @@ namespace Tests.Site
 			Assert.Contains("/Service/EquipmentView/" + iOn + "\"", sOn);
 			Assert.DoesNotContain("/Service/EquipmentView/" + iOff + "\"", sOn);
 			Assert.Contains(sServiceable, sOn);
+			Assert.DoesNotContain(sLapsed, sOn);
 
 			string sOff = user.Browser.Get("/Service/Equipments?Mode=2").Body;
 			Assert.Contains("/Service/EquipmentView/" + iOff + "\"", sOff);
@@ -126,6 +130,9 @@ namespace Tests.Site
 			Assert.Equal(200, saved.Status);
 			Assert.Contains(SiteHost.Text("ResStrings", "EQUIPMENT_PRIMARY_NOTE_SAVE_MSG"), saved.Body);
 			Assert.Equal("Key at the front desk", Sql("SELECT Note FROM SCEquipmentNotes WHERE EquipmentID = " + iEquipmentID));
+			int iOther = Equipment(Id("INSERT INTO ARCustomers (CustomerNumber, CustomerName) VALUES ('" + Portal.Unique("C") + "', 'Other') RETURNING CustomerID"), Portal.Unique("EQX"), iItemID);
+			Assert.Equal(500, user.Browser.Post("/Service/SavePrimaryNote", "equipmentNumber", Sql("SELECT EquipmentNumber FROM SCEquipments WHERE EquipmentID = " + iOther), "note", "Mine").Status);
+			Assert.Equal("0", Sql("SELECT count(*) FROM SCEquipmentNotes WHERE EquipmentID = " + iOther));
 		}
 
 		[Fact]
@@ -192,6 +199,9 @@ namespace Tests.Site
 			string sKey = print.Body.Substring(print.Body.IndexOf("?key=") + 5);
 			sKey = System.Net.WebUtility.HtmlDecode(sKey.Substring(0, sKey.IndexOf('"')));
 			Assert.Equal("einfo-mobile:" + user.CustomerID, SiteHost.Call(typeof(EquipmentTests), "DecryptKey", sKey));
+			int iOther = Id("INSERT INTO ARCustomers (CustomerNumber, CustomerName) VALUES ('" + Portal.Unique("C") + "', 'Other') RETURNING CustomerID");
+			Assert.DoesNotContain("/Mobile/Equipment/", user.Browser.Post("/Service/Equipments", "Equipments[0].EquipmentID", iFirst.ToString(), "Equipments[0].PrintQRCode", "true",
+				"Equipments[0].CalcLocationID", iOther.ToString(), "Equipments[0].EquipmentNumber", sFirst).Body);
 		}
 	
 		[Fact]

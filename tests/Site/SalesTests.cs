@@ -196,6 +196,22 @@ namespace Tests.Site
 			Assert.Contains("\"Price\":80,\"ContractID\":0,\"EquipmentID\":0,\"EquipmentNumber\":\"\",\"Quantity\":10", s.Browser.Get("/Items/SalesOrderItems?salesOrderID=" + iQuoteID).Body);
 		}
 
+		/// <summary>Inside the site's domain: whether the yield look-up leaves its page connection open behind it.</summary>
+		public static bool YieldLeavesConnection(int iCustomerID, int iItemID, int iEquipmentID)
+		{
+			Portal.Begin();
+			try
+			{
+				new DaltaVik.CustomerUI.Controllers.ItemsController().GetYieldDetails(iCustomerID, iItemID, iEquipmentID, iCustomerID);
+				return Connection.IsOpen();
+			}
+			finally
+			{
+				HttpContext.Current = null;
+				Connection.CloseConnection();
+			}
+		}
+
 		[Fact]
 		public void A_yield_warning_shows_when_warnings_are_on_and_the_item_was_invoiced_within_its_yield()
 		{
@@ -215,6 +231,7 @@ namespace Tests.Site
 			Sql("UPDATE ARInvoices SET InvoiceDate = current_date - 10 WHERE InvoiceID = " + iInvoiceID);
 			Option("SaleOrdersAllowWarnings", "0");
 			Assert.Equal("{\"Show\":false}", yield());
+			Assert.False((bool)SiteHost.Call(typeof(SalesTests), "YieldLeavesConnection", s.CustomerID, iToner, iEquipmentID));
 		}
 
 		[Fact]

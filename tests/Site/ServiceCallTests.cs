@@ -78,6 +78,8 @@ namespace Tests.Site
 			Assert.Contains(sEquipment, sList);
 			Assert.DoesNotContain(sScheduled, sList);
 			Assert.DoesNotContain(sOther, sList);
+			new SignedIn().Browser.Get("/Service/ServiceCalls?Mode=2");
+			Assert.Contains("Paper jam in tray 2", user.Browser.Get("/Service/ServiceCall/" + iPending).Body);
 			Assert.Contains(sScheduled, user.Browser.Get("/Service/ServiceCalls?Mode=2").Body);
 
 			string sFound = user.Browser.Get("/Service/ServiceCallSearch?Text=" + sEquipment).Body;

@@ -69,6 +69,10 @@ namespace DaltaVik.CustomerUI.Controllers
             {
                 return RedirectToAction("Index", "Gateway");
             }
+            finally
+            {
+                this.ClearLegacyEInfoState();
+            }
         }
     }
 }

@@ -19,17 +19,22 @@ namespace DaltaVik.CustomerUI.Controllers
     public class ServiceController : DGBaseController
     {
         private const string _primaryNoteKey = "ShowPrimaryNote";
-        static bool _bIncludeCanceled = false;
+        static bool _bIncludeCanceled { get { return (bool)(Kept("IncludeCanceled") ?? false); } set { Keep("IncludeCanceled", value); } }
         /// <summary>
         /// DGW-1228 'EquipmentMix' re-uses the 'Equipment' list and views.
         /// This flag records that the current access came from the mix view, so that
         /// the views return to the mix instead of the equipment list.
         /// </summary>
-        static bool _bAccessIsFromMix = false;
-        static string _sKeepServiceFilter = null;
-        static int _iKeepServiceMode = 0;
-        static string _sServiceFilter = "'P'";  // Pending
-        static int _iLastServiceMode = 1;
+        static bool _bAccessIsFromMix { get { return (bool)(Kept("AccessIsFromMix") ?? false); } set { Keep("AccessIsFromMix", value); } }
+        static string _sKeepServiceFilter { get { return (string)Kept("KeepServiceFilter"); } set { Keep("KeepServiceFilter", value); } }
+        static int _iKeepServiceMode { get { return (int)(Kept("KeepServiceMode") ?? 0); } set { Keep("KeepServiceMode", value); } }
+        static string _sServiceFilter { get { return (string)(Kept("ServiceFilter") ?? "'P'"); } set { Keep("ServiceFilter", value); } }  // Pending
+        static int _iLastServiceMode { get { return (int)(Kept("LastServiceMode") ?? 1); } set { Keep("LastServiceMode", value); } }
+        /// <summary>
+        /// The list state above is the user's own: it is kept in the user's session.
+        /// </summary>
+        static object Kept(string sName) { return System.Web.HttpContext.Current.Session["Service_" + sName]; }
+        static void Keep(string sName, object value) { System.Web.HttpContext.Current.Session["Service_" + sName] = value; }
         /// <summary>
         /// EquipmentSearch: Retrieve a list of the Equipments that match search criteria.
         /// </summary>
@@ -128,7 +133,9 @@ namespace DaltaVik.CustomerUI.Controllers
                 {
                     if (eq.PrintQRCode)
                     {
-                        if(!Globals.Environment.Session.IsMasterMode || validLocations.Contains(eq.CalcLocationID))
+                        // a master prints its locations' labels; another customer those of its own equipment's location
+                        if(Globals.Environment.Session.IsMasterMode ? validLocations.Contains(eq.CalcLocationID)
+                            : Connection.GetSingleDBValueNZInt("COALESCE(LocationID, CustomerID)", "SCEquipments", "EquipmentID = " + eq.EquipmentID + " AND " + Globals.Environment.Session.CustomerID + " IN (CustomerID, LocationID)") == eq.CalcLocationID)
                         {
                           string token = BuidToken(eq.CalcLocationID); ;
                           string url = Request.Url.ToString();
@@ -1592,6 +1599,13 @@ namespace DaltaVik.CustomerUI.Controllers
                 Results results;
                 string newlineNote = note.Replace("\n", Environment.NewLine);
 
+                // only the note of equipment the customer may see
+                sql.Append("SELECT EquipmentID FROM SCEquipments WHERE EquipmentNumber = [@equipmentNumber]");
+                sql.addString("@equipmentNumber", equipmentNumber);
+                if (!Connection.ExecuteSQLStringWithRs(sql, out results) || !new Models.Equipment().CanAccessEquipment(results.FieldValueID("EquipmentID")))
+                    throw new ApplicationException(ResErrors.EQUIPMENT_PRIMARY_NOTE_ERROR_MSG);
+                sql.Reset();
+
                 sql.Append("EXEC einfo_AssetMngmt_SetPrimaryNote [@equipmentNumber], [@primaryNote], [@creatorId], [@updatorId]");
                 sql.addString("@equipmentNumber", equipmentNumber);
                 sql.addString("@primaryNote", newlineNote);
@@ -1609,6 +1623,10 @@ namespace DaltaVik.CustomerUI.Controllers
                 Response.StatusCode = 500;
 
                 return Json(ResErrors.EQUIPMENT_PRIMARY_NOTE_ERROR_MSG, JsonRequestBehavior.AllowGet);
+            }
+            finally
+            {
+                ClearLegacyEInfoState();
             }
         }
 

@@ -193,7 +193,7 @@ namespace DaltaVik.CustomerUI.Models
 				sqlQuery.Append("EXEC Web_CustomerServiceableItemDetail [@CustomerID], [@IsMasterMode], [@StatusFilterMode], [@SearchText], [@ItemID]");
 				sqlQuery.addInt("@CustomerID", nCustomerID);
 				sqlQuery.addBool("@IsMasterMode", Globals.Environment.Session.IsMasterMode);
-				sqlQuery.addString("@StatusFilterMode", FILTER_ON_CONTRACT);
+				sqlQuery.addString("@StatusFilterMode", sFilter);
 				sqlQuery.addString("@SearchText", searchText);
 				sqlQuery.addInt("@ItemID", 0);
 
