@@ -325,18 +325,20 @@ RETURNS TABLE (AccountID int) LANGUAGE sql AS $$
 		p_BnPaymentAccountID) a;
 $$;
 
-CREATE FUNCTION einfo_Customer_PaymentMethodBankingUpdate(p_ChargeAccountID int, p_Name varchar, p_Address varchar,
-	p_City varchar, p_State varchar, p_Zip varchar, p_Phone varchar, p_Nickname varchar) RETURNS void LANGUAGE sql AS $$
+-- The customer's own charge account only; returns its id, no row when it is not the customer's.
+CREATE FUNCTION einfo_Customer_PaymentMethodBankingUpdate(p_CustomerID int, p_ChargeAccountID int, p_Name varchar, p_Address varchar,
+	p_City varchar, p_State varchar, p_Zip varchar, p_Phone varchar, p_Nickname varchar) RETURNS TABLE (ChargeAccountID int) LANGUAGE sql AS $$
 	UPDATE ARChargeAccounts a SET Name = p_Name, Address = p_Address, City = p_City, State = p_State, Zip = p_Zip,
 		Phone = p_Phone, Nickname = p_Nickname
-	WHERE a.ChargeAccountID = p_ChargeAccountID;
+	WHERE a.CustomerID = p_CustomerID AND a.ChargeAccountID = p_ChargeAccountID
+	RETURNING a.ChargeAccountID;
 $$;
 
-CREATE FUNCTION einfo_Customer_PaymentMethodCardUpdate(p_ChargeAccountID int, p_Name varchar, p_Address varchar,
+CREATE FUNCTION einfo_Customer_PaymentMethodCardUpdate(p_CustomerID int, p_ChargeAccountID int, p_Name varchar, p_Address varchar,
 	p_City varchar, p_State varchar, p_Zip varchar, p_Phone varchar, p_Nickname varchar, p_ExpDate timestamp)
-RETURNS void LANGUAGE sql AS $$
-	SELECT einfo_Customer_PaymentMethodBankingUpdate(p_ChargeAccountID, p_Name, p_Address, p_City, p_State, p_Zip, p_Phone, p_Nickname);
-	UPDATE ARChargeAccounts a SET ExpDate = p_ExpDate WHERE a.ChargeAccountID = p_ChargeAccountID;
+RETURNS TABLE (ChargeAccountID int) LANGUAGE sql AS $$
+	UPDATE ARChargeAccounts a SET ExpDate = p_ExpDate WHERE a.CustomerID = p_CustomerID AND a.ChargeAccountID = p_ChargeAccountID;
+	SELECT u.ChargeAccountID FROM einfo_Customer_PaymentMethodBankingUpdate(p_CustomerID, p_ChargeAccountID, p_Name, p_Address, p_City, p_State, p_Zip, p_Phone, p_Nickname) u;
 $$;
 
 ------------------------------------------------------------------------------------------------------------------
@@ -349,14 +351,16 @@ RETURNS TABLE (InvoiceID int, InvoiceNumber varchar, DueDate date, InvoiceTotal 
 	ORDER BY i.DueDate, i.InvoiceID;
 $$;
 
--- A payment of the listed invoices' open balances with the charge account, on the date; returns its id.
-CREATE FUNCTION einfo_Customer_PaymentSchedule(p_ChargeAccountID int, p_InvoiceIDs varchar, p_ScheduledDate timestamp)
+-- A payment of the listed invoices' open balances with the customer's charge account, on the date; returns its id,
+-- no row when the account is not the customer's.
+CREATE FUNCTION einfo_Customer_PaymentSchedule(p_CustomerID int, p_ChargeAccountID int, p_InvoiceIDs varchar, p_ScheduledDate timestamp)
 RETURNS TABLE (TransactionID int) LANGUAGE plpgsql AS $$
 DECLARE
 	cust int;
 	t int;
 BEGIN
-	SELECT a.CustomerID INTO cust FROM ARChargeAccounts a WHERE a.ChargeAccountID = p_ChargeAccountID AND a.Active = 1;
+	SELECT a.CustomerID INTO cust FROM ARChargeAccounts a
+	WHERE a.CustomerID = p_CustomerID AND a.ChargeAccountID = p_ChargeAccountID AND a.Active = 1;
 	IF NOT FOUND THEN
 		RETURN;
 	END IF;
@@ -407,9 +411,12 @@ CREATE FUNCTION einfo_Customer_PaymentsScheduled(p_CustomerID int) RETURNS TABLE
 	ORDER BY d.InvoiceID;
 $$;
 
-CREATE FUNCTION einfo_Customer_PaymentCancel(p_ChargeAccountTransactionID int) RETURNS void LANGUAGE sql AS $$
+-- The customer's own pending payment only; returns its id, no row when none was cancelled.
+CREATE FUNCTION einfo_Customer_PaymentCancel(p_CustomerID int, p_ChargeAccountTransactionID int)
+RETURNS TABLE (ChargeAccountTransactionID int) LANGUAGE sql AS $$
 	UPDATE ARChargeAccountTransactions t SET Status = 'C'
-	WHERE t.ChargeAccountTransactionID = p_ChargeAccountTransactionID AND t.Status = 'P';
+	WHERE t.CustomerID = p_CustomerID AND t.ChargeAccountTransactionID = p_ChargeAccountTransactionID AND t.Status = 'P'
+	RETURNING t.ChargeAccountTransactionID;
 $$;
 
 -- The stored charge account of the customer's latest (not cancelled) payment.

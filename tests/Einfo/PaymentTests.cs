@@ -71,15 +71,22 @@ namespace Tests.Einfo
 		}
 
 		[Fact]
-		public void Another_customers_method_is_neither_read_nor_deleted()
+		public void Another_customers_method_is_neither_read_deleted_changed_nor_paid_with_and_their_payment_is_not_cancelled()
 		{
-			LoggedInCustomer(AccountHistory);
+			int iFirst = LoggedInCustomer(AccountHistory);
 			int iOthers = AddVisa();
-			LoggedInCustomer(AccountHistory);
+			int iPayment = Customer.SchedulePayment(iOthers, Invoice(iFirst, "I", 5, 40, 40).ToString(), DateTime.Today);
+			int iSecond = LoggedInCustomer(AccountHistory);
 
 			Assert.Equal("", Customer.PaymentMethod(iOthers).NameOnAccount);
 			Customer.DeleteCard(iOthers);
 			Assert.Equal(1, Portal.Id("SELECT Active FROM ARChargeAccounts WHERE ChargeAccountID = " + iOthers));
+			Assert.False(Customer.UpdateCard(iOthers, "P. Lee", "2 Oak Ave", "Shelbyville", "IN", "54321", "5559999", "Work Visa", Expiry.AddMonths(1)));
+			Assert.False(Customer.UpdateBankingAccount(iOthers, "P. Lee", "2 Oak Ave", "Shelbyville", "IN", "54321", "5559999", "Payroll"));
+			Assert.Equal("Pat Lee My Visa", Portal.Sql("SELECT Name || ' ' || Nickname FROM ARChargeAccounts WHERE ChargeAccountID = " + iOthers));
+			Assert.Equal(-1, Customer.SchedulePayment(iOthers, Invoice(iSecond, "I", 5, 40, 40).ToString(), DateTime.Today));
+			Assert.False(Customer.CancelPayment(iPayment));
+			Assert.Equal("P", Portal.Sql("SELECT Status FROM ARChargeAccountTransactions WHERE ChargeAccountTransactionID = " + iPayment));
 		}
 
 		[Fact]

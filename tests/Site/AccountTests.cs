@@ -215,6 +215,10 @@ namespace Tests.Site
 			Response scheduled = pat.Browser.Post("/Account/PaymentSchedule", "PaymentID", "0", "PaymentMethodID", iVisa.ToString(), "InvoiceIDs", iA + "," + iB, "PaymentDate", sDate);
 			int iPayment = int.Parse(scheduled.Body);
 			Assert.True(iPayment > 0);
+			SignedIn lee = new SignedIn();
+			Assert.Equal("-1", lee.Browser.Post("/Account/PaymentSchedule", "PaymentID", "0", "PaymentMethodID", iVisa.ToString(),
+				"InvoiceIDs", Invoice(lee, Portal.Unique("INV"), 5, 20, 10, 10).ToString(), "PaymentDate", sDate).Body);
+			lee.Browser.Post("/Account/PaymentCancel/" + iPayment);
 			string recent = Page(pat, "/Account/Invoices?Mode=2");
 			Assert.Contains("/Account/PaymentEditRecentInvoices/" + iPayment, recent);
 			Assert.DoesNotContain("value=\"" + iA + "\"", recent);
@@ -266,6 +270,8 @@ namespace Tests.Site
 			Assert.Contains("\"AccountTypeID\":6", json);
 
 			Assert.Equal("True", pat.Browser.Post("/Account/MethodUpdate", "AccountID", iBank.ToString(), "Nickname", "Operating", "NameOnAccount", "Pat Lee",
+				"Address", "2 Oak Ave", "City", "Springfield", "State", "IL", "Zip", "12345", "Phone", "555-1234").Body);
+			Assert.Equal("False", new SignedIn().Browser.Post("/Account/MethodUpdate", "AccountID", iBank.ToString(), "Nickname", "Savings", "NameOnAccount", "Lee",
 				"Address", "2 Oak Ave", "City", "Springfield", "State", "IL", "Zip", "12345", "Phone", "555-1234").Body);
 			Assert.Contains("Operating", Page(pat, "/Account/MethodsManage"));
 

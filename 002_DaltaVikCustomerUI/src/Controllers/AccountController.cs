@@ -913,7 +913,10 @@ namespace DaltaVik.CustomerUI.Controllers
             {
                 InitLegacyEInfoState();
                 method.ExpiresOn = DateTime.Parse(method.ExpiresOn.Month.ToString() + "/1/" + method.ExpiresOn.Year.ToString()).AddMonths(1).AddDays(-1);
-                method.Save();
+                if (!method.Save())
+                {
+                    return false.ToString();
+                }
             }
             catch (System.ApplicationException)
             {

@@ -758,10 +758,10 @@ namespace DaltaVik.CustomerUI.Models
 			Processor accountProcessor = new Processor(account, (Processor.enmVaultSystems)VaultProviderID, Globals.Environment.Company);
 			if (account.ChargeAccountTypeID == (int)enmChargeAccountType.CHECKING || account.ChargeAccountTypeID == (int)enmChargeAccountType.SAVINGS) {
 				accountProcessor.UpdateBankingAccount();
-				einfo.Customer.UpdateBankingAccount(this.AccountID, account.NameOnAccount, account.Address, account.City, account.State, account.Zip, account.Phone, account.Nickname);
+				if (!einfo.Customer.UpdateBankingAccount(this.AccountID, account.NameOnAccount, account.Address, account.City, account.State, account.Zip, account.Phone, account.Nickname)) { return false; }
 			} else {
 				accountProcessor.UpdateCard();
-				einfo.Customer.UpdateCard(this.AccountID, account.NameOnAccount, account.Address, account.City, account.State, account.Zip, account.Phone, account.Nickname, account.ExpDate);
+				if (!einfo.Customer.UpdateCard(this.AccountID, account.NameOnAccount, account.Address, account.City, account.State, account.Zip, account.Phone, account.Nickname, account.ExpDate)) { return false; }
 			}
 			return true;
 		}

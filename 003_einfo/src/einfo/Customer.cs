@@ -293,7 +293,8 @@ namespace einfo
             if (SimpleAccessCheck(Environment.Constants.enmRightsFeatures.FEATURE_ACCOUNT_HISTORY, out iCustomerID, out iContactID, out iFeatures))
             {
                 SQLString sql = new SQLString();
-                sql.Append("EXEC einfo_Customer_PaymentMethodBankingUpdate [@ChargeAccountID], [@Name], [@Address], [@City], [@State], [@Zip], [@Phone],[@Nickname]");
+                sql.Append("EXEC einfo_Customer_PaymentMethodBankingUpdate [@CustomerID], [@ChargeAccountID], [@Name], [@Address], [@City], [@State], [@Zip], [@Phone],[@Nickname]");
+                sql.addInt("@CustomerID", iCustomerID);
                 sql.addInt("@ChargeAccountID", iChargeAccountID);
                 sql.addString("@Name", Environment.TrimStringToLength(strName, 128));
                 sql.addString("@Address", Environment.TrimStringToLength(strAddress, 128));
@@ -302,8 +303,7 @@ namespace einfo
                 sql.addString("@Zip", Environment.TrimStringToLength(strZip, 16));
                 sql.addString("@Phone", Environment.TrimStringToLength(strPhone, 32));
                 sql.addString("@Nickname", Environment.TrimStringToLength(strNickname, 50));
-                Connection.ExecuteSQLString(sql);
-                return true;
+                return Connection.ExecuteSQLStringWithRs(sql, out Results rs);
             }
             return false;
         }
@@ -316,7 +316,8 @@ namespace einfo
             if (SimpleAccessCheck(Environment.Constants.enmRightsFeatures.FEATURE_ACCOUNT_HISTORY, out iCustomerID, out iContactID, out iFeatures))
             {
                 SQLString sql = new SQLString();
-                sql.Append("EXEC einfo_Customer_PaymentMethodCardUpdate [@ChargeAccountID], [@Name], [@Address], [@City], [@State], [@Zip], [@Phone],[@Nickname], [@ExpDate]");
+                sql.Append("EXEC einfo_Customer_PaymentMethodCardUpdate [@CustomerID], [@ChargeAccountID], [@Name], [@Address], [@City], [@State], [@Zip], [@Phone],[@Nickname], [@ExpDate]");
+                sql.addInt("@CustomerID", iCustomerID);
                 sql.addInt("@ChargeAccountID", iChargeAccountID);
                 sql.addString("@Name", Environment.TrimStringToLength(strName, 128));
                 sql.addString("@Address", Environment.TrimStringToLength(strAddress, 128));
@@ -326,8 +327,7 @@ namespace einfo
                 sql.addString("@Phone", Environment.TrimStringToLength(strPhone, 32));
                 sql.addString("@Nickname", Environment.TrimStringToLength(strNickname, 50));
                 sql.addDateTime("@ExpDate", dtExpiration);
-                Connection.ExecuteSQLString(sql);
-                return true;
+                return Connection.ExecuteSQLStringWithRs(sql, out Results rs);
             }
             return false;
         }
@@ -374,7 +374,8 @@ namespace einfo
             if (SimpleAccessCheck(Environment.Constants.enmRightsFeatures.FEATURE_ACCOUNT_HISTORY, out iCustomerID, out iContactID, out iFeatures))
             {
                 SQLString sql = new SQLString();
-                sql.Append("EXEC einfo_Customer_PaymentSchedule [@ChargeAccountID], [@InvoiceIDs], [@ScheduledDate]");
+                sql.Append("EXEC einfo_Customer_PaymentSchedule [@CustomerID], [@ChargeAccountID], [@InvoiceIDs], [@ScheduledDate]");
+                sql.addInt("@CustomerID", iCustomerID);
                 sql.addInt("@ChargeAccountID", iChargeAccountID);
                 sql.addString("@InvoiceIDs", strInvoiceIDs);
                 sql.addDateTime("@ScheduledDate", dtScheduledDate);
@@ -455,10 +456,10 @@ namespace einfo
             if (SimpleAccessCheck(Environment.Constants.enmRightsFeatures.FEATURE_ACCOUNT_HISTORY, out iCustomerID, out iContactID, out iFeatures))
             {
                 SQLString sql = new SQLString();
-                sql.Append("EXEC einfo_Customer_PaymentCancel [@ChargeAccountTransactionID]");
+                sql.Append("EXEC einfo_Customer_PaymentCancel [@CustomerID], [@ChargeAccountTransactionID]");
+                sql.addInt("@CustomerID", iCustomerID);
                 sql.addInt("@ChargeAccountTransactionID", iPaymentID);
-                Connection.ExecuteSQLString(sql);
-                return true;
+                return Connection.ExecuteSQLStringWithRs(sql, out Results rs);
             }
             return false;
         }
