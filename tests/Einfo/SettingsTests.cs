@@ -78,6 +78,7 @@ namespace Tests.Einfo
 			Assert.Equal("b", Configuration.GetOption(sName));
 			Assert.Equal("7", Stored("e-info", sName + "Count"));
 			Assert.Equal("I4", Configuration.Settings.GetAllSettings()[sName + "Count"].sType);
+			Assert.Throws<System.ApplicationException>(() => Globals.Environment.CoreDBUtils.SetRegValueEZCurrency(SubKey.cfgeInfo, sName + "Fee", (DG.DB.currency)9.5));
 		}
 
 		[Fact]

@@ -69,6 +69,8 @@ namespace Globals
             }
             catch
             {
+                SettingCacheClear();
+                throw;
             }
         }
 
@@ -247,7 +249,7 @@ namespace Globals
                     {
                         int iTmp = 0;
 
-                        string sPort = Configuration.GetOption("EMailServerPort").Trim();
+                        string sPort = (Configuration.GetOption("EMailServerPort") ?? "").Trim();
 
                         if (string.IsNullOrEmpty(sPort))
                         {

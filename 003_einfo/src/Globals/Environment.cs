@@ -117,11 +117,16 @@ namespace Globals
                 get {
                     string userLanguage = UserLanguage;
 
-                    if (!_EInfoSpecificAvailableCultures.ContainsKey(userLanguage)) {
-                        _EInfoSpecificAvailableCultures.Add(userLanguage, CultureInfo.CreateSpecificCulture(userLanguage.StartsWith("es") ? "es" : userLanguage));
+                    lock (_EInfoSpecificAvailableCultures) {
+                        if (!_EInfoSpecificAvailableCultures.ContainsKey(userLanguage)) {
+                            _EInfoSpecificAvailableCultures.Add(userLanguage, CultureInfo.CreateSpecificCulture(userLanguage.StartsWith("es") ? "es" : userLanguage));
+                        }
                     }
-                    if (!userLanguage.Equals(EinfoSystemCulture.Name) || !userLanguage.Equals(Thread.CurrentThread.CurrentUICulture))
-                        SetDefaultCulture(userLanguage.Equals("es-419") || userLanguage.StartsWith("es") ? EinfoSystemCulture : _EInfoSpecificAvailableCultures[userLanguage], _EInfoSpecificAvailableCultures[userLanguage]);
+                    if (!userLanguage.Equals(EinfoSystemCulture.Name) || !userLanguage.Equals(Thread.CurrentThread.CurrentUICulture)) {
+                        // this request's thread only: the process-wide default would change every other user's culture
+                        Thread.CurrentThread.CurrentCulture = userLanguage.Equals("es-419") || userLanguage.StartsWith("es") ? EinfoSystemCulture : _EInfoSpecificAvailableCultures[userLanguage];
+                        Thread.CurrentThread.CurrentUICulture = _EInfoSpecificAvailableCultures[userLanguage];
+                    }
                     HttpContext.Current.Session["UserCulture"] = _EInfoSpecificAvailableCultures[userLanguage];
 
                     return (CultureInfo)HttpContext.Current.Session["UserCulture"];
@@ -142,13 +147,15 @@ namespace Globals
             }
 
             public static void SetEinfoSupportedLanguageCultures() {
-                if (_EInfoSpecificAvailableCultures.Count == 0) {
-                    _EInfoSpecificAvailableCultures.Add("en-US", CultureInfo.CreateSpecificCulture("en-US"));
-                    _EInfoSpecificAvailableCultures.Add("fr-CA", CultureInfo.CreateSpecificCulture("fr-CA"));
-                    _EInfoSpecificAvailableCultures.Add("fr-FR", CultureInfo.CreateSpecificCulture("fr-FR"));
-                    _EInfoSpecificAvailableCultures.Add("es-ES", CultureInfo.CreateSpecificCulture("es-ES"));
-                    _EInfoSpecificAvailableCultures.Add("es-CL", CultureInfo.CreateSpecificCulture("es-CL"));
-                    _EInfoSpecificAvailableCultures.Add("en-GB", CultureInfo.CreateSpecificCulture("en-GB"));
+                lock (_EInfoSpecificAvailableCultures) {
+                    if (_EInfoSpecificAvailableCultures.Count == 0) {
+                        _EInfoSpecificAvailableCultures.Add("en-US", CultureInfo.CreateSpecificCulture("en-US"));
+                        _EInfoSpecificAvailableCultures.Add("fr-CA", CultureInfo.CreateSpecificCulture("fr-CA"));
+                        _EInfoSpecificAvailableCultures.Add("fr-FR", CultureInfo.CreateSpecificCulture("fr-FR"));
+                        _EInfoSpecificAvailableCultures.Add("es-ES", CultureInfo.CreateSpecificCulture("es-ES"));
+                        _EInfoSpecificAvailableCultures.Add("es-CL", CultureInfo.CreateSpecificCulture("es-CL"));
+                        _EInfoSpecificAvailableCultures.Add("en-GB", CultureInfo.CreateSpecificCulture("en-GB"));
+                    }
                 }
             }
             public static CultureInfo EinfoSystemCulture = CultureInfo.CurrentCulture;
@@ -513,7 +520,7 @@ namespace Globals
             for (; i < total; i++)
             {
                 frame = callStack.GetFrame(i).GetMethod();
-                strRetValue = "Call Stack:" + frame.DeclaringType.Name + "." + frame.Name;
+                strRetValue += (strRetValue.Length == 0 ? "Call Stack:" : " < ") + frame.DeclaringType.Name + "." + frame.Name;
             }
 
             return strRetValue;
@@ -760,11 +767,11 @@ namespace Globals
                 DG.DB.Results rst;
                 DG.DB.SQLString sql = new DG.DB.SQLString();
 
-                sql.Append("\nSELECT r.* \nFROM CoRegValues r \n\tINNER JOIN CoRegKeys k ON k.KeyID = r.KeyID\n    INNER JOIN CoRegKeys p ON k.ParentID = p.KeyID\nWHERE k.Name = [@KeyName] AND p.Name = [@ParentKeyName]");
+                sql.Append("\nSELECT r.* \nFROM CoRegValues r \n\tINNER JOIN CoRegKeys k ON k.KeyID = r.KeyID\n    LEFT JOIN CoRegKeys p ON k.ParentID = p.KeyID\nWHERE k.Name = [@KeyName] AND COALESCE(p.Name, '') = [@ParentKeyName]");
                 string[] lvl = GetRegSubKeyText(nSubKey).Split('\\');
 
-                sql.addString("@KeyName", lvl[1]);
-                sql.addString("@ParentKeyName", lvl[0]);
+                sql.addString("@KeyName", lvl[lvl.Length - 1]);
+                sql.addString("@ParentKeyName", lvl.Length > 1 ? lvl[0] : "");
 
                 if (DG.DB.Connection.ExecuteSQLStringWithRs(sql, out rst))
                 {
@@ -897,8 +904,9 @@ namespace Globals
 
                     return;
                 }
-                catch (Exception)
+                catch (Exception ex)
                 {
+                    throw new ApplicationException("Unable to save " + strSubKey + "\\" + strName + ".  " + ex.Message);
                 }
                 finally
                 {

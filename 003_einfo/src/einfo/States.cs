@@ -23,6 +23,7 @@ namespace einfo
 
                     rs.MoveNext();
                 }
+                Connection.CloseResults(rs);
 
             return states;
 		}

@@ -66,8 +66,10 @@ WHERE ScriptName = 'einfoSync'
 		}
 
 		private static string GetCompatibleDBRevision() {
-			StreamReader rd = new StreamReader(Assembly.GetExecutingAssembly().GetManifestResourceStream(EINFO_DB_SCRIPT));
-			string rev = GetScriptRevision(rd);
+			string rev;
+			using (StreamReader rd = new StreamReader(Assembly.GetExecutingAssembly().GetManifestResourceStream(EINFO_DB_SCRIPT))) {
+				rev = GetScriptRevision(rd);
+			}
 			if (string.IsNullOrEmpty(rev)) {
 				// Unlikely, but fall back to 0 if parse fails
 				return "0";
