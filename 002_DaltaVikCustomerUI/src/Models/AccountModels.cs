@@ -397,10 +397,6 @@ namespace DaltaVik.CustomerUI.Models
 			{
 				return false;
 			}
-			//
-			// only a payment of the signed-in customer
-			//
-			if (Connection.GetSingleDBValueNZInt("CustomerID", "ARChargeAccountTransactions", "ChargeAccountTransactionID = " + id) != CustomerID) { return false; }
 
 			return einfo.Customer.CancelPayment(id);
 		}
