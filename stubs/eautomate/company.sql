@@ -663,7 +663,7 @@ CREATE TABLE IF NOT EXISTS SCOnHoldCodes (
 -- Status: P pending, S scheduled, D dispatched, H on hold, C/CMP/OKB cleared, I invoiced, X cancelled.
 ALTER TABLE SCCalls ADD COLUMN IF NOT EXISTS Caller varchar(255), ADD COLUMN IF NOT EXISTS CallerContactID int,
 	ADD COLUMN IF NOT EXISTS PONumber varchar(32), ADD COLUMN IF NOT EXISTS EquipDescription varchar(255),
-	ADD COLUMN IF NOT EXISTS EquipSerialNumber varchar(50), ADD COLUMN IF NOT EXISTS EquipModelID varchar(50),
+	ADD COLUMN IF NOT EXISTS EquipSerialNumber varchar(50), ADD COLUMN IF NOT EXISTS EquipModelID int,
 	ADD COLUMN IF NOT EXISTS ContractDetailID int, ADD COLUMN IF NOT EXISTS BillToID int, ADD COLUMN IF NOT EXISTS BillCodeID int,
 	ADD COLUMN IF NOT EXISTS SLACodeID int, ADD COLUMN IF NOT EXISTS ServiceHourCodeID int,
 	ADD COLUMN IF NOT EXISTS DesiredResponseTime int, ADD COLUMN IF NOT EXISTS ReqDate timestamp,

@@ -74,14 +74,14 @@ namespace Tests.Site
 		/// <summary>
 		/// A card typed on the vault's hosted page: the full-page post of MethodCCAdd from the referring page, the
 		/// stand-in's page (Element: a redirect to it; Sage: a page that posts to it) filled and sent, and the browser
-		/// back at MethodCCAddComplete; gives where that sends it.
+		/// back at MethodCCAddComplete; gives where that sends it. A null referring page: a browser that sends none.
 		/// </summary>
 		private static string CardThroughVault(SignedIn pat, string sReferer, params string[] form)
 		{
 			string sBody = string.Join("&", Enumerable.Range(0, form.Length / 2).Select(i => form[2 * i] + "=" + HttpUtility.UrlEncode(form[2 * i + 1])));
-			Response post = SiteHost.Request("POST", "/Account/MethodCCAdd", new[] { "Host: localhost", "Referer: http://localhost" + sReferer,
+			Response post = SiteHost.Request("POST", "/Account/MethodCCAdd", new[] { "Host: localhost", sReferer == null ? null : "Referer: http://localhost" + sReferer,
 				"Cookie: " + string.Join("; ", pat.Browser.Cookies.Select(c => c.Key + "=" + c.Value)),
-				"Content-Type: application/x-www-form-urlencoded", "Content-Length: " + sBody.Length }, sBody, "127.0.0.1");
+				"Content-Type: application/x-www-form-urlencoded", "Content-Length: " + sBody.Length }.Where(h => h != null).ToArray(), sBody, "127.0.0.1");
 			string sPageUrl = post.Status == 302 ? post.Header("Location") : Regex.Match(post.Body, "action='([^']*)'").Groups[1].Value;
 			string sPage = post.Status == 302 ? new WebClient().DownloadString(sPageUrl) : Tests.Payments.ProcessorTests.Submit(post.Body, sPageUrl);
 			string sBack = Tests.Payments.ProcessorTests.Submit(sPage, sPageUrl, "CardholderName", "Pat Lee", "CardNumber", "4111111111111111", "ExpirationMonth", "12",
@@ -272,8 +272,24 @@ namespace Tests.Site
 			string sBack = CardThroughVault(pat, "/Account/MethodsManage", "SaveMethod", "1", "Nickname", "Travel card", "NameOnAccount", "Pat Lee",
 				"Address", "1 Main Street", "City", "Springfield", "State", "IL", "Zip", "12345", "Phone", "555-1234", "AccountTypeID", "0");
 			Assert.StartsWith("http://localhost/Account/MethodsManage?accID=", sBack);
+			string sCard = sBack.Substring(sBack.IndexOf('=') + 1);
+			// a card's new expiry month is kept to its last day, also where the server writes dates day first
+			SiteHost.Call(typeof(SiteData), "ServerCulture", "en-GB");
+			try
+			{
+				Assert.Equal("True", pat.Browser.Post("/Account/MethodUpdate", "AccountID", sCard, "Nickname", "Travel card", "NameOnAccount", "Pat Lee",
+					"Address", "1 Main Street", "City", "Springfield", "State", "IL", "Zip", "12345", "Phone", "555-1234", "ExpiresOn", "2031-03-15").Body);
+			}
+			finally
+			{
+				SiteHost.Call(typeof(SiteData), "ServerCulture", "");
+			}
+			Assert.Equal("2031-03-31", Sql("SELECT to_char(ExpDate, 'YYYY-MM-DD') FROM ARChargeAccounts WHERE ChargeAccountID = " + sCard));
+			Assert.StartsWith("/Account/MethodsManage", CardThroughVault(pat, null, "SaveMethod", "1", "Nickname", "Spare card", "NameOnAccount", "Pat Lee",
+				"Address", "1 Main Street", "City", "Springfield", "State", "IL", "Zip", "12345", "Phone", "555-1234", "AccountTypeID", "0"));
 			manage = Page(pat, "/Account/MethodsManage");
 			Assert.Contains("Travel card", manage);
+			Assert.Contains("Spare card", manage);
 			Assert.Contains("x1111", manage);
 
 			Assert.Equal("True", pat.Browser.Post("/Account/MethodDelete/" + iBank).Body);

@@ -214,6 +214,11 @@ namespace Tests.Site
 			Assert.Equal("/Service/EquipmentMoveHistory?Mode=1", saved.Header("Location"));
 			Assert.Equal("Room 4|Before Friday|" + DateTime.Today.ToString("yyyy-MM-dd"),
 				Sql("SELECT TargetRemarks || '|' || MoveNotes || '|' || to_char(MoveDate, 'YYYY-MM-DD') FROM SHChangeOrders WHERE EquipmentID = " + iEquipmentID));
+			// a move order without its date is not saved, and the user is not sent on as if it were
+			Response undated = user.Browser.Post("/Service/EquipmentMoveOrder", "EquipmentID", iEquipmentID.ToString(), "LocationID", iBranchID.ToString(),
+				"LocationRemarks", "Room 5", "RequestorName", "Pat Lee");
+			Assert.NotEqual("/Service/EquipmentMoveHistory?Mode=1", undated.Header("Location"));
+			Assert.Equal("1", Sql("SELECT count(*) FROM SHChangeOrders WHERE EquipmentID = " + iEquipmentID));
 
 			string sOpen = user.Browser.Get("/Service/EquipmentMoveHistory?Mode=1").Body;
 			Assert.Contains("<td>" + sNumber + "</td><td>Pat Lee</td>", sOpen);

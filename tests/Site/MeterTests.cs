@@ -124,6 +124,13 @@ namespace Tests.Site
 			Assert.Equal("5000/5000/" + DateTime.Today.AddDays(-10).ToString("yyyy-MM-dd"), Last(iSecondBW));
 			Assert.Equal("0|4000|", Sql("SELECT g.IsValid || '|' || to_char(r.Display, 'FM999999999') || '|' || COALESCE(r.Actual::text, '') FROM MTMeterReadings r JOIN MTMeterReadingGroups g ON g.MeterReadingGroupID = r.MeterReadingGroupID WHERE r.MeterID = " + iSecondBW));
 			Assert.Equal("2", Sql("SELECT count(*) FROM SCEquipmentHistory WHERE EquipmentID IN (" + iFirst + ", " + iSecond + ")"));
+
+			// readings posted for equipment not on file: its reading group can't be saved, so neither are the readings
+			Response lost = user.Browser.Post("/Service/SaveAllMeters", "allMeters[0].EquipmentID", "0", "allMeters[0].ReadingDate", Today,
+				"allMeters[0].MeterReads[0].MeterID", iSecondBW.ToString(), "allMeters[0].MeterReads[0].DisplayReading", "5100", "allMeters[0].MeterReads[0].IsMissing", "false");
+			Assert.Contains("\"IsSuccess\":false", lost.Body);
+			Assert.Contains("Call to MT_MeterReadingGroups_Insert failed", lost.Body);
+			Assert.Equal("1", Sql("SELECT count(*) FROM MTMeterReadings WHERE MeterID = " + iSecondBW));
 		}
 
 		/// <summary>The fields of a reading that the meters page fills from its check (ValidateMeter's answer).</summary>

@@ -142,6 +142,10 @@ namespace Tests.Site
 				Assert.Equal("P|PO-9|" + iEquipmentID + "|Pat Lee -- 555-0100 -- " + user.Login + "|CC-12", Sql("SELECT c.Status || '|' || c.PONumber || '|' || c.EquipmentID || '|' || c.Caller || '|' || u.UserField1Value "
 					+ "FROM SCCalls c JOIN SCCallUserFields u ON u.CallID = c.CallID WHERE c.CallID = " + iCallID));
 				Assert.Contains("CC-12", user.Browser.Get("/Service/ServiceCalls?Mode=1").Body);
+				// a call the database refuses (a PO number longer than a call's) is not reported as saved
+				Response refused = user.Browser.Post("/Service/ServiceCallAdd", "CallID", "0", "Caller", "Pat Lee", "Description", "PO too long",
+					"PONumber", new string('7', 40), "EquipmentID", iEquipmentID.ToString(), "EquipModeType", "1");
+				Assert.NotEqual("/Service/ServiceCalls?Mode=7", refused.Header("Location"));
 
 				string sEdit = user.Browser.Get("/Service/ServiceCallEdit/" + iCallID).Body;
 				Assert.Contains("Streaks on every page", sEdit);

@@ -67,6 +67,14 @@ namespace Tests.Site
 			return sOld;
 		}
 
+		/// <summary>Sets the culture the site's requests run in (Web.config's globalization culture; "" the server's own).</summary>
+		public static void ServerCulture(string sCulture)
+		{
+			GlobalizationSection section = (GlobalizationSection)WebConfigurationManager.GetSection("system.web/globalization");
+			typeof(System.Configuration.ConfigurationElement).GetField("readOnly", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(section, false);
+			section.Culture = sCulture;
+		}
+
 		private static T Run<T>(Func<T> f)
 		{
 			Portal.Begin();

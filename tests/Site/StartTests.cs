@@ -18,6 +18,12 @@ namespace Tests.Site
 			Assert.Contains("<html lang=\"fr-FR\">", login.Body);
 			Assert.Contains("data-currency-symbol=\"€\" data-currency-decimals=\"2\"", login.Body);
 			Assert.Contains("class=\"validation-summary-valid\"", login.Body);
+
+			// a browser language without a region that the portal does not offer: the default language, that language's currency
+			Response german = new Browser { AcceptLanguage = "de" }.Get("/Gateway/Login");
+			Assert.Equal(200, german.Status);
+			Assert.Contains("<html lang=\"en-US\">", german.Body);
+			Assert.Contains("data-currency-symbol=\"€\" data-currency-decimals=\"2\"", german.Body);
 		}
 	}
 }

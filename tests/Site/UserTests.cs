@@ -1,3 +1,4 @@
+using System.Linq;
 using Tests.Einfo;
 using Xunit;
 
@@ -200,8 +201,8 @@ namespace Tests.Site
 			Assert.Contains(SiteHost.Text("ResErrors", "PASSWORDS_MUST_MATCH"), olga.Post("/UserManagement/UserProfileUpgrade", form).Body);
 			form[19] = form[21] = "new";
 			Assert.Contains(SiteHost.Text("ResErrors", "PASSWORDS_TOO_SHORT"), olga.Post("/UserManagement/UserProfileUpgrade", form).Body);
-			form[19] = form[21] = "";
-			Assert.Equal("{\"success\":true,\"Message\":\"success\"}", olga.Post("/UserManagement/UserProfileUpgrade", form).Body);
+			// no new password: the password fields left out of the form, the legacy password is kept
+			Assert.Equal("{\"success\":true,\"Message\":\"success\"}", olga.Post("/UserManagement/UserProfileUpgrade", form.Take(18).ToArray()).Body);
 			Assert.True(olga.Cookies.ContainsKey(".ASPXAUTH"));
 
 			Assert.Equal("0", Sql("SELECT Features FROM WebARCustomersUsers WHERE CustomerID = " + sCustomerID));

@@ -912,7 +912,7 @@ namespace DaltaVik.CustomerUI.Controllers
             try
             {
                 InitLegacyEInfoState();
-                method.ExpiresOn = DateTime.Parse(method.ExpiresOn.Month.ToString() + "/1/" + method.ExpiresOn.Year.ToString()).AddMonths(1).AddDays(-1);
+                method.ExpiresOn = new DateTime(method.ExpiresOn.Year, method.ExpiresOn.Month, 1).AddMonths(1).AddDays(-1);
                 method.Save();
             }
             catch (System.ApplicationException)
@@ -993,7 +993,7 @@ namespace DaltaVik.CustomerUI.Controllers
                     ccInfo.Amount = Double.Parse(Request.Form["OneTimePaymentAmount"]);
                 }
 
-                Session.Add("UrlReferrer", Request.UrlReferrer.ToString());
+                Session["UrlReferrer"] = Request.UrlReferrer == null ? null : Request.UrlReferrer.ToString();
                 
                 string InvoiceIds = "";
                 if (Request.Form["PaymentInvoiceIDs"] != null)

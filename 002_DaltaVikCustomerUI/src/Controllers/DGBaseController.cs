@@ -149,7 +149,7 @@ namespace DaltaVik.CustomerUI.Controllers
 						{
 							try
 							{
-								cultureInfo = new CultureInfo(userLanguages[0]);
+								cultureInfo = CultureInfo.CreateSpecificCulture(userLanguages[0]);
 							}
 							catch (CultureNotFoundException)
 							{
@@ -157,8 +157,8 @@ namespace DaltaVik.CustomerUI.Controllers
 							}
 						}
 
-						// Grab the region information that the LCID represents
-						RegionInfo regionInfo = new RegionInfo(cultureInfo.LCID);
+						// Grab the region information that the LCID represents (the invariant culture has none: the current region's)
+						RegionInfo regionInfo = cultureInfo.Equals(CultureInfo.InvariantCulture) ? RegionInfo.CurrentRegion : new RegionInfo(cultureInfo.LCID);
 
 						retData.Currency = regionInfo.ISOCurrencySymbol;
 						retData.Symbol = cultureInfo.NumberFormat.CurrencySymbol;

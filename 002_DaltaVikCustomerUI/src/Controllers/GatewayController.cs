@@ -97,8 +97,8 @@ namespace DaltaVik.CustomerUI.Controllers
                 }
             }
 
-            //assign UserLanguage, browserLangFullCode if it's full language code, else the 2-character language codes assign are (en, es, ...)
-            Globals.Environment.Session.UserLanguage = haveFullLanguageCode || browserLangFullCode.StartsWith("es") ? browserLangFullCode : browserLang2Characters;
+            //assign UserLanguage, browserLangFullCode if it's full language code or the default, else the 2-character language codes assign are (en, es, ...)
+            Globals.Environment.Session.UserLanguage = haveFullLanguageCode || !hasMatchingUsingFirstTwoCharsLanguageCode || browserLangFullCode.StartsWith("es") ? browserLangFullCode : browserLang2Characters;
 
         }
 
@@ -792,7 +792,9 @@ namespace DaltaVik.CustomerUI.Controllers
             }
             catch (System.Exception)
             {
-                //Suppress Errors
+                returnvalues[2] = false.ToString();
+                returnvalues[3] = ResStrings.THE_SYSTEM_ENCOUNTERED_AN_ERROR_TRY_AGAIN;
+                errorFound = true;
             }
 
             if (!errorFound)

@@ -110,9 +110,10 @@ namespace DaltaVik.CustomerUI.Controllers
                     lResponses.Add(res);
                 }
             }
-            catch (ApplicationException)
+            catch (ApplicationException ex)
             {
-                // Ignore the error and pass it to the client for displaying.
+                // Pass the error to the client for displaying.
+                lResponses.Add(new DGSalesOrderResponse { Index = lResponses.Count, IsSuccess = false, ResponseMessage = ex.Message });
             }
             finally
             {
@@ -460,11 +461,11 @@ namespace DaltaVik.CustomerUI.Controllers
         }
         #endregion
 
-        #region private data
-        private static int _sessionBillToID;
-        private static bool _bIsSalesOrder;
-        private static int _curListMode;
-        private static int _curItemsMode;
+        #region private data (kept in the user's session)
+        private static int _sessionBillToID { get { return (int?)System.Web.HttpContext.Current.Session["SalesBillToID"] ?? 0; } set { System.Web.HttpContext.Current.Session["SalesBillToID"] = value; } }
+        private static bool _bIsSalesOrder { get { return (bool?)System.Web.HttpContext.Current.Session["SalesIsSalesOrder"] ?? false; } set { System.Web.HttpContext.Current.Session["SalesIsSalesOrder"] = value; } }
+        private static int _curListMode { get { return (int?)System.Web.HttpContext.Current.Session["SalesListMode"] ?? 0; } set { System.Web.HttpContext.Current.Session["SalesListMode"] = value; } }
+        private static int _curItemsMode { get { return (int?)System.Web.HttpContext.Current.Session["SalesItemsMode"] ?? 0; } set { System.Web.HttpContext.Current.Session["SalesItemsMode"] = value; } }
         #endregion
     }
 }

@@ -738,6 +738,7 @@ namespace DaltaVik.CustomerUI.Controllers
                     {
                         _ = ex.Message;
                         returner.IsSuccess = false;
+                        return returner;
                     }
 
                     MeterReadingGroupID = cmmd.ParameterInt("@vi_MeterReadingGroupID");

@@ -290,6 +290,8 @@ namespace DaltaVik.CustomerUI.Controllers
 		{
 			Boolean success = false;
 			Models.User user = new Models.User();
+			Password = Password ?? "";
+			PasswordConfirm = PasswordConfirm ?? "";
 
 			if (Password.Length > 0 || PasswordConfirm.Length > 0)
 			{

@@ -163,7 +163,7 @@ namespace DaltaVik.CustomerUI.Domain
             }
             catch (Exception e)
             {
-                string s = e.Message; // Cleans up nuisance message
+                throw new ApplicationException(e.Message, e);
             }
 
             return dGCurrencyData;

@@ -416,7 +416,7 @@ namespace DaltaVik.CustomerUI.Models
                         {
                             if (OnHoldCodesToDisplay[i].Show)
                             {
-                                if (i > 0)
+                                if (onHoldCodesShown.Length > 0)
                                     onHoldCodesShown += ",";
 
                                 onHoldCodesShown += OnHoldCodesToDisplay[i].OnHoldCodeID;
@@ -430,7 +430,7 @@ namespace DaltaVik.CustomerUI.Models
                         {
                             if (SalesOrdersToDisplay[i].Allowed)
                             {
-                                if (i > 0)
+                                if (onHoldCodesShown.Length > 0)
                                     onHoldCodesShown += ",";
 
                                 onHoldCodesShown += SalesOrdersToDisplay[i].OrderTypeID;
@@ -522,7 +522,7 @@ namespace DaltaVik.CustomerUI.Models
             {
                 Globals.Environment.CoreDBUtils.CoRegValue newValue = new Globals.Environment.CoreDBUtils.CoRegValue();
                 newValue.sName = "SC_ShowHistoryPlacedEquipmentOrItemOnly";
-                newValue.sValue = "true";
+                newValue.sValue = ShowHistoryPlacedEquipmentOrItemOnly ? "true" : "false";
                 newValue.sType = "S";
                 newValue.sDescription = "Show history for placed equipment/item only";
                 oRegValues.Add(newValue.sName, newValue);

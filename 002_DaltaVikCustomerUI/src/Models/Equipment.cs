@@ -513,6 +513,7 @@ namespace DaltaVik.CustomerUI.Models
                     this.ServiceHistory.Add(serviceCall);
                     rs.MoveNext();
                 }
+                rs.Dispose();
             }
             return true;
         }

@@ -179,6 +179,7 @@ namespace DaltaVik.CustomerUI.Models
 					results.MoveNext();
 				}
 			}
+			results.Dispose();
 
 			// Include items if the list mode is not for off contract equipment.
 			sqlQuery.Reset();
@@ -224,6 +225,7 @@ namespace DaltaVik.CustomerUI.Models
 						results.MoveNext();
 					}
 				}
+				results.Dispose();
 			}
 
 			IEnumerable<Equipment> result = from o in Equipments

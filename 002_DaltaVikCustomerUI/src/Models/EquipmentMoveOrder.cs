@@ -86,7 +86,10 @@ namespace DaltaVik.CustomerUI.Models
                 cmd.AddString("@MoveNotes", String.IsNullOrEmpty(RequestNote) ? "" : RequestNote);
                 Connection.ExecuteCommand(cmd);
             }
-            catch { }
+            catch (Exception ex)
+            {
+                throw new ApplicationException(ex.Message, ex);
+            }
         }
     }
 }

@@ -154,6 +154,7 @@ namespace DaltaVik.CustomerUI.Models
                     rs.MoveNext();
                 }
             }
+            rs.Dispose();
         }
     }
     public class SalesOrdersSummaryValues
@@ -291,6 +292,7 @@ namespace DaltaVik.CustomerUI.Models
                     Packages.Add(pkg);
                     rs.MoveNext();
                 }
+                rs.Dispose();
             }
         }
     }

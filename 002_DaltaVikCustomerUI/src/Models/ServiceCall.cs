@@ -525,7 +525,7 @@ namespace DaltaVik.CustomerUI.Models
                             string sDescValue = this.EquipmentDescription + ((this.EquipmentModel != null && this.EquipmentModel.Length > 0) ? " (" + this.EquipmentModel + ")" : "");
                             statement.addString("EquipDescription", sDescValue);
                             statement.addZNString("PONumber", PONumber);
-                            statement.addZNString("EquipModelID", EquipmentModel);
+                            statement.addZNInt("EquipModelID", 0);
                         }
                     }
 
@@ -679,7 +679,7 @@ namespace DaltaVik.CustomerUI.Models
             }
             catch (Exception Exc)
             {
-                Exc.ToString();
+                throw new ApplicationException(Exc.Message, Exc);
             } //end of main catch
         }
 
