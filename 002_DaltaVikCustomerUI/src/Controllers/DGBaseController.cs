@@ -145,7 +145,7 @@ namespace DaltaVik.CustomerUI.Controllers
 						// Determine the language based on what the client sent in the request. Default to Invariant Culture
 						string[] userLanguages = System.Web.HttpContext.Current.Request.UserLanguages;
 						CultureInfo cultureInfo = CultureInfo.InvariantCulture;
-						if (userLanguages.Count() > 0)
+						if (userLanguages != null && userLanguages.Count() > 0)
 						{
 							try
 							{
@@ -169,7 +169,7 @@ namespace DaltaVik.CustomerUI.Controllers
 			}
 			catch (Exception ex) 
 			{
-				string msg = ex.Message;
+				throw new ApplicationException(ex.Message, ex);
 			}
 
 			return retData;

@@ -63,7 +63,7 @@ namespace DaltaVik.CustomerUI.Controllers
                 {
                     browserLang = browswerLangs[i];
                     browserLangFullCode = browserLang.Contains(";") ? browserLang.Substring(0, browserLang.IndexOf(";", StringComparison.InvariantCultureIgnoreCase)) : browserLang;
-                    browserLang2Characters = browserLangFullCode.Substring(0, 2);
+                    browserLang2Characters = browserLangFullCode.Length > 2 ? browserLangFullCode.Substring(0, 2) : browserLangFullCode;
                     hasMatchingUsingFirstTwoCharsLanguageCode = Globals.Environment.Session._EInfoSpecificAvailableCultures.ContainsKey(browserLang2Characters); //"en", "es", etc.
                     haveFullLanguageCode = Globals.Environment.Session._EInfoSpecificAvailableCultures.ContainsKey(browserLangFullCode); //"es-MX"
                     if (hasMatchingUsingFirstTwoCharsLanguageCode || haveFullLanguageCode)
@@ -203,6 +203,7 @@ namespace DaltaVik.CustomerUI.Controllers
             }
             catch (Exception)
             {
+                ModelState.AddModelError("", ResErrors.UNKNOWN_EXCEPTION_ERROR_MSG);
             }
 
             ViewBag.ReturnUrl = returnUrl;

@@ -144,6 +144,7 @@ namespace DaltaVik.CustomerUI.Controllers
             catch (ApplicationException ex)
             {
                 Globals.Environment.DisplayError(ex);
+                ClearLegacyEInfoState();
                 return RedirectToAction("Error", "Gateway", new { errorCode = 10, severityCode = 2 });
             }
         }

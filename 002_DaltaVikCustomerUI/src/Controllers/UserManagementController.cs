@@ -160,7 +160,7 @@ namespace DaltaVik.CustomerUI.Controllers
 				}
 
 				//Sanitize the passed in values
-				if (user.LinkedCustomers.EndsWith(","))
+				if (!String.IsNullOrEmpty(user.LinkedCustomers) && user.LinkedCustomers.EndsWith(","))
 					user.LinkedCustomers = user.LinkedCustomers.Substring(0, user.LinkedCustomers.Length - 1);
 
 				if (!String.IsNullOrEmpty(user.CustomerFeatures) && user.CustomerFeatures.EndsWith(","))

@@ -72,7 +72,16 @@ namespace DaltaVik.CustomerUI.Domain
         private static string BrowserCultureFormatDateTime(DateTime dateTime, bool includeTime)
         {
             var browserCultureInfo = HttpContext.Current.Request.UserLanguages;
-            var dateTimeFormat = new CultureInfo(browserCultureInfo?[0] ?? CultureInfo.CurrentCulture.ToString()).DateTimeFormat;
+            var dateTimeFormat = CultureInfo.CurrentCulture.DateTimeFormat;
+            try
+            {
+                if (browserCultureInfo != null && browserCultureInfo.Length > 0)
+                    dateTimeFormat = new CultureInfo(browserCultureInfo[0].Split(';')[0].Trim()).DateTimeFormat;
+            }
+            catch (CultureNotFoundException)
+            {
+                // A language the server does not know: the current culture's format.
+            }
 
             var formattedDateTime = dateTime.ToString(dateTimeFormat.ShortDatePattern);
 
@@ -219,7 +228,7 @@ namespace DaltaVik.CustomerUI.Domain
             }
             catch(Exception ex)
             {
-                string s = ex.Message; // Cleans up nuisance message
+                throw new ApplicationException(ex.Message, ex);
             }
             
             return dGCurrencyData;

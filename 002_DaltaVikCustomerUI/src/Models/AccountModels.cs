@@ -166,6 +166,7 @@ namespace DaltaVik.CustomerUI.Models
 				PaymentList.Add(item);
 				results.MoveNext();
 			}
+			results.Dispose();
 		}
 	}
 
@@ -305,7 +306,7 @@ namespace DaltaVik.CustomerUI.Models
 				this.PaymentTotal = results.NZFieldValueDouble("ReceiptAmount");
 				this.CurrencyID = results.NZFieldValueInt("CurrencyID");
 			}
-
+			results.Dispose();
 		}
 
 		public void LoadScheduled(int id)
@@ -374,6 +375,7 @@ namespace DaltaVik.CustomerUI.Models
 
 			this.PaymentTotal = total;
 			if (this.InvoiceIDs.EndsWith(",")) { this.InvoiceIDs = this.InvoiceIDs.Substring(0, this.InvoiceIDs.Length - 1); }
+			results.Dispose();
 		}
 
 		public bool CancelScheduled(int id)

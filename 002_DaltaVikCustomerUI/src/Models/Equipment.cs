@@ -386,6 +386,7 @@ namespace DaltaVik.CustomerUI.Models
                         iLocationCustomerID = rs.FieldValueID("LocationID");
                         bResult = true;
                     }
+                    rs.Dispose();
                 }
             }
             catch (ApplicationException)
@@ -544,6 +545,7 @@ namespace DaltaVik.CustomerUI.Models
                     this.ServiceHistory.Add(serviceCall);
                     rs.MoveNext();
                 }
+                rs.Dispose();
             }
             return true;
         }
@@ -569,6 +571,7 @@ namespace DaltaVik.CustomerUI.Models
                     count++;
                     rs.MoveNext();
                 }
+                rs.Dispose();
             }
             return count;
         }

@@ -389,7 +389,7 @@ namespace DaltaVik.CustomerUI.Models
 					results.MoveNext();
 				}
 			}
-
+			results.Dispose();
 		}
 
 
@@ -519,6 +519,7 @@ namespace DaltaVik.CustomerUI.Models
 						results.MoveNext();
 					}
 				}
+				results.Dispose();
 			}
 
 			// Final set up.

@@ -65,7 +65,7 @@ namespace DaltaVik.CustomerUI.Models
                     ni.Sender = findNotes.NZFieldValueString("Sender");
                     ni.IsTicket = findNotes.NZFieldValueBool("IsTicket");
                     ni.NoteDate = findNotes.NZFieldValueDateTime("CreateDate");
-                    ni.FormattedNoteDate = DGUtils.FormatValue(ni.NoteDate, false) + " " + DGUtils.FormatValue(ni.NoteDate, false);
+                    ni.FormattedNoteDate = DGUtils.FormatValue(ni.NoteDate, true);
                     ni.ToggleMe = true;
                     Notifications.Add(ni);
                     findNotes.MoveNext();
@@ -184,7 +184,7 @@ namespace DaltaVik.CustomerUI.Models
                 ni.Sender = rs.NZFieldValueString("Sender");
                 ni.IsTicket = rs.NZFieldValueBool("IsTicket");
                 ni.NoteDate = rs.NZFieldValueDateTime("CreateDate");
-                ni.FormattedNoteDate = DGUtils.FormatValue(ni.NoteDate, false) + " " + DGUtils.FormatValue(ni.NoteDate, false);
+                ni.FormattedNoteDate = DGUtils.FormatValue(ni.NoteDate, true);
                 Notifications.Add(ni);
                 rs.MoveNext();
             }

@@ -448,6 +448,7 @@ WHERE
                         }
                     }
                 }
+                results.Dispose();
             }
         }
 
@@ -574,7 +575,7 @@ WHERE
                     c1.ClearParameters();
                     if (item.Quantity != 0)
                     {
-                        item.RecalcItemPrice(item.ItemID, Int32.Parse(item.Quantity.ToString()));
+                        item.RecalcItemPrice(item.ItemID, (int)item.Quantity);
 
                         c1.AddInt("@QuoteID", iQuoteID);
                         c1.AddInt("@CustomerID", iCustomerID);

@@ -402,6 +402,7 @@ namespace DaltaVik.CustomerUI.Models
                 Categories.Add(cat);
                 rs.MoveNext();
             }
+            rs.Dispose();
         }
     }
 }
