@@ -145,11 +145,11 @@ namespace DaltaVik.CustomerUI.Controllers
 						// Determine the language based on what the client sent in the request. Default to Invariant Culture
 						string[] userLanguages = System.Web.HttpContext.Current.Request.UserLanguages;
 						CultureInfo cultureInfo = CultureInfo.InvariantCulture;
-						if (userLanguages.Count() > 0)
+						if (userLanguages != null && userLanguages.Count() > 0)
 						{
 							try
 							{
-								cultureInfo = new CultureInfo(userLanguages[0]);
+								cultureInfo = CultureInfo.CreateSpecificCulture(userLanguages[0]);
 							}
 							catch (CultureNotFoundException)
 							{
@@ -157,8 +157,8 @@ namespace DaltaVik.CustomerUI.Controllers
 							}
 						}
 
-						// Grab the region information that the LCID represents
-						RegionInfo regionInfo = new RegionInfo(cultureInfo.LCID);
+						// Grab the region information that the LCID represents (the invariant culture has none: the current region's)
+						RegionInfo regionInfo = cultureInfo.Equals(CultureInfo.InvariantCulture) ? RegionInfo.CurrentRegion : new RegionInfo(cultureInfo.LCID);
 
 						retData.Currency = regionInfo.ISOCurrencySymbol;
 						retData.Symbol = cultureInfo.NumberFormat.CurrencySymbol;
@@ -169,7 +169,7 @@ namespace DaltaVik.CustomerUI.Controllers
 			}
 			catch (Exception ex) 
 			{
-				string msg = ex.Message;
+				throw new ApplicationException(ex.Message, ex);
 			}
 
 			return retData;

@@ -63,7 +63,7 @@ namespace DaltaVik.CustomerUI.Controllers
                 {
                     browserLang = browswerLangs[i];
                     browserLangFullCode = browserLang.Contains(";") ? browserLang.Substring(0, browserLang.IndexOf(";", StringComparison.InvariantCultureIgnoreCase)) : browserLang;
-                    browserLang2Characters = browserLangFullCode.Substring(0, 2);
+                    browserLang2Characters = browserLangFullCode.Length > 2 ? browserLangFullCode.Substring(0, 2) : browserLangFullCode;
                     hasMatchingUsingFirstTwoCharsLanguageCode = Globals.Environment.Session._EInfoSpecificAvailableCultures.ContainsKey(browserLang2Characters); //"en", "es", etc.
                     haveFullLanguageCode = Globals.Environment.Session._EInfoSpecificAvailableCultures.ContainsKey(browserLangFullCode); //"es-MX"
                     if (hasMatchingUsingFirstTwoCharsLanguageCode || haveFullLanguageCode)
@@ -97,8 +97,8 @@ namespace DaltaVik.CustomerUI.Controllers
                 }
             }
 
-            //assign UserLanguage, browserLangFullCode if it's full language code, else the 2-character language codes assign are (en, es, ...)
-            Globals.Environment.Session.UserLanguage = haveFullLanguageCode || browserLangFullCode.StartsWith("es") ? browserLangFullCode : browserLang2Characters;
+            //assign UserLanguage, browserLangFullCode if it's full language code or the default, else the 2-character language codes assign are (en, es, ...)
+            Globals.Environment.Session.UserLanguage = haveFullLanguageCode || !hasMatchingUsingFirstTwoCharsLanguageCode || browserLangFullCode.StartsWith("es") ? browserLangFullCode : browserLang2Characters;
 
         }
 
@@ -203,6 +203,7 @@ namespace DaltaVik.CustomerUI.Controllers
             }
             catch (Exception)
             {
+                ModelState.AddModelError("", ResErrors.UNKNOWN_EXCEPTION_ERROR_MSG);
             }
 
             ViewBag.ReturnUrl = returnUrl;
@@ -792,7 +793,9 @@ namespace DaltaVik.CustomerUI.Controllers
             }
             catch (System.Exception)
             {
-                //Suppress Errors
+                returnvalues[2] = false.ToString();
+                returnvalues[3] = ResStrings.THE_SYSTEM_ENCOUNTERED_AN_ERROR_TRY_AGAIN;
+                errorFound = true;
             }
 
             if (!errorFound)

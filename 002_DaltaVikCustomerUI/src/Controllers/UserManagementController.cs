@@ -164,7 +164,7 @@ namespace DaltaVik.CustomerUI.Controllers
 				}
 
 				//Sanitize the passed in values
-				if (user.LinkedCustomers.EndsWith(","))
+				if (!String.IsNullOrEmpty(user.LinkedCustomers) && user.LinkedCustomers.EndsWith(","))
 					user.LinkedCustomers = user.LinkedCustomers.Substring(0, user.LinkedCustomers.Length - 1);
 
 				if (!String.IsNullOrEmpty(user.CustomerFeatures) && user.CustomerFeatures.EndsWith(","))
@@ -294,6 +294,8 @@ namespace DaltaVik.CustomerUI.Controllers
 		{
 			Boolean success = false;
 			Models.User user = new Models.User();
+			Password = Password ?? "";
+			PasswordConfirm = PasswordConfirm ?? "";
 
 			if (Password.Length > 0 || PasswordConfirm.Length > 0)
 			{

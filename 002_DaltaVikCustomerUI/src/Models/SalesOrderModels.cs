@@ -154,6 +154,7 @@ namespace DaltaVik.CustomerUI.Models
                     rs.MoveNext();
                 }
             }
+            rs.Dispose();
         }
     }
     public class SalesOrdersSummaryValues
@@ -291,6 +292,7 @@ namespace DaltaVik.CustomerUI.Models
                     Packages.Add(pkg);
                     rs.MoveNext();
                 }
+                rs.Dispose();
             }
         }
     }
@@ -400,6 +402,7 @@ namespace DaltaVik.CustomerUI.Models
                 Categories.Add(cat);
                 rs.MoveNext();
             }
+            rs.Dispose();
         }
     }
 }
