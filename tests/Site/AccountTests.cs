@@ -218,7 +218,6 @@ namespace Tests.Site
 			SignedIn lee = new SignedIn();
 			Assert.Equal("-1", lee.Browser.Post("/Account/PaymentSchedule", "PaymentID", "0", "PaymentMethodID", iVisa.ToString(),
 				"InvoiceIDs", Invoice(lee, Portal.Unique("INV"), 5, 20, 10, 10).ToString(), "PaymentDate", sDate).Body);
-			lee.Browser.Post("/Account/PaymentCancel/" + iPayment);
 			string recent = Page(pat, "/Account/Invoices?Mode=2");
 			Assert.Contains("/Account/PaymentEditRecentInvoices/" + iPayment, recent);
 			Assert.DoesNotContain("value=\"" + iA + "\"", recent);
