@@ -392,7 +392,7 @@ namespace DG.CCP.W
 
             _oCC.SetResults(Convert.ToInt32(response.ExpressResponseCode), response.ExpressResponseMessage);
 
-            _oCC.ChargeAccountTypeID = Checking ? 6 : 7;
+            _oCC.ChargeAccountTypeID = Checking ? (int)enmChargeAccountType.CHECKING : (int)enmChargeAccountType.SAVINGS;
 
             if (Convert.ToInt32(response.ExpressResponseCode) == 0)
                 _oCC.PaymentAccountID = response.PaymentAccount.PaymentAccountID;
@@ -423,7 +423,7 @@ namespace DG.CCP.W
             express.Url = _urls.ServiceURL;
 
             payAcct.PaymentAccountID = _oCC.PaymentAccountID;
-            payAcct.PaymentAccountType = ((_oCC.ChargeAccountTypeID == 6) ? shCCP_core.ElementServicesAPI.PaymentAccountType.Checking : shCCP_core.ElementServicesAPI.PaymentAccountType.Savings); ;
+            payAcct.PaymentAccountType = ((_oCC.ChargeAccountTypeID == (int)enmChargeAccountType.CHECKING) ? shCCP_core.ElementServicesAPI.PaymentAccountType.Checking : shCCP_core.ElementServicesAPI.PaymentAccountType.Savings); ;
             payAcct.PaymentAccountReferenceNumber = (_oCC.CustomerName + "-" + _oCC.NameOnAccount).Substring(0, Math.Min(50, (_oCC.CustomerName + "-" + _oCC.NameOnAccount).Length));
 
             address.BillingName = _oCC.NameOnAccount;
@@ -586,11 +586,11 @@ namespace DG.CCP.W
             extended[0].Value = payAcct;
 
             shCCP_core.ElementAPI.Response response = null;
-            if ((_oCC.ChargeAccountTypeID == 6) || (_oCC.ChargeAccountTypeID == 7))
+            if ((_oCC.ChargeAccountTypeID == (int)enmChargeAccountType.CHECKING) || (_oCC.ChargeAccountTypeID == (int)enmChargeAccountType.SAVINGS))
             {
                 shCCP_core.ElementAPI.DemandDepositAccount dda = new shCCP_core.ElementAPI.DemandDepositAccount();
                 shCCP_core.ElementAPI.Identification oIdentification = new shCCP_core.ElementAPI.Identification();
-                dda.DDAAccountType = (_oCC.ChargeAccountTypeID == 6 ? DDAAccountType.Checking : DDAAccountType.Savings);
+                dda.DDAAccountType = (_oCC.ChargeAccountTypeID == (int)enmChargeAccountType.CHECKING ? DDAAccountType.Checking : DDAAccountType.Savings);
                 try
                 {
                     response = express.CheckSale(credentials, application, terminal, dda, transaction, oIdentification, address, extended);
@@ -706,7 +706,7 @@ namespace DG.CCP.W
             if (CredentialsExist() == false)
                 return false;
 
-            if ((_oCC.IsACHType == true) || (_oCC.ChargeAccountTypeID == 7) || (_oCC.ChargeAccountTypeID == 6))
+            if ((_oCC.IsACHType == true) || (_oCC.ChargeAccountTypeID == (int)enmChargeAccountType.SAVINGS) || (_oCC.ChargeAccountTypeID == (int)enmChargeAccountType.CHECKING))
             {
                 _oCC.SetResults(99, "Authorizing a charge for an ACH transaction is not supported by this vault.");
                 _oCC.TransactionNumber = "";
@@ -777,7 +777,7 @@ namespace DG.CCP.W
 
         public bool AuthorizeCardNoAccount()
         {
-            if ((_oCC.IsACHType == true) || (_oCC.ChargeAccountTypeID == 7) || (_oCC.ChargeAccountTypeID == 6))
+            if ((_oCC.IsACHType == true) || (_oCC.ChargeAccountTypeID == (int)enmChargeAccountType.SAVINGS) || (_oCC.ChargeAccountTypeID == (int)enmChargeAccountType.CHECKING))
             {
                 _oCC.SetResults(99, "Authorizing a charge for an ACH transaction is not supported by this vault.");
                 _oCC.TransactionNumber = "";
@@ -873,7 +873,7 @@ namespace DG.CCP.W
 
 
             shCCP_core.ElementAPI.Response response = null;
-            if ((_oCC.ChargeAccountTypeID == 6) || (_oCC.ChargeAccountTypeID == 7))
+            if ((_oCC.ChargeAccountTypeID == (int)enmChargeAccountType.CHECKING) || (_oCC.ChargeAccountTypeID == (int)enmChargeAccountType.SAVINGS))
             {
                 try
                 {
@@ -1045,7 +1045,7 @@ namespace DG.CCP.W
             else
                 extended = new ExtendedParameters[1];
 
-            if ((_oCC.ChargeAccountTypeID == 6) || (_oCC.ChargeAccountTypeID == 7))
+            if ((_oCC.ChargeAccountTypeID == (int)enmChargeAccountType.CHECKING) || (_oCC.ChargeAccountTypeID == (int)enmChargeAccountType.SAVINGS))
             {
                 try
                 {
