@@ -103,14 +103,14 @@ namespace DG.CCP.W
 
 		public bool GetCardData()
 		{
-			Response_v1 o1;
+			Response_v1 oResponse;
 			int iResultCode;
 			string sResultMessage = "";
 			if (!CredentialsExist()) return false;
 
 			try
 			{
-				o1 = new Request_v1 {
+				oResponse = new Request_v1 {
 					Application = new ApplicationType(),
 					VaultOperation = new VaultOperationType {
 						Merchant = new MerchantType(_sMerchantID, _sMerchantKey),
@@ -121,16 +121,16 @@ namespace DG.CCP.W
 					}
 				}.GetResponse(_urls.HostedPaymentsURL);
 
-				if(o1.VaultResponse.Response.ResponseIndicator == "A")
+				if(oResponse.VaultResponse.Response.ResponseIndicator == "A")
 					iResultCode = 0;
 				else
-					iResultCode = SageUtils.GetIntFromString(o1.VaultResponse.Response.ResponseCode);
-				sResultMessage = SageUtils.StringNZ(o1.VaultResponse.Response.ResponseMessage);
+					iResultCode = SageUtils.GetIntFromString(oResponse.VaultResponse.Response.ResponseCode);
+				sResultMessage = SageUtils.StringNZ(oResponse.VaultResponse.Response.ResponseMessage);
 				if (iResultCode == 0)
 				{
-					_oCC.ExpDate = new DateTime(2000 + Convert.ToInt32(o1.VaultResponse.ExpirationDate.Substring(2, 2)), Convert.ToInt32(o1.VaultResponse.ExpirationDate.Substring(0, 2)), 1);
-					_oCC.MaskedCardNumber = o1.VaultResponse.Last4;
-					_oCC.ChargeAccountTypeID = (int)(SageUtils.GetChargeMethodTypeID(o1.VaultResponse.PaymentTypeID));
+					_oCC.ExpDate = new DateTime(2000 + Convert.ToInt32(oResponse.VaultResponse.ExpirationDate.Substring(2, 2)), Convert.ToInt32(oResponse.VaultResponse.ExpirationDate.Substring(0, 2)), 1);
+					_oCC.MaskedCardNumber = oResponse.VaultResponse.Last4;
+					_oCC.ChargeAccountTypeID = (int)(SageUtils.GetChargeMethodTypeID(oResponse.VaultResponse.PaymentTypeID));
 				}
 			}
 			catch (System.Exception e)
@@ -223,7 +223,7 @@ namespace DG.CCP.W
 		{
 			try
 			{
-				var o1 = new Request_v1 {
+				var oResponse = new Request_v1 {
 					Application = new ApplicationType(),
 					VaultStatusQuery = new VaultStatusQueryType {
 						Merchant = new MerchantType(_sMerchantID, _sMerchantKey),
@@ -233,19 +233,19 @@ namespace DG.CCP.W
 
 				string sResultMessage = "";
 				int iResultCode;
-				if(o1.VaultStatusQueryResponse.Response.ResponseIndicator == "A")
+				if(oResponse.VaultStatusQueryResponse.Response.ResponseIndicator == "A")
 					iResultCode = 0;
 				else
-					iResultCode = SageUtils.GetIntFromString(o1.VaultStatusQueryResponse.Response.ResponseCode);
-				sResultMessage = SageUtils.StringNZ(o1.VaultStatusQueryResponse.Response.ResponseMessage);
+					iResultCode = SageUtils.GetIntFromString(oResponse.VaultStatusQueryResponse.Response.ResponseCode);
+				sResultMessage = SageUtils.StringNZ(oResponse.VaultStatusQueryResponse.Response.ResponseMessage);
 
 				if (iResultCode == 0)
 				{
-					_oCC.PaymentAccountID = o1.VaultStatusQueryResponse.VaultResponse.GUID;
-                    _oCC.ExpDate = new DateTime(2000 + Convert.ToInt32(o1.VaultStatusQueryResponse.VaultResponse.ExpirationDate.Substring(2, 2)),
-                        Convert.ToInt32(o1.VaultStatusQueryResponse.VaultResponse.ExpirationDate.Substring(0, 2)), 1);
-                    _oCC.MaskedCardNumber = o1.VaultStatusQueryResponse.VaultResponse.Last4;
-					_oCC.ChargeAccountTypeID = (int)(SageUtils.GetChargeMethodTypeID(o1.VaultStatusQueryResponse.VaultResponse.PaymentTypeID));
+					_oCC.PaymentAccountID = oResponse.VaultStatusQueryResponse.VaultResponse.GUID;
+                    _oCC.ExpDate = new DateTime(2000 + Convert.ToInt32(oResponse.VaultStatusQueryResponse.VaultResponse.ExpirationDate.Substring(2, 2)),
+                        Convert.ToInt32(oResponse.VaultStatusQueryResponse.VaultResponse.ExpirationDate.Substring(0, 2)), 1);
+                    _oCC.MaskedCardNumber = oResponse.VaultStatusQueryResponse.VaultResponse.Last4;
+					_oCC.ChargeAccountTypeID = (int)(SageUtils.GetChargeMethodTypeID(oResponse.VaultStatusQueryResponse.VaultResponse.PaymentTypeID));
 				}
 
 				_oCC.SetResults(iResultCode, sResultMessage);
@@ -263,31 +263,31 @@ namespace DG.CCP.W
 		{
 			try
 			{
-				var o1 = new Request_v1 {
+				var oRequest = new Request_v1 {
 					Application = new ApplicationType(),
 					TransactionStatusQueries = new TransactionStatusQueryType[1]
 				};
-				o1.TransactionStatusQueries[0] = new TransactionStatusQueryType {
+				oRequest.TransactionStatusQueries[0] = new TransactionStatusQueryType {
 					Merchant = new MerchantType(_sMerchantID, _sMerchantKey),
 					TransactionID = sGuid
 				};
-				Response_v1 r = o1.GetResponse(_urls.HostedPaymentsURL);
+				Response_v1 oResponse = oRequest.GetResponse(_urls.HostedPaymentsURL);
 
 				string sResultMessage = "";
 				int iResultCode;
-				if(r.TransactionStatusQueryResponses[0].Response.ResponseIndicator == "A")
+				if(oResponse.TransactionStatusQueryResponses[0].Response.ResponseIndicator == "A")
 					iResultCode = 0;
 				else
-					iResultCode = SageUtils.GetIntFromString(r.TransactionStatusQueryResponses[0].Response.ResponseCode);
-				sResultMessage = SageUtils.StringNZ(r.TransactionStatusQueryResponses[0].Response.ResponseMessage);
+					iResultCode = SageUtils.GetIntFromString(oResponse.TransactionStatusQueryResponses[0].Response.ResponseCode);
+				sResultMessage = SageUtils.StringNZ(oResponse.TransactionStatusQueryResponses[0].Response.ResponseMessage);
 
 				if (iResultCode == 0)
 				{
-					_oCC.MaskedCardNumber = r.TransactionStatusQueryResponses[0].TransactionResponse.Last4;
-					_oCC.ChargeAccountTypeID = (int)(SageUtils.GetChargeMethodTypeID(r.TransactionStatusQueryResponses[0].TransactionResponse.PaymentTypeID));
-					_oCC.TransactionNumber = GetTransNumber(r.TransactionStatusQueryResponses[0].TransactionResponse.TransactionID, 
-						r.TransactionStatusQueryResponses[0].TransactionResponse.VANReference);
-					_oCC.AuthorizationNumber = r.TransactionStatusQueryResponses[0].TransactionResponse.AuthCode;
+					_oCC.MaskedCardNumber = oResponse.TransactionStatusQueryResponses[0].TransactionResponse.Last4;
+					_oCC.ChargeAccountTypeID = (int)(SageUtils.GetChargeMethodTypeID(oResponse.TransactionStatusQueryResponses[0].TransactionResponse.PaymentTypeID));
+					_oCC.TransactionNumber = GetTransNumber(oResponse.TransactionStatusQueryResponses[0].TransactionResponse.TransactionID, 
+						oResponse.TransactionStatusQueryResponses[0].TransactionResponse.VANReference);
+					_oCC.AuthorizationNumber = oResponse.TransactionStatusQueryResponses[0].TransactionResponse.AuthCode;
 				}
 
 				_oCC.SetResults(iResultCode, sResultMessage);
@@ -304,14 +304,14 @@ namespace DG.CCP.W
 
 		public string GetVaultPostDataForProcessing()
 		{
-			Request_v1 o1 = new Request_v1();
+			Request_v1 oRequest = new Request_v1();
 
-			o1.Application = new ApplicationType();
+			oRequest.Application = new ApplicationType();
 
 
-			o1.Payments = new PaymentType[1];
+			oRequest.Payments = new PaymentType[1];
 
-			o1.Payments[0] = new PaymentType {
+			oRequest.Payments[0] = new PaymentType {
 				Merchant = new MerchantType(_sMerchantID, _sMerchantKey),
 				TransactionBase = new TransactionBaseType {
 					Amount = _oCC.Amount,
@@ -322,11 +322,11 @@ namespace DG.CCP.W
 				Customer = new PersonType(new NameType(_oCC.FirstName, _oCC.MiddleInitial, _oCC.LastName), new AddressType(_oCC.Address, "", _oCC.City, _oCC.State, _oCC.Zip, "", "", _oCC.Phone, ""))
 			};
 
-			o1.UI = new UIType(true);
+			oRequest.UI = new UIType(true);
 
             System.Xml.Serialization.XmlSerializer serializer = new System.Xml.Serialization.XmlSerializer(typeof(Request_v1));
             System.IO.Stream fs = new System.IO.MemoryStream();
-            serializer.Serialize(System.Xml.XmlWriter.Create(fs), o1);
+            serializer.Serialize(System.Xml.XmlWriter.Create(fs), oRequest);
 
             System.IO.StreamReader sr = new System.IO.StreamReader(fs);
             fs.Position = 0;
@@ -338,7 +338,7 @@ namespace DG.CCP.W
 
 		public string GetVaultPostDataForAccountAdd()
 		{
-			var o1 = new Request_v1 {
+			var oRequest = new Request_v1 {
 				Application = new ApplicationType(),
 				VaultOperation = new VaultOperationType {
 					Merchant = new MerchantType(_sMerchantID, _sMerchantKey),
@@ -351,7 +351,7 @@ namespace DG.CCP.W
 
             System.Xml.Serialization.XmlSerializer serializer = new System.Xml.Serialization.XmlSerializer(typeof(Request_v1));
             System.IO.Stream fs = new System.IO.MemoryStream();
-            serializer.Serialize(System.Xml.XmlWriter.Create(fs), o1);
+            serializer.Serialize(System.Xml.XmlWriter.Create(fs), oRequest);
 
             System.IO.StreamReader sr = new System.IO.StreamReader(fs);
             fs.Position = 0;
@@ -468,29 +468,29 @@ namespace DG.CCP.W
 
 			try
 			{
-				var o1 = new Request_v1 {
+				var oRequest = new Request_v1 {
 					Application = new ApplicationType(),
 					TransactionStatusQueries = new TransactionStatusQueryType[1]
 				};
-				o1.TransactionStatusQueries[0] = new TransactionStatusQueryType {
+				oRequest.TransactionStatusQueries[0] = new TransactionStatusQueryType {
 					Merchant = new MerchantType(_sMerchantID, _sMerchantKey),
 					TransactionID = GetTIDFromTrans(_oCC.TransactionNumber)
 				};
-				Response_v1 r = o1.GetResponse(_urls.HostedPaymentsURL);
+				Response_v1 oResponse = oRequest.GetResponse(_urls.HostedPaymentsURL);
 
-				if(r.TransactionStatusQueryResponses[0].Response.ResponseIndicator == "A")
+				if(oResponse.TransactionStatusQueryResponses[0].Response.ResponseIndicator == "A")
 					iResultCode = 0;
 				else
-					iResultCode = SageUtils.GetIntFromString(r.TransactionStatusQueryResponses[0].Response.ResponseCode);
-				sResultMessage = SageUtils.StringNZ(r.TransactionStatusQueryResponses[0].Response.ResponseMessage);
+					iResultCode = SageUtils.GetIntFromString(oResponse.TransactionStatusQueryResponses[0].Response.ResponseCode);
+				sResultMessage = SageUtils.StringNZ(oResponse.TransactionStatusQueryResponses[0].Response.ResponseMessage);
 
 				if (iResultCode == 0)
 				{
-					_oCC.MaskedCardNumber = r.TransactionStatusQueryResponses[0].TransactionResponse.Last4;
-					_oCC.ChargeAccountTypeID = (int)(SageUtils.GetChargeMethodTypeID(r.TransactionStatusQueryResponses[0].TransactionResponse.PaymentTypeID));
-					_oCC.TransactionNumber = GetTransNumber(r.TransactionStatusQueryResponses[0].TransactionResponse.TransactionID, 
-						r.TransactionStatusQueryResponses[0].TransactionResponse.VANReference);
-					_oCC.AuthorizationNumber = r.TransactionStatusQueryResponses[0].TransactionResponse.AuthCode;
+					_oCC.MaskedCardNumber = oResponse.TransactionStatusQueryResponses[0].TransactionResponse.Last4;
+					_oCC.ChargeAccountTypeID = (int)(SageUtils.GetChargeMethodTypeID(oResponse.TransactionStatusQueryResponses[0].TransactionResponse.PaymentTypeID));
+					_oCC.TransactionNumber = GetTransNumber(oResponse.TransactionStatusQueryResponses[0].TransactionResponse.TransactionID, 
+						oResponse.TransactionStatusQueryResponses[0].TransactionResponse.VANReference);
+					_oCC.AuthorizationNumber = oResponse.TransactionStatusQueryResponses[0].TransactionResponse.AuthCode;
 				}
 
 			}
