@@ -316,7 +316,7 @@ namespace DG.CCP.W
 				TransactionBase = new TransactionBaseType {
 					Amount = _oCC.Amount,
 					Reference1 = _oCC.ReferenceNumber,
-					TransactionType = 12.ToString(),
+					TransactionType = ((int)enmSageTransactionTypes.Authorization_UI).ToString(),
 					TransactionID = _sGuid
 				},
 				Customer = new PersonType(new NameType(_oCC.FirstName, _oCC.MiddleInitial, _oCC.LastName), new AddressType(_oCC.Address, "", _oCC.City, _oCC.State, _oCC.Zip, "", "", _oCC.Phone, ""))
