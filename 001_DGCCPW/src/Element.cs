@@ -358,12 +358,12 @@ namespace DG.CCP.W
             shCCP_core.ElementServicesAPI.Address address = new shCCP_core.ElementServicesAPI.Address();
             shCCP_core.ElementServicesAPI.PaymentAccount payAcct = new shCCP_core.ElementServicesAPI.PaymentAccount();
             shCCP_core.ElementServicesAPI.Card card = new shCCP_core.ElementServicesAPI.Card();
-            shCCP_core.ElementServicesAPI.DemandDepositAccount acha = new shCCP_core.ElementServicesAPI.DemandDepositAccount();
+            shCCP_core.ElementServicesAPI.DemandDepositAccount dda = new shCCP_core.ElementServicesAPI.DemandDepositAccount();
             shCCP_core.ElementServicesAPI.ExtendedParameters[] extended = new shCCP_core.ElementServicesAPI.ExtendedParameters[] { };
 
             express.Url = _urls.ServiceURL;
-            acha.AccountNumber = AccountNumber;
-            acha.RoutingNumber = _oCC.RoutingNumber;
+            dda.AccountNumber = AccountNumber;
+            dda.RoutingNumber = _oCC.RoutingNumber;
 
             payAcct.PaymentAccountType = Checking ? shCCP_core.ElementServicesAPI.PaymentAccountType.Checking : shCCP_core.ElementServicesAPI.PaymentAccountType.Savings; ;
             payAcct.PaymentAccountReferenceNumber = (_oCC.CustomerName + "-" + _oCC.NameOnAccount).Substring(0, Math.Min(50, (_oCC.CustomerName + "-" + _oCC.NameOnAccount).Length));
@@ -381,7 +381,7 @@ namespace DG.CCP.W
 
             try
             {
-                response = express.PaymentAccountCreate(credentials, application, payAcct, card, acha, address, extended);
+                response = express.PaymentAccountCreate(credentials, application, payAcct, card, dda, address, extended);
             }
             catch (Exception e)
             {
@@ -417,7 +417,7 @@ namespace DG.CCP.W
             shCCP_core.ElementServicesAPI.Address address = new shCCP_core.ElementServicesAPI.Address();
             shCCP_core.ElementServicesAPI.PaymentAccount payAcct = new shCCP_core.ElementServicesAPI.PaymentAccount();
             shCCP_core.ElementServicesAPI.Card card = new shCCP_core.ElementServicesAPI.Card();
-            shCCP_core.ElementServicesAPI.DemandDepositAccount acha = new shCCP_core.ElementServicesAPI.DemandDepositAccount();
+            shCCP_core.ElementServicesAPI.DemandDepositAccount dda = new shCCP_core.ElementServicesAPI.DemandDepositAccount();
             shCCP_core.ElementServicesAPI.ExtendedParameters[] extended = new shCCP_core.ElementServicesAPI.ExtendedParameters[] { };
 
             express.Url = _urls.ServiceURL;
@@ -439,7 +439,7 @@ namespace DG.CCP.W
 
             try
             {
-                response = express.PaymentAccountUpdate(credentials, application, payAcct, card, acha, address, extended);
+                response = express.PaymentAccountUpdate(credentials, application, payAcct, card, dda, address, extended);
             }
             catch (Exception e)
             {
@@ -465,7 +465,7 @@ namespace DG.CCP.W
             shCCP_core.ElementServicesAPI.Address address = new shCCP_core.ElementServicesAPI.Address();
             shCCP_core.ElementServicesAPI.PaymentAccount payAcct = new shCCP_core.ElementServicesAPI.PaymentAccount();
             shCCP_core.ElementServicesAPI.Card card = new shCCP_core.ElementServicesAPI.Card();
-            shCCP_core.ElementServicesAPI.DemandDepositAccount acha = new shCCP_core.ElementServicesAPI.DemandDepositAccount();
+            shCCP_core.ElementServicesAPI.DemandDepositAccount dda = new shCCP_core.ElementServicesAPI.DemandDepositAccount();
             shCCP_core.ElementServicesAPI.ExtendedParameters[] extended = new shCCP_core.ElementServicesAPI.ExtendedParameters[] { };
 
             express.Url = _urls.ServiceURL;
@@ -490,7 +490,7 @@ namespace DG.CCP.W
                 address.BillingAddress2 = arrayBilling[1].Substring(0, Math.Min(50, arrayBilling[1].Length));
             try
             {
-                response = express.PaymentAccountUpdate(credentials, application, payAcct, card, acha, address, extended);
+                response = express.PaymentAccountUpdate(credentials, application, payAcct, card, dda, address, extended);
             }
             catch (Exception e)
             {
