@@ -160,7 +160,7 @@ namespace DG.CCP.W
 
         private string GetTransIDForPANEntry(CCObject oCC, shCCP_core.ElementAPI.Credentials oCredentials, shCCP_core.ElementAPI.Application oApplication, string strReturnURL, bool bCreateAccount)
         {
-            shCCP_core.ElementAPI.Express express = new shCCP_core.ElementAPI.Express() { Url = _urls.TransactionURL }; ;
+            shCCP_core.ElementAPI.Express express = new shCCP_core.ElementAPI.Express() { Url = _urls.TransactionURL };
             shCCP_core.ElementAPI.Terminal terminal = new shCCP_core.ElementAPI.Terminal();
             shCCP_core.ElementAPI.Transaction transaction = new shCCP_core.ElementAPI.Transaction();
             shCCP_core.ElementAPI.TransactionSetup transSetup = new shCCP_core.ElementAPI.TransactionSetup();
@@ -225,8 +225,6 @@ namespace DG.CCP.W
                 throw new ApplicationException("Could not create TransactionSetupID on WorldPay system.\r\nResult " + response.ExpressResponseCode + ": " + response.ExpressResponseMessage);
             }
 
-            string strHTML = response.TransactionSetup.ValidationCode;
-
             Utils.WriteToEventLog(ElementUtils.GetEventLogMessage(SERVICE_NAME, "TransactionSetup", response.ExpressResponseCode, response.Transaction.TransactionID, "N/A"));
 
             return response.TransactionSetup.TransactionSetupID;
@@ -275,7 +273,6 @@ namespace DG.CCP.W
                     _oCC.MaskedCardNumber = xmlDoc.SelectSingleNode("Items/Item/CardNumberMasked").InnerText;
                     _oCC.ChargeAccountTypeID = ElementUtils.GetPaymentAccountTypeID(xmlDoc.SelectSingleNode("Items/Item/CardType").InnerText, xmlDoc.SelectSingleNode("Items/Item/CardLogo").InnerText);
                     _oCC.Amount = double.Parse(xmlDoc.SelectSingleNode("Items/Item/ApprovedAmount").InnerText, System.Globalization.CultureInfo.InvariantCulture);
-                    xmlDoc = null;
                 }
                 catch (Exception e)
                 {
@@ -334,7 +331,6 @@ namespace DG.CCP.W
                     _oCC.ExpDate = new DateTime(2000 + Convert.ToInt32(expYear), Convert.ToInt32(expMonth), 1);
                     _oCC.MaskedCardNumber = xmlDoc.SelectSingleNode("Items/Item/TruncatedCardNumber").InnerText;
                     _oCC.ChargeAccountTypeID = ElementUtils.GetPaymentAccountTypeID(xmlDoc.SelectSingleNode("Items/Item/PaymentAccountType").InnerText, xmlDoc.SelectSingleNode("Items/Item/PaymentBrand").InnerText);
-                    xmlDoc = null;
                 }
                 catch (Exception e)
                 {
@@ -365,7 +361,7 @@ namespace DG.CCP.W
             dda.AccountNumber = AccountNumber;
             dda.RoutingNumber = _oCC.RoutingNumber;
 
-            payAcct.PaymentAccountType = Checking ? shCCP_core.ElementServicesAPI.PaymentAccountType.Checking : shCCP_core.ElementServicesAPI.PaymentAccountType.Savings; ;
+            payAcct.PaymentAccountType = Checking ? shCCP_core.ElementServicesAPI.PaymentAccountType.Checking : shCCP_core.ElementServicesAPI.PaymentAccountType.Savings;
             payAcct.PaymentAccountReferenceNumber = (_oCC.CustomerName + "-" + _oCC.NameOnAccount).Substring(0, Math.Min(50, (_oCC.CustomerName + "-" + _oCC.NameOnAccount).Length));
 
             address.BillingName = _oCC.NameOnAccount;
@@ -423,7 +419,7 @@ namespace DG.CCP.W
             express.Url = _urls.ServiceURL;
 
             payAcct.PaymentAccountID = _oCC.PaymentAccountID;
-            payAcct.PaymentAccountType = ((_oCC.ChargeAccountTypeID == (int)enmChargeAccountType.CHECKING) ? shCCP_core.ElementServicesAPI.PaymentAccountType.Checking : shCCP_core.ElementServicesAPI.PaymentAccountType.Savings); ;
+            payAcct.PaymentAccountType = ((_oCC.ChargeAccountTypeID == (int)enmChargeAccountType.CHECKING) ? shCCP_core.ElementServicesAPI.PaymentAccountType.Checking : shCCP_core.ElementServicesAPI.PaymentAccountType.Savings);
             payAcct.PaymentAccountReferenceNumber = (_oCC.CustomerName + "-" + _oCC.NameOnAccount).Substring(0, Math.Min(50, (_oCC.CustomerName + "-" + _oCC.NameOnAccount).Length));
 
             address.BillingName = _oCC.NameOnAccount;
