@@ -53,22 +53,22 @@ namespace DG.CCP.W
 
                         if (sKey.ToLower() == (sCompanyID + "_ElementPSAccountID").ToLower())
                         {
-                            _sAccountID = sValue.ToString();
+                            _sAccountID = sValue;
                             oRs.MoveNext();
                         }
                         else if (sKey.ToLower() == (sCompanyID + "_ElementPSAccountToken").ToLower())
                         {
-                            _sAccountToken = sValue.ToString();
+                            _sAccountToken = sValue;
                             oRs.MoveNext();
                         }
                         else if (sKey.ToLower() == (sCompanyID + "_ElementPSAcceptorID").ToLower())
                         {
-                            _sAcceptorID = sValue.ToString();
+                            _sAcceptorID = sValue;
                             oRs.MoveNext();
                         }
                         else if (sKey.ToLower() == (sCompanyID + "_ElementPSTerminalID").ToLower())
                         {
-                            _sTerminalID = sValue.ToString();
+                            _sTerminalID = sValue;
                             oRs.MoveNext();
                         }
                         else

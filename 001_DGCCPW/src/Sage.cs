@@ -34,25 +34,25 @@ namespace DG.CCP.W
 					while (ors.HasMoreRecords())
 					{
 						string sKey = ors.NZFieldValueString("Name");
-						object sValue = ors.NZFieldValueString("Value");
+						string sValue = ors.NZFieldValueString("Value");
 						if (sKey.ToLower() == (sCompanyID + "_SageMerchantID").ToLower())
 						{
-							_sMerchantID = sValue.ToString();
+							_sMerchantID = sValue;
 							ors.MoveNext();
 						}
 						else if (sKey.ToLower() == (sCompanyID + "_SageMerchantKey").ToLower())
 						{
-							_sMerchantKey = sValue.ToString();
+							_sMerchantKey = sValue;
 							ors.MoveNext();
 						}
 						else if (sKey.ToLower() == (sCompanyID + "_SageOriginatorID").ToLower())
 						{
-							_sOriginatorID = sValue.ToString();
+							_sOriginatorID = sValue;
 							ors.MoveNext();
 						}
 						else if (sKey.ToLower() == (sCompanyID + "_SageEIN").ToLower())
 						{
-							_sEIN = sValue.ToString();
+							_sEIN = sValue;
 							ors.MoveNext();
 						}
 						else
@@ -456,7 +456,7 @@ namespace DG.CCP.W
 			return bSuccess;
 		}
 
-			public bool ProcessCardNoAccount()
+		public bool ProcessCardNoAccount()
 		{
 			return false;
 		}
