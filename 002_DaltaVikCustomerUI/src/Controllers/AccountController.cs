@@ -110,15 +110,15 @@ namespace DaltaVik.CustomerUI.Controllers
             InvoiceItemList model = new InvoiceItemList();
             int Type = 0;
 
-            if (Mode == 2)
+            if (Mode == InvoiceListMode.Last30Days)
             {
                 model.ListTitle = ResStrings.WITHIN_LAST_30_DAYS;
-                Type = 2;
+                Type = InvoiceListMode.Last30Days;
             }
             else
             {
                 model.ListTitle = ResStrings.ALL_INVOICES;
-                Type = 1;
+                Type = InvoiceListMode.All;
             }
 
             try
@@ -137,7 +137,7 @@ namespace DaltaVik.CustomerUI.Controllers
                 SQLString sqlStr = new SQLString();
                 sqlStr.Append("EXEC einfo_Account_GetInvoiceList [@CustomerID], [@AllInvoices]");
                 sqlStr.addInt("@CustomerID", iCustomerID);
-                sqlStr.addBool("@AllInvoices", (Type == 1));
+                sqlStr.addBool("@AllInvoices", (Type == InvoiceListMode.All));
 
                 Results rsResults;
                 if (Connection.ExecuteSQLStringWithRs(sqlStr, out rsResults))
@@ -199,13 +199,13 @@ namespace DaltaVik.CustomerUI.Controllers
 
         public ActionResult PaymentEditRecentInvoices(int id)
         {
-            ViewBag.BackURL = Url.Action("Invoices", "Account", new { Mode = 2 });
+            ViewBag.BackURL = Url.Action("Invoices", "Account", new { Mode = InvoiceListMode.Last30Days });
             return PaymentEdit(id);
         }
 
         public ActionResult PaymentEditAllInvoices(int id)
         {
-            ViewBag.BackURL = Url.Action("Invoices", "Account", new { Mode = 1 });
+            ViewBag.BackURL = Url.Action("Invoices", "Account", new { Mode = InvoiceListMode.All });
             return PaymentEdit(id);
         }
 
@@ -421,12 +421,12 @@ namespace DaltaVik.CustomerUI.Controllers
         }
         public ActionResult AllInvoicesPayment(string ids, int accID = 0)
         {
-            ViewBag.BackURL = Url.Action("Invoices", "Account", new { mode = 1 });
+            ViewBag.BackURL = Url.Action("Invoices", "Account", new { mode = InvoiceListMode.All });
             return Payment(ids, accID);
         }
         public ActionResult RecentInvoicesPayment(string ids, int accID = 0)
         {
-            ViewBag.BackURL = Url.Action("Invoices", "Account", new { mode = 2 });
+            ViewBag.BackURL = Url.Action("Invoices", "Account", new { mode = InvoiceListMode.Last30Days });
             return Payment(ids, accID);
         }
         public ActionResult PaymentAll(int accID = 0)

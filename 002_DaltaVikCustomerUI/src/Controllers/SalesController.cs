@@ -194,23 +194,23 @@ namespace DaltaVik.CustomerUI.Controllers
 
             _bIsSalesOrder = true;
             _curListMode = Mode;
-            _curItemsMode = 1;
+            _curItemsMode = SalesOrderItemListMode.New;
 
             ViewBag.IsQuote = false;
 
             switch (Mode)
             {
-                case 1:
+                case SalesOrderListMode.QuotesNew:
                     lSalesOrderList.ListTitle = ResStrings.NEWLY_SUBMITTED;
                     ViewBag.IsQuote = true;
                     break;
-                case 3:
+                case SalesOrderListMode.All:
                     lSalesOrderList.ListTitle = ResStrings.ALL_SALES_ORDERS;
                     break;
-                case 2:
+                case SalesOrderListMode.Recent30:
                 default:
                     lSalesOrderList.ListTitle = ResStrings.WITHIN_LAST_30_DAYS;
-                    Mode = 2;
+                    Mode = SalesOrderListMode.Recent30;
                     break;
             }
 
@@ -234,31 +234,31 @@ namespace DaltaVik.CustomerUI.Controllers
         public ActionResult SalesOrderItems(int Mode)
         {
             _bIsSalesOrder = false;
-            _curListMode = 3;
+            _curListMode = SalesOrderListMode.All;
             _curItemsMode = Mode;
 
             SalesOrderItemList lSalesOrderItemList = new SalesOrderItemList();
 
             switch (Mode)
             {
-                case 1:
+                case SalesOrderItemListMode.New:
                     lSalesOrderItemList.ListTitle = ResStrings.NEW_ITEMS;
                     break;
-                case 2:
+                case SalesOrderItemListMode.Picked:
                     lSalesOrderItemList.ListTitle = ResStrings.PICKED_ITEMS;
                     break;
-                case 3:
+                case SalesOrderItemListMode.Shipped30:
                     lSalesOrderItemList.ListTitle = ResStrings.SHIPPED_ITEMS_LAST_30_DAYS;
                     break;
-                case 4:
+                case SalesOrderItemListMode.BackOrdered:
                     lSalesOrderItemList.ListTitle = ResStrings.BACK_ORDERED_ITEMS;
                     break;
-                case 5:
+                case SalesOrderItemListMode.Canceled:
                     lSalesOrderItemList.ListTitle = ResStrings.CANCELED_ITEMS;
                     break;
                 default:
                     lSalesOrderItemList.ListTitle = ResStrings.NEW_ITEMS;
-                    Mode = 1;
+                    Mode = SalesOrderItemListMode.New;
                     break;
             }
 
@@ -330,7 +330,7 @@ namespace DaltaVik.CustomerUI.Controllers
                 InitLegacyEInfoState();
                 if (String.IsNullOrEmpty(text))
                 {
-                    lSalesOrderList.Load(4, "");
+                    lSalesOrderList.Load(SalesOrderListMode.QuotesAll, "");
                 }
                 else
                 {
@@ -363,7 +363,7 @@ namespace DaltaVik.CustomerUI.Controllers
             try
             {
                 InitLegacyEInfoState();
-                lSalesOrderList.Load(5, "");
+                lSalesOrderList.Load(SalesOrderListMode.QuotesLast30Days, "");
             }
             catch (ApplicationException)
             {

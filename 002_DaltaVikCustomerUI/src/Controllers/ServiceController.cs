@@ -49,7 +49,7 @@ namespace DaltaVik.CustomerUI.Controllers
                 // DGW-1297
                 _sServiceFilter = SetCanceledState(false, false);
 
-                elst.Load(3, Text, IncludeItems);
+                elst.Load(Models.EquipmentListMode.Search, Text, IncludeItems);
             }
             catch (System.ApplicationException ex)
             {
@@ -251,7 +251,7 @@ namespace DaltaVik.CustomerUI.Controllers
             if (equipment.EquipmentID > 0)
                 return View("EquipmentView", equipment);
             else if (!_bAccessIsFromMix)
-                return RedirectToAction("Equipments", "Service", new { Mode = 0 });
+                return RedirectToAction("Equipments", "Service", new { Mode = Models.EquipmentListMode.All });
             return RedirectToAction("EquipmentMix", "Service");
         }
 
@@ -295,7 +295,7 @@ namespace DaltaVik.CustomerUI.Controllers
             if (equipment.ItemID > 0)
                 return View("EquipmentView", equipment);
             else if (!_bAccessIsFromMix)
-                return RedirectToAction("Equipments", "Service", new { Mode = 0 });
+                return RedirectToAction("Equipments", "Service", new { Mode = Models.EquipmentListMode.All });
             return RedirectToAction("EquipmentMix", "Service");
         }
 
@@ -343,10 +343,10 @@ namespace DaltaVik.CustomerUI.Controllers
 
                 // DGW-1297
                 _sServiceFilter = SetCanceledState(true, true);
-                _iLastServiceMode = 7;
+                _iLastServiceMode = (int)Constants.enmServiceHistory.AllHistory;
 
                 //####Careful MIX= strictly BY "ITEM_TASK"####
-                elst.Load(4, Text);
+                elst.Load(Models.EquipmentListMode.MixItems, Text);
             }
             catch (System.ApplicationException ex)
             {
@@ -377,7 +377,7 @@ namespace DaltaVik.CustomerUI.Controllers
             {
                 InitLegacyEInfoState();
 
-                em.Equipment.Load(0, "", false);
+                em.Equipment.Load(Models.EquipmentListMode.All, "", false);
                 em.LoadLocations();
 
                 em.RequestDate = new DGUtils.DGDateTime() { Date = DateTime.Now };
@@ -421,7 +421,7 @@ namespace DaltaVik.CustomerUI.Controllers
                 ClearLegacyEInfoState();
             }
 
-            return RedirectToAction("EquipmentMoveHistory", "Service", new { Mode = 1 });
+            return RedirectToAction("EquipmentMoveHistory", "Service", new { Mode = Models.EquipmentMoveOrderListMode.Open });
         }
 
         /// <summary>
@@ -1018,7 +1018,7 @@ namespace DaltaVik.CustomerUI.Controllers
 
             //Prevent users with out "Service History" rights from viewing Service Calls in "Service History" Mode.
             //Redirect to their "Last Viewed" Service Call State [List Mode]
-            var iMode = !bHistoryCheckDone && iModeToCheck == 7 ? _iLastServiceMode : iModeToCheck;
+            var iMode = !bHistoryCheckDone && iModeToCheck == (int)Constants.enmServiceHistory.AllHistory ? _iLastServiceMode : iModeToCheck;
             bool bCanceledShow = Globals.Configuration.GetOptionBool("SC_CallsOnHoldShow"),
             bClearedShow = Globals.Configuration.GetOptionBool("SC_CallsClearedShow"),
             bInvoicedShow = Globals.Configuration.GetOptionBool("SC_CallsInvoicedShow");
