@@ -29,7 +29,7 @@ namespace DaltaVik.CustomerUI.Controllers
             {
                 InitLegacyEInfoState();
 
-                equipmentList.Load(0, "", true, Globals.Environment.Constants.enmRightsFeatures.featEquipments);
+                equipmentList.Load(EquipmentListMode.All, "", true, Globals.Environment.Constants.enmRightsFeatures.featEquipments);
 
                 ViewBag.MobileAccessToken = key;
             }
@@ -157,7 +157,7 @@ namespace DaltaVik.CustomerUI.Controllers
             }
             if (equipmentID == 0)
             {
-                return RedirectToAction("Error", "Mobile", new { errorCode = 9, severityCode = SeverityCodes.Critical });
+                return RedirectToAction("Error", "Mobile", new { errorCode = ErrorCodes.EquipmentRequestNotFound, severityCode = SeverityCodes.Critical });
             }
 
             return RedirectToAction("Equipment", "Mobile", new { key = encryptedKey, id = equipmentID });
@@ -210,7 +210,7 @@ namespace DaltaVik.CustomerUI.Controllers
                 {
                     ViewBag.MobileAccessToken = key;
                     ViewBag.EquipmentID = id;
-                    return RedirectToAction("Error", "Mobile", new { errorCode = 7, severityCode = SeverityCodes.Warning, key = key, id = id });
+                    return RedirectToAction("Error", "Mobile", new { errorCode = ErrorCodes.NotSetUpForMeterReads, severityCode = SeverityCodes.Warning, key = key, id = id });
                 }
                 else
                 {

@@ -46,7 +46,7 @@ namespace DaltaVik.CustomerUI.Controllers
             catch (ApplicationException ex)
             {
                 Globals.Environment.SuppressError(ex);
-                return RedirectToAction("Error", "Gateway", new { errorCode = 2, severityCode = 2 });
+                return RedirectToAction("Error", "Gateway", new { errorCode = ErrorCodes.UnknownException, severityCode = SeverityCodes.Warning });
             }
             finally
             {
@@ -90,7 +90,7 @@ namespace DaltaVik.CustomerUI.Controllers
             catch (ApplicationException ex)
             {
                 Globals.Environment.SuppressError(ex);
-                return RedirectToAction("Error", "Gateway", new { errorCode = 2, severityCode = 2 });
+                return RedirectToAction("Error", "Gateway", new { errorCode = ErrorCodes.UnknownException, severityCode = SeverityCodes.Warning });
             }
             finally
             {
@@ -138,14 +138,14 @@ namespace DaltaVik.CustomerUI.Controllers
                 }
                 else
                 {
-                    return RedirectToAction("Error", "Gateway", new { errorCode = 10, severityCode = 2 });
+                    return RedirectToAction("Error", "Gateway", new { errorCode = ErrorCodes.FileWasNotFound, severityCode = SeverityCodes.Warning });
                 }
             }
             catch (ApplicationException ex)
             {
                 Globals.Environment.DisplayError(ex);
                 ClearLegacyEInfoState();
-                return RedirectToAction("Error", "Gateway", new { errorCode = 10, severityCode = 2 });
+                return RedirectToAction("Error", "Gateway", new { errorCode = ErrorCodes.FileWasNotFound, severityCode = SeverityCodes.Warning });
             }
         }
 

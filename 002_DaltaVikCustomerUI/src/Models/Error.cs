@@ -70,7 +70,7 @@ namespace DaltaVik.CustomerUI.Models
                 case ErrorCodes.MeterReadEntrySuccessful :
                     return ResErrors.METER_READ_ENTRY_SUCCESS_MSG;
                 case ErrorCodes.SalesOrderEntrySuccessful :
-                case 12 :
+                case ErrorCodes.SalesOrderEntrySuccessfulSomeItemsWillBeReviewed :
                     return ResErrors.SALES_ORDER_ENTRY_SUCCESS_MSG ;
                 case ErrorCodes.NotSetUpForMeterReads :
                     return ResErrors.NOT_SET_UP_FOR_METER_READS_MSG;
