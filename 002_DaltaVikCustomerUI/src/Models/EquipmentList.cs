@@ -54,24 +54,24 @@ namespace DaltaVik.CustomerUI.Models
 			string sFilter = FILTER_ON_RECORD_ONLY;
 			switch (listMode)
 			{
-				case 0:
+				case EquipmentListMode.All:
 					ListTitle = DaltaVik.CustomerUI.Resources.ResStrings.EQUIPMENT_ON_RECORD;
 					SearchText = searchText;
 					sFilter = FILTER_ON_RECORD_ONLY;
 					break;
 
-				case 1:
+				case EquipmentListMode.OnContract:
 					ListTitle = DaltaVik.CustomerUI.Resources.ResStrings.EQUIPMENT_ON_CONTRACT;
 					SearchText = searchText;
 					sFilter = FILTER_ON_CONTRACT;
 					break;
 
-				case 2:
+				case EquipmentListMode.OffContract:
 					ListTitle = DaltaVik.CustomerUI.Resources.ResStrings.EQUIPMENT_OFF_CONTRACT;
 					SearchText = searchText;
 					sFilter = FILTER_OFF_CONTRACT;
 					break;
-				case 4:
+				case EquipmentListMode.MixItems:
 					{
 						ListTitle = DaltaVik.CustomerUI.Resources.ResStrings.EQUIPMENT_ITEM_MIX_BY_MODEL;
 						SearchText = searchText;
@@ -103,7 +103,7 @@ namespace DaltaVik.CustomerUI.Models
 			searchText = string.Format("%{0}%", searchText);
 
 			// Setup the query, read Equipment..
-			if (listMode != 4)
+			if (listMode != EquipmentListMode.MixItems)
 			{
 				sqlQuery.Append("EXEC Web_CustomerEquipmentDetail [@CustomerID], [@IsMasterMode], [@StatusFilterMode], [@SearchText], NULL");
 				sqlQuery.addInt("@CustomerID", nCustomerID);
@@ -163,7 +163,7 @@ namespace DaltaVik.CustomerUI.Models
 					// Misc
 					eqp.ElementIsEquipment = true;
 
-					if (listMode != 4)
+					if (listMode != EquipmentListMode.MixItems)
 					{
                         eqp.ContactFax = results.NZFieldValueString("ContactFax");
                         eqp.DecisionMaker = results.NZFieldValueString("DecisionMaker");
@@ -249,24 +249,24 @@ namespace DaltaVik.CustomerUI.Models
 			int nListMode = EQUIP_ON_RECORD;
 			switch (listMode)
 			{
-				case 0:
+				case EquipmentMeterListMode.All:
 					ListTitle = DaltaVik.CustomerUI.Resources.ResStrings.METERS;
 					SearchText = string.Empty;
 					nListMode = EQUIP_ON_RECORD;
 					break;
 
-				case 1:
+				case EquipmentMeterListMode.Due:
 					ListTitle = DaltaVik.CustomerUI.Resources.ResStrings.METERS_DUE;
 					SearchText = string.Empty;
 					nListMode = EQUIP_ON_CONTRACT;
 					break;
 
-				case 2:
+				case EquipmentMeterListMode.Search:
 					ListTitle = DaltaVik.CustomerUI.Resources.ResStrings.METERS;
 					SearchText = searchText;
 					nListMode = EQUIP_ON_RECORD;
 					break;
-				case 3:
+				case EquipmentMeterListMode.Auto:
 					ListTitle = DaltaVik.CustomerUI.Resources.ResStrings.METERS;
 					SearchText = searchText;
 					nListMode = EQUIP_ON_RECORD;

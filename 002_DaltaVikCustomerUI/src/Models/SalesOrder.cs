@@ -176,7 +176,7 @@ WHERE
             if (DGUtils.SimpleAccessCheck(Globals.Environment.Constants.enmRightsFeatures.recARSalesOrders, out iCustomerID, out iModuleID, out iRightID))
             {
                 SQLString sql = new SQLString();
-                if (mode != 1)
+                if (mode != SalesOrderListMode.QuotesNew)
                 {
                     sql.Append(
                     @"

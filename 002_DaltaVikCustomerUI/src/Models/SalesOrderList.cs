@@ -82,26 +82,26 @@ namespace DaltaVik.CustomerUI.Models
 
             switch (mode)
             {
-                case 2:
+                case SalesOrderListMode.Recent30:
                     sql.Append("EXEC einfo_Sales_GetOrderList [@CustomerID], [@AllOrders], [@OrderTypes], [@IsMasterMode]");
                     sql.addBool("@AllOrders", false);
                     sql.addString("@OrderTypes", orderTypes);
                     break;
-                case 3:
+                case SalesOrderListMode.All:
                     sql.Append("EXEC einfo_Sales_GetOrderList [@CustomerID], [@AllOrders], [@OrderTypes], [@IsMasterMode]");
                     sql.addBool("@AllOrders", true);
                     sql.addString("@OrderTypes", orderTypes);
                     break;
-                case 1:
+                case SalesOrderListMode.QuotesNew:
                     sql.Append("EXEC einfo_Sales_GetQuoteList_New [@CustomerID], [@IsMasterMode]");
                     break;
-                case 4:
+                case SalesOrderListMode.QuotesAll:
                     sql.Append("EXEC einfo_Sales_GetQuoteList_All [@CustomerID], [@IsMasterMode]");
                     break;
-                case 5:
+                case SalesOrderListMode.QuotesLast30Days:
                     sql.Append("EXEC einfo_Sales_GetQuoteList_Last30 [@CustomerID], [@IsMasterMode]");
                     break;
-                case 6:
+                case SalesOrderListMode.QuotesSearch:
                     sql.Append("EXEC einfo_Sales_GetQuoteList_Find [@CustomerID], [@SearchText], [@IsMasterMode]");
                     sql.addString("@SearchText", string.Format("%{0}%", text));
                     break;

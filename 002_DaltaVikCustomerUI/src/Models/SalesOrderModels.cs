@@ -77,7 +77,7 @@ namespace DaltaVik.CustomerUI.Models
     public class SalesOrderItemList
     {
         public string ListTitle = "";
-        public int Mode = 3;
+        public int Mode = SalesOrderItemListMode.Shipped30;
 
         public List<SalesOrderItem> Items = new List<SalesOrderItem>();
 
@@ -98,19 +98,19 @@ namespace DaltaVik.CustomerUI.Models
 
             switch (mode)
             {
-                case 2:
+                case SalesOrderItemListMode.Picked:
                     sqls.Append("EXEC einfo_Sales_GetOrderDetailList_Picked [@CustomerID], [@OrderTypes], [@IsMasterMode]");
                     break;
-                case 3:
+                case SalesOrderItemListMode.Shipped30:
                     sqls.Append("EXEC einfo_Sales_GetOrderDetailList_Shipped30 [@CustomerID], [@OrderTypes], [@IsMasterMode]");
                     break;
-                case 4:
+                case SalesOrderItemListMode.BackOrdered:
                     sqls.Append("EXEC einfo_Sales_GetOrderDetailList_BackOrdered [@CustomerID], [@OrderTypes], [@IsMasterMode]");
                     break;
-                case 5:
+                case SalesOrderItemListMode.Canceled:
                     sqls.Append("EXEC einfo_Sales_GetOrderDetailList_Canceled30 [@CustomerID], [@OrderTypes], [@IsMasterMode]");
                     break;
-                case 1:
+                case SalesOrderItemListMode.New:
                     sqls.Append("EXEC einfo_Sales_GetOrderDetailList_All [@CustomerID], [@OrderTypes], [@IsMasterMode]");
                     break;
             }
@@ -132,20 +132,20 @@ namespace DaltaVik.CustomerUI.Models
                     item.CurrencyID = rs.NZFieldValueInt("CurrencyID");
                     switch (mode)
                     {
-                        case 1:
+                        case SalesOrderItemListMode.New:
                             item.DisplayPrice = rs.NZFieldValueDouble("DisplayPrice");
                             item.DisplayAmount = rs.NZFieldValueDouble("DisplayAmount");
                             break;
-                        case 4:
+                        case SalesOrderItemListMode.BackOrdered:
                             item.BackOrdered = rs.NZFieldValueDouble("Backordered");
                             break;
-                        case 5:
+                        case SalesOrderItemListMode.Canceled:
                             item.Canceled = rs.NZFieldValueDouble("Canceled");
                             break;
-                        case 2:
+                        case SalesOrderItemListMode.Picked:
                             item.Picked = rs.NZFieldValueDouble("Picketed");
                             break;
-                        case 3:
+                        case SalesOrderItemListMode.Shipped30:
                             item.Shipped = rs.NZFieldValueDouble("Shipped");
                             break;
                     }
