@@ -980,7 +980,7 @@ namespace DaltaVik.CustomerUI.Controllers
                 ccInfo.Zip = DGUtils.StripNonNumeric(method.Zip);
                 ccInfo.Phone = DGUtils.StripNonNumeric(method.Phone);
 
-                if (method.AccountTypeID == 6 || method.AccountTypeID == 7)
+                if (method.AccountTypeID == (int)enmChargeAccountType.CHECKING || method.AccountTypeID == (int)enmChargeAccountType.SAVINGS)
                 {
                     //Not Supported Via Web Payments
                     return false.ToString();

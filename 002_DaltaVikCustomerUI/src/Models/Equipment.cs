@@ -157,7 +157,7 @@ namespace DaltaVik.CustomerUI.Models
             return false;
         }
 
-        public void Load(int id, int callID = -100)
+        public void Load(int id, int callID = Globals.Environment.Constants.NO_SERVICE_CALL)
         {
             this.EquipmentID = id;
             try
@@ -289,7 +289,7 @@ namespace DaltaVik.CustomerUI.Models
                 this.LoadServiceableItems(customerID, searchText, iItemID);
 
                 queryString.Append("EXEC einfo_AssetMngmt_GetItemContractHeader [@CustomerID], [@IsMasterMode], [@ItemID], [@CallID]");
-                queryString.addInt("@CallID", -100);
+                queryString.addInt("@CallID", Globals.Environment.Constants.NO_SERVICE_CALL);
                 queryString.addInt("@ItemID", ItemID);
                 queryString.addInt("@CustomerID", customerID);
                 queryString.addBool("@IsMasterMode", Globals.Environment.Session.IsMasterMode);
@@ -634,7 +634,7 @@ namespace DaltaVik.CustomerUI.Models
                 command.AddString("@vi_ReferenceID", null);
                 command.AddString("@vs_Reference", string.Empty);
                 command.AddString("@vs_SubReference", string.Empty);
-                command.AddInt("@vi_TransactionTypeID", 52);
+                command.AddInt("@vi_TransactionTypeID", (int)einfo.Constants.enmTransactionType.MeterReceipt);
                 command.AddBool("@vb_IsValid", bIsAllMetersValid);
                 command.AddBool("@vb_UsedByWarranty", false);
                 command.AddString("@vs_UpdatorID", "admin");
