@@ -225,14 +225,11 @@ namespace DaltaVik.CustomerUI.Controllers
                 model.LoadScheduled(id);
 
                 String Date = DateTime.MaxValue.ToShortDateString();
-                DateTime Today = DateTime.Today;
 
                 foreach (PaymentInvoice invoice in model.Invoices)
                 {
                     if (invoice.DueDate < DateTime.Parse(Date))
                     {
-                        DateTime temp = invoice.DueDate;
-
                         if (invoice.DueDate > DateTime.Today)
                         {
                             Date = invoice.DueDate.ToShortDateString();
@@ -366,14 +363,11 @@ namespace DaltaVik.CustomerUI.Controllers
                 }
 
                 String Date = DateTime.MaxValue.ToShortDateString();
-                DateTime Today = DateTime.Today;
 
                 foreach ( PaymentInvoice invoice in model.Invoices )
                 {
                     if ( invoice.DueDate < DateTime.Parse( Date ) )
                     {
-                        DateTime temp = invoice.DueDate;
-
                         if ( invoice.DueDate > DateTime.Today )
                         {
                             Date = invoice.DueDate.ToShortDateString();   
@@ -396,8 +390,7 @@ namespace DaltaVik.CustomerUI.Controllers
                     ViewBag.MaxDaysForPayment = 0;
                 }
 
-                int lastpaymethod = einfo.Customer.GetLastPaymentMethodUsed();
-                model.PaymentMethodID = lastpaymethod;
+                model.PaymentMethodID = einfo.Customer.GetLastPaymentMethodUsed();
                 model.InvoiceIDs = ids;
                 ViewBag.AccountID = accID;
 
@@ -508,7 +501,6 @@ namespace DaltaVik.CustomerUI.Controllers
                     return null;
                 }
 
-                einfo.Utils eInfoUtils = new einfo.Utils();
 
                 Command cmd = new Command();
                 cmd.SetProcedure("Web_AccountHistory");
@@ -562,7 +554,6 @@ namespace DaltaVik.CustomerUI.Controllers
                 {
                     return null;
                 }
-                einfo.Utils eInfoUtils = new einfo.Utils();
 
                 Command cmd = new Command();
                 cmd.SetProcedure("Web_ARAging");
@@ -676,7 +667,6 @@ namespace DaltaVik.CustomerUI.Controllers
             {
                 InitLegacyEInfoState();
 
-                string strDate = string.Empty;
                 int iCustomerID = 0;
                 int iContactID = 0;
                 int iRightsLevel = 0;
@@ -689,7 +679,6 @@ namespace DaltaVik.CustomerUI.Controllers
                     myYear = year + 1;
                 }
 
-                einfo.Utils eInfoUtils = new einfo.Utils();
             
                 SQLString sqlStr = new SQLString();
 

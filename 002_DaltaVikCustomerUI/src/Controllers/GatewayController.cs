@@ -676,7 +676,6 @@ namespace DaltaVik.CustomerUI.Controllers
         public AccountPaymentUsersValues GetPaymentMethodUsersCount()
         {
             AccountPaymentUsersValues accPayUserValues = new AccountPaymentUsersValues();
-            ServiceController serviceController = new ServiceController();
 
             SQLString sqlStr = new SQLString();
 

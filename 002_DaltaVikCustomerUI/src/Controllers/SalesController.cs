@@ -91,7 +91,6 @@ namespace DaltaVik.CustomerUI.Controllers
         public ActionResult SalesOrderSaveMultiple(List<SalesOrder> allOrders)
         {
             List<DGSalesOrderResponse> lResponses = new List<DGSalesOrderResponse>();
-            string sampleMessage = string.Empty;
 
             try
             {

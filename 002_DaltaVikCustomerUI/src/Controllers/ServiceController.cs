@@ -1339,7 +1339,7 @@ namespace DaltaVik.CustomerUI.Controllers
                 if (sc.EquipmentID > 0)
                 {
                     var eq = new Models.Equipment();
-                    int _eqID = sc.EquipmentID; eq.EquipmentID = _eqID;
+                    eq.EquipmentID = sc.EquipmentID;
                     eq.LocationIDOnCall = sc.LocationID;
                     eq.Load(eq.EquipmentID, id);
 
@@ -1517,7 +1517,7 @@ namespace DaltaVik.CustomerUI.Controllers
                 if (sc.EquipmentID > 0)
                 {
                     var eq = new Models.Equipment();
-                    int _eqID = sc.EquipmentID; eq.EquipmentID = _eqID;
+                    eq.EquipmentID = sc.EquipmentID;
                     eq.Load(eq.EquipmentID, sc.CallID);
 
                     sc.Remarks = eq.LocationName;

@@ -310,8 +310,6 @@ namespace DaltaVik.CustomerUI.Domain
 
         public static string ConvertBoolToString(Boolean bValue)
         {
-            string sValue = String.Empty;
-
             if (!bValue)
                 return "0";
             else

@@ -13,7 +13,7 @@ namespace DaltaVik.CustomerUI.HtmlHelpers
 			QRCodeErrorCorrectionLevel errorCorrectionLevel = QRCodeErrorCorrectionLevel.Medium)
 		{
 			using (QRCodeGenerator generator = new QRCodeGenerator())
-			using (QRCodeData data = generator.CreateQrCode(text, (QRCodeGenerator.ECCLevel)(int)errorCorrectionLevel))
+			using (QRCodeData data = generator.CreateQrCode(text, (QRCodeGenerator.ECCLevel)errorCorrectionLevel))
 			{
 				TagBuilder img = new TagBuilder("img");
 				img.MergeAttribute("src", "data:image/png;base64," + Convert.ToBase64String(new PngByteQRCode(data).GetGraphic(pixelsPerModule)));

@@ -137,7 +137,6 @@ namespace DaltaVik.CustomerUI.Models
 			//
 			//  Create sql string
 			//
-			Utils utils = new Utils();
 			SQLString sqlString = new SQLString();
 			if (DGUtils.SimpleAccessCheck(enmRightsFeatures.PayOnline, out CustomerID, out CompanyID, out ContactID) == false)
 			{
@@ -414,11 +413,11 @@ namespace DaltaVik.CustomerUI.Models
 
 		public static int GetMethodTypeID(string input)
 		{
-			if (input.StartsWith("CH")) { return (int)PaymentType.Check; }
-			if (input.StartsWith("CC")) { return (int)PaymentType.CreditCard; }
-			if (input.StartsWith("EFT")) { return (int)PaymentType.EFT; }
-			if (input.StartsWith("CA")) { return (int)PaymentType.Cash; }
-			return (int)PaymentType.Other;
+			if (input.StartsWith("CH")) { return PaymentType.Check; }
+			if (input.StartsWith("CC")) { return PaymentType.CreditCard; }
+			if (input.StartsWith("EFT")) { return PaymentType.EFT; }
+			if (input.StartsWith("CA")) { return PaymentType.Cash; }
+			return PaymentType.Other;
 		}
 
 		public bool Schedule()
@@ -520,7 +519,6 @@ namespace DaltaVik.CustomerUI.Models
 			//
 			// get invoice information
 			//
-			Utils utils = new Utils();
 			Results results;
 			SQLString sqlString = new SQLString();
 

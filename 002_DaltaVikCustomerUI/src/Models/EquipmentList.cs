@@ -426,8 +426,6 @@ namespace DaltaVik.CustomerUI.Models
 
             if (sqlQuery != null)
 			{
-				einfo.Utils utils = new einfo.Utils();
-
 				DG.DB.Results results;
 				if (DG.DB.Connection.ExecuteSQLStringWithRs(sqlQuery, out results))
 				{

@@ -158,7 +158,7 @@ namespace DaltaVik.CustomerUI.Models
             int userID = Session.ContactID;
 
             sql.addInt("@CallID", CallID);
-            sql.addZNInt("@UserID", Convert.ToInt32(userID));
+            sql.addZNInt("@UserID", userID);
 
             Results findNotes;
             if (Connection.ExecuteSQLStringWithRs(sql, out findNotes))
