@@ -33,10 +33,10 @@ namespace DaltaVik.CustomerUI.Controllers
                 InitLegacyEInfoState();
 
                 int iCustomerID = 0;
-                int iContactID = 0;
-                int iRightsLevel = 0;
+                int iMasterCustomerID = 0;
+                int iFeatures = 0;
 
-                if ( !DGUtils.SimpleAccessCheck( Globals.Environment.Constants.enmRightsFeatures.PENDINGORDERSTATUS, out iCustomerID, out iContactID, out iRightsLevel ) )
+                if ( !DGUtils.SimpleAccessCheck( Globals.Environment.Constants.enmRightsFeatures.PENDINGORDERSTATUS, out iCustomerID, out iMasterCustomerID, out iFeatures ) )
                 {
                     return null;
                 }
@@ -126,10 +126,10 @@ namespace DaltaVik.CustomerUI.Controllers
                 InitLegacyEInfoState();
 
                 int iCustomerID = 0;
-                int iContactID = 0;
-                int iRightsLevel = 0;
+                int iMasterCustomerID = 0;
+                int iFeatures = 0;
 
-                if (!DGUtils.SimpleAccessCheck(Globals.Environment.Constants.enmRightsFeatures.PENDINGORDERSTATUS, out iCustomerID, out iContactID, out iRightsLevel))
+                if (!DGUtils.SimpleAccessCheck(Globals.Environment.Constants.enmRightsFeatures.PENDINGORDERSTATUS, out iCustomerID, out iMasterCustomerID, out iFeatures))
                 {
                     return null;
                 }
@@ -305,10 +305,10 @@ namespace DaltaVik.CustomerUI.Controllers
                 InitLegacyEInfoState();
 
                 int iCustomerID = 0;
-                int iContactID = 0;
-                int iRightsLevel = 0;
+                int iMasterCustomerID = 0;
+                int iFeatures = 0;
 
-                if (!DGUtils.SimpleAccessCheck(Globals.Environment.Constants.enmRightsFeatures.PENDINGORDERSTATUS, out iCustomerID, out iContactID, out iRightsLevel))
+                if (!DGUtils.SimpleAccessCheck(Globals.Environment.Constants.enmRightsFeatures.PENDINGORDERSTATUS, out iCustomerID, out iMasterCustomerID, out iFeatures))
                 {
                     return 0;
                 }
@@ -340,10 +340,10 @@ namespace DaltaVik.CustomerUI.Controllers
                 InitLegacyEInfoState();
 
                 int iCustomerID = 0;
-                int iContactID = 0;
-                int iRightsLevel = 0;
+                int iMasterCustomerID = 0;
+                int iFeatures = 0;
 
-                if (!DGUtils.SimpleAccessCheck(Globals.Environment.Constants.enmRightsFeatures.PENDINGORDERSTATUS, out iCustomerID, out iContactID, out iRightsLevel))
+                if (!DGUtils.SimpleAccessCheck(Globals.Environment.Constants.enmRightsFeatures.PENDINGORDERSTATUS, out iCustomerID, out iMasterCustomerID, out iFeatures))
                 {
                     return View("PaymentAdd", model);
                 }
@@ -493,10 +493,10 @@ namespace DaltaVik.CustomerUI.Controllers
                 InitLegacyEInfoState();
 
                 int iCustomerID = 0;
-                int iContactID = 0;
-                int iRightsLevel = 0;
+                int iMasterCustomerID = 0;
+                int iFeatures = 0;
 
-                if (!DGUtils.SimpleAccessCheck(Globals.Environment.Constants.enmRightsFeatures.PENDINGORDERSTATUS, out iCustomerID, out iContactID, out iRightsLevel))
+                if (!DGUtils.SimpleAccessCheck(Globals.Environment.Constants.enmRightsFeatures.PENDINGORDERSTATUS, out iCustomerID, out iMasterCustomerID, out iFeatures))
                 {
                     return null;
                 }
@@ -547,10 +547,10 @@ namespace DaltaVik.CustomerUI.Controllers
                 InitLegacyEInfoState();
 
                 int iCustomerID = 0;
-                int iContactID = 0;
-                int iRightsLevel = 0;
+                int iMasterCustomerID = 0;
+                int iFeatures = 0;
 
-                if (!DGUtils.SimpleAccessCheck(Globals.Environment.Constants.enmRightsFeatures.PENDINGORDERSTATUS, out iCustomerID, out iContactID, out iRightsLevel))
+                if (!DGUtils.SimpleAccessCheck(Globals.Environment.Constants.enmRightsFeatures.PENDINGORDERSTATUS, out iCustomerID, out iMasterCustomerID, out iFeatures))
                 {
                     return null;
                 }
@@ -668,8 +668,8 @@ namespace DaltaVik.CustomerUI.Controllers
                 InitLegacyEInfoState();
 
                 int iCustomerID = 0;
-                int iContactID = 0;
-                int iRightsLevel = 0;
+                int iMasterCustomerID = 0;
+                int iFeatures = 0;
 
                 int myMonth = month % 12 + 1;
                 int myYear = year;
@@ -682,7 +682,7 @@ namespace DaltaVik.CustomerUI.Controllers
             
                 SQLString sqlStr = new SQLString();
 
-                if (!DGUtils.SimpleAccessCheck(Globals.Environment.Constants.enmRightsFeatures.PENDINGORDERSTATUS, out iCustomerID, out iContactID, out iRightsLevel))
+                if (!DGUtils.SimpleAccessCheck(Globals.Environment.Constants.enmRightsFeatures.PENDINGORDERSTATUS, out iCustomerID, out iMasterCustomerID, out iFeatures))
                 {
                     return null;
                 }
@@ -1134,19 +1134,19 @@ namespace DaltaVik.CustomerUI.Controllers
         public string SendInvoice(int invoiceID, string invoiceNumber, int docType, string emailAddress)
         {
             int iCustomerID = 0;
-            int iContactID = 0;
-            int iRightsLevel = 0;
+            int iMasterCustomerID = 0;
+            int iFeatures = 0;
 
             try
             {
                 InitLegacyEInfoState();
 
-                if (!DGUtils.SimpleAccessCheck(Globals.Environment.Constants.enmRightsFeatures.PENDINGORDERSTATUS, out iCustomerID, out iContactID, out iRightsLevel))
+                if (!DGUtils.SimpleAccessCheck(Globals.Environment.Constants.enmRightsFeatures.PENDINGORDERSTATUS, out iCustomerID, out iMasterCustomerID, out iFeatures))
                 {
                     return false.ToString();
                 }
 
-                if (!einfo.Customer.SimpleAccessCheck(Globals.Environment.Constants.enmRightsFeatures.VIEWTRANSACTION, out iCustomerID, out iContactID, out iRightsLevel))
+                if (!einfo.Customer.SimpleAccessCheck(Globals.Environment.Constants.enmRightsFeatures.VIEWTRANSACTION, out iCustomerID, out iMasterCustomerID, out iFeatures))
                 {
                     return false.ToString();
                 }

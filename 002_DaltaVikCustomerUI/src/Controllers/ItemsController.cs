@@ -18,10 +18,10 @@ namespace DaltaVik.CustomerUI.Controllers
             {
                 this.InitLegacyEInfoState();
 
-                int r;
-                int iAccessType, iAccessLevel;
+                int iCustomerID;
+                int iMasterCustomerID, iFeatures;
 
-                if (!DGUtils.SimpleAccessCheck(Constants.enmRightsFeatures.Catalogs, out r, out iAccessType, out iAccessLevel))
+                if (!DGUtils.SimpleAccessCheck(Constants.enmRightsFeatures.Catalogs, out iCustomerID, out iMasterCustomerID, out iFeatures))
                     return Json(null, JsonRequestBehavior.AllowGet);
 
                 if (categoryID == 0 && equipmentID == 0 && salesOrderID == 0 && string.IsNullOrEmpty(text))

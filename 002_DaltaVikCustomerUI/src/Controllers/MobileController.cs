@@ -193,10 +193,10 @@ namespace DaltaVik.CustomerUI.Controllers
 
                 einfo.Customer.ChangeLocation(customerID);
 
-                int iFeature;
-                int iId1;
-                int iId2;
-                if (User.Identity.IsAuthenticated && !DGUtils.SimpleAccessCheck(Globals.Environment.Constants.enmRightsFeatures.featMeters, out iFeature, out iId1, out iId2))
+                int iCustomerID;
+                int iMasterCustomerID;
+                int iFeatures;
+                if (User.Identity.IsAuthenticated && !DGUtils.SimpleAccessCheck(Globals.Environment.Constants.enmRightsFeatures.featMeters, out iCustomerID, out iMasterCustomerID, out iFeatures))
                 {
                     return RedirectToAction("Error", "Mobile", new { errorCode = ErrorCodes.UnauthorizedAccess, severityCode = SeverityCodes.Critical });
                 }
@@ -272,10 +272,10 @@ namespace DaltaVik.CustomerUI.Controllers
 
                 einfo.Customer.ChangeLocation(customerID);
 
-                int iFeature;
-                int iId1;
-                int iId2;
-                if (User.Identity.IsAuthenticated && !DGUtils.SimpleAccessCheck(Globals.Environment.Constants.enmRightsFeatures.featServices, out iFeature, out iId1, out iId2))
+                int iCustomerID;
+                int iMasterCustomerID;
+                int iFeatures;
+                if (User.Identity.IsAuthenticated && !DGUtils.SimpleAccessCheck(Globals.Environment.Constants.enmRightsFeatures.featServices, out iCustomerID, out iMasterCustomerID, out iFeatures))
                 {
                     return RedirectToAction("Error", "Mobile", new { errorCode = ErrorCodes.UnauthorizedAccess, severityCode = SeverityCodes.Critical });
                 }
@@ -386,10 +386,10 @@ namespace DaltaVik.CustomerUI.Controllers
 
                 einfo.Customer.ChangeLocation(customerID);
 
-                int iFeature;
-                int iId1;
-                int iId2;
-                if (User.Identity.IsAuthenticated && !DGUtils.SimpleAccessCheck(Globals.Environment.Constants.enmRightsFeatures.featService, out iFeature, out iId1, out iId2))
+                int iCustomerID;
+                int iMasterCustomerID;
+                int iFeatures;
+                if (User.Identity.IsAuthenticated && !DGUtils.SimpleAccessCheck(Globals.Environment.Constants.enmRightsFeatures.featService, out iCustomerID, out iMasterCustomerID, out iFeatures))
                 {
                     return RedirectToAction("Error", "Mobile", new { errorCode = ErrorCodes.UnauthorizedAccess, severityCode = SeverityCodes.Critical });
                 }
@@ -591,10 +591,10 @@ namespace DaltaVik.CustomerUI.Controllers
             {
                 InitLegacyEInfoState();
 
-                int iFeature;
-                int iId1;
-                int iId2;
-                if (!DGUtils.SimpleAccessCheck(Globals.Environment.Constants.enmRightsFeatures.featService, out iFeature, out iId1, out iId2))
+                int iCustomerID;
+                int iMasterCustomerID;
+                int iFeatures;
+                if (!DGUtils.SimpleAccessCheck(Globals.Environment.Constants.enmRightsFeatures.featService, out iCustomerID, out iMasterCustomerID, out iFeatures))
                 {
                     return Json(null, JsonRequestBehavior.AllowGet);
                 }

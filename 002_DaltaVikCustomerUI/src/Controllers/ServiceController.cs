@@ -228,11 +228,11 @@ namespace DaltaVik.CustomerUI.Controllers
                     }
 
 
-                    int iCustomers, iLocations, iRights;
-                    ViewBag.HasSalesRights = DGUtils.SimpleAccessCheck(Globals.Environment.Constants.enmRightsFeatures.SalesAndQuotes, out iCustomers, out iLocations, out iRights);
-                    ViewBag.HasServiceRights = DGUtils.SimpleAccessCheck(Globals.Environment.Constants.enmRightsFeatures.ServiceCalls, out iCustomers, out iLocations, out iRights);
-                    ViewBag.HasMetersRights = DGUtils.SimpleAccessCheck(Globals.Environment.Constants.enmRightsFeatures.MeterReadings, out iCustomers, out iLocations, out iRights) && equipment.IsMetered;
-                    ViewBag.HasServiceHistoryRights = DGUtils.SimpleAccessCheck(Globals.Environment.Constants.enmRightsFeatures.SeeAllCustomer, out iCustomers, out iLocations, out iRights);
+                    int iCustomerID, iMasterCustomerID, iFeatures;
+                    ViewBag.HasSalesRights = DGUtils.SimpleAccessCheck(Globals.Environment.Constants.enmRightsFeatures.SalesAndQuotes, out iCustomerID, out iMasterCustomerID, out iFeatures);
+                    ViewBag.HasServiceRights = DGUtils.SimpleAccessCheck(Globals.Environment.Constants.enmRightsFeatures.ServiceCalls, out iCustomerID, out iMasterCustomerID, out iFeatures);
+                    ViewBag.HasMetersRights = DGUtils.SimpleAccessCheck(Globals.Environment.Constants.enmRightsFeatures.MeterReadings, out iCustomerID, out iMasterCustomerID, out iFeatures) && equipment.IsMetered;
+                    ViewBag.HasServiceHistoryRights = DGUtils.SimpleAccessCheck(Globals.Environment.Constants.enmRightsFeatures.SeeAllCustomer, out iCustomerID, out iMasterCustomerID, out iFeatures);
                 }
                 else
                 {
@@ -272,11 +272,11 @@ namespace DaltaVik.CustomerUI.Controllers
                 {
                     equipment.LoadItem(equipment.ItemID);
 
-                    int iCustomers, iLocations, iRights;
-                    ViewBag.HasSalesRights = DGUtils.SimpleAccessCheck(Globals.Environment.Constants.enmRightsFeatures.SalesAndQuotes, out iCustomers, out iLocations, out iRights);
-                    ViewBag.HasServiceRights = DGUtils.SimpleAccessCheck(Globals.Environment.Constants.enmRightsFeatures.ServiceCalls, out iCustomers, out iLocations, out iRights);
-                    ViewBag.HasMetersRights = DGUtils.SimpleAccessCheck(Globals.Environment.Constants.enmRightsFeatures.MeterReadings, out iCustomers, out iLocations, out iRights);
-                    ViewBag.HasServiceHistoryRights = DGUtils.SimpleAccessCheck(Globals.Environment.Constants.enmRightsFeatures.SeeAllCustomer, out iCustomers, out iLocations, out iRights);
+                    int iCustomerID, iMasterCustomerID, iFeatures;
+                    ViewBag.HasSalesRights = DGUtils.SimpleAccessCheck(Globals.Environment.Constants.enmRightsFeatures.SalesAndQuotes, out iCustomerID, out iMasterCustomerID, out iFeatures);
+                    ViewBag.HasServiceRights = DGUtils.SimpleAccessCheck(Globals.Environment.Constants.enmRightsFeatures.ServiceCalls, out iCustomerID, out iMasterCustomerID, out iFeatures);
+                    ViewBag.HasMetersRights = DGUtils.SimpleAccessCheck(Globals.Environment.Constants.enmRightsFeatures.MeterReadings, out iCustomerID, out iMasterCustomerID, out iFeatures);
+                    ViewBag.HasServiceHistoryRights = DGUtils.SimpleAccessCheck(Globals.Environment.Constants.enmRightsFeatures.SeeAllCustomer, out iCustomerID, out iMasterCustomerID, out iFeatures);
                 }
                 else
                 {
@@ -477,8 +477,8 @@ namespace DaltaVik.CustomerUI.Controllers
                     FormsAuthentication.SignOut();
                 }
 
-                int iCustomers, iLocations, iRights;
-                ViewBag.HasEquipmentRights = DGUtils.SimpleAccessCheck(Globals.Environment.Constants.enmRightsFeatures.ItemsHistory, out iCustomers, out iLocations, out iRights);
+                int iCustomerID, iMasterCustomerID, iFeatures;
+                ViewBag.HasEquipmentRights = DGUtils.SimpleAccessCheck(Globals.Environment.Constants.enmRightsFeatures.ItemsHistory, out iCustomerID, out iMasterCustomerID, out iFeatures);
                 elst.LoadForAgentMeters(ac);
             }
             catch (System.ApplicationException ex)
@@ -506,8 +506,8 @@ namespace DaltaVik.CustomerUI.Controllers
             {
                 InitLegacyEInfoState();
 
-                int iCustomers, iLocations, iRights;
-                ViewBag.HasEquipmentRights = DGUtils.SimpleAccessCheck(Globals.Environment.Constants.enmRightsFeatures.ItemsHistory, out iCustomers, out iLocations, out iRights);
+                int iCustomerID, iMasterCustomerID, iFeatures;
+                ViewBag.HasEquipmentRights = DGUtils.SimpleAccessCheck(Globals.Environment.Constants.enmRightsFeatures.ItemsHistory, out iCustomerID, out iMasterCustomerID, out iFeatures);
                 elst.LoadForMeters(Mode, Text);
             }
             catch (System.ApplicationException ex)
@@ -899,8 +899,8 @@ namespace DaltaVik.CustomerUI.Controllers
             {
                 InitLegacyEInfoState();
 
-                int iCustomerID, iLocationID, iRights;
-                if (!DGUtils.SimpleAccessCheck(Globals.Environment.Constants.enmRightsFeatures.ServiceCalls, out iCustomerID, out iLocationID, out iRights))
+                int iCustomerID, iMasterCustomerID, iFeatures;
+                if (!DGUtils.SimpleAccessCheck(Globals.Environment.Constants.enmRightsFeatures.ServiceCalls, out iCustomerID, out iMasterCustomerID, out iFeatures))
                     return null;
 
                 SQLString sql = new SQLString();
@@ -1044,8 +1044,8 @@ namespace DaltaVik.CustomerUI.Controllers
             try
             {
                 InitLegacyEInfoState();
-                int iCustomerID, iLocationID, iRights;
-                if (!DGUtils.SimpleAccessCheck(Globals.Environment.Constants.enmRightsFeatures.ServiceCalls, out iCustomerID, out iLocationID, out iRights))
+                int iCustomerID, iMasterCustomerID, iFeatures;
+                if (!DGUtils.SimpleAccessCheck(Globals.Environment.Constants.enmRightsFeatures.ServiceCalls, out iCustomerID, out iMasterCustomerID, out iFeatures))
                     return null;
 
                 SQLString sql = new SQLString();

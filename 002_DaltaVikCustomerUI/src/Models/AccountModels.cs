@@ -132,13 +132,13 @@ namespace DaltaVik.CustomerUI.Models
 			// get rights
 			//
 			int CustomerID;
-			int CompanyID;
-			int ContactID;
+			int MasterCustomerID;
+			int Features;
 			//
 			//  Create sql string
 			//
 			SQLString sqlString = new SQLString();
-			if (DGUtils.SimpleAccessCheck(enmRightsFeatures.PayOnline, out CustomerID, out CompanyID, out ContactID) == false)
+			if (DGUtils.SimpleAccessCheck(enmRightsFeatures.PayOnline, out CustomerID, out MasterCustomerID, out Features) == false)
 			{
 				return;
 			}
@@ -220,10 +220,10 @@ namespace DaltaVik.CustomerUI.Models
 			// get rights
 			//
 			int CustomerID;
-			int CompanyID;
-			int ContactID;
+			int MasterCustomerID;
+			int Features;
 			//
-			if (DGUtils.SimpleAccessCheck(enmRightsFeatures.PayOnline, out CustomerID, out CompanyID, out ContactID) == false)
+			if (DGUtils.SimpleAccessCheck(enmRightsFeatures.PayOnline, out CustomerID, out MasterCustomerID, out Features) == false)
 			{
 				return;
 			}
@@ -317,10 +317,10 @@ namespace DaltaVik.CustomerUI.Models
 			// get rights
 			//
 			int CustomerID;
-			int CompanyID;
-			int ContactID;
+			int MasterCustomerID;
+			int Features;
 			//
-			if (DGUtils.SimpleAccessCheck(enmRightsFeatures.PayOnline, out CustomerID, out CompanyID, out ContactID) == false)
+			if (DGUtils.SimpleAccessCheck(enmRightsFeatures.PayOnline, out CustomerID, out MasterCustomerID, out Features) == false)
 			{
 				return;
 			}
@@ -391,10 +391,10 @@ namespace DaltaVik.CustomerUI.Models
 			if (id <= 0) { return false; }
 
 			int CustomerID;
-			int CompanyID;
-			int ContactID;
+			int MasterCustomerID;
+			int Features;
 			//
-			if (DGUtils.SimpleAccessCheck(enmRightsFeatures.PayOnline, out CustomerID, out CompanyID, out ContactID) == false)
+			if (DGUtils.SimpleAccessCheck(enmRightsFeatures.PayOnline, out CustomerID, out MasterCustomerID, out Features) == false)
 			{
 				return false;
 			}
@@ -508,11 +508,11 @@ namespace DaltaVik.CustomerUI.Models
 			// get rights
 			//
 			int CustomerID;
-			int CompanyID;
-			int ContactID;
+			int MasterCustomerID;
+			int Features;
 			//
-			if (DGUtils.SimpleAccessCheck(enmRightsFeatures.PayOnline, out CustomerID, out CompanyID, out ContactID) == false
-				&& DGUtils.SimpleAccessCheck(enmRightsFeatures.SalesOnline, out CustomerID, out CompanyID, out ContactID) == false)
+			if (DGUtils.SimpleAccessCheck(enmRightsFeatures.PayOnline, out CustomerID, out MasterCustomerID, out Features) == false
+				&& DGUtils.SimpleAccessCheck(enmRightsFeatures.SalesOnline, out CustomerID, out MasterCustomerID, out Features) == false)
 			{
 				return;
 			}
@@ -590,10 +590,10 @@ namespace DaltaVik.CustomerUI.Models
 			// get rights
 			//
 			int CustomerID;
-			int CompanyID;
-			int ContactID;
+			int MasterCustomerID;
+			int Features;
 			//
-			if (DGUtils.SimpleAccessCheck(enmRightsFeatures.PayOnline, out CustomerID, out CompanyID, out ContactID) == false)
+			if (DGUtils.SimpleAccessCheck(enmRightsFeatures.PayOnline, out CustomerID, out MasterCustomerID, out Features) == false)
 			{
 				return;
 			}
@@ -655,10 +655,10 @@ namespace DaltaVik.CustomerUI.Models
 			// get rights
 			//
 			int CustomerID;
-			int CompanyID;
-			int ContactID;
+			int MasterCustomerID;
+			int Features;
 			//
-			if (DGUtils.SimpleAccessCheck(enmRightsFeatures.PayOnline, out CustomerID, out CompanyID, out ContactID) == false)
+			if (DGUtils.SimpleAccessCheck(enmRightsFeatures.PayOnline, out CustomerID, out MasterCustomerID, out Features) == false)
 			{
 				return;
 			}
@@ -704,10 +704,10 @@ namespace DaltaVik.CustomerUI.Models
 			// get rights
 			//
 			int CustomerID;
-			int CompanyID;
-			int ContactID;
+			int MasterCustomerID;
+			int Features;
 			//
-			if (DGUtils.SimpleAccessCheck(enmRightsFeatures.PayOnline, out CustomerID, out CompanyID, out ContactID) == false)
+			if (DGUtils.SimpleAccessCheck(enmRightsFeatures.PayOnline, out CustomerID, out MasterCustomerID, out Features) == false)
 			{
 				return false;
 			}
@@ -738,10 +738,10 @@ namespace DaltaVik.CustomerUI.Models
 			// get rights
 			//
 			int CustomerID;
-			int CompanyID;
-			int ContactID;
+			int MasterCustomerID;
+			int Features;
 			//
-			if (DGUtils.SimpleAccessCheck(enmRightsFeatures.PayOnline, out CustomerID, out CompanyID, out ContactID) == false)
+			if (DGUtils.SimpleAccessCheck(enmRightsFeatures.PayOnline, out CustomerID, out MasterCustomerID, out Features) == false)
 			{
 				return false;
 			}
@@ -781,12 +781,12 @@ namespace DaltaVik.CustomerUI.Models
 			// get rights
 			//
 			int CustomerID;
-			int CompanyID;
-			int ContactID;
+			int MasterCustomerID;
+			int Features;
 			//
 			if (this.AccountID > 0) { return false; }
 			//
-			if (DGUtils.SimpleAccessCheck(enmRightsFeatures.PayOnline, out CustomerID, out CompanyID, out ContactID) == false)
+			if (DGUtils.SimpleAccessCheck(enmRightsFeatures.PayOnline, out CustomerID, out MasterCustomerID, out Features) == false)
 			{
 				return false;
 			}

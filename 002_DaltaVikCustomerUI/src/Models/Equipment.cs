@@ -162,9 +162,9 @@ namespace DaltaVik.CustomerUI.Models
             this.EquipmentID = id;
             try
             {
-                int customerID, masterCustomerID, contactID;
-                if (!DGUtils.SimpleAccessCheck(Globals.Environment.Constants.enmRightsFeatures.Equipment, out customerID, out masterCustomerID, out contactID)
-                    && !DGUtils.SimpleAccessCheck(Globals.Environment.Constants.enmRightsFeatures.VendorServices, out customerID, out masterCustomerID, out contactID))
+                int customerID, masterCustomerID, features;
+                if (!DGUtils.SimpleAccessCheck(Globals.Environment.Constants.enmRightsFeatures.Equipment, out customerID, out masterCustomerID, out features)
+                    && !DGUtils.SimpleAccessCheck(Globals.Environment.Constants.enmRightsFeatures.VendorServices, out customerID, out masterCustomerID, out features))
                 {
                     return;
                 }
@@ -234,7 +234,7 @@ namespace DaltaVik.CustomerUI.Models
                     }
                     rs.Dispose();
                     queryString.Reset();
-                    if (DGUtils.SimpleAccessCheck(Globals.Environment.Constants.enmRightsFeatures.VendorServices, out customerID, out masterCustomerID, out contactID))
+                    if (DGUtils.SimpleAccessCheck(Globals.Environment.Constants.enmRightsFeatures.VendorServices, out customerID, out masterCustomerID, out features))
                     { // get contract info
                         queryString.Append("EXEC einfo_Service_GetServiceContract [@CallID], [@EquipmentID], [@CustomerID], [@IsMasterMode]");
                         queryString.addInt("@CallID", callID);
@@ -276,9 +276,9 @@ namespace DaltaVik.CustomerUI.Models
         {
             try
             {
-                int customerID, masterCustomerID, contactID;
-                if (!DGUtils.SimpleAccessCheck(Globals.Environment.Constants.enmRightsFeatures.Equipment, out customerID, out masterCustomerID, out contactID)
-                    && !DGUtils.SimpleAccessCheck(Globals.Environment.Constants.enmRightsFeatures.VendorServices, out customerID, out masterCustomerID, out contactID))
+                int customerID, masterCustomerID, features;
+                if (!DGUtils.SimpleAccessCheck(Globals.Environment.Constants.enmRightsFeatures.Equipment, out customerID, out masterCustomerID, out features)
+                    && !DGUtils.SimpleAccessCheck(Globals.Environment.Constants.enmRightsFeatures.VendorServices, out customerID, out masterCustomerID, out features))
                 {
                     return;
                 }
@@ -362,13 +362,13 @@ namespace DaltaVik.CustomerUI.Models
         {
             int customerID;
             int masterCustomerID;
-            int contactID;
+            int features;
             bool bResult = false;
             iLocationCustomerID = 0;
             try
             {
-                if (!DGUtils.SimpleAccessCheck(Globals.Environment.Constants.enmRightsFeatures.Equipment, out customerID, out masterCustomerID, out contactID)
-                    && !DGUtils.SimpleAccessCheck(Globals.Environment.Constants.enmRightsFeatures.VendorServices, out customerID, out masterCustomerID, out contactID))
+                if (!DGUtils.SimpleAccessCheck(Globals.Environment.Constants.enmRightsFeatures.Equipment, out customerID, out masterCustomerID, out features)
+                    && !DGUtils.SimpleAccessCheck(Globals.Environment.Constants.enmRightsFeatures.VendorServices, out customerID, out masterCustomerID, out features))
                 {
                     return bResult;
                 }
@@ -399,9 +399,9 @@ namespace DaltaVik.CustomerUI.Models
         {
             this.EquipmentID = equipID;
 
-            int customerID, masterCustomerID, contactID;
-            if (!DGUtils.SimpleAccessCheck(Globals.Environment.Constants.enmRightsFeatures.Equipment, out customerID, out masterCustomerID, out contactID) ||
-                !DGUtils.SimpleAccessCheck(Globals.Environment.Constants.enmRightsFeatures.MeterReadings, out customerID, out masterCustomerID, out contactID))
+            int customerID, masterCustomerID, features;
+            if (!DGUtils.SimpleAccessCheck(Globals.Environment.Constants.enmRightsFeatures.Equipment, out customerID, out masterCustomerID, out features) ||
+                !DGUtils.SimpleAccessCheck(Globals.Environment.Constants.enmRightsFeatures.MeterReadings, out customerID, out masterCustomerID, out features))
                 return true;
 
             Results rs;
@@ -450,11 +450,11 @@ namespace DaltaVik.CustomerUI.Models
         public int GetMeterHistoryCount(int equipID)
         {
             this.EquipmentID = equipID;
-            int customerID, masterCustomerID, contactID;
+            int customerID, masterCustomerID, features;
             int count = 0;
 
-            if (!DGUtils.SimpleAccessCheck(Globals.Environment.Constants.enmRightsFeatures.Equipment, out customerID, out masterCustomerID, out contactID) ||
-                !DGUtils.SimpleAccessCheck(Globals.Environment.Constants.enmRightsFeatures.MeterReadings, out customerID, out masterCustomerID, out contactID))
+            if (!DGUtils.SimpleAccessCheck(Globals.Environment.Constants.enmRightsFeatures.Equipment, out customerID, out masterCustomerID, out features) ||
+                !DGUtils.SimpleAccessCheck(Globals.Environment.Constants.enmRightsFeatures.MeterReadings, out customerID, out masterCustomerID, out features))
                 return count;
 
             Results rs;
@@ -491,11 +491,11 @@ namespace DaltaVik.CustomerUI.Models
 
         public bool GetServiceHistoryForItem(int iItemID, bool fullHistory)
         {
-            int customerID, masterCustomerID, contactID;
+            int customerID, masterCustomerID, features;
             int listSize = fullHistory ? 0 : 12;
             Results rs;
             SQLString queryString = new SQLString();
-            if (DGUtils.SimpleAccessCheck(Globals.Environment.Constants.enmRightsFeatures.VendorServices, out customerID, out masterCustomerID, out contactID))
+            if (DGUtils.SimpleAccessCheck(Globals.Environment.Constants.enmRightsFeatures.VendorServices, out customerID, out masterCustomerID, out features))
             {
                 queryString.Append("EXEC einfo_AssetMngmt_GetItemServiceHistory [@CustomerID], [@IsMasterMode], [@ItemID], [@ListSize]");
                 queryString.addInt("@CustomerID", customerID);
@@ -522,11 +522,11 @@ namespace DaltaVik.CustomerUI.Models
         public bool GetServiceHistory(int equipID, bool fullHistory)
         {
             this.EquipmentID = equipID;
-            int customerID, masterCustomerID, contactID;
+            int customerID, masterCustomerID, features;
             int listSize = fullHistory ? 0 : 12;
             Results rs;
             SQLString queryString = new SQLString();
-            if (DGUtils.SimpleAccessCheck(Globals.Environment.Constants.enmRightsFeatures.VendorServices, out customerID, out masterCustomerID, out contactID))
+            if (DGUtils.SimpleAccessCheck(Globals.Environment.Constants.enmRightsFeatures.VendorServices, out customerID, out masterCustomerID, out features))
             {
                 queryString.Append("EXEC einfo_Service_GetServiceHistory [@CustomerID], [@IsMasterMode], [@EquipmentID], [@ListSize]");
                 queryString.addInt("@CustomerID", customerID);
@@ -553,12 +553,12 @@ namespace DaltaVik.CustomerUI.Models
         public int GetServiceHistoryCount(int equipID)
         {
             this.EquipmentID = equipID;
-            int customerID, masterCustomerID, contactID;
+            int customerID, masterCustomerID, features;
             int listSize = 0;
             int count = 0;
             Results rs;
             SQLString queryString = new SQLString();
-            if (DGUtils.SimpleAccessCheck(Globals.Environment.Constants.enmRightsFeatures.VendorServices, out customerID, out masterCustomerID, out contactID))
+            if (DGUtils.SimpleAccessCheck(Globals.Environment.Constants.enmRightsFeatures.VendorServices, out customerID, out masterCustomerID, out features))
             {
                 queryString.Append("EXEC einfo_Service_GetServiceHistory [@CustomerID], [@IsMasterMode], [@EquipmentID], [@ListSize]");
                 queryString.addInt("@CustomerID", customerID);

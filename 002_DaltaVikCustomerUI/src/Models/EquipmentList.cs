@@ -91,8 +91,8 @@ namespace DaltaVik.CustomerUI.Models
 
 			// Security check.
 			int nCustomerID;
-			int nCurrentCompany, nMasterCustomerID;
-			if (!Domain.DGUtils.SimpleAccessCheck(securityRight, out nCustomerID, out nCurrentCompany, out nMasterCustomerID))
+			int nMasterCustomerID, nFeatures;
+			if (!Domain.DGUtils.SimpleAccessCheck(securityRight, out nCustomerID, out nMasterCustomerID, out nFeatures))
 				return;
 
 			// More set up.

@@ -18,10 +18,10 @@ namespace DaltaVik.CustomerUI.Models
         public void Load()
                 {
                     int intCustomerID;
-                    int intContactID;
-                    int intRoleID;
+                    int intMasterCustomerID;
+                    int intFeatures;
 
-                    if (!DGUtils.SimpleAccessCheck(enmRightsFeatures.Service, out intCustomerID, out intContactID, out intRoleID))
+                    if (!DGUtils.SimpleAccessCheck(enmRightsFeatures.Service, out intCustomerID, out intMasterCustomerID, out intFeatures))
                         return;
 
                     Results rs;

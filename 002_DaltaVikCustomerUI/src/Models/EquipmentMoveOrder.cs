@@ -37,10 +37,10 @@ namespace DaltaVik.CustomerUI.Models
         public void LoadLocations()
         {
             int intCustomerID;
-            int intContactID;
-            int intRoleID;
+            int intMasterCustomerID;
+            int intFeatures;
 
-            if (!DGUtils.SimpleAccessCheck(enmRightsFeatures.Service, out intCustomerID, out intContactID, out intRoleID))
+            if (!DGUtils.SimpleAccessCheck(enmRightsFeatures.Service, out intCustomerID, out intMasterCustomerID, out intFeatures))
                 return;
 
             SQLString strSQL = new SQLString();
@@ -66,10 +66,10 @@ namespace DaltaVik.CustomerUI.Models
             try
             {
                 int intCustomerID;
-                int intContactID;
-                int intRoleID;
+                int intMasterCustomerID;
+                int intFeatures;
 
-                if (!DGUtils.SimpleAccessCheck(enmRightsFeatures.Service, out intCustomerID, out intContactID, out intRoleID))
+                if (!DGUtils.SimpleAccessCheck(enmRightsFeatures.Service, out intCustomerID, out intMasterCustomerID, out intFeatures))
                     return;
 
                 Command cmd = new Command();

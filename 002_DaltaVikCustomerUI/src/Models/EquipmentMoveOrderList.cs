@@ -17,10 +17,10 @@ namespace DaltaVik.CustomerUI.Models
         public void Load(int listMode = 0, enmRightsFeatures securityRight = enmRightsFeatures.Service)
         {
             int intCustomerID;
-            int intContactID;
-            int intRoleID;
+            int intMasterCustomerID;
+            int intFeatures;
 
-            if (!DGUtils.SimpleAccessCheck(enmRightsFeatures.Service, out intCustomerID, out intContactID, out intRoleID))
+            if (!DGUtils.SimpleAccessCheck(enmRightsFeatures.Service, out intCustomerID, out intMasterCustomerID, out intFeatures))
                 return;
 
             SQLString strSQL = new SQLString();

@@ -38,9 +38,9 @@ namespace DaltaVik.CustomerUI.Models
         public void Load(int mode = Mode.All, int id = 0, int cnt = 0)
         {
             int intCustomerID;
-            int intContactID;
-            int intRoleID;
-            if (!DGUtils.SimpleAccessCheck(enmRightsFeatures.Parts, out intCustomerID, out intContactID, out intRoleID))
+            int intMasterCustomerID;
+            int intFeatures;
+            if (!DGUtils.SimpleAccessCheck(enmRightsFeatures.Parts, out intCustomerID, out intMasterCustomerID, out intFeatures))
                 return;
 
             Command cmd = new Command();
@@ -129,10 +129,10 @@ namespace DaltaVik.CustomerUI.Models
         public void LoadBySearch(string text)
         {
             int intCustomerID;
-            int intContactID;
-            int intRoleID;
+            int intMasterCustomerID;
+            int intFeatures;
 
-            if (!DGUtils.SimpleAccessCheck(enmRightsFeatures.Parts, out intCustomerID, out intContactID, out intRoleID))
+            if (!DGUtils.SimpleAccessCheck(enmRightsFeatures.Parts, out intCustomerID, out intMasterCustomerID, out intFeatures))
                 return;
 
             Command cmd = new Command();

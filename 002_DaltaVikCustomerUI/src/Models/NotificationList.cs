@@ -23,11 +23,11 @@ namespace DaltaVik.CustomerUI.Models
 
         public void LoadUnreadForUser(enmRightsFeatures securityRight = enmRightsFeatures.eCALL_CREATE)
         {
-            int senderCustomerID = 0;
-            int senderUserType = 0;
-            int senderUserID = 0;
+            int iMasterCustomerID = 0;
+            int iFeatures = 0;
+            int iCustomerID = 0;
 
-            if (!DGUtils.SimpleAccessCheck(securityRight, out senderUserID, out senderCustomerID, out senderUserType))
+            if (!DGUtils.SimpleAccessCheck(securityRight, out iCustomerID, out iMasterCustomerID, out iFeatures))
             {
                 return;
             }
@@ -103,11 +103,11 @@ namespace DaltaVik.CustomerUI.Models
 
         public void LoadUnreadForCall(int CallID, bool frominbox, enmRightsFeatures securityRight = enmRightsFeatures.eCALL_CREATE)
         {
-            int senderCustomerID = 0;
-            int senderUserType = 0;
-            int senderUserID = 0;
+            int iMasterCustomerID = 0;
+            int iFeatures = 0;
+            int iCustomerID = 0;
 
-            if (!DGUtils.SimpleAccessCheck(securityRight, out senderUserID, out senderCustomerID, out senderUserType))
+            if (!DGUtils.SimpleAccessCheck(securityRight, out iCustomerID, out iMasterCustomerID, out iFeatures))
             {
                 return;
             }
@@ -130,11 +130,11 @@ namespace DaltaVik.CustomerUI.Models
 
         public void LoadAllForCall(int CallID, enmRightsFeatures securityRight = enmRightsFeatures.eCALL_CREATE)
         {
-            int senderCustomerID = 0;
-            int senderUserType = 0;
-            int senderUserID = 0;
+            int iMasterCustomerID = 0;
+            int iFeatures = 0;
+            int iCustomerID = 0;
 
-            if (!DGUtils.SimpleAccessCheck(securityRight, out senderUserID, out senderCustomerID, out senderUserType))
+            if (!DGUtils.SimpleAccessCheck(securityRight, out iCustomerID, out iMasterCustomerID, out iFeatures))
             {
                 return;
             }
@@ -214,11 +214,11 @@ namespace DaltaVik.CustomerUI.Models
         public Attachment GetAttachment(int DBFileID, enmRightsFeatures securityRight = enmRightsFeatures.eCALL_CREATE)
         {
             Attachment an = null;
-            int senderCustomerID = 0;
-            int senderUserType = 0;
-            int senderUserID = 0;
+            int iMasterCustomerID = 0;
+            int iFeatures = 0;
+            int iCustomerID = 0;
 
-            if (!DGUtils.SimpleAccessCheck(securityRight, out senderUserID, out senderCustomerID, out senderUserType))
+            if (!DGUtils.SimpleAccessCheck(securityRight, out iCustomerID, out iMasterCustomerID, out iFeatures))
             {
                 return an;
             }
@@ -275,11 +275,11 @@ WHERE DBFileID = [@DBFileID]
 
         public void UpdateNoteRead(int NoteDetailID, bool NoteRead, enmRightsFeatures securityRight = enmRightsFeatures.eCALL_CREATE)
         {
-            int senderCustomerID = 0;
-            int senderUserType = 0;
-            int senderUserID = 0;
+            int iMasterCustomerID = 0;
+            int iFeatures = 0;
+            int iCustomerID = 0;
 
-            if (!DGUtils.SimpleAccessCheck(securityRight, out senderUserID, out senderCustomerID, out senderUserType))
+            if (!DGUtils.SimpleAccessCheck(securityRight, out iCustomerID, out iMasterCustomerID, out iFeatures))
             {
                 return;
             }

@@ -130,11 +130,11 @@ namespace DaltaVik.CustomerUI.Models
             bool bReturn = false;
 
             int iCustomerID = 0;
-            int iModuleID = 0;
-            int iRightID = 0;
+            int iMasterCustomerID = 0;
+            int iFeatures = 0;
 
             // Do a simple rights check to start.
-            if ( DGUtils.SimpleAccessCheck(Globals.Environment.Constants.enmRightsFeatures.recARSalesOrders, out iCustomerID, out iModuleID, out iRightID) )
+            if ( DGUtils.SimpleAccessCheck(Globals.Environment.Constants.enmRightsFeatures.recARSalesOrders, out iCustomerID, out iMasterCustomerID, out iFeatures) )
             {
                 string orderTypes = Globals.Environment.TrimStringToLength(Globals.Configuration.GetOption("SaleOrdersAllowedShow"), 255);
 
@@ -170,10 +170,10 @@ WHERE
             bool bReturn = false;
 
             int iCustomerID = 0;
-            int iModuleID = 0;
-            int iRightID = 0;
+            int iMasterCustomerID = 0;
+            int iFeatures = 0;
 
-            if (DGUtils.SimpleAccessCheck(Globals.Environment.Constants.enmRightsFeatures.recARSalesOrders, out iCustomerID, out iModuleID, out iRightID))
+            if (DGUtils.SimpleAccessCheck(Globals.Environment.Constants.enmRightsFeatures.recARSalesOrders, out iCustomerID, out iMasterCustomerID, out iFeatures))
             {
                 SQLString sql = new SQLString();
                 if (mode != SalesOrderListMode.QuotesNew)
@@ -222,10 +222,10 @@ WHERE
         public void Load(int id, bool isQuote=false)
         {
             int iCustomerID = 0;
-            int iModuleID   = 0;
-            int iRightID    = 0;
+            int iMasterCustomerID   = 0;
+            int iFeatures    = 0;
 
-            if (!DGUtils.SimpleAccessCheck(Globals.Environment.Constants.enmRightsFeatures.recARSalesOrders, out iCustomerID, out iModuleID, out iRightID)
+            if (!DGUtils.SimpleAccessCheck(Globals.Environment.Constants.enmRightsFeatures.recARSalesOrders, out iCustomerID, out iMasterCustomerID, out iFeatures)
              || (Globals.Environment.Session.IsMasterMode && Globals.Configuration.GetOption("AllowMasterModeSalesOrderCreation") == "0"))
             {
                 throw new ApplicationException("Insufficient rights");
@@ -424,7 +424,7 @@ WHERE
                     sql.Reset();
 
                     // Invoices
-                    if (DGUtils.SimpleAccessCheck(Globals.Environment.Constants.enmRightsFeatures.recARInvoices, out iCustomerID, out iModuleID, out iRightID))
+                    if (DGUtils.SimpleAccessCheck(Globals.Environment.Constants.enmRightsFeatures.recARInvoices, out iCustomerID, out iMasterCustomerID, out iFeatures))
                     {
                         sql.Append("EXEC einfo_Sales_GetInvoiceList [@OrderID]");
                         sql.addInt("@OrderID", this.SalesOrderID);
@@ -485,10 +485,10 @@ WHERE
         public void LoadShipTos()
         {
             int iCustomerID = 0;
-            int iModuleID   = 0;
-            int iRightID    = 0;
+            int iMasterCustomerID   = 0;
+            int iFeatures    = 0;
 
-            if (!DGUtils.SimpleAccessCheck(Globals.Environment.Constants.enmRightsFeatures.recARSalesOrders, out iCustomerID, out iModuleID, out iRightID))
+            if (!DGUtils.SimpleAccessCheck(Globals.Environment.Constants.enmRightsFeatures.recARSalesOrders, out iCustomerID, out iMasterCustomerID, out iFeatures))
                 return;
 
             SQLString sql = new SQLString();
@@ -523,13 +523,13 @@ WHERE
 
         public string Save()
         {
-            int iCustomerID=0, iModuleID=0, iRightID=0;
+            int iCustomerID=0, iMasterCustomerID=0, iFeatures=0;
             double dTotal = 0;
             int iQuoteID = 0;
             string sQuoteNumber = "", Description = "";
             string sCustomerName = "", sCustomerAddress="", sCustomerCityStateZip="";
 
-            if (!DGUtils.SimpleAccessCheck(Globals.Environment.Constants.enmRightsFeatures.recARSalesOrders, out iCustomerID, out iModuleID, out iRightID))
+            if (!DGUtils.SimpleAccessCheck(Globals.Environment.Constants.enmRightsFeatures.recARSalesOrders, out iCustomerID, out iMasterCustomerID, out iFeatures))
                 return "";
 
             const string transName = "SaveNewSalesOrder";

@@ -16,10 +16,10 @@ namespace DaltaVik.CustomerUI.Models
         public void Load(string searchText, bool isQuote)
         {
             int iCustomerID = 0;
-            int iModuleID   = 0;
-            int iRightID    = 0;
+            int iMasterCustomerID   = 0;
+            int iFeatures    = 0;
 
-            if ( !DGUtils.SimpleAccessCheck(Globals.Environment.Constants.enmRightsFeatures.recARSalesOrders, out iCustomerID, out iModuleID, out iRightID) )
+            if ( !DGUtils.SimpleAccessCheck(Globals.Environment.Constants.enmRightsFeatures.recARSalesOrders, out iCustomerID, out iMasterCustomerID, out iFeatures) )
                 return;
 
             string orderTypes = Globals.Environment.TrimStringToLength(Globals.Configuration.GetOption("SaleOrdersAllowedShow"), 255);
@@ -71,13 +71,13 @@ namespace DaltaVik.CustomerUI.Models
         public void Load(int mode, string text="")
         {
             int iCustomerID = 0;
-            int iModuleID = 0;
-            int iRightID = 0;
+            int iMasterCustomerID = 0;
+            int iFeatures = 0;
             string orderTypes = Globals.Environment.TrimStringToLength(Globals.Configuration.GetOption("SaleOrdersAllowedShow"), 255);
 
             SQLString sql = new SQLString();
 
-            if (!DGUtils.SimpleAccessCheck(Globals.Environment.Constants.enmRightsFeatures.recARSalesOrders, out iCustomerID, out iModuleID, out iRightID))
+            if (!DGUtils.SimpleAccessCheck(Globals.Environment.Constants.enmRightsFeatures.recARSalesOrders, out iCustomerID, out iMasterCustomerID, out iFeatures))
                 return;
 
             switch (mode)

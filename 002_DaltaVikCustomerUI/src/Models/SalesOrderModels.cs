@@ -87,14 +87,14 @@ namespace DaltaVik.CustomerUI.Models
         {
             Mode = mode;
             int SimpleCheckCustomerID;
-            int SimpleCheckContactID;
-            int SimpleCheckOptions;
+            int SimpleCheckMasterCustomerID;
+            int SimpleCheckFeatures;
 
             string OrderTypesFilter = Globals.Environment.TrimStringToLength(Globals.Configuration.GetOption("SaleOrdersAllowedShow"), 255);
 
             SQLString sqls = new SQLString();
             Globals.Environment.Constants.enmRightsFeatures rfSave = Globals.Environment.Constants.enmRightsFeatures.ERP_SalesOrders_SalesOrders;
-            if (!DGUtils.SimpleAccessCheck(rfSave, out SimpleCheckCustomerID, out SimpleCheckContactID, out SimpleCheckOptions)) return;
+            if (!DGUtils.SimpleAccessCheck(rfSave, out SimpleCheckCustomerID, out SimpleCheckMasterCustomerID, out SimpleCheckFeatures)) return;
 
             switch (mode)
             {
@@ -221,10 +221,10 @@ namespace DaltaVik.CustomerUI.Models
             ShipmentID = id;
 
             int SimpleCheckCustomerID;
-            int SimpleCheckContactID;
-            int SimpleCheckOptions;
+            int SimpleCheckMasterCustomerID;
+            int SimpleCheckFeatures;
             Globals.Environment.Constants.enmRightsFeatures InvoiceRight = Globals.Environment.Constants.enmRightsFeatures.ERP_SalesOrders_SalesOrders;
-            if (!DGUtils.SimpleAccessCheck(InvoiceRight, out SimpleCheckCustomerID, out SimpleCheckContactID, out SimpleCheckOptions)) return;
+            if (!DGUtils.SimpleAccessCheck(InvoiceRight, out SimpleCheckCustomerID, out SimpleCheckMasterCustomerID, out SimpleCheckFeatures)) return;
 
             DG.DB.Results rs;
             SQLString sqls = new SQLString();
@@ -252,7 +252,7 @@ namespace DaltaVik.CustomerUI.Models
             sqls.Reset();
 
             Globals.Environment.Constants.enmRightsFeatures rfShipItems = Globals.Environment.Constants.enmRightsFeatures.ERP_SalesOrders_SalesOrders_ShipmentItems;
-            if (DGUtils.SimpleAccessCheck(rfShipItems, out SimpleCheckCustomerID, out SimpleCheckContactID, out SimpleCheckOptions))
+            if (DGUtils.SimpleAccessCheck(rfShipItems, out SimpleCheckCustomerID, out SimpleCheckMasterCustomerID, out SimpleCheckFeatures))
             {
                 sqls.Append("EXEC einfo_Sales_GetShipmentItems [@ShipmentID]");
                 sqls.addInt("@ShipmentID", this.ShipmentID);
@@ -370,10 +370,10 @@ namespace DaltaVik.CustomerUI.Models
             bool isValid = true;
 
             int SimpleCheckCustomerID;
-            int SimpleCheckContactID;
-            int SimpleCheckOptions;
+            int SimpleCheckMasterCustomerID;
+            int SimpleCheckFeatures;
 
-            if (!DGUtils.SimpleAccessCheck(Globals.Environment.Constants.enmRightsFeatures.ERP_SalesOrders_SalesOrders_ItemCategory, out SimpleCheckCustomerID, out SimpleCheckContactID, out SimpleCheckOptions))
+            if (!DGUtils.SimpleAccessCheck(Globals.Environment.Constants.enmRightsFeatures.ERP_SalesOrders_SalesOrders_ItemCategory, out SimpleCheckCustomerID, out SimpleCheckMasterCustomerID, out SimpleCheckFeatures))
             {
                 return false;
             }
@@ -384,10 +384,10 @@ namespace DaltaVik.CustomerUI.Models
         public void Load()
         {
             int SimpleCheckCustomerID;
-            int SimpleCheckContactID;
-            int SimpleCheckOptions;
+            int SimpleCheckMasterCustomerID;
+            int SimpleCheckFeatures;
             Globals.Environment.Constants.enmRightsFeatures rfItemCat = Globals.Environment.Constants.enmRightsFeatures.ERP_SalesOrders_SalesOrders_ItemCategory;
-            if (!DGUtils.SimpleAccessCheck(rfItemCat, out SimpleCheckCustomerID, out SimpleCheckContactID, out SimpleCheckOptions)) return;
+            if (!DGUtils.SimpleAccessCheck(rfItemCat, out SimpleCheckCustomerID, out SimpleCheckMasterCustomerID, out SimpleCheckFeatures)) return;
 
             SQLString sqls = new SQLString();
             sqls.Append("EXEC einfo_Sales_GetItemCategories");

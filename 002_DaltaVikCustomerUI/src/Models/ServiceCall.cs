@@ -126,11 +126,11 @@ namespace DaltaVik.CustomerUI.Models
         {
             //For a service call, you can access it if it has status x or you are in master mode or you are in the filter allowed by the stored proc
             bool bReturn = false;
-            int iCompanyID;
-            int iUserID;
-            int iSiteID;
+            int iCustomerID;
+            int iMasterCustomerID;
+            int iFeatures;
 
-            if (DGUtils.SimpleAccessCheck(Constants.enmRightsFeatures.SC, out iCompanyID, out iUserID, out iSiteID))
+            if (DGUtils.SimpleAccessCheck(Constants.enmRightsFeatures.SC, out iCustomerID, out iMasterCustomerID, out iFeatures))
             {
                 string SaleOrderAllowedList = Globals.Environment.TrimStringToLength(Globals.Configuration.GetOption("SaleOrdersAllowedShow"), 255);
 
@@ -138,7 +138,7 @@ namespace DaltaVik.CustomerUI.Models
                 SQLString sql = new SQLString();
                 sql.Append(
                     "\nselect CallID from Web_SCCallFilterBase([@CustomerID], [@IsMasterMode], [@StatusFilter], '') where CallID = [@OrderID]\n");
-                sql.addInt("@CustomerID", iCompanyID);
+                sql.addInt("@CustomerID", iCustomerID);
                 sql.addBool("@IsMasterMode", Session.IsMasterMode);
                 sql.addString("@StatusFilter", sStatusFilter);
                 sql.addInt("@OrderID", iIDToCheck);
@@ -156,13 +156,13 @@ namespace DaltaVik.CustomerUI.Models
         public void Load(int id, bool DeskTechIsEnabled)
         {
             CallID = id;
-            int iCompanyID;
-            int iUserID;
-            int iSiteID;
+            int iCustomerID;
+            int iMasterCustomerID;
+            int iFeatures;
             Results rs;
             SQLString sql = new SQLString();
             //access check
-            if (DGUtils.SimpleAccessCheck(Constants.enmRightsFeatures.SC, out iCompanyID, out iUserID, out iSiteID) == false)
+            if (DGUtils.SimpleAccessCheck(Constants.enmRightsFeatures.SC, out iCustomerID, out iMasterCustomerID, out iFeatures) == false)
             {
                 return;
             }
@@ -378,12 +378,12 @@ namespace DaltaVik.CustomerUI.Models
         {
             try
             {
-                int iCompanyID;
-                int iUserID;
-                int iSiteID;
+                int iCustomerID;
+                int iMasterCustomerID;
+                int iFeatures;
 
                 //access check
-                if (DGUtils.SimpleAccessCheck(Constants.enmRightsFeatures.SC, out iCompanyID, out iUserID, out iSiteID) == false)
+                if (DGUtils.SimpleAccessCheck(Constants.enmRightsFeatures.SC, out iCustomerID, out iMasterCustomerID, out iFeatures) == false)
                 {
                     return;
                 }
@@ -478,7 +478,7 @@ namespace DaltaVik.CustomerUI.Models
                     }
                     else
                     {
-                        statement.addInt("LocationID", iCompanyID);
+                        statement.addInt("LocationID", iCustomerID);
                         statement.addZNInt("EquipmentID", 0);
                         if (EquipmentID < 0 || EquipModeType == (int)EquipMode.Existing)
                         {
@@ -502,7 +502,7 @@ namespace DaltaVik.CustomerUI.Models
                                 "\n\t\t\t\tAND COALESCE(cd.StartDate, c.StartDate) <= now()" +
                                 "\n\t\t\t\tAND COALESCE(cd.EndDate, c.expDate, now() + interval '1 day') >= now()");
                             sqlLocationParams.addInt("@ItemID", iItemID);
-                            sqlLocationParams.addInt("@LocationID", iCompanyID);
+                            sqlLocationParams.addInt("@LocationID", iCustomerID);
 
                             DB.Connection.ExecuteSQLStringWithRs(sqlLocationParams, out rs);
 
@@ -625,10 +625,10 @@ namespace DaltaVik.CustomerUI.Models
                     cmd.AddString("@Description", this.Description);
                     cmd.AddInt("@CallID", CallID, Command.ParameterDirection.Output);
                     cmd.AddString("@CustomerPO", this.PONumber);
-                    cmd.AddInt("@LocationID", iCompanyID);
+                    cmd.AddInt("@LocationID", iCustomerID);
                     if (this.EquipModeType == (int)EquipMode.NonExisting)
                     {
-                        cmd.AddInt("@EQCustID", iCompanyID);
+                        cmd.AddInt("@EQCustID", iCustomerID);
                         cmd.AddString("@EquipDesc", this.EquipmentDescription);
                         cmd.AddString("@EquipModel", this.EquipmentModel);
                         cmd.AddString("@EquipSN", this.EquipmentSerialNumber);
@@ -642,7 +642,7 @@ namespace DaltaVik.CustomerUI.Models
                             int iItemID = -EquipmentID;// for non-existing equipment where an itemID was specified as a negative number we must convert back since the equipmentID needs to be 0 in this instance
 
                             //IsNotInstalled
-                            cmd.AddInt("@EQCustID", iCompanyID);
+                            cmd.AddInt("@EQCustID", iCustomerID);
                             cmd.AddString("@EquipDesc", DB.Connection.GetSingleDBValueString("Description", "ICItems", "ItemID = " + iItemID.ToString()));
                             cmd.AddZNString("@EquipSN", DB.Connection.GetSingleDBValueString("NextSerialNumber", "ICItems", "ItemID = " + iItemID.ToString()));
                             cmd.AddZNInt("@EquipmentID", 0);
