@@ -10,7 +10,7 @@ namespace Tests.Site
 	/// <summary>What the mobile tests do inside the site's domain.</summary>
 	public static class MobileSite
 	{
-		/// <summary>The key a printed QR label carries for a location (ServiceController.BuidToken), as its URL holds it; runs in the site's domain.</summary>
+		/// <summary>The key a printed QR label carries for a location (ServiceController.BuildToken), as its URL holds it; runs in the site's domain.</summary>
 		public static string LabelKey(int iLocationID)
 		{
 			return HttpUtility.UrlEncode(new DGUtils().Encrypt(ConfigurationManager.AppSettings["MobileAccessToken"] + ":" + iLocationID, "QRCodeAccess"));

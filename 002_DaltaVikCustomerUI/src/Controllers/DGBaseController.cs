@@ -36,10 +36,10 @@ namespace DaltaVik.CustomerUI.Controllers
 			String sDBServer = "";
 			String sDBCatalog = "";
 
-			RijndaelHelper crypto1 = new RijndaelHelper("enmParameterType.passwordenc");
+			RijndaelHelper decryptor = new RijndaelHelper("enmParameterType.passwordenc");
 
 			sDBUser = System.Configuration.ConfigurationManager.AppSettings["DatabaseUser"];
-			sDBPassword = crypto1.Decrypt(System.Configuration.ConfigurationManager.AppSettings["DatabasePassword"]);
+			sDBPassword = decryptor.Decrypt(System.Configuration.ConfigurationManager.AppSettings["DatabasePassword"]);
 			sDBServer = System.Configuration.ConfigurationManager.AppSettings["DatabaseServer"];
 			sDBCatalog = System.Configuration.ConfigurationManager.AppSettings["DatabaseCatalog"];
 

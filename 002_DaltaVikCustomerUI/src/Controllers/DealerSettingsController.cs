@@ -114,7 +114,7 @@ namespace DaltaVik.CustomerUI.Controllers {
 				return RedirectToAction("Login", "Gateway");
 			}
 
-			JsonResult camResult = Json(new {
+			JsonResult jsonResult = Json(new {
 				result = ""
 			});
 
@@ -166,16 +166,16 @@ namespace DaltaVik.CustomerUI.Controllers {
 				// try to send email, send success or failure depending
 				try {
 					WebUtils.SendEInfoEmail(Resources.ResStrings.TEST_EMAIL_SUBJECT, Resources.ResStrings.TEST_EMAIL_MESSAGE, ds.Email, true);
-					camResult = Json(new {
+					jsonResult = Json(new {
 						result = "success"
 					});
 				} catch(Exception) {
-					camResult = Json(new {
+					jsonResult = Json(new {
 						result = "fail"
 					});
 				}
 			} catch(Exception) {
-				camResult = Json(new {
+				jsonResult = Json(new {
 					result = "fail"
 				});
 			} finally {
@@ -183,7 +183,7 @@ namespace DaltaVik.CustomerUI.Controllers {
 				ClearLegacyEInfoState();
 			}
 
-			return camResult;
+			return jsonResult;
 		}
 
 		public void InitLegacyEInfoState() {

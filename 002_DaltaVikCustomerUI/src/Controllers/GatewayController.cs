@@ -307,7 +307,7 @@ namespace DaltaVik.CustomerUI.Controllers
 
         public ActionResult LoadAccountSummaryAndInvoices()
         {
-            AccountSummaryAndInvoicesValues GetAppointmentsResults = null;
+            AccountSummaryAndInvoicesValues accountSummaryResults = null;
             try
             {
                 // Setup session state (for legacy code)
@@ -315,7 +315,7 @@ namespace DaltaVik.CustomerUI.Controllers
 
                 if (!DGUtils.SimpleAccessCheck(Globals.Environment.Constants.enmRightsFeatures.acctmgmt))
                     return null;
-                GetAppointmentsResults = GetAccountandInvoiceData();
+                accountSummaryResults = GetAccountandInvoiceData();
             }
             catch (System.ApplicationException ex)
             {
@@ -326,7 +326,7 @@ namespace DaltaVik.CustomerUI.Controllers
             {
                 ClearLegacyEInfoState();
             }
-            return Json(GetAppointmentsResults, JsonRequestBehavior.AllowGet);
+            return Json(accountSummaryResults, JsonRequestBehavior.AllowGet);
         }
 
         public AccountSummaryAndInvoicesValues GetAccountandInvoiceData()
@@ -362,7 +362,7 @@ namespace DaltaVik.CustomerUI.Controllers
 
         public ActionResult LoadMeterSummary()
         {
-            MeterSummaryValues TokenResults = null;
+            MeterSummaryValues meterResults = null;
             try
             {
                 // Setup session state (for legacy code)
@@ -371,7 +371,7 @@ namespace DaltaVik.CustomerUI.Controllers
                 if (!DGUtils.SimpleAccessCheck(Globals.Environment.Constants.enmRightsFeatures.meters))
                     return null;
 
-                TokenResults = GetMeterData();
+                meterResults = GetMeterData();
             }
             catch (System.ApplicationException ex)
             {
@@ -382,23 +382,23 @@ namespace DaltaVik.CustomerUI.Controllers
             {
                 ClearLegacyEInfoState();
             }
-            return Json(TokenResults, JsonRequestBehavior.AllowGet);
+            return Json(meterResults, JsonRequestBehavior.AllowGet);
         }
 
         public MeterSummaryValues GetMeterData()
         {
             MeterSummaryValues meterValues = new MeterSummaryValues();
 
-            SQLString AccountInvoicesQuery = new SQLString();
-            AccountInvoicesQuery.Append("EXEC Web_GetMeterInfo [@CustomerID], [@MasterID], 1, ''");
-            AccountInvoicesQuery.addInt("@CustomerID", Globals.Environment.Session.CustomerID);
-            AccountInvoicesQuery.addInt("@MasterID", Globals.Environment.Session.MasterCustomerID);
-            Results rsAccountInvoices;
+            SQLString meterQuery = new SQLString();
+            meterQuery.Append("EXEC Web_GetMeterInfo [@CustomerID], [@MasterID], 1, ''");
+            meterQuery.addInt("@CustomerID", Globals.Environment.Session.CustomerID);
+            meterQuery.addInt("@MasterID", Globals.Environment.Session.MasterCustomerID);
+            Results rsMeters;
 
-            bool blnReturn = DB.Connection.ExecuteSQLStringWithRs(AccountInvoicesQuery, out rsAccountInvoices);
+            bool blnReturn = DB.Connection.ExecuteSQLStringWithRs(meterQuery, out rsMeters);
 
-            meterValues.MetersDue = rsAccountInvoices.NZFieldValueInt("MetersDue").ToString("N0");
-            meterValues.MetersAll = rsAccountInvoices.NZFieldValueInt("MetersAll").ToString("N0");
+            meterValues.MetersDue = rsMeters.NZFieldValueInt("MetersDue").ToString("N0");
+            meterValues.MetersAll = rsMeters.NZFieldValueInt("MetersAll").ToString("N0");
 
             return meterValues;
         }

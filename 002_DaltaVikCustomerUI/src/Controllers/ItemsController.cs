@@ -12,7 +12,7 @@ namespace DaltaVik.CustomerUI.Controllers
     {
         public ActionResult SalesOrderItems(string text = "", int categoryID = 0, int equipmentID = 0, int salesOrderID = 0, int cnt = 0)
         {
-            ItemList m = new ItemList();
+            ItemList itemList = new ItemList();
 
             try
             {
@@ -25,15 +25,15 @@ namespace DaltaVik.CustomerUI.Controllers
                     return Json(null, JsonRequestBehavior.AllowGet);
 
                 if (categoryID == 0 && equipmentID == 0 && salesOrderID == 0 && string.IsNullOrEmpty(text))
-                    m.Load((int)Enums.enItemSelectOption.ItemSelectAll, 0, 0);
+                    itemList.Load((int)Enums.enItemSelectOption.ItemSelectAll, 0, 0);
                 else if (!string.IsNullOrEmpty(text))
-                    m.LoadBySearch(text);
+                    itemList.LoadBySearch(text);
                 else if (categoryID > 0)
-                    m.Load((int)Enums.enItemSelectOption.ItemSelectCatagory, categoryID, 0);
+                    itemList.Load((int)Enums.enItemSelectOption.ItemSelectCatagory, categoryID, 0);
                 else if (equipmentID > 0)
-                    m.Load((int)Enums.enItemSelectOption.ItemSelectEquipmentType, equipmentID, cnt);
+                    itemList.Load((int)Enums.enItemSelectOption.ItemSelectEquipmentType, equipmentID, cnt);
                 else if (salesOrderID > 0)
-                    m.Load((int)Enums.enItemSelectOption.ItemSelectOrderHistory, salesOrderID, 0);
+                    itemList.Load((int)Enums.enItemSelectOption.ItemSelectOrderHistory, salesOrderID, 0);
             }
             catch (ApplicationException)
             {
@@ -44,11 +44,11 @@ namespace DaltaVik.CustomerUI.Controllers
                 this.ClearLegacyEInfoState();
             }
 
-            DGCurrencyData cur = DGUtils.GetCurrencyData(m.CurrencyID);
-            m.Symbol = cur.Symbol;
-            m.MinorUnits = cur.MinorUnits;
+            DGCurrencyData cur = DGUtils.GetCurrencyData(itemList.CurrencyID);
+            itemList.Symbol = cur.Symbol;
+            itemList.MinorUnits = cur.MinorUnits;
 
-            return Json(m, JsonRequestBehavior.AllowGet);
+            return Json(itemList, JsonRequestBehavior.AllowGet);
         }
 
         public ActionResult GetYieldDetails(int customerID, int itemID, int equipmentID, int shipToID)

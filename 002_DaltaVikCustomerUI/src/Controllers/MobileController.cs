@@ -15,8 +15,8 @@ namespace DaltaVik.CustomerUI.Controllers
         [Authorize]
         public ActionResult Equipments(string key, int? id)
         {
-            GatewayController c = new GatewayController();
-            c.SetUILanguage(Request.UserLanguages);
+            GatewayController gateway = new GatewayController();
+            gateway.SetUILanguage(Request.UserLanguages);
 
             int customerID = 0;
             if (!CheckEncryption(key, out customerID))
@@ -49,8 +49,8 @@ namespace DaltaVik.CustomerUI.Controllers
         public ActionResult Equipment(string key, int? id)
         {
             int customerID = 0;
-            GatewayController c = new GatewayController();
-            c.SetUILanguage(Request.UserLanguages);
+            GatewayController gateway = new GatewayController();
+            gateway.SetUILanguage(Request.UserLanguages);
 
             if (!CheckEncryption(key, out customerID))
             {
@@ -167,8 +167,8 @@ namespace DaltaVik.CustomerUI.Controllers
         public ActionResult Meters(string key, int? id, string eq = "")
         {
             int customerID = 0;
-            GatewayController c = new GatewayController();
-            c.SetUILanguage(Request.UserLanguages);
+            GatewayController gateway = new GatewayController();
+            gateway.SetUILanguage(Request.UserLanguages);
 
             if (!CheckEncryption(key, out customerID))
             {
@@ -235,8 +235,8 @@ namespace DaltaVik.CustomerUI.Controllers
         public ActionResult ServiceCall(string key, int? id)
         {
             int customerID = 0;
-            GatewayController c = new GatewayController();
-            c.SetUILanguage(Request.UserLanguages);
+            GatewayController gateway = new GatewayController();
+            gateway.SetUILanguage(Request.UserLanguages);
 
             if (!CheckEncryption(key, out customerID))
             {
@@ -359,8 +359,8 @@ namespace DaltaVik.CustomerUI.Controllers
         public ActionResult SupplyOrder(string key, int id, int eqID)
         {
             int customerID = 0;
-            GatewayController c = new GatewayController();
-            c.SetUILanguage(Request.UserLanguages);
+            GatewayController gateway = new GatewayController();
+            gateway.SetUILanguage(Request.UserLanguages);
 
             if (!CheckEncryption(key, out customerID))
             {
@@ -441,8 +441,8 @@ namespace DaltaVik.CustomerUI.Controllers
         public ActionResult Login(string returnURL, string key = "")
         {
             int customerID = 0;
-            GatewayController c = new GatewayController();
-            c.SetUILanguage(Request.UserLanguages);
+            GatewayController gateway = new GatewayController();
+            gateway.SetUILanguage(Request.UserLanguages);
 
             if (!CheckEncryption(key, out customerID))
             {

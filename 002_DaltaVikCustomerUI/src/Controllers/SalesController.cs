@@ -45,11 +45,11 @@ namespace DaltaVik.CustomerUI.Controllers
                 return View(lSalesOrder);
             }
 
-            DGCurrencyData lDG = DGUtils.GetBillToCurrency(Globals.Environment.Session.CustomerID);
-            ViewBag.DisplayDisclaimer = (bool)GetKeyFromSession("MultiCurrencyEnabled") && lDG.CurrencyID != 1;
-            ViewBag.InitialCurrencyID = lDG.CurrencyID;
-            ViewBag.InitialSymbol = lDG.Symbol;
-            ViewBag.InitialMinorUnits = lDG.MinorUnits;
+            DGCurrencyData lCurrencyData = DGUtils.GetBillToCurrency(Globals.Environment.Session.CustomerID);
+            ViewBag.DisplayDisclaimer = (bool)GetKeyFromSession("MultiCurrencyEnabled") && lCurrencyData.CurrencyID != 1;
+            ViewBag.InitialCurrencyID = lCurrencyData.CurrencyID;
+            ViewBag.InitialSymbol = lCurrencyData.Symbol;
+            ViewBag.InitialMinorUnits = lCurrencyData.MinorUnits;
             ViewBag.ShowShipToOnItemSelect = Globals.Environment.Session.IsMasterMode && Globals.Configuration.GetOption("AllowMasterModeSalesOrderCreation") == "1";
             return View("SalesOrderAdd", lSalesOrder);
         }

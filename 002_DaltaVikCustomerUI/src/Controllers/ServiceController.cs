@@ -137,7 +137,7 @@ namespace DaltaVik.CustomerUI.Controllers
                         if(Globals.Environment.Session.IsMasterMode ? validLocations.Contains(eq.CalcLocationID)
                             : Connection.GetSingleDBValueNZInt("COALESCE(LocationID, CustomerID)", "SCEquipments", "EquipmentID = " + eq.EquipmentID + " AND " + Globals.Environment.Session.CustomerID + " IN (CustomerID, LocationID)") == eq.CalcLocationID)
                         {
-                          string token = BuidToken(eq.CalcLocationID); ;
+                          string token = BuildToken(eq.CalcLocationID); ;
                           string url = Request.Url.ToString();
                           url = url.Substring(0, url.Length - Request.Url.PathAndQuery.Length);
                           url += Url.Action("Equipment", "Mobile", new { Id=eq.EquipmentID });
@@ -163,7 +163,7 @@ namespace DaltaVik.CustomerUI.Controllers
         /// Builds the QR code access token. uses the MobileAccessToken setting, combined with the locationId.
         /// </summary>
         /// <param name="LocationID"></param>
-        private string BuidToken(int LocationID)
+        private string BuildToken(int LocationID)
         {
             string token = ConfigurationManager.AppSettings["MobileAccessToken"];
             token += ":" + LocationID;
@@ -1019,13 +1019,13 @@ namespace DaltaVik.CustomerUI.Controllers
             //Prevent users with out "Service History" rights from viewing Service Calls in "Service History" Mode.
             //Redirect to their "Last Viewed" Service Call State [List Mode]
             var iMode = !bHistoryCheckDone && iModeToCheck == (int)Constants.enmServiceHistory.AllHistory ? _iLastServiceMode : iModeToCheck;
-            bool bCanceledShow = Globals.Configuration.GetOptionBool("SC_CallsOnHoldShow"),
+            bool bOnHoldShow = Globals.Configuration.GetOptionBool("SC_CallsOnHoldShow"),
             bClearedShow = Globals.Configuration.GetOptionBool("SC_CallsClearedShow"),
             bInvoicedShow = Globals.Configuration.GetOptionBool("SC_CallsInvoicedShow");
 
             if ((iMode == (int)Constants.enmServiceHistory.Cleared && !bClearedShow) ||
             (iMode == (int)Constants.enmServiceHistory.Invoiced && !bInvoicedShow) ||
-            (iMode == (int)Constants.enmServiceHistory.HoldCalls && !bCanceledShow))
+            (iMode == (int)Constants.enmServiceHistory.HoldCalls && !bOnHoldShow))
             {
                 iMode = _iLastServiceMode;
             }
@@ -1283,11 +1283,11 @@ namespace DaltaVik.CustomerUI.Controllers
         public string SetFilterString(bool bHistoryCheckDone)
         {
             string StatusFilter = "'P','S','D'"; //Pending, Scheduled, Dispatched
-            bool bCanceledShow = Globals.Configuration.GetOptionBool("SC_CallsOnHoldShow"),
+            bool bOnHoldShow = Globals.Configuration.GetOptionBool("SC_CallsOnHoldShow"),
             bClearedShow = Globals.Configuration.GetOptionBool("SC_CallsClearedShow"),
             bInvoicedShow = Globals.Configuration.GetOptionBool("SC_CallsInvoicedShow");
 
-            if (bCanceledShow) // Status "H"
+            if (bOnHoldShow) // Status "H"
                 StatusFilter += ",'H'";
 
             if (bHistoryCheckDone || DGUtils.SimpleAccessCheck(Globals.Environment.Constants.enmRightsFeatures.SeeAllCustomer))

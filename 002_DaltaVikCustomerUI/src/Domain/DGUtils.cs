@@ -178,7 +178,7 @@ namespace DaltaVik.CustomerUI.Domain
             return dGCurrencyData;
         }
 
-        public static DGCurrencyData GetBillToCurrency(int CurrencyID)
+        public static DGCurrencyData GetBillToCurrency(int CustomerID)
         {
             DGCurrencyData dGCurrencyData = new DGCurrencyData();
             Boolean bRetVal = false;
@@ -188,11 +188,11 @@ namespace DaltaVik.CustomerUI.Domain
                 {
                     int HomeCurrencyID = (int)HttpContext.Current.Session["HomeCurrencyID"];
 
-                    if (DG.DB.Connection.GetSingleDBValueNZInt("CurrencyID", "ARCustomers", "CustomerID = " + CurrencyID) != HomeCurrencyID)
+                    if (DG.DB.Connection.GetSingleDBValueNZInt("CurrencyID", "ARCustomers", "CustomerID = " + CustomerID) != HomeCurrencyID)
                     {
                         DG.DB.SQLString sql = new DG.DB.SQLString();
                         sql.Append("EXEC einfo_Profile_GetBillToCurrencyData [@CustomerID]");
-                        sql.addInt("@CustomerID", CurrencyID);
+                        sql.addInt("@CustomerID", CustomerID);
                         DG.DB.Results results;
                         if (DG.DB.Connection.ExecuteSQLStringWithRs(sql, out results))
                         {
