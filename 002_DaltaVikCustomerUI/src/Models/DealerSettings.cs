@@ -82,7 +82,7 @@ namespace DaltaVik.CustomerUI.Models
 
         public void Load()
         {
-            char[] spearator = { ',' };
+            char[] separator = { ',' };
             Dictionary<string, Globals.Environment.CoreDBUtils.CoRegValue> oRegValues = Globals.Configuration.Settings.GetAllSettings();
             PrinterAdjustmentUnits = "in";
             foreach (KeyValuePair<string, Globals.Environment.CoreDBUtils.CoRegValue> oCoReqValue in oRegValues)
@@ -184,7 +184,7 @@ namespace DaltaVik.CustomerUI.Models
                         break;
                     case "OnHoldCodeShown":
                         OnHoldCodeShown = oCoReqValue.Value.sValue;
-                        string[] onHoldCodesShown = OnHoldCodeShown.Split(spearator);
+                        string[] onHoldCodesShown = OnHoldCodeShown.Split(separator);
                         DG.DB.Results oRsOnHoldCodes = null;
                         DG.DB.SQLString oSqlStatement = new DG.DB.SQLString();
                         oSqlStatement.Append("EXEC einfo_Service_GetOnHoldCodes");
@@ -214,7 +214,7 @@ namespace DaltaVik.CustomerUI.Models
                         break;
                     case "SaleOrdersAllowedShow":
                         SalesOrdersAllowedCalls = oCoReqValue.Value.sValue;
-                        string[] saleOrderTypePermitted = SalesOrdersAllowedCalls.Split(spearator);
+                        string[] saleOrderTypePermitted = SalesOrdersAllowedCalls.Split(separator);
                         DG.DB.Results oRsSaleOrderTypes = null;
                         DG.DB.SQLString oSqlStatement2 = new DG.DB.SQLString();
                         oSqlStatement2.Append("EXEC einfo_Sales_GetOrderTypes");

@@ -82,7 +82,7 @@ namespace DaltaVik.CustomerUI.Models
                     return ResErrors.FILE_WAS_NOT_FOUND;
                 case ErrorCodes.UserNotConnectedToCompany :
                     return ResErrors.USER_NOT_CONNTECTED_TO_COMPANY;
-                case ErrorCodes.TheInformationReferencedInTheScannedDodeDoesNotMatch:
+                case ErrorCodes.TheInformationReferencedInTheScannedCodeDoesNotMatch:
                     return ResErrors.THE_INFORMATION_REFERENCED_IN_THE_SCANNED_CODE_DOES_NOT_MATCH;
                 default :
                     return ResErrors.UNKNOWN_ERROR_MSG;

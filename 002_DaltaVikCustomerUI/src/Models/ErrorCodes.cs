@@ -18,6 +18,6 @@ namespace DaltaVik.CustomerUI.Models
 		public const Int32 FileWasNotFound = 10;
 		public const Int32 UserNotConnectedToCompany = 11;
 		public const Int32 SalesOrderEntrySuccessfulSomeItemsWillBeReviewed = 12;
-		public const Int32 TheInformationReferencedInTheScannedDodeDoesNotMatch = 13;
+		public const Int32 TheInformationReferencedInTheScannedCodeDoesNotMatch = 13;
 	}
 }

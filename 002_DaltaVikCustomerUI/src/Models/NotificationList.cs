@@ -72,12 +72,12 @@ namespace DaltaVik.CustomerUI.Models
                 }
             }
 
-            for (int xx=0; xx< Notifications.Count; xx++)
+            for (int i=0; i< Notifications.Count; i++)
             {
                 sql.Reset();
                 sql.Append("EXEC einfo_Notification_GetNoteDetailFilesForCallNumber [@CallNumber]");
 
-                sql.addString("@CallNumber", Notifications[xx].CallNumber);
+                sql.addString("@CallNumber", Notifications[i].CallNumber);
 
                 if (Connection.ExecuteSQLStringWithRs(sql, out findNotes))
                 {
@@ -86,13 +86,13 @@ namespace DaltaVik.CustomerUI.Models
                         int foundNoteID = findNotes.FieldValueInt("NoteID");
                         int foundDetailID = findNotes.FieldValueInt("NoteDetailID");
 
-                        if (Notifications[xx].NoteID == foundNoteID && Notifications[xx].NoteDetailID == foundDetailID)
+                        if (Notifications[i].NoteID == foundNoteID && Notifications[i].NoteDetailID == foundDetailID)
                         {
                             MiniAttachment mini = new MiniAttachment();
                             mini.DBFileID = findNotes.FieldValueID("DBFileID");
                             mini.FileName= findNotes.FieldValueString("Filename");
-                            Notifications[xx].HasAttachments = true;
-                            Notifications[xx].Attachments.Add(mini);
+                            Notifications[i].HasAttachments = true;
+                            Notifications[i].Attachments.Add(mini);
                         }
                         findNotes.MoveNext();
                     }
@@ -324,9 +324,7 @@ WHERE Name = 'DBFilesMaxSize'
             string table = "CMContacts"; 
             string criteria = "ContactID = ";
 
-            object o = Session.ContactID;
-
-            string UserName = Connection.GetSingleDBValueNZString(name, table, criteria + o.ToString());
+            string UserName = Connection.GetSingleDBValueNZString(name, table, criteria + Session.ContactID.ToString());
             if(!AttachDirectory.EndsWith("/"))
             {
                 AttachDirectory += "/";

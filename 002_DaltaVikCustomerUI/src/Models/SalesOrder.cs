@@ -539,58 +539,58 @@ WHERE
                 // Create quote header
                 Connection.BeginTrans(transName);
 
-                Command c1 = new Command();
+                Command cmdQuote = new Command();
 
-                c1.SetProcedure("Web_CreateQuote");
-                c1.AddInt("@CustomerID", iCustomerID);
-                c1.AddInt("@BillToID", iCustomerID);
-                c1.AddString("@Description", string.IsNullOrEmpty(this.Description) ? "" : this.Description);
-                c1.AddString("@PONumber", string.IsNullOrEmpty(this.PONumber) ? "" : this.PONumber);
-                c1.AddInt("@MailToID", iCustomerID);
-                c1.AddInt("@ShipToID", this.ShipToID);
-                c1.AddString("@ShipToATTN", string.IsNullOrEmpty(this.ShipToAttn) ? "" : this.ShipToAttn);
-                c1.AddString("@EMail", string.IsNullOrEmpty(this.OrderedByEmail) ? "" : this.OrderedByEmail);
-                c1.AddInt("@QuoteID", 0, Command.ParameterDirection.Output);
-                c1.AddString("@CustomerName", string.Empty, 50, Command.ParameterDirection.Output);
-                c1.AddString("@CustomerAddress", string.Empty, 60, Command.ParameterDirection.Output);
-                c1.AddString("@CustomerCity", string.Empty, 30, Command.ParameterDirection.Output);
-                c1.AddString("@CustomerState", string.Empty, 15, Command.ParameterDirection.Output);
-                c1.AddString("@CustomerZip", string.Empty, 10, Command.ParameterDirection.Output);
-                c1.AddString("@QuoteNumber", string.Empty, 256, Command.ParameterDirection.Output);
-                c1.AddInt("@ContactID", Globals.Environment.Session.ContactID);
+                cmdQuote.SetProcedure("Web_CreateQuote");
+                cmdQuote.AddInt("@CustomerID", iCustomerID);
+                cmdQuote.AddInt("@BillToID", iCustomerID);
+                cmdQuote.AddString("@Description", string.IsNullOrEmpty(this.Description) ? "" : this.Description);
+                cmdQuote.AddString("@PONumber", string.IsNullOrEmpty(this.PONumber) ? "" : this.PONumber);
+                cmdQuote.AddInt("@MailToID", iCustomerID);
+                cmdQuote.AddInt("@ShipToID", this.ShipToID);
+                cmdQuote.AddString("@ShipToATTN", string.IsNullOrEmpty(this.ShipToAttn) ? "" : this.ShipToAttn);
+                cmdQuote.AddString("@EMail", string.IsNullOrEmpty(this.OrderedByEmail) ? "" : this.OrderedByEmail);
+                cmdQuote.AddInt("@QuoteID", 0, Command.ParameterDirection.Output);
+                cmdQuote.AddString("@CustomerName", string.Empty, 50, Command.ParameterDirection.Output);
+                cmdQuote.AddString("@CustomerAddress", string.Empty, 60, Command.ParameterDirection.Output);
+                cmdQuote.AddString("@CustomerCity", string.Empty, 30, Command.ParameterDirection.Output);
+                cmdQuote.AddString("@CustomerState", string.Empty, 15, Command.ParameterDirection.Output);
+                cmdQuote.AddString("@CustomerZip", string.Empty, 10, Command.ParameterDirection.Output);
+                cmdQuote.AddString("@QuoteNumber", string.Empty, 256, Command.ParameterDirection.Output);
+                cmdQuote.AddInt("@ContactID", Globals.Environment.Session.ContactID);
 
-                Connection.ExecuteCommand(c1);
+                Connection.ExecuteCommand(cmdQuote);
 
-                iQuoteID = c1.ParameterInt("@QuoteID");
-                sQuoteNumber = c1.ParameterString("@QuoteNumber");
-                sCustomerName = c1.ParameterString("@CustomerName");
-                sCustomerAddress = c1.ParameterString("@CustomerAddress");
-                sCustomerCityStateZip = c1.ParameterString("@CustomerCity") + ", " + c1.ParameterString("@CustomerState") + " " + DGUtils.FormatZip(c1.ParameterString("@CustomerZip"), true);
+                iQuoteID = cmdQuote.ParameterInt("@QuoteID");
+                sQuoteNumber = cmdQuote.ParameterString("@QuoteNumber");
+                sCustomerName = cmdQuote.ParameterString("@CustomerName");
+                sCustomerAddress = cmdQuote.ParameterString("@CustomerAddress");
+                sCustomerCityStateZip = cmdQuote.ParameterString("@CustomerCity") + ", " + cmdQuote.ParameterString("@CustomerState") + " " + DGUtils.FormatZip(cmdQuote.ParameterString("@CustomerZip"), true);
                 
-                c1.SetProcedure("WebQuote_AddDetailLine");
+                cmdQuote.SetProcedure("WebQuote_AddDetailLine");
 
                 int iDetailID = 1;
                 foreach (SalesOrderItem item in Items)
                 {
-                    c1.ClearParameters();
+                    cmdQuote.ClearParameters();
                     if (item.Quantity != 0)
                     {
                         item.RecalcItemPrice(item.ItemID, (int)item.Quantity);
 
-                        c1.AddInt("@QuoteID", iQuoteID);
-                        c1.AddInt("@CustomerID", iCustomerID);
-                        c1.AddInt("@DetailID", iDetailID);
-                        c1.AddInt("@ItemID", item.ItemID);
-                        c1.AddInt("@Quantity", (int)item.Quantity);
-                        c1.AddDouble("@Price", item.DisplayPrice);
-                        c1.AddInt("@EquipmentID", item.EquipmentID);
-                        c1.AddInt("@ContractID", item.ContractID);
-                        c1.AddString("@LineNumber", iDetailID.ToString());
-                        c1.AddInt("@TaxFlag", item.TaxFlag);
-                        c1.AddInt("@TaxFlagID", item.TaxFlagID);
+                        cmdQuote.AddInt("@QuoteID", iQuoteID);
+                        cmdQuote.AddInt("@CustomerID", iCustomerID);
+                        cmdQuote.AddInt("@DetailID", iDetailID);
+                        cmdQuote.AddInt("@ItemID", item.ItemID);
+                        cmdQuote.AddInt("@Quantity", (int)item.Quantity);
+                        cmdQuote.AddDouble("@Price", item.DisplayPrice);
+                        cmdQuote.AddInt("@EquipmentID", item.EquipmentID);
+                        cmdQuote.AddInt("@ContractID", item.ContractID);
+                        cmdQuote.AddString("@LineNumber", iDetailID.ToString());
+                        cmdQuote.AddInt("@TaxFlag", item.TaxFlag);
+                        cmdQuote.AddInt("@TaxFlagID", item.TaxFlagID);
                         Description += string.Format("{0,-8}{1,-20}{2,-32}{3,-11}    {4,-11}\r\n", item.Quantity, item.ItemNumber, 
                                      item.ItemDescription, item.DisplayPrice, item.DisplayPrice*item.Quantity);
-                        Connection.ExecuteCommand(c1);
+                        Connection.ExecuteCommand(cmdQuote);
 
                         dTotal += item.DisplayPrice * item.Quantity;
 
@@ -606,10 +606,10 @@ WHERE
                 throw;
             }
 
-            Command c2 = new Command();
-            c2.SetProcedure("SO_PostQuote");
-            c2.AddInt("@vi_QuoteID", iQuoteID);
-            Connection.ExecuteCommand(c2);
+            Command cmdPost = new Command();
+            cmdPost.SetProcedure("SO_PostQuote");
+            cmdPost.AddInt("@vi_QuoteID", iQuoteID);
+            Connection.ExecuteCommand(cmdPost);
             
             try
             {

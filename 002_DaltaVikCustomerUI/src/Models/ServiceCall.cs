@@ -395,7 +395,7 @@ namespace DaltaVik.CustomerUI.Models
                 int contractID = 0;
                 int contractDetailID = 0;
                 int serviceHourCodeID = 0;
-                int Priority = 0;
+                int iResponseTime = 0;
 
                 if (Globals.Configuration.Settings.DoNotEnforceContactIdentity)
                 {
@@ -545,7 +545,7 @@ namespace DaltaVik.CustomerUI.Models
 
                     statement.addInt("SLACodeID", slaProc.NZParameterInt("@SLACodeID"));
                     statement.addInt("ServiceHourCodeID", serviceHourCodeID = slaProc.NZParameterInt("@ServiceHourCodeID"));
-                    statement.addInt("DesiredResponseTime", Priority = slaProc.NZParameterInt("@ResponseTime"));
+                    statement.addInt("DesiredResponseTime", iResponseTime = slaProc.NZParameterInt("@ResponseTime"));
                     
                     //get the comparison times for the setting of the EstStartDate
                     var commandNowCheck = new DB.Command();
@@ -553,37 +553,37 @@ namespace DaltaVik.CustomerUI.Models
                     commandNowCheck.SetProcedure("Sh_AddWorkHours");
                     commandNowCheck.AddInt("@vi_ServiceHourCodeID", serviceHourCodeID);
                     commandNowCheck.AddDateTime("@vd_StartTime", dtNow);
-                    commandNowCheck.AddInt("@vd_Labor", Priority);
+                    commandNowCheck.AddInt("@vd_Labor", iResponseTime);
                     commandNowCheck.AddDate("@vd_EndTime", DateTime.MinValue, Command.ParameterDirection.Output);
 
                     DB.Connection.ExecuteCommand(commandNowCheck);
 
                     DateTime dtReqDate = commandNowCheck.NZParameterDateTime("@vd_EndTime");
                     statement.addDateTime("ReqDate", dtReqDate);
-                    double vlDbl1 = 0, vlDbl2 = 0;
-                    bool bEstTimeFound = false, bDbl1Set = false;
-                    string entry1 = Globals.Environment.CoreDBUtils.NZGetRegValueEZString(
+                    double dEstStartAbsolute = 0, dEstStartPercent = 0;
+                    bool bEstTimeFound = false, bEstStartAbsoluteSet = false;
+                    string sEstStartAbsolute = Globals.Environment.CoreDBUtils.NZGetRegValueEZString(
                         Globals.Environment.CoreDBUtils.REG_SUBKEY_ENUM.ENUM_REG_REPCALL_SETTINGS,
                         "SCCallEstStartTimeAbsolute");
-                    string entry2 = Globals.Environment.CoreDBUtils.NZGetRegValueEZString(
+                    string sEstStartPercent = Globals.Environment.CoreDBUtils.NZGetRegValueEZString(
                         Globals.Environment.CoreDBUtils.REG_SUBKEY_ENUM.ENUM_REG_REPCALL_SETTINGS,
                         "SCCallEstStartTimePercentResponseTime");
-                    if (entry1.Length > 0)
+                    if (sEstStartAbsolute.Length > 0)
                     {
-                        vlDbl1 = double.Parse(entry1);
-                        bDbl1Set = bEstTimeFound = vlDbl1 >= 0;
+                        dEstStartAbsolute = double.Parse(sEstStartAbsolute);
+                        bEstStartAbsoluteSet = bEstTimeFound = dEstStartAbsolute >= 0;
                     }
-                    if (entry2.Length > 0)
+                    if (sEstStartPercent.Length > 0)
                     {
-                        vlDbl2 = double.Parse(entry2);
-                        bEstTimeFound = (vlDbl2 > 0) && (vlDbl2 < 1);
+                        dEstStartPercent = double.Parse(sEstStartPercent);
+                        bEstTimeFound = (dEstStartPercent > 0) && (dEstStartPercent < 1);
                     }
 
                     DateTime dtEstStartDate;
                     if (bEstTimeFound)
                     {
                         commandNowCheck.ClearParameters();
-                        commandNowCheck.AddDouble("@vd_Labor", bDbl1Set ? vlDbl1 : (Priority * vlDbl2));
+                        commandNowCheck.AddDouble("@vd_Labor", bEstStartAbsoluteSet ? dEstStartAbsolute : (iResponseTime * dEstStartPercent));
                         commandNowCheck.AddInt("@vi_ServiceHourCodeID", serviceHourCodeID);
                         commandNowCheck.AddDateTime("@vd_StartTime", dtNow);
                         commandNowCheck.AddDate("@vd_EndTime", DateTime.MinValue, Command.ParameterDirection.Output);
