@@ -6,7 +6,7 @@ namespace DaltaVik.CustomerUI.Resources {
     /// </summary>
     public class ResErrors {
         
-        private static EIResourceManager resourceMan;
+        private static global::System.Resources.ResourceManager resourceMan;
         
         private static global::System.Globalization.CultureInfo resourceCulture;
         
@@ -25,10 +25,10 @@ namespace DaltaVik.CustomerUI.Resources {
             WARNING = SeverityCodes.Warning
         }
         
-        public static EIResourceManager ResourceManager {
+        public static global::System.Resources.ResourceManager ResourceManager {
             get {
                 if ((resourceMan == null)) {
-                    resourceMan = new EIResourceManager("DaltaVik.CustomerUI.Resources.ResErrors", typeof(ResErrors).Assembly);
+                    resourceMan = new global::System.Resources.ResourceManager("DaltaVik.CustomerUI.Resources.ResErrors", typeof(ResErrors).Assembly);
                 }
                 return resourceMan;
             }

@@ -11,7 +11,7 @@ namespace DaltaVik.CustomerUI.Resources {
     [global::System.Runtime.CompilerServices.CompilerGeneratedAttribute()]
     public class ResStrings {
         
-        private static EIResourceManager resourceMan;
+        private static global::System.Resources.ResourceManager resourceMan;
         
         private static global::System.Globalization.CultureInfo resourceCulture;
         
@@ -23,10 +23,10 @@ namespace DaltaVik.CustomerUI.Resources {
         ///   Returns the cached ResourceManager instance used by this class.
         /// </summary>
         [global::System.ComponentModel.EditorBrowsableAttribute(global::System.ComponentModel.EditorBrowsableState.Advanced)]
-        public static EIResourceManager ResourceManager {
+        public static global::System.Resources.ResourceManager ResourceManager {
             get {
                 if ((resourceMan == null)) {
-                    resourceMan = new EIResourceManager("DaltaVik.CustomerUI.Resources.ResStrings", typeof(ResStrings).Assembly);
+                    resourceMan = new global::System.Resources.ResourceManager("DaltaVik.CustomerUI.Resources.ResStrings", typeof(ResStrings).Assembly);
                 }
                 return resourceMan;
             }
