@@ -649,7 +649,7 @@ namespace DaltaVik.CustomerUI.Controllers
 
         public ActionResult LoadPaymentMethodAndUsersSummary()
         {
-            AccountPaymentUsersValues template = null;
+            AccountPaymentUsersValues paymentUsersResults = null;
             try
             {
                 // Setup session state (for legacy code)
@@ -658,7 +658,7 @@ namespace DaltaVik.CustomerUI.Controllers
                 if (!(DGUtils.SimpleAccessCheck(Globals.Environment.Constants.enmRightsFeatures.acctmgmt) && Globals.Configuration.Settings.CCVaultProviderIsSet) &&
                     !DGUtils.SimpleAccessCheck(Globals.Environment.Constants.enmRightsFeatures.ManageUsers))
                     return null;
-                template = GetPaymentMethodUsersCount();
+                paymentUsersResults = GetPaymentMethodUsersCount();
             }
             catch (System.ApplicationException)
             {
@@ -670,7 +670,7 @@ namespace DaltaVik.CustomerUI.Controllers
                 ClearLegacyEInfoState();
             }
 
-            return Json(template, JsonRequestBehavior.AllowGet);
+            return Json(paymentUsersResults, JsonRequestBehavior.AllowGet);
         }
 
         public AccountPaymentUsersValues GetPaymentMethodUsersCount()

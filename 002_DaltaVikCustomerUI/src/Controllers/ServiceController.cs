@@ -891,9 +891,9 @@ namespace DaltaVik.CustomerUI.Controllers
         /// </summary>
         public ActionResult ServiceCallSearch(string Text)
         {
-            var elst = new Models.ServiceCallList();
-            elst.SearchText = Text;
-            elst.ListTitle = ResStrings.SERVICE_CALLS;
+            var sclst = new Models.ServiceCallList();
+            sclst.SearchText = Text;
+            sclst.ListTitle = ResStrings.SERVICE_CALLS;
 
             try
             {
@@ -988,7 +988,7 @@ namespace DaltaVik.CustomerUI.Controllers
                         }
                         sc.EquipmentSerialNumber = rec.NZFieldValueString("SerialNumber");
 
-                        elst.ServiceCalls.Add(sc);
+                        sclst.ServiceCalls.Add(sc);
 
                         rec.MoveNext();
                     }
@@ -1005,7 +1005,7 @@ namespace DaltaVik.CustomerUI.Controllers
 
             ViewBag.DeskTechIsEnabled = (bool)GetKeyFromSession("DeskTechIsLicensed");
 
-            return View("ServiceCalls", elst);
+            return View("ServiceCalls", sclst);
         }
 
         /// <summary>
@@ -1037,7 +1037,7 @@ namespace DaltaVik.CustomerUI.Controllers
         /// </summary>
         public ActionResult ServiceCalls(int Mode)
         {
-            var elst = new Models.ServiceCallList();
+            var sclst = new Models.ServiceCallList();
             // Be sure to adjust mode HERE, or subsequent customercare interactions will be problematic.
             Mode = AdjustModeBasedOnRights(Mode);
 
@@ -1064,7 +1064,7 @@ namespace DaltaVik.CustomerUI.Controllers
                         // DGW-1297                
                         _sServiceFilter = "'C','CMP','OKB'";
 
-                        elst.ListTitle = ResStrings.SERVICE_CALLS_CLEARED;
+                        sclst.ListTitle = ResStrings.SERVICE_CALLS_CLEARED;
                         break;
                     case (int)Constants.enmServiceHistory.Invoiced:
                         sql.Append("EXEC Web_CustomerServiceDetail [@CustomerID], [@IsMasterMode], '''I''', ''");
@@ -1074,7 +1074,7 @@ namespace DaltaVik.CustomerUI.Controllers
                         // DGW-1297
                         _sServiceFilter = "'I'";
 
-                        elst.ListTitle = ResStrings.SERVICE_CALL_INVOICED;
+                        sclst.ListTitle = ResStrings.SERVICE_CALL_INVOICED;
                         break;
                     case (int)Constants.enmServiceHistory.PendingCalls:
                         sql.Append("EXEC Web_CustomerServiceDetail [@CustomerID], [@IsMasterMode], [@StatusFilter], ''");
@@ -1085,7 +1085,7 @@ namespace DaltaVik.CustomerUI.Controllers
                         // DGW-1297                
                         _sServiceFilter = "'P'";
 
-                        elst.ListTitle = ResStrings.SERVICE_CALL_PENDING;
+                        sclst.ListTitle = ResStrings.SERVICE_CALL_PENDING;
                         break;
                     case (int)Constants.enmServiceHistory.DispatchedCalls:
                         sql.Append("EXEC Web_CustomerServiceDetail [@CustomerID], [@IsMasterMode], [@StatusFilter], ''");
@@ -1096,7 +1096,7 @@ namespace DaltaVik.CustomerUI.Controllers
                         // DGW-1297                
                         _sServiceFilter = "'D'";
 
-                        elst.ListTitle = ResStrings.SERVICE_CALL_DISPATCHED;
+                        sclst.ListTitle = ResStrings.SERVICE_CALL_DISPATCHED;
                         break;
                     case (int)Constants.enmServiceHistory.ScheduledCalls:
                         sql.Append("EXEC Web_CustomerServiceDetail [@CustomerID], [@IsMasterMode], [@StatusFilter], ''");
@@ -1107,7 +1107,7 @@ namespace DaltaVik.CustomerUI.Controllers
                         // DGW-1297                
                         _sServiceFilter = "'S'";
 
-                        elst.ListTitle = ResStrings.SERVICE_CALL_SCHEDULED;
+                        sclst.ListTitle = ResStrings.SERVICE_CALL_SCHEDULED;
                         break;
                     case (int)Constants.enmServiceHistory.HoldCalls:
                         sql.Append("EXEC Web_CustomerServiceDetail [@CustomerID], [@IsMasterMode], [@StatusFilter], ''");
@@ -1118,7 +1118,7 @@ namespace DaltaVik.CustomerUI.Controllers
                         // DGW-1297                
                         _sServiceFilter = "'H'";
 
-                        elst.ListTitle = ResStrings.SERVICE_CALL_ON_HOLD;
+                        sclst.ListTitle = ResStrings.SERVICE_CALL_ON_HOLD;
                         break;
                     default:
                         // DGW-1297
@@ -1129,7 +1129,7 @@ namespace DaltaVik.CustomerUI.Controllers
                         sql.addBool("@IsMasterMode", Globals.Environment.Session.IsMasterMode);
                         sql.addString("@StatusFilter", _sServiceFilter);
 
-                        elst.ListTitle = ResStrings.SERVICE_CALL_HISTORY;
+                        sclst.ListTitle = ResStrings.SERVICE_CALL_HISTORY;
                         Mode = (int)Constants.enmServiceHistory.AllHistory;
                         break;
                 }
@@ -1229,7 +1229,7 @@ namespace DaltaVik.CustomerUI.Controllers
                         }
                         sc.EquipmentSerialNumber = rec.NZFieldValueString("SerialNumber");
 
-                        elst.ServiceCalls.Add(sc);
+                        sclst.ServiceCalls.Add(sc);
 
                         rec.MoveNext();
                     }
@@ -1245,7 +1245,7 @@ namespace DaltaVik.CustomerUI.Controllers
             }
 
             ViewBag.DeskTechIsEnabled = (bool)GetKeyFromSession("DeskTechIsLicensed");
-            return View(elst);
+            return View(sclst);
         }
 
         /// <summary>
