@@ -25,7 +25,7 @@ echo "database: $DB_NAME on $DB_HOST:$DB_PORT (user $DB_USER), schemas $DB_SYSTE
 python3 stubs/payments/payments.py start "$run/payments"
 python3 stubs/eautomate/agent.py start "$run/agent"
 
-if [ ! -f 002_DaltaVikCustomerUI/bin/DaltaVik.CustomerUI.dll ]; then
+if [ ! -f DaltaVik.CustomerUI/bin/DaltaVik.CustomerUI.dll ]; then
 	echo "the site is not built yet: only the database is running (./run.sh stop stops it)"
 	exit 0
 fi
@@ -33,7 +33,7 @@ fi
 # The portal: fastcgi-mono-server4 (with its own TMPDIR for the compiled views) behind nginx on 127.0.0.1.
 port=${PORTAL_PORT:-8080}
 fcgi_port=$((port + 1))
-site="$root/002_DaltaVikCustomerUI"
+site="$root/DaltaVik.CustomerUI"
 web="$run/web"
 mkdir -p "$web/aspnet-tmp"
 cat > "$web/nginx.conf" <<EOF

@@ -94,7 +94,7 @@ namespace Tests.Site
 			string sTarget = Folder("files");
 			Sql("SELECT Co_SetRegValue('admin', 0, 'System', 'DBFilesLocationPath', 'S', '" + sTarget + "')");
 			Sql("SELECT Co_SetRegValue('admin', 0, 'System', 'DBFilesMaxSize', 'F8', '2')");
-			string sTemp = Path.Combine(Portal.Root, "002_DaltaVikCustomerUI", "App_Data", "UploadedAttachments", "Inbox", "User" + user.ContactID);
+			string sTemp = Path.Combine(Portal.Root, "DaltaVik.CustomerUI", "App_Data", "UploadedAttachments", "Inbox", "User" + user.ContactID);
 			try
 			{
 				Assert.Contains("data-max-mb=\"2\"", user.Browser.Get("/Notification/Inbox?showAll=false&retVal=SC&CallID=" + iCallID).Body);

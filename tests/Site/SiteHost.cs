@@ -69,7 +69,7 @@ namespace Tests.Site
 
 		private static object Create()
 		{
-			string sSite = Path.Combine(Portal.Root, "002_DaltaVikCustomerUI") + Path.DirectorySeparatorChar;
+			string sSite = Path.Combine(Portal.Root, "DaltaVik.CustomerUI") + Path.DirectorySeparatorChar;
 			string sTemp = Path.Combine(Path.GetTempPath(), "einfo-site-" + Guid.NewGuid().ToString("N"));
 			Directory.CreateDirectory(sTemp);
 			AppDomain domain = AppDomain.CreateDomain("einfo-site", null, new AppDomainSetup
