@@ -82,9 +82,9 @@ namespace Globals
             {
                 if (HttpContext.Current.Application["SettingCache"] == null)
                 {
-                    object tmp = new CoCache();
-                    ((CoCache)tmp).TimeOutMinutes = 10;
-                    HttpContext.Current.Application.Add("SettingCache", tmp);
+                    CoCache objCache = new CoCache();
+                    objCache.TimeOutMinutes = 10;
+                    HttpContext.Current.Application.Add("SettingCache", objCache);
                 }
 
                 return (CoCache)HttpContext.Current.Application["SettingCache"];
@@ -247,19 +247,19 @@ namespace Globals
                 {
                     get
                     {
-                        int iTmp = 0;
+                        int iPort = 0;
 
                         string sPort = (Configuration.GetOption("EMailServerPort") ?? "").Trim();
 
                         if (string.IsNullOrEmpty(sPort))
                         {
-                            iTmp = 25;
+                            iPort = 25;
                         }
                         else
                         {
-                            Int32.TryParse(sPort, out iTmp);
+                            Int32.TryParse(sPort, out iPort);
                         }
-                        return iTmp;
+                        return iPort;
                     }
                 }
 

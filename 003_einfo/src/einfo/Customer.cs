@@ -143,13 +143,12 @@ namespace einfo
         public static DG.CCP.W.CCObject PaymentMethod(int iChargeAccountID)
         {
             DG.CCP.W.CCObject ccPM = new DG.CCP.W.CCObject();
-            string sDecrypted = string.Empty;
 
             int iCustomerID = 0;
-            int iContactID = 0;
+            int iMasterCustomerID = 0;
             int iFeatures = 0;
 
-            if (SimpleAccessCheck(Environment.Constants.enmRightsFeatures.FEATURE_ACCOUNT_HISTORY, out iCustomerID, out iContactID, out iFeatures))
+            if (SimpleAccessCheck(Environment.Constants.enmRightsFeatures.FEATURE_ACCOUNT_HISTORY, out iCustomerID, out iMasterCustomerID, out iFeatures))
             {
                 SQLString sql = new SQLString();
                 sql.Append("EXEC einfo_Customer_PaymentMethod [@CustomerID], [@ChargeAccountID]");
@@ -189,13 +188,12 @@ namespace einfo
         public static List<CustomerPaymentMethodData> PaymentMethodsEx()
         {
             List<CustomerPaymentMethodData> payMethods = new List<CustomerPaymentMethodData>();
-            string sDecrypted = string.Empty;
 
             int iCustomerID = 0;
-            int iContactID = 0;
+            int iMasterCustomerID = 0;
             int iFeatures = 0;
 
-            if (SimpleAccessCheck(Environment.Constants.enmRightsFeatures.FEATURE_ACCOUNT_HISTORY, out iCustomerID, out iContactID, out iFeatures))
+            if (SimpleAccessCheck(Environment.Constants.enmRightsFeatures.FEATURE_ACCOUNT_HISTORY, out iCustomerID, out iMasterCustomerID, out iFeatures))
             {
                 SQLString sql = new SQLString();
                 sql.Append("EXEC einfo_Customer_PaymentMethods_Ex [@CustomerID]");
@@ -230,10 +228,10 @@ namespace einfo
         public static bool DeleteCard(int iChargeAccountID)
         {
             int iCustomerID = 0;
-            int iContactID = 0;
+            int iMasterCustomerID = 0;
             int iFeatures = 0;
 
-            if (SimpleAccessCheck(Environment.Constants.enmRightsFeatures.FEATURE_ACCOUNT_HISTORY, out iCustomerID, out iContactID, out iFeatures))
+            if (SimpleAccessCheck(Environment.Constants.enmRightsFeatures.FEATURE_ACCOUNT_HISTORY, out iCustomerID, out iMasterCustomerID, out iFeatures))
             {
                 SQLString sql = new SQLString();
                 sql.Append("EXEC einfo_Customer_PaymentMethodDelete [@CustomerID], [@ChargeAccountID]");
@@ -249,10 +247,10 @@ namespace einfo
         public static int AddBankingAccount(string strAccount, string strRouting, bool bChecking, int iChargeAccountTypeID, string strName, string strAddress, string strCity, string strState, string strZip, string strPhone, string strMaskedCardNumber, string strNickname, string strBnPaymentAccountID, int iVaultID)
         {
             int iCustomerID = 0;
-            int iContactID = 0;
+            int iMasterCustomerID = 0;
             int iFeatures = 0;
 
-            if (SimpleAccessCheck(Environment.Constants.enmRightsFeatures.FEATURE_ACCOUNT_HISTORY, out iCustomerID, out iContactID, out iFeatures))
+            if (SimpleAccessCheck(Environment.Constants.enmRightsFeatures.FEATURE_ACCOUNT_HISTORY, out iCustomerID, out iMasterCustomerID, out iFeatures))
             {
                 SQLString sql = new SQLString();
                 sql.Append(@"EXEC einfo_Customer_PaymentMethodBankingAdd [@CustomerID], [@ChargeAccountTypeID], [@Name], [@Address], [@City], [@State], [@Zip], [@Phone],
@@ -287,10 +285,10 @@ namespace einfo
         public static bool UpdateBankingAccount(int iChargeAccountID, string strName, string strAddress, string strCity, string strState, string strZip, string strPhone, string strNickname)
         {
             int iCustomerID = 0;
-            int iContactID = 0;
+            int iMasterCustomerID = 0;
             int iFeatures = 0;
 
-            if (SimpleAccessCheck(Environment.Constants.enmRightsFeatures.FEATURE_ACCOUNT_HISTORY, out iCustomerID, out iContactID, out iFeatures))
+            if (SimpleAccessCheck(Environment.Constants.enmRightsFeatures.FEATURE_ACCOUNT_HISTORY, out iCustomerID, out iMasterCustomerID, out iFeatures))
             {
                 SQLString sql = new SQLString();
                 sql.Append("EXEC einfo_Customer_PaymentMethodBankingUpdate [@CustomerID], [@ChargeAccountID], [@Name], [@Address], [@City], [@State], [@Zip], [@Phone],[@Nickname]");
@@ -310,10 +308,10 @@ namespace einfo
         public static bool UpdateCard(int iChargeAccountID, string strName, string strAddress, string strCity, string strState, string strZip, string strPhone, string strNickname, DateTime dtExpiration)
         {
             int iCustomerID = 0;
-            int iContactID = 0;
+            int iMasterCustomerID = 0;
             int iFeatures = 0;
 
-            if (SimpleAccessCheck(Environment.Constants.enmRightsFeatures.FEATURE_ACCOUNT_HISTORY, out iCustomerID, out iContactID, out iFeatures))
+            if (SimpleAccessCheck(Environment.Constants.enmRightsFeatures.FEATURE_ACCOUNT_HISTORY, out iCustomerID, out iMasterCustomerID, out iFeatures))
             {
                 SQLString sql = new SQLString();
                 sql.Append("EXEC einfo_Customer_PaymentMethodCardUpdate [@CustomerID], [@ChargeAccountID], [@Name], [@Address], [@City], [@State], [@Zip], [@Phone],[@Nickname], [@ExpDate]");
@@ -335,19 +333,19 @@ namespace einfo
 
         #region Credit Payments
 
-        public static List<CustomerInvoiceData> InvoiceDetails(string lstInvoiceIDs)
+        public static List<CustomerInvoiceData> InvoiceDetails(string strInvoiceIDs)
         {
             List<CustomerInvoiceData> invoices = new List<CustomerInvoiceData>();
             int iCustomerID = 0;
-            int iContactID = 0;
+            int iMasterCustomerID = 0;
             int iFeatures = 0;
 
-            if (SimpleAccessCheck(Environment.Constants.enmRightsFeatures.FEATURE_ACCOUNT_HISTORY, out iCustomerID, out iContactID, out iFeatures))
+            if (SimpleAccessCheck(Environment.Constants.enmRightsFeatures.FEATURE_ACCOUNT_HISTORY, out iCustomerID, out iMasterCustomerID, out iFeatures))
             {
                 SQLString sql = new SQLString();
                 sql.Append("EXEC einfo_Customer_PaymentInvoicesDetail [@CustomerID], [@InvoiceIDs]");
                 sql.addInt("@CustomerID", iCustomerID);
-                sql.addString("@InvoiceIDs", Environment.TrimStringToLength(lstInvoiceIDs, 4000));
+                sql.addString("@InvoiceIDs", Environment.TrimStringToLength(strInvoiceIDs, 4000));
 
                 Connection.ExecuteSQLStringWithRs(sql, out Results rs);
                 while (rs.HasMoreRecords())
@@ -368,10 +366,10 @@ namespace einfo
         public static int SchedulePayment(int iChargeAccountID, string strInvoiceIDs, DateTime dtScheduledDate)
         {
             int iCustomerID = 0;
-            int iContactID = 0;
+            int iMasterCustomerID = 0;
             int iFeatures = 0;
 
-            if (SimpleAccessCheck(Environment.Constants.enmRightsFeatures.FEATURE_ACCOUNT_HISTORY, out iCustomerID, out iContactID, out iFeatures))
+            if (SimpleAccessCheck(Environment.Constants.enmRightsFeatures.FEATURE_ACCOUNT_HISTORY, out iCustomerID, out iMasterCustomerID, out iFeatures))
             {
                 SQLString sql = new SQLString();
                 sql.Append("EXEC einfo_Customer_PaymentSchedule [@CustomerID], [@ChargeAccountID], [@InvoiceIDs], [@ScheduledDate]");
@@ -450,10 +448,10 @@ namespace einfo
         public static bool CancelPayment(int iPaymentID)
         {
             int iCustomerID = 0;
-            int iContactID = 0;
+            int iMasterCustomerID = 0;
             int iFeatures = 0;
 
-            if (SimpleAccessCheck(Environment.Constants.enmRightsFeatures.FEATURE_ACCOUNT_HISTORY, out iCustomerID, out iContactID, out iFeatures))
+            if (SimpleAccessCheck(Environment.Constants.enmRightsFeatures.FEATURE_ACCOUNT_HISTORY, out iCustomerID, out iMasterCustomerID, out iFeatures))
             {
                 SQLString sql = new SQLString();
                 sql.Append("EXEC einfo_Customer_PaymentCancel [@CustomerID], [@ChargeAccountTransactionID]");
@@ -471,10 +469,10 @@ namespace einfo
         public static int AddCreditCard(int iChargeAccountTypeID, string strName, string strAddress, string strCity, string strState, string strZip, string strPhone, string strMaskedCardNumber, DateTime dtExpDate, string strNickname, string strBnPaymentAccountID, int iVaultID)
         {
             int iCustomerID = 0;
-            int iContactID = 0;
+            int iMasterCustomerID = 0;
             int iFeatures = 0;
 
-            if (SimpleAccessCheck(Environment.Constants.enmRightsFeatures.FEATURE_ACCOUNT_HISTORY, out iCustomerID, out iContactID, out iFeatures))
+            if (SimpleAccessCheck(Environment.Constants.enmRightsFeatures.FEATURE_ACCOUNT_HISTORY, out iCustomerID, out iMasterCustomerID, out iFeatures))
             {
                 SQLString sql = new SQLString();
                 sql.Append(@"EXEC einfo_Customer_PaymentMethodCreditCardAdd [@CustomerID], [@ChargeAccountTypeID], [@Name], [@Address], [@City], [@State], [@Zip], [@Phone],
@@ -510,10 +508,10 @@ namespace einfo
         public static int AddAuthorizedPayment(int iChargeAccountTypeID, string strName, string strAddress, string strCity, string strState, string strZip, string strPhone, string strMaskedCardNumber, DateTime dtExpDate, string strNickname, string strBnPaymentAccountID, string strTransactionNumber, double dTempAmount, string strInvoiceIDs, DateTime dtScheduledDate)
         {
             int iCustomerID = 0;
-            int iContactID = 0;
+            int iMasterCustomerID = 0;
             int iFeatures = 0;
 
-            if (SimpleAccessCheck(Environment.Constants.enmRightsFeatures.FEATURE_ACCOUNT_HISTORY, out iCustomerID, out iContactID, out iFeatures))
+            if (SimpleAccessCheck(Environment.Constants.enmRightsFeatures.FEATURE_ACCOUNT_HISTORY, out iCustomerID, out iMasterCustomerID, out iFeatures))
             {
                 SQLString sql = new SQLString();
                 sql.Append(@"EXEC einfo_Customer_AuthorizedPaymentAdd [@ChargeAccountTypeID], [@Name], [@Address], [@City], [@State], [@Zip], [@Phone],
@@ -545,10 +543,10 @@ namespace einfo
         public static int GetLastPaymentMethodUsed()
         {
             int iCustomerID = 0;
-            int iContactID = 0;
+            int iMasterCustomerID = 0;
             int iFeatures = 0;
 
-            if (SimpleAccessCheck(Environment.Constants.enmRightsFeatures.FEATURE_ACCOUNT_HISTORY, out iCustomerID, out iContactID, out iFeatures))
+            if (SimpleAccessCheck(Environment.Constants.enmRightsFeatures.FEATURE_ACCOUNT_HISTORY, out iCustomerID, out iMasterCustomerID, out iFeatures))
             {
                 SQLString sql = new SQLString();
                 sql.Append(@"EXEC einfo_Customer_LastPaymentMethodUsed [@CustomerID]");

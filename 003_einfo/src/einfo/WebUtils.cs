@@ -83,8 +83,8 @@ namespace einfo
                         Contact.SetSignupCustomerRights(data.ContactID, iCustomerID);
 
 
-                    string _Msg = "";
-                    Contact.ChangePassword (data.ContactID, "", DBSession.Get("CustomerSignupPassword"), true, out _Msg);
+                    string sMessage = "";
+                    Contact.ChangePassword (data.ContactID, "", DBSession.Get("CustomerSignupPassword"), true, out sMessage);
                 }
 
                 Connection.CommitTrans("WebSignup", ref boolStartedTrans);
