@@ -835,7 +835,7 @@ namespace Globals
                             val = new CoRegValue();
                             val.sType = sType;
                             val.sValue = sValue;
-                            Cache.WriteRegValue(lParentID.ToString() + ":" + strSubKey + ":" + strName, (object)val);
+                            Cache.WriteRegValue(lParentID.ToString() + ":" + strSubKey + ":" + strName, val);
                         }
                     }
 
@@ -899,7 +899,7 @@ namespace Globals
 
                     DG.DB.Connection.ExecuteCommand(sqlcmd);
 
-                    Cache.WriteRegValue(lParentID.ToString() + ":" + strSubKey + ":" + strName, (object)val, true);
+                    Cache.WriteRegValue(lParentID.ToString() + ":" + strSubKey + ":" + strName, val, true);
                     val = null;
 
                     return;
@@ -916,17 +916,17 @@ namespace Globals
 
             public static void SetRegValueEZString(REG_SUBKEY_ENUM nSubKey, string strName, string sValue)
             {
-                SetRegValueEZ(nSubKey, strName, (object)(sValue));
+                SetRegValueEZ(nSubKey, strName, sValue);
             }
 
             public static void SetRegValueEZDateTime(REG_SUBKEY_ENUM nSubKey, string strName, System.DateTime dtValue)
             {
-                SetRegValueEZ(nSubKey, strName, (object)(dtValue));
+                SetRegValueEZ(nSubKey, strName, dtValue);
             }
 
             public static void SetRegValueEZDouble(REG_SUBKEY_ENUM nSubKey, string strName, double dValue)
             {
-                SetRegValueEZ(nSubKey, strName, (object)(dValue));
+                SetRegValueEZ(nSubKey, strName, dValue);
             }
 
             private static void SetRegValueEZ(REG_SUBKEY_ENUM nSubKey, string strName, object oValue)
@@ -936,17 +936,17 @@ namespace Globals
 
             public static  void SetRegValueEZInt(REG_SUBKEY_ENUM nSubKey, string strName, int iValue)
             {
-                SetRegValueEZ(nSubKey, strName, (object)(iValue));
+                SetRegValueEZ(nSubKey, strName, iValue);
             }
 
             public static void SetRegValueEZCurrency(REG_SUBKEY_ENUM nSubKey, string strName, currency cValue)
             {
-                SetRegValueEZ(nSubKey, strName, (object)(cValue));
+                SetRegValueEZ(nSubKey, strName, cValue);
             }
 
             public static void SetRegValueEZBool(REG_SUBKEY_ENUM nSubKey, string strName, bool bValue)
             {
-                SetRegValueEZ(nSubKey, strName, (object)(bValue));
+                SetRegValueEZ(nSubKey, strName, bValue);
             }
             private static string GetObjectStringType(object oValue)
             {

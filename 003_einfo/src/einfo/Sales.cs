@@ -11,7 +11,6 @@ namespace einfo
         public static string GetBlanketPO()
         {
             string sBlanketPO = string.Empty;
-            Utils util = new Utils();
             int iCustomerID = 0;
             int iMasterCustomerID = 0;
             int iFeatures = 0;
@@ -32,7 +31,6 @@ namespace einfo
         public static bool GetRequirePONum()
         {
             bool bRequired = false;
-            Utils util = new Utils();
             int iCustomerID = 0;
             int iMasterCustomerID = 0;
             int iFeatures = 0;

@@ -36,7 +36,7 @@ namespace einfo.DB {
 				if (companyDBRevision != compatibleDBRevision) {
 					string template = "<span class='error'>\nDatabase revision issue detected...<br/>\nExpected database revision:  [@Expected]<br/>\nFound [@CompanyDB] at revision:  [@Found]<br/></span>\n[@More]<br/>\n";
 					string more = "";
-					return @template
+					return template
 							.Replace("[@Expected]", compatibleDBRevision)
 							.Replace("[@Found]", companyDBRevision)
 							.Replace("[@CompanyDB]", Globals.Environment.dbDatabase)
