@@ -499,7 +499,7 @@ RETURNS TABLE (MultiCurrencyEnabled int, DefaultCurrency varchar, DefaultMinorUn
 $$;
 
 ------------------------------------------------------------------------------------------------------------------
--- Dashboard, locations, sign-up, forgot password (GatewayController; issue 8)
+-- Dashboard, locations, sign-up, forgot password (GatewayController)
 ------------------------------------------------------------------------------------------------------------------
 -- Dashboard tile: the account's balance (the aging's total: the documents' balances less the receipts' unapplied
 -- parts), credit limit (-1 = none), hold flag, documents of the last 30 days and all (as the invoice lists show them).
@@ -622,7 +622,7 @@ $$;
 
 
 ------------------------------------------------------------------------------------------------------------------
--- Users, my profile, legacy login upgrade, password change (UserManagementController; issue 9)
+-- Users, my profile, legacy login upgrade, password change (UserManagementController)
 ------------------------------------------------------------------------------------------------------------------
 -- The other contacts of the customers on which the parent contact manages users (FEATURE_MANAGE_USERS, 128), with
 -- those customers' numbers and names; inactive contacts only when asked for.
@@ -658,7 +658,7 @@ $$;
 
 
 ------------------------------------------------------------------------------------------------------------------
--- Invoices, account history and aging, payments, payment methods (AccountController; issue 10)
+-- Invoices, account history and aging, payments, payment methods (AccountController)
 ------------------------------------------------------------------------------------------------------------------
 -- Invoice copies that customers asked to be e-mailed; e-automate's agent task clsSendeInfoRequestedInvoices
 -- sends them and sets SentDate.
@@ -783,7 +783,7 @@ $$;
 
 
 ------------------------------------------------------------------------------------------------------------------
--- Equipment, meters, move orders, QR labels (ServiceController equipment side; issue 11)
+-- Equipment, meters, move orders, QR labels (ServiceController equipment side)
 ------------------------------------------------------------------------------------------------------------------
 -- The equipment a customer sees: placed at it or owned by it, and in master mode the equipment at its locations.
 CREATE FUNCTION einfo_AssetMngmt_CustomerEquipment(p_CustomerID int, p_IsMasterMode int) RETURNS SETOF SCEquipments
@@ -1020,7 +1020,7 @@ RETURNS TABLE (CustomerID int, MeterReadingRequestContactID int, IsValid int, Ex
 $$;
 
 ------------------------------------------------------------------------------------------------------------------
--- Service calls and the notifications inbox (ServiceController calls side, NotificationController; issue 12)
+-- Service calls and the notifications inbox (ServiceController calls side, NotificationController)
 ------------------------------------------------------------------------------------------------------------------
 -- The calls a customer sees (those at it, and in master mode those at its locations) whose status is in the quoted
 -- list ('P','S','D'); a call on hold only when the e-info option OnHoldCodeShown (ids, comma-separated) is unset or
@@ -1236,7 +1236,7 @@ CREATE FUNCTION einfo_Notification_ConnectFileToNote(p_CreatorID varchar, p_Note
 $$;
 
 ------------------------------------------------------------------------------------------------------------------
--- Sales orders, quotes, items, shipments (SalesController, ItemsController; issue 13)
+-- Sales orders, quotes, items, shipments (SalesController, ItemsController)
 ------------------------------------------------------------------------------------------------------------------
 -- The currency of a customer's bill-to account (the customer's own when it bills itself); 1 = home currency.
 CREATE FUNCTION einfo_Sales_CustomerCurrencyID(p_CustomerID int) RETURNS int LANGUAGE sql AS $$
@@ -1608,7 +1608,7 @@ $$;
 
 
 ------------------------------------------------------------------------------------------------------------------
--- Mobile pages (MobileController; issue 14)
+-- Mobile pages (MobileController)
 ------------------------------------------------------------------------------------------------------------------
 -- The location where the equipment is placed (its own customer when it names none), only if the contact is linked to it.
 CREATE FUNCTION einfo_AssetMngmt_LocationIDForEquipmentIDByContactID(p_EquipmentID int, p_ContactID int)
@@ -1619,7 +1619,7 @@ RETURNS TABLE (LocationID int) LANGUAGE sql AS $$
 $$;
 
 ------------------------------------------------------------------------------------------------------------------
--- Dealer settings (DealerSettingsController; issue 15)
+-- Dealer settings (DealerSettingsController)
 ------------------------------------------------------------------------------------------------------------------
 -- e-info's option set (Config\e-info) that the settings page shows and saves (it saves only the options that
 -- exist, apart from the QR, mobile, meter and branding ones it adds): created with its defaults, a value already
