@@ -13,7 +13,7 @@ action=${1:?usage: db.sh start|stop|load <folder>}
 mkdir -p "${2:?usage: db.sh start|stop|load <folder>}"
 dir=$(cd "$2" && pwd)
 bin=$(ls -d /usr/lib/postgresql/*/bin | sort -V | tail -n 1)
-script="$root/003_einfo/db/einfoDatabaseScript.sql"
+script="$root/einfo/db/einfoDatabaseScript.sql"
 system=$(echo "$DB_SYSTEM" | tr 'A-Z' 'a-z')
 company=$(echo "$DB_COMPANY" | tr 'A-Z' 'a-z')
 

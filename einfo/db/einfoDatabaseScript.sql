@@ -1,7 +1,7 @@
 -- e-info's own database objects in the e-automate company catalog: the web session store, contacts' web logins,
 -- and the procedures the portal calls (einfo_*, Web_*). PostgreSQL; loaded with the search path set to the
 -- company schema after e-automate's own objects. Tables keep their rows between loads, routines are replaced.
--- Embedded in 003_einfo as einfoAPP.db.einfoDatabaseScript.sql; einfo.DB.Tools compares this revision with the
+-- Embedded in einfo as einfoAPP.db.einfoDatabaseScript.sql; einfo.DB.Tools compares this revision with the
 -- one recorded in CoSQLScriptLog ('einfoSync').
 -- $LastChangedRevision: 1 $
 
